@@ -1,0 +1,12 @@
+namespace DorsaTia.Valhalla;
+
+using System;
+using System.Collections.Generic;
+
+/// <summary>
+/// One downloadable tile bundle for a single map region.
+/// <paramref name="Id"/> is the region key; <paramref name="Name"/> is the display label.
+/// <paramref name="Url"/> is the full URL of the bundle; <paramref name="ApproxSizeBytes"/> is a rough size.
+/// </summary>
+public sealed record ValhallaRegion(string Id, string Name, string Url, long ApproxSizeBytes,
+    IReadOnlyDictionary<string, string>? Names = null, DateTime? BuiltAtUtc = null);

@@ -1,0 +1,73 @@
+using System;
+
+namespace DorsaTia.Contracts
+{
+    /// <summary>
+    /// Route entry returned by list and search actions.
+    /// </summary>
+    public class RouteInfo
+    {
+        public bool IsPrivate { get; set; }
+        public string ItemId { get; set; }
+        public string UserName { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public string Comment { get; set; }
+        public string HashTags { get; set; }
+        public string Metrics { get; set; }
+        public string SharingToken { get; set; }
+
+        public string CreatedAt { get; set; }
+
+        public string SasUri { get; set; }
+
+        public int? Difficulty { get; set; }
+        public double? Distance { get; set; }
+        public double? Duration { get; set; }
+        public double? Curviness { get; set; }
+        public double? Mountainousness { get; set; }
+        public bool? IsRoundTrip { get; set; }
+        public bool? IsMountainous { get; set; }
+
+        public string TargetDevice { get; set; }
+        public string ExportFormat { get; set; }
+
+        /// <summary>
+        /// Storage name built from ItemId; null when ItemId is null or empty. Example: ItemId "42"
+        /// gives "Route-42.gpx".
+        /// </summary>
+        public string Filename
+        {
+            get
+            {
+                if(!String.IsNullOrEmpty(ItemId))
+                {
+                    return $"Route-{ItemId}.gpx";
+                }
+
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Both arguments must be non-empty or ArgumentNullException is thrown, even for an empty
+        /// string.
+        /// </summary>
+        public static string GetDownloadFilename(string name, string token)
+        {
+            if (String.IsNullOrEmpty(name))
+            {
+                throw new ArgumentNullException(nameof(name));
+            }
+
+            if (String.IsNullOrEmpty(token))
+            {
+                throw new ArgumentNullException(nameof(token));
+            }
+
+            // Illegal characters are stripped after joining, so name "A/B" and token "x" give
+            // "Route-AB-x.gpx".
+            return FilenameHelper.RemoveInvalidCharactersFromFilename($"Route-{name}-{token}.gpx");
+        }
+    }
+}

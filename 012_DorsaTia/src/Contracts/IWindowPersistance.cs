@@ -1,0 +1,9 @@
+namespace DorsaTia.Contracts;
+
+/// <summary>
+/// Implementations expose one read-only name string.
+/// </summary>
+public interface IWindowPersistance
+{
+    string PersistanceName { get; }
+}

@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using GpxTools.Gpx;
+
+namespace DorsaTia.Extensions
+{
+    public static class GpxPointCollectionExtensions
+    {
+        public static void AddRange(this GpxPointCollection<GpxTrackPoint> collection,
+            List<GpxTrackPoint> range)
+        {
+            foreach (var T in range)
+                collection.Add(T);
+        }
+
+        /// <summary>
+        /// If current is not found, IndexOf returns -1 and the first element is returned. For the
+        /// last element the result is null.
+        /// </summary>
+        public static T NextOrDefault<T>(this GpxPointCollection<T> collection, T current) where T : GpxPoint
+        {
+            var index = collection.IndexOf(current);
+            if (index < collection.Count - 1)
+                return collection[index + 1];
+
+            return null;
+        }
+
+
+        /// <summary>
+        /// The caller supplies index, and current is not checked against it. An index of -1 returns
+        /// the first element.
+        /// </summary>
+        public static T NextOrDefault<T>(this GpxPointCollection<T> collection, T current, int index) where T : GpxPoint
+        {
+            if (index < collection.Count - 1)
+                return collection[index + 1];
+
+            return null;
+        }
+
+        public static T PrevOrDefault<T>(this GpxPointCollection<T> collection, T current) where T : GpxPoint
+        {
+            var index = collection.IndexOf(current);
+            if (index > 0)
+                return collection[index - 1];
+
+            return null;
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using BingMapsRESTToolkit;
+using Microsoft.Maps.MapControl.WPF;
+
+namespace DorsaTia.Extensions;
+
+public static class SnappedPointExtensions
+{
+    public static Location GetLocation(this SnappedPoint point)
+    {
+        // Returns null if the point or its coordinate is missing, or if either value is NaN or
+        // infinite.
+        return point == null || point.Coordinate == null || !point.Coordinate.Latitude.IsValid() || !point.Coordinate.Longitude.IsValid() ? null : new Location(point.Coordinate.Latitude, point.Coordinate.Longitude);
+    }
+}

@@ -1,0 +1,34 @@
+using Microsoft.Web.WebView2.Core;
+
+namespace DorsaTia.Helpers
+{
+    /// <summary>
+    /// Shares one WebView2 environment that uses the user data folder from PathHelper.
+    /// </summary>
+    public static class WebView2Helper
+    { 
+        private static CoreWebView2Environment environment;
+
+        public static CoreWebView2Environment Environment
+        {
+            get
+            {
+                if (environment == null)
+                {
+                    CreateEnvironment();
+                }
+                return environment;
+            }
+        }
+
+        private static async void CreateEnvironment()
+        {
+            environment = await CoreWebView2Environment.CreateAsync(null, PathHelper.GetWebView2UserDataFolder(), Options);
+        }
+
+        /// <summary>
+        /// A single options instance is created once and passed to environment creation.
+        /// </summary>
+        public static CoreWebView2EnvironmentOptions Options { get; } = new CoreWebView2EnvironmentOptions(null, null, null, false, null);
+    }
+}

@@ -1,0 +1,16 @@
+using DorsaTia.Contracts;
+using DorsaTia.Models;
+
+namespace DorsaTia.MapTileSystem
+{
+    /// <summary>
+    /// Map mode whose only job is to create the hybrid tile layer from its settings.
+    /// </summary>
+    public class BingHybridMode : CustomMapModeBase, ICustomMapMode
+    {
+        public BingHybridMode(CustomMapSettings settings) : base(settings)
+        {
+            TileLayer = new BingHybridTileLayer(settings);
+        }
+    }
+}

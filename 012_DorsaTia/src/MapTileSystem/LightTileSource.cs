@@ -1,0 +1,15 @@
+using DorsaTia.Contracts;
+using DorsaTia.Models;
+
+namespace DorsaTia.MapTileSystem
+{
+    /// <summary>
+    /// Adds nothing to TileSourceBase; gives this mode its own source type.
+    /// </summary>
+    public class LightTileSource : TileSourceBase, ITileCacheHost
+    {
+        public LightTileSource(CustomMapSettings settings) : base(settings)
+        {
+        }
+    }
+}

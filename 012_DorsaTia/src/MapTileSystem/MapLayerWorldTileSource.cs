@@ -1,0 +1,15 @@
+using DorsaTia.Contracts;
+using DorsaTia.Models;
+
+namespace DorsaTia.MapTileSystem
+{
+    /// <summary>
+    /// Adds nothing to TileSourceBase; gives this layer its own source type.
+    /// </summary>
+    public class MapLayerWorldTileSource : TileSourceBase, ITileCacheHost
+    {
+        public MapLayerWorldTileSource(CustomMapSettings settings) : base(settings)
+        {
+        }
+    }
+}

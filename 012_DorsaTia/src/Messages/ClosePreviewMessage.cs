@@ -1,0 +1,10 @@
+namespace DorsaTia.Messages
+{
+    public class ClosePreviewMessage
+    {
+        public ClosePreviewMessage()
+        {
+            
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+
+namespace DorsaTia.Messages
+{
+    public class QuickRouteChangedMessage
+    {
+        public enum ActionEnum
+        {
+            Reset,
+            Clear,
+            New,
+            Undo,
+            PointAdded,
+            PointMoved,
+        }
+        public ActionEnum Action { get; set; }
+        public QuickRouteChangedMessage(ActionEnum action) 
+        {
+            Action = action;
+        }
+    }
+}

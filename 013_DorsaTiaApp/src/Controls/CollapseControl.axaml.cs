@@ -1,0 +1,132 @@
+using System.Diagnostics.CodeAnalysis;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+
+namespace DorsaTia.App.Controls;
+
+public partial class CollapseControl : UserControl
+{
+    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.7.0")]
+    internal global::Avalonia.Controls.UserControl Root = null!;
+
+    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.7.0")]
+    internal global::Avalonia.Controls.Button VCollapseButton = null!;
+
+    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.7.0")]
+    internal global::Avalonia.Controls.Button VExpandButton = null!;
+
+    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.7.0")]
+    internal global::Avalonia.Controls.Button HCollapseButton = null!;
+
+    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.7.0")]
+    internal global::Avalonia.Controls.Button HExpandButton = null!;
+
+    public static readonly StyledProperty<Orientation> OrientationProperty =
+        AvaloniaProperty.Register<CollapseControl, Orientation>(nameof(Orientation), Orientation.Vertical);
+
+    /// <summary>
+    /// Two-way by default, so a host binding sees the new value when a click changes it.
+    /// </summary>
+    public static readonly StyledProperty<bool> IsCollapsedProperty =
+        AvaloniaProperty.Register<CollapseControl, bool>(nameof(IsCollapsed), defaultBindingMode: BindingMode.TwoWay);
+
+    public Orientation Orientation
+    {
+        get => GetValue(OrientationProperty);
+        set => SetValue(OrientationProperty, value);
+    }
+
+    public bool IsCollapsed
+    {
+        get => GetValue(IsCollapsedProperty);
+        set => SetValue(IsCollapsedProperty, value);
+    }
+
+    public event EventHandler<bool>? Toggled;
+
+    public CollapseControl()
+    {
+        InitializeComponent();
+        // Runs once after the named parts are found, so the initial visibility matches the default
+        // Vertical, not-collapsed state before any property changes.
+        UpdateVisualState();
+    }
+
+    protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
+    {
+        base.OnPropertyChanged(change);
+
+        // Only these two properties affect which button shows; other property changes skip the
+        // refresh.
+        if (change.Property == OrientationProperty || change.Property == IsCollapsedProperty)
+        {
+            UpdateVisualState();
+        }
+    }
+
+    /// <summary>
+    /// Both layouts share this handler, so the vertical and horizontal collapse buttons behave the
+    /// same.
+    /// </summary>
+    private void OnCollapseClick(object? sender, RoutedEventArgs e)
+        => SetCollapsed(true);
+
+    private void OnExpandClick(object? sender, RoutedEventArgs e)
+        => SetCollapsed(false);
+
+    /// <summary>
+    /// Raises Toggled on every click, even when the state already matches, so the host hears each
+    /// click; the property setter only runs when the value changes.
+    /// </summary>
+    private void SetCollapsed(bool collapsed)
+    {
+        if (IsCollapsed == collapsed)
+        {
+            Toggled?.Invoke(this, collapsed);
+            return;
+        }
+
+        IsCollapsed = collapsed;
+        Toggled?.Invoke(this, collapsed);
+    }
+
+    /// <summary>
+    /// Exactly one of the four buttons is visible at a time: the orientation picks the grid, and
+    /// IsCollapsed picks collapse or expand within it. Both grids are always set, so switching
+    /// orientation hides the old one.
+    /// </summary>
+    private void UpdateVisualState()
+    {
+        var isVertical = Orientation == Orientation.Vertical;
+
+        VerticalGrid.IsVisible = isVertical;
+        HorizontalGrid.IsVisible = !isVertical;
+
+        VCollapseButton.IsVisible = isVertical && !IsCollapsed;
+        VExpandButton.IsVisible = isVertical && IsCollapsed;
+
+        HCollapseButton.IsVisible = !isVertical && !IsCollapsed;
+        HExpandButton.IsVisible = !isVertical && IsCollapsed;
+    }
+
+    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.7.0")]
+    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
+    public void InitializeComponent(bool loadXaml = true)
+    {
+        if (loadXaml)
+        {
+            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+        }
+        var nameScope = this.FindNameScope();
+        Root = nameScope?.Find<global::Avalonia.Controls.UserControl>("Root")!;
+        VerticalGrid = nameScope?.Find<global::Avalonia.Controls.Grid>("VerticalGrid")!;
+        VCollapseButton = nameScope?.Find<global::Avalonia.Controls.Button>("VCollapseButton")!;
+        VExpandButton = nameScope?.Find<global::Avalonia.Controls.Button>("VExpandButton")!;
+        HorizontalGrid = nameScope?.Find<global::Avalonia.Controls.Grid>("HorizontalGrid")!;
+        HCollapseButton = nameScope?.Find<global::Avalonia.Controls.Button>("HCollapseButton")!;
+        HExpandButton = nameScope?.Find<global::Avalonia.Controls.Button>("HExpandButton")!;
+    }
+}

@@ -1,0 +1,17 @@
+namespace DorsaTia.App.Services.Pois;
+
+/// <summary>
+/// Where POI search and import results come from.
+/// </summary>
+public enum PoiSearchSourceKind
+{
+    /// <summary>
+    /// Unknown comes first, so a default or unset value means no known source.
+    /// </summary>
+    Unknown,
+    Valhalla,
+    GraphHopper,
+    OpenStreetMap,
+    Photo,
+    Manual,
+}

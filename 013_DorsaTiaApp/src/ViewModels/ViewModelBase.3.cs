@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace DorsaTia.App.ViewModels;
+
+public partial class ViewModelBase : ObservableObject
+{
+}

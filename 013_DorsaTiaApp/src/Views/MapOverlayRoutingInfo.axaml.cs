@@ -1,0 +1,53 @@
+using System;
+using Avalonia.Controls;
+
+namespace DorsaTia.App.Views;
+
+public enum MapOverlayAction
+{
+    OpenGarage,
+    EditVehicle,
+    OpenRoutingProfiles,
+    EditRoutingProfile,
+}
+
+public partial class MapOverlayRoutingInfo : UserControl
+{
+    /// <summary>
+    /// Raised for the four click handlers only; route calculation and vehicle/profile stepping go
+    /// through bound commands instead, so the host must handle these actions itself.
+    /// </summary>
+    public event EventHandler<MapOverlayAction>? ActionRequested;
+
+    public MapOverlayRoutingInfo()
+    {
+        InitializeComponent();
+    }
+
+    private void Raise(MapOverlayAction action)
+    {
+        // Null-conditional because clicks can occur before any host subscribes; the action is then
+        // dropped.
+        ActionRequested?.Invoke(this, action);
+    }
+
+    private void OnOpenGarageClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        Raise(MapOverlayAction.OpenGarage);
+    }
+
+    private void OnEditVehicleClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        Raise(MapOverlayAction.EditVehicle);
+    }
+
+    private void OnOpenRoutingProfilesClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        Raise(MapOverlayAction.OpenRoutingProfiles);
+    }
+
+    private void OnEditRoutingProfileClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        Raise(MapOverlayAction.EditRoutingProfile);
+    }
+}

@@ -1,0 +1,31 @@
+using System.Net.NetworkInformation;
+
+namespace DorsaTia.Core.Allanex
+{
+    /// <summary>
+    /// Warum Kurvendaten nicht versandt werden können – reiner Zustand.
+    /// </summary>
+    public enum AllanexSperre
+    {
+        /// <summary>
+        /// Frei is 0, so an unset value means nothing blocks.
+        /// </summary>
+        Frei,
+        KeineKurvendaten,
+        KeinKurvenLayer,
+        KeinOfflineRouting,
+    }
+
+    /// <summary>
+    /// Welche Wegpunkte übernommen werden.
+    /// </summary>
+    public enum AllanexWegpunktTyp
+    {
+        /// <summary>
+        /// The default, 0, takes both kinds.
+        /// </summary>
+        PoisUndRoutingOverlays,
+        Pois,
+        RoutingOverlays,
+    }
+}

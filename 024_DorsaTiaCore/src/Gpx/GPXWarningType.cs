@@ -1,0 +1,46 @@
+namespace DorsaTia.Core.Gpx
+{
+    /// <summary>
+    /// Hinweis-Typ für Wegpunkte.
+    /// </summary>
+    public enum GpxWarningType
+    {
+        /// <summary>
+        /// Values are implicit in alphabetical order, so inserting a member shifts every later
+        /// number; the default is Accident, not None.
+        /// </summary>
+        Accident,
+        AdminDivisionChange,
+        BlockedRoad,
+        CheckTimetable,
+        Congestion,
+        CountryChange,
+        DisabledVehicle,
+        GateAccess,
+        GetOffTransit,
+        GetOnTransit,
+        IllegalUTurn,
+        MassTransit,
+        Miscellaneous,
+        NoIncident,
+        None,
+        Other,
+        OtherNews,
+        OtherTrafficIncidents,
+        PlannedEvents,
+        PrivateRoad,
+        RestrictedTurn,
+        RoadClosures,
+        RoadHazard,
+        ScheduledConstruction,
+        SeasonalClosures,
+        Tollbooth,
+        TollRoad,
+        TollZoneEnter,
+        TollZoneExit,
+        TrafficFlow,
+        TransitLineChange,
+        UnpavedRoad,
+        Weather,
+    }
+}

@@ -1,0 +1,12 @@
+namespace DorsaTia.Core.Models
+{
+    public enum LocationSearchProviderEnum
+    {
+        Nominatim = 0,
+        Photon = 1,
+        OpenStreetMap = 2,
+        AzureMaps = 3,
+        HereMaps = 4,
+        GoogleMaps = 5
+    }
+}

@@ -1,0 +1,7 @@
+namespace DorsaTia.Core.Models
+{
+    public enum NavigateTrackOrRouteEnum
+    {
+        Start, Next, Prev, End
+    }
+}

@@ -1,0 +1,11 @@
+namespace DorsaTia.Core.Models
+{
+    public enum POIExportProcedureEnum
+    {
+        GPXToFileSystem,
+        GPSBabelToGarminDevice,
+        GPSBabelToTomTomDevice,
+        POILoaderToHdOrGarminDevice,
+        ASCToFileSystem,
+    }
+}

@@ -1,0 +1,9 @@
+namespace DorsaTia.Core.Models
+{
+    public enum RoundTripTargetEnum
+    {
+        Route,
+        Track,
+        RouteAndTrack
+    }
+}

@@ -1,0 +1,8 @@
+namespace DorsaTia.Core.Models
+{
+    public enum RouteExportFileFormatEnum
+    {
+        GPX,
+        ITN
+    }
+}

@@ -1,0 +1,21 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace DorsaTia.Core.Models
+{
+    public enum RoutingPreferenceEnum
+    {
+        /// <summary>
+        /// Manually comes first, so the default value is manual choice.
+        /// </summary>
+        Manually,
+        Time_01,
+        Fast_02,
+        Balanced_03,
+        Curvy_04,
+        WindingnessLow,
+        WindingnessNormal,
+        WindingnessHigh,
+        Scenic,
+
+    }
+}

@@ -1,0 +1,17 @@
+namespace DorsaTia.Core.Models
+{
+    public enum RoutingTypeEnum
+    {
+        /// <summary>
+        /// Values are fixed numbers and may be stored, so keep them stable.
+        /// </summary>
+        Bing = 0,
+        BingTruck = 1,
+        Azure = 2,
+        Here = 3,
+        Google = 4,
+        GraphHopper = 5,
+        AsTheCrowFlies = 6,
+        Valhalla = 7
+    }
+}

@@ -1,0 +1,11 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace DorsaTia.Core.Models
+{
+    public enum ShapingPointSizeEnum
+    {
+        Off,
+        Small,
+        Standard
+    }
+}

@@ -1,0 +1,8 @@
+namespace DorsaTia.Core.Routing;
+
+public enum RouteBicycleType
+{
+    Default,
+    Road,
+    Mountain,
+}

@@ -1,0 +1,7 @@
+namespace DorsaTia.Core.Routing;
+
+public enum RouteOptimization
+{
+    Fastest,
+    Shortest,
+}

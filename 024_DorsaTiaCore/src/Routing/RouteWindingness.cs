@@ -1,0 +1,9 @@
+namespace DorsaTia.Core.Routing;
+
+public enum RouteWindingness
+{
+    None,
+    Low,
+    Curvy,
+    VeryCurvy,
+}

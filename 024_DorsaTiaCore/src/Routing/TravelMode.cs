@@ -1,0 +1,6 @@
+namespace DorsaTia.Core.Routing;
+
+public enum TravelMode
+{
+    Car, Truck, Bicycle, Pedestrian, Motorcycle
+}
