@@ -94,7 +94,7 @@ public static class TdmGpxReader
 
             // Validation runs before the duplicate check so an invalid entry cannot claim an id
             // and block a later valid one with the same id.
-            if (image.Validate() != TdmSymbolError.Ok || !ids.Add(image.Id))
+            if (image.Validate() != TdmSymbolProblem.None || !ids.Add(image.Id))
                 continue;
 
             // Per-catalog budget over all images.

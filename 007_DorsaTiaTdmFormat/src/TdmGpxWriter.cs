@@ -94,7 +94,7 @@ public static class TdmGpxWriter
             if (count >= TdmConstants.SymbolMaxImages)
                 break;
 
-            if (image.Validate() != TdmSymbolError.Ok)
+            if (image.Validate() != TdmSymbolProblem.None)
                 continue;
 
             // Ids and data are trimmed on output, so dedup works on the trimmed id: "a" and " a"
