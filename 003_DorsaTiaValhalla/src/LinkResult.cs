@@ -8,4 +8,6 @@ public enum LinkResult {
   Copied,
   /// <summary>The destination was already present.</summary>
   AlreadyPresent,
+  /// <summary>Same as <see cref="HardLink"/>.</summary>
+  HardLinked = HardLink,
 }

@@ -85,6 +85,8 @@ namespace DorsaTia.Valhalla
                     o["bicycle_type"] = "road";
                 else if (options.BicycleType == ValhallaBicycleType.Mountain)
                     o["bicycle_type"] = "mountain";
+                else if (options.BicycleType == ValhallaBicycleType.Cross)
+                    o["bicycle_type"] = "cross";
             }
 
             if (options.AvoidUnpaved)

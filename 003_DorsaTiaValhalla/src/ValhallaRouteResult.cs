@@ -27,12 +27,19 @@ public enum ValhallaTravelMode {
   Bicycle,
   Pedestrian,
   Motorcycle,
+  /// <summary>Same costing as <see cref="Car"/> (Valhalla's "auto").</summary>
+  Auto = Car,
+  /// <summary>Walking on trails: the pedestrian costing.</summary>
+  Hiking = Pedestrian,
+  /// <summary>Curvy motorcycle routing: the motorcycle costing.</summary>
+  Curviest = Motorcycle,
 }
 
 /// <summary>Costing optimization preference.</summary>
 public enum ValhallaOptimization {
   Fastest,
   Shortest,
+  ShortestDistance = Shortest,
 }
 
 /// <summary>Bicycle type variants.</summary>
@@ -40,6 +47,7 @@ public enum ValhallaBicycleType {
   Default,
   Road,
   Mountain,
+  Cross,
 }
 
 /// <summary>Curviness preference.</summary>
@@ -47,6 +55,12 @@ public enum ValhallaWindingness {
   None,
   Curvy,
   VeryCurvy,
+  /// <summary>No curviness preference: same as <see cref="None"/>.</summary>
+  Normal = None,
+  Off = None,
+  /// <summary>Strongest curviness preference: same as <see cref="VeryCurvy"/>.</summary>
+  MoreCurvy = VeryCurvy,
+  Highest = VeryCurvy,
 }
 
 /// <summary>Preference context.</summary>
@@ -56,6 +70,9 @@ public enum ValhallaPreferenceContext {
   /// The member name is kept exactly as the value stands.
   /// </summary>
   Allanex,
+  /// <summary>Car profile: same rules as <see cref="Normal"/>.</summary>
+  Car = Normal,
+  Motorcycle,
 }
 
 /// <summary>

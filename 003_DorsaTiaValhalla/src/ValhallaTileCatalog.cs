@@ -15,7 +15,8 @@ public sealed class ValhallaTileCatalog
     public static string AppId { get; set; }
 
     readonly HttpClient _http;
-    readonly string _root;
+    volatile string _root;
+    int _cancelGeneration;
     readonly string _baseUrl;
     IReadOnlyList<ValhallaRegion> _remoteCatalog;
     readonly object _inflightLock = new();
@@ -35,7 +36,11 @@ public sealed class ValhallaTileCatalog
             try { _http.DefaultRequestHeaders.Add("User-Agent", userAgent); } catch { }
     }
 
-    public string Root => _root;
+    public string Root
+    {
+        get => _root;
+        set => _root = value ?? string.Empty;
+    }
     public string BaseUrl => _baseUrl;
 
     /// <summary>
@@ -249,9 +254,19 @@ public sealed class ValhallaTileCatalog
 
     public void CancelInFlightDownloads()
     {
+        // The generation goes up before any token is cancelled, so a caller comparing it before
+        // and after a download sees a cancel-all even for a download not yet registered.
+        Interlocked.Increment(ref _cancelGeneration);
         List<CancellationTokenSource> list;
         lock (_inflightLock) { list = _inflight.Values.Select(v => v.Cts).ToList(); }
         foreach (var cts in list) { try { cts.Cancel(); } catch { } }
+    }
+
+    public int CancelGeneration => Volatile.Read(ref _cancelGeneration);
+
+    public int InFlightDownloadCount
+    {
+        get { lock (_inflightLock) return _inflight.Values.Count(v => !v.Task.IsCompleted); }
     }
 
     async Task<bool> DownloadCoreAsync(ValhallaRegion region, IProgress<(long, long)> progress, CancellationToken ct)

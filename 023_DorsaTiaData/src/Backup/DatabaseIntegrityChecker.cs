@@ -324,7 +324,7 @@ public static class DatabaseIntegrityChecker
 		var gesehen = new HashSet<string> (StringComparer.OrdinalIgnoreCase);
 
 		foreach (var kind in DatabaseFileHelper.AllKinds)
-			foreach (var path in DatabaseFileHelper.EnumerateFiles (kind, allDirectories: true))
+			foreach (var path in DatabaseFileHelper.EnumerateFiles (kind, includeLegacy: true))
 			{
 				// A path that two kinds enumerate is judged only under the first kind in AllKinds.
 				if (!gesehen.Add (path))
