@@ -2,6 +2,7 @@ using System.Net.NetworkInformation;
 
 namespace DorsaTia.Core.Allanex
 {
+#if ALLANEX_SPERRE_WIEDERHOLUNG // Wiederholung von AllanexSperre aus AllanexRegeln.cs (dort gebaut); bleibt aus dem Build.
     /// <summary>
     /// Warum Kurvendaten nicht versandt werden können – reiner Zustand.
     /// </summary>
@@ -15,6 +16,7 @@ namespace DorsaTia.Core.Allanex
         KeinKurvenLayer,
         KeinOfflineRouting,
     }
+#endif
 
     /// <summary>
     /// Welche Wegpunkte übernommen werden.

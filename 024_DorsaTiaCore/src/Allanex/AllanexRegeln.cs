@@ -59,14 +59,14 @@ public static class AllanexRegeln
   /// <summary>Die Routing-Vorlage: ein passendes Profil aus den geladenen Profilen, sonst die hier
   /// nachgebaute Vorlage.</summary>
   public static RoutingProfile RoutingProfil(IEnumerable<RoutingProfile>? profile)
-      => profile?.FirstOrDefault(p => p.RoutingType == RouteType.MostCurvy && p.RoutingOptimizations == RouteCalculateOptimizations.Allanex)
+      => profile?.FirstOrDefault(p => p.RoutingType == (int)RoutingTypeEnum.Valhalla && p.RoutingOptimizations == (int)RoutingOptimizationEnum.Allanex)
          ?? new RoutingProfile
          {
            DisplayName = "ALLANEX",
-           RoutingType = RouteType.MostCurvy,
-           RoutingTravelMode = RouteTravelMode.Bicycle,
-           RoutingOptimizations = RouteCalculateOptimizations.Allanex,
-           RoutingPreferenceEnum = RouteDurationOption.Quickest,
+           RoutingType = (int)RoutingTypeEnum.Valhalla,
+           RoutingTravelMode = (int)TravelModeEnum.Bicycle,
+           RoutingOptimizations = (int)RoutingOptimizationEnum.Allanex,
+           RoutingPreferenceEnum = (int)RoutingPreferenceEnum.Time_01,
            RoutingDistanceUnit = Einheiten.DistanzEinheit,
          };
 

@@ -3,6 +3,7 @@ using System.Linq;
 using System.IO;
 using System.IO.Compression;
 using DorsaTia.Core.Gpx;
+using DorsaTia.Core.Licensing;
 
 namespace DorsaTia.Core.Contracts
 {
@@ -175,6 +176,7 @@ namespace DorsaTia.Core.Contracts
         {
         }
     }
+#if LIZENZ_DTO_WIEDERHOLUNG // Wiederholung von LicenseInfo, LicenseRequest, LicenseResponse aus DorsaTia.Core.Licensing (dort gebaut, von LicenseManager, CloudLicenseService und 013 benutzt); bleibt aus dem Build.
     /// <summary>
     /// License record. Dates are kept as strings and parsed when they are read.
     /// </summary>
@@ -259,6 +261,7 @@ namespace DorsaTia.Core.Contracts
         {
         }
     }
+#endif
     public class RouteInfo
     {
         public bool IsPrivate { get; set; }
@@ -449,6 +452,7 @@ namespace DorsaTia.Core.Contracts
         {
         }
     }
+#if LIZENZ_DTO_WIEDERHOLUNG // Wiederholung von UserInfo, UserRequest, UserResponse aus DorsaTia.Core.Licensing (dort gebaut, von LicenseManager, CloudLicenseService und 013 benutzt); bleibt aus dem Build.
     public class UserInfo
     {
         public string Name { get; set; }
@@ -511,4 +515,5 @@ namespace DorsaTia.Core.Contracts
         {
         }
     }
+#endif
 }

@@ -7,7 +7,7 @@ using DorsaTia.Core.Routing;
 
 using DorsaTia.TdmFormat;
 
-using static DorsaTia.TdmFormat.TdmFormatHelper;
+using static DorsaTia.Core.Export.TdmFormatHelper;
 
 namespace DorsaTia.Core.Export;
 
@@ -356,7 +356,7 @@ public static class TdmGpxExporter
     private static Boolean IstDieselbePosition(XElement wpt, TdmPoiEintrag poi)
     {
         // A wpt whose lat or lon cannot be read never counts as a match.
-        if (!TdmNumbers.TryRead((String?)wpt.Attribute("lat"), out var lat) || !TdmNumbers.TryRead((String?)wpt.Attribute("lon"), out var lon))
+        if (!TdmNumbers.TryRead((String?)wpt.Attribute("lat"), out double lat) || !TdmNumbers.TryRead((String?)wpt.Attribute("lon"), out double lon))
             return false;
 
         return Math.Abs(lat - poi.Latitude) <= PositionsToleranzGrad && Math.Abs(lon - poi.Longitude) <= PositionsToleranzGrad;

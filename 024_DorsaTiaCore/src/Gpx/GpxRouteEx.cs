@@ -1,3 +1,4 @@
+using DorsaTia.Core.Helpers;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;

@@ -95,7 +95,7 @@ public static class BaseCampInhalt
     public static IReadOnlyList<BaseCampEintrag> NurArt(
         IEnumerable<BaseCampEintrag> eintraege, BaseCampArt art)
         => (eintraege?.Where(e => e.Art == art && e.Lesbar).ToList())
-            ?? Array.Empty<BaseCampEintrag>();
+            ?? (IReadOnlyList<BaseCampEintrag>)Array.Empty<BaseCampEintrag>();
 
     private static string Benenne(string? name)
         => String.IsNullOrWhiteSpace(name) ? OhneNamen : name!;

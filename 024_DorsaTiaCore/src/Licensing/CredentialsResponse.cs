@@ -39,4 +39,17 @@ public class CredentialsResponse
     /// 'true' = (not yet used..) indicates the current password has been validated
     /// </summary>
     public bool? IsPasswordValid { get; set; }
+
+    // Aus der Wiederholung in Contracts/CredentialsContracts.cs uebernommen.
+    public int? Serial { get; set; }
+    public string CreatedAt { get; set; }
+    public string InstalledAt { get; set; }
+    public string LicenseKey { get; set; }
+    public int ValidDays { get; set; }
+    public int? UploadLimit { get; set; }
+    public int? RemainingDays { get; set; }
+    public string LicenseDetails { get; set; }
+    public bool HasLicenseDetails => !string.IsNullOrEmpty(LicenseDetails);
+    public string UserDetails { get; set; }
+    public bool HasUserDetails => !string.IsNullOrEmpty(UserDetails);
 }

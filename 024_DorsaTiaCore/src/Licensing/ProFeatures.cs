@@ -49,20 +49,24 @@ public static class ProFeatures
     /// <summary>Karten-Quelle ist Pro-gated (alle Online-Tile-/API-Provider; nur die lokalen Offline-Karten sind frei).</summary>
     public static bool IsProMapMode(MapModeEnum mapMode) => (int)mapMode switch
     {
-        >= (int)MapModeEnum.Google and <= (int)MapModeEnum.GraphHopper => true,
-        >= (int)MapModeEnum.AzureSat and <= (int)MapModeEnum.OpenTopo => true,
+        // Alle Online-Modi von Road bis Michelin; frei bleiben nur OfflineMap und OfflineMapNight.
+        >= (int)MapModeEnum.Road and <= (int)MapModeEnum.Michelin => true,
         _ => false
     };
 
+#if MODELS_MAPMODEENUM // Models.MapModeEnum bleibt aus dem Build (Wiederholung von Maps.MapModeEnum), damit auch diese Ueberladung.
     /// <summary>Overload fuer Models.MapModeEnum.</summary>
     public static bool IsProMapMode(Core.Models.MapModeEnum mapMode) => IsProMapMode((MapModeEnum)mapMode);
+#endif
 
     /// <summary>Waehlbar? Pro immer, sonst nur Karten, die nicht Pro-gated sind.</summary>
     public static bool IsMapModeAllowed(MapModeEnum mapMode) =>
         IsProValid || !IsProMapMode(mapMode);
 
+#if MODELS_MAPMODEENUM // Models.MapModeEnum bleibt aus dem Build (Wiederholung von Maps.MapModeEnum), damit auch diese Ueberladung.
     /// <summary>Overload fuer Models.MapModeEnum.</summary>
     public static bool IsMapModeAllowed(Core.Models.MapModeEnum mapMode) => IsMapModeAllowed((MapModeEnum)mapMode);
+#endif
 
     /// <summary>Routing-Provider ist Pro-gated (alle ausser dem lokalen Valhalla und der Luftlinie).</summary>
     public static bool IsProRoutingType(RoutingTypeEnum routingType) => routingType switch
@@ -106,7 +110,7 @@ public static class ProFeatures
 
     /// <summary>Variante mit explizit uebergebenem Pro-Status.</summary>
     public static bool IsHereMapFallbackAllowed(MapModeEnum profilKarte, bool proLizenz) =>
-        proLizenz && profilKarte is MapModeEnum.MotionMapONLINE or MapModeEnum.Motion;
+        proLizenz && profilKarte is MapModeEnum.OfflineMap or MapModeEnum.OfflineMapNight;
 
     /// <summary>
     /// Vom Host gesetzter Provider, der meldet, ob Offline-Routing verfuegbar ist. Ohne Provider gilt false.

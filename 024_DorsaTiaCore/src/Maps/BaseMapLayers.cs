@@ -1,3 +1,5 @@
+using DorsaTia.Core.Models;
+
 namespace DorsaTia.Core.Maps;
 
 /// <summary>

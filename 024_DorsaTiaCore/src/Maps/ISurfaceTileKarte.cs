@@ -1,4 +1,3 @@
-using DorsaTia.Core.Maps.Slippy;
 
 namespace DorsaTia.Core.Maps;
 
@@ -10,7 +9,7 @@ namespace DorsaTia.Core.Maps;
 /// </summary>
 public interface ISurfaceTileKarte
 {
-    (double suedwest, double nordost, double breitePx, double hoehePx)?
+    (double minLat, double minLon, double maxLat, double maxLon)?
         SichtbarerAusschnitt();
 
     /// <summary>

@@ -1,5 +1,4 @@
 using DorsaTia.Core.Models;
-using DorsaTia.Core.OsmExtras;
 using System.ComponentModel.DataAnnotations;
 
 namespace DorsaTia.Core.Maps

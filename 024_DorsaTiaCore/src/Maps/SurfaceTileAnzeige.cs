@@ -63,10 +63,10 @@ public sealed class SurfaceTileAnzeige
                 return;
 
             var gitterAlle = SurfaceTileGrid.SplitBoundingBox(
-                ausschnitt.MinLat,
-                ausschnitt.MinLon,
-                ausschnitt.MaxLat,
-                ausschnitt.MaxLon,
+                ausschnitt.minLat,
+                ausschnitt.minLon,
+                ausschnitt.maxLat,
+                ausschnitt.maxLon,
                 SurfaceResolverLogik.DefaultTileSize).ToList();
 
             var vorhandene = _ablage.VorhandeneDateien();
@@ -82,7 +82,7 @@ public sealed class SurfaceTileAnzeige
 
             foreach (var grenzen in gitterAlle)
             {
-                var key = SurfaceTileGrid.TileKey(grenzen.minLat, grenzen.minLon,
+                var key = SurfaceTileGrid.TileKey(grenzen.MinLat, grenzen.MinLon,
                     SurfaceResolverLogik.DefaultTileSize);
                 var pfad = _ablage.PfadZu(key);
 

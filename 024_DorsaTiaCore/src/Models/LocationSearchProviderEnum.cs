@@ -7,6 +7,10 @@ namespace DorsaTia.Core.Models
         OpenStreetMap = 2,
         AzureMaps = 3,
         HereMaps = 4,
-        GoogleMaps = 5
+        GoogleMaps = 5,
+        // Von ProFeatures und 013 (PoiSearchQuellen) benutzt.
+        Google = 6,
+        GraphHopper = 7,
+        Overpass = 8
     }
 }

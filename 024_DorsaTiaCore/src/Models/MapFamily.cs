@@ -1,4 +1,5 @@
 using DorsaTia.Core.Resources;
+using DorsaTia.Core.Maps;
 
 namespace DorsaTia.Core.Models
 {

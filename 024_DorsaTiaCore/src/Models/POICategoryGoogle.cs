@@ -235,7 +235,7 @@ namespace DorsaTia.Core.Models
 
                 // A recognised category without a case in GetDisplayText still returns here, with
                 // an empty string, ending the search.
-                if (poiCategory != POICategoryGoogleEnum.none)
+                if (poiCategory != POICategoryGoogleEnum.None)
                     return POICategoryGoogle.GetDisplayText(poiCategory);
             }
 

@@ -29,5 +29,8 @@ public enum RoutingFehler {
 
     Antwort,
 
-    Unbekannt
+    Unbekannt,
+
+    /// <summary>Die Route ist zu lang fuer den Dienst (aus RoutingFehler.cs uebernommen).</summary>
+    RouteZuLang
 }

@@ -134,7 +134,7 @@ public class CloudGpxService : ICloudGpxService
         {
             // 1) Get a write SAS for the file slot.
             CloudDiagnostics.Log($"Upload stage 1/3: GetSasUri ({(isTrack ? "Track" : "Route")}) …");
-            GpxItemRequest sasReq = new() { Action = isTrack ? GpxItemRequest.ActionEnum.GetSasUriAddTrack : GpxItemRequest.ActionEnum.GetSasUriAddRoute };
+            GpxItemRequest sasReq = new() { Action = isTrack ? GpxItemRequest.ActionEnum.GetSasUriTrack : GpxItemRequest.ActionEnum.GetSasUriRoute };
             GpxItemResponse? sas = await PostAsync(sasReq, ct);
             if (sas == null || sas.HasError)
             {
@@ -228,7 +228,7 @@ public class CloudGpxService : ICloudGpxService
         GpxBounds? bounds = ComputeBounds(track, route);
         var request = new GpxItemRequest
         {
-            Action = isTrack ? GpxItemRequest.ActionEnum.AddTrack : GpxItemRequest.ActionEnum.AddRoute,
+            Action = isTrack ? GpxItemRequest.ActionEnum.UploadTrack : GpxItemRequest.ActionEnum.UploadRoute,
             ItemId = itemId,
             Name = name,
             Description = description,

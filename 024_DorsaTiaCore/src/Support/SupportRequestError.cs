@@ -22,7 +22,7 @@ public enum SupportRequestError
 
     ServerError,
 
-    NetworkError,
+    Network,
 
     Timeout,
 

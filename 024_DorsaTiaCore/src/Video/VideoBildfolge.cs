@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Linq;
 
 using DorsaTia.Core.Helpers;
-using DorsaTia.Core.Helpers.Animationsschritte;
+using static DorsaTia.Core.Helpers.Animationsschritte;
 using DorsaTia.Core.Models;
 
 namespace DorsaTia.Core.Video;
@@ -67,12 +67,12 @@ public static class VideoBildfolge
 
                 int? hoehe = p.Hoehe is double h && IstGueltig(h) ? (int)h : null;  // Höhe kann offiziell null sein
                 proSegment[i] = new CockpitWerte(
-                    KmGesamt: summeKmGlobal,
+                    DistanzKm: summeKmGlobal,
                     Zeit: Ortszeit(p, quelle),
-                    KmH: kmh,
-                    Hoehe: hoehe,
+                    TempoKmh: kmh,
+                    HoeheM: hoehe,
                     Kurs: GemittelterKurs(kurse, i),
-                    FahrzeitStadtlauf: istStadtlauf ? fahrzeit : null);
+                    Fahrzeit: istStadtlauf ? fahrzeit : null);
                 maxKmH = Math.Max(maxKmH, kmh);
                 if (hoehe.HasValue) maxHoehe = Math.Max(maxHoehe, hoehe.Value);
             }

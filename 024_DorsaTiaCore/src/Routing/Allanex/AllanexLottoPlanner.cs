@@ -693,7 +693,7 @@ public static class AllanexLottoPlanner
         double previous = double.NegativeInfinity;
         for (int i = 0; i < waypoints.Count; i++)
         {
-            double along = AllanexWaypointPlanner.ProjectOntoRoute(route, cumulative, waypoints[i]).AlongMeters;
+            double along = AllanexWaypointPlanner.ProjectOntoRoute(route, cumulative, waypoints[i]).alongMeters;
             // Forces a strictly increasing sequence. A later waypoint that projects at or behind
             // the previous one is bumped to 1 m past it, so each leg's span is never negative.
             if (i > 0 && along < previous + MinWaypointAlongStepMeters)

@@ -1,6 +1,6 @@
 using System;
 
-namespace DorsaTia.Models
+namespace DorsaTia.Core.Models
 {
     /// <summary>
     /// One prompt template for AI route descriptions, selected by OptionType and filled through the

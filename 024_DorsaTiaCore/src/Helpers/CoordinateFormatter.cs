@@ -1,7 +1,7 @@
-using CalleLin.Core.Models;
+using DorsaTia.Core.Models;
 using System;
 
-namespace CalleLin.Core.Helpers
+namespace DorsaTia.Core.Helpers
 {
 
     public static class CoordinateFormatter

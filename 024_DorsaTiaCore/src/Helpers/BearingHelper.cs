@@ -1,11 +1,10 @@
-using GpxTools.Gpx;
-using Microsoft.Maps.MapControl.WPF;
+using DorsaTia.Core.Gpx;
+using DorsaTia.Core.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DorsaTia.Extensions;
 
-namespace DorsaTia.Helpers
+namespace DorsaTia.Core.Helpers
 {
     /// <summary>
     /// Bearing math in degrees, measured clockwise from north in the range 0 to 360.
@@ -18,7 +17,7 @@ namespace DorsaTia.Helpers
         /// <param name="a">The first bearing point.</param>
         /// <param name="b">The second bearing point.</param>
         /// <returns>The bearing between the given points.</returns>
-        public static double DegreeBearing(Location a, Location b)
+        public static double DegreeBearing(GeoLocation a, GeoLocation b)
         {
             return DegreeBearing(a.Latitude, a.Longitude, b.Latitude, b.Longitude);
         }

@@ -1,4 +1,4 @@
-namespace DorsaTia.Models
+namespace DorsaTia.Core.Models
 {
     /// <summary>
     /// Immutable favorite entry. Url, display text and UI culture are stored exactly as passed,

@@ -1,8 +1,9 @@
 using System;
-using DorsaTia.Properties;
 
-namespace DorsaTia.Models
+namespace DorsaTia.Core.Models
 {
+    using Resources = DorsaTia.Core.Resources.DorsaTiaResources;
+
     public class AIDescriptionPerspectives
     {
         /// <summary>

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using CalleLin.Core.Models;
+using DorsaTia.Core.Models;
 
-namespace CalleLin.Core.Export;
+namespace DorsaTia.Core.Export;
 
 public record ExportData
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace DorsaTia.Offline
+namespace DorsaTia.Core.OfflineMaps
 {
     /// <summary>
     /// Eine fuer die Anzeige angebotene Kartenregion.

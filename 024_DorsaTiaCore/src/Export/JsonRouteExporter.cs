@@ -4,9 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CalleLin.Core.Models;
+using DorsaTia.Core.Models;
 
-namespace CalleLin.Core.Export;
+namespace DorsaTia.Core.Export;
 
 /// <summary>
 /// Exports routes to JSON format.

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace DorsaTia.Controls.Helpers
+namespace DorsaTia.Core.Maps
 {
     /// <summary>
     /// Root of a path query result; Elements stays null when the response carries no element list.

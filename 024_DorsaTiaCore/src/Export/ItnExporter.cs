@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using CalleLin.Core.Models;
+using DorsaTia.Core.Models;
 
-namespace CalleLin.Core.Export;
+namespace DorsaTia.Core.Export;
 
 /// <summary>
 /// Exports routes to TomTom ITN (Itinerary) format.

@@ -1,4 +1,4 @@
-namespace DorsaTia.Offline
+namespace DorsaTia.Core.OfflineMaps
 {
     using System;
     using System.Collections.Generic;

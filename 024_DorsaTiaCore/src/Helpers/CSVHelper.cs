@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using DorsaTia.Core.Gpx;
 
-namespace DorsaTia.Helpers
+namespace DorsaTia.Core.Helpers
 {
     public class CSVHelper
     {
@@ -12,7 +13,7 @@ namespace DorsaTia.Helpers
         /// it; e.g. name "ele=" in "lat=1;ele=5" gives "5". Matching is case-sensitive and a
         /// prefix, so "ele" also matches "elevation".
         /// </summary>
-        public static string TryGetString(string name, string values, char[] delimiters)
+        public static string TryGetString(string name, string values, params char[] delimiters)
         {
             if (string.IsNullOrEmpty(name))
             {
@@ -33,7 +34,7 @@ namespace DorsaTia.Helpers
         /// <summary>
         /// Parses with the current culture; an unparsable or missing value gives null.
         /// </summary>
-        public static DateTime? TryGetDateTime(string name, string values, char[] delimiters)
+        public static DateTime? TryGetDateTime(string name, string values, params char[] delimiters)
         {
             if (string.IsNullOrEmpty(name))
             {
@@ -52,7 +53,7 @@ namespace DorsaTia.Helpers
             return null;
         }
 
-        public static TimeSpan? TryGetTimeSpan(string name, string values, char[] delimiters)
+        public static TimeSpan? TryGetTimeSpan(string name, string values, params char[] delimiters)
         {
             if (string.IsNullOrEmpty(name))
             {
@@ -75,7 +76,7 @@ namespace DorsaTia.Helpers
         /// Unlike TryGetDoubles, uses the current culture, so "1,5" and "1.5" may parse differently
         /// depending on system settings.
         /// </summary>
-        public static double? TryGetDouble(string name, string values, char[] delimiters)
+        public static double? TryGetDouble(string name, string values, params char[] delimiters)
         {
             if (string.IsNullOrEmpty(name))
             {
@@ -94,7 +95,7 @@ namespace DorsaTia.Helpers
             return null;
         }
 
-        public static int? TryGetInt(string name, string values, char[] delimiters)
+        public static int? TryGetInt(string name, string values, params char[] delimiters)
         {
             if (string.IsNullOrEmpty(name))
             {
@@ -117,7 +118,7 @@ namespace DorsaTia.Helpers
         /// Parses every part with invariant culture and throws on the first part that is not a
         /// number; "1.5, 2" gives 1.5 and 2.
         /// </summary>
-        public static List<double> TryGetDoubles(string text, char[] delimiters)
+        public static List<double> TryGetDoubles(string text, params char[] delimiters)
         {
             List<double> doubleValues = new List<double>();
             if (string.IsNullOrEmpty(text))
@@ -137,6 +138,18 @@ namespace DorsaTia.Helpers
             return doubleValues;
         }
 
-        
+        /// <summary>
+        /// Reads the unit by its enum name ("Kilometres", "Miles"); a missing or unknown name gives null.
+        /// </summary>
+        public static GpxDistanceUnit? TryGetGpxDistanceUnit(string name, string values, params char[] delimiters)
+        {
+            var text = TryGetString(name, values, delimiters);
+            GpxDistanceUnit unit;
+            if (!string.IsNullOrEmpty(text) && Enum.TryParse(text, out unit))
+            {
+                return unit;
+            }
+            return null;
+        }
     }
 }
