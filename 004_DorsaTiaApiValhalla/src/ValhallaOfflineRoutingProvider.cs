@@ -95,7 +95,7 @@ public class ValhallaOfflineRoutingProvider : IRoutingProvider
 
         // A failed fallback at this stage falls through to the offline attempt instead of failing
         // the request.
-        if (erstEntscheidung == IntegratedRoutingFallback.Entscheidung.Fallback)
+        if (erstEntscheidung == IntegratedRoutingFallback.Entscheidung.Here)
         {
             var referenzTiles = await TryFallbackAsync(waypoints, options, cancellationToken);
             if (referenzTiles != null) return referenzTiles;
@@ -109,7 +109,7 @@ public class ValhallaOfflineRoutingProvider : IRoutingProvider
         {
             // The waypoint-limit error is raised only when the decision is to retry offline;
             // otherwise the request ends as no route.
-            if (erstEntscheidung != IntegratedRoutingFallback.Entscheidung.Weiterversuch)
+            if (erstEntscheidung != IntegratedRoutingFallback.Entscheidung.Integriert)
                 throw new ValhallaNoRouteException();
             throw new ValhallaWaypointLimitException(waypoints.Count, 50);
         }
@@ -133,10 +133,10 @@ public class ValhallaOfflineRoutingProvider : IRoutingProvider
         if (result == null)
         {
             // No offline route: hand over to the fallback provider once, if that is allowed.
-            if (erstEntscheidung != IntegratedRoutingFallback.Entscheidung.Fallback)
+            if (erstEntscheidung != IntegratedRoutingFallback.Entscheidung.Here)
             {
                 var nachDownload = IntegratedRoutingFallback.NachFehlschlag(FallbackProvider?.Invoke() != null, HatProLizenz);
-                if (nachDownload == IntegratedRoutingFallback.Entscheidung.Fallback)
+                if (nachDownload == IntegratedRoutingFallback.Entscheidung.Here)
                 {
                     var nachLieferung = await TryFallbackAsync(waypoints, options, cancellationToken);
                     if (nachLieferung != null) return nachLieferung;
@@ -162,7 +162,7 @@ public class ValhallaOfflineRoutingProvider : IRoutingProvider
     {
         if (!UeberschreitetWegpunktGrenze(waypoints.Count)) return false;
         SyncActiveRegion();
-        return EntscheideRechenweg(waypoints).entscheidung == IntegratedRoutingFallback.Entscheidung.Weiterversuch;
+        return EntscheideRechenweg(waypoints).entscheidung == IntegratedRoutingFallback.Entscheidung.Integriert;
     }
 
     // ---- Fallback hand-over ------------------------------------------------
@@ -223,8 +223,8 @@ public class ValhallaOfflineRoutingProvider : IRoutingProvider
             var fbOptions = options with
             {
                 Allanex = false,
-                RawOptimization = options.RawOptimization == RoutingOptimizationEnum.curvy
-                    ? RoutingOptimizationEnum.regular : options.RawOptimization
+                RawOptimization = options.RawOptimization == RoutingOptimizationEnum.Allanex
+                    ? RoutingOptimizationEnum.None : options.RawOptimization
             };
             var result = await provider.CalculateRouteAsync(waypoints, fbOptions, ct);
             LastCalculationUsedFallback = true;
@@ -959,8 +959,8 @@ public class ValhallaOfflineRoutingProvider : IRoutingProvider
             ? ValhallaWindingness.MoreCurvy
             : options.Windingness switch
               {
-                  RouteWindingness.Curvy or RouteWindingness.Twisty => ValhallaWindingness.Curvy,
-                  RouteWindingness.SuperCurvy => ValhallaWindingness.MoreCurvy,
+                  RouteWindingness.Curvy or RouteWindingness.Low => ValhallaWindingness.Curvy,
+                  RouteWindingness.VeryCurvy => ValhallaWindingness.MoreCurvy,
                   _ => ValhallaWindingness.Normal
               },
         BicycleType = options.BicycleType switch

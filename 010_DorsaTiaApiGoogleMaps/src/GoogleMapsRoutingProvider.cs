@@ -46,7 +46,7 @@ public class GoogleMapsRoutingProvider : IRoutingProvider
         var mode = options.TravelMode switch
         {
             TravelMode.Bicycle => "bicycling",
-            TravelMode.Walking => "walking",
+            TravelMode.Pedestrian => "walking",
             _ => "driving"
         };
 

@@ -59,7 +59,7 @@ public class GraphHopperRoutingProvider : IRoutingProvider
         if (!response.IsSuccessStatusCode)
         {
             if (result?.Message == "timeout")
-                throw new RoutingErrorException(RoutingFehler.Timeout,
+                throw new RoutingErrorException(RoutingFehler.RouteZuLang,
                     "GraphHopper round_trip timed out (route too long).");
             throw new HttpRequestException($"GraphHopper API error: {response.StatusCode} - {result?.Message ?? body}");
         }
@@ -72,9 +72,9 @@ public class GraphHopperRoutingProvider : IRoutingProvider
             // A timeout can also arrive with a success status but no usable path, so it is checked
             // again here to keep it distinct from NoRoute.
             if (result?.Message == "timeout")
-                throw new RoutingErrorException(RoutingFehler.Timeout,
+                throw new RoutingErrorException(RoutingFehler.RouteZuLang,
                     "GraphHopper round_trip timed out (route too long).");
-            throw new RoutingErrorException(RoutingFehler.NoRoute, result?.Message ?? "No round trip found");
+            throw new RoutingErrorException(RoutingFehler.Antwort, result?.Message ?? "No round trip found");
         }
 
         var points = path.Points!.Coordinates!
@@ -125,9 +125,9 @@ public class GraphHopperRoutingProvider : IRoutingProvider
         // Unlisted travel modes fall back to the car profile.
         var profile = options.TravelMode switch
         {
-            TravelMode.Cycling=> "bike",
-            TravelMode.Walking => "foot",
-            TravelMode.Driving => "car",
+            TravelMode.Bicycle=> "bike",
+            TravelMode.Pedestrian => "foot",
+            TravelMode.Car => "car",
             TravelMode.Truck => "truck",
             _ => "car"
         };

@@ -70,7 +70,7 @@ public class HereRoutingProvider : IRoutingProvider
         var transportMode = options.TravelMode switch
         {
             TravelMode.Truck => "truck",
-            TravelMode.Bike => "bicycle",
+            TravelMode.Bicycle => "bicycle",
             TravelMode.Pedestrian => "pedestrian",
             _ => "car",
         };

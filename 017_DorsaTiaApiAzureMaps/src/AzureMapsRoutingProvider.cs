@@ -94,23 +94,23 @@ public class AzureMapsRoutingProvider : IRoutingProvider
         // applies only to thrilling routes (format per API: windingness=low|normal|high).
         string? routeType = options.RawOptimization switch
         {
-            RoutingOptimizationEnum.AzureMapsEco or RoutingOptimizationEnum.TomTomEco
-                or RoutingOptimizationEnum.TomTomEfficient or RoutingOptimizationEnum.TomTomEconomic => "eco",
-            RoutingOptimizationEnum.AzureMapsFastest or RoutingOptimizationEnum.TomTomFastest => "fastest",
-            RoutingOptimizationEnum.AzureMapsShortest or RoutingOptimizationEnum.TomTomShortest => "shortest",
-            RoutingOptimizationEnum.AzureMapsThrilling or RoutingOptimizationEnum.TomTomThrilling => "thrilling",
+            RoutingOptimizationEnum.Eco or RoutingOptimizationEnum.EcoIgnoreTraffic
+                or RoutingOptimizationEnum.Alternatives or RoutingOptimizationEnum.AlternativesIgnoreTraffic => "eco",
+            RoutingOptimizationEnum.Fastest or RoutingOptimizationEnum.FastestIgnoreTraffic => "fastest",
+            RoutingOptimizationEnum.Shortest or RoutingOptimizationEnum.ShortestIgnoreTraffic => "shortest",
+            RoutingOptimizationEnum.Thrilling or RoutingOptimizationEnum.ThrillingIgnoreTraffic => "thrilling",
             _ => null
         };
         if (routeType != null) url += $"&routeType={routeType}";
 
         // Windingness is sent only for the thrilling route type; for any other type it is ignored.
-        if (options.RawOptimization is RoutingOptimizationEnum.AzureMapsThrilling or RoutingOptimizationEnum.TomTomThrilling)
+        if (options.RawOptimization is RoutingOptimizationEnum.Thrilling or RoutingOptimizationEnum.ThrillingIgnoreTraffic)
         {
             string? windingness = options.Windingness switch
             {
                 RouteWindingness.Low => "low",
-                RouteWindingness.High => "high",
-                RouteWindingness.Normal => "normal",
+                RouteWindingness.VeryCurvy => "high",
+                RouteWindingness.Curvy => "normal",
                 _ => null
             };
             if (windingness != null) url += $"&windingness={windingness}";

@@ -1,4 +1,4 @@
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
@@ -12,6 +12,9 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using DorsaTia.Controls.Models;
+using OsmPoint = DorsaTia.Core.Maps.OsmPoint;
+using OsmRoot = DorsaTia.Core.Maps.OsmRoot;
+using OsmWay = DorsaTia.Core.Maps.OsmWay;
 
 namespace DorsaTia.Controls.Helpers
 {

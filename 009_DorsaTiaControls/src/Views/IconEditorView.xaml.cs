@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using DorsaTia.Common.Extensions;
 using DorsaTia.Common.Messages;
 using DorsaTia.Controls.ViewModels;
 

@@ -42,5 +42,15 @@ namespace DorsaTia.Core.Gpx
         TransitLineChange,
         UnpavedRoad,
         Weather,
+        // Von 015 (HERE-Hinweise) benutzt; hinten angefuegt, damit die Nummern davor bleiben.
+        Info,
+        Toll,
+        SeasonalClosure,
+        ClosureOfRoad,
+        Construction,
+        WeatherWarning,
+        Unpaved,
+        Restricted,
+        OverwriteOfRestrictionsOnRoad,
     }
 }

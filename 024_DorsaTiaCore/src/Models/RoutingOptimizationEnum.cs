@@ -32,6 +32,12 @@ namespace DorsaTia.Core.Models
         ThrillingIgnoreTraffic = 19,
         AlternativesIgnoreTraffic = 20,
         // DorsaTia proprietary algorithm
-        Allanex = 21
+        Allanex = 21,
+        // HERE-Optimierungen (von 015 benutzt)
+        BestCurviness = 22,
+        IncludeClimbLinks = 23,
+        ShortestTimeConsiderDiff = 24,
+        ExcludeClimbLinks = 25,
+        BestScenicRoute = 26
     }
 }

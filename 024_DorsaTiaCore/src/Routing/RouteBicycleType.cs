@@ -5,4 +5,6 @@ public enum RouteBicycleType
     Default,
     Road,
     Mountain,
+    // Von 004 (Valhalla bicycle_type "cross") benutzt.
+    Cross,
 }
