@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
+using DorsaTia.Core.Models;
 
 namespace DorsaTia.Offline.Allanex
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DorsaTia.Offline.Allanex;
+using DorsaTia.Core.Models;
 
 namespace DorsaTia.Offline.Allanex;
 

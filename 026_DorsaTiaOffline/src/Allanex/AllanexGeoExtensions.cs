@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using DorsaTia.Core.Models;
 
 namespace DorsaTia.Offline.Allanex;
 
@@ -40,7 +41,7 @@ public static class AllanexGeoExtensions
     }
 
     /// <summary>Arc-length of a polyline in meters.</summary>
-    public static double PolylineMeters(IReadOnlyList<GeoLocation> points)
+    public static double PolylineMeters(this IReadOnlyList<GeoLocation> points)
     {
         // Null or a single point has no length.
         if (points == null || points.Count < 2)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using DorsaTia.Core.Models;
 
 namespace DorsaTia.Offline.Allanex;
 

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DorsaTia.Offline.Allanex;
+using DorsaTia.Core.Models;
+using DorsaTia.Core.Routing.Allanex;
 
 namespace DorsaTia.Offline.Allanex
 {
@@ -124,9 +126,8 @@ namespace DorsaTia.Offline.Allanex
                         continue;
                     }
 
-                    AllanexWaypointPlanner.InsetEndpoints(
-                        pick.Segment.Points, pick.LengthMeters,
-                        out GeoLocation sa, out GeoLocation sb);
+                    (GeoLocation sa, GeoLocation sb) = AllanexWaypointPlanner.InsetEndpoints(
+                        pick.Segment.Points, pick.LengthMeters);
                     IReadOnlyList<GeoLocation> pts = pick.Segment.Points;
                     // The segment is driven from whichever raw endpoint is closer to the cursor,
                     // and the inset points follow that orientation.
@@ -495,7 +496,7 @@ namespace DorsaTia.Offline.Allanex
             double floor = double.NegativeInfinity;
             for (int index = 0; index < waypoints.Count; index++)
             {
-                AllanexWaypointPlanner.ProjectOntoRoute(dense, baseCumulative, waypoints[index], out _, out double along);
+                (_, double along) = AllanexWaypointPlanner.ProjectOntoRoute(dense, baseCumulative, waypoints[index]);
                 // Forcing positions to grow by at least 1 m keeps every leg gap positive, even
                 // when waypoints project out of order.
                 if (index > 0 && along < (floor + MinWaypointAlongStepMeters))

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using DorsaTia.Core.Models;
 
 namespace DorsaTia.Offline.Allanex
 {
