@@ -219,7 +219,7 @@ public class App : Application
                 // A null pack URL is passed through to the catalogue unchanged.
                 var offlinePackUrl = settingsService.Get<string>("ValhallaPackBaseUrl", null);
                 var tileCatalog = new DorsaTia.Valhalla.ValhallaTileCatalog(
-                    packRoot: offlineRoot, baseUrl: offlinePackUrl, repoName: "DorsaTia-Mac/8.0");
+                    tilesRoot: offlineRoot, baseUrl: offlinePackUrl, userAgent: "DorsaTia-Mac/8.0");
                 services.AddSingleton(tileCatalog);
 
                 // DisplayMap catalog (geocoding + POI + curvy tiers)
@@ -227,22 +227,22 @@ public class App : Application
                 var displayMapRoot = ownOfflineLocation.DisplayRoot;
                 var displayMapUrl = settingsService.Get<string>("DisplayMapPackBaseUrl", null);
                 var displayMapCatalog = new DorsaTia.Core.OfflineMaps.DisplayMapCatalog(
-                    packRoot: displayMapRoot, baseUrl: displayMapUrl, repoName: "DorsaTia-Mac/8.0");
+                    mapsRoot: displayMapRoot, baseUrl: displayMapUrl, userAgent: "DorsaTia-Mac/8.0");
                 services.AddSingleton(displayMapCatalog);
 
                 // Offline pack downloads + installed-state: the managers
                 // are built once here and shared.
                 services.AddSingleton<DorsaTia.App.Services.OfflineDownloadService>(_ =>
                     new DorsaTia.App.Services.OfflineDownloadService(
-                        tileCatalog: tileCatalog,
-                        displayMapCatalog: displayMapCatalog));
+                        routing: tileCatalog,
+                        display: displayMapCatalog));
 
                 // These factories capture the catalogue instances built above, so downloads, setup
                 // and routing all work against the same catalogue objects.
                 services.AddSingleton<DorsaTia.App.Services.OfflineSetupService>(sp =>
                     new DorsaTia.App.Services.OfflineSetupService(
-                        displayMapCatalog: displayMapCatalog,
-                        valhallaCatalog: tileCatalog,
+                        display: displayMapCatalog,
+                        routing: tileCatalog,
                         settings: sp.GetRequiredService<ISettingsService>()));
 
                 services.AddSingleton<WarningFilterStore>(sp => new WarningFilterStore(sp.GetRequiredService<ISettingsService>()));
@@ -254,7 +254,7 @@ public class App : Application
                 services.AddSingleton(sp => new Core.Licensing.LicenseManager(
                     sp.GetRequiredService<ISettingsService>(),
                     sp.GetRequiredService<Core.Licensing.CloudLicenseService>()));
-                services.AddSingleton(sp => new CloudGpxService(sp.GetRequiredService<Core.Licensing.LicenseManager>(), geocoder: sp.GetService<Core.Services.IGeocodingService>()));
+                services.AddSingleton(sp => new CloudGpxService(sp.GetRequiredService<Core.Licensing.LicenseManager>(), geocoding: sp.GetService<Core.Services.IGeocodingService>()));
                 services.AddSingleton(sp =>
                     new MainWindowViewModel(
                         sp.GetRequiredService<ISettingsService>(),
@@ -266,9 +266,9 @@ public class App : Application
                     var db = new TdDatabase();
                     // Localized Kind_* names + bundled POI icons
                     db.EnsureCreated(
-                        kindNameResolver: key => Localization.Loc.Instance.TryGet(key) ?? DorsaTia.Data.DefaultPoiData.EnglishName(key),
-                        ensureBundledIcon: Helpers.PoiIcons.EnsureBundledIcon,
-                        currentAppVersion: typeof(App).Assembly.GetName().Version?.ToString(3));
+                        localize: key => Localization.Loc.Instance.TryGet(key) ?? DorsaTia.Data.DefaultPoiData.EnglishName(key),
+                        copyDefaultIcon: Helpers.PoiIcons.EnsureBundledIcon,
+                        appVersion: typeof(App).Assembly.GetName().Version?.ToString(3));
                     Helpers.PoiIcons.EnsureAllBundledIcons();
                     return db;
                 });
@@ -322,13 +322,13 @@ public class App : Application
                 var curvyCatalog = Services.GetRequiredService<Core.OfflineMaps.DisplayMapCatalog>();
                 vm.Routing.RegisterProvider(new DorsaTia.Api.Valhalla.ValhallaOfflineRoutingProvider(
                     offlineCatalog.Root, offlineName,
-                    regionIdInUse: () => offlineCatalog.ActiveRegionId,
-                    curvyPmtilesPath: () => Maps.CurvyDataLocator.ResolveEffectivePath(
+                    activeRegionProvider: () => offlineCatalog.ActiveRegionId,
+                    curvyDataPathProvider: () => Maps.CurvyDataLocator.ResolveEffectivePath(
                         settingsService?.Get<string>("CurvyDataPath", null),
                         curvyCatalog.CurvyPmtilesPath()),
-                    curvyTierSelectionProvider: () => Maps.CurvyTierSettings.Read(settingsService),
-                    isPro: () => Core.Licensing.ProFeatures.IsProValid,
-                    passPoints: DorsaTia.Core.Routing.Allanex.AllanexPassPoints.OnceFrom(
+                    curvyTierProvider: () => Maps.CurvyTierSettings.Read(settingsService),
+                    proLicenseProvider: () => Core.Licensing.ProFeatures.IsProValid,
+                    passPointsProvider: DorsaTia.Core.Routing.Allanex.AllanexPassPoints.OnceFrom(
                         () => Avalonia.Platform.AssetLoader.Open(
                             new Uri("avares://DorsaTia.App/Assets/Passes/passes.gpx"))))
                 {
@@ -514,7 +514,7 @@ public class App : Application
                     if (fenster is null || settingsService is null) return;
                     // Both this check and the null check above are needed, because with no main
                     // window or no settings no startup dialog is shown.
-                    await Views.EulaWindow.ShowAsync(fenster, settingsService, fromStartup: true);
+                    await Views.EulaWindow.ShowAsync(fenster, settingsService, onlyIfRequested: true);
 
                     var exportProfileStore = Services.GetService<DorsaTia.Core.Export.ExportProfileStore>();
                     if (exportProfileStore is not null)
@@ -523,7 +523,7 @@ public class App : Application
                     }
 
                     await Views.StartPageWindow.ShowAsync(
-                        fenster, settingsService, vm, fromStartup: true);
+                        fenster, settingsService, vm, onlyIfRequested: true);
                 }
                 catch (Exception ex) { System.Diagnostics.Trace.WriteLine("Start dialogs (EULA/devices/start page) failed: " + ex.Message); }
             }, Avalonia.Threading.DispatcherPriority.Background);

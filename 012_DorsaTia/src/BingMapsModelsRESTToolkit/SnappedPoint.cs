@@ -1,5 +1,4 @@
 using System.Runtime.Serialization.Json;
-using DorsaTia.GeoCodes;
 using GeoJSON.Net.Geometry;
 using Microsoft.Maps.MapControl.WPF;
 

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using DorsaTia.Resources;
 
 namespace DorsaTia.CustomControls;
 

@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;
 using DorsaTia.Models;
-using DorsaTia.Models.Api;
 using DorsaTia.Properties;
 using DorsaTia.ViewModels;
 using DorsaTia.CustomControls;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using DorsaTia.Models;
-using DorsaTia.Models.Api;
 using DorsaTia.Properties;
 using DorsaTia.ViewModels;
 using Resources = DorsaTia.Properties.Resources;

@@ -13,7 +13,6 @@ using DorsaTia.Contracts;
 using DorsaTia.CustomControls;
 using DorsaTia.Extensions;
 using DorsaTia.Helpers;
-using DorsaTia.Interfaces;
 using DorsaTia.Managers;
 using DorsaTia.Models;
 using DorsaTia.Properties;

@@ -1,5 +1,6 @@
 using BingMapsRESTToolkit;
 using Microsoft.Maps.MapControl.WPF;
+using Location = Microsoft.Maps.MapControl.WPF.Location;
 
 namespace DorsaTia.Extensions;
 

@@ -11,7 +11,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
-using BingMapsRESTToolkit;
 using Microsoft.Maps.MapControl.WPF;
 using DorsaTia.Routing;
 

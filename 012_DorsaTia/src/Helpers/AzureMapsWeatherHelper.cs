@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using DorsaTia.AzureMaps.Api.WeatherForecastRespose;
-using DorsaTia.Dialogs;
 using DorsaTia.Extensions;
 using DorsaTia.Managers;
 using DorsaTia.Messages;

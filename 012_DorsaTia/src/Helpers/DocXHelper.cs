@@ -20,6 +20,7 @@ using System.Windows.Media.Imaging;
 using DorsaTia.Extensions;
 using DorsaTia.Views;
 using Resources = DorsaTia.Properties.Resources;
+using Settings = DorsaTia.Properties.Settings;
 using DorsaTia.Routing;
 
 namespace DorsaTia.Helpers

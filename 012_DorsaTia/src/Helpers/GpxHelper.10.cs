@@ -43,7 +43,7 @@ namespace DorsaTia.Helpers
                 FileName        = trackViewModel.GetDefaultExportName("gpx"),
                 InitialDirectory = Settings.Default.LastExportFolder,
                 DefaultExt      = "gpx",
-                Filter          = Resources.Text_FilterGpxFilesGpx_AllFiles,
+                Filter          = Resources.Text_FilterGPXFilesGpxAllFiles,
                 FilterIndex     = 0
             };
 

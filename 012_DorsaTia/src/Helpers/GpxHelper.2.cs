@@ -25,8 +25,6 @@ using DorsaTia.Properties;
 using DorsaTia.Views;
 using DorsaTia.ViewModels;
 using Placemark = SharpKml.Dom.Placemark;
-using DorsaTia.Entities;
-using DorsaTia.Enums;
 
 namespace DorsaTia.Helpers
 {

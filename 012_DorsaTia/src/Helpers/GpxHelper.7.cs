@@ -16,7 +16,6 @@ using DorsaTia.Properties;
 using DorsaTia.Routing;
 using DorsaTia.ViewModels;
 using DorsaTia.Views;
-using DorsaTia.Web.API;
 using Resources = DorsaTia.Properties.Resources;
 
 namespace DorsaTia.Helpers

@@ -36,7 +36,6 @@ using DorsaTia.Messages;
 using DorsaTia.Models;
 using DorsaTia.Properties;
 using DorsaTia.Routing;
-using DorsaTia.Tools;
 using DorsaTia.ViewModels;
 using DorsaTia.Views;
 using DorsaTia.Controls;
@@ -46,7 +45,6 @@ using static DorsaTia.DataModel.GpxDataModel;
 using POIEntityType = DorsaTia.Models.POIEntityType;
 using Process = System.Diagnostics.Process;
 using DorsaTia.Contracts;
-using DorsaTia.Contracts.Controls;
 
 namespace DorsaTia.Helpers
 {

@@ -12,7 +12,6 @@ using DorsaTia.Extensions;
 using DorsaTia.Managers;
 using DorsaTia.Models;
 using DorsaTia.Routing;
-using DorsaTia.ValueConverters;
 using DorsaTia.ViewModels;
 using DorsaTia.Views;
 

@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight.Ioc;
 using Microsoft.Maps.MapControl.WPF;
 using System.Globalization;
-using DorsaTia.Controllers;
 using DorsaTia.DataModel;
 using DorsaTia.Extensions;
 using DorsaTia.Managers;

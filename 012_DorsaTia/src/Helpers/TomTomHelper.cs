@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using DorsaTia.Controllers;
 using DorsaTia.DataModel;
 using DorsaTia.Models;
 using DorsaTia.ViewModels;

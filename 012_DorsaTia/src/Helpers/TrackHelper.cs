@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using GpxTools.Gpx;
 using DorsaTia.Extensions;
-using DorsaTia.Geography;
 using DorsaTia.Managers;
 using DorsaTia.Models;
 using DorsaTia.Routing;

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using DorsaTia.Contracts.Routing;
 using DorsaTia.ViewModels;
 using DorsaTia.Extensions;
 using DorsaTia.Routing;

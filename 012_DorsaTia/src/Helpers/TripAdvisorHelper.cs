@@ -4,15 +4,10 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web;
 using System.Windows;
-using DorsaTia.Attributes.Version;
-using DorsaTia.Enums;
 using DorsaTia.Models;
-using DorsaTia.Models.Version;
 using DorsaTia.Routing;
-using DorsaTia.Tasks;
 using DorsaTia.ViewModels;
 using DorsaTia.Views;
-using static DorsaTia.Models.Version.TracksDatabaseVersion5ContextModel;
 
 namespace DorsaTia.Helpers
 {

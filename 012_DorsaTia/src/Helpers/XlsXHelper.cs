@@ -9,7 +9,6 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.Win32;
-using DorsaTia.FileWriterReaders;
 using DorsaTia.Managers;
 using DorsaTia.Properties;
 using DorsaTia.ViewModels;

@@ -1,4 +1,3 @@
-using Microsoft.VisualStudio.Services.Common;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

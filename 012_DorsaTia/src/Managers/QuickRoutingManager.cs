@@ -3,6 +3,7 @@ using GalaSoft.MvvmLight.Messaging;
 using GpxTools.Gpx;
 using HtmlAgilityPack;
 using Microsoft.Maps.MapControl.WPF;
+using Location = Microsoft.Maps.MapControl.WPF.Location;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

@@ -15,7 +15,6 @@ using DorsaTia.Extensions;
 using DorsaTia.Managers;
 using DorsaTia.Models;
 using DorsaTia.Properties;
-using DorsaTia.Tools;
 
 namespace DorsaTia.MapTileSystem
 {

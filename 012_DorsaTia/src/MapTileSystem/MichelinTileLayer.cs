@@ -2,7 +2,6 @@ using Microsoft.Maps.MapControl.WPF;
 using System;
 using DorsaTia.Contracts;
 using DorsaTia.Models;
-using DorsaTia.Tools;
 using DorsaTia.ViewModels;
 
 namespace DorsaTia.MapTileSystem

@@ -7,7 +7,6 @@ using DorsaTia.Extensions;
 using DorsaTia.Helpers;
 using DorsaTia.Models;
 using DorsaTia.Properties;
-using DorsaTia.Views.MapViews;
 
 namespace DorsaTia.MapTileSystem
 {

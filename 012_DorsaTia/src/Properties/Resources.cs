@@ -484,5 +484,13 @@ namespace DorsaTia.Properties
         public static string Weekday_Thursday { get { return ResourceManager.GetString("Weekday_Thursday", resourceCulture); } }
 
         public static string Weekday_Tuesday { get { return ResourceManager.GetString("Weekday_Tuesday", resourceCulture); } }
+
+        public static string AiQuestion_RouteDescriptionV2 { get { return ResourceManager.GetString("AiQuestion_RouteDescriptionV2", resourceCulture); } }
+
+        public static string AiQuestion_RouteDescriptionV3 { get { return ResourceManager.GetString("AiQuestion_RouteDescriptionV3", resourceCulture); } }
+
+        public static string Title_ExportSelectedTrack { get { return ResourceManager.GetString("Title_ExportSelectedTrack", resourceCulture); } }
+
+        public static string Warning_ExportSelectedTrackEndedWithErrors { get { return ResourceManager.GetString("Warning_ExportSelectedTrackEndedWithErrors", resourceCulture); } }
     }
 }

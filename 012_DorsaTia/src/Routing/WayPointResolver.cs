@@ -17,7 +17,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using DorsaTia.AzureMaps.Api;
 using DorsaTia.Contracts;
-using DorsaTia.Controls.Model;
 using DorsaTia.Exceptions;
 using DorsaTia.Extensions;
 using DorsaTia.GoogleMaps.Api;

@@ -30,6 +30,7 @@ using DorsaTia.Managers;
 using DorsaTia.Messages;
 using DorsaTia.Models;
 using DorsaTia.Routing;
+using SnappedPoint = DorsaTia.Models.SnappedPoint;
 
 namespace DorsaTia.ViewModels
 {

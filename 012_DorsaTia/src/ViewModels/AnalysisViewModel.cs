@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight.Messaging;
 using GpxTools.Gpx;
 using Microsoft.Maps.MapControl.WPF;
-using Microsoft.VisualStudio.Services.WebApi;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

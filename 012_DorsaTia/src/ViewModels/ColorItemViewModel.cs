@@ -8,7 +8,6 @@ using System.Windows.Media;
 using DorsaTia.Commands;
 using DorsaTia.Converters;
 using DorsaTia.DataModel;
-using DorsaTia.Entities;
 using DorsaTia.Helpers;
 using DorsaTia.Properties;
 

@@ -10,13 +10,11 @@ using DorsaTia.Messages;
 using System.Linq;
 using DorsaTia.Helpers;
 using DorsaTia.Models;
-using DorsaTia.Attributes;
 using DorsaTia.Contracts;
 using DorsaTia.Commands;
 using DorsaTia.Views;
 using DorsaTia.Services;
 using System.Windows.Media;
-using System.Runtime.Remoting.Messaging;
 using System.Runtime.CompilerServices;
 
 namespace DorsaTia.ViewModels

@@ -21,7 +21,6 @@ using WpfMessageBoxButton = System.Windows.MessageBoxButton;
 using WpfMessageBoxImage = System.Windows.MessageBoxImage;
 using BingMapsRESTToolkit;
 using DorsaTia.Properties;
-using DorsaTia.WpfApp;
 
 
 namespace DorsaTia.ViewModels

@@ -15,7 +15,6 @@ using DorsaTia.DataModel;
 using DorsaTia.Extensions;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;
-using DorsaTia.ValueConverters;
 
 namespace DorsaTia.ViewModels
 {

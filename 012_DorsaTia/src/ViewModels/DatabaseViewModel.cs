@@ -25,7 +25,6 @@ using DorsaTia.Helpers;
 using DorsaTia.Managers;
 using DorsaTia.Messages;
 using DorsaTia.Models;
-using DorsaTia.Models.JSON;
 using DorsaTia.Views;
 using File = System.IO.File;
 using Path = System.IO.Path;

@@ -20,7 +20,6 @@ using DorsaTia.Extensions;
 using DorsaTia.Helpers;
 using DorsaTia.Messages;
 using DorsaTia.Models;
-using DorsaTia.Common.Models;
 
 namespace DorsaTia.ViewModels
 {

@@ -15,7 +15,6 @@ using Microsoft.WindowsAPICodePack.Dialogs;
 using DorsaTia.Commands;
 using DorsaTia.CustomControls;
 using DorsaTia.Extensions;
-using DorsaTia.Extensions.UI;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;
 using DorsaTia.Models;

@@ -1,6 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Maps.MapControl.WPF;
-using DorsaTia.Controls.ViewModels.Annotations;
 using DorsaTia.Messages;
 using System;
 using System.Collections.Generic;

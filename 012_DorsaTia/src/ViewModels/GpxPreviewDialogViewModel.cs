@@ -7,11 +7,9 @@ using DorsaTia.Controls;
 using DorsaTia.Models;
 using DorsaTia.Contracts;
 using DorsaTia.Managers;
-using DorsaTia.Enums;
 using DorsaTia.Extensions;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using DorsaTia.Dialogs;
 
 namespace DorsaTia.ViewModels
 {

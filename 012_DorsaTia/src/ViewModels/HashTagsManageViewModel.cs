@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Input;
 using DorsaTia.Commands;
 using DorsaTia.Contracts;
-using DorsaTia.Controls.FormElements;
 using DorsaTia.CustomControls;
 using DorsaTia.DataModel;
 using DorsaTia.Extensions;

@@ -1,6 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Maps.MapControl.WPF;
-using Microsoft.WindowsAPICodePack.Shell;
 using System;
 using System.Diagnostics;
 using System.Globalization;
@@ -15,7 +14,6 @@ using DorsaTia.Contracts;
 using DorsaTia.CustomControls;
 using DorsaTia.DataModel;
 using DorsaTia.Extensions;
-using DorsaTia.FileHandlers.GPX;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;
 using DorsaTia.Messages;

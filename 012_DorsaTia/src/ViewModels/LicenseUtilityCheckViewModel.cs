@@ -15,7 +15,6 @@ using System.Windows.Threading;
 using DorsaTia.Commands;
 using DorsaTia.Contracts;
 using DorsaTia.CustomControls;
-using DorsaTia.Enums;
 using DorsaTia.Extensions;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;

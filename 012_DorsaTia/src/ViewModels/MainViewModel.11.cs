@@ -9,7 +9,6 @@ using System.Windows.Input;
 using GalaSoft.MvvmLight.Messaging;
 using GpxTools.Gpx;
 using Microsoft.Maps.MapControl.WPF;
-using Microsoft.VisualStudio.Services.WebApi;
 using DorsaTia.Contracts;
 using DorsaTia.CustomControls;
 using DorsaTia.DataModel;

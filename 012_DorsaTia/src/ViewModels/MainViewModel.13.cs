@@ -26,7 +26,6 @@ using DorsaTia.Contracts;
 using DorsaTia.Controls;
 using DorsaTia.CustomControls;
 using DorsaTia.Extensions;
-using DorsaTia.FileHandlers;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;
 using DorsaTia.Models;

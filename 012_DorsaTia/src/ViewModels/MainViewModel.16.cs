@@ -2,7 +2,6 @@ using GeoJSON.Net;
 using GeoJSON.Net.Geometry;
 using GpxTools.Gpx;
 using HtmlAgilityPack;
-using Maps.AnimationRenderer;
 using Microsoft.Maps.MapControl.WPF;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -24,7 +23,6 @@ using DorsaTia.Extensions;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;
 using DorsaTia.Models;
-using DorsaTia.Models.GeoJson;
 using DorsaTia.Properties;
 
 namespace DorsaTia.ViewModels

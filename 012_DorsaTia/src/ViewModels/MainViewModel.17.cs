@@ -1,5 +1,4 @@
 using Microsoft.WindowsAPICodePack.Dialogs;
-using Microsoft.WindowsAPICodePack.Shell;
 using SharpKml.Dom;
 using SharpKml.Dom.Atom;
 using System;
@@ -21,15 +20,12 @@ using DorsaTia.CustomControls;
 using DorsaTia.Extensions;
 using DorsaTia.Helpers;
 using DorsaTia.HttpServer;
-using DorsaTia.Interfaces;
 using DorsaTia.Managers;
 using DorsaTia.Models;
 using DorsaTia.VideoPlayer;
 using DorsaTia.MapRendering;
 using DorsaTia.GoogleMaps.Api;
 using DorsaTia.Contracts;
-using DorsaTia.Contracts.Models;
-using DorsaTia.Contracts.Controls;
 
 namespace DorsaTia.ViewModels
 {

@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight.Messaging;
 using GpxTools;
 using Microsoft.Maps.MapControl.WPF;
-using Microsoft.WindowsAPICodePack.Shell;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -23,7 +22,6 @@ using DorsaTia.Messages;
 using DorsaTia.Models;
 using DorsaTia.Properties;
 using DorsaTia.Routing;
-using MouseAction = DorsaTia.Models.MouseAction;
 using Resources = DorsaTia.Properties.Resources;
 
 namespace DorsaTia.ViewModels

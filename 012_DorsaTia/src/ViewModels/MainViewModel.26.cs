@@ -1,25 +1,18 @@
 using DeepL;
 
-using EmbedIO;
 
 using GalaSoft.MvvmLight.Messaging;
 
-using MelraRa.MetadataExtractor.Directories;
 
 using GpxTools;
 
 using MediaDevices;
 
-using Microsoft.AppCenter.Analytics;
 using Microsoft.Maps.MapControl.WPF;
 using Microsoft.Web.WebView2.Wpf;
 
 using Newtonsoft.Json;
 
-using Syncfusion.Collections;
-using Syncfusion.Data;
-using Syncfusion.UI.Xaml.Charts;
-using Syncfusion.UI.Xaml.Grid;
 
 using System;
 using System.Collections.Concurrent;
@@ -40,9 +33,7 @@ using System.Windows.Threading;
 
 using DorsaTia.Extensions;
 
-using Windows.ApplicationModel.Activation;
 
-using Excel = Microsoft.Office.Interop.Excel;
 
 
 namespace DorsaTia.ViewModels

@@ -1,8 +1,6 @@
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Maps.MapControl.WPF;
-using Microsoft.Maps.MapControl.WPF.Design;
-using Microsoft.VisualStudio.Services.WebApi;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -21,10 +19,8 @@ using DorsaTia.Helpers;
 using DorsaTia.Managers;
 using DorsaTia.Messages;
 using DorsaTia.Models;
-using DorsaTia.MsgReader;
 using DorsaTia.Properties;
 using DorsaTia.TdmFormat;
-using DorsaTia.VCardManagement;
 using DorsaTia.ViewModels;
 using DorsaTia.Views;
 

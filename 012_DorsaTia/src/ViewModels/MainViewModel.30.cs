@@ -1,4 +1,3 @@
-using DeepL.Logic;
 using GeoJSON.Net.Feature;
 using GeoJSON.Net.Geometry;
 using GpxTools.Gpx;
@@ -20,7 +19,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using DorsaTia.Classes;
 using DorsaTia.Contracts;
 using DorsaTia.CustomControls;
 using DorsaTia.Extensions;

@@ -8,7 +8,6 @@ using GpxTools.utils;
 using GpxTools.WayPoints;
 using HtmlAgilityPack;
 using Microsoft.Maps.MapControl.WPF;
-using Microsoft.Rest;
 using Microsoft.Web.WebView2.Core;
 using Medi = MediaDevices;
 using Microsoft.Win32;
@@ -32,22 +31,17 @@ using System.Windows.Threading;
 
 using System.Xml.Linq;
 using System.Xml.XPath;
-using DorsaTia.Annotations;
 using DorsaTia.Commands;
 using DorsaTia.Contracts;
 using DorsaTia.CustomControls;
-using DorsaTia.Database;
 using DorsaTia.DataModel;
 using DorsaTia.Extensions;
-using DorsaTia.FileConverters;
-using DorsaTia.FileFormats;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;
 using DorsaTia.Messages;
 using DorsaTia.Models;
 using DorsaTia.Properties;
 using DorsaTia.Routing;
-using DorsaTia.Tools;
 using DorsaTia.Views;
 
 namespace DorsaTia.ViewModels

@@ -12,7 +12,6 @@ using System.Windows.Input;
 using DorsaTia.CustomControls;
 using DorsaTia.DataModel;
 using DorsaTia.Extensions;
-using DorsaTia.FileFormats;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;
 using DorsaTia.Messages;

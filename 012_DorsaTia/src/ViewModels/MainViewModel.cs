@@ -29,13 +29,10 @@ using DorsaTia.Messages;
 using DorsaTia.Models;
 using DorsaTia.Notifications.Core.Configuration;
 using DorsaTia.Notifications.Services;
-using DorsaTia.Resources;
-using DorsaTia.Spatial;
 using DorsaTia.TdmFormat;
 using DorsaTia.Views;
 using DorsaTia.Valhalla;
 using DorsaTia.VideoPlayer;
-using DorsaTia.WebServices;
 using FontAwesome.WPF;
 using DorsaTia.Helpers;
 

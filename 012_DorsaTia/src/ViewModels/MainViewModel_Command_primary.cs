@@ -1,5 +1,4 @@
 using Microsoft.Maps.MapControl.WPF;
-using Microsoft.VisualStudio.Services.Common;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

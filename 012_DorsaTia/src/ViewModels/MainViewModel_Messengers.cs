@@ -21,12 +21,9 @@ namespace DorsaTia.ViewModels
     using MapRendering;
     using Microsoft.Maps.MapControl.WPF;
     using Microsoft.Maps.MapControl.WPF.Core;
-    using Microsoft.VisualStudio.Services.WebApi;
     using Microsoft.Web.WebView2.Core;
     using DorsaTia.AzureMaps.Api;
-    using DorsaTia.Barcode;
     using DorsaTia.Contracts;
-    using DorsaTia.Contracts.Map;
     using DorsaTia.Controls;
     using DorsaTia.CustomControls;
     using DorsaTia.Extensions;
@@ -41,19 +38,8 @@ namespace DorsaTia.ViewModels
     using DorsaTia.MapRendering.TileMaps;
     using DorsaTia.Messages;
     using DorsaTia.Models;
-    using DorsaTia.Models.RouteOptimization;
-    using DorsaTia.Models.TDMDocuments;
-    using DorsaTia.Models.TSPLib;
-    using DorsaTia.Models.Weather;
-    using DorsaTia.OpenStreetMapQuery;
     using DorsaTia.Properties;
-    using DorsaTia.RouteOptimization;
-    using DorsaTia.Storage;
     using DorsaTia.Valhalla;
-    using DorsaTia.Valhalla.Models;
-    using DorsaTia.WebApi.Json;
-    using DorsaTia.DXF;
-    using DorsaTia.Models.TourPass;
     using CustomMapControlHelper = DorsaTia.MapRendering.Helpers.CustomMapControlHelper;
 
     public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopupProvider

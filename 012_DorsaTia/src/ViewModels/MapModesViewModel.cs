@@ -1,6 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Maps.MapControl.WPF;
-using Microsoft.Maps.MapControl.WPF.Design;
 using System;
 using System.Collections.Generic;
 using System.IO;

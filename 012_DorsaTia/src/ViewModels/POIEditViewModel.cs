@@ -21,10 +21,8 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Input;
-using MVVM = DorsaTia.MessageServices.MessageActions;
 using DorsaTia.Properties;
 using DorsaTia.HttpServer;
-using DorsaTia.Speech;
 
 namespace DorsaTia.ViewModels
 {

@@ -19,7 +19,6 @@ using DorsaTia.Commands;
 using DorsaTia.Contracts;
 using DorsaTia.CustomControls;
 using DorsaTia.DataModel;
-using DorsaTia.DataProvider;
 using DorsaTia.Extensions;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;

@@ -12,7 +12,6 @@ namespace DorsaTia.ViewModels
 	using Helpers;
 	using Managers;
 	using Microsoft.Maps.MapControl.WPF;
-	using Microsoft.VisualStudio.Services.Common;
 	using Models;
 	using Properties;
 	using System;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Input;
 using DorsaTia.Commands;
 using DorsaTia.CustomControls;
-using DorsaTia.OnlineServices;
 using DorsaTia.Properties;
 using DorsaTia.Views;
 

@@ -5,7 +5,6 @@ using GpxTools.Gpx;
 using DorsaTia.Managers;
 using DorsaTia.Messages;
 using Newtonsoft.Json;
-using DorsaTia.Dialogs;
 
 namespace DorsaTia.ViewModels
 {

@@ -20,7 +20,6 @@ namespace DorsaTia.ViewModels
     using DorsaTia.Managers;
     using DorsaTia.Messages;
     using DorsaTia.Properties;
-    using DorsaTia.Valhalla.Models;
     using DorsaTia.Views;
 
     public class PhotoPopupViewModel : ViewModelBase, IInfoProvider, IPopupProvider, IPopupCommandProvider

@@ -6,7 +6,6 @@ using DorsaTia.Commands;
 using DorsaTia.Managers;
 using DorsaTia.Messages;
 using DorsaTia.Properties;
-using Request = BingMapsRESTToolkit.Request;
 using Settings = DorsaTia.Properties.Settings;
 using GalaSoft.MvvmLight.Messaging;
 using DorsaTia.Views;

@@ -13,7 +13,6 @@ using BingMapsRESTToolkit;
 using GalaSoft.MvvmLight.Messaging;
 using GpxTools.Gpx;
 using Microsoft.Maps.MapControl.WPF;
-using Microsoft.VisualStudio.Services.Common;
 using DorsaTia.Commands;
 using DorsaTia.CustomControls;
 using DorsaTia.Exceptions;

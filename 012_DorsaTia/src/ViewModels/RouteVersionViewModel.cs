@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using System.Windows;
 using DorsaTia.Messages;
-using Gpx = DorsaTia.Models.Gpx;
 
 namespace DorsaTia.ViewModels
 {

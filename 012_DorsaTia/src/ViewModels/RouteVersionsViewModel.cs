@@ -9,7 +9,6 @@ using DorsaTia.Commands;
 using DorsaTia.Contracts;
 using DorsaTia.Managers;
 using DorsaTia.Messages;
-using Requests = BingMapsRESTToolkit.Request;
 
 namespace DorsaTia.ViewModels
 {

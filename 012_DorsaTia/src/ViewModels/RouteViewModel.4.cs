@@ -1,5 +1,4 @@
 using GalaSoft.MvvmLight.Messaging;
-using OfflineData;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -15,14 +15,12 @@ using Microsoft.WindowsAPICodePack.Dialogs;
 using DorsaTia.Common;
 using DorsaTia.Contracts;
 using DorsaTia.CustomControls;
-using DorsaTia.Events;
 using DorsaTia.Extensions;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;
 using Location = Microsoft.Maps.MapControl.WPF.Location;
 using Point = System.Windows.Point;
 using ATP = DorsaTia.Properties.Resources;
-using ApControls = DorsaTia.Properties.Controls;
 using AP = DorsaTia.Properties.Settings;
 
 namespace DorsaTia.ViewModels

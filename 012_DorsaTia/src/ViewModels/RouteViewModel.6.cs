@@ -1,14 +1,12 @@
 using BingMapsRESTToolkit;
 using GpxTools.Gpx;
 using Microsoft.Maps.MapControl.WPF;
-using Microsoft.VisualStudio.Services.Common;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using DorsaTia.Controls.RouteManagement;
 using DorsaTia.Extensions;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;

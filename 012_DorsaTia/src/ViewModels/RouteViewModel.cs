@@ -2,8 +2,6 @@
 
 using GpxTools.Gpx;
 using DorsaTia.Contracts;
-using DorsaTia.Enumerations;
-using DorsaTia.Events;
 using DorsaTia.Managers;
 using DorsaTia.Properties;
 using DorsaTia.ViewModels;

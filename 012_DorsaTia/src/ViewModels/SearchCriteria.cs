@@ -3,7 +3,6 @@ using System.Windows;
 
 using GalaSoft.MvvmLight.Messaging;
 
-using DorsaTia.Attributes;
 using DorsaTia.Models;
 using DorsaTia.Commands;
 using DorsaTia.Contracts;

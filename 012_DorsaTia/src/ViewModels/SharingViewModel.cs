@@ -3,7 +3,6 @@ using GpxTools.Gpx;
 using Microsoft.Maps.MapControl.WPF;
 using DorsaTia.CustomControls;
 using DorsaTia.DataModel;
-using DorsaTia.Enums;
 using DorsaTia.Extensions;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;

@@ -1,5 +1,4 @@
 using GalaSoft.MvvmLight.Messaging;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;

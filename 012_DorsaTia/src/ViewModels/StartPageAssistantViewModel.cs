@@ -7,21 +7,16 @@ using System.Windows;
 using System.Windows.Input;
 using DorsaTia.Commands;
 using DorsaTia.CustomControls;
-using DorsaTia.Entities;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;
 using DorsaTia.Messages;
 using DorsaTia.Models;
-using DorsaTia.Providers;
 using DorsaTia.Services;
-using DorsaTia.Tools;
-using DorsaTia.ViewModels.Notifications;
 using DorsaTia.Views;
 using GalaSoft.MvvmLight.Messaging;
 using DorsaTia.Extensions;
 using System.Device.Location;
 using System.Windows.Controls;
-using DorsaTia.Attributes;
 
 namespace DorsaTia.ViewModels
 {

@@ -5,7 +5,6 @@ using System.Windows.Input;
 
 using DorsaTia.Commands;
 using DorsaTia.Contracts;
-using DorsaTia.Pages;
 using DorsaTia.Properties;
 
 namespace DorsaTia.ViewModels

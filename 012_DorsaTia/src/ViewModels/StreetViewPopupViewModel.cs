@@ -8,7 +8,6 @@ using DorsaTia.Helpers;
 using DorsaTia.Messages;
 using DorsaTia.Properties;
 using DorsaTia.Routing;
-using DorsaTia.ViewModels.Annotations;
 using DorsaTia.Views;
 using System;
 using System.Diagnostics;

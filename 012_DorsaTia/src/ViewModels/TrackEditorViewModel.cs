@@ -1,7 +1,6 @@
 using GalaSoft.MvvmLight.Messaging;
 using GpxTools.Gpx;
 using Microsoft.Maps.MapControl.WPF;
-using Simple.Wpf.ComboBox.Sample;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -13,13 +12,11 @@ using System.Windows.Input;
 using DorsaTia.CustomControls;
 using DorsaTia.Extensions;
 using DorsaTia.Helpers;
-using DorsaTia.Json;
 using DorsaTia.Managers;
 using DorsaTia.Messages;
 using DorsaTia.Models;
 using DorsaTia.Properties;
 using DorsaTia.Services;
-using static DorsaTia.CustomControls.AltitudeChartControl;
 
 namespace DorsaTia.ViewModels
 {

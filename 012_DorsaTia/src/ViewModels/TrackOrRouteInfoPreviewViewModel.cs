@@ -8,12 +8,9 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
-using DorsaTia.Attributes;
 using DorsaTia.Commands;
-using DorsaTia.Enums;
 using DorsaTia.Extensions;
 using DorsaTia.Helpers;
-using DorsaTia.Localization;
 using DorsaTia.Managers;
 using DorsaTia.Messages;
 

@@ -13,7 +13,6 @@ using DorsaTia.Helpers;
 using DorsaTia.Managers;
 using DorsaTia.Models;
 using DorsaTia.Properties;
-using DorsaTia.Tools;
 
 namespace DorsaTia.ViewModels
 {

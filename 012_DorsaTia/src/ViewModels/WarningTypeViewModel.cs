@@ -1,5 +1,4 @@
 using GpxTools.GpxTools.Gpx;
-using DorsaTia.ViewModels.Annotations;
 
 namespace DorsaTia.ViewModels
 {

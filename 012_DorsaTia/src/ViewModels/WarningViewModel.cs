@@ -4,7 +4,6 @@ using GpxTools.GpxTools.Gpx;
 using DorsaTia.Exceptions;
 using DorsaTia.Extensions;
 using DorsaTia.Helpers;
-using DorsaTia.ViewModels.Annotations;
 using Newtonsoft.Json;
 
 namespace DorsaTia.ViewModels

@@ -16,7 +16,6 @@ using DorsaTia.Commands;
 using DorsaTia.Helpers;
 using DorsaTia.Messages;
 using DorsaTia.Properties;
-using DorsaTia.TrackRouteControlWpf.Controls;
 
 namespace DorsaTia.ViewModels
 {

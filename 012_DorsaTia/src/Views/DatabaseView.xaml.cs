@@ -5,7 +5,6 @@ using System.Windows.Input;
 using DorsaTia.Messages;
 using DorsaTia.Models;
 using DorsaTia.Properties;
-using DorsaTia.Resources.Localization;
 using DorsaTia.ViewModels;
 using Application = System.Windows.Application;
 using Cursors = System.Windows.Input.Cursors;

@@ -2,7 +2,6 @@
 
 using DorsaTia.Commands;
 using DorsaTia.Extensions;
-using DorsaTia.FileFormats;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;
 using DorsaTia.Messages;

@@ -11,7 +11,6 @@ namespace DorsaTia.Views
     using ViewModels;
     using GalaSoft.MvvmLight.Messaging;
     using DorsaTia.VideoPlayer.Messages;
-    using DorsaTia.VideoPlayer.Models;
     using DorsaTia.Managers;
     using DorsaTia.Commands;
     using static DorsaTia.Managers.WindowPositionManager;

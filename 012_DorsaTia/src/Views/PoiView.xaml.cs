@@ -1,5 +1,4 @@
 using DorsaTia.Contracts;
-using DorsaTia.Enumerations;
 using DorsaTia.Models;
 using DorsaTia.ViewModels;
 

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using DorsaTia.Extensions;
-using DorsaTia.Interfaces;
 using DorsaTia.Managers;
 using DorsaTia.Models;
 using DorsaTia.Properties;

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Maps.MapControl.WPF;
 using DorsaTia.CustomControls;
-using DorsaTia.Localization;
 using DorsaTia.Messages;
 using DorsaTia.Models;
 using DorsaTia.ViewModels;

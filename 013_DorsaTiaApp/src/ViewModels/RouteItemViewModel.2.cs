@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using FluentAvalonia.UI.Controls;
 using DorsaTia.Core.Route;
 
 namespace DorsaTia.App.ViewModels;
