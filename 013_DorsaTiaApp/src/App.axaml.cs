@@ -246,7 +246,7 @@ public class App : Application
                         settings: sp.GetRequiredService<ISettingsService>()));
 
                 services.AddSingleton<WarningFilterStore>(sp => new WarningFilterStore(sp.GetRequiredService<ISettingsService>()));
-                DorsaTia.App.ViewModels.RoutingProfileImages.CustomIconFolder =
+                DorsaTia.App.Services.Routing.RoutingProfileImages.CustomIconFolder =
                     System.IO.Path.Combine(platform.GetAppDataFolder(), "RoutingProfiles", "Icons");
                 services.AddSingleton(new Core.Licensing.CloudLicenseService());
                 // Factory registration: the LicenseManager is built on first resolve, which is the
@@ -353,10 +353,10 @@ public class App : Application
                         // wrapper decides per type for itself.
                         var here = vm.Routing.Providers.FirstOrDefault(p => p.Name == "HERE");
                         // The fallback looks up the HERE provider by name. When it sits in the
-                        // licence wrapper, the request goes through FuerFallback for FasterTime;
+                        // licence wrapper, the request goes through FuerFallback for Valhalla;
                         // otherwise the provider is returned as it is.
                         return here is DorsaTia.Core.Routing.LizenzgeschuetzterAnbieter lg
-                            ? lg.FuerFallback(DorsaTia.Core.Models.RoutingTypeEnum.FasterTime)
+                            ? lg.FuerFallback(DorsaTia.Core.Models.RoutingTypeEnum.Valhalla)
                             : here;
                     },
                 });
@@ -381,25 +381,25 @@ public class App : Application
                         new DorsaTia.Api.GraphHopper.GraphHopperRoutingProvider(
                             DorsaTia.Core.Maps.MapApiKeys.Fuer(
                                 DorsaTia.Core.Maps.MapApiKeys.Dienst.GraphHopper)),
-                        DorsaTia.Core.Models.RoutingTypeEnum.Truck));
+                        DorsaTia.Core.Models.RoutingTypeEnum.GraphHopper));
 
                     vm.Routing.RegisterProvider(new DorsaTia.Core.Routing.LizenzgeschuetzterAnbieter(
                         new DorsaTia.Api.HERE.HereRoutingProvider(
                             DorsaTia.Core.Maps.MapApiKeys.Fuer(
                                 DorsaTia.Core.Maps.MapApiKeys.Dienst.HereMaps)),
-                        DorsaTia.Core.Models.RoutingTypeEnum.ShortestDistance));
+                        DorsaTia.Core.Models.RoutingTypeEnum.Here));
 
                     vm.Routing.RegisterProvider(new DorsaTia.Core.Routing.LizenzgeschuetzterAnbieter(
                         new DorsaTia.Api.AzureMaps.AzureMapsRoutingProvider(
                             DorsaTia.Core.Maps.MapApiKeys.Fuer(
                                 DorsaTia.Core.Maps.MapApiKeys.Dienst.AzureMaps)),
-                        DorsaTia.Core.Models.RoutingTypeEnum.ShortestTime));
+                        DorsaTia.Core.Models.RoutingTypeEnum.Azure));
 
                     vm.Routing.RegisterProvider(new DorsaTia.Core.Routing.LizenzgeschuetzterAnbieter(
                         new DorsaTia.Api.GoogleMaps.GoogleMapsRoutingProvider(
                             DorsaTia.Core.Maps.MapApiKeys.Fuer(
                                 DorsaTia.Core.Maps.MapApiKeys.Dienst.GoogleMaps)),
-                        DorsaTia.Core.Models.RoutingTypeEnum.FastestTrafficTime));
+                        DorsaTia.Core.Models.RoutingTypeEnum.Google));
                 }
 
                 // Offline routing counts as available when the offline provider is

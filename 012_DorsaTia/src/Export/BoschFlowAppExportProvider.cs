@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 
 using DorsaTia.CustomControls;
 using DorsaTia.Extensions;

@@ -5,7 +5,7 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
 
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 
 using DorsaTia.CustomControls;
 using DorsaTia.Extensions;

@@ -1,6 +1,6 @@
 namespace DorsaTia.Export
 {
-    using GpxTools.Gpx;
+    using DorsaTia.Core.Gpx;
     using DorsaTia.CustomControls;
     using DorsaTia.Extensions;
     using DorsaTia.Helpers;

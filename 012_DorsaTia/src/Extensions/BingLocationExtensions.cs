@@ -1,5 +1,5 @@
 using BingMapsRESTToolkit;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.Maps.MapControl.WPF;
 using System;
 using Location = Microsoft.Maps.MapControl.WPF.Location;

@@ -1,4 +1,4 @@
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -430,11 +430,11 @@ namespace DorsaTia.Extensions
                     // setting is cast to the mode enum.
                     if (MainViewModel.IsFreeEdition)
                     {
-                        MainViewModel.Current.SetMapMode(Models.MapModeEnum.OpenStreetMap, true);
+                        MainViewModel.Current.SetMapMode(MapModeEnum.OpenStreetMap, true);
                     }
                     else
                     {
-                        MainViewModel.Current.SetMapMode((Models.MapModeEnum)Properties.Settings.Default.MapMode, true);
+                        MainViewModel.Current.SetMapMode((MapModeEnum)Properties.Settings.Default.MapMode, true);
                     }
                 }
             }
@@ -454,11 +454,11 @@ namespace DorsaTia.Extensions
                 {
                     if (MainViewModel.IsFreeEdition)
                     {
-                        MainViewModel.Current.SetMapMode(Models.MapModeEnum.OpenStreetMap, true);
+                        MainViewModel.Current.SetMapMode(MapModeEnum.OpenStreetMap, true);
                     }
                     else
                     {
-                        MainViewModel.Current.SetMapMode((Models.MapModeEnum)Properties.Settings.Default.MapMode, true);
+                        MainViewModel.Current.SetMapMode((MapModeEnum)Properties.Settings.Default.MapMode, true);
                     }
                 }
             }

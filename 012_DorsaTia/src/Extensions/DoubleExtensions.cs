@@ -1,5 +1,5 @@
 using System;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 
 namespace DorsaTia.Extensions;
 
@@ -61,12 +61,12 @@ public static class DoubleExtensions
     /// </summary>
     public static double? ToMiles(this double? kilometre, GpxDistanceUnit distanceUnit)
     {
-        return distanceUnit == GpxDistanceUnit.Imperial ? kilometre.HasValue ? kilometre.Value * KilometerToMileFactor : 0 : kilometre;
+        return distanceUnit == GpxDistanceUnit.Miles ? kilometre.HasValue ? kilometre.Value * KilometerToMileFactor : 0 : kilometre;
     }
 
     public static double? ToFeet(this double? metres, GpxDistanceUnit distanceUnit)
     {
-        return distanceUnit == GpxDistanceUnit.Imperial ? metres.HasValue ? metres.Value * MeterToFeetFactor : 0 : metres;
+        return distanceUnit == GpxDistanceUnit.Miles ? metres.HasValue ? metres.Value * MeterToFeetFactor : 0 : metres;
     }
 
     /// <summary>
@@ -74,22 +74,22 @@ public static class DoubleExtensions
     /// </summary>
     public static double ToMilesEx(this double? kilometre, GpxDistanceUnit distanceUnit)
     {
-        return distanceUnit == GpxDistanceUnit.Imperial ? kilometre == null ? 0 : kilometre.Value * KilometerToMileFactor : kilometre == null ? 0 : kilometre.Value;
+        return distanceUnit == GpxDistanceUnit.Miles ? kilometre == null ? 0 : kilometre.Value * KilometerToMileFactor : kilometre == null ? 0 : kilometre.Value;
     }
 
     public static double ToFeetEx(this double? metres, GpxDistanceUnit distanceUnit)
     {
-        return distanceUnit == GpxDistanceUnit.Imperial ? metres == null ? 0 : metres.Value * MeterToFeetFactor : metres == null ? 0 : metres.Value;
+        return distanceUnit == GpxDistanceUnit.Miles ? metres == null ? 0 : metres.Value * MeterToFeetFactor : metres == null ? 0 : metres.Value;
     }
 
     public static double ToMiles(this double kilometre, GpxDistanceUnit distanceUnit)
     {
-        return distanceUnit == GpxDistanceUnit.Imperial ? kilometre * KilometerToMileFactor : kilometre;
+        return distanceUnit == GpxDistanceUnit.Miles ? kilometre * KilometerToMileFactor : kilometre;
     }
 
     public static double ToFeet(this double metres, GpxDistanceUnit distanceUnit)
     {
-        return distanceUnit == GpxDistanceUnit.Imperial ? metres * MeterToFeetFactor : metres;
+        return distanceUnit == GpxDistanceUnit.Miles ? metres * MeterToFeetFactor : metres;
     }
 
     /// <summary>

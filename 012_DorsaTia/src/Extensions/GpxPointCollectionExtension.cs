@@ -1,5 +1,5 @@
 using System.Linq;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Helpers;
 
 namespace DorsaTia.Extensions;

@@ -1,5 +1,5 @@
 using System;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.Maps.MapControl.WPF;
 using DorsaTia.Helpers;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Helpers;
 using Microsoft.Maps.MapControl.WPF;
 using DorsaTia.DataModel;

@@ -1,4 +1,4 @@
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.Maps.MapControl.WPF;
 using System.Linq;
 
@@ -16,7 +16,7 @@ namespace DorsaTia.Extensions
         public static int GetMinutes(this MapPolyline line, double averageSpeed, GpxDistanceUnit distanceUnit)
         {
             double distance = line.GetDistance();
-            if (distanceUnit == GpxDistanceUnit.miles)
+            if (distanceUnit == GpxDistanceUnit.Miles)
             {
                 return (int)System.Math.Round(distance.MilesToKilometres() / averageSpeed * 60, 0);
             }

@@ -68,7 +68,7 @@ namespace DorsaTia.Helpers
             try
             {
                 // https://docs.microsoft.com/en-us/rest/api/maps/weather/getdailyforecast
-                string unit = Properties.Settings.Default.CurrentDistanceUnit == Properties.Settings.DistanceUnitType.Kilometer ? "metric" : "imperial";
+                string unit = Properties.Settings.Default.CurrentDistanceUnit == (int)DistanceUnitEnum.Kilometres ? "metric" : "imperial";
                 var azureMapsApiKey = ApiKeyManager.Current.GetApiKeyByType(ApiKeyType.AzureMaps);
                 // The key travels in the query string. numberOfDays is passed as given, so the
                 // service decides which durations it accepts.

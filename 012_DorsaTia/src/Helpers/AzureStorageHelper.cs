@@ -421,7 +421,7 @@ namespace DorsaTia.Helpers
         {
             try
             {
-                var targetFile = Elevation.Configuration.ElevationDataFilePath;
+                var targetFile = Elevation.ElevationDataConfiguration.ElevationDataFilePath;
                 if (File.Exists(targetFile))
                     File.Delete(targetFile);
 

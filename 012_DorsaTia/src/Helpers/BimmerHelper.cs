@@ -285,7 +285,7 @@ namespace DorsaTia.Helpers
                 var name = wayPoint.Locations[0]?.Address?.ParsedAddress?.ParsedStreetAddress?.ParsedStreetName
                                ?.StreetName
                            ?? $"Waypoint {index + 1}";
-                GpxTools.Gpx.GpxRoutePoint routePoint = new GpxTools.Gpx.GpxRoutePoint
+                DorsaTia.Core.Gpx.GpxRoutePoint routePoint = new DorsaTia.Core.Gpx.GpxRoutePoint
                 {
                     Name = name,
                     Latitude = latitude,

@@ -1,6 +1,6 @@
 using System;
 using DorsaTia.Properties;
-using static GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 
 namespace DorsaTia.Helpers
 {
@@ -14,13 +14,13 @@ namespace DorsaTia.Helpers
 		{
 			switch (gpxDistanceUnit)
 			{
-				case GpxDistanceUnit.Metric:
+				case GpxDistanceUnit.Kilometres:
 					if (plural)
 					{
 						return Resources.Text_Kilometres;
 					}
 					return Resources.Text_Kilometre;
-				case GpxDistanceUnit.Imperial:
+				case GpxDistanceUnit.Miles:
 					if (plural)
 					{
 						return Resources.Text_Miles;
@@ -40,13 +40,13 @@ namespace DorsaTia.Helpers
 		{
 			switch (gpxDistanceUnit)
 			{
-				case GpxDistanceUnit.Metric:
+				case GpxDistanceUnit.Kilometres:
 					if (plural)
 					{
 						return Resources.Text_Metres;
 					}
 					return Resources.Text_Metre;
-				case GpxDistanceUnit.Imperial:
+				case GpxDistanceUnit.Miles:
 					if (plural)
 					{
 						return Resources.Text_Feet;

@@ -6,7 +6,7 @@ using DorsaTia.Managers;
 using DorsaTia.Models;
 using DorsaTia.Properties;
 using DorsaTia.ViewModels;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Extensions;
 using DorsaTia.Managers;
 using DorsaTia.Messages;

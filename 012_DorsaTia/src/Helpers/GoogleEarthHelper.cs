@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using DorsaTia.Extensions;
 using DorsaTia.ViewModels;
 using DorsaTia.Views;
+using DorsaTia.CustomControls;
 
 namespace DorsaTia.Helpers
 {

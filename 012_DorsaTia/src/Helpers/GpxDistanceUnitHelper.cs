@@ -1,4 +1,4 @@
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using System;
 
 namespace DorsaTia.Helpers
@@ -13,9 +13,9 @@ namespace DorsaTia.Helpers
         {
             if (text.ToLowerInvariant().StartsWith("mi"))
             {
-                return GpxDistanceUnit.Mile;
+                return GpxDistanceUnit.Miles;
             }
-            return GpxDistanceUnit.Km;
+            return GpxDistanceUnit.Kilometres;
         }
     }
 }

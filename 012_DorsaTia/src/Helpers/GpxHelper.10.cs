@@ -1,5 +1,4 @@
-using GpxTools;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -22,6 +21,7 @@ namespace DorsaTia.Helpers
     {
         #region Export
 
+#if GPXHELPER_EXPORTTRACKASYNC_WIEDERHOLUNG // Repeat of ExportTrackAsync in GpxHelper.3.cs (Task<bool>, the form the callers need); stays out of the build.
         public static async Task ExportTrackAsync(MainWindow parent, CurrentTrackViewModel trackViewModel)
         {
             try
@@ -133,6 +133,7 @@ namespace DorsaTia.Helpers
             MessageDialog.Show(parent, Resources.Warning_ExportSelectedTrackEndedWithErrors);
         }
         }
+#endif
 
         public static async Task ExportRouteAsync(RouteViewModel route, Window parent)
         {

@@ -1,6 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Controls;
 using DorsaTia.DataModel;
 using DorsaTia.Extensions;
@@ -488,7 +487,7 @@ namespace DorsaTia.Helpers
     /// </summary>
     public class GpxTrackReadResult
     {
-        /// <param name="track">The matching <see cref="GpxTools.Gpx.GpxTrack"/>.</param>
+        /// <param name="track">The matching <see cref="DorsaTia.Core.Gpx.GpxTrack"/>.</param>
         /// <param name="segment">A segment of <paramref name="track"/> that has displayable points.</param>
         public GpxTrackReadResult(GpxTrack track, GpxTrackSegment segment)
         {

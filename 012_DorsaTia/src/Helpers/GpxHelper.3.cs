@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using GpxTools;
+using DorsaTia.Core.Gpx;
 using GpxTools.TrackAnalyses;
 using Microsoft.Win32;
 using Microsoft.WindowsAPICodePack.Dialogs;

@@ -1,5 +1,4 @@
-using GpxTools;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using System;
 using System.Collections.Generic;
@@ -534,7 +533,7 @@ namespace DorsaTia.Helpers
                 + "|End=" + AlsIso8601(routeViewModel.End)
                 + "|Duration=" + routeViewModel.Duration.ToString()
                 + "|DurationWithTraffic=" + routeViewModel.DurationWithTraffic.ToString()
-                + "|Distance=" + GpxTools.GpxNumber.ToGpxString(routeViewModel.Distance)
+                + "|Distance=" + DorsaTia.Core.Gpx.GpxNumber.ToGpxString(routeViewModel.Distance)
                 + "|DistanceUnit=" + DorsaTia.Properties.Settings.Default.RoutingUnit
                 + "|TimeType=" + routeViewModel.TimeType.ToString();
         }

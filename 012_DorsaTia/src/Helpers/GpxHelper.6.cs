@@ -1,5 +1,4 @@
-using GpxTools;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using MediaDevices;
 using Microsoft.Maps.MapControl.WPF;
 using Newtonsoft.Json;

@@ -1,4 +1,4 @@
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using SharpKml.Base;
 using SharpKml.Dom;
 using SharpKml.Engine;
@@ -6,7 +6,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using DorsaTia.ViewModels;
-using SharpKml.Dom.GX;
 using System.Linq;
 using DorsaTia.Helpers;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Extensions;
 
 namespace DorsaTia.Helpers

@@ -16,7 +16,7 @@ using DorsaTia.Extensions;
 using DorsaTia.Models;
 using DorsaTia.ViewModels;
 using DorsaTia.Properties;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.Win32;
 using MessageBox = System.Windows.MessageBox;
 

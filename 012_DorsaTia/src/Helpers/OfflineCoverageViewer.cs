@@ -342,7 +342,7 @@ namespace DorsaTia.Helpers
             };
             // The active region gets a 4 px frame instead of 2 px so it stands out among the
             // overlapping frames.
-            return new MapPolygon { Locations = locations, Stroke = brush, StrokeThickness = status == CoverageStatus.ActiveRegion ? 4 : 2, Fill = null };
+            return new MapPolygon { Locations = locations, Stroke = brush, StrokeThickness = status == CoverageStatus.Active ? 4 : 2, Fill = null };
         }
 
         private readonly Dictionary<string, OfflineMapItemViewModel> running = new Dictionary<string, OfflineMapItemViewModel>(StringComparer.OrdinalIgnoreCase);
@@ -370,8 +370,8 @@ namespace DorsaTia.Helpers
             // The status passed to RegionClicked tells the handler which of activate, download or
             // cancel was meant.
             var actionable = OfflineCoverageBounds.IsActionable(status) || isDownloading;
-            var action = status == CoverageStatus.ActiveRegion ? "● " + Prop.OfflineMaps_ActiveRegion
-                       : status == CoverageStatus.Installed ? Prop.OfflineMaps_Activate
+            var action = status == CoverageStatus.Active ? "● " + Prop.OfflineMaps_ActiveRegion
+                       : status == CoverageStatus.InstalledInactive ? Prop.OfflineMaps_Activate
                        : isDownloading ? DownloadActionText(regionId)
                        : Prop.OfflineMaps_Download;
             var regionName = OfflineRegionInfo.DisplayNameOf(regionId);
@@ -401,7 +401,7 @@ namespace DorsaTia.Helpers
             // The missing-part line is only offered for regions that are installed or active;
             // missing and downloading regions never get it.
             var showMissingBox = hasMissingParts
-                && (status == CoverageStatus.Installed || status == CoverageStatus.ActiveRegion);
+                && (status == CoverageStatus.InstalledInactive || status == CoverageStatus.Active);
             if (!showMissingBox)
             {
                 MapLayer.SetPosition(block, anchor); MapLayer.SetPositionOrigin(block, PositionOrigin.TopLeft);

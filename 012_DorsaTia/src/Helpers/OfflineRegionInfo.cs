@@ -309,7 +309,7 @@ namespace DorsaTia.Helpers
             {
                 // An empty identifier is reported as not downloaded without consulting the
                 // configuration.
-                return CoverageStatus.NotDownloaded;
+                return CoverageStatus.NotInstalled;
             }
             var isInstalled = false;
             var isActive = false;

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Offline;
 using DorsaTia.Routing;
 using DorsaTia.ViewModels;

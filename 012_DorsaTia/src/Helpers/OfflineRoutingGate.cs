@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.CustomControls;
 using DorsaTia.Managers;
 using DorsaTia.Models;

@@ -6,7 +6,7 @@ using System.Diagnostics;
 using System.Linq;
 using DorsaTia.Extensions;
 using DorsaTia.ViewModels;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 
 namespace DorsaTia.Helpers
 {

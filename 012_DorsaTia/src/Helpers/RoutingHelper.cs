@@ -1,4 +1,4 @@
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 
 using Microsoft.Maps.MapControl.WPF;
 
@@ -17,6 +17,7 @@ using DorsaTia.Properties;
 using DorsaTia.Routing;
 using DorsaTia.ViewModels;
 using DorsaTia.Views;
+using DorsaTia.CustomControls;
 
 using LocationExtensions = DorsaTia.Extensions.LocationExtensions;
 

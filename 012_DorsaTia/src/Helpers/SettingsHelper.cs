@@ -5,7 +5,7 @@ using System.Windows;
 using Microsoft.Win32;
 using Microsoft.Maps.MapControl.WPF;
 using System.Windows.Media;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using System.Globalization;
 using System.Xml.Linq;
 using DorsaTia.CustomControls;
@@ -808,7 +808,7 @@ namespace DorsaTia.Helpers
                 {
                     // Only 0 maps to MetricSystem. Every other integer, for example 1 or 5, maps
                     // to UsCustomarySystem. Non-numeric text keeps the default.
-                    return int.Parse(setting.Value) == 0 ? GpxDistanceUnit.MetricSystem : GpxDistanceUnit.UsCustomarySystem;
+                    return int.Parse(setting.Value) == 0 ? GpxDistanceUnit.Kilometres : GpxDistanceUnit.Miles;
                 }
             }
             catch (Exception ex)

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Extensions;
 using DorsaTia.Managers;
 using DorsaTia.Models;

@@ -1,5 +1,5 @@
 using System;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.ViewModels;
 
 namespace DorsaTia.Helpers

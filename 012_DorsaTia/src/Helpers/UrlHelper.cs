@@ -9,14 +9,14 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.Maps.MapControl.WPF;
 using DorsaTia.Extensions;
 using DorsaTia.Messages;
 using DorsaTia.Models;
 using DorsaTia.Routing;
-using GpxPoint = GpxTools.Gpx.GpxPoint;
-using GpxRoutePoint = GpxTools.Gpx.GpxRoutePoint;
+using GpxPoint = DorsaTia.Core.Gpx.GpxPoint;
+using GpxRoutePoint = DorsaTia.Core.Gpx.GpxRoutePoint;
 
 namespace DorsaTia.Helpers
 {

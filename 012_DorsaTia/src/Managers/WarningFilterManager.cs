@@ -1,6 +1,6 @@
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools.GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -37,7 +37,7 @@ namespace DorsaTia.MapTileSystem
 		{
 			get
 			{
-				return TileSource;
+				return TileSource as ITileCacheHost;
 			}
 		}
 	}

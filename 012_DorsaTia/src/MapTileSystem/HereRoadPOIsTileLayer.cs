@@ -39,7 +39,7 @@ namespace DorsaTia.MapTileSystem
 		{
 			get
 			{
-				return TileSource;
+				return TileSource as ITileCacheHost;
 			}
 		}
 	}

@@ -20,7 +20,7 @@ namespace DorsaTia.MapTileSystem
         /// Forwards to the tile source, so the source must be assigned first.
         /// </summary>
         public string UriFormat { get => TileSource.UriFormat; set => TileSource.UriFormat = value; }
-        ITileCacheHost ITileLayer.TileSource => TileSource;
+        ITileCacheHost ITileLayer.TileSource => TileSource as ITileCacheHost;
     }
 
     public class MapLayerCloudsTileSource : TileSourceBase, ITileCacheHost

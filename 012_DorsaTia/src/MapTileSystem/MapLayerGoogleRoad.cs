@@ -32,7 +32,7 @@ namespace DorsaTia.MapTileSystem
 		{
 			get
 			{
-				return TileSource;
+				return TileSource as ITileCacheHost;
 			}
 		}
 	}

@@ -36,7 +36,7 @@ namespace DorsaTia.MapTileSystem
 		{
 			get
 			{
-				return TileSource;
+				return TileSource as ITileCacheHost;
 			}
 		}
 	}

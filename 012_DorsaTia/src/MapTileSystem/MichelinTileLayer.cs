@@ -24,7 +24,7 @@ namespace DorsaTia.MapTileSystem
         }
 
         public string UriFormat { get => TileSource.UriFormat; set => TileSource.UriFormat = value; }
-        ITileCacheHost ITileLayer.TileSource => TileSource;
+        ITileCacheHost ITileLayer.TileSource => TileSource as ITileCacheHost;
     }
 
     public class MichelinTileSource : TileSourceBase, ITileCacheHost

@@ -1,4 +1,4 @@
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.ViewModels;
 
 namespace DorsaTia.Messages

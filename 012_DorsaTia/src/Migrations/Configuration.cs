@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using GpxTools;
+using DorsaTia.Core.Gpx;
 using DorsaTia.CustomControls;
 using DorsaTia.DataModel;
 using DorsaTia.Helpers;
@@ -177,7 +177,7 @@ namespace DorsaTia.Migrations
                   if (GpxObjectType.WayPoint == gpxreader.ObjectType)
                   {
                     ProgressInfoManager.Current.IncrementProgress("ImportRVParkingPitches");
-                    GpxTools.Gpx.GpxWayPoint wayPoint = gpxreader.WayPoint;
+                    DorsaTia.Core.Gpx.GpxWayPoint wayPoint = gpxreader.WayPoint;
 
                     // Waypoints whose name already exists as a POI are skipped, so running the
                     // import again adds no duplicates by name. POIs added in this loop are not

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 
 namespace DorsaTia.Models
 {

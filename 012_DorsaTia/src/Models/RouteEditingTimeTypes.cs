@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 
 namespace DorsaTia.Models
 {

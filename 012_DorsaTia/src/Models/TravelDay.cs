@@ -1,6 +1,6 @@
 using System;
 
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 
 namespace DorsaTia.Models
 {

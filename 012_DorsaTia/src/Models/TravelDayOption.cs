@@ -1,4 +1,4 @@
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,96 +27,96 @@ namespace DorsaTia.Models
                 {
                     values = new List<TravelDayOption>
                     {
-                        new TravelDayOption(1, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(2, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(3, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(4, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(5, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(6, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(7, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(8, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(9, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(10, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(11, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(12, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(13, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(14, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(15, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(16, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(17, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(18, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(19, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(20, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(21, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(22, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(23, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(24, null, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 10, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 25, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 50, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 75, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 100, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 150, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 200, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 250, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 300, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 350, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 400, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 450, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 500, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 550, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 600, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 650, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 700, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 750, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 800, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 850, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 900, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 950, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(null, 1000, GpxDistanceUnit.Kilometer),
-                        new TravelDayOption(1, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(2, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(3, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(4, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(5, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(6, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(7, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(8, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(9, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(10, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(11, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(12, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(13, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(14, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(15, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(16, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(17, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(18, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(19, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(20, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(21, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(22, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(23, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(24, null, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 10, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 25, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 50, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 75, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 100, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 150, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 175, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 200, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 225, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 250, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 275, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 300, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 325, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 350, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 400, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 450, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 500, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 550, GpxDistanceUnit.Mile),
-                        new TravelDayOption(null, 600, GpxDistanceUnit.Mile)
+                        new TravelDayOption(1, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(2, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(3, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(4, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(5, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(6, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(7, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(8, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(9, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(10, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(11, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(12, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(13, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(14, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(15, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(16, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(17, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(18, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(19, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(20, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(21, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(22, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(23, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(24, null, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 10, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 25, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 50, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 75, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 100, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 150, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 200, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 250, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 300, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 350, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 400, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 450, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 500, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 550, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 600, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 650, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 700, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 750, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 800, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 850, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 900, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 950, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(null, 1000, GpxDistanceUnit.Kilometres),
+                        new TravelDayOption(1, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(2, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(3, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(4, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(5, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(6, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(7, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(8, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(9, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(10, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(11, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(12, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(13, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(14, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(15, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(16, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(17, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(18, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(19, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(20, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(21, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(22, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(23, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(24, null, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 10, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 25, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 50, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 75, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 100, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 150, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 175, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 200, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 225, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 250, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 275, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 300, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 325, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 350, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 400, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 450, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 500, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 550, GpxDistanceUnit.Miles),
+                        new TravelDayOption(null, 600, GpxDistanceUnit.Miles)
                     };
                 }
 
@@ -140,7 +140,7 @@ namespace DorsaTia.Models
             MaxDistance = maxDistance.HasValue ? maxDistance.GetValueOrDefault() : (double?)null;
             DistanceUnitEnum = distanceUnitEnum;
 
-            if (DistanceUnitEnum == GpxDistanceUnit.Kilometer)
+            if (DistanceUnitEnum == GpxDistanceUnit.Kilometres)
             {
                 DistanceUnit = Resources.Text_Kilometres;
             }
@@ -191,11 +191,11 @@ namespace DorsaTia.Models
             {
                 distance = MaxDistance.Value;
             }
-            else if (DistanceUnitEnum == GpxDistanceUnit.Kilometer)
+            else if (DistanceUnitEnum == GpxDistanceUnit.Kilometres)
             {
                 distance = Math.Round(MaxDuration.Value * averageSpeed, 2);
             }
-            else if (DistanceUnitEnum == GpxDistanceUnit.Mile)
+            else if (DistanceUnitEnum == GpxDistanceUnit.Miles)
             {
                 distance = Math.Round(MaxDuration.Value * averageSpeed, 2);
             }
@@ -213,14 +213,14 @@ namespace DorsaTia.Models
             string distance = null;
             if (MaxDistance != null)
             {
-                string distUnit = DistanceUnitEnum == GpxDistanceUnit.Kilometer ? Resources.Text_Kilometre : Resources.Text_Miles;
+                string distUnit = DistanceUnitEnum == GpxDistanceUnit.Kilometres ? Resources.Text_Kilometre : Resources.Text_Miles;
                 distance = string.Format("{0} {1}", MaxDistance.Value, distUnit);
             }
-            else if (DistanceUnitEnum == GpxDistanceUnit.Kilometer)
+            else if (DistanceUnitEnum == GpxDistanceUnit.Kilometres)
             {
                 distance = string.Format("{0} km", Math.Round(MaxDuration.Value * averageSpeed, 2));
             }
-            else if (DistanceUnitEnum == GpxDistanceUnit.Mile)
+            else if (DistanceUnitEnum == GpxDistanceUnit.Miles)
             {
                 distance = string.Format("{0} mi", Math.Round(MaxDuration.Value * averageSpeed, 2));
             }
@@ -240,13 +240,13 @@ namespace DorsaTia.Models
                 return MaxDuration.Value;
             }
             
-            if (DistanceUnitEnum == GpxDistanceUnit.Kilometer)
+            if (DistanceUnitEnum == GpxDistanceUnit.Kilometres)
             {
                 // The TimeSpan round trip keeps the value only to TimeSpan precision. An
                 // averageSpeed of 0 gives infinity or NaN here, and FromHours throws for that.
                 hours = TimeSpan.FromHours(MaxDistance.Value / averageSpeed).TotalHours;
             }
-            else if (DistanceUnitEnum == GpxDistanceUnit.Mile)
+            else if (DistanceUnitEnum == GpxDistanceUnit.Miles)
             {
                 hours = TimeSpan.FromHours(MaxDistance.Value / averageSpeed).TotalHours;
             }
@@ -265,11 +265,11 @@ namespace DorsaTia.Models
             {
                 return TimeCalculationsHelper.GetDisplayTextFromTimeSpan(TimeSpan.FromHours(MaxDuration.Value));
             }
-            else if (DistanceUnitEnum == GpxDistanceUnit.Kilometer)
+            else if (DistanceUnitEnum == GpxDistanceUnit.Kilometres)
             {
                 return TimeCalculationsHelper.GetDisplayTextFromTimeSpan(TimeSpan.FromHours(MaxDistance.Value / averageSpeed));
             }
-            else if (DistanceUnitEnum == GpxDistanceUnit.Mile)
+            else if (DistanceUnitEnum == GpxDistanceUnit.Miles)
             {
                 return TimeCalculationsHelper.GetDisplayTextFromTimeSpan(TimeSpan.FromHours(MaxDistance.Value / averageSpeed));
             }

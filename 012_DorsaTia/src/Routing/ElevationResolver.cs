@@ -13,7 +13,7 @@ using DorsaTia.ViewModels;
 using DorsaTia.Extensions;
 using DorsaTia.GoogleMaps.Api;
 using DorsaTia.Managers;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 
 namespace DorsaTia.Routing
 {
@@ -36,14 +36,14 @@ namespace DorsaTia.Routing
             {
                 // When a local elevation store is valid, it answers everything and no online
                 // request is made.
-                if (Elevation.Configuration.IsElevationDataValid)
+                if (Elevation.ElevationDataConfiguration.IsElevationDataValid)
                 {
                     // These GpxPoints are new objects built from the POI coordinates. Whatever
                     // FillElevations writes into them is not copied back to the POIs here.
                     var gpxPoints = pois
                         .Where(p => p.Latitude.HasValue && p.Longitude.HasValue)
                         .Select(p => new GpxPoint { Latitude = p.Latitude!.Value, Longitude = p.Longitude!.Value });
-                    Elevation.Services.ElevationService.Instance.FillElevations(gpxPoints);
+                    Elevation.ElevationService.Instance.FillElevations(gpxPoints);
                     return;
                 }
 
@@ -70,9 +70,9 @@ namespace DorsaTia.Routing
         /// </summary>
         public static async Task<double> GetElevationDataAsync(double latitude, double longitude)
         {
-            if (Elevation.Configuration.IsElevationDataValid)
+            if (Elevation.ElevationDataConfiguration.IsElevationDataValid)
             {
-                double? elevation = Elevation.Services.ElevationService.Instance.TryGetElevationSmart(latitude, longitude);
+                double? elevation = Elevation.ElevationService.Instance.TryGetElevationSmart(latitude, longitude);
                 return elevation ?? 0.0;
             }
 
@@ -124,9 +124,9 @@ namespace DorsaTia.Routing
 
             try
             {
-                if (Elevation.Configuration.IsElevationDataValid)
+                if (Elevation.ElevationDataConfiguration.IsElevationDataValid)
                 {
-                    Elevation.Services.ElevationService.Instance.FillElevations(trackViewModel.TrackPoints);
+                    Elevation.ElevationService.Instance.FillElevations(trackViewModel.TrackPoints);
                     return;
                 }
 
@@ -201,9 +201,9 @@ namespace DorsaTia.Routing
 
             try
             {
-                if (Elevation.Configuration.IsElevationDataValid)
+                if (Elevation.ElevationDataConfiguration.IsElevationDataValid)
                 {
-                    Elevation.Services.ElevationService.Instance.FillElevations(routeViewModel.CalculatedPoints);
+                    Elevation.ElevationService.Instance.FillElevations(routeViewModel.CalculatedPoints);
                     return;
                 }
 
@@ -274,9 +274,9 @@ namespace DorsaTia.Routing
 
             try
             {
-                if (Elevation.Configuration.IsElevationDataValid)
+                if (Elevation.ElevationDataConfiguration.IsElevationDataValid)
                 {
-                    Elevation.Services.ElevationService.Instance.FillElevations(route.RoutePoints);
+                    Elevation.ElevationService.Instance.FillElevations(route.RoutePoints);
                     return;
                 }
 

@@ -1,6 +1,6 @@
 using Microsoft.Maps.MapControl.WPF;
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -116,8 +116,8 @@ namespace DorsaTia.Routing
                 Messenger.Default.Unregister<CalculateSegmentCompleteMessage>(this);
             }
         }
-        private GpxTools.Gpx.GpxTimeType currentRouteTimeType;
-        public GpxTools.Gpx.GpxTimeType CurrentRouteTimeType
+        private DorsaTia.Core.Gpx.GpxTimeType currentRouteTimeType;
+        public DorsaTia.Core.Gpx.GpxTimeType CurrentRouteTimeType
         {
             get 
             {
@@ -309,7 +309,7 @@ namespace DorsaTia.Routing
 
                 // Valhalla rechnet mit dem installierten Offline-Kartenmaterial: Ob die Wegpunkte davon abgedeckt
                 // sind, wird vorab geprueft. Wenn nicht, wird stattdessen die Luftlinie gezogen.
-                if (routingProfile.RoutingType == Models.RoutingTypeEnum.Valhalla)
+                if (routingProfile.RoutingType == RoutingTypeEnum.Valhalla)
                 {
                     // The offline gate runs before the progress window opens, so a slow coverage
                     // check shows no progress.
@@ -338,7 +338,7 @@ namespace DorsaTia.Routing
                 // Deckt das Offline-Kartenmaterial die Wegpunkte nicht ab, rechnet der Luftlinien-Dienst.
                 if (useCrowFliesFallback == true)
                 {
-                    IRoutingProvider crowFliesProvider = RoutingProviders.FirstOrDefault(r => r.RoutingType == Models.RoutingTypeEnum.AsTheCrowFlies);
+                    IRoutingProvider crowFliesProvider = RoutingProviders.FirstOrDefault(r => r.RoutingType == RoutingTypeEnum.AsTheCrowFlies);
                     if (crowFliesProvider != null)
                     {
                         System.Diagnostics.Trace.WriteLine("RoutingManager: Das Offline-Kartenmaterial deckt die Route nicht ab - es wird die Luftlinie gezogen.", "Info");
@@ -346,7 +346,7 @@ namespace DorsaTia.Routing
                     }
                 }
 
-                List<Models.RouteLeg> routeLegs = await routingProvider.CalculateRouteLegsAsync(routeViewModel, routingProfile, routeViewModel.Start, GpxTools.Gpx.GpxTimeType.Departure);
+                List<Models.RouteLeg> routeLegs = await routingProvider.CalculateRouteLegsAsync(routeViewModel, routingProfile, routeViewModel.Start, DorsaTia.Core.Gpx.GpxTimeType.Departure);
 
                 await Helpers.ElevationHelper.CalculateElevationData(routeLegs);
 
@@ -801,7 +801,7 @@ namespace DorsaTia.Routing
         /// <summary>
         /// Calculates curved route based on the selected points.
         /// </summary>
-        public async Task CalculateRoute(RouteViewModel routeViewModel, Models.RoutingTypeEnum routingType, Models.TravelModeEnum travelMode, Models.RoutingPreferenceEnum routingPreference, string avoids, int averageSpeed)
+        public async Task CalculateRoute(RouteViewModel routeViewModel, RoutingTypeEnum routingType, TravelModeEnum travelMode, RoutingPreferenceEnum routingPreference, string avoids, int averageSpeed)
         {
             if (routeViewModel == null || routeViewModel.RoutePoints.Count < 2)
             {

@@ -1,7 +1,7 @@
 namespace DorsaTia.Routing
 {
     using Exceptions;
-    using GpxTools.Gpx;
+    using DorsaTia.Core.Gpx;
     using Managers;
     using Models;
     using Newtonsoft.Json;

@@ -8,7 +8,7 @@ using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Exceptions;
 using DorsaTia.Extensions;
 using DorsaTia.GoogleMaps.Api;
@@ -16,8 +16,8 @@ using DorsaTia.Managers;
 using DorsaTia.Models;
 using DorsaTia.Properties;
 using DorsaTia.ViewModels;
-using GpxWarning = GpxTools.GpxTools.Gpx.GpxWarning;
-using GpxWarningType = GpxTools.GpxTools.Gpx.GpxWarningType;
+using GpxWarning = DorsaTia.Core.Gpx.GpxWarning;
+using GpxWarningType = DorsaTia.Core.Gpx.GpxWarningType;
 
 namespace DorsaTia.Routing
 {

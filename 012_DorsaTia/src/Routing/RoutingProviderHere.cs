@@ -1,4 +1,4 @@
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -169,11 +169,11 @@ namespace DorsaTia.Routing
                             {
                                 foreach (var notice in section.notices)
                                 {
-                                    var warning = new GpxTools.GpxTools.Gpx.GpxWarning() 
+                                    var warning = new DorsaTia.Core.Gpx.GpxWarning() 
                                     { 
                                         Text = notice.title, 
                                         Severity = notice.severity,
-                                        WarningType = GpxTools.GpxTools.Gpx.GpxWarningType.Attention
+                                        WarningType = DorsaTia.Core.Gpx.GpxWarningType.Attention
                                     };
                                     currentGpxRoute.Warnings.Add(warning);
                                 }
@@ -363,11 +363,11 @@ namespace DorsaTia.Routing
                             {
                                 foreach (var notice in section.notices)
                                 {
-                                    var warning = new GpxTools.GpxTools.Gpx.GpxWarning() 
+                                    var warning = new DorsaTia.Core.Gpx.GpxWarning() 
                                     { 
                                         Text = notice.title, 
                                         Severity = notice.severity,
-                                        WarningType = GpxTools.GpxTools.Gpx.GpxWarningType.Attention
+                                        WarningType = DorsaTia.Core.Gpx.GpxWarningType.Attention
                                     };
                                     currentGpxRoute.Warnings.Add(warning);
                                 }
@@ -534,11 +534,11 @@ namespace DorsaTia.Routing
             {
                 switch (routingProfile.RoutingOptimizations)
                 {
-                    case DorsaTia.Models.RoutingOptimizationEnum.Distance:
+                    case RoutingOptimizationEnum.Distance:
                         routingMode = "&routingMode=short";
                         break;
-                    case DorsaTia.Models.RoutingOptimizationEnum.Time:
-                    case DorsaTia.Models.RoutingOptimizationEnum.Scenic:
+                    case RoutingOptimizationEnum.Time:
+                    case RoutingOptimizationEnum.Scenic:
                         routingMode = "&routingMode=fast";
                         break;
                 }                

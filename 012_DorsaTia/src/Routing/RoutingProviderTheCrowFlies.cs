@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Extensions;
 using DorsaTia.Helpers;
 using DorsaTia.Models;

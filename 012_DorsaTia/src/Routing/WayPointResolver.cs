@@ -1,6 +1,6 @@
 using DorsaTia;
 using BingMapsRESTToolkit;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Newtonsoft.Json;
 using HtmlAgilityPack;
 using System;

@@ -1,6 +1,6 @@
 using BingMapsRESTToolkit;
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using HtmlAgilityPack;
 using Microsoft.Maps.MapControl.WPF;
 using Microsoft.Win32;

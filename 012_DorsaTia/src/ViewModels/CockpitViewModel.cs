@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Commands;
 using DorsaTia.Controls;
 using DorsaTia.Extensions;
@@ -356,7 +356,7 @@ namespace DorsaTia.ViewModels
                 }
                 else
                 {
-                    DistanceDisplayText = Math.Round(Distance.ToMiles(GpxDistanceUnit.Mile), 2).ToString("0.00") + "mi";
+                    DistanceDisplayText = Math.Round(Distance.ToMiles(GpxDistanceUnit.Miles), 2).ToString("0.00") + "mi";
                 }
             }
             if (propertyName == "Time")
@@ -566,8 +566,8 @@ namespace DorsaTia.ViewModels
             {
                 if (TempoAvg >= 0)
                 {
-                    TempoDisplayText = string.Format("{0} mi/h", ((double)TempoAvg).ToMiles(GpxDistanceUnit.Mile));
-                    Tempo = (int)((double)TempoAvg).ToMiles(GpxDistanceUnit.Mile);
+                    TempoDisplayText = string.Format("{0} mi/h", ((double)TempoAvg).ToMiles(GpxDistanceUnit.Miles));
+                    Tempo = (int)((double)TempoAvg).ToMiles(GpxDistanceUnit.Miles);
                 }
             }
             if (currentPoint?.Elevation.HasValue == true)

@@ -1,6 +1,6 @@
 #region Using Directives
 
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.Maps.MapControl.WPF;
 using System;
 using System.Runtime.CompilerServices;

@@ -8,7 +8,7 @@ using System.Windows.Media;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.CustomControls;
 using DorsaTia.Contracts;
 using DorsaTia.Helpers;

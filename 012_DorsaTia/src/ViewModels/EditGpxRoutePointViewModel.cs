@@ -1,5 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.Maps.MapControl.WPF;
 using Newtonsoft.Json;
 using System;
@@ -2335,7 +2335,7 @@ namespace DorsaTia.ViewModels
                 {
                     RoutePoint = this,
                     Text = error,
-                    WarningType = GpxTools.GpxTools.Gpx.GpxWarningType.RoutingError,
+                    WarningType = DorsaTia.Core.Gpx.GpxWarningType.RoutingError,
                     Severity = Properties.Resources.Text_Warning,
                     Origin = this.RoutePoint,
                     To = this.Next?.RoutePoint,
@@ -2355,7 +2355,7 @@ namespace DorsaTia.ViewModels
                 {
                     RoutePoint = ex.RoutePoint,
                     Text = ex.RoutingError,
-                    WarningType = GpxTools.GpxTools.Gpx.GpxWarningType.RoutingError,
+                    WarningType = DorsaTia.Core.Gpx.GpxWarningType.RoutingError,
                     Severity = Properties.Resources.Text_Warning,
                     Origin = ex?.RoutePoint?.RoutePoint,
                     To = ex?.RoutePoint.Next?.RoutePoint,

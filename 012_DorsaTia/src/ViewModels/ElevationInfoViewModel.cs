@@ -1,6 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools.Commands;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

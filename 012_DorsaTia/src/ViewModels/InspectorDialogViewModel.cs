@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using LineChartControl.ViewModels;
 using Microsoft.Maps.MapControl.WPF;
 using DorsaTia.Commands;
@@ -332,9 +332,9 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
                 case QuickRouteChangedMessage.ActionEnum.UndoAll:
                     ClearElevationProfile();
                     break;
-                case QuickRouteChangedMessage.ActionEnum.WaypointAdded:
+                case QuickRouteChangedMessage.ActionEnum.PointAdded:
                 case QuickRouteChangedMessage.ActionEnum.WaypointDeleted:
-                case QuickRouteChangedMessage.ActionEnum.Undone:
+                case QuickRouteChangedMessage.ActionEnum.Undo:
                     // Trigger a refresh of the elevation profile
                     await CalculateElevationProfileAsync(QuickRoutingManager.Current.PolyLines.ToList());
                     break;

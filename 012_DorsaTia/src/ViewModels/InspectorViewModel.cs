@@ -1,6 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools.Gpx;
-using GpxTools.Gpx.Extensions;
+using DorsaTia.Core.Gpx;
 using LineChartControl.ViewModels;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 using BingMapsRESTToolkit;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -16,7 +16,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Maps.MapControl.WPF;
 using Microsoft.Win32;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Settings = DorsaTia.Properties.Settings;
 using DorsaTia.Commands;
 using DorsaTia.Models;
@@ -24,7 +24,7 @@ using DorsaTia.Routing;
 using DorsaTia.Extensions;
 using DorsaTia.MapTileSystem;
 using DorsaTia.CustomControls;
-using static DorsaTia.Models.MapModeEnum;
+using static DorsaTia.Core.Maps.MapModeEnum;
 
 namespace DorsaTia.ViewModels
 {

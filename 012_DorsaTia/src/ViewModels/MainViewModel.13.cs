@@ -1,6 +1,6 @@
 using Azure;
 using GeoJSON.Net.Geometry;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.Maps.MapControl.WPF;
 
 using Microsoft.Win32;
@@ -31,6 +31,7 @@ using DorsaTia.Managers;
 using DorsaTia.Models;
 
 using static System.Net.Mime.MediaTypeNames;
+using LicenseManager = DorsaTia.Managers.LicenseManager;
 
 namespace DorsaTia.ViewModels
 {
@@ -413,67 +414,6 @@ namespace DorsaTia.ViewModels
       if (this.Map.Center == MyLocation)
       {
         Map.Center = new Location(e.Position.Location.Latitude, e.Position.Location.Longitude);
-      }
-    }
-
-    /// <summary>
-    /// async void so it can await SetMapMode; exceptions thrown there are not observed by the
-    /// caller, and the base notification is raised before any handling.
-    /// </summary>
-    public override async void OnPropertyChanged([CallerMemberName] string propertyName = null)
-    {
-      base.OnPropertyChanged(propertyName);
-
-      // If the map mode changes check if we also need to switch the Map GUI:
-      switch (propertyName)
-      {
-        case nameof(IsTrackEditorVisible):
-          UpdateEditorLayout();
-
-          break;
-
-        case nameof(IsRouteEditorVisible):
-          UpdateEditorLayout();
-        
-          break;
-
-        case nameof(HashTagFilter):
-        case nameof(IsHashTagFilterActive):
-          {
-            UpdateHashtagFilter();
-
-            break;
-          }
-
-        case nameof(TrackSortMode):
-          {
-            UpdateTrackSortMode();
-
-            break;
-          }
-
-        case nameof(RouteSortMode):
-          {
-            UpdateRouteSortMode();
-
-            break;
-          }
-
-        case nameof(IsClipboardMonitorEnabled):
-        case nameof(IsClipboardMonitorEnabledInTrackMode):
-        case nameof(IsClipboardMonitorEnabledInRouteMode):
-          {
-            // The monitor stays running whenever it has already been started, even if the general
-            // setting is now off.
-            SetClipboardMonitorStatus(ClipboardMonitor.Instance.IsStarted || IsClipboardMonitorEnabled);
-
-            break;
-          }
-
-        case nameof(MapMode):
-          await SetMapMode();
-
-          break;
       }
     }
 

@@ -25,7 +25,7 @@ using DorsaTia.Models;
 using DorsaTia.Offline;
 using DorsaTia.Routing;
 using DorsaTia.Views;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using System.Drawing;
 using Color = System.Windows.Media.Color;
 using Point = System.Windows.Point;

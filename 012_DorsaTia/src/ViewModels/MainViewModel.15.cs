@@ -12,7 +12,7 @@ using System.Diagnostics;
 using DorsaTia.Controls;
 using DorsaTia.Models;
 using MediaDevices;
-using GpxTools;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;
 using DorsaTia.Messages;

@@ -1,6 +1,6 @@
 using GeoJSON.Net;
 using GeoJSON.Net.Geometry;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using HtmlAgilityPack;
 using Microsoft.Maps.MapControl.WPF;
 using Microsoft.Win32;
@@ -24,6 +24,7 @@ using DorsaTia.Helpers;
 using DorsaTia.Managers;
 using DorsaTia.Models;
 using DorsaTia.Properties;
+using LicenseManager = DorsaTia.Managers.LicenseManager;
 
 namespace DorsaTia.ViewModels
 {

@@ -1,5 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools;
+using DorsaTia.Core.Gpx;
 using Microsoft.Maps.MapControl.WPF;
 using Newtonsoft.Json;
 using System;
@@ -28,8 +28,6 @@ namespace DorsaTia.ViewModels
 {
     public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopupProvider
     {
-        public bool IsOfflineModeActive { get; set; } = false;
-
         #region remove dead ends
         private async void RemoveDeadEnds()
         {

@@ -47,6 +47,7 @@ using System.Device.Location;
 using DorsaTia.MapRendering.Types.Database.Routes;
 using DorsaTia.Offline;
 using DorsaTia.GraphHopper;
+using Track = DorsaTia.DataModel.Track;
 
 namespace DorsaTia.ViewModels
 {

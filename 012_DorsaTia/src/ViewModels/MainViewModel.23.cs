@@ -29,10 +29,10 @@ using DorsaTia.Properties;
 using DorsaTia.Routing;
 using DorsaTia.TdmFormat;
 using DorsaTia.Views;
+using Microsoft.Maps.MapControl.WPF;
 
 namespace DorsaTia.ViewModels;
 
-[Localizable(true)]
 public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopupProvider
 {
     public ICommand RefreshRoute
@@ -72,7 +72,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return createRouteCommand ?? (createRouteCommand = new CommandHandler(async delegate
+            return createRouteCommand ?? (createRouteCommand = new CommandHandler(async delegate ()
             {
                 // The null argument starts a route without a given start point.
                 await ExecuteCreateRouteCommandAsync(null);
@@ -84,7 +84,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return collectAllWindowsCommand ?? (collectAllWindowsCommand = new CommandHandler(delegate
+            return collectAllWindowsCommand ?? (collectAllWindowsCommand = new CommandHandler(delegate ()
             {
                 ExecuteCollectAllWindowsCommand();
             }, () => true));
@@ -95,7 +95,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return openBrowserCommand ?? (openBrowserCommand = new CommandHandler(delegate
+            return openBrowserCommand ?? (openBrowserCommand = new CommandHandler(delegate ()
             {
                 ExecuteOpenBrowserCommand();
             }, () => !IsOfflineModeActive && !IsAnimateTrackActive && !IsSharingActive && !IsRenderVideoActive && !AnalysisViewModel.IsAnalysisActive && !SettingsViewModel.IsSettingsViewActive));
@@ -106,7 +106,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return toggleMap3DCommand ?? (toggleMap3DCommand = new CommandHandler(delegate
+            return toggleMap3DCommand ?? (toggleMap3DCommand = new CommandHandler(delegate ()
             {
                 ExecuteToggleMap3D();
             }, () => !IsAnimateTrackActive && !IsSharingActive && !IsRenderVideoActive && !AnalysisViewModel.IsAnalysisActive && !SettingsViewModel.IsSettingsViewActive));
@@ -162,7 +162,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return openTdPortalCommand ?? (openTdPortalCommand = new CommandHandler(delegate
+            return openTdPortalCommand ?? (openTdPortalCommand = new CommandHandler(delegate ()
             {
                 ExecuteOpenTdPortalCommand();
             }, () => !IsOfflineModeActive && !IsAnimateTrackActive && !IsSharingActive && !IsRenderVideoActive && !AnalysisViewModel.IsAnalysisActive && !SettingsViewModel.IsSettingsViewActive));
@@ -173,7 +173,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return checkVersionCommand ?? (checkVersionCommand = new CommandHandler(delegate
+            return checkVersionCommand ?? (checkVersionCommand = new CommandHandler(delegate ()
             {
                 ExecuteCheckVersionCommand();
             }, () => true));
@@ -184,7 +184,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return openRouteInTdmCommand ?? (openRouteInTdmCommand = new CommandHandler(delegate
+            return openRouteInTdmCommand ?? (openRouteInTdmCommand = new CommandHandler(delegate ()
             {
                 // A route needs at least two points before it can be opened elsewhere.
                 ExecuteOpenRouteInTdmCommand();
@@ -196,7 +196,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return shareSelectedTrackOrRoute ?? (shareSelectedTrackOrRoute = new CommandHandler(delegate
+            return shareSelectedTrackOrRoute ?? (shareSelectedTrackOrRoute = new CommandHandler(delegate ()
             {
                 // Sharing needs a valid track, a valid route or points of interest, and no open
                 // editor.
@@ -209,7 +209,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return saveAllCommand ?? (saveAllCommand = new CommandHandler(delegate
+            return saveAllCommand ?? (saveAllCommand = new CommandHandler(delegate ()
             {
                 ExecuteSaveAllCommand();
             }, () => !IsRouteEditorVisible && !IsAnimateTrackActive && !IsRenderVideoActive && !IsInfoSitesViewActive && !AnalysisViewModel.IsAnalysisActive && !SettingsViewModel.IsSettingsViewActive));
@@ -220,7 +220,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return createAiRouteCommand ?? (createAiRouteCommand = new CommandHandler(delegate
+            return createAiRouteCommand ?? (createAiRouteCommand = new CommandHandler(delegate ()
             {
                 ExecuteCreateAiRouteCommand();
             }, () => !IsSharingActive && !IsAnimateTrackActive && !IsRenderVideoActive && !IsInfoSitesViewActive && !AnalysisViewModel.IsAnalysisActive && !SettingsViewModel.IsSettingsViewActive));
@@ -231,7 +231,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return showInfosCommand ?? (showInfosCommand = new CommandHandler(delegate
+            return showInfosCommand ?? (showInfosCommand = new CommandHandler(delegate ()
             {
                 ExecuteShowInfosCommand();
             }, () => (IsCurrentTrackValid || IsCurrentRouteValid) && !IsSharingActive && !IsAnimateTrackActive && !IsRenderVideoActive && !IsInfoSitesViewActive && !AnalysisViewModel.IsAnalysisActive && !SettingsViewModel.IsSettingsViewActive));
@@ -242,7 +242,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return togglePushpinsCommand ?? (togglePushpinsCommand = new CommandHandler(delegate
+            return togglePushpinsCommand ?? (togglePushpinsCommand = new CommandHandler(delegate ()
             {
                 ExecuteTogglePushpinsCommand();
             }, () => (IsCurrentTrackValid || IsCurrentRouteValid) && !IsSharingActive && !IsAnimateTrackActive && !IsRenderVideoActive && !IsInfoSitesViewActive && !AnalysisViewModel.IsAnalysisActive && !SettingsViewModel.IsSettingsViewActive));
@@ -253,7 +253,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return showSettingsCommand ?? (showSettingsCommand = new CommandHandler(delegate
+            return showSettingsCommand ?? (showSettingsCommand = new CommandHandler(delegate ()
             {
                 ExecuteShowSettingsCommand();
             }, () => !IsSharingActive && !IsSharingActive && !IsAnimateTrackActive && !IsRenderVideoActive && !IsInfoSitesViewActive && !AnalysisViewModel.IsAnalysisActive));
@@ -264,7 +264,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return useOfflineMapCommand ?? (useOfflineMapCommand = new CommandHandler(delegate
+            return useOfflineMapCommand ?? (useOfflineMapCommand = new CommandHandler(delegate ()
             {
                 // Only offered while the offline map is not already the map mode.
                 ExecuteUseOfflineMapCommand();
@@ -288,7 +288,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return manageOfflineMapsCommand ?? (manageOfflineMapsCommand = new CommandHandler(delegate
+            return manageOfflineMapsCommand ?? (manageOfflineMapsCommand = new CommandHandler(delegate ()
             {
                 ExecuteManageOfflineMapsCommand();
             }, () => true));
@@ -336,7 +336,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return toggleOfflineCoverageCommand ?? (toggleOfflineCoverageCommand = new CommandHandler(delegate
+            return toggleOfflineCoverageCommand ?? (toggleOfflineCoverageCommand = new CommandHandler(delegate ()
             {
                 ExecuteToggleOfflineCoverageCommand();
             }, () => true));
@@ -376,7 +376,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return showHillshadingCommand ?? (showHillshadingCommand = new CommandHandler(delegate
+            return showHillshadingCommand ?? (showHillshadingCommand = new CommandHandler(delegate ()
             {
                 ExecuteShowHillshadingCommand();
             }, () => true));
@@ -392,7 +392,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return hideHillshadingCommand ?? (hideHillshadingCommand = new CommandHandler(delegate
+            return hideHillshadingCommand ?? (hideHillshadingCommand = new CommandHandler(delegate ()
             {
                 ExecuteHideHillshadingCommand();
             }, () => true));
@@ -493,7 +493,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return togglePassesCommand ?? (togglePassesCommand = new CommandHandler(delegate
+            return togglePassesCommand ?? (togglePassesCommand = new CommandHandler(delegate ()
             {
                 ExecuteTogglePassesCommand();
             }, () => true));
@@ -536,7 +536,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return managePassesCommand ?? (managePassesCommand = new CommandHandler(delegate
+            return managePassesCommand ?? (managePassesCommand = new CommandHandler(delegate ()
             {
                 ExecuteManagePassesCommand();
             }, () => true));
@@ -623,7 +623,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return toggleStreetViewCoverageCommand ?? (toggleStreetViewCoverageCommand = new CommandHandler(delegate
+            return toggleStreetViewCoverageCommand ?? (toggleStreetViewCoverageCommand = new CommandHandler(delegate ()
             {
                 ExecuteToggleStreetViewCoverageCommand();
             }, () => true));
@@ -870,7 +870,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
     {
         get
         {
-            return quickOfflineUpdateCommand ?? (quickOfflineUpdateCommand = new CommandHandler(delegate
+            return quickOfflineUpdateCommand ?? (quickOfflineUpdateCommand = new CommandHandler(delegate ()
             {
                 // Allowed only while the selected region is outdated and no quick download runs.
                 ExecuteQuickOfflineUpdate();

@@ -4,7 +4,7 @@ using DeepL;
 using GalaSoft.MvvmLight.Messaging;
 
 
-using GpxTools;
+using DorsaTia.Core.Gpx;
 
 using MediaDevices;
 
@@ -103,14 +103,14 @@ namespace DorsaTia.ViewModels
 				public ICommand SetMapModeCommand
 				{
 						get { return setMapModeCommand ??= new Commands.CommandHandler(
-								mapModeEnum => ExecuteSetMapModeCommand((Models.MapModeEnum)mapModeEnum),
+								mapModeEnum => ExecuteSetMapModeCommand((MapModeEnum)mapModeEnum),
 								() => !IsOfflineModeActive); }
 				}
 
 				/// <summary>
 				/// Class method implementing the setting of new global map mode.
 				/// </summary>
-				private void ExecuteSetMapModeCommand(Models.MapModeEnum mapModeEnum)
+				private void ExecuteSetMapModeCommand(MapModeEnum mapModeEnum)
 				{
 						try
 						{
@@ -225,7 +225,7 @@ namespace DorsaTia.ViewModels
 				{
 						get { return streetViewCommand ??= new Commands.CommandHandler(
 								() => ExecuteStreetViewCommand(),
-								() => Managers.UserProfileManager.Current.IsEnabled(Models.UserProfileModeEnum.Advanced) && (!IsOfflineModeActive && !IsStreetViewActive || IsStreetViewActive) &&
+								() => Managers.UserProfileManager.Current.IsEnabled(UserProfileModeEnum.Advanced) && (!IsOfflineModeActive && !IsStreetViewActive || IsStreetViewActive) &&
 											!IsSharingActive && !IsExternalStreetViewActive && !IsAnimateTrackActive && !IsRenderVideoActive && 
 											!IsInfoSitesViewActive && !IsQuickRoutingActive && !IsQuickRoutingActive && 
 											!AnalysisViewModel.IsAnalysisActive && !SettingsViewModel.IsSettingsViewActive); }
@@ -235,7 +235,7 @@ namespace DorsaTia.ViewModels
 				{
 						get { return showStreetViewCommand ??= new Commands.CommandHandler(
 								() => ExecuteStreetViewCommand(),
-						    () => Managers.UserProfileManager.Current.IsEnabled(Models.UserProfileModeEnum.Advanced) && (!IsOfflineModeActive && !IsStreetViewActive || IsStreetViewActive) &&
+						    () => Managers.UserProfileManager.Current.IsEnabled(UserProfileModeEnum.Advanced) && (!IsOfflineModeActive && !IsStreetViewActive || IsStreetViewActive) &&
 						          !IsExternalStreetViewActive && !IsSharingActive && !IsAnimateTrackActive && !IsRenderVideoActive &&
 						          !IsInfoSitesViewActive && !IsQuickRoutingActive && !IsQuickRoutingActive && 
 						          !AnalysisViewModel.IsAnalysisActive && !SettingsViewModel.IsSettingsViewActive); }
@@ -355,7 +355,7 @@ namespace DorsaTia.ViewModels
 				{
 						get { return travelTimeSplittingCommand ??= new Commands.CommandHandler(
 								async () => await ExecuteTravelTimeSplittingCommand(),
-								() => Managers.UserProfileManager.Current.IsEnabled(Models.UserProfileModeEnum.Expert) && !IsOfflineModeActive &&
+								() => Managers.UserProfileManager.Current.IsEnabled(UserProfileModeEnum.Expert) && !IsOfflineModeActive &&
 											IsCurrentRouteValid && CurrentRoute.HasCalculatedPoints &&
 											!IsSharingActive && !IsInfoSitesViewActive); }
 				}

@@ -1,5 +1,5 @@
 using GeoJSON.Net.Feature;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using HtmlAgilityPack;
 using Microsoft.Maps.MapControl.WPF;
 using Microsoft.Web.WebView2.Wpf;
@@ -35,6 +35,7 @@ using DorsaTia.Services;
 using DorsaTia.ViewModels;
 using DorsaTia.Views;
 using static System.Resources.ResXFileRef;
+using Track = DorsaTia.DataModel.Track;
 
 namespace DorsaTia.ViewModels
 {

@@ -1,6 +1,6 @@
 using GeoJSON.Net.Feature;
 using GeoJSON.Net.Geometry;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.Maps.MapControl.WPF;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;

@@ -14,7 +14,7 @@ namespace DorsaTia.ViewModels
     using DorsaTia.CustomControls;
     using DorsaTia.Extensions;
     using DorsaTia.MapRendering;
-    using GpxTools.Gpx;
+    using DorsaTia.Core.Gpx;
     #endregion
     public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopupProvider
     {

@@ -2,7 +2,7 @@ namespace DorsaTia.ViewModels
 {
 	using GalaSoft.MvvmLight;
 	using GalaSoft.MvvmLight.Messaging;
-	using GpxTools.Gpx;
+	using DorsaTia.Core.Gpx;
 	using Microsoft.Maps.MapControl.WPF;
 	using System;
 	using System.Collections.Generic;

@@ -1,11 +1,6 @@
 using BingMapsRESTToolkit;
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools;
-using GpxTools.Enumerations;
-using GpxTools.Extensions;
-using GpxTools.Models;
-using GpxTools.utils;
-using GpxTools.WayPoints;
+using DorsaTia.Core.Gpx;
 using HtmlAgilityPack;
 using Microsoft.Maps.MapControl.WPF;
 using Microsoft.Web.WebView2.Core;

@@ -19,12 +19,6 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
 
     #region Private Methods
 
-    [DebuggerHidden]
-    private void OnPropertyChanged(string propertyName = null)
-    {
-        base.OnPropertyChanged(propertyName);
-    }
-
     /// <summary>
     /// Get the value indicating if a valid track or calculated route is loaded and no other view is active.
     /// </summary>

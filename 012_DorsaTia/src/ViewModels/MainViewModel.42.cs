@@ -592,6 +592,36 @@ namespace DorsaTia.ViewModels
                         IsQuickRoutingActive = false;
                     }
                 }
+
+                // Merged from the MainViewModel.13.cs override: the map GUI follows a map mode
+                // change, the hash tag filter its on/off switch, the sort modes their lists, and
+                // the clipboard monitor its track/route mode switches.
+                if (propertyName == nameof(IsHashTagFilterActive))
+                {
+                    UpdateHashtagFilter();
+                }
+
+                if (propertyName == nameof(TrackSortMode))
+                {
+                    UpdateTrackSortMode();
+                }
+
+                if (propertyName == nameof(RouteSortMode))
+                {
+                    UpdateRouteSortMode();
+                }
+
+                if (propertyName == nameof(IsClipboardMonitorEnabledInTrackMode) || propertyName == nameof(IsClipboardMonitorEnabledInRouteMode))
+                {
+                    // The monitor stays running whenever it has already been started, even if the
+                    // general setting is off.
+                    SetClipboardMonitorStatus(ClipboardMonitor.Instance.IsStarted || IsClipboardMonitorEnabled);
+                }
+
+                if (propertyName == nameof(MapMode))
+                {
+                    await SetMapMode();
+                }
             }
             catch (Exception ex)
             {

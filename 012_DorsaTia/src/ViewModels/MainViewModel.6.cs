@@ -4,11 +4,11 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.Maps.MapControl.WPF;
 using DorsaTia.Contracts;
 using DorsaTia.CustomControls;
-using DorsaTia.Elevation.Services;
+using DorsaTia.Elevation;
 using DorsaTia.Extensions;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;
@@ -218,7 +218,7 @@ namespace DorsaTia.ViewModels
             set
             {
                 //Get the elevation of the clicked point
-                if (value != null && Elevation.Configuration.IsElevationDataValid)
+                if (value != null && Elevation.ElevationDataConfiguration.IsElevationDataValid)
                 {
                     // When an elevation is found, it is written into the Location passed in, so
                     // the caller's object changes too. Without elevation data, Altitude is left as

@@ -13,7 +13,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Maps.MapControl.WPF;
 using System.Net.Http;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.Win32;
 using System.Threading;
 using System.Windows.Threading;

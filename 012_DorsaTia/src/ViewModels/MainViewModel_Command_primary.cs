@@ -23,7 +23,6 @@ namespace DorsaTia.ViewModels
     {
         #region GenerateRoundTrip and GenerateRoundTripAtLocation
 
-        ICommand generateRoundTripCommand;
         public ICommand GenerateRoundTripCommand
         {
             get
@@ -56,7 +55,6 @@ namespace DorsaTia.ViewModels
             }
         }
 
-        ICommand generateRoundTripAtLocationCommand;
         public ICommand GenerateRoundTripAtLocationCommand
         {
             get
@@ -86,7 +84,6 @@ namespace DorsaTia.ViewModels
         #endregion
         #region DisplayInspectorCommand
 
-        ICommand displayInspectorCommand;
         public ICommand DisplayInspectorCommand
         {
             get
@@ -112,7 +109,6 @@ namespace DorsaTia.ViewModels
         #endregion
 
         #region MeasureDistancesCommand
-        ICommand measureDistancesCommand;
         public ICommand MeasureDistancesCommand
         {
             get
@@ -138,7 +134,6 @@ namespace DorsaTia.ViewModels
         #endregion
 
         #region SetRoundtripStartCommand
-        ICommand setRoundtripStartCommand;
         public ICommand SetRoundtripStartCommand
         {
             get
@@ -175,7 +170,6 @@ namespace DorsaTia.ViewModels
 
         #region ICommand ExportRouteCommand
 
-        ICommand exportRouteCommand;
         public ICommand ExportRouteCommand
         {
             get
@@ -291,7 +285,6 @@ namespace DorsaTia.ViewModels
 
         #region ExportAllRoutesCommand
 
-        ICommand exportAllRoutesCommand;
         public ICommand ExportAllRoutesCommand
         {
             get
@@ -456,7 +449,6 @@ namespace DorsaTia.ViewModels
 
         #region HotelMap Command
 
-        ICommand showHotelMapCommand;
         public ICommand ShowHotelMapCommand
         {
             get
@@ -488,7 +480,6 @@ namespace DorsaTia.ViewModels
             IsHotelMapActive = true;
         }
 
-        ICommand hideHotelMapCommand;
         public ICommand HideHotelMapCommand
         {
             get
@@ -515,7 +506,6 @@ namespace DorsaTia.ViewModels
         #endregion
         #region ShowPOIsCommand
 
-        ICommand showPOIsCommand;
         public ICommand ShowPOIsCommand
         {
             get
@@ -575,7 +565,6 @@ namespace DorsaTia.ViewModels
         #endregion
         #region RemovePOIsCommand
 
-        ICommand removePOIsCommand;
         public ICommand RemovePOIsCommand
         {
             get
@@ -597,7 +586,6 @@ namespace DorsaTia.ViewModels
         #endregion
         #region ShowSmallPOIIconsCommand
 
-        ICommand showSmallPOIIconsCommand;
         public ICommand ShowSmallPOIIconsCommand
         {
             get
@@ -621,7 +609,6 @@ namespace DorsaTia.ViewModels
         #endregion
         #region ShowStandardPOIIconsCommand
 
-        ICommand showStandardPOIIconsCommand;
         public ICommand ShowStandardPOIIconsCommand
         {
             get
@@ -669,7 +656,6 @@ namespace DorsaTia.ViewModels
 
         #region FindPOIsAlongTheTrackCommand
 
-        ICommand findPOIsAlongTheTrackCommand;
         public ICommand FindPOIsAlongTheTrackCommand
         {
             get
@@ -770,7 +756,6 @@ namespace DorsaTia.ViewModels
         #endregion
         #region FindPOIsAlongTheRouteCommand
 
-        ICommand findPOIsAlongTheRouteCommand;
         public ICommand FindPOIsAlongTheRouteCommand
         {
             get

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Commands;
 using DorsaTia.CustomControls;
 using DorsaTia.Extensions;

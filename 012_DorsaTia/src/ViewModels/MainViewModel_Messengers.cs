@@ -15,9 +15,7 @@ namespace DorsaTia.ViewModels
     using DataModel;
     using GalaSoft.MvvmLight.CommandWpf;
     using GalaSoft.MvvmLight.Messaging;
-    using GpxTools;
-    using GpxTools.Exceptions;
-    using GpxTools.Gpx;
+    using DorsaTia.Core.Gpx;
     using MapRendering;
     using Microsoft.Maps.MapControl.WPF;
     using Microsoft.Maps.MapControl.WPF.Core;

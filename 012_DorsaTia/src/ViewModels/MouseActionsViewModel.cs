@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using DorsaTia.Commands;
 using DorsaTia.Contracts;
 using DorsaTia.Elevation;
-using DorsaTia.Elevation.Services;
 using DorsaTia.Extensions;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;
@@ -86,7 +85,7 @@ public class MouseActionsViewModel : ViewModelBase, IScalablePopup, IPopupComman
 		        IsLocationValid = Location != null && Location.Latitude.IsValid() && Location.Longitude.IsValid();
 		        if (IsLocationValid)
                 {
-                    if( Elevation.Configuration.IsElevationDataValid    )
+                    if( Elevation.ElevationDataConfiguration.IsElevationDataValid    )
                     {
 				        // An altitude of exactly zero is taken to mean "not yet known", so a point
 				        // that really lies at sea level is also looked up again.

@@ -1476,7 +1476,7 @@ namespace DorsaTia.ViewModels
             try
             {
                 // Any error while checking the file counts as "not installed".
-                return File.Exists(Elevation.Configuration.ElevationDataFilePath);
+                return File.Exists(Elevation.ElevationDataConfiguration.ElevationDataFilePath);
             }
             catch
             {

@@ -684,7 +684,7 @@ namespace DorsaTia.ViewModels
                         // runs. Panning afterwards does not change a search already sent.
                         if (this.IsMapBounds)
                         {
-                            searchParms.MapBounds = new GpxTools.Gpx.GpxBounds
+                            searchParms.MapBounds = new DorsaTia.Core.Gpx.GpxBounds
                             {
                                 MinLatitude = this.MainViewModel.Map.BoundingRectangle.South,
                                 MaxLatitude = this.MainViewModel.Map.BoundingRectangle.North,
@@ -1019,7 +1019,7 @@ namespace DorsaTia.ViewModels
                     // Files that contain route objects are also queued for POI import. The queue
                     // is changed on the UI dispatcher, and nothing is queued when the main view
                     // model has no parent window.
-                    if (GpxHelper.GetObjectTypesFromGpxFile(route.CachedFilename).Contains(GpxTools.GpxObjectType.Route))
+                    if (GpxHelper.GetObjectTypesFromGpxFile(route.CachedFilename).Contains(DorsaTia.Core.Gpx.GpxObjectType.Route))
                     {
                         var mainViewModel = this.MainViewModel;
                         mainViewModel?.Parent?.Dispatcher?.Invoke(() => 

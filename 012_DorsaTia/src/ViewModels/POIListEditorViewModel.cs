@@ -26,6 +26,7 @@ using DorsaTia.Messages;
 using DorsaTia.Models;
 using DorsaTia.Properties;
 using DorsaTia.Views;
+using LicenseManager = DorsaTia.Managers.LicenseManager;
 
 namespace DorsaTia.ViewModels
 {

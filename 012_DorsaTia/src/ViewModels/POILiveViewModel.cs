@@ -8,7 +8,7 @@ namespace DorsaTia.ViewModels
 	using DataModel;
 	using Extensions;
 	using GalaSoft.MvvmLight.Messaging;
-	using GpxTools.Gpx;
+	using DorsaTia.Core.Gpx;
 	using Helpers;
 	using Managers;
 	using Microsoft.Maps.MapControl.WPF;

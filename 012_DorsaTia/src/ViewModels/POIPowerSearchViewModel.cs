@@ -25,7 +25,7 @@ using DorsaTia.Models;
 using DorsaTia.Properties;
 using DorsaTia.Views;
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Newtonsoft.Json;
 
 namespace DorsaTia.ViewModels
@@ -2661,7 +2661,7 @@ namespace DorsaTia.ViewModels
             // With no points it is positive infinity.
             double minDistance = double.PositiveInfinity;
 
-            GpxTools.Gpx.GpxPoint poiGpxPoint = new GpxPoint() { Latitude = poi.Location.Latitude, Longitude = poi.Location.Longitude };
+            DorsaTia.Core.Gpx.GpxPoint poiGpxPoint = new GpxPoint() { Latitude = poi.Location.Latitude, Longitude = poi.Location.Longitude };
             if (track != null && track.TrackPoints != null && track.TrackPoints.Any())
             {
                 foreach (GpxTrackPoint routePoint in track.TrackPoints)
@@ -2686,7 +2686,7 @@ namespace DorsaTia.ViewModels
             // is positive infinity, which sorts last and fails the speed camera filter.
             double minDistance = double.PositiveInfinity;
 
-            GpxTools.Gpx.GpxPoint poiGpxPoint = new GpxPoint() { Latitude = poi.Location.Latitude, Longitude = poi.Location.Longitude };
+            DorsaTia.Core.Gpx.GpxPoint poiGpxPoint = new GpxPoint() { Latitude = poi.Location.Latitude, Longitude = poi.Location.Longitude };
             if (route != null && route.HasCalculatedPoints)
             {
                 foreach (GpxRoutePoint routePoint in route.CalculatedPoints)

@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Media;
 using GalaSoft.MvvmLight.Command;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Managers;
 using DorsaTia.Messages;
 using Newtonsoft.Json;

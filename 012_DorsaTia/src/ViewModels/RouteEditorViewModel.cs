@@ -11,7 +11,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using BingMapsRESTToolkit;
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.Maps.MapControl.WPF;
 using DorsaTia.Commands;
 using DorsaTia.CustomControls;

@@ -68,10 +68,10 @@ namespace DorsaTia.ViewModels
         /// </summary>
         public static string DistanceUnitKmMi
                     => DistanceUnitHelper.GetLocalizedKilometresMiles(
-                        (GpxTools.Gpx.GpxDistanceUnit)Settings.Default.CurrentDistanceUnit, showSpaceBetweenValueAndDistanceUnit: true);
+                        (DorsaTia.Core.Gpx.GpxDistanceUnit)Settings.Default.CurrentDistanceUnit, showSpaceBetweenValueAndDistanceUnit: true);
         public static string DistanceUnitMetresFeet
                     => DistanceUnitHelper.GetLocalizedMetresFeet(
-                        (GpxTools.Gpx.GpxDistanceUnit)Settings.Default.CurrentDistanceUnit, showSpaceBetweenValueAndDistanceUnit: true);
+                        (DorsaTia.Core.Gpx.GpxDistanceUnit)Settings.Default.CurrentDistanceUnit, showSpaceBetweenValueAndDistanceUnit: true);
         /// <summary>
         /// CurrentDistanceUnit 0 means kilometres. Any other value gives the imperial label.
         /// </summary>

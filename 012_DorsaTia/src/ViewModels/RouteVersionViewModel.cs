@@ -1,4 +1,4 @@
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using System;
 using System.Linq;
 using System.Windows;

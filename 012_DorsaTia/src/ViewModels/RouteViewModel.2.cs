@@ -1,9 +1,6 @@
 using GeoJSON.Net.Feature;
 using GeoJSON.Net.Geometry;
-using GpxTools.Gpx;
-using GpxTools.OsmGpx;
-using GpxTools.OsmGpx.Osm;
-using GpxTools.OsmGpx.Osm.Query;
+using DorsaTia.Core.Gpx;
 using Microsoft.Maps.MapControl.WPF;
 using Newtonsoft.Json;
 using System;
@@ -685,7 +682,7 @@ namespace DorsaTia.ViewModels
 			var duration = TimeCalculationsHelper.GetDuration(first, last).TotalSeconds;
 			// The leg uses the current distance unit, and its duration is set both with and
 			// without traffic to the time between the two stops.
-			var route = new GpxRouteEx(Settings.Default.CurrentDistanceUnit == GpxDistanceUnit.Kilometers ? GpxDistanceUnit.Kilometers.ToString() : GpxDistanceUnit.Miles.ToString(), first.Time, GpxTimeType.Arrival, duration, duration);
+			var route = new GpxRouteEx(Settings.Default.CurrentDistanceUnit == GpxDistanceUnit.Kilometres ? GpxDistanceUnit.Kilometres.ToString() : GpxDistanceUnit.Miles.ToString(), first.Time, GpxTimeType.Arrival, duration, duration);
 			foreach (var p in routePoints.Skip(1))
 			{
 				route.RoutePoints.Add(p.Clone());

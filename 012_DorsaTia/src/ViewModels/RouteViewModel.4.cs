@@ -32,7 +32,7 @@ namespace DorsaTia.ViewModels
 				{
 					// Point start times are only used when the route has a defined time type;
 					// otherwise the start is now.
-					if (!TimeType.HasValue || TimeType == GpxTools.Gpx.GpxTimeType.Undefined)
+					if (!TimeType.HasValue || TimeType == DorsaTia.Core.Gpx.GpxTimeType.Undefined)
 						return DateTime.Now;
 
 					if (RoutePoints.FirstOrDefault() != null && RoutePoints.First().Start != null)
@@ -63,7 +63,7 @@ namespace DorsaTia.ViewModels
 
 				try
 				{
-					if (!TimeType.HasValue || TimeType == GpxTools.Gpx.GpxTimeType.Undefined)
+					if (!TimeType.HasValue || TimeType == DorsaTia.Core.Gpx.GpxTimeType.Undefined)
 					{
 						// Without a time type the end is counted from now. Totals of 365 days or
 						// more are treated as not usable.

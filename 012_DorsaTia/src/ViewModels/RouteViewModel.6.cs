@@ -1,5 +1,5 @@
 using BingMapsRESTToolkit;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.Maps.MapControl.WPF;
 using System;
 using System.Collections.Generic;
@@ -497,7 +497,7 @@ namespace DorsaTia.ViewModels
             {
                 // Only routes planned by departure/arrival are shifted; all other time types are
                 // left unchanged.
-                if (TimeType != GpxTools.Gpx.GpxTimeType.DepartureArrival)
+                if (TimeType != DorsaTia.Core.Gpx.GpxTimeType.DepartureArrival)
                 {
                     return;
                 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Contracts;
 using DorsaTia.Extensions;
 using DorsaTia.Models;

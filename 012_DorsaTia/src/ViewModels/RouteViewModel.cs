@@ -1,6 +1,6 @@
 #pragma warning disable CS0109, CS0114, CS0108
 
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Contracts;
 using DorsaTia.Managers;
 using DorsaTia.Properties;

@@ -1288,7 +1288,7 @@ namespace DorsaTia.ViewModels
 
 					foreach (var point in segments)
 					{
-						var trackPoint = new GpxTools.Gpx.GpxTrackPoint();
+						var trackPoint = new DorsaTia.Core.Gpx.GpxTrackPoint();
 						trackPoint.Latitude = point.Latitude;
 						trackPoint.Longitude = point.Longitude;
 

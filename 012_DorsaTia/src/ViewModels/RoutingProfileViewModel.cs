@@ -23,7 +23,7 @@ namespace DorsaTia.ViewModels
         public RoutingProfileViewModel()
         {
             GUID = Guid.NewGuid().ToString();
-            RoutingTravelMode = Models.TravelModeEnum.Car;
+            RoutingTravelMode = TravelModeEnum.Car;
         }
 
         /// <summary>

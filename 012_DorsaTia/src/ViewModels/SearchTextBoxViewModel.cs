@@ -25,6 +25,7 @@ using what3words.dotnet.wrapper;
 using what3words.dotnet.wrapper.request;
 using what3words.dotnet.wrapper.response;
 using Location = Microsoft.Maps.MapControl.WPF.Location;
+using LicenseManager = DorsaTia.Managers.LicenseManager;
 
 namespace DorsaTia.ViewModels
 {

@@ -1,5 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using Microsoft.Win32;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using Microsoft.Maps.MapControl.WPF;
@@ -1733,9 +1733,9 @@ namespace DorsaTia.ViewModels
         private void ExecuteBrowseElevationDataDirectoryCommand()
         {
             // Existiert dort eine Datei?
-            if (File.Exists(Configuration.ElevationDataFilePath))
+            if (File.Exists(ElevationDataConfiguration.ElevationDataFilePath))
             {
-                Process.Start(Path.GetDirectoryName(Configuration.ElevationDataFilePath));
+                Process.Start(Path.GetDirectoryName(ElevationDataConfiguration.ElevationDataFilePath));
             }
             else
             {
@@ -1752,7 +1752,7 @@ namespace DorsaTia.ViewModels
             try
             {
                 // check for presence of local heightdata
-                if (!Configuration.IsElevationDataValid)
+                if (!ElevationDataConfiguration.IsElevationDataValid)
                 {
                     // Wait for the opening progressbar - otherwise the progressbar might bestuck
                     if (ProgressInfoManager.Current.IsOpen)
@@ -1769,7 +1769,7 @@ namespace DorsaTia.ViewModels
                     if (result == MessageBoxResult.OK)
                     {
                         // download the required heightdata from azure-Blockblob-Storage
-                        AzureStorageHelper.DownloadElevationDataFromAzureStorage(MainViewModel.Parent, Configuration.DownloadURL);
+                        AzureStorageHelper.DownloadElevationDataFromAzureStorage(MainViewModel.Parent, ElevationDataConfiguration.DownloadURL);
 
                         // update
                         OnPropertyChanged(nameof(ElevationDataFilename));
@@ -3057,9 +3057,9 @@ namespace DorsaTia.ViewModels
         {
             get
             {
-                if (string.IsNullOrEmpty(elevationDataFilename) && File.Exists(Configuration.ElevationDataFilePath))
+                if (string.IsNullOrEmpty(elevationDataFilename) && File.Exists(ElevationDataConfiguration.ElevationDataFilePath))
                 {
-                    elevationDataFilename = Configuration.ElevationDataFilePath;
+                    elevationDataFilename = ElevationDataConfiguration.ElevationDataFilePath;
                 }
                 return elevationDataFilename;
             }

@@ -222,7 +222,7 @@ namespace DorsaTia.ViewModels
 
         // This is the shared fallback: a search dialog for the home location, seeded with an empty
         // route point numbered 1, drawn in red, and the current HomeLocation.
-        var routePoint = new EditGpxRoutePointViewModel(new GpxTools.Gpx.GpxRoutePoint(), 1, MainViewModel.Current.SettingsViewModel.HomeLocation, System.Windows.Media.Color.FromRgb(255, 0, 0));
+        var routePoint = new EditGpxRoutePointViewModel(new DorsaTia.Core.Gpx.GpxRoutePoint(), 1, MainViewModel.Current.SettingsViewModel.HomeLocation, System.Windows.Media.Color.FromRgb(255, 0, 0));
         var dialog = new LocationSearchView();
         dialog.Owner = View;
         dialog.DataContext = new LocationSearchViewModel(dialog.locationSearchMap, routePoint, null, MainViewModel.Current.SettingsViewModel.HomeLocation);

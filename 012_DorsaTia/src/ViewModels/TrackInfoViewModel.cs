@@ -3,7 +3,7 @@ using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Commands;
 using DorsaTia.Helpers;
 using DorsaTia.Messages;

@@ -1,5 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -231,7 +231,7 @@ namespace DorsaTia.ViewModels {
 
             // Counts the points of all overlays together. For example, overlays with 120 and 80
             // points show "200".
-            IEnumerable<GpxTools.Gpx.GpxPoint> points = RoutingOverlays.SelectMany(o => o.Points);
+            IEnumerable<DorsaTia.Core.Gpx.GpxPoint> points = RoutingOverlays.SelectMany(o => o.Points);
             if (points != null && points.Any()) {
                 Points = string.Format("{0}", points.Count());
             } else {

@@ -16,6 +16,8 @@ using DorsaTia.Managers;
 using DorsaTia.Messages;
 using DorsaTia.Routing;
 using Messaging = GalaSoft.MvvmLight.Messaging;
+using CategoryEnum = DorsaTia.Api.AzureMaps.CategoryEnum;
+using DelayMagnitudeEnum = DorsaTia.Api.AzureMaps.DelayMagnitudeEnum;
 
 namespace DorsaTia.ViewModels
 {
@@ -203,13 +205,13 @@ namespace DorsaTia.ViewModels
                     return Properties.Resources.Text_Rain;
                 case CategoryEnum.Ice:
                     return Properties.Resources.Text_Ice;
-                case CategoryEnum.TrafficJam:
+                case CategoryEnum.Jam:
                     return Properties.Resources.Text_TrafficJam;
                 case CategoryEnum.LaneClosed:
                     return Properties.Resources.Text_LaneClosed;
                 case CategoryEnum.RoadClosed:
                     return Properties.Resources.Text_RoadClosed;
-                case CategoryEnum.Roadworks:
+                case CategoryEnum.RoadWorks:
                     return Properties.Resources.Text_Roadwork;
                 case CategoryEnum.Wind:
                     return Properties.Resources.Text_Wind;

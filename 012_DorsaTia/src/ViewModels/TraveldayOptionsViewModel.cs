@@ -6,7 +6,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Commands;
 using DorsaTia.Contracts;
 using DorsaTia.Extensions;

@@ -19,6 +19,7 @@ using DorsaTia.Views;
 
 using Resources = DorsaTia.Properties.Resources;
 using Settings = DorsaTia.Properties.Settings;
+using LicenseManager = DorsaTia.Managers.LicenseManager;
 
 
 namespace DorsaTia.ViewModels

@@ -33,9 +33,9 @@ namespace DorsaTia.ViewModels
         /// reports it when nothing is set.
         /// </summary>
         public List<VehicleTypeViewModel> VehicleTypes =>
-            VehicleTypeViewModel.VehicleTypes.Where(t => t.Type > Models.VehicleTypeEnum.Undefined).ToList();
+            VehicleTypeViewModel.VehicleTypes.Where(t => t.Type > VehicleTypeEnum.Undefined).ToList();
 
-        public Models.VehicleTypeEnum VehicleType
+        public VehicleTypeEnum VehicleType
         {
             get
             {
@@ -44,7 +44,7 @@ namespace DorsaTia.ViewModels
                     return this.Vehicle.VehicleType.Type;
                 }
 
-                return Models.VehicleTypeEnum.Undefined;
+                return VehicleTypeEnum.Undefined;
             }
             set
             {
@@ -60,9 +60,9 @@ namespace DorsaTia.ViewModels
         /// setting it stores null.
         /// </summary>
         public List<FuelTypeViewModel> FuelTypes =>
-            FuelTypeViewModel.FuelTypes.Where(t => t.Type > Models.FuelTypeEnum.Undefined).ToList();
+            FuelTypeViewModel.FuelTypes.Where(t => t.Type > FuelTypeEnum.Undefined).ToList();
 
-        public Models.FuelTypeEnum FuelType
+        public FuelTypeEnum FuelType
         {
             get
             {
@@ -71,7 +71,7 @@ namespace DorsaTia.ViewModels
                     return this.Vehicle.FuelType.Type;
                 }
 
-                return Models.FuelTypeEnum.Undefined;
+                return FuelTypeEnum.Undefined;
             }
             set
             {
@@ -336,7 +336,7 @@ namespace DorsaTia.ViewModels
     public class FuelTypeViewModel : ViewModelBase
     {
         private static List<FuelTypeViewModel> vehicleTypes = null;
-        private Models.FuelTypeEnum type;
+        private FuelTypeEnum type;
         private string name;
 
         public static List<FuelTypeViewModel> FuelTypes
@@ -349,45 +349,45 @@ namespace DorsaTia.ViewModels
 
                     // Undefined stays in the list so that a lookup by that value finds an entry;
                     // the dialog filters it out of the choices.
-                    vehicleTypes.Add(new FuelTypeViewModel(Models.FuelTypeEnum.Undefined));
-                    vehicleTypes.Add(new FuelTypeViewModel(Models.FuelTypeEnum.Gasoline));
-                    vehicleTypes.Add(new FuelTypeViewModel(Models.FuelTypeEnum.Diesel));
-                    vehicleTypes.Add(new FuelTypeViewModel(Models.FuelTypeEnum.Propane));
-                    vehicleTypes.Add(new FuelTypeViewModel(Models.FuelTypeEnum.Electric));
+                    vehicleTypes.Add(new FuelTypeViewModel(FuelTypeEnum.Undefined));
+                    vehicleTypes.Add(new FuelTypeViewModel(FuelTypeEnum.Gasoline));
+                    vehicleTypes.Add(new FuelTypeViewModel(FuelTypeEnum.Diesel));
+                    vehicleTypes.Add(new FuelTypeViewModel(FuelTypeEnum.Propane));
+                    vehicleTypes.Add(new FuelTypeViewModel(FuelTypeEnum.Electric));
                 }
 
                 return vehicleTypes;
             }
         }
 
-        public FuelTypeViewModel(Models.FuelTypeEnum type)
+        public FuelTypeViewModel(FuelTypeEnum type)
         {
             this.Type = type;
 
             switch (this.Type)
             {
-                case Models.FuelTypeEnum.Undefined:
+                case FuelTypeEnum.Undefined:
                     this.Name = string.Empty;
                     break;
 
-                case Models.FuelTypeEnum.Gasoline:
+                case FuelTypeEnum.Gasoline:
                     this.Name = Properties.Resources.Text_Gasoline;
                     break;
 
-                case Models.FuelTypeEnum.Diesel:
+                case FuelTypeEnum.Diesel:
                     this.Name = Properties.Resources.Text_Diesel;
                     break;
 
-                case Models.FuelTypeEnum.Propane:
+                case FuelTypeEnum.Propane:
                     this.Name = Properties.Resources.Text_Propane;
                     break;
 
-                case Models.FuelTypeEnum.Electric:
+                case FuelTypeEnum.Electric:
                     this.Name = Properties.Resources.Text_Electric;
                     break;
 
                 // Hybrid leaves Name as null instead of an empty string.
-                case Models.FuelTypeEnum.Hybrid:
+                case FuelTypeEnum.Hybrid:
                     break;
 
                 default:
@@ -395,7 +395,7 @@ namespace DorsaTia.ViewModels
             }
         }
 
-        public Models.FuelTypeEnum Type
+        public FuelTypeEnum Type
         {
             get => this.type;
             set => this.SetProperty(ref this.type, value, nameof(this.Type));
@@ -416,7 +416,7 @@ namespace DorsaTia.ViewModels
     public class VehicleTypeViewModel : ViewModelBase
     {
         private static List<VehicleTypeViewModel> vehicleTypes = null;
-        private Models.VehicleTypeEnum type;
+        private VehicleTypeEnum type;
         private string name;
 
         public static List<VehicleTypeViewModel> VehicleTypes
@@ -429,61 +429,61 @@ namespace DorsaTia.ViewModels
 
                     // Undefined is kept in the list so that a lookup by that value returns an
                     // entry instead of null; the dialog hides it.
-                    vehicleTypes.Add(new VehicleTypeViewModel(Models.VehicleTypeEnum.Undefined));
+                    vehicleTypes.Add(new VehicleTypeViewModel(VehicleTypeEnum.Undefined));
 
-                    vehicleTypes.Add(new VehicleTypeViewModel(Models.VehicleTypeEnum.Walking));
-                    vehicleTypes.Add(new VehicleTypeViewModel(Models.VehicleTypeEnum.Bicycle));
-                    vehicleTypes.Add(new VehicleTypeViewModel(Models.VehicleTypeEnum.Motorbike));
-                    vehicleTypes.Add(new VehicleTypeViewModel(Models.VehicleTypeEnum.Car));
-                    vehicleTypes.Add(new VehicleTypeViewModel(Models.VehicleTypeEnum.Van));
-                    vehicleTypes.Add(new VehicleTypeViewModel(Models.VehicleTypeEnum.RV));
-                    vehicleTypes.Add(new VehicleTypeViewModel(Models.VehicleTypeEnum.Bus));
-                    vehicleTypes.Add(new VehicleTypeViewModel(Models.VehicleTypeEnum.Truck));
+                    vehicleTypes.Add(new VehicleTypeViewModel(VehicleTypeEnum.Walking));
+                    vehicleTypes.Add(new VehicleTypeViewModel(VehicleTypeEnum.Bicycle));
+                    vehicleTypes.Add(new VehicleTypeViewModel(VehicleTypeEnum.Motorbike));
+                    vehicleTypes.Add(new VehicleTypeViewModel(VehicleTypeEnum.Car));
+                    vehicleTypes.Add(new VehicleTypeViewModel(VehicleTypeEnum.Van));
+                    vehicleTypes.Add(new VehicleTypeViewModel(VehicleTypeEnum.RV));
+                    vehicleTypes.Add(new VehicleTypeViewModel(VehicleTypeEnum.Bus));
+                    vehicleTypes.Add(new VehicleTypeViewModel(VehicleTypeEnum.Truck));
                 }
 
                 return vehicleTypes;
             }
         }
 
-        public VehicleTypeViewModel(Models.VehicleTypeEnum type)
+        public VehicleTypeViewModel(VehicleTypeEnum type)
         {
             this.Type = type;
 
             switch (this.Type)
             {
-                case Models.VehicleTypeEnum.Undefined:
+                case VehicleTypeEnum.Undefined:
                     this.Name = string.Empty;
                     break;
 
-                case Models.VehicleTypeEnum.Walking:
+                case VehicleTypeEnum.Walking:
                     this.Name = Properties.Resources.Text_Walking;
                     break;
 
-                case Models.VehicleTypeEnum.Bicycle:
+                case VehicleTypeEnum.Bicycle:
                     this.Name = Properties.Resources.Text_Bicycle;
                     break;
 
-                case Models.VehicleTypeEnum.Motorbike:
+                case VehicleTypeEnum.Motorbike:
                     this.Name = Properties.Resources.Text_Motorcycle;
                     break;
 
-                case Models.VehicleTypeEnum.Car:
+                case VehicleTypeEnum.Car:
                     this.Name = Properties.Resources.Text_Car;
                     break;
 
-                case Models.VehicleTypeEnum.Van:
+                case VehicleTypeEnum.Van:
                     this.Name = Properties.Resources.Text_Van;
                     break;
 
-                case Models.VehicleTypeEnum.RV:
+                case VehicleTypeEnum.RV:
                     this.Name = Properties.Resources.Text_RV;
                     break;
 
-                case Models.VehicleTypeEnum.Bus:
+                case VehicleTypeEnum.Bus:
                     this.Name = Properties.Resources.Text_Bus;
                     break;
 
-                case Models.VehicleTypeEnum.Truck:
+                case VehicleTypeEnum.Truck:
                     this.Name = Properties.Resources.Text_Truck;
                     break;
 
@@ -492,7 +492,7 @@ namespace DorsaTia.ViewModels
             }
         }
 
-        public Models.VehicleTypeEnum Type
+        public VehicleTypeEnum Type
         {
             get => this.type;
             set => this.SetProperty(ref this.type, value, nameof(this.Type));

@@ -1,4 +1,4 @@
-using GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 
 using DorsaTia.Commands;
 using DorsaTia.CustomControls;
@@ -19,7 +19,6 @@ using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using System.Windows.Media;
 
-using MapModeEnum = DorsaTia.Models.MapModeEnum;
 using Trace = System.Diagnostics.Trace;
 
 namespace DorsaTia.ViewModels

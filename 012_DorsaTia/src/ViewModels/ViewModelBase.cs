@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows;
@@ -145,6 +146,21 @@ namespace DorsaTia.ViewModels
             storage = value;
             OnPropertyChanged(propertyName);
             return true;
+        }
+        /// <summary>
+        /// Forms that name the property by a lambda, e.g. SetProperty(ref poi, value, () => POI).
+        /// </summary>
+        protected bool SetProperty<T>(ref T storage, T value, Expression<Func<T>> propertyExpression)
+        {
+            return SetProperty(ref storage, value, GetPropertyName(propertyExpression));
+        }
+        public void OnPropertyChanged<T>(Expression<Func<T>> propertyExpression)
+        {
+            OnPropertyChanged(GetPropertyName(propertyExpression));
+        }
+        private static string GetPropertyName<T>(Expression<Func<T>> propertyExpression)
+        {
+            return (propertyExpression.Body as MemberExpression)?.Member.Name;
         }
         #endregion
     }

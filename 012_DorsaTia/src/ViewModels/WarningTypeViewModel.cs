@@ -1,4 +1,4 @@
-using GpxTools.GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 
 namespace DorsaTia.ViewModels
 {

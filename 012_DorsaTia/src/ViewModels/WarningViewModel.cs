@@ -1,6 +1,5 @@
 using Microsoft.Maps.MapControl.WPF;
-using GpxTools.Gpx;
-using GpxTools.GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Exceptions;
 using DorsaTia.Extensions;
 using DorsaTia.Helpers;

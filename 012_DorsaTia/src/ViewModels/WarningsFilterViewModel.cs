@@ -1,5 +1,5 @@
 using GalaSoft.MvvmLight.Messaging;
-using GpxTools.GpxTools.Gpx;
+using DorsaTia.Core.Gpx;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using DorsaTia.Managers;
+using LicenseManager = DorsaTia.Managers.LicenseManager;
 
 namespace DorsaTia.ViewModels
 {

@@ -57,15 +57,15 @@ namespace DorsaTia.Views
             {
                 switch (DataContext?.SelectedCategory)
                 {
-                    case Models.DatabaseCategoryEnum.Tracks:
+                    case DatabaseCategoryEnum.Tracks:
                         DataContext?.SelectedTracks.Clear();
                         DataContext?.InitMap();
                         break;
-                    case Models.DatabaseCategoryEnum.Routes:
+                    case DatabaseCategoryEnum.Routes:
                         DataContext?.SelectedRoutes.Clear();
                         DataContext?.InitMap();
                         break;
-                    case Models.DatabaseCategoryEnum.POIs:
+                    case DatabaseCategoryEnum.POIs:
                         DataContext?.SelectedPOIs.Clear();
                         DataContext?.InitMap();
                         break;

@@ -425,7 +425,7 @@ namespace DorsaTia.Views
                 try
                 {
                     // Im Offline-Modus kein Download des Elevation-Datensatzes
-                    if (!DataContext.IsOfflineModeActive && !Elevation.Configuration.IsElevationDataValid && !DorsaTia.Properties.Settings.Default.IsInitialApplicationStartup)
+                    if (!DataContext.IsOfflineModeActive && !Elevation.ElevationDataConfiguration.IsElevationDataValid && !DorsaTia.Properties.Settings.Default.IsInitialApplicationStartup)
                     {
                         // if elevation configuration is NOT valid and is NOT initial application startup, download the elevation data file.
                         await DataContext.SettingsViewModel.DownloadElevationDataAsync();

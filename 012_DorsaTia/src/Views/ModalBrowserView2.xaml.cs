@@ -4,7 +4,7 @@ namespace DorsaTia.Views
 
     using Microsoft.Web.WebView2.Core;
 
-    using GpxTools.Gpx;
+    using DorsaTia.Core.Gpx;
 
     using HtmlAgilityPack;
 

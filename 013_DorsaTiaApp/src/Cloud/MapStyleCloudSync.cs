@@ -93,7 +93,7 @@ public sealed class MapStyleCloudSync
     {
         if (style == null || style.IsFactory)
         {
-            return new MapStyleSyncOutcome { Status = MapStyleCloudStatus.Validation, Message = "factory" };
+            return new MapStyleSyncOutcome { Status = MapStyleCloudStatus.Invalid, Message = "factory" };
         }
 
         // No link means never synced, so the upload claims base version 0.
@@ -114,12 +114,12 @@ public sealed class MapStyleCloudSync
 
         // A conflict without the server's copy cannot be shown, so it falls through as a plain
         // failure.
-        if (result.Status == MapStyleCloudStatus.VersionConflict && result.ConflictServer != null)
+        if (result.Status == MapStyleCloudStatus.Conflict && result.ConflictServer != null)
         {
             var choice = Ask(style, result.ConflictServer, true);
             if (choice == MapStyleConflictChoice.Cancel)
             {
-                return new MapStyleSyncOutcome { Cancelled = true, Status = MapStyleCloudStatus.VersionConflict };
+                return new MapStyleSyncOutcome { Cancelled = true, Status = MapStyleCloudStatus.Conflict };
             }
             if (choice == MapStyleConflictChoice.TakeServer)
             {
@@ -186,7 +186,7 @@ public sealed class MapStyleCloudSync
                 var choice = Ask(local, server, false);
                 if (choice == MapStyleConflictChoice.Cancel)
                 {
-                    return new MapStyleSyncOutcome { Cancelled = true, Status = MapStyleCloudStatus.VersionConflict };
+                    return new MapStyleSyncOutcome { Cancelled = true, Status = MapStyleCloudStatus.Conflict };
                 }
                 if (choice == MapStyleConflictChoice.KeepMine)
                 {
@@ -278,7 +278,7 @@ public sealed class MapStyleCloudSync
         var style = ParseServer(server);
         if (style == null)
         {
-            return new MapStyleSyncOutcome { Status = MapStyleCloudStatus.Validation, Message = "style_invalid" };
+            return new MapStyleSyncOutcome { Status = MapStyleCloudStatus.Invalid, Message = "style_invalid" };
         }
         // Save comes before linking, so the link never points at a version that was not written.
         store.Save(style);

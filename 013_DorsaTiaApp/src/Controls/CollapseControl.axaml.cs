@@ -9,21 +9,6 @@ namespace DorsaTia.App.Controls;
 
 public partial class CollapseControl : UserControl
 {
-    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.7.0")]
-    internal global::Avalonia.Controls.UserControl Root = null!;
-
-    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.7.0")]
-    internal global::Avalonia.Controls.Button VCollapseButton = null!;
-
-    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.7.0")]
-    internal global::Avalonia.Controls.Button VExpandButton = null!;
-
-    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.7.0")]
-    internal global::Avalonia.Controls.Button HCollapseButton = null!;
-
-    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.7.0")]
-    internal global::Avalonia.Controls.Button HExpandButton = null!;
-
     public static readonly StyledProperty<Orientation> OrientationProperty =
         AvaloniaProperty.Register<CollapseControl, Orientation>(nameof(Orientation), Orientation.Vertical);
 
@@ -110,23 +95,5 @@ public partial class CollapseControl : UserControl
 
         HCollapseButton.IsVisible = !isVertical && !IsCollapsed;
         HExpandButton.IsVisible = !isVertical && IsCollapsed;
-    }
-
-    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.7.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-        var nameScope = this.FindNameScope();
-        Root = nameScope?.Find<global::Avalonia.Controls.UserControl>("Root")!;
-        VerticalGrid = nameScope?.Find<global::Avalonia.Controls.Grid>("VerticalGrid")!;
-        VCollapseButton = nameScope?.Find<global::Avalonia.Controls.Button>("VCollapseButton")!;
-        VExpandButton = nameScope?.Find<global::Avalonia.Controls.Button>("VExpandButton")!;
-        HorizontalGrid = nameScope?.Find<global::Avalonia.Controls.Grid>("HorizontalGrid")!;
-        HCollapseButton = nameScope?.Find<global::Avalonia.Controls.Button>("HCollapseButton")!;
-        HExpandButton = nameScope?.Find<global::Avalonia.Controls.Button>("HExpandButton")!;
     }
 }

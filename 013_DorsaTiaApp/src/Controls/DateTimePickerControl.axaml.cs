@@ -47,7 +47,7 @@ public partial class DateTimePickerControl : UserControl
     {
         InitializeComponent(loadXaml: true);
 
-        Avalonia.AvaloniaObjectExtensions.GetObservable(this, ValueProperty).Subscribe(OnValueChanged);
+        Avalonia.AvaloniaObjectExtensions.GetObservable(this, ValueProperty).Subscribe(new Avalonia.Reactive.AnonymousObserver<DateTime?>(OnValueChanged));
 
         ApplyWeekdayHeaders();
     }

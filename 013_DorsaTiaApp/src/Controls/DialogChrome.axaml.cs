@@ -353,7 +353,7 @@ namespace DorsaTia.App.Controls
             typeof(Viewbox),
             typeof(TextBlock),
             typeof(Image),
-            typeof(Path),
+            typeof(Avalonia.Controls.Shapes.Path),
             typeof(Rectangle),
             typeof(Ellipse),
             typeof(Line),

@@ -295,7 +295,7 @@ public partial class VideoPlayerView : UserControl
 			if (!_manualSliderMove)
 				SetSlider(state.Value.State.Position, state.Value.State.Duration);
 
-			if (state.Value.WantsFullScreen)
+			if (state.Value.Fullscreen)
 			{
 				// The page flag is reset before raising the request so the next poll does not open
 				// fullscreen a second time.

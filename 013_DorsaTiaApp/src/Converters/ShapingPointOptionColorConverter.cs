@@ -23,7 +23,7 @@ public class ShapingPointOptionColorConverter : IValueConverter
         return value switch
         {
             ShapingPointOptionEnum.Disabled => DisabledBrush,
-            ShapingPointOptionEnum.Automatic=> AutoBrush,
+            ShapingPointOptionEnum.Auto=> AutoBrush,
             ShapingPointOptionEnum.Manual=> ManualBrush,
             _ => Brushes.Gray
         };

@@ -4,6 +4,8 @@ using DorsaTia.App.Services;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
+using DorsaTia.Common;
+using DorsaTia.Common.Downloads;
 using DorsaTia.Elevation;
 using DorsaTia.Valhalla;
 

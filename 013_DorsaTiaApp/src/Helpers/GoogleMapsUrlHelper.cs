@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Web;
 using DorsaTia.Core.Models;
-using DorsaTia.Core.Settings;
 
 namespace DorsaTia.App.Helpers
 {

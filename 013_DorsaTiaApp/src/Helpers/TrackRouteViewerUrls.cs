@@ -145,14 +145,14 @@ public static class TrackRouteViewerUrls
     {
         return preference switch
         {
-            RoutingPreferenceEnum.FussgaengerSchnellstrecke => "fastest",
-            RoutingPreferenceEnum.AutoSchnellstrecke => "fastest",
-            RoutingPreferenceEnum.AutoKuerzeste => null,
-            RoutingPreferenceEnum.MotorradSchnellstrecke => "curvaturefastest",
-            RoutingPreferenceEnum.MotorradKehrt => "curvaturebooster",
-            RoutingPreferenceEnum.MotorradFernstrasse => "fastest",
-            RoutingPreferenceEnum.MotorradKehrtFernstrasse => "curvaturefastest",
-            RoutingPreferenceEnum.MotorradKehrtOhneFernstrasse => "curvaturebooster",
+            RoutingPreferenceEnum.Manually => "fastest",
+            RoutingPreferenceEnum.Time_01 => "fastest",
+            RoutingPreferenceEnum.Fast_02 => null,
+            RoutingPreferenceEnum.Balanced_03 => "curvaturefastest",
+            RoutingPreferenceEnum.Curvy_04 => "curvaturebooster",
+            RoutingPreferenceEnum.WindingnessLow => "fastest",
+            RoutingPreferenceEnum.WindingnessNormal => "curvaturefastest",
+            RoutingPreferenceEnum.WindingnessHigh => "curvaturebooster",
             _ => null,
         };
     }

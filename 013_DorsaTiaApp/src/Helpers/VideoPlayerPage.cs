@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using Avalonia.Controls;
-using Avalonia.Controls.WebView;
 using System.Text.Json;
 using DorsaTia.Core.Models;
 

@@ -289,5 +289,6 @@ public static partial class WindowResize
         public required Double StartBreite        { get; init; }
         public required Double StartHoehe         { get; init; }
         public required PixelPoint StartLage      { get; init; }
+        public required Control Griff             { get; init; }
     }
 }

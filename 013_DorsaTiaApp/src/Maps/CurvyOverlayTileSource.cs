@@ -174,7 +174,7 @@ public sealed class CurvyOverlayTileSource : ILocalTileSource, IDisposable
             try
             {
                 _archive = new PmTilesArchive(_pmtilesPath);
-                _style = new VectorStyle(VexTile.Common.Enums.VectorStyleKind.OpenStreetMap, 1.0,
+                _style = new VectorStyle(VexTile.Common.Enums.VectorStyleKind.Custom, 1.0,
                     CurvyOverlayStyleFilter.Apply(GetStyleJson(), _tiers));
                 if (!string.IsNullOrEmpty(_cacheRoot))
                 {

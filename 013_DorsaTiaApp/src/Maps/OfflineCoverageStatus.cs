@@ -1,8 +1,5 @@
 namespace DorsaTia.App.Maps;
 
-/// <summary>Zustand einer Offline-Karte in der Auswahl.</summary>
-public enum CoverageStatus { NotInstalled, Downloading, InstalledInactive, Active }
-
 /// <summary>
 /// Statuslogik der Offline-Karten: Zustand, Beschriftung und Rahmenfarbe.
 /// </summary>

@@ -153,8 +153,8 @@ public sealed class OfflineLabelOverlay : Mapsui.Layers.BaseLayer, IDisposable
     public static void RegisterRenderer(Mapsui.Rendering.IRenderer renderer)
     {
         if (renderer is null) return;
-        // The indexer overwrites any earlier entry, so registering again is harmless.
-        renderer.StyleRenderers[typeof(OfflineLabelMapsuiStyle)] = OfflineLabelRenderer.Instance;
+        // Registering overwrites any earlier entry, so registering again is harmless.
+        Mapsui.Rendering.Skia.MapRenderer.RegisterStyleRenderer(typeof(OfflineLabelMapsuiStyle), OfflineLabelRenderer.Instance);
     }
 
     public void Dispose()

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Mapsui;
 using Mapsui.Extensions;
 using Mapsui.Layers;
-using Mapsui.Rendering.Skia.Cache;
+using Mapsui.Rendering;
 using Mapsui.Rendering.Skia.SkiaStyles;
 using Mapsui.Styles;
 using SkiaSharp;
@@ -90,7 +90,7 @@ namespace DorsaTia.App.Maps
             double ty = 0;
             foreach (var corner in corners)
             {
-                if (v.TryInvert(corner.X, corner.Y, ref tx, ref ty) == false) return;
+                if (v.TryInvert(corner.X, corner.Y, out tx, out ty) == false) return;
 
                 minTx = Math.Min(minTx, tx);
                 minTy = Math.Min(minTy, ty);

@@ -95,10 +95,10 @@ namespace DorsaTia.App.Maps
             => 156543.03392804097 / Math.Pow(2, zoomLevel);
 
         public static bool IsOffline(MapModeEnum mode)
-            => mode == MapModeEnum.OfflineVector || mode == MapModeEnum.OfflineVectorNight;
+            => mode == MapModeEnum.OfflineMap || mode == MapModeEnum.OfflineMapNight;
 
         public static bool IsNight(MapModeEnum mode)
-            => mode == MapModeEnum.OfflineVectorNight;
+            => mode == MapModeEnum.OfflineMapNight;
 
         public static string StyleAsset(MapModeEnum mode)
             => IsNight(mode) ? NightStyleAsset : DayStyleAsset;

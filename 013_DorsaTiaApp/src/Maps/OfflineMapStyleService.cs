@@ -174,6 +174,18 @@ namespace DorsaTia.App.Maps
             return null;
         }
 
+        /// <summary>
+        /// Stil-JSON des aktiven Benutzerstils fuer Tag oder Nacht (null = Werksstil aus dem Asset) und
+        /// sein Schluessel fuer den Cache-Ordner (leer beim Werksstil).
+        /// </summary>
+        public static string GetActiveStyleJson(bool night, out string key)
+        {
+            var json = ResolveActiveStyleJson(night, out key);
+            lock (Gate)
+                LastAppliedKeys[night ? 1 : 0] = key;
+            return json;
+        }
+
         public static string FactoryJson(bool night)
         {
             var overrideFunc = FactoryJsonOverrideForTests;

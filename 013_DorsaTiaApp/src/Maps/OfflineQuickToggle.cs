@@ -3,7 +3,7 @@
 // Pure decision logic behind the map page's quick offline-region toggle
 // button (S137f #58). No Avalonia dependency, so it is unit-testable.
 // ============================================================================
-using OfflineCoverageBounds;
+using static DorsaTia.App.Maps.OfflineCoverageBounds;
 
 namespace DorsaTia.App.Maps;
 

@@ -4,7 +4,7 @@
 // bounding boxes, decide which downloaded region fits the current map view.
 // Selection only — no Avalonia dependency, so it is unit-testable.
 // ============================================================================
-using OfflineCoverageBounds;
+using static DorsaTia.App.Maps.OfflineCoverageBounds;
 
 namespace DorsaTia.App.Maps;
 

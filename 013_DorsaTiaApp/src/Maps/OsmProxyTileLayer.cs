@@ -46,7 +46,7 @@ public static class OsmProxyTileLayer
     internal static HttpTileSource CreateSource(
         IPersistentCache<byte[]>? cache,
         string name = "OpenStreetMap")
-        => new HttpTileSource(new GlobalSphericalMercator(),
+        => new OsmProxyTileSource(new GlobalSphericalMercator(),
             "https://tiles.example/open/osm/{z}/{x}/{y}",
             name: name,
             persistentCache: cache,

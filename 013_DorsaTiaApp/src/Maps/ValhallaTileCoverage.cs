@@ -92,7 +92,7 @@ public static class ValhallaTileCoverage
 			}
 			foreach (var point in points)
 			{
-				if (!cachedIds.Contains(Level2TileId(point.lon, point.lat)))
+				if (!cachedIds.Contains(Level2TileId(point.lat, point.lon)))
 				{
 					return false;
 				}

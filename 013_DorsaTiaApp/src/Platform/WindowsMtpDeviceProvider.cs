@@ -32,7 +32,7 @@ public sealed class WindowsMtpDeviceProvider : IDeviceDetectionService
                 {
                     // Connect without exclusive access so we never lock the watch while it is
                     // being used as a fitness device.
-                    device.Connect(MediaDeviceAccess.Default, MediaDeviceShare.Default, isExclusiveAccess: false);
+                    device.Connect(MediaDeviceAccess.Default, MediaDeviceShare.Default, enableCache: false);
                     // Devices often leave some identity fields blank, so the first non-blank of
                     // name, description and manufacturer wins, with a fixed label when all three
                     // are blank.

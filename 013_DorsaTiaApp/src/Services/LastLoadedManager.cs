@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.Json;
 using DorsaTia.App.ViewModels;
 using DorsaTia.Core.Gpx;
+using DorsaTia.Data;
 
 namespace DorsaTia.App.Services;
 

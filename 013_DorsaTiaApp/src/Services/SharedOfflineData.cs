@@ -2,6 +2,8 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.Json;
+using DorsaTia.Common;
+using DorsaTia.Common.Downloads;
 using DorsaTia.Core.OfflineMaps;
 using DorsaTia.Core.Services;
 using DorsaTia.Elevation;

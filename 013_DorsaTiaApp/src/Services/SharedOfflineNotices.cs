@@ -6,6 +6,7 @@ using Avalonia.Threading;
 
 using DorsaTia.App.Helpers;
 using DorsaTia.App.Localization;
+using DorsaTia.Common.Downloads;
 using DorsaTia.Core.OfflineMaps;
 using DorsaTia.Valhalla;
 

@@ -92,7 +92,7 @@ public partial class ArchiveViewModel : ViewModelBase
         // Remembers where to go back when the window is closed; a second undock is ignored, so
         // this is not overwritten with the undocked place.
         _platzVorDemAbdocken = Platz;
-        Platz = ArchivPlatz.AbgedocktesFenster;
+        Platz = ArchivPlatz.EigenesFenster;
     }
 
     [RelayCommand]

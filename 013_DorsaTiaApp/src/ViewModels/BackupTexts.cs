@@ -18,7 +18,7 @@ public static class BackupTexts
     {
         TdbComponent.Tracks => T("Bk_Text_Tracks"),
         TdbComponent.Routes => T("Bk_Text_Routes"),
-        TdbComponent.Pois => T("Bk_Label_POIs"),
+        TdbComponent.POIs => T("Bk_Label_POIs"),
         TdbComponent.Settings => T("Bk_Component_Settings"),
         TdbComponent.RoutingProfiles => T("Bk_Label_RoutingProfiles"),
         TdbComponent.Garage => T("Bk_Label_Garage"),
@@ -30,7 +30,7 @@ public static class BackupTexts
         if (info == null) return T("Bk_Detail_NotContained");
 
         var parts = new List<string>();
-        if (info.Component == TdbComponent.Pois)
+        if (info.Component == TdbComponent.POIs)
             parts.Add(string.Format(T("Bk_Detail_PoiCounts"), info.RowCount, info.TypeCount, info.CategoryCount));
         else if (info.Component == TdbComponent.Settings)
             parts.Add(string.Format(T("Bk_Detail_SettingsCount"), info.RowCount));
@@ -61,7 +61,7 @@ public static class BackupTexts
         var what = step.Component switch
         {
             TdbComponent.Tracks or TdbComponent.Routes => T(""),
-            TdbComponent.Pois => T("Bk_Text_PoiImages"),
+            TdbComponent.POIs => T("Bk_Text_PoiImages"),
             _ => ComponentTitle(step.Component.Value)
         };
         return step.Total <= 0 ? what
@@ -82,7 +82,7 @@ public static class BackupTexts
         return step.Component switch
         {
             TdbComponent.Tracks or TdbComponent.Routes => T(""),
-            TdbComponent.Pois => T("Bk_Text_PoiImages"),
+            TdbComponent.POIs => T("Bk_Text_PoiImages"),
             _ => ComponentTitle(step.Component.Value)
         };
     }
@@ -94,7 +94,7 @@ public static class BackupTexts
 
     private static string RestoreLineText(RestoreLine line)
     {
-        return line.Kind == RestoreLineKind.Rows
+        return line.Kind == RestoreLineKind.RowsRestored
             ? string.Format(T("Bk_Restore_RowsRestored"), line.Subject, line.Count)
             : string.Format(T("Bk_Restore_FilesRestored"), FileSubject(line.Subject), line.Count);
     }
@@ -143,8 +143,8 @@ public static class BackupTexts
         var what = $"{KindSingular(u.Kind)} #{u.Id} „{u.Name}“";
         return u.Reason switch
         {
-            DatabaseFilesMigrator.UnresolvedReason.NoFile => what,
-            DatabaseFilesMigrator.UnresolvedReason.FileNotFound => $"{what}: {u.Attachment}",
+            DatabaseFilesMigrator.UnresolvedReason.NoAttachment => what,
+            DatabaseFilesMigrator.UnresolvedReason.FileMissing => $"{what}: {u.Attachment}",
             _ => $"{what}: {u.Attachment}"
         };
     }
@@ -193,7 +193,7 @@ public static class BackupTexts
         FindingKind.DatabaseCorrupt => T("Bk_Integrity_TitleDatabaseCorrupt"),
         FindingKind.RecordWithoutFile => T("Bk_Integrity_TitleRecordWithoutFile"),
         FindingKind.RecordWithoutAttachment => T("Bk_Integrity_TitleRecordWithoutAttachment"),
-        FindingKind.PathNotNormalized => T("Bk_Integrity_TitleNotNormalized"),
+        FindingKind.AttachmentNotNormalized => T("Bk_Integrity_TitleNotNormalized"),
         FindingKind.FileUnreadable => T("Bk_Integrity_TitleFileUnreadable"),
         FindingKind.OrphanFile => T("Bk_Integrity_TitleOrphanFile"),
         FindingKind.LegacyLeftover => T("Bk_Integrity_TitleLegacyLeftover"),

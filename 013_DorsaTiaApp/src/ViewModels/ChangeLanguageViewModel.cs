@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using DorsaTia.App.Localization;
 using DorsaTia.Core.Services;
 
 namespace DorsaTia.App.ViewModels;

@@ -309,7 +309,7 @@ public partial class CurvyRoadsManageViewModel : ViewModelBase
             case CurvyUpdateState.UpToDate:
                 UpdateHintText = Loc.Instance["CurvyUpdate_UpToDate"];
                 return false;
-            case CurvyUpdateState.Unreachable:
+            case CurvyUpdateState.NotCheckable:
                 UpdateHintText = Loc.Instance["CurvyUpdate_ServerUnreachable"];
                 return false;
             default:

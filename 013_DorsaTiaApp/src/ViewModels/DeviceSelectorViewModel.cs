@@ -33,8 +33,8 @@ public partial class DeviceSelectorViewModel : ViewModelBase
     /// ShapingPointOption is saved as "AUTO".</summary>
     public static readonly IReadOnlyList<ExportRouteProviderType> ShapingCapableProviders =
     [
-        ExportRouteProviderType.TdNative,
-        ExportRouteProviderType.GoogleMapsDesktopKml,
+        ExportRouteProviderType.TDNative,
+        ExportRouteProviderType.GoogleMaps,
     ];
 
     public ObservableCollection<DeviceSelectorItemViewModel> Devices { get; } = [];
@@ -63,25 +63,25 @@ public partial class DeviceSelectorViewModel : ViewModelBase
 
     private void BuildDevices()
     {
-        Add(ExportRouteProviderType.TdNative,                   "Ex_DevHint_TDNative");
-        Add(ExportRouteProviderType.GoogleMapsDesktopKml,       "Ex_DevHint_GoogleMaps");
-        Add(ExportRouteProviderType.ScenicPlanner,              "Ex_DevHint_Scenic");
-        Add(ExportRouteProviderType.BmwConnectedRideApp,        "Ex_DevHint_BMWConnectedRideApp");
-        Add(ExportRouteProviderType.BmwConnectedRideNavigator,  "Ex_DevHint_BMWConnectedRideNavigator");
+        Add(ExportRouteProviderType.TDNative,                   "Ex_DevHint_TDNative");
+        Add(ExportRouteProviderType.GoogleMaps,       "Ex_DevHint_GoogleMaps");
+        Add(ExportRouteProviderType.Scenic,              "Ex_DevHint_Scenic");
+        Add(ExportRouteProviderType.BMWConnectedRideApp,        "Ex_DevHint_BMWConnectedRideApp");
+        Add(ExportRouteProviderType.BMWConnectedRideNavigator,  "Ex_DevHint_BMWConnectedRideNavigator");
         Add(ExportRouteProviderType.BoschFlow,                  "Ex_DevHint_BoschFlow");
         Add(ExportRouteProviderType.GarminNavigator,            "Ex_DevHint_GarminNavigator");
         Add(ExportRouteProviderType.GarminXT,                   "Ex_DevHint_GarminXT");
         Add(ExportRouteProviderType.GarminXT2,                  "Ex_DevHint_GarminXT2");
-        Add(ExportRouteProviderType.Garmin,                     "Ex_DevHint_GarminOther");
-        Add(ExportRouteProviderType.TomTomGpx,                  "Ex_DevHint_TomTomGPX");
-        Add(ExportRouteProviderType.TomTomItinerary,            "Ex_DevHint_TomTomITN");
-        Add(ExportRouteProviderType.Bimmer,                     "Ex_DevHint_BMWBimmer");
-        Add(ExportRouteProviderType.Json,                       "Ex_DevHint_JSON");
+        Add(ExportRouteProviderType.GarminOther,                     "Ex_DevHint_GarminOther");
+        Add(ExportRouteProviderType.TomTomGPX,                  "Ex_DevHint_TomTomGPX");
+        Add(ExportRouteProviderType.TomTomITN,            "Ex_DevHint_TomTomITN");
+        Add(ExportRouteProviderType.BMWBimmer,                     "Ex_DevHint_BMWBimmer");
+        Add(ExportRouteProviderType.JSON,                       "Ex_DevHint_JSON");
         Add(ExportRouteProviderType.BaseCamp,                   "Ex_DevHint_BaseCamp");
-        Add(ExportRouteProviderType.NativeClient,               "Ex_DevHint_Application");
-        Add(ExportRouteProviderType.DmdHub,                     "Ex_DevHint_DMDHub");
-        Add(ExportRouteProviderType.Mra,                        "Ex_DevHint_MRA");
-        Add(ExportRouteProviderType.TourData,                   "Ex_DevHint_TDM");
+        Add(ExportRouteProviderType.Application,               "Ex_DevHint_Application");
+        Add(ExportRouteProviderType.DMDHub,                     "Ex_DevHint_DMDHub");
+        Add(ExportRouteProviderType.MRA,                        "Ex_DevHint_MRA");
+        Add(ExportRouteProviderType.DorsaTiaMobile,                   "Ex_DevHint_TDM");
 
         // Handlers are attached only to the items added above; an item added later would not
         // refresh CanCommit.
@@ -105,7 +105,7 @@ public partial class DeviceSelectorViewModel : ViewModelBase
 
         if (!hasEnabled)
         {
-            var defaultItem = Devices.FirstOrDefault(d => d.ProviderType == ExportRouteProviderType.TdNative);
+            var defaultItem = Devices.FirstOrDefault(d => d.ProviderType == ExportRouteProviderType.TDNative);
             if (defaultItem is not null) defaultItem.IsChecked = true;
         }
         else

@@ -3,11 +3,6 @@ using DorsaTia.Core.Models;
 namespace DorsaTia.App.ViewModels;
 
 /// <summary>
-/// Welcher Editor in einem frisch losgeloesten Fenster erscheint.
-/// </summary>
-public enum AbgedockterEditor { Keiner, Track, Route }
-
-/// <summary>
 /// Entscheidungslogik zum Oeffnen, Abdocken und Anzeigen der Editoren als Satz testbarer
 /// reiner Funktionen.
 /// </summary>

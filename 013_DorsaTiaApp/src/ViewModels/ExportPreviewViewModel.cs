@@ -25,7 +25,7 @@ public sealed class ExportPreviewViewModel : ViewModelBase
 
     /// <summary>Window title for the given export format (ITN or GPX).</summary>
     public static string TitleForFormat(ExportRouteFormat format) =>
-        format == ExportRouteFormat.Itn ? Loc.Instance["Ex_PreviewItnTitle"] : Loc.Instance["Ex_PreviewGpxTitle"];
+        format == ExportRouteFormat.ITN ? Loc.Instance["Ex_PreviewItnTitle"] : Loc.Instance["Ex_PreviewGpxTitle"];
 
     /// <summary>
     /// Decodes the export bytes as UTF-8 and strips a leading byte-order mark.

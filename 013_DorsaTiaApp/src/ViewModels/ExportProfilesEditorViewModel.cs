@@ -26,7 +26,7 @@ namespace DorsaTia.App.ViewModels
         // AppleMaps ist nur wählbar, wenn die Übergabe verfügbar ist.
         public IReadOnlyList<ExportProviderDescriptor> ProviderOptions { get; } =
             ExportProviderRegistry.All
-                .Where(d => d.ProviderType != ExportRouteProviderType.AppleMaps
+                .Where(d => d.ProviderType != ExportRouteProviderType.DorsaTiaMobile
                          || DorsaTia.App.Services.TdmHandoffService.IstVerfuegbar)
                 .ToList();
         public ObservableCollection<GalleryImage> GalleryImages { get; } = new();
@@ -122,7 +122,7 @@ namespace DorsaTia.App.ViewModels
 
         // === Derzeitiger Provider + Beschreibung ===
         public ExportProviderDescriptor CurrentDescriptor =>
-            ExportProviderRegistry.Get(SelectedProfile?.ProviderType ?? ExportRouteProviderType.Valhalla);
+            ExportProviderRegistry.Get(SelectedProfile?.ProviderType ?? ExportRouteProviderType.TDNative);
 
         public ExportProviderDescriptor? SelectedProviderDescriptor
         {
@@ -147,7 +147,7 @@ namespace DorsaTia.App.ViewModels
 
         public ExportRouteTarget SelectedTarget
         {
-            get => SelectedProfile?.ExportRouteTarget ?? ExportRouteTarget.ExportToFile;
+            get => SelectedProfile?.ExportRouteTarget ?? ExportRouteTarget.FileSystem;
             set { if (SelectedProfile is not null) { SelectedProfile.ExportRouteTarget = value; RaiseOptionsDerived(); } }
         }
 
@@ -164,7 +164,7 @@ namespace DorsaTia.App.ViewModels
             get => RoutingPointsMaximumOptions.FirstOrDefault(o => o.Value == (SelectedProfile?.RoutingPointsMaximum ?? 0));
             set { if (SelectedProfile is not null && value is not null) SelectedProfile.RoutingPointsMaximum = value.Value; }
         }
-        public bool IsMaxViaPointsVisible => SelectedFormat == ExportRouteFormat.TdmRoute;
+        public bool IsMaxViaPointsVisible => SelectedFormat == ExportRouteFormat.MaxViaPoints;
 
         public LabeledInt? SelectedAutoRefinePoints
         {
@@ -199,11 +199,11 @@ namespace DorsaTia.App.ViewModels
                 // When the provider flags shaping points as needing an optimized format, they are
                 // offered only for Gpx and TdmRoutingRefine.
                 return !c.ShapingPointsNeedsOptimizedFormat
-                       || SelectedFormat is ExportRouteFormat.Gpx or ExportRouteFormat.TdmRoutingRefine;
+                       || SelectedFormat is ExportRouteFormat.BaseCampOptimizedRoute or ExportRouteFormat.BaseCampOptimizedRouteAutoRefine;
             }
         }
         public bool CapMemoryCard => CurrentDescriptor.Capabilities.GarminMemoryCard
-                                     && SelectedTarget == ExportRouteTarget.ExportToMemoryCard;
+                                     && SelectedTarget == ExportRouteTarget.Device;
         public bool CapIgnoreHighways
         {
             get
@@ -212,12 +212,12 @@ namespace DorsaTia.App.ViewModels
                 if (!c.RefineIgnoreHighways) return false;
                 // The same flag limits "ignore highways" to TdmRoutingRefine alone.
                 return !c.ShapingPointsNeedsOptimizedFormat
-                       || SelectedFormat == ExportRouteFormat.TdmRoutingRefine;
+                       || SelectedFormat == ExportRouteFormat.BaseCampOptimizedRouteAutoRefine;
             }
         }
         public bool CapOpenInPortal => CurrentDescriptor.Capabilities.OpenInPortal;
-        public bool HasNoTarget => SelectedTarget == ExportRouteTarget.None;
-        public bool HasNoFormat => SelectedFormat == ExportRouteFormat.None;
+        public bool HasNoTarget => SelectedTarget == ExportRouteTarget.Undefined;
+        public bool HasNoFormat => SelectedFormat == ExportRouteFormat.Undefined;
 
         public LabeledInt? SelectedAutoSplitMinDistance
         {

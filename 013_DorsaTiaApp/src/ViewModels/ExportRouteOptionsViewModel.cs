@@ -30,7 +30,7 @@ public partial class ExportRouteOptionsViewModel : ViewModelBase
     public string Description => SelectedProfile?.Description ?? "";
 
     public bool IsDeviceListVisible =>
-        SelectedProfile?.ExportRouteTarget == ExportRouteTarget.Usb;
+        SelectedProfile?.ExportRouteTarget == ExportRouteTarget.Device;
 
     // --- Vorschaubilder ---
     private readonly List<Bitmap> _images = new();
@@ -104,8 +104,8 @@ public partial class ExportRouteOptionsViewModel : ViewModelBase
             var p = SelectedProfile;
             if (p == null) return false;
             if (_istFreeEdition() && !p.IsSupportedInFreeEdition) return false;
-            if (p.ExportRouteTarget == ExportRouteTarget.None) return false;
-            if (p.ExportRouteTarget == ExportRouteTarget.Usb)
+            if (p.ExportRouteTarget == ExportRouteTarget.Undefined) return false;
+            if (p.ExportRouteTarget == ExportRouteTarget.Device)
                 return SelectedDevice != null;
             return true;
         }
@@ -180,7 +180,7 @@ public partial class ExportRouteOptionsViewModel : ViewModelBase
     private void ApplyFilter()
     {
         var filtered = _allProfiles
-            .Where(p => p.ProviderType != ExportRouteProviderType.MiTourX || DorsaTia.App.Services.TdmHandoffService.IstVerfuegbar)
+            .Where(p => p.ProviderType != ExportRouteProviderType.DorsaTiaMobile || DorsaTia.App.Services.TdmHandoffService.IstVerfuegbar)
             .Where(p => !IsFilterActive || p.IsEnabled).ToList();
         // If the filter leaves nothing, all profiles are shown instead, so the list is never empty
         // while any profiles exist.

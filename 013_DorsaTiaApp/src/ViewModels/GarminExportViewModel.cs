@@ -345,7 +345,7 @@ public sealed class GarminExportViewModel : ObservableObject, IDisposable
             // A remote size is only worth fetching when the first estimate is inexact, covers more
             // than one component, and the region uses whole extracts; cropped regions would not
             // match the remote file size.
-            if (!estimate.IsExact && estimate.Kind != GarminSizeKind.ComponentOnly
+            if (!estimate.IsExact && estimate.Kind != GarminSizeKind.EstimatedFromOsm
                 && source != null && !source.CropToBounds)
             {
                 long? remote = null;
@@ -1141,11 +1141,11 @@ public sealed class GarminExportViewModel : ObservableObject, IDisposable
     /// Fehler, nach denen ein Neustart des Geräts helfen kann – nur bei dieser Verbindungsart.
     /// </summary>
     internal static bool SuggestsDeviceRestart(GarminExportError error, GarminConnectionKind kind)
-        => kind == GarminConnectionKind.MassStorage
-            && error is GarminExportError.Failed
-                or GarminExportError.MtpTimeout
+        => kind == GarminConnectionKind.Mtp
+            && error is GarminExportError.Unknown
+                or GarminExportError.TransferTimeout
                 or GarminExportError.TransferFailed
-                or GarminExportError.PartialLeft;
+                or GarminExportError.PartialFileLeft;
 
     private async Task OfferDeviceRestartHintAsync(GarminExportError error)
     {
@@ -1162,25 +1162,25 @@ public sealed class GarminExportViewModel : ObservableObject, IDisposable
         Localization.Loc loc = Localization.Loc.Instance;
         return error switch
         {
-            GarminExportError.Tools => loc["GarminExport_Error_Tools"],
-            GarminExportError.Checksum => loc["GarminExport_Error_Checksum"],
-            GarminExportError.Osmosis or GarminExportError.Osmconvert => loc["GarminExport_Error_Osm"],
-            GarminExportError.RegionNotFound => loc["GarminExport_Error_Region"],
-            GarminExportError.Java => loc["GarminExport_Error_Java"],
-            GarminExportError.Build => loc["GarminExport_Error_Build"],
+            GarminExportError.ToolsDownloadFailed => loc["GarminExport_Error_Tools"],
+            GarminExportError.ToolsChecksumMismatch => loc["GarminExport_Error_Checksum"],
+            GarminExportError.OsmDownloadFailed or GarminExportError.OsmDataInvalid => loc["GarminExport_Error_Osm"],
+            GarminExportError.RegionNotSupported => loc["GarminExport_Error_Region"],
+            GarminExportError.JavaNotStartable => loc["GarminExport_Error_Java"],
+            GarminExportError.BuildFailed => loc["GarminExport_Error_Build"],
             GarminExportError.DeviceGone => loc["GarminExport_Error_DeviceGone"],
             GarminExportError.NotEnoughSpace => loc["GarminExport_Error_Space"],
-            GarminExportError.MtpTimeout => loc["GarminExport_Error_Timeout"],
+            GarminExportError.TransferTimeout => loc["GarminExport_Error_Timeout"],
             GarminExportError.TargetExists => loc["GarminExport_Error_TargetExists"],
-            GarminExportError.MtpForbidden => loc["GarminExport_Error_Forbidden"],
-            GarminExportError.OldRemovedButNewNotTransferred => loc["GarminExport_Error_OldRemoved"],
+            GarminExportError.ForbiddenFileName => loc["GarminExport_Error_Forbidden"],
+            GarminExportError.OldMapRemovedNewMissing => loc["GarminExport_Error_OldRemoved"],
             GarminExportError.VerificationFailed => string.Format(
                 loc["GarminExport_Error_Verify"], GarminExportManager.ProtocolFolder),
-            GarminExportError.TargetBusy => loc["GarminExport_Error_Busy"],
+            GarminExportError.BuildInProgressElsewhere => loc["GarminExport_Error_Busy"],
             GarminExportError.TransferFailed => loc["GarminExport_Error_TransferFailed"],
-            GarminExportError.FileTooLarge => loc["GarminExport_Error_TooLarge"],
+            GarminExportError.FileTooLargeForFat32 => loc["GarminExport_Error_TooLarge"],
             GarminExportError.DeleteNeedsWpd => loc["GarminExport_Error_DeleteNeedsWpd"],
-            GarminExportError.PartialLeft => loc["GarminExport_Error_PartialLeft"],
+            GarminExportError.PartialFileLeft => loc["GarminExport_Error_PartialLeft"],
             _ => loc["GarminExport_Error_Build"],
         };
     }

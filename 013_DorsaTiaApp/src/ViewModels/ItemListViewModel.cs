@@ -43,7 +43,7 @@ public partial class ItemListViewModel<T> : ViewModelBase where T : RouteItemVie
     /// Initialisiert eine neue Instanz der ItemListViewModel-Klasse.
     /// </summary>
     /// <param name="sortCriteria">Verfügbare Sortierungskriterien</param>
-    public ItemListViewModel(string[] sortCriteria)
+    public ItemListViewModel(params string[] sortCriteria)
     {
         SortCriteria = sortCriteria;
 

@@ -217,7 +217,7 @@ public partial class KakListEditorViewModel : ViewModelBase
                 StringComparison.OrdinalIgnoreCase))
             return;
 
-        DatabaseFileHelper.TryDeleteFile(DatabaseFileKind.POIAttachment, bildName);
+        DatabaseFileHelper.TryDeleteFile(DatabaseFileKind.POI, bildName);
     }
 
     [RelayCommand]

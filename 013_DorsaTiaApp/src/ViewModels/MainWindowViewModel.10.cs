@@ -445,7 +445,7 @@ public partial class MainWindowViewModel : ViewModelBase
         var item = RoutesList.SelectedItem;
         if (item?.SourceRoute == null || item.Points.Count < 2) return null;
         // Without a selected profile, the balanced preference is used for the weighting.
-        var preference = Routing.SelectedRoutingProfile?.RoutingPreferenceEnum ?? RoutingPreferenceEnum.Balanced;
+        var preference = Routing.SelectedRoutingProfile?.RoutingPreferenceEnum ?? RoutingPreferenceEnum.Balanced_03;
         return TrackRouteViewerUrls.BuildKurvigerUrl(ViewerPointsOf(item), TrackRouteViewerUrls.KurvigerWeighting(preference));
     }
 
@@ -512,7 +512,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         // Eigener Fortschrittsvorgang; der Abbruch läuft über dessen Token.
         var fortschrittstext = Loc.Instance["Tr_ProgressProcessingDeadEnd"];
-        var vorgang = ProgressInfoManager.Current.Open(Loc.Instance["Tr_ProgressDetectingDeadEnds"], caller: nameof(RemoveDeadEndsAsync));
+        var vorgang = ProgressInfoManager.Current.Open(Loc.Instance["Tr_ProgressDetectingDeadEnds"], 0, 100, 0, instanceName: nameof(RemoveDeadEndsAsync));
         // The token is read after the operation is opened, so cancelling that progress operation
         // stops the removal.
         var abbruch = ProgressInfoManager.Current.Token;
@@ -612,7 +612,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     L["Msg_OpenRouteInTdmFailed"] + Environment.NewLine + Environment.NewLine + ergebnis.Grund,
                     L["Ht_Error"], MessageBoxIcon.Error);
             }
-            else if (ergebnis.Uebergabeweg == DorsaTia.Core.Export.TdmHandoff.Weg.Ablageordner)
+            else if (ergebnis.Uebergabeweg == DorsaTia.Core.Export.TdmHandoff.Weg.Dateimanager)
             {
                 // Übergabe über den Ablageordner: dem Benutzer den Dateipfad melden.
                 await RequestMessageAsync(

@@ -65,7 +65,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     continue;
                 }
 
-                bool amAnfangAbh = ende.Ende == RoutenEnde.Anfang;
+                bool amAnfangAbh = ende.Ende == RoutenEnde.Start;
                 GpxPointCollection<GpxRoutePoint> punkte = abhaengig.SourceRoute.RoutePoints;
                 GpxRoutePoint eckpunkt = punkte[amAnfangAbh
                     ? abhaengig.RealWaypointFullIndices[0]
@@ -100,7 +100,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     continue;
                 }
 
-                await BerechneRandsegmentAsync(abhaengig, ende.Ende == RoutenEnde.Anfang);
+                await BerechneRandsegmentAsync(abhaengig, ende.Ende == RoutenEnde.Start);
             }
         }
         catch (Exception ex)
@@ -407,8 +407,6 @@ public partial class MainWindowViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(IsMainMenuEnabled))]
     private bool _isAnimationActive = false;
 
-    [ObservableProperty]
-    private string _statusText;
 
     [ObservableProperty]
     private bool _isOfflineAttributionVisible;
@@ -423,8 +421,6 @@ public partial class MainWindowViewModel : ViewModelBase
     [NotifyCanExecuteChangedFor(nameof(ToggleElevationCommand))]
     private bool _isElevationVisible = false;
 
-    [ObservableProperty]
-    private bool _isTrackOrRouteInfoVisible;
 
     [ObservableProperty]
     private bool _isTrafficIncidentsVisible;
@@ -432,8 +428,6 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty]
     private bool _isWarningsVisible;
 
-    [ObservableProperty]
-    private bool _canShowSurfaceTiles;
 
     [ObservableProperty]
     private bool _canHideSurfaceTiles;
@@ -444,21 +438,9 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty]
     private bool _isPassesVisible;
 
-    [ObservableProperty]
-    private Helpers.PushpinRenderer.ShapingSize _shapingPointSize;
 
-    [ObservableProperty]
-    private int _routingPointsMaximum;
 
-    [ObservableProperty]
-    private int _trackConversionWayPointNumber;
 
-    [ObservableProperty]
-    private double _routingMinimumDistance;
 
-    [ObservableProperty]
-    private int _strokeThickness;
 
-    [ObservableProperty]
-    private int _strokeOpacity;
 }

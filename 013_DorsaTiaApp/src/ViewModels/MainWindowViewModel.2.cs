@@ -61,7 +61,7 @@ namespace DorsaTia.App.ViewModels
             string title = Loc.Instance["Common_Error"];
             // The dialog returns 0 for download and 1 for routing settings. Any other value does
             // nothing.
-            int antwort = await ShowOfflineChoiceRequested(status, title);
+            int antwort = (int)await ShowOfflineChoiceRequested(status, title);
             switch (antwort)
             {
                 case 0:                   // Download

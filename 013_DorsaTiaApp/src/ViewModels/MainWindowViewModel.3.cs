@@ -10,11 +10,9 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DorsaTia.App.Dialogs;
 using DorsaTia.App.Helpers;
 using DorsaTia.App.Localization;
 using DorsaTia.App.Services;
-using DorsaTia.App.ViewModels.GpxOptimization;
 using DorsaTia.App.ViewModels.Pois;
 using DorsaTia.App.ViewModels.RouteEditor;
 using DorsaTia.Core.Gpx;
@@ -61,7 +59,7 @@ namespace DorsaTia.App.ViewModels
         private int _strokeOpacity = 100;
 
         [ObservableProperty]
-        private DorsaTia.Core.Models.ShapingPointOptionEnum _shapingPointOption = DorsaTia.Core.Models.ShapingPointOptionEnum.InBetween;
+        private DorsaTia.Core.Models.ShapingPointOptionEnum _shapingPointOption = DorsaTia.Core.Models.ShapingPointOptionEnum.Auto;
 
         [ObservableProperty]
         private int _uiZoomPercent = 100;

@@ -9,9 +9,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
-using DorsaTia.App.Alerts;
 using DorsaTia.App.Localization;
-using DorsaTia.Core.Geo;
 using DorsaTia.Core.Gpx;
 using DorsaTia.Core.Helpers;
 using DorsaTia.Core.Models;
@@ -292,7 +290,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         // The old contact is captured before the insert, so connected routes can be updated
         // afterwards.
-        var alterErster = VerbundeneRoutenKontakt(item, amAnfang: false);
+        var alterErster = VerbundeneRoutenKontakt(item, amAnfang: true);
         item.SourceRoute.RoutePoints.Insert(0, new GpxRoutePoint
         {
             Latitude = loc.Latitude,

@@ -149,8 +149,8 @@ public partial class MainWindowViewModel : ViewModelBase
         if (sourcePoints == null || sourcePoints.Count == 0) return 0;
 
         var token = ProgressInfoManager.Current.Open(
-            DorsaTia.App.Localization.Loc.Instance["Elev_Calculating"],
-            caller: nameof(CalculateElevationForCurrentAsync));
+            DorsaTia.App.Localization.Loc.Instance["Elev_Calculating"], 0, 100, 0,
+            instanceName: nameof(CalculateElevationForCurrentAsync));
         int count;
         try
         {
@@ -257,8 +257,8 @@ public partial class MainWindowViewModel : ViewModelBase
         try
         {
             var token = ProgressInfoManager.Current.Open(
-                DorsaTia.App.Localization.Loc.Instance["Elev_Calculating"],
-                caller: nameof(AutoLoadElevationAsync));
+                DorsaTia.App.Localization.Loc.Instance["Elev_Calculating"], 0, 100, 0,
+                instanceName: nameof(AutoLoadElevationAsync));
             foreach (var pts in tasks)
             {
                 // Cancellation is checked between sources only. A running fill for one source is
@@ -321,7 +321,7 @@ public partial class MainWindowViewModel : ViewModelBase
             var progress = ProgressInfoManager.Current;
             string token = progress.Open(
                 string.Format(Loc.Instance["Mvm_LoadingGpxFiles"], entries.Count),
-                0, entries.Count, caller: nameof(TryRestoreLastSettingsAsync));
+                0, entries.Count, 0, instanceName: nameof(TryRestoreLastSettingsAsync));
             try
             {
             for (int i = 0; i < entries.Count; i++)
@@ -360,7 +360,7 @@ public partial class MainWindowViewModel : ViewModelBase
             }
 
             // Ausgewählten Track selektieren
-            var selectedTrack = entries.FirstOrDefault(e => e.Type == DorsaTia.App.Services.GpxItemType.Track && e.IsSelected);
+            var selectedTrack = entries.FirstOrDefault(e => e.Type == DorsaTia.Data.GpxItemType.Track && e.IsSelected);
             if (selectedTrack != null)
             {
                 var trackToSelect = System.Linq.Enumerable.FirstOrDefault(
@@ -370,7 +370,7 @@ public partial class MainWindowViewModel : ViewModelBase
             }
 
             // Ausgewählte Route selektieren
-            var selectedRoute = entries.FirstOrDefault(e => e.Type == DorsaTia.App.Services.GpxItemType.Route && e.IsSelected);
+            var selectedRoute = entries.FirstOrDefault(e => e.Type == DorsaTia.Data.GpxItemType.Route && e.IsSelected);
             if (selectedRoute != null)
             {
                 var routeToSelect = System.Linq.Enumerable.FirstOrDefault(

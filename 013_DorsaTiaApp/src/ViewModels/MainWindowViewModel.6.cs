@@ -5,8 +5,6 @@ using System.ComponentModel;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Threading;
-using DorsaTia.Core.Api;
-using DorsaTia.Core.Checksum;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -24,31 +22,19 @@ using Mapsui.Nts;
 using Mapsui.Projections;
 using Mapsui.Styles;
 using NetTopologySuite.Geometries;
-using DorsaTia.App.Actions;
 using DorsaTia.App.Helpers;
 using DorsaTia.App.Localization;
-using DorsaTia.App.Map;
 using DorsaTia.App.Models;
 using DorsaTia.App.Services;
-using DorsaTia.App.Services.PoiIcons;
-using DorsaTia.Core.Documents;
 using DorsaTia.Core.Export;
 using DorsaTia.Core.Helpers;
 using DorsaTia.Core.Models;
-using DorsaTia.Core.OcrUrls;
 using DorsaTia.Core.Routing;
 using DorsaTia.Core.Services;
-using DorsaTia.Core.Geo;
 using DorsaTia.Core.OfflineMaps;
 using DorsaTia.Data.Entities;
-using DorsaTia.Data.Interfaces;
 using DorsaTia.Data.Repositories;
-using Az = DorsaTia.Core.Api.AzureMaps;
-using Gh = DorsaTia.Core.Api.GraphHopper;
-using Vh = DorsaTia.Core.Api.Valhalla;
 using Misc = DorsaTia.Core.Services;
-using Enums = DorsaTia.Core.Enums;
-using RoutePoint = DorsaTia.Core.Models.RoutePoint;
 using System.Threading.Tasks;
 using DorsaTia.App.Helpers;
 namespace DorsaTia.App.ViewModels
@@ -417,14 +403,14 @@ namespace DorsaTia.App.ViewModels
         private void AbgedocktenEditorNachfuehren()
         {
             RouteItemViewModel item = CurrentItem;
-            EditorNachfuehrzweig zweig = EditorDockingRules.WaehleAbgedocktenEditor(
-                istTrack: item?.SourceTrack != null,
-                istRoute: item?.SourceRoute != null,
-                trackSelektiert: RoutesList.SelectedItem != null);
+            AbgedockterEditor zweig = EditorDockingRules.WaehleAbgedocktenEditor(
+                isTrackValid: item?.SourceTrack != null,
+                isRouteValid: item?.SourceRoute != null,
+                routenListeZuletztFokussiert: RoutesList.SelectedItem != null);
 
             // On the close branch an open editor is closed; when it is already closed only the
             // visibility is raised, so the shell still hears of the change.
-            if (zweig == EditorNachfuehrzweig.Schliessen)
+            if (zweig == AbgedockterEditor.Keiner)
             {
                 if (IsEditorOpen)
                     CloseEditorCore();
@@ -496,25 +482,25 @@ namespace DorsaTia.App.ViewModels
         /// Availability of the "export all routes" action.
         /// </summary>
         public bool KannAlleRoutenExportieren => ExportStapelRegeln.KannAlleRoutenExportieren(
-            expertenAktiv: Fortgeschritten,
-            aktuelleReiseVorhanden: TrackList.SelectedItem != null
+            fortgeschritten: Fortgeschritten,
+            trackGewaehlt: TrackList.SelectedItem != null
                                     || TrackList.Items.Any(t => t.IsSelected),
-            routenauswahlVorhanden: RoutesList.SelectedItem != null,
-            routenanzahl: RoutesList.Items.Count,
-            abspielEngineAktiv: IsAnimationActive,
-            videoRenderLaeuft: IsRenderVideoActive);
+            routeGewaehlt: RoutesList.SelectedItem != null,
+            routenAnzahl: RoutesList.Items.Count,
+            animationLaeuft: IsAnimationActive,
+            videoLaeuft: IsRenderVideoActive);
 
         /// <summary>
         /// Availability of the "create routing overlay" action.
         /// </summary>
         public bool KannRoutingOverlayErstellen => RoutingOverlayRegeln.KannErstellen(
-            experteAktiv: DorsaTia.App.Services.UserProfileService.Instance
+            experte: DorsaTia.App.Services.UserProfileService.Instance
                 .IsEnabled(DorsaTia.App.Services.UserProfileMode.Expert),
-            viewmodelVorhanden: CurrentItem != null,
-            abspielEngineAktiv: IsAnimationActive,
-            schnellroutingAktiv: QuickRouting.IsActive,
-            unvollstaendigeAuswahl: HasIncompleteSelection,
-            videoRenderLaeuft: IsRenderVideoActive);
+            hatEintrag: CurrentItem != null,
+            animationLaeuft: IsAnimationActive,
+            quickRoutingAktiv: QuickRouting.IsActive,
+            auswahlUnvollstaendig: HasIncompleteSelection,
+            videoLaeuft: IsRenderVideoActive);
 
         /// <summary>
         /// True if tracks are selected but not all of them have a loaded source track.
@@ -959,13 +945,13 @@ namespace DorsaTia.App.ViewModels
             {
                 // Only these settings change info site visibility; any other setting change is
                 // ignored.
-                case nameof(AppViewSettingsViewModel.IsCampSiteFinderAvailable):
-                case nameof(AppViewSettingsViewModel.IsGoogleMapsViewerEnabled):
-                case nameof(AppViewSettingsViewModel.IsRvParkingPitchFinderAvailable):
-                case nameof(AppViewSettingsViewModel.IsGeoCachingEnabled):
-                case nameof(AppViewSettingsViewModel.IsOnlineShopEnabled):
-                case nameof(AppViewSettingsViewModel.Is3DTerrainViewerEnabled):
-                case nameof(AppViewSettingsViewModel.IsGoogleEarthViewerEnabled):
+                case nameof(SettingsViewModel.IsCampSiteFinderAvailable):
+                case nameof(SettingsViewModel.IsGoogleMapsViewerEnabled):
+                case nameof(SettingsViewModel.IsRvParkingPitchFinderAvailable):
+                case nameof(SettingsViewModel.IsGeoCachingEnabled):
+                case nameof(SettingsViewModel.IsOnlineShopEnabled):
+                case nameof(SettingsViewModel.Is3DTerrainViewerEnabled):
+                case nameof(SettingsViewModel.IsGoogleEarthViewerEnabled):
                     RefreshInfoseitenKnoepfe();
                     break;
             }

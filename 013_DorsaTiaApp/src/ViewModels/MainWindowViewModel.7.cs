@@ -18,6 +18,7 @@ using DorsaTia.Core.Models;
 using DorsaTia.Core.Routing;
 using DorsaTia.Core.Licensing;
 using DorsaTia.Core.Services;
+using DorsaTia.App.Services.Routing;
 
 namespace DorsaTia.App.ViewModels;
 
@@ -28,8 +29,8 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     public static string AllanexSperrText(AllanexSperre grund) => grund switch
     {
-        AllanexSperre.KeineCurvyDaten => Loc.Instance["R3K_Locked_NoCurvyData"],
-        AllanexSperre.KeinCurvyLayer => Loc.Instance["R3K_Locked_NoCurvyLayer"],
+        AllanexSperre.KeineKurvendaten => Loc.Instance["R3K_Locked_NoCurvyData"],
+        AllanexSperre.KeinKurvenLayer => Loc.Instance["R3K_Locked_NoCurvyLayer"],
         AllanexSperre.KeinOfflineRouting => Loc.Instance["R3K_Locked_NoOfflineRouting"],
         _ => string.Empty
     };
@@ -431,7 +432,7 @@ WireRegionaleAngebote();
         // If there is no matching replacement, Pro users get OnlineAllGermany; without Pro there
         // is no fallback at all.
         var ersatz = Map.AvailableModes.FirstOrDefault(m => m.Mode == ersatzmodus)
-            ?? (pro ? Map.AvailableModes.FirstOrDefault(m => m.Mode == MapModeEnum.OnlineAllGermany) : null);
+            ?? (pro ? Map.AvailableModes.FirstOrDefault(m => m.Mode == MapModeEnum.TopPlus) : null);
         if (ersatz == null)
             return;
         // Same guard as for the profile map: a fallback switch must not break the link to the
@@ -539,7 +540,7 @@ WireRegionaleAngebote();
         if (profil == null || !Enum.IsDefined(typeof(RoutingTypeEnum), profil.RoutingType)
             || !Enum.IsDefined(typeof(TravelModeEnum), profil.RoutingTravelMode))
         {
-            OverlayAvoids.Load(RoutingTypeEnum.EasySonnenuntergang, TravelModeEnum.CyclerAvonAktivierung, null);
+            OverlayAvoids.Load(RoutingTypeEnum.Azure, TravelModeEnum.Car, null);
             return;
         }
         OverlayAvoids.Load((RoutingTypeEnum)profil.RoutingType, (TravelModeEnum)profil.RoutingTravelMode,

@@ -414,7 +414,7 @@ public partial class MainWindowViewModel
 			TrackEditor.TrackPoints.Count(p => p.IsSelected), AusgewaehlteRoutenpunkte);
 
 	/// <summary>Gibt es eine eindeutig gemeinte Verschiebestelle?</summary>
-	public bool KannWegpunktHierhinVerschieben => WegpunktZweigJetzt != WegpunktZweig.Kein;
+	public bool KannWegpunktHierhinVerschieben => WegpunktZweigJetzt != WegpunktZweig.Keiner;
 
 	/// <summary>Meldet das Kontextmenü neu an, wenn der Markierungsstand wechselt.</summary>
 	private void MeldeWegpunktVerschieben() =>
@@ -429,7 +429,7 @@ public partial class MainWindowViewModel
 		{
 			switch (WegpunktZweigJetzt)
 			{
-				case WegpunktZweig.Spurpunkt:
+				case WegpunktZweig.Trackpunkt:
 					var spurpunkt = TrackEditor.TrackPoints.First(p => p.IsSelected);
 					var spurNummer = TrackEditor.TrackPoints.IndexOf(spurpunkt) + 1;
 					if (TrackEditor.MoveSelectedTrackPointTo(ziel))

@@ -15,7 +15,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Timers;
 using DorsaTia.App.Localization;
-using DorsaTia.App.Messaging;
 using DorsaTia.App.Services;
 using DorsaTia.Core.Gpx;
 using DorsaTia.Core.Helpers;
@@ -24,7 +23,6 @@ using DorsaTia.Core.Services;
 using DorsaTia.Data;
 using DorsaTia.Elevation;
 using DorsaTia.TdmFormat;
-using static DorsaTia.Core.Services.GeoCalculations;
 using DorsaTia.Core.Routing;
 using DorsaTia.Valhalla;
 using DorsaTia.Api.Valhalla;
@@ -483,7 +481,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public bool IsShapingAvailable => true;
     public Dictionary<ShapingPointOptionEnum, string> ShapingPointOptionsShort => new()
     {
-        { ShapingPointOptionEnum.Off,    Loc.Instance["AbR3Pix_ShapingOff"] },
+        { ShapingPointOptionEnum.Disabled,    Loc.Instance["AbR3Pix_ShapingOff"] },
         { ShapingPointOptionEnum.Auto,   Loc.Instance["AbR3Pix_ShapingAuto"] },
         { ShapingPointOptionEnum.Manual, Loc.Instance["AbR3Pix_ShapingManual"] },
     };

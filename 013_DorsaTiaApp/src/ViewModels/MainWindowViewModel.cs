@@ -1,5 +1,9 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
+using Avalonia.Media.Imaging;
+using CommunityToolkit.Mvvm.ComponentModel;
+using DorsaTia.Core.Models;
 
 namespace DorsaTia.App.ViewModels;
 
@@ -9,6 +13,177 @@ namespace DorsaTia.App.ViewModels;
 /// </summary>
 public partial class MainWindowViewModel : ViewModelBase
 {
+	// Taken over from MainWindowViewModel.13.cs (left out of the build as a repeat): the members
+	// only it held, and its change hooks, which fit the other fragments better than the copies they replace.
+	[ObservableProperty]
+	private Bitmap? _sharingImage;
+	[ObservableProperty]
+	private bool _isTrackVersionsViewVisible;
+	[ObservableProperty]
+	private bool _isRouteVersionsViewVisible;
+	[ObservableProperty]
+	[NotifyPropertyChangedFor(nameof(IsMainMenuEnabled))]
+	[NotifyCanExecuteChangedFor(nameof(StopRenderVideoCommand))]
+	private bool _isRenderVideoActive;
+
+	partial void OnIsElevationVisibleChanged(bool value)
+	{
+		_settings.Set("IsElevationVisible", value);
+		if (value && QuickRouting.IsActive)
+		{
+			UpdateQuickRouteElevationProfileAsync();
+		}
+	}
+
+	partial void OnIsTrackOrRouteInfoVisibleChanged(bool value)
+	{
+		OnPropertyChanged("IsInfoViewVisible");
+		_settings.Set("IsTrackOrRouteInfoVisible", value);
+	}
+
+	partial void OnRoutingPointsMaximumChanged(int value) => _settings.Set("RoutingPointsMaximum", value);
+
+	partial void OnTrackConversionWayPointNumberChanged(int value) => _settings.Set("TrackConversionWayPointNumber", value);
+
+	partial void OnRoutingMinimumDistanceChanged(double value) => _settings.Set("RoutingMinimumDistance", value);
+
+	partial void OnStrokeThicknessChanged(int value) => _settings.Set("StrokeThickness", value);
+
+	partial void OnStrokeOpacityChanged(int value) => _settings.Set("StrokeOpacity", value);
+
+	partial void OnIsEditorOpenChanged(bool value)
+	{
+		if (value)
+		{
+			SchalteEinfaerbungenAus();
+		}
+
+		OnPropertyChanged("EditorColumnMinWidth");
+		OnPropertyChanged("EditorColumnMaxWidth");
+		OnPropertyChanged("RightAreaMinWidth");
+		OnPropertyChanged("IsTrackEditorVisible");
+		OnPropertyChanged("IsRouteEditorVisible");
+		OnPropertyChanged("IsEditorClosed");
+		MeldeKontextmenueKommandos();
+		MeldeWegpunktVerschieben();
+		MeldeKontextmenueKommandos();
+	}
+
+	partial void OnIsSettingsVisibleChanged(bool value)
+	{
+		MeldeEinfaerbungsAnzeigen();
+		MeldeSynchronisationsOrdner();
+		OnPropertyChanged("IsInstantSharingEnabled");
+		OnPropertyChanged("IsInstantSharingEnabledOneDrive");
+		OnPropertyChanged("IsInstantSharingEnabledGoogleDrive");
+		OnPropertyChanged("IsInstantSharingEnabledICloudDrive");
+		ShapingModusGeaendert();
+	}
+
+	partial void OnIsShowAllRoutesActiveChanged(bool value)
+	{
+		MeldeEinfaerbungsAnzeigen();
+		// When the flag is set, the displays still refresh but ShowAllRoutesChanged is not raised.
+		if (_stummeUebersichtsflagge)
+		{
+			return;
+		}
+
+		ShowAllRoutesChanged?.Invoke();
+	}
+
+	partial void OnPreviewItemChanged(RouteItemViewModel? value)
+	{
+		OnPropertyChanged("IsPreviewVisible");
+		OnPropertyChanged("PreviewSummary");
+		OnPropertyChanged("IsInfoViewVisible");
+	}
+
+	partial void OnIsInspectorViewActiveChanged(bool value)
+	{
+		// Turning the inspector off changes nothing; turning it on closes the other bottom views,
+		// as only one is shown at a time.
+		if (!value)
+		{
+			return;
+		}
+
+		ArchivAusDemBodenbereichRaeumen();
+		IsDatabaseViewActive = false;
+		IsSmartFoldersViewActive = false;
+		IsCacheExplorerViewActive = false;
+	}
+
+	partial void OnProfileIndexChanged(int value)
+	{
+		OnPropertyChanged("ProfilePositionText");
+		List<GeoLocation>? points = QuickRouting.IsActive ? _quickProfilePoints : CurrentItem?.Points;
+		// The point comes from the quick-routing profile while quick routing is active, otherwise
+		// from the current item; an index outside the list sends null.
+		ElevationPositionChanged?.Invoke(points != null && value >= 0 && value < points.Count ? points[value] : null);
+	}
+
+	partial void OnIsDatabaseViewActiveChanged(bool value) => MeldeKontextmenueKommandos();
+
+	partial void OnArePoisVisibleOnMapChanged(bool value)
+	{
+		RequestPoiLayerRefresh();
+		MeldeKontextmenueKommandos();
+	}
+
+	partial void OnUseSmallPoiIconsChanged(bool value) => RequestPoiLayerRefresh();
+
+	partial void OnHashTagFilterChanged(string value)
+	{
+		OnPropertyChanged("IsHashTagFilterActive");
+		SyncShellHashTagSelection(value);
+		UpdateHashtagFilter();
+	}
+
+	partial void OnIsHeadingLockedChanged(bool value)
+	{
+		_settings.Set(HeadingLockedKey, value);
+		_settings.Save();
+	}
+
+	partial void OnIsSharingActiveChanged(bool value)
+	{
+		// This guard keeps repeated toggles from stacking duplicate PropertyChanged handlers.
+		if (!_teilenAbonniert)
+		{
+			_teilenAbonniert = true;
+			// The handler is attached once and kept for the view model's lifetime; it filters on
+			// IsSharingActive so the document-export flags refresh only while sharing is shown.
+			PropertyChanged += (object? _, PropertyChangedEventArgs e) =>
+			{
+				if (!IsSharingActive)
+				{
+					return;
+				}
+
+				if (e.PropertyName is "IsTrackSelected" or "IsRouteSelected" or "CurrentItem")
+				{
+					OnPropertyChanged("KannDocxErzeugen");
+					OnPropertyChanged("KannKiDocxErzeugen");
+					OnPropertyChanged("KannXlsxErzeugen");
+				}
+			};
+		}
+
+		if (value)
+		{
+			MeldeTeilen();
+		}
+	}
+
+	partial void OnIsRenderVideoActiveChanged(bool value)
+	{
+		MeldeVideoKommando();
+		MeldeAnimationKommando();
+		MeldeSynchronisationsOrdner();
+		OnPropertyChanged("KannRoutenuebersichtZeigen");
+	}
+
 	/// <summary>Schalter <c>x/y</c>: Start/Ziel-Pushpins der Route auf der Karte.</summary>
 	public bool ArePushpinsVisible
 	{

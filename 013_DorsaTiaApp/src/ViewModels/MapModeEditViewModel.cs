@@ -11,6 +11,7 @@ using DorsaTia.App.Localization;
 using DorsaTia.App.Maps;
 using DorsaTia.App.Views;
 using DorsaTia.Core.Maps;
+using DorsaTia.Core.Models;
 
 namespace DorsaTia.App.ViewModels;
 
@@ -98,7 +99,7 @@ public partial class MapModeEditViewModel : ViewModelBase
 
     /// <summary>Background colour only applies to the "No basemap" mode.</summary>
     public bool IsBackgroundColorEnabled => SelectedBaseMapMode.Value
-                                            == BaseMapModeEnum.MercatorNoBasemap;
+                                            == BaseMapModeEnum.Mercator;
 
     /// <summary>Folder under which this mode's cached tiles live.</summary>
     public string CacheFolderPath => Path.Combine(TileCacheRoot,
@@ -478,29 +479,29 @@ public partial class MapModeEditViewModel : ViewModelBase
 
         return new List<MapEditOption<BaseMapModeEnum>>
                {
-                   new(BaseMapModeEnum.MercatorNoBasemap,
+                   new(BaseMapModeEnum.Mercator,
                        t["RoadTypeEnum_MercatorNoBasemap"]),
-                   new(BaseMapModeEnum.OpenStreetMapOSM,
+                   new(BaseMapModeEnum.OpenStreetMap,
                        t["RoadTypesEnum_OpenStreetMapOSM"]),
-                   new(BaseMapModeEnum.AzureRoadmap,
+                   new(BaseMapModeEnum.AzureRoad,
                        t["BaseMapModes_AzureRoadmap"]),
-                   new(BaseMapModeEnum.AzureSatelliteMap,
+                   new(BaseMapModeEnum.AzureSatellite,
                        t["BaseMapModes_AzureSatelliteMap"]),
-                   new(BaseMapModeEnum.HEREStandard,
+                   new(BaseMapModeEnum.HereStandard,
                        t["BaseMapModes_HEREStandard"]),
-                   new(BaseMapModeEnum.HERERoadmap,
+                   new(BaseMapModeEnum.HereRoad,
                        t["BaseMapModes_HERERoadmap"]),
-                   new(BaseMapModeEnum.HERESatelliteMap,
+                   new(BaseMapModeEnum.HereSatellite,
                        t["BaseMapModes_HERESatelliteMap"]),
-                   new(BaseMapModeEnum.WorldBasemap,
+                   new(BaseMapModeEnum.World,
                        t["BaseMapModes_WorldBasemap"]),
-                   new(BaseMapModeEnum.HillshadingBasemap,
+                   new(BaseMapModeEnum.HillShading,
                        t["BaseMapModes_HillshadingBasemap"]),
-                   new(BaseMapModeEnum.OceanBasemap,
+                   new(BaseMapModeEnum.Ocean,
                        t["BaseMapModes_OceanBasemap"]),
-                   new(BaseMapModeEnum.DarkBasemap,
+                   new(BaseMapModeEnum.Dark,
                        t["BaseMapModes_DarkBasemap"]),
-                   new(BaseMapModeEnum.GoogleRoadmap,
+                   new(BaseMapModeEnum.GoogleRoad,
                        t["BaseMapModes_GoogleRoadmap"]),
                };
     }

@@ -387,7 +387,7 @@ public partial class MapViewModel : ViewModelBase
 	{
 		try
 		{
-			var offlineMode = AvailableModes.FirstOrDefault(m => m.Mode == MapModeEnum.Offline);
+			var offlineMode = AvailableModes.FirstOrDefault(m => m.Mode == MapModeEnum.OfflineMap);
 			if (offlineMode is null)
 				return;
 			TrySelectMode(offlineMode);
@@ -401,7 +401,7 @@ public partial class MapViewModel : ViewModelBase
 	/// <summary>
 	/// Re-evaluated on every SelectedMode change through NotifyCanExecuteChangedFor on the field.
 	/// </summary>
-	private bool KannOfflineKarteZeigen => SelectedMode?.Mode != MapModeEnum.Offline;
+	private bool KannOfflineKarteZeigen => SelectedMode?.Mode != MapModeEnum.OfflineMap;
 
 	[RelayCommand]
 	private void ZoomIn()
@@ -432,9 +432,9 @@ public partial class MapViewModel : ViewModelBase
 		// The cycle goes Decimal, Sexagesimal, Utm and back; any other value restarts at Decimal.
 		CoordinateFormat = CoordinateFormat switch
 		{
-			CoordinateFormat.Decimal => CoordinateFormat.Sexagesimal,
-			CoordinateFormat.Sexagesimal => CoordinateFormat.Utm,
-			_ => CoordinateFormat.Decimal
+			CoordinateFormat.DecimalDegrees => CoordinateFormat.DMS,
+			CoordinateFormat.DMS => CoordinateFormat.DDM,
+			_ => CoordinateFormat.DecimalDegrees
 		};
 	}
 

@@ -237,7 +237,7 @@ public partial class OfflineExtraItemViewModel : ObservableObject
             case global::DorsaTia.Core.OfflineMaps.CurvyUpdateState.UpToDate:
                 this.StatusText = global::DorsaTia.App.Localization.Loc.Instance["CurvyUpdate_UpToDate"];
                 return;
-            case global::DorsaTia.Core.OfflineMaps.CurvyUpdateState.Unavailable:
+            case global::DorsaTia.Core.OfflineMaps.CurvyUpdateState.NotCheckable:
                 this.StatusText = global::DorsaTia.App.Localization.Loc.Instance["CurvyUpdate_ServerUnreachable"];
                 return;
         }

@@ -256,7 +256,7 @@ public partial class RoundTripParametersViewModel : ViewModelBase
     public bool OfflineAlgorithmusVerfuegbar { get; }
 
     /// <summary>Free edition: the GraphHopper engine is not available.</summary>
-    public bool IsFreeEdition => !ProFeatures.IsRoutingTypeAllowed(RoutingTypeEnum.ValhallaUsage);
+    public bool IsFreeEdition => !ProFeatures.IsRoutingTypeAllowed(RoutingTypeEnum.GraphHopper);
 
     /// <summary>True when the GraphHopper engine is selected in the free edition (shows the Pro watermark).</summary>
     public bool ZeigeProWasserzeichen => !UseOfflineAlgorithm && IsFreeEdition;

@@ -4,7 +4,7 @@ using DorsaTia.Core.Route;
 
 namespace DorsaTia.App.ViewModels;
 
-public partial class RouteItemViewModel : ObservableObject
+public partial class RouteItemViewModel
 {
 	/// <summary>
 	/// A plain list, so adding rows after binding does not notify the view.

@@ -92,7 +92,7 @@ public partial class RouteItemViewModel : ViewModelBase
 
     public bool HasCalculatedPoints => PointCount >= 2;
     public int DifficultyStars => (int)Difficulty;
-    public bool HasDifficulty => Difficulty != DifficultyEnum.Unbewertet;
+    public bool HasDifficulty => Difficulty != DifficultyEnum.Unknown;
 
     public string CurvesText => $"{CurvesTotal:F0} {Loc.Instance["Info_Curves"]}";
     public string CurvinessText => $"{Curviness:F0} %";
@@ -102,7 +102,7 @@ public partial class RouteItemViewModel : ViewModelBase
     {
         // Below three points curve metrics are meaningless. The difficulty is reset so stale stars
         // do not remain after points are removed.
-        if (Points.Count < 3) { CurvesTotal = 0; Curviness = 0; Difficulty = DifficultyEnum.Unbewertet; }
+        if (Points.Count < 3) { CurvesTotal = 0; Curviness = 0; Difficulty = DifficultyEnum.Unknown; }
         else
         {
             (CurvesTotal, Curviness) = RouteMetrics.CalcCurves(Points);
@@ -399,6 +399,37 @@ public partial class RouteItemViewModel : ViewModelBase
         RebuildFromSource();
     }
 
+    // ── Aus GpxTrack ──────────────────────────────────────────────────────────
+    public RouteItemViewModel(GpxTrack track)
+    {
+        SourceTrack = track;
+        Name = track.Name ?? "Unnamed Track";
+        Type = "Track";
+        RebuildFromSource();
+    }
+
+    /// <summary>
+    /// Start, Ende, Fahrdauer und Tempo aus den Zeitstempeln der Trackpunkte. Ohne zwei
+    /// Zeitstempel bleiben Dauer und Tempo leer.
+    /// </summary>
+    private void BerechneZeitwerte()
+    {
+        var trackpunkte = SourceTrack.Segments.SelectMany(s => s.TrackPoints).ToList();
+        StartTime = trackpunkte.FirstOrDefault(p => p.Time.HasValue)?.Time;
+        EndTime = trackpunkte.LastOrDefault(p => p.Time.HasValue)?.Time;
+        RecordedDuration = StartTime is { } start && EndTime is { } ende && ende > start
+            ? ende - start : null;
+        AvgSpeedKmh = RecordedDuration is { } dauer && DistanceKm > 0
+            ? DistanceKm / dauer.TotalHours : null;
+        MaxSpeedKmh = RecordedDuration == null ? null
+            : HoechstTempoImZeitfenster(trackpunkte.Select(p => p.Time).ToList(), Points);
+        OnPropertyChanged(nameof(RecordedDuration));
+        OnPropertyChanged(nameof(DurationText));
+        OnPropertyChanged(nameof(SpeedText));
+        OnPropertyChanged(nameof(AvgSpeedText));
+        OnPropertyChanged(nameof(MaxSpeedText));
+    }
+
     // ── Richtung umkehren ────────────────────────────────────────────────────
     public void Reverse()
     {
@@ -488,6 +519,7 @@ public partial class RouteItemViewModel : ViewModelBase
             ElevationLossM = loss;
             MaxElevationM = max;
             MinElevationM = min;
+            BerechneZeitwerte();
         }
         // This runs after the stats, because curve metrics and difficulty read distance, elevation
         // and RecordedDuration.

@@ -14,9 +14,9 @@ public static class RoutingProfileDisplayText
 
     private static string? Anbieter(RoutingTypeEnum t) => t switch
     {
-        RoutingTypeEnum.AzureMaps => "Azure-Maps",
-        RoutingTypeEnum.HereMaps => "HERE-Maps",
-        RoutingTypeEnum.GoogleMaps => "Google-Maps",
+        RoutingTypeEnum.Azure => "Azure-Maps",
+        RoutingTypeEnum.Here => "HERE-Maps",
+        RoutingTypeEnum.Google => "Google-Maps",
         RoutingTypeEnum.GraphHopper => "GraphHopper-Maps",
         _ => null
     };
@@ -30,7 +30,7 @@ public static class RoutingProfileDisplayText
         if (a != null) return a + " " + L("Rt_Type_Standard");
         // Every value other than Offline, including values added later, shows the straight-line
         // text.
-        return t == RoutingTypeEnum.Offline ? L("Rt_Type_Offline") : L("Rt_Type_CrowFlies");
+        return t == RoutingTypeEnum.Valhalla ? L("Rt_Type_Offline") : L("Rt_Type_CrowFlies");
     }
 
     /// <summary>Vollname der Fortbewegung (z.B. Mit dem Motorrad), leer bei "Kein Wert".</summary>

@@ -182,8 +182,8 @@ public partial class RoutingProfileEditViewModel : ViewModelBase
     /// When no provider is selected, this counts as VplHostRouter and is therefore supported.
     /// </summary>
     public bool IsCreateItinerarySupported =>
-        (SelectedProvider?.Value ?? RoutingTypeEnum.VplHostRouter)
-        == RoutingTypeEnum.VplHostRouter;
+        (SelectedProvider?.Value ?? RoutingTypeEnum.Bing)
+        == RoutingTypeEnum.Bing;
 
     public bool IsProcessWarningsSupported =>
         IsCreateItineraryEnabled;

@@ -67,7 +67,7 @@ public partial class RoutingViewModel : ViewModelBase
     public RoutingOptions BuildRoutingOptions(RoutingProfile? p)
     {
         // With no profile, only the travel mode is set and every other option keeps its default.
-        if (p == null) return new RoutingOptions { TravelMode = TravelMode.Drive };
+        if (p == null) return new RoutingOptions { TravelMode = TravelMode.Car };
 
         // Avoid matching is a lowercase substring test, so "ferr" matches both "ferry" and
         // "ferries", and "highway" also matches inside longer tokens.
@@ -75,13 +75,13 @@ public partial class RoutingViewModel : ViewModelBase
         TravelModeEnum tm = (TravelModeEnum)p.RoutingTravelMode;
         RoutingOptimizationEnum opt = (RoutingOptimizationEnum)p.RoutingOptimizations;
         RoutingPreferenceEnum pref = (RoutingPreferenceEnum)p.RoutingPreferenceEnum;
-        bool integrated = p.RoutingType == (int)RoutingTypeEnum.IntegriertesRouting;
+        bool integrated = p.RoutingType == (int)RoutingTypeEnum.Valhalla;
         var valhalla = new ValhallaRouteOptions();
         // The ThreeToOne optimization selects the motorcycle preference context; every other
         // optimization uses the car context.
         ValhallaPreferenceRules.ApplyTo(valhalla,
             (p.RoutingAvoids ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries),
-            opt == RoutingOptimizationEnum.ThreeToOne
+            opt == RoutingOptimizationEnum.Allanex
                 ? ValhallaPreferenceContext.Motorcycle
                 : ValhallaPreferenceContext.Car);
 
@@ -94,33 +94,33 @@ public partial class RoutingViewModel : ViewModelBase
             AvoidUnpaved = valhalla.AvoidUnpaved,
             PreferUnpaved = integrated && valhalla.PreferUnpaved,
             PreferMinorRoads = integrated && valhalla.PreferMinorRoads,
-            Optimization = opt is RoutingOptimizationEnum.KmSaver or RoutingOptimizationEnum.Shortest
-                ? RouteOptimization.ShortestDistance : RouteOptimization.FastestTime,
+            Optimization = opt is RoutingOptimizationEnum.Distance or RoutingOptimizationEnum.Shortest
+                ? RouteOptimization.Shortest : RouteOptimization.Fastest,
             RawOptimization = opt,
         };
-        // ThreeToOne always yields Curvy. Integrated routing maps Curves to Some and Other to
+        // ThreeToOne always yields Curvy. Integrated routing maps Curves to Low and Other to
         // Curvy. Other types use windingness only for ShortRoute or Roundabout, where Fast maps to
-        // Direct; everything else gets None.
-        o.Windingness = opt == RoutingOptimizationEnum.ThreeToOne
+        // None and the rest to Low; everything else gets None.
+        o.Windingness = opt == RoutingOptimizationEnum.Allanex
             ? RouteWindingness.Curvy
-            : p.RoutingType == (int)RoutingTypeEnum.IntegriertesRouting
+            : p.RoutingType == (int)RoutingTypeEnum.Valhalla
                 ? pref switch
                 {
-                    RoutingPreferenceEnum.Curves => RouteWindingness.Some,
-                    RoutingPreferenceEnum.Other => RouteWindingness.Curvy,
+                    RoutingPreferenceEnum.WindingnessNormal => RouteWindingness.Low,
+                    RoutingPreferenceEnum.WindingnessHigh => RouteWindingness.Curvy,
                     _ => RouteWindingness.None
                 }
-                : opt is RoutingOptimizationEnum.ShortRoute or RoutingOptimizationEnum.Roundabout
+                : opt is RoutingOptimizationEnum.Thrilling or RoutingOptimizationEnum.ThrillingIgnoreTraffic
                     ? pref switch
                     {
-                        RoutingPreferenceEnum.Fast => RouteWindingness.Direct,
-                        RoutingPreferenceEnum.Other => RouteWindingness.Curvy,
-                        _ => RouteWindingness.Some
+                        RoutingPreferenceEnum.WindingnessLow => RouteWindingness.None,
+                        RoutingPreferenceEnum.WindingnessHigh => RouteWindingness.Curvy,
+                        _ => RouteWindingness.Low
                     }
                     : RouteWindingness.None;
-        o.Allanex = opt == RoutingOptimizationEnum.ThreeToOne;
-        o.PreferScenic = opt == RoutingOptimizationEnum.ThreeToOne && pref == RoutingPreferenceEnum.Scenic;
-        o.BicycleType = tm switch { TravelModeEnum.MountainBike => RouteBicycleType.Mountain, TravelModeEnum.EBike => RouteBicycleType.Electric, _ => RouteBicycleType.Hybrid };
+        o.Allanex = opt == RoutingOptimizationEnum.Allanex;
+        o.PreferScenic = opt == RoutingOptimizationEnum.Allanex && pref == RoutingPreferenceEnum.Scenic;
+        o.BicycleType = tm switch { TravelModeEnum.MountainBike => RouteBicycleType.Mountain, TravelModeEnum.RacingBike => RouteBicycleType.Road, _ => RouteBicycleType.Default };
         // Hiking gets a fixed difficulty of 3; every other mode uses 0.
         o.HikingDifficulty = tm == TravelModeEnum.Hiking ? 3 : 0;
         // For integrated routing, IntegratedRoutingCosting.Apply gets the final say on the
@@ -207,12 +207,12 @@ public partial class RoutingViewModel : ViewModelBase
     /// <summary>Name des Providers, der einen Routing-Typ rechnet.</summary>
     private static string? ProviderNameFor(int routingType) => (RoutingTypeEnum)routingType switch
     {
-        RoutingTypeEnum.AutoFahren or RoutingTypeEnum.FuerPageNavigi or RoutingTypeEnum.PCRouting => "AzureMaps",
-        RoutingTypeEnum.IVRouting => "HERE",
-        RoutingTypeEnum.GMRouten => "GoogleMaps",
-        RoutingTypeEnum.MotorradMaps => "GraphHopper",
-        RoutingTypeEnum.IntegriertesRouting => "ValhallaOffline",
-        RoutingTypeEnum.Luftlinie => "CrowFlies",
+        RoutingTypeEnum.Bing or RoutingTypeEnum.BingTruck or RoutingTypeEnum.Azure => "AzureMaps",
+        RoutingTypeEnum.Here => "HERE",
+        RoutingTypeEnum.Google => "GoogleMaps",
+        RoutingTypeEnum.GraphHopper => "GraphHopper",
+        RoutingTypeEnum.Valhalla => "ValhallaOffline",
+        RoutingTypeEnum.AsTheCrowFlies => "CrowFlies",
         _ => null,
     };
 
@@ -227,10 +227,11 @@ public partial class RoutingViewModel : ViewModelBase
     public static TravelMode MapTravelMode(TravelModeEnum mode) => mode switch
     {
         TravelModeEnum.Truck or TravelModeEnum.Van => TravelMode.Truck,
-        TravelModeEnum.Bus or TravelModeEnum.PublicTransport => TravelMode.Transit,
-        TravelModeEnum.Bicycle or TravelModeEnum.EBike or TravelModeEnum.MountainBike => TravelMode.Bicycle,
-        TravelModeEnum.Pedestrian or TravelModeEnum.Hiking or TravelModeEnum.Motorcycle => TravelMode.Walk,
-        _ => TravelMode.Drive,
+        TravelModeEnum.Bus => TravelMode.Transit,
+        TravelModeEnum.Bicycle or TravelModeEnum.RacingBike or TravelModeEnum.MountainBike => TravelMode.Bicycle,
+        TravelModeEnum.Pedestrian or TravelModeEnum.Hiking => TravelMode.Pedestrian,
+        TravelModeEnum.Motorcycle => TravelMode.Motorcycle,
+        _ => TravelMode.Car,
     };
 
     partial void OnSelectedRoutingProfileChanged(RoutingProfile? value)

@@ -70,10 +70,6 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
     public string Author { get; } = "Dipl.-Ing. Jonas Beispiel";
     public string Version => Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "";
 
-    private readonly ISettingsService _settings;
-    private readonly Action? _licenseStateChanged;
-    private readonly PropertyChangedEventHandler _locChanged;
-
     public SettingsViewModel(ISettingsService settings)
     {
         _settings = settings;

@@ -111,7 +111,10 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
     /// <summary>
     /// Die Sprachen je mit ihrer Landesflagge.
     /// </summary>
-    public IReadOnlyList<SettingsOption> LanguageFlagOptions { get; }
+    public IReadOnlyList<SettingsOption> LanguageFlagOptions { get; } =
+        new[] { "en-US", "de-DE", "fr-FR", "es-ES", "it-IT", "pt-PT", "nl-NL" }
+            .Select(Models.UiCulture.FromIso)
+            .Select(c => new SettingsOption(c.ISOCode, c.DisplayName, c.ImageSource)).ToList();
 
     /// <summary>
     /// Die Felder des gewählten Geräte-Profils leeren: die Vorlage und die

@@ -10,21 +10,6 @@ namespace DorsaTia.App.ViewModels;
 
 public partial class SettingsViewModel : ViewModelBase, IDisposable
 {
-    [ObservableProperty]
-    private bool _isOnlineShopEnabled;
-
-    [ObservableProperty]
-    private bool _isAutoCollapseMainMenuEnabled;
-
-    [ObservableProperty]
-    private bool _isAutoSaveChangesEnabled;
-
-    [ObservableProperty]
-    private bool _isMainMenuEnabled;
-
-    [ObservableProperty]
-    private bool _isRegionalOffersEnabled;
-
     partial void OnHomeLatitudeChanged(double value)
     {
         _settings.Set("HomeLatitude", value);

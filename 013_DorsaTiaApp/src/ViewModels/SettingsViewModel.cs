@@ -346,7 +346,7 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
     #region Track color options — Settings → Tracks
 
     /// <summary>Radio options for the track coloring mode.</summary>
-    public string[] TrackColoringYesNoItems { get; }
+    public string[] TrackColoringYesNoItems { get; } = { L("Text_NoTrackAutoColoring"), L("Text_YesTrackAutoColoring") };
 
     /// <summary>
     /// 0 selects the fixed colour mode. Any other value counts as automatic colouring.
@@ -354,7 +354,8 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
     public bool IsFixedTrackColorEnabled => IsTrackColoringEnabled == 0;
 
     /// <summary>Fixed track color presets.</summary>
-    public List<TrackColorItem> TrackColoringItems { get; }
+    public List<TrackColorItem> TrackColoringItems { get; } = RouteColorPalette.Colors
+        .Select(c => new TrackColorItem(Avalonia.Media.Color.FromRgb(c.r, c.g, c.b), L("TrackColoring_ExportFixedColor"))).ToList();
     #endregion
 
     #region Track / route conversion (settings page "Conversions")

@@ -497,30 +497,30 @@ public partial class TdCloudViewModel : ViewModelBase, IEinheitenAbhaengig
 
         var searchType = ParseSearchType(searchTypeName);
         // A leading '#' in the search text turns it into a hashtag search (legacy behaviour).
-        if (searchType != SearchTypesEnum.COMBINED_SEARCH && !string.IsNullOrEmpty(SearchText)
+        if (searchType != SearchTypesEnum.CombinedSearch && !string.IsNullOrEmpty(SearchText)
             && SearchText.StartsWith('#'))
         {
-            searchType = SearchTypesEnum.HASHTAG;
+            searchType = SearchTypesEnum.HashTag;
         }
 
         var search = new SearchParameters { SearchType = searchType };
         switch (searchType)
         {
-            case SearchTypesEnum.NAME:
+            case SearchTypesEnum.Name:
                 search.Name = SearchText;
                 break;
-            case SearchTypesEnum.HASHTAG:
+            case SearchTypesEnum.HashTag:
                 // All '#' characters are removed, not only the leading one; "#alps" becomes
                 // "alps".
                 search.HashTag = SearchText.Replace("#", "");
                 break;
-            case SearchTypesEnum.USERNAME:
+            case SearchTypesEnum.UserName:
                 search.UserName = SearchText;
                 break;
-            case SearchTypesEnum.SHARING_TOKEN:
+            case SearchTypesEnum.SharingToken:
                 search.SharingToken = SearchText;
                 break;
-            case SearchTypesEnum.COMBINED_SEARCH:
+            case SearchTypesEnum.CombinedSearch:
                 search.Name = SearchText;
                 search.Country = string.IsNullOrEmpty(SelectedCountry?.Name) ? null : SelectedCountry!.Name;
                 // Difficulty 0 is the "any" option and is sent as null, meaning no filter.
@@ -575,12 +575,12 @@ public partial class TdCloudViewModel : ViewModelBase, IEinheitenAbhaengig
     /// </summary>
     private static SearchTypesEnum ParseSearchType(string name) => name switch
     {
-        "Name" => SearchTypesEnum.NAME,
-        "HashTag" => SearchTypesEnum.HASHTAG,
-        "UserName" => SearchTypesEnum.USERNAME,
-        "SharingToken" => SearchTypesEnum.SHARING_TOKEN,
-        "CombinedSearch" => SearchTypesEnum.COMBINED_SEARCH,
-        _ => SearchTypesEnum.NAME,
+        "Name" => SearchTypesEnum.Name,
+        "HashTag" => SearchTypesEnum.HashTag,
+        "UserName" => SearchTypesEnum.UserName,
+        "SharingToken" => SearchTypesEnum.SharingToken,
+        "CombinedSearch" => SearchTypesEnum.CombinedSearch,
+        _ => SearchTypesEnum.Name,
     };
 
     // ==================== Sortierung ====================

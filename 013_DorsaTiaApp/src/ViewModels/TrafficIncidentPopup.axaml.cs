@@ -82,10 +82,10 @@ public partial class TrafficIncidentPopupViewModel : ObservableObject
 	{
 		return delayMagnitude switch
 		{
-			DelayMagnitudeEnum.MinorDelays => Loc.Instance["Traffic_Minor"],
-			DelayMagnitudeEnum.ModerateDelays => Loc.Instance["Traffic_Moderate"],
-			DelayMagnitudeEnum.MajorDelays => Loc.Instance["Traffic_Major"],
-			DelayMagnitudeEnum.IndefiniteDelays => Loc.Instance["Traffic_Indefinite"],
+			DelayMagnitudeEnum.Minor => Loc.Instance["Traffic_Minor"],
+			DelayMagnitudeEnum.Moderate => Loc.Instance["Traffic_Moderate"],
+			DelayMagnitudeEnum.Major => Loc.Instance["Traffic_Major"],
+			DelayMagnitudeEnum.Indefinite => Loc.Instance["Traffic_Indefinite"],
 			_ => Loc.Instance["Traffic_Unknown"],
 		};
 	}
@@ -102,7 +102,7 @@ public partial class TrafficIncidentPopupViewModel : ObservableObject
 			CategoryEnum.Jam => Loc.Instance["Traffic_Jam"],
 			CategoryEnum.LaneClosed => Loc.Instance["Traffic_LaneClosed"],
 			CategoryEnum.RoadClosed => Loc.Instance["Traffic_RoadClosed"],
-			CategoryEnum.Roadworks => Loc.Instance["Traffic_Roadwork"],
+			CategoryEnum.RoadWorks => Loc.Instance["Traffic_Roadwork"],
 			CategoryEnum.Wind => Loc.Instance["Traffic_Wind"],
 			CategoryEnum.Flooding => Loc.Instance["Traffic_Flooding"],
 			CategoryEnum.Detour => Loc.Instance["Traffic_Detour"],

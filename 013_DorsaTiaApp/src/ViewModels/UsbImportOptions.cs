@@ -1,3 +1,6 @@
+// The USB import period is the import period of the core (value = day count, 0 = all).
+global using UsbImportPeriod = DorsaTia.Core.Models.ImportPeriodEnum;
+
 namespace DorsaTia.App.ViewModels;
 
 /// <summary>

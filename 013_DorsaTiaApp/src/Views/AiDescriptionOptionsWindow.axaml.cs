@@ -84,9 +84,9 @@ namespace DorsaTia.App.Views
 
             var punktarten = new System.Collections.Generic.List<KiAuswahl<AIDescriptionRoutePointTypeEnum>>
             {
-                new(AIDescriptionRoutePointTypeEnum.All,         T("R2T_Text_AllRoutePoints")),
-                new(AIDescriptionRoutePointTypeEnum.ViaOnly,     T("R2T_Text_ViaPointsOnly")),
-                new(AIDescriptionRoutePointTypeEnum.StartAndFinish, T("R2T_Text_StartAndFinish")),
+                new(AIDescriptionRoutePointTypeEnum.AllPoints,         T("R2T_Text_AllRoutePoints")),
+                new(AIDescriptionRoutePointTypeEnum.ViaPoints,     T("R2T_Text_ViaPointsOnly")),
+                new(AIDescriptionRoutePointTypeEnum.StartFinish, T("R2T_Text_StartAndFinish")),
             };
             RoutePointTypeBox.ItemsSource = punktarten;
             RoutePointTypeBox.SelectedItem = punktarten.FirstOrDefault(p => p.Key == optionen.Punktart);

@@ -14,7 +14,7 @@ public partial class EulaWindow : Window
 {
     private readonly EulaViewModel _vm;
 
-    public EulaWindow() : this(new EulaViewModel())
+    public EulaWindow() : this(new EulaViewModel(null))
     {
     }
 

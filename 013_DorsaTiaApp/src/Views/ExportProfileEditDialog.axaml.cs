@@ -45,7 +45,7 @@ public partial class ExportProfileEditDialog : Window
          await Helpers.MessageBox.ShowAsync(this, Loc.Instance["Error_NameNotValid"], Loc.Instance["Common_Error"], Helpers.MessageBoxIcon.Error);
          return;
       }
-      var providerType = ProviderBox.SelectedItem is ExportProviderDescriptor p ? p.ProviderType : ExportRouteProviderType.Google;
+      var providerType = ProviderBox.SelectedItem is ExportProviderDescriptor p ? p.ProviderType : ExportRouteProviderType.TDNative;
       // If no language is selected, the current UI culture's ISO code is returned.
       var cultureIso = (LanguageBox.SelectedItem as UiCulture ?? UiCulture.CurrentCulture).ISOCode;
       Close(new ExportProfileEditResult(NameBox.Text ?? string.Empty, providerType, cultureIso));

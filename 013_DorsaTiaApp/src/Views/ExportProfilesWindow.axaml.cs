@@ -41,7 +41,7 @@ public partial class ExportProfilesWindow : Window, IWindowPersistance
         var result = await ExportProfileEditDialog.ShowAsync(this,
             Loc.Instance["Title_CreateExportSettings"],
             Loc.Instance["Hint_CreateExportSettings"],
-            "", Core.Export.ExportRouteProviderType.GraphHopper,
+            "", Core.Export.ExportRouteProviderType.TDNative,
             _vm.ProviderOptions,
             null);
 

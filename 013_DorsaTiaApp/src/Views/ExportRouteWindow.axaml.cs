@@ -31,6 +31,26 @@ public partial class ExportRouteWindow : Window
     /// <summary>Die (bei EXPORT ALLE) gewählten bzw. bei Einzelexport die eine Route.</summary>
     private RouteItemViewModel _route => _routes[0];
 
+    /// <summary>
+    /// Export einer oder (bei EXPORT ALLE) mehrerer Routen mit den Ausgabezielen aus <paramref name="vm"/>.
+    /// </summary>
+    public ExportRouteWindow(ExportRouteOptionsViewModel vm, IReadOnlyList<RouteItemViewModel> routes, bool exportAll,
+        ISettingsService settings, IDeviceDetectionService detection, IDeviceFileTransfer transfer)
+    {
+        _vm = vm;
+        _routes = routes;
+        _exportAll = exportAll;
+        _settings = settings;
+        _detection = detection;
+        _transfer = transfer;
+        DataContext = vm;
+        InitializeComponent();
+        _vm.PropertyChanged += OnVmPropertyChanged;
+        Closed += (_, _) => _vm.PropertyChanged -= OnVmPropertyChanged;
+        // Die Geräteliste wird beim Öffnen für ein bereits gewähltes USB-Ziel gefüllt.
+        Opened += (_, _) => _ = RefreshDevicesIfNeededAsync();
+    }
+
     public ExportRouteWindow(ExportRouteOptionsViewModel vm, RouteItemViewModel route,
         ISettingsService settings, IDeviceDetectionService detection, IDeviceFileTransfer transfer)
         : this(vm, [route], false, settings, detection, transfer)
@@ -289,7 +309,7 @@ public partial class ExportRouteWindow : Window
                         await OeffneNachExportAsync(profile, savedPath);
                     break;
                 }
-                case ExportRouteTarget.GarminDevice:
+                case ExportRouteTarget.Device:
                     // False means no device, no memory card or a reported problem; the dialog
                     // stays open so the user can correct it.
                     if (!await ExportToDeviceAsync(profile, writer, fileName))
@@ -303,13 +323,13 @@ public partial class ExportRouteWindow : Window
                     }
                     await InfoAsync(string.Format(L["Exp_ExportedToFolders"], shared));
                     break;
-                case ExportRouteTarget.OpenInApp:
+                case ExportRouteTarget.BaseCamp:
                 {
                     var tempPath = WriteTempFile(writer, fileName);
                     TryOpen(tempPath);
                     break;
                 }
-                case ExportRouteTarget.OpenInAppWith:
+                case ExportRouteTarget.Application:
                 {
                     var tempPath = WriteTempFile(writer, fileName);
                     // An "Application" entry in the profile's Extra data overrides the default
@@ -321,7 +341,7 @@ public partial class ExportRouteWindow : Window
                         TryOpen(tempPath);
                     break;
                 }
-                case ExportRouteTarget.TdCloud:
+                case ExportRouteTarget.Cloud:
                     // Upload needs a loaded GPX source
                     if (!await ExportToCloudAsync(_route))
                         return;
@@ -338,7 +358,7 @@ public partial class ExportRouteWindow : Window
         }
 
         // Open in portal (optional, in addition to the target)
-        if (profile.IsOpenInPortalEnabled && profile.ExportRouteTarget != ExportRouteTarget.TdCloud)
+        if (profile.IsOpenInPortalEnabled && profile.ExportRouteTarget != ExportRouteTarget.Cloud)
         {
             if (!await ExportToCloudAsync(_route))
                 return;
@@ -386,7 +406,7 @@ public partial class ExportRouteWindow : Window
                 if (ordner is null) return; // abgebrochen
                 break;
 
-            case ExportRouteTarget.GarminDevice:
+            case ExportRouteTarget.Device:
                 geraet = _vm.SelectedDevice;
                 if (geraet is null) { await InfoAsync(L["Settings_NoDeviceFound"]); return; }
                 if (profile.IsExportToMemoryCardEnabled)
@@ -413,7 +433,7 @@ public partial class ExportRouteWindow : Window
                 }
                 break;
 
-            case ExportRouteTarget.TdCloud:
+            case ExportRouteTarget.Cloud:
                 if (MainWindowViewModel.IsFreeEdition)
                 {
                     await Helpers.MessageBox.ShowAsync(this,
@@ -478,7 +498,7 @@ public partial class ExportRouteWindow : Window
         // Datei-Stapelexport mit aktivem 'Anzeigen': die erste exportierte Datei öffnen
         if (ordner is not null && ersteDatei is not null
             && profile.IsOpenAfterExportEnabled
-            && profile.ProviderType == ExportRouteProviderType.FileBasedExport)
+            && profile.ProviderType == ExportRouteProviderType.DorsaTiaMobile)
             await OeffneNachExportAsync(profile, ersteDatei, routen[0]);
 
         // Success and failure counts decide which summary message is shown; geraet is only used
@@ -512,7 +532,7 @@ public partial class ExportRouteWindow : Window
                 geschrieben(pfad);
                 return true;
             }
-            case ExportRouteTarget.GarminDevice:
+            case ExportRouteTarget.Device:
             {
                 // The device upload goes through a temporary file named like the export; it is
                 // deleted in finally whether the upload succeeds or throws.
@@ -543,10 +563,10 @@ public partial class ExportRouteWindow : Window
                 }
                 return true;
             }
-            case ExportRouteTarget.OpenInApp:
+            case ExportRouteTarget.BaseCamp:
                 TryOpen(WriteTempFile(writer, fileName)); // je Route ein Aufruf der Zieldatei, wie beim Einzelexport
                 return true;
-            case ExportRouteTarget.OpenInAppWith:
+            case ExportRouteTarget.Application:
             {
                 string temp = WriteTempFile(writer, fileName);
                 string? application = GetApplicationPath(profile);
@@ -556,7 +576,7 @@ public partial class ExportRouteWindow : Window
                     TryOpen(temp);
                 return true;
             }
-            case ExportRouteTarget.TdCloud:
+            case ExportRouteTarget.Cloud:
                 // In a batch the upload shows neither a success message nor an error dialog per
                 // route, so one summary replaces many dialogs; the result only feeds the counts.
                 return await ExportToCloudAsync(route, stillBeiErfolg: true, meldeFehler: false);
@@ -633,19 +653,19 @@ public partial class ExportRouteWindow : Window
         // Meldung je Ziel gemäß ExportStapelRegeln
         switch (ExportStapelRegeln.Abschlussmeldung(ziel, gelungen, fehler, format))
         {
-            case ExportStapelMeldung.Vorhandene:
+            case ExportStapelMeldung.AnzahlExportiert:
                 await InfoAsync($"{gelungen} {L["Ex_RoutesExported"]}.");
                 break;
-            case ExportStapelMeldung.AufGeraet:
+            case ExportStapelMeldung.AnzahlExportiertNachGeraet:
                 await InfoAsync($"{gelungen} {L["Ex_RoutesExportedTo"]} {geraet?.Label}.");
                 break;
-            case ExportStapelMeldung.HatGeklappt:
+            case ExportStapelMeldung.ExportAbgeschlossen:
                 await InfoAsync(L["Ex_ExportFinished"]);
                 break;
-            case ExportStapelMeldung.HatteProbleme:
+            case ExportStapelMeldung.MitFehlernBeendet:
                 await InfoAsync(L["Ex_ExportRoutesEndedWithErrors"]);
                 break;
-            case ExportStapelMeldung.Misslungen:
+            case ExportStapelMeldung.Fehlgeschlagen:
                 await InfoAsync(L["Ex_ExportingTheRoutesFailed"]);
                 break;
         }
@@ -679,7 +699,7 @@ public partial class ExportRouteWindow : Window
     private async Task OeffneNachExportAsync(ExportProfile profile, string savedPath, RouteItemViewModel route)
     {
         // Non-file-based providers are always opened with the shell association.
-        if (profile.ProviderType != ExportRouteProviderType.FileBasedExport)
+        if (profile.ProviderType != ExportRouteProviderType.DorsaTiaMobile)
         {
             TryOpen(savedPath);
             return;
@@ -716,7 +736,7 @@ public partial class ExportRouteWindow : Window
         }
         // The file route is reported because TDM picks the file up later from Zielpfad instead of
         // opening it now.
-        if (ergebnis.Uebergabeweg == TdmHandoff.Weg.Datei)
+        if (ergebnis.Uebergabeweg == TdmHandoff.Weg.Dateimanager)
             await InfoAsync(string.Format(L["Msg_TdmHandoffFileReady"], ergebnis.Zielpfad));
     }
 

@@ -5,7 +5,7 @@ using DorsaTia.App.ViewModels;
 
 namespace DorsaTia.App.Views;
 
-public class ImportOptionsDialog : Window
+public partial class ImportOptionsDialog : Window
 {
     public ImportOptionsDialog()
     {

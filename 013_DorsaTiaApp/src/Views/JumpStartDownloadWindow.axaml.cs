@@ -198,7 +198,7 @@ public partial class JumpStartDownloadWindow : Window
         Grid.SetRow(details, 1);
         Grid.SetColumn(details, 1);
         details.Children.Add(CreateDetailText("Duration"));
-        details.Children.Add(CreateDetailText("Size"));
+        details.Children.Add(CreateDetailText("SizeText"));
         grid.Children.Add(details);
 
         // Action buttons
@@ -215,19 +215,19 @@ public partial class JumpStartDownloadWindow : Window
         Grid.SetColumn(buttons, 1);
 
         var downloadButton = CreateIconButton("\uE118", 24, "St_JsTipDownload", "DownloadCommand");
-        downloadButton.Bind(Visual.IsVisibleProperty, new Binding("CanDownload"));
+        downloadButton.Bind(Visual.IsVisibleProperty, new Binding("NotExistsLocally"));
         // The download button stays visible but disabled while a download is running, preventing a
         // second start.
         downloadButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsDownloading"));
         buttons.Children.Add(downloadButton);
 
         var watchButton = CreateIconButton("\uE25D", 26, "St_JsTipWatch", "WatchCommand");
-        watchButton.Bind(Visual.IsVisibleProperty, new Binding("IsDownloaded"));
+        watchButton.Bind(Visual.IsVisibleProperty, new Binding("ExistsLocally"));
         buttons.Children.Add(watchButton);
 
         var deleteButton = CreateIconButton("\uE107", 26, "St_JsTipDelete", "DeleteCommand");
         // Delete stays visible at all times but only acts on downloaded videos.
-        deleteButton.Bind(InputElement.IsEnabledProperty, new Binding("IsDownloaded"));
+        deleteButton.Bind(InputElement.IsEnabledProperty, new Binding("ExistsLocally"));
         buttons.Children.Add(deleteButton);
 
         grid.Children.Add(buttons);

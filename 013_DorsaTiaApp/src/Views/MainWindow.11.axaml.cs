@@ -533,7 +533,7 @@ public partial class MainWindow : Window
         if (itemType == null) return;
         // Der Bereinigungsweg liegt hinter OnSharingCleanupClick; der Shellbefehl übergibt den Datensatzschlüssel über Tag.
         var border = new Avalonia.Controls.Border { Tag = itemType };
-        OnSharingCleanupClick(border, new RoutedEventArgs());
+        CleanupCloudSharingClick(border, new RoutedEventArgs());
     }
     private void OnInstantSharingExportClick(object? sender, RoutedEventArgs e) => ShellInstantSharingExport();
     private void OnToggleSettingsClick(object? sender, RoutedEventArgs e)
@@ -606,6 +606,6 @@ public partial class MainWindow : Window
         if (!await EnsureDatabaseAsync() || _vm?.Database == null) return;
         // The duplicate check stays active for search results, and the view switches to locations
         // after creation.
-        await CreatePoiAtAsync(loc, null, null, null, null, null, skipDuplicateCheck: false, switchToLocations: true);
+        await CreatePoiAtAsync(loc, null, null, null, null, null);
     }
 }

@@ -23,7 +23,6 @@ using DorsaTia.App.ViewModels;
 using DorsaTia.App.ViewModels.Pois;
 using DorsaTia.App.Views.Pois;
 using DorsaTia.App.Models;
-using DorsaTia.App.Renderer;
 using DorsaTia.App.Services;
 using DorsaTia.App.Services.Pois;
 using DorsaTia.App.Services.RegionalOffers;
@@ -31,10 +30,8 @@ using DorsaTia.Core.Gpx;
 using DorsaTia.Core.Licensing;
 using DorsaTia.Core.Models;
 using DorsaTia.Core.Services;
-using DorsaTia.Core.Social;
 using DorsaTia.Data;
 using DorsaTia.Data.Entities;
-using DorsaTia.Data.TileMapService;
 using DorsaTia.Api.AzureMaps;
 using DorsaTia.Api.GraphHopper;
 using DorsaTia.Api.Valhalla;
@@ -347,7 +344,7 @@ public partial class MainWindow : Window
                     // The attachment name is built from the POI GUID, and an existing file with
                     // that name is overwritten.
                     var att = DatabaseFileHelper.NewAttachmentName(poi.GUID, ext);
-                    File.Copy(bilddatei, Path.Combine(DatabaseFileHelper.GetFolder(DatabaseFileKind.Bilddateien), att), true);
+                    File.Copy(bilddatei, Path.Combine(DatabaseFileHelper.GetFolder(DatabaseFileKind.POI), att), true);
                     poi.Attachment = att;
                     poi.OriginalPathname = Path.GetFileName(bilddatei);
                     // Existing EXIF info is kept when none can be read.

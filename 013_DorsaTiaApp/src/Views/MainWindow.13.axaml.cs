@@ -9,6 +9,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Platform.Storage;
 using Mapsui.Projections;
 using Mapsui;
 using Microsoft.Extensions.DependencyInjection;

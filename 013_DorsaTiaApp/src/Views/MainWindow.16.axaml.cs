@@ -264,14 +264,14 @@ namespace DorsaTia.App.Views;
                     case KachelLage.Fertig:
                         MapControl.RefreshGraphics();
                         return;
-                    case KachelLage.NeuAnfordern:
+                    case KachelLage.Neuladen:
                         DebugLog.Write("[Video] Kacheln werden nach einem Ladefehler neu angefordert.");
                         MapControl.Refresh(ChangeType.Continuous);
                         await Task.Delay(250, abbruch);
                         continue;
-                    case KachelLage.Fehlgeschlagen:
+                    case KachelLage.Ladefehler:
                         throw new VideoKachelFehler(string.Format(Loc.Instance["Vab_Error_TilesFailed"], _videoLetzterKachelFehler ?? string.Empty));
-                    case KachelLage.Zeitueberschritten:
+                    case KachelLage.Zeitueberschreitung:
                         var sekunden = (int)Math.Ceiling(waechter.Limit.TotalSeconds);
                         throw new VideoKachelFehler(sekunden <= 1
                             ? Loc.Instance["Vab_Error_TilesTimeoutOne"]
@@ -321,7 +321,7 @@ namespace DorsaTia.App.Views;
                     // White background, so a renderer that draws nothing is not mistaken by
                     // KarteLeer for a transparent or black blank frame.
                     leinwand.Clear(SKColors.White);
-                    MapControl.Renderer.Render(leinwand, karte.Navigator.Viewport, karte.Layers, karte.Widgets, karte.BackColor);
+                    MapControl.Renderer.Render(leinwand, karte.Navigator.Viewport, karte.Layers, karte.Widgets, karte.RenderService, karte.BackColor);
                 }
                 return bild;
             }
@@ -573,7 +573,7 @@ namespace DorsaTia.App.Views;
             Closing += (_, _) => BrichVideoAb();
             // handledEventsToo is true, so releases that the map control already handled still
             // reach the video handler.
-            MapControl.AddHandler(InputElement.PointerReleasedEvent, OnVideoMapPointerReleased, RoutingStrategies.Bubble, true);
+            MapControl.AddHandler(InputElement.PointerReleasedEvent, OnMapPointerReleasedDuringVideo, RoutingStrategies.Bubble, true);
             Activated += (_, _) => _vm?.MeldeVideoKommando();
         }
 

@@ -29,9 +29,7 @@ using DorsaTia.App.ViewModels;
 using DorsaTia.Core.Licensing;
 using DorsaTia.Core.Models;
 using DorsaTia.Core.Maps;
-using DorsaTia.Core.Maps.MapProviders;
 using DorsaTia.Core.Services;
-using DorsaTia.Core.ViewModels;
 
 namespace DorsaTia.App.Views;
 
@@ -55,9 +53,9 @@ public partial class MainWindow : Window
     // The sidebar and title bar are only toggled on a real change, and always without animation,
     // so a restore takes effect at once.
     if (_sidebarVisible != l.SeitenleisteSichtbar)
-      SetSidebarVisible(l.SeitenleisteSichtbar, animate: false);
+      SetSidebarVisible(l.SeitenleisteSichtbar);
     if (_titleBarHidden != l.TitelzeileVerborgen)
-      SetTitleBarHidden(l.TitelzeileVerborgen, animate: false);
+      SetTitleBarHidden(l.TitelzeileVerborgen);
   }
 
 
@@ -101,7 +99,7 @@ public partial class MainWindow : Window
     // to start before the tile wait begins.
     MapControl.Refresh(ChangeType.Continuous);
     await Task.Delay(2000, abbruch);
-    await WarteAufKacheln(abbruch, sicher: true);
+    await WarteAufKacheln(abbruch, datenNeuAnfordern: true);
   }
 
 

@@ -156,12 +156,12 @@ public partial class MainWindow : Window
     {
         // Clicks without a world position are ignored, so no location state, street view or popup
         // changes on them.
-        if (args.MapInfo?.WorldPosition == null)
+        if (args.WorldPosition == null)
             return;
 
         (double lon, double lat) = SphericalMercator.ToLonLat(
-            args.MapInfo.WorldPosition.X,
-            args.MapInfo.WorldPosition.Y);
+            args.WorldPosition.X,
+            args.WorldPosition.Y);
 
         var clickedLocation = new GeoLocation(lat, lon);
         // Stored before any handler can return early, so a later context action uses this click
@@ -187,7 +187,7 @@ public partial class MainWindow : Window
 
         // Converted once from the clicked world position; every hit test below works in screen
         // pixels of the current viewport.
-        ScreenPosition clickScreenPosition = MapControl.Map.Navigator.Viewport.WorldToScreen(args.MapInfo.WorldPosition.X, args.MapInfo.WorldPosition.Y);
+        ScreenPosition clickScreenPosition = MapControl.Map.Navigator.Viewport.WorldToScreen(args.WorldPosition.X, args.WorldPosition.Y);
 
         // Verkehrsmeldung getroffen -> deren Details statt allem anderen zeigen.
         var incident = _trafficIncidents?.HitTest(clickScreenPosition.X, clickScreenPosition.Y, 24);
@@ -204,7 +204,7 @@ public partial class MainWindow : Window
             object? hit = _passes.HitTest(clickScreenPosition.X, clickScreenPosition.Y);
             if (hit is PassLayerManager.PassHit pass)
             {
-                _ = ShowPassDialogAsync(pass.Pass);
+                _ = BeginEditPassAsync(pass.Pass);
                 return;
             }
             if (hit is PassLayerManager.ClusterHit cluster)
@@ -245,7 +245,7 @@ public partial class MainWindow : Window
             {
                 // Recomputed from the same world position as the position above, so it yields the
                 // same point.
-                ScreenPosition screenPosition = MapControl.Map.Navigator.Viewport.WorldToScreen(args.MapInfo.WorldPosition.X, args.MapInfo.WorldPosition.Y);
+                ScreenPosition screenPosition = MapControl.Map.Navigator.Viewport.WorldToScreen(args.WorldPosition.X, args.WorldPosition.Y);
                 Point point = new(screenPosition.X, screenPosition.Y);
                 // The popup and right-click flags are copied before the async call starts, so the
                 // call works with the state of this click even if the fields change while it

@@ -10,14 +10,10 @@ using Mapsui.Styles;
 using Mapsui.Tiling;
 using Mapsui.UI.Avalonia;
 using NetTopologySuite.Geometries;
-using DorsaTia.Core.Dem;
-using DorsaTia.Core.Elevation;
-using DorsaTia.Core.Geo;
 using DorsaTia.Core.Gpx;
 using DorsaTia.Core.Helpers;
 using DorsaTia.Core.Models;
 using DorsaTia.Core.Services;
-using DorsaTia.App.Export;
 using DorsaTia.App.Helpers;
 using DorsaTia.App.ViewModels;
 
@@ -174,11 +170,11 @@ public partial class MainWindow : Window
                         ? (isSelectedRoutePoint ? PushpinRenderer.GetSelectedViaPoint(red, green, blue, number) : PushpinRenderer.GetViaPoint(red, green, blue, number))
                         : (isSelectedRoutePoint ? PushpinRenderer.GetSelectedShapingPoint(red, green, blue, number, _vm?.ShapingPointSize ?? PushpinRenderer.ShapingSize.Full) : PushpinRenderer.GetShapingPoint(red, green, blue, number, _vm?.ShapingPointSize ?? PushpinRenderer.ShapingSize.Full));
 
-                    feature.Styles.Add(new SymbolStyle
+                    feature.Styles.Add(new ImageStyle
                     {
-                        ImageSource = pushpinSvg,
+                        Image = pushpinSvg,
                         SymbolScale = 1.0,
-                        SymbolOffset = new Offset(0, SystemknopfLuft)
+                        Offset = new Offset(0, SystemknopfLuft)
                     });
                     
                     return feature;
@@ -200,21 +196,21 @@ public partial class MainWindow : Window
                 // two pins stay apart on a round trip where start and end coincide.
                 var (sx, sy) = SphericalMercator.FromLonLat(selected.Points[0].Longitude, selected.Points[0].Latitude);
                 var startFeature = new GeometryFeature(new Point(sx, sy));
-                startFeature.Styles.Add(new SymbolStyle
+                startFeature.Styles.Add(new ImageStyle
                 {
-                    ImageSource = PushpinRenderer.GetStartPushpin("S"),
+                    Image = PushpinRenderer.GetStartPushpin("S"),
                     SymbolScale = 1.0,
-                    SymbolOffset = new Offset(16, SystemknopfLuft)
+                    Offset = new Offset(16, SystemknopfLuft)
                 });
                 markerFeatures.Add(startFeature);
 
                 var (ex, ey) = SphericalMercator.FromLonLat(selected.Points[^1].Longitude, selected.Points[^1].Latitude);
                 var endFeature = new GeometryFeature(new Point(ex, ey));
-                endFeature.Styles.Add(new SymbolStyle
+                endFeature.Styles.Add(new ImageStyle
                 {
-                    ImageSource = PushpinRenderer.GetStopPushpin("E"),
+                    Image = PushpinRenderer.GetStopPushpin("E"),
                     SymbolScale = 1.0,
-                    SymbolOffset = new Offset(-16, SystemknopfLuft)
+                    Offset = new Offset(-16, SystemknopfLuft)
                 });
                 markerFeatures.Add(endFeature);
 
@@ -240,21 +236,21 @@ public partial class MainWindow : Window
 
                     var (sx, sy) = SphericalMercator.FromLonLat(route.Points[0].Longitude, route.Points[0].Latitude);
                     var startFeature = new GeometryFeature(new Point(sx, sy));
-                    startFeature.Styles.Add(new SymbolStyle
+                    startFeature.Styles.Add(new ImageStyle
                     {
-                        ImageSource = PushpinRenderer.GetStartPushpin((int)color.R, (int)color.G, (int)color.B, label),
+                        Image = PushpinRenderer.GetStartPushpin((int)color.R, (int)color.G, (int)color.B, label),
                         SymbolScale = 1.0,
-                        SymbolOffset = new Offset(16, SystemknopfLuft)
+                        Offset = new Offset(16, SystemknopfLuft)
                     });
                     markerFeatures.Add(startFeature);
 
                     var (ex, ey) = SphericalMercator.FromLonLat(route.Points[^1].Longitude, route.Points[^1].Latitude);
                     var endFeature = new GeometryFeature(new Point(ex, ey));
-                    endFeature.Styles.Add(new SymbolStyle
+                    endFeature.Styles.Add(new ImageStyle
                     {
-                        ImageSource = PushpinRenderer.GetStopPushpin((int)color.R, (int)color.G, (int)color.B, label),
+                        Image = PushpinRenderer.GetStopPushpin((int)color.R, (int)color.G, (int)color.B, label),
                         SymbolScale = 1.0,
-                        SymbolOffset = new Offset(-16, SystemknopfLuft)
+                        Offset = new Offset(-16, SystemknopfLuft)
                     });
                     markerFeatures.Add(endFeature);
                 }
@@ -309,14 +305,14 @@ public partial class MainWindow : Window
             coordinate.Latitude);
 
         var feature = new GeometryFeature(new Point(mercator.x, mercator.y));
-        feature.Styles.Add(new SymbolStyle
+        feature.Styles.Add(new ImageStyle
         {
-            ImageSource = isOrigin
+            Image = isOrigin
                 ? PushpinRenderer.GetWarningOriginPushpin()
                 : PushpinRenderer.GetWarningToPushpin(),
 
             SymbolScale = 1.0,
-            SymbolOffset = new Offset(0, 0)
+            Offset = new Offset(0, 0)
         });
 
         return feature;

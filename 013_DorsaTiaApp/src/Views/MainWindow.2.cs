@@ -293,7 +293,7 @@ public partial class MainWindow : Window
         // Without a file list, the drop is handed to the handler for drops without files.
         if (files == null)
         {
-            await VersucheZiehgabeOhneDateiAsync(e.Data);
+            await VerarbeiteZiehgabeAsync(e.Data);
             return;
         }
 
@@ -400,7 +400,7 @@ public partial class MainWindow : Window
     private void OpenInternalBrowserWindow(string url)
         => OpenInternalBrowserWindow(url, null, null);
 
-    private void OpenInternalBrowserWindow(string url, string? title, string? runOnceScript)
+    private void OpenInternalBrowserWindow(string url, string? title, string? runOnceScript = null)
     {
         if (_vm == null) return;
 

@@ -401,10 +401,10 @@ public partial class MainWindow : Window
     private void ReserveSpaceForSystemCaptionButtons()
     {
         if (TitleBarRightGroup == null) return;
-        Ausrichten();
+        UpdateTitleBarRightMargin();
         // Each later change of WindowDecorationMargin realigns the group, since the system caption
         // area can change after start-up.
-        this.GetObservable(WindowDecorationMarginProperty).Subscribe(new AnonymousObserver(_ => Ausrichten()));
+        this.GetObservable(WindowDecorationMarginProperty).Subscribe(new AnonymousObserver(_ => UpdateTitleBarRightMargin()));
     }
 
     /// <summary>
@@ -475,11 +475,11 @@ public partial class MainWindow : Window
     /// </summary>
     private async void OnShellMapInfo(object? sender, MapInfoEventArgs args)
     {
-        if (_vm == null || args.MapInfo?.WorldPosition == null) return;
+        if (_vm == null || args.WorldPosition == null) return;
         try
         {
             // Koordinaten des Klicks als zuletzt angeklickte Kartenposition.
-            var (lon, lat) = Mapsui.Projections.SphericalMercator.ToLonLat(args.MapInfo.WorldPosition.X, args.MapInfo.WorldPosition.Y);
+            var (lon, lat) = Mapsui.Projections.SphericalMercator.ToLonLat(args.WorldPosition.X, args.WorldPosition.Y);
             _vm.LastClickedMapLocation = new GeoLocation(lat, lon);
 
             // Statusleiste zeigt die Hoehe des Punkts, sobald sie ermittelt ist.

@@ -41,8 +41,7 @@ public partial class MainWindow : Window
             countryName,
             true,
             canEndRouteHere,
-            allowStreetView: true,
-            allowEdit: true);
+            canOpenStreetView: true);
 
         var win = new PassDialogWindow(vm);
         var action = await win.ShowDialog<PassDialogAction>(this);
@@ -251,7 +250,7 @@ public partial class MainWindow : Window
 
         switch (ziehgabe.Art)
         {
-            case ZiehgabenArt.BaseCampDaten:
+            case ZiehgabenArt.Gdb:
                 await ImportiereBaseCampBytesAsync(ziehgabe.Daten, ziehgabe.Format);
                 break;
 

@@ -107,19 +107,19 @@ public partial class MainWindow : Window
         {
             var features = new List<IFeature>();
             var startFeature = new GeometryFeature(new Point(coords[0].X, coords[0].Y));
-            startFeature.Styles.Add(new SymbolStyle
+            startFeature.Styles.Add(new ImageStyle
             {
-                ImageSource = PushpinRenderer.GetStartPushpin("S"),
+                Image = PushpinRenderer.GetStartPushpin("S"),
                 SymbolScale = 1.0,
-                SymbolOffset = new Mapsui.Styles.Offset(16, SystemknopfLuft)
+                Offset = new Mapsui.Styles.Offset(16, SystemknopfLuft)
             });
             features.Add(startFeature);
             var stopFeature = new GeometryFeature(new Point(coords[^1].X, coords[^1].Y));
-            stopFeature.Styles.Add(new SymbolStyle
+            stopFeature.Styles.Add(new ImageStyle
             {
-                ImageSource = PushpinRenderer.GetStopPushpin("E"),
+                Image = PushpinRenderer.GetStopPushpin("E"),
                 SymbolScale = 1.0,
-                SymbolOffset = new Mapsui.Styles.Offset(-16, SystemknopfLuft)
+                Offset = new Mapsui.Styles.Offset(-16, SystemknopfLuft)
             });
             features.Add(stopFeature);
             MapControl.Map.Layers.Add(new MemoryLayer
@@ -172,11 +172,11 @@ public partial class MainWindow : Window
             var gp = selected[i].TrackPoint;
             var (x, y) = SphericalMercator.FromLonLat(gp.Longitude, gp.Latitude);
             var feature = new GeometryFeature(new Point(x, y));
-            feature.Styles.Add(new SymbolStyle
+            feature.Styles.Add(new ImageStyle
             {
-                ImageSource = PushpinRenderer.GetViaPoint(255, 130, 30),
+                Image = PushpinRenderer.GetViaPoint(255, 130, 30),
                 SymbolScale = 0.75,
-                SymbolOffset = new Mapsui.Styles.Offset(0, SystemknopfLuft)
+                Offset = new Mapsui.Styles.Offset(0, SystemknopfLuft)
             });
             features.Add(feature);
         }
@@ -260,11 +260,11 @@ public partial class MainWindow : Window
                 // The colour and the label both come from the point's position, so pin "n" is
                 // always the point at index n-1.
                 var (r, g, b) = DorsaTia.Core.Helpers.RouteColorPalette.GetColor(idx);
-                feature.Styles.Add(new SymbolStyle
+                feature.Styles.Add(new ImageStyle
                 {
-                    ImageSource = PushpinRenderer.GetShapingPoint(r, g, b, (idx + 1).ToString(), _vm?.ShapingPointSize ?? PushpinRenderer.ShapingSize.Full),
+                    Image = PushpinRenderer.GetShapingPoint(r, g, b, (idx + 1).ToString(), _vm?.ShapingPointSize ?? PushpinRenderer.ShapingSize.Full),
                     SymbolScale = 1.0,
-                    SymbolOffset = new Mapsui.Styles.Offset(0, SystemknopfLuft)
+                    Offset = new Mapsui.Styles.Offset(0, SystemknopfLuft)
                 });
                 return (IFeature)feature;
             }).ToList();

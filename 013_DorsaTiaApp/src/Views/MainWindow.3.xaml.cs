@@ -8,7 +8,6 @@ using Avalonia.Interactivity;
 using DorsaTia.App.Localization;
 using DorsaTia.App.Maps;
 using DorsaTia.App.Services;
-using DorsaTia.App.Services.Map;
 using DorsaTia.App.Services.Routing;
 using DorsaTia.App.ViewModels;
 using DorsaTia.App.ViewModels.Pois;

@@ -14,7 +14,6 @@ using DorsaTia.App.Localization;
 using DorsaTia.App.Services;
 using DorsaTia.App.ViewModels;
 using DorsaTia.App.ViewModels.RouteEditor;
-using DorsaTia.App.Views.Dialogs;
 using DorsaTia.Core.Gpx;
 using DorsaTia.Core.Helpers;
 using DorsaTia.Core.Licensing;
@@ -86,11 +85,11 @@ public partial class MainWindow : Window
         // the map's coordinates.
         var (cx, cy) = Mapsui.Projections.SphericalMercator.FromLonLat(lon, lat);
         var feature = new Mapsui.Nts.GeometryFeature(new NetTopologySuite.Geometries.Point(cx, cy));
-        feature.Styles.Add(new Mapsui.Styles.SymbolStyle
+        feature.Styles.Add(new Mapsui.Styles.ImageStyle
         {
-            ImageSource = PushpinRenderer.GetHomePushpin(),
+            Image = PushpinRenderer.GetHomePushpin(),
             SymbolScale = 0.08,
-            SymbolOffset = new Mapsui.Styles.Offset(0, 0)
+            Offset = new Mapsui.Styles.Offset(0, 0)
         });
 
         map.Layers.Add(new Mapsui.Layers.MemoryLayer

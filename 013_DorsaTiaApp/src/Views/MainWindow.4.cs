@@ -14,8 +14,6 @@ using Avalonia.Threading;
 using DorsaTia.App.Services;
 using DorsaTia.App.ViewModels;
 using DorsaTia.Core.Export;
-using DorsaTia.Core.Navigation;
-using DorsaTia.Data.Services;
 using DorsaTia.App.ViewModels.Database;
 using DorsaTia.App.Views.Database;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -25,6 +23,8 @@ namespace DorsaTia.App.Views;
 
 public partial class MainWindow : Window
 {
+    // Repeat of OnChangeTrackColorClick: the built copy is in MainWindow.Database.cs, beside its route/reset twins used by the track row menu.
+#if MAINWINDOW_REPEATS
     private async void OnChangeTrackColorClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         // Without a route or track target there is nothing to recolour, so no dialog opens.
@@ -79,6 +79,7 @@ public partial class MainWindow : Window
         };
         await dlg.ShowDialog(this);
     }
+#endif
 
     private async void OnGoToCoordinatesClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {

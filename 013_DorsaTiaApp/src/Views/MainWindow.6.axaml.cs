@@ -9,7 +9,6 @@ using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Rendering;
-using DorsaTia.Data.Models;
 using System.Threading.Tasks;
 using DorsaTia.App.Services;
 using DorsaTia.App.Helpers;
@@ -386,6 +385,8 @@ public partial class MainWindow : Window
         }
     }
 
+    // Repeat of OnGoToCoordinatesClick: the built copy is in MainWindow.4.cs (the Mn_GoToCoordinates menu flies to the coordinates).
+#if MAINWINDOW_REPEATS
     private async void OnGoToCoordinatesClick(object? sender, RoutedEventArgs e)
     {
         var result = await MessageBox.PromptMultilineAsync(
@@ -397,6 +398,7 @@ public partial class MainWindow : Window
         if (!string.IsNullOrWhiteSpace(result))
             _vm?.CreateRouteFromCoordinates(result);
     }
+#endif
 
     private async void OnExportJsonClick(object? sender, RoutedEventArgs e)
     {

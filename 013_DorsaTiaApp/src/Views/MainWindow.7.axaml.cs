@@ -168,7 +168,7 @@ public partial class MainWindow : Window
             _qrSavedSidebarVisible = _sidebarVisible;
             _qrSavedWindowState    = WindowState;
 
-            SetSidebarVisible(false, animate: false);
+            SetSidebarVisible(false);
             TitleBarBorder.IsVisible = false;
             MenuBarGrid.IsVisible    = false;
 
@@ -181,7 +181,7 @@ public partial class MainWindow : Window
             WindowState = _qrSavedWindowState;
             TitleBarBorder.IsVisible = !_titleBarHidden;
             MenuBarGrid.IsVisible    = !_titleBarHidden;
-            SetSidebarVisible(_qrSavedSidebarVisible, animate: false);
+            SetSidebarVisible(_qrSavedSidebarVisible);
         }
     }
 
@@ -302,11 +302,11 @@ public partial class MainWindow : Window
                 var feature = new Mapsui.Nts.GeometryFeature(
                     new NetTopologySuite.Geometries.Point(x, y));
                 var (r, g, b) = Core.Helpers.RouteColorPalette.GetColor(idx);
-                feature.Styles.Add(new Mapsui.Styles.SymbolStyle
+                feature.Styles.Add(new Mapsui.Styles.ImageStyle
                 {
-                    ImageSource  = Helpers.PushpinRenderer.GetShapingPoint(r, g, b, (idx + 1).ToString(), _vm?.ShapingPointSize ?? Helpers.PushpinRenderer.ShapingSize.Full),
+                    Image  = Helpers.PushpinRenderer.GetShapingPoint(r, g, b, (idx + 1).ToString(), _vm?.ShapingPointSize ?? Helpers.PushpinRenderer.ShapingSize.Full),
                     SymbolScale  = 1.0,
-                    SymbolOffset = new Mapsui.Styles.Offset(0, SystemknopfLuft)
+                    Offset = new Mapsui.Styles.Offset(0, SystemknopfLuft)
                 });
                 return (Mapsui.IFeature?)feature;
             })

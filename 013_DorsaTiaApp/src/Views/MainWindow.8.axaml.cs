@@ -428,11 +428,11 @@ public partial class MainWindow : Window
         { 
             Styles = 
             { 
-                new SymbolStyle 
+                new ImageStyle 
                 { 
-                    ImageSource = dragImage, 
+                    Image = dragImage, 
                     SymbolScale = 1.05, 
-                    SymbolOffset = new Offset(0, SystemknopfLuft), 
+                    Offset = new Offset(0, SystemknopfLuft), 
                     Opacity = 0.95f 
                 } 
             } 
@@ -524,12 +524,12 @@ public partial class MainWindow : Window
 
         var dragFeature = new GeometryFeature(new NetTopologySuite.Geometries.Point(worldX, worldY))
         {
-            Styles = { new SymbolStyle
+            Styles = { new ImageStyle
             {
-                ImageSource = DorsaTia.App.Helpers.PushpinRenderer.GetShapingPoint(
+                Image = DorsaTia.App.Helpers.PushpinRenderer.GetShapingPoint(
                     colorR, colorG, colorB, (idx + 1).ToString(), _vm?.ShapingPointSize ?? DorsaTia.App.Helpers.PushpinRenderer.ShapingSize.Full),
                 SymbolScale = 1.05,
-                SymbolOffset = new Offset(0, SystemknopfLuft),
+                Offset = new Offset(0, SystemknopfLuft),
                 Opacity = 0.95f
             }}
         };

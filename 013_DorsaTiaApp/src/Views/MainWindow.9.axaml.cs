@@ -41,7 +41,7 @@ public partial class MainWindow
                 ? await DatabaseDialogs.ShowAddRoutesToDatabaseAsync(this)
                 : AddRouteToDatabaseAction.InsertDefault;
 
-            if (action.Action == AddRouteMode.Cancel)
+            if (action.Action == AddItemToDatabaseAction.Undefined)
                 return;
 
             var progress = ProgressInfoManager.Current.Open(

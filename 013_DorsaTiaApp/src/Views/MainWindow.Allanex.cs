@@ -102,7 +102,7 @@ public partial class MainWindow
         // same state.
         var sperre = _vm.AllanexSperrgrund();
         UpdateAllanexMenuState();
-        if (sperre == AllanexSperre.Keine)
+        if (sperre == AllanexSperre.Frei)
         {
             return true;
         }
@@ -184,8 +184,8 @@ public partial class MainWindow
             // The figure is shown only while awake; the != true comparison also hides it while the
             // view model is null.
             figur.IsVisible = _allanexWach && _vm?.IsRenderVideoActive != true;
-            var sperre = _vm?.AllanexSperrgrund() ?? AllanexSperre.Keine;
-            figur.Gesperrt(sperre == AllanexSperre.Keine
+            var sperre = _vm?.AllanexSperrgrund() ?? AllanexSperre.Frei;
+            figur.Gesperrt(sperre == AllanexSperre.Frei
                 ? null
                 : MainWindowViewModel.AllanexSperrText(sperre));
         }

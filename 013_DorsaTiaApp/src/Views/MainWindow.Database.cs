@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using DorsaTia.App.ViewModels;
-using DorsaTia.App.Views.DialogWindows;
 using DorsaTia.App.Views.Database;
 using static DorsaTia.App.Views.Database.DatabaseDialogs;
 using DorsaTia.App.Helpers;
@@ -36,7 +35,6 @@ using System.Runtime.InteropServices;
 using DorsaTia.TdmFormat;
 using DorsaTia.App.Services;
 using Avalonia.Controls.Notifications;
-using DorsaTia.Valhalla.Models;
 using DorsaTia.App.Controls;
 using DorsaTia.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -447,9 +445,9 @@ public partial class MainWindow
             _vm.DatabaseVm?.SelectItems(type, ids);
 
             // Every type other than track or route maps to the POI category.
-            var category = type == GpxItemType.Track ? Data.Search.DatabaseCategory.Track
-                : type == GpxItemType.Route ? Data.Search.DatabaseCategory.Route
-                : Data.Search.DatabaseCategory.Poi;
+            var category = type == GpxItemType.Track ? Data.Search.DatabaseCategory.Tracks
+                : type == GpxItemType.Route ? Data.Search.DatabaseCategory.Routes
+                : Data.Search.DatabaseCategory.POIs;
             DatabaseView.Docked?.SelectRows(category, ids);
         };
         _vm.FilterDatabaseByHashTagHandler = tag => _vm.DatabaseVm?.FilterByHashTag(tag);
@@ -482,7 +480,7 @@ public partial class MainWindow
         try
         {
             _vm.GpxDatabase!.AddTrack(item, deduplicieren: true);
-            ShowDatabaseCategory(Data.Search.DatabaseCategory.Track);
+            ShowDatabaseCategory(Data.Search.DatabaseCategory.Tracks);
         }
         catch (Exception ex)
         {
@@ -520,7 +518,7 @@ public partial class MainWindow
                 _vm.GpxDatabase!.AddTrack(item, deduplicieren: true);
             }
             // The track category is also shown after a cancelled run.
-            ShowDatabaseCategory(Data.Search.DatabaseCategory.Track);
+            ShowDatabaseCategory(Data.Search.DatabaseCategory.Tracks);
         }
         catch (Exception ex)
         {
@@ -546,9 +544,9 @@ public partial class MainWindow
                 ? await DatabaseDialogs.ShowAddRouteToDatabaseAsync(this, item.Name)
                 : Services.Database.AddRouteToDatabaseAction.InsertDefault;
             // Cancelling in the name dialog stores nothing.
-            if (aktion.Action == Services.Database.AddRouteToDatabaseAction.Cancel) return;
+            if (aktion.Action == Services.Database.AddItemToDatabaseAction.Undefined) return;
             _vm.GpxDatabase.AddRouteWithAction(item, aktion);
-            ShowDatabaseCategory(Data.Search.DatabaseCategory.Route);
+            ShowDatabaseCategory(Data.Search.DatabaseCategory.Routes);
         }
         catch (Exception ex)
         {

@@ -287,9 +287,9 @@ public partial class MainWindow : Window
     {
         if (_vm is null) return;
         // Returns quietly if the traffic mode is not offered, or if it is already selected.
-        var trafficVm = _vm.Map.AvailableModes.FirstOrDefault(m => m.Mode == MapModeEnum.Traffic);
+        var trafficVm = _vm.Map.AvailableModes.FirstOrDefault(m => m.Mode == MapModeEnum.HereTraffic);
         if (trafficVm is null) return;
-        if (_vm.Map.SelectedMode?.Mode == MapModeEnum.Traffic) return;
+        if (_vm.Map.SelectedMode?.Mode == MapModeEnum.HereTraffic) return;
         // A rejected selection shows the upgrade prompt. The returned task is discarded, so the
         // prompt runs without blocking.
         if (!_vm.Map.TrySelectMode(trafficVm))

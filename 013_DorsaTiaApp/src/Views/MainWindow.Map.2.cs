@@ -288,7 +288,7 @@ private void OnQuickOfflineToggleClick(object? sender, RoutedEventArgs e)
 
     // OSM-Proxy-URLs übernimmt OsmProxyTileLayer, alle übrigen laufen über CreateTileLayer.
     private static TileLayer CreateOnlineTileLayer(string urlTemplate, string cacheFolder, string name,
-        double opacity, string? userAgent = null, bool plattencache = true)
+        double opacity = 1, string? userAgent = null, bool plattencache = true)
     {
         return OsmProxyTileLayer.IsOsmProxyUrl(urlTemplate)
             ? OsmProxyTileLayer.Create(name, opacity)

@@ -42,10 +42,10 @@ public partial class MainWindow
 
         // The view model's centre is updated as well as the navigator, so the stored position
         // matches what is shown.
-        _vm.Map.CenterLatitude = pos.Value.Lat;
-        _vm.Map.CenterLongitude = pos.Value.Lon;
+        _vm.Map.CenterLatitude = pos.Value.lat;
+        _vm.Map.CenterLongitude = pos.Value.lon;
         var map = MapControl.Map;
-        var (x, y) = SphericalMercator.FromLonLat(pos.Value.Lon, pos.Value.Lat);
+        var (x, y) = SphericalMercator.FromLonLat(pos.Value.lon, pos.Value.lat);
         var resolutions = map.Navigator.Resolutions;
         // A resolution index of 11 is used when the navigator offers that many levels. Otherwise
         // the current resolution is kept, so the map only recentres.
@@ -53,7 +53,7 @@ public partial class MainWindow
                              : map.Navigator.Viewport.Resolution;
         map.Navigator.CenterOnAndZoomTo(new MPoint(x, y), targetResolution);
         _vm.StatusText = string.Format(Loc.Instance["Mw_PositionFromIp"],
-            pos.Value.Lat, pos.Value.Lon);
+            pos.Value.lat, pos.Value.lon);
     }
     // The attribution bubble (for example "OpenStreetMap" at the bottom right) is mostly the icon on a white background — dim it.
     private static void AttributionDaempfen(Mapsui.Map map)
@@ -92,8 +92,8 @@ public partial class MainWindow
         _massstab = new Mapsui.Widgets.ScaleBar.ScaleBarWidget(map)
         {
             TextAlignment = Mapsui.Widgets.Alignment.Center,
-            HorizontalAlignment = HorizontalAlignment.Right,
-            VerticalAlignment = VerticalAlignment.Bottom,
+            HorizontalAlignment = Mapsui.Widgets.HorizontalAlignment.Right,
+            VerticalAlignment = Mapsui.Widgets.VerticalAlignment.Bottom,
             UnitConverter = DorsaTia.Core.Helpers.Einheiten.Meilen
                 ? Mapsui.Widgets.ScaleBar.ImperialUnitConverter.Instance
                 : MetricUnitConverter.Instance,
@@ -103,7 +103,7 @@ public partial class MainWindow
             Font = new Mapsui.Styles.Font { Size = LinienSchwelle, Bold = true },
         };
 
-        map.Widgets.Add(_massstab);
+        map.Widgets.Enqueue(_massstab);
     }
 
     /// <summary>
@@ -112,7 +112,7 @@ public partial class MainWindow
     private void SetupMapInteraction()
     {
         // Map clicks arrive through the Info event (MapInfo), which provides clicked widgets and features.
-        MapControl.Map.Info += InfoAufMarkierung;
+        MapControl.Map.Info += OnMapControlClicked;
 
         // Context menu opens with right click (desktop) or long press (mobile) on the map.
         MapControl.AddHandler(Control.ContextRequestedEvent, OnMapContextRequested, RoutingStrategies.Tunnel, handledEventsToo: false);

@@ -372,8 +372,8 @@ public partial class MainWindow
         IReadOnlyList<DorsaTia.Core.Gpx.GpxPoint> punkte, string? name)
     {
         var geo = App.Services?.GetService<DorsaTia.Core.Services.IGeocodingService>();
-        var ki = App.Services?.GetService<DorsaTia.Core.Services.AiRoutingService>()
-                 ?? new DorsaTia.Core.Services.AiRoutingService(null);
+        var ki = App.Services?.GetService<DorsaTia.App.Services.AiRoutingService>()
+                 ?? new DorsaTia.App.Services.AiRoutingService(null);
         var start = punkte[0];
         var ziel = punkte[^1];
         var startAdresse = await AdresseAsync(geo, start) ?? name ?? "";

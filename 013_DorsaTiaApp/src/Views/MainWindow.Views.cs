@@ -12,9 +12,7 @@ using System.Linq;
 using Mapsui.Projections;
 using Microsoft.Extensions.DependencyInjection;
 using DorsaTia.App.ViewModels.RouteEditor;
-using DorsaTia.App.Archive;
 using DorsaTia.Core.Models;
-using DialogHelper = DorsaTia.App.Helpers.DialogHelper;
 using Avalonia.Controls.Shapes;
 using Avalonia.Media;
 
@@ -224,7 +222,7 @@ public partial class MainWindow : Window
     private void AktualisiereMaximierenGlyph()
     {
         // Maximiert: zwei überlappende Rahmen — sonst: ein Rahmen
-        if (this.FindControl<Path>("CaptionMaximizeGlyph") is not { } glyph)
+        if (this.FindControl<Avalonia.Controls.Shapes.Path>("CaptionMaximizeGlyph") is not { } glyph)
         {
             return;
         }

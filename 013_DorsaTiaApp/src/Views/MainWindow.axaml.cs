@@ -104,7 +104,7 @@ public partial class MainWindow : Window
             }
         }
         else if (mode == null || string.IsNullOrEmpty(mode.TileUrl)
-                 || (mode.Mode == MapModeEnum.OfflineVector
+                 || (mode.Mode == MapModeEnum.OfflineMap
                      && OsmProxyTileLayer.IsOsmProxyUrl(mode.TileUrl)))
         {
             // Ohne Kachel-URL oder mit OfflineVector auf der Proxy-URL läuft die Karte über den OSM-Proxy.
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
             map.Layers.Insert(layerIndex, CreateOnlineTileLayer(
                 mode.TileUrl, mode.CacheFolderName, mode.Mode.ToString(),
                 mode.Opacity, mode.UserAgent,
-                backgroundPrefetch: mode.Settings is null || mode.CachingMode != MapCachingModes.NoCache
+                plattencache: mode.Settings is null || mode.CachingMode != (int)DorsaTia.Core.Models.MapCachingModeEnum.NoCaching
                                     || !mode.IsAvailableInFreeEdition));
             if (!string.IsNullOrEmpty(mode.LabelsTileUrl))
                 map.Layers.Insert(layerIndex + 1, CreateOnlineTileLayer(
@@ -201,8 +201,8 @@ public partial class MainWindow : Window
         if (displayForFrames is not null)
             _coverage.Rebuild(
                 CoverageFrameOverlayPolicy.ShouldShowFrames(isOffline, showCoverageFrames),
-                isNight, displayForFrames, activeRegionId: null, _offlineDownloads?.CurrentRegionId,
-                isInstalled: id => IsRegionFullyInstalled(id, routingForFrames, displayForFrames));
+                isNight, displayForFrames, lang: null, _offlineDownloads?.CurrentRegionId,
+                isFullyInstalled: id => IsRegionFullyInstalled(id, routingForFrames, displayForFrames));
 
         if (isOffline)
             EnsureCoverageCatalogRefreshed();
@@ -264,9 +264,9 @@ public partial class MainWindow : Window
         if (display is not null)
             _coverage.Rebuild(
                 CoverageFrameOverlayPolicy.ShouldShowFrames(isOffline, wanted),
-                isNight, display, activeRegionId: null,
-                activeDisplayDownloadRegionId: _offlineDownloads?.CurrentRegionId,
-                isInstalled: id => IsRegionFullyInstalled(id, routingForFrames, display));
+                isNight, display, lang: null,
+                downloadingId: _offlineDownloads?.CurrentRegionId,
+                isFullyInstalled: id => IsRegionFullyInstalled(id, routingForFrames, display));
         MapControl.RefreshGraphics();
     }
 

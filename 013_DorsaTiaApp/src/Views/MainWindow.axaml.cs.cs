@@ -321,7 +321,7 @@ namespace DorsaTia.App.Views
                 var dock = StreetViewDock!;
                 dock.CloseRequested += CloseStreetViewDock;
                 dock.UndockRequested += OnStreetViewUndockRequested;
-                dock.CreatePoiRequested += loc => _ = CreatePoiAtAsync(loc, filterAktualisieren: true);
+                dock.CreatePoiRequested += loc => _ = CreatePoiAtAsync(loc);
                 dock.StartRouteHereRequested += loc => _vm?.StartNewRouteAt(loc);
                 dock.ViaPointRequested += loc => _ = _vm?.InsertViaPointAtNearestSegmentAsync(loc);
                 dock.RouteToHereRequested += loc => _ = _vm?.AppendPointToCurrentRouteAsync(loc);

@@ -18,11 +18,9 @@ using Avalonia.Threading;
 using DorsaTia.App.Services;
 using DorsaTia.App.ViewModels;
 using DorsaTia.App.Views.Archive;
-using DorsaTia.Data.Core;
 using DorsaTia.Api.GraphHopper;
 using DorsaTia.Api.Valhalla;
 using DorsaTia.Core;
-using DorsaTia.Core.Helpers.LegendenDaten;
 using DorsaTia.Core.Models;
 using DorsaTia.App.ViewModels.Garage;
 using DorsaTia.App.Views.Garage;
@@ -44,7 +42,7 @@ using DorsaTia.Core.Gpx;
 using DorsaTia.Core.Services;
 using DorsaTia.Data;
 using DorsaTia.Core.Video;
-using DorsaTia.Core.Helpers.Animationsschritte;
+using static DorsaTia.Core.Helpers.Animationsschritte;
 using DorsaTia.App.Services.Pois;
 using DorsaTia.App.ViewModels.SmartFolders;
 using DorsaTia.App.Views.SmartFolders;
@@ -99,7 +97,6 @@ public partial class MainWindow : Window
 	private InternalBrowserWindow? _internalBrowserWindow;
 	private GeoLocation? _letzterKlickOrt;
 	private bool _klickPopupIstLinksModus;
-	private double? _klickHoeheInMetern;
 	private (RouteItemViewModel Item, int Index)? _selectedRoutePointOnMap;
 	private DispatcherTimer? _mapPopupCloseTimer;
 	private bool _mapPopupRemainOpen;
@@ -222,6 +219,8 @@ public partial class MainWindow : Window
 	private System.Threading.CancellationTokenSource? _videoCts;
 	private System.Threading.Tasks.Task? _videoLauf;
     private DorsaTia.App.ViewModels.Video.CockpitViewModel? _videoCockpit;
+    private Grid? _videoCockpitHost;
+	private readonly List<Control> _videoVerborgen = new();
 	private WeatherWindow? _weatherWindow;
 	private DispatcherTimer? _weatherDebounce;
 	private bool _weatherFollowHooked;
@@ -250,10 +249,10 @@ public partial class MainWindow : Window
             _vm.AnimationToggleRequested += ToggleAnimation;
 
             // Beim Schließen keine Zeituhr offen lassen.
-            Closing += (_, _) => StopAnimation(aufRohsicht: true);
+            Closing += (_, _) => StopAnimation(leeren: true);
 
             // Eine neue Karte oder ein neues Ziel beendet den laufenden Ablauf.
-            _vm.Map.LayerChanged += () => StopAnimation(aufRohsicht: true);
+            _vm.Map.LayerChanged += () => StopAnimation(leeren: true);
             // Changing the open item, opening the editor, the settings or the database view pulls
             // the map out from under the animation, so each of these ends it. Other property
             // changes are ignored.
@@ -264,9 +263,9 @@ public partial class MainWindow : Window
                     or nameof(MainWindowViewModel.IsSettingsVisible)
                     or nameof(MainWindowViewModel.IsDatabaseViewActive))
                 {
-                    // Stopping with aufRohsicht: true here too, as on close and map change, so
+                    // Stopping with leeren: true here too, as on close and map change, so
                     // every forced stop leaves the map in the same state.
-                    StopAnimation(aufRohsicht: true);
+                    StopAnimation(leeren: true);
                     // After the forced stop the view model is told to re-report its animation
                     // command, so the toggle's state follows the stop and the new item. The stop
                     // comes first so the report sees the animation already ended.
@@ -279,7 +278,7 @@ public partial class MainWindow : Window
             {
                 if (args.PropertyName == nameof(TrackListViewModel.SelectedItem))
                 {
-                    StopAnimation(aufRohsicht: true);
+                    StopAnimation(leeren: true);
                     _vm.MeldeAnimationKommando();
                 }
             };
@@ -289,7 +288,7 @@ public partial class MainWindow : Window
             {
                 if (args.PropertyName == nameof(RouteListViewModel.SelectedItem))
                 {
-                    StopAnimation(aufRohsicht: true);
+                    StopAnimation(leeren: true);
                     _vm.MeldeAnimationKommando();
                 }
             };
@@ -308,7 +307,7 @@ public partial class MainWindow : Window
             // to clear it, or the next toggle would only keep stopping.
             if (_animationTimer is not null)
             {
-                StopAnimation(aufRohsicht: true);
+                StopAnimation(leeren: true);
                 return;
             }
 

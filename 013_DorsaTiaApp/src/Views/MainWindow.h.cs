@@ -91,7 +91,7 @@ namespace DorsaTia.App.Views
             routingOverlay.Bind(Visual.IsVisibleProperty, ViewModelBinding("CanCreateRoutingOverlay"));
 
             var exportRoute = AddMenuItem(menu, "Menu_ExportRoute", CreateSymbolIcon("\uE105"), serviceProvider);
-            exportRoute.Click += OnExportRouteFromListClick;
+            exportRoute.Click += OnExportRouteDialogClick;
             SetLevelVisibility(exportRoute, "Advanced", serviceProvider);
 
             var exportAllRoutes = AddMenuItem(menu, "Tr_ExportAllRoutes", CreateSymbolIcon("\uEA35"), serviceProvider);

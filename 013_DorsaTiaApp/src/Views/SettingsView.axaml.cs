@@ -313,7 +313,7 @@ public partial class SettingsView : UserControl
 
             // Deletion continues past single failures; the count of files that could not be
             // removed is reported next to the count of deleted ones.
-            var deleted = DatabaseIntegrityChecker.DeleteOrphans(orphans, out var failed);
+            var deleted = DatabaseIntegrityChecker.DeleteFiles(orphans, out var failed);
             await MessageBox.ShowAsync(owner,
                 string.Format(loc["Bk_Message_OrphansDeleted"], deleted, failed.Count),
                 loc["Bk_Text_Hint"], MessageBoxIcon.Information);

@@ -37,6 +37,7 @@ public partial class SharedOfflineWindow : Window
     {
         InitializeComponent();
         _vm = vm;
+        DataContext = vm;
 
         // Same deferred width check as the parameterless constructor.
         Opened += (_, _) => Dispatcher.UIThread.Post(BegrenzeBreite, DispatcherPriority.Background);

@@ -86,7 +86,7 @@ public partial class StartPageLaunchWindow : Window
             Foreground = Brushes.White,
         };
         button.Classes.Add("animated");
-        button.Bind(ContentControl.ContentProperty, new Binding("Label"));
+        button.Bind(ContentControl.ContentProperty, new Binding("DisplayName"));
         button.Bind(Button.IsDefaultProperty, new Binding("IsDefault"));
         button.Bind(Button.IsCancelProperty, new Binding("IsCancel"));
         button.Click += OnActionClick;

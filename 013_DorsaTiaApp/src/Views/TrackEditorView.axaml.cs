@@ -17,6 +17,9 @@ namespace DorsaTia.App.Views;
 /// </summary>
 public partial class TrackEditorView : UserControl
 {
+    /// <summary>Wurzel des visuellen Baums, an der der Escape-Handler hängt (zum Abmelden).</summary>
+    private InputElement? _wurzel;
+
     public TrackEditorView()
     {
         InitializeComponent();

@@ -128,8 +128,8 @@ public partial class VehicleSelectorPopup : Window
             var vehicle = new Vehicle
             {
                 DisplayName = Loc.Instance["Veh_NewVehicleName"],
-                VehicleType = VehicleTypeEnum.PKW,
-                FuelType = FuelTypeEnum.Petrol,
+                VehicleType = VehicleTypeEnum.Car,
+                FuelType = FuelTypeEnum.Gasoline,
             };
             var editVm = new VehicleEditViewModel(vehicle, Profiles);
             var win = new VehicleEditWindow { DataContext = editVm };

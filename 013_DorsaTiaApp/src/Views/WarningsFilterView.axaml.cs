@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using DorsaTia.Core.Gpx;
 using DorsaTia.Core.Services;
+using DorsaTia.App.Controls;
 
 namespace DorsaTia.App.Views;
 

@@ -34,6 +34,12 @@ namespace DorsaTia.Core.OfflineMaps
         private IReadOnlyList<DisplayMapRegion> _remoteCatalog;
         private int _cancelGeneration;
 
+        /// <summary>
+        /// Kennung dieses Programms fuer den eigenen Aktiv-Marker (active.&lt;AppId&gt;.txt), wie bei
+        /// ValhallaTileCatalog; ohne Kennung gilt der gemeinsame active.txt.
+        /// </summary>
+        public static string AppId { get; set; }
+
         public static bool IsPseudoRegion(string id)
         {
             // Case-insensitive, so "World" also counts as a pseudo region.
@@ -71,6 +77,9 @@ namespace DorsaTia.Core.OfflineMaps
         {
             get { return _baseUrl; }
         }
+
+        /// <summary>Ob der Index vom Server geladen ist (sonst gilt der eingebaute Katalog).</summary>
+        public bool IsRemoteCatalogLoaded => _remoteCatalog != null;
 
         public IReadOnlyList<DisplayMapRegion> Catalog
         {
@@ -321,8 +330,8 @@ namespace DorsaTia.Core.OfflineMaps
 
         public string ActiveRegionId
         {
-            get { return ReadActiveRegionId(_root); }
-            set { WriteActiveRegionId(_root, value); }
+            get { return DorsaTia.Common.Downloads.OfflineActiveMarker.Read(_root, AppId); }
+            set { DorsaTia.Common.Downloads.OfflineActiveMarker.Write(_root, AppId, value, m => DisplayMapDiag.Log("Display pack: " + m)); }
         }
 
         private static string ReadActiveRegionId(string root)
@@ -380,6 +389,56 @@ namespace DorsaTia.Core.OfflineMaps
         {
             if (!IsInstalled(CurvyRegionId)) return null;
             return MapPath(CurvyRegionId);
+        }
+
+        /// <summary>
+        /// Adresse des Kurvenpakets auf dem Kartenserver (curvy/map.pmtiles).
+        /// </summary>
+        public string CurvyPackageUrl => ExtraPackageUrl(_baseUrl, CurvyRegionId);
+
+        /// <summary>
+        /// Fragt Groesse und Zeitstempel des Kurvenpakets per HEAD ab und vergleicht sie mit der
+        /// installierten Datei (CurvyUpdateCheck.Decide). Ohne brauchbare Antwort (kein Netz, kein
+        /// Server, Fehlerstatus) ist das Ergebnis NotCheckable; ein Abbruch ueber ct wirft
+        /// OperationCanceledException.
+        /// </summary>
+        public async Task<CurvyUpdateResult> CheckCurvyUpdateAsync(CancellationToken ct = default(CancellationToken))
+        {
+            long? remoteBytes = null;
+            DateTimeOffset? remoteLastModified = null;
+            try
+            {
+                using (var req = new HttpRequestMessage(HttpMethod.Head, CurvyPackageUrl))
+                using (var connectCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
+                {
+                    connectCts.CancelAfter(ConnectTimeout);
+                    using (var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, connectCts.Token)
+                        .ConfigureAwait(false))
+                    {
+                        if (resp.IsSuccessStatusCode)
+                        {
+                            remoteBytes = resp.Content.Headers.ContentLength;
+                            remoteLastModified = resp.Content.Headers.LastModified;
+                        }
+                        else
+                        {
+                            DisplayMapDiag.Log("Display pack: Kurvenpaket-Pruefung HTTP " + (int)resp.StatusCode + " fuer " + CurvyPackageUrl);
+                        }
+                    }
+                }
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                DisplayMapDiag.Log("Display pack: Kurvenpaket nicht pruefbar (" + ex.GetType().Name + ": " + ex.Message + ")");
+            }
+
+            var state = CurvyUpdateCheck.Decide(remoteBytes, remoteLastModified,
+                InstalledSizeBytes(CurvyRegionId), InstalledAtUtc(CurvyRegionId));
+            return new CurvyUpdateResult(state, remoteBytes > 0 ? remoteBytes : null);
         }
 
         public async Task<bool> DownloadAsync(
@@ -789,6 +848,18 @@ namespace DorsaTia.Core.OfflineMaps
             {
                 DisplayMapDiag.Log("Display pack: Löschen '" + regionId + "' fehlgeschlagen: " + ex.Message);
             }
+        }
+
+        /// <summary>
+        /// Wie Delete, meldet aber, ob der Ordner der Region danach fort ist (false, wenn eine
+        /// Datei noch offen ist oder der Ordner nicht unter dem Kartenordner liegt).
+        /// </summary>
+        public bool TryDeleteRegion(string regionId)
+        {
+            Delete(regionId);
+            string root = _root;
+            string dir = Path.Combine(root, regionId ?? string.Empty);
+            return IsBelowRoot(root, dir) && !Directory.Exists(dir);
         }
 
         /// <summary>

@@ -2,8 +2,6 @@ using Microsoft.Data.Sqlite;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using DorsaTia.App.ViewModels;
-using DorsaTia.Core.GPX;
-using DorsaTia.Core.ViewModels;
 using DorsaTia.Data;
 
 namespace DorsaTia.App.Services.Database;

@@ -299,7 +299,7 @@ public sealed class GarageService
         var vehicle = new Vehicle
         {
             DisplayName = displayName,
-            VehicleType = VehicleTypeEnum.Motorcycle,
+            VehicleType = VehicleTypeEnum.Motorbike,
             FuelType = FuelTypeEnum.Gasoline,
             SortingId = Vehicles.Count
         };
@@ -439,7 +439,7 @@ public sealed class GarageService
         return new Vehicle
         {
             DisplayName = Loc.Instance["Veh_DefaultVehicleName"],
-            VehicleType = VehicleTypeEnum.Motorcycle,
+            VehicleType = VehicleTypeEnum.Motorbike,
             FuelType = FuelTypeEnum.Gasoline,
             Range = 300,
             DistanceUnit = "km",

@@ -281,7 +281,7 @@ public static class GarageUpgradeV8
     /// <summary>Das Standard-Routingprofil je Fahrzeugtyp in v8.</summary>
     public static string? ProfilFuerTyp(VehicleTypeEnum typ) => typ switch
     {
-        VehicleTypeEnum.Motorcycle => "6b0e1a01-7d3c-4c1e-9a10-000000000001",
+        VehicleTypeEnum.Motorbike => "6b0e1a01-7d3c-4c1e-9a10-000000000001",
         VehicleTypeEnum.Scooter or VehicleTypeEnum.Bicycle => "6b0e1a01-7d3c-4c1e-9a10-000000000002",
         VehicleTypeEnum.Snowmobile => "6b0e1a01-7d3c-4c1e-9a10-000000000003",
         VehicleTypeEnum.Van or VehicleTypeEnum.Truck => "6b0e1a01-7d3c-4c1e-9a10-000000000004",

@@ -130,7 +130,7 @@ public sealed class MacMtpGarminStorage : IGarminStorage
         if (string.IsNullOrEmpty(name) || name.IndexOfAny(['\\', '/', ':']) >= 0 || name.Contains("..")
             || !GarminMapNaming.IsOwnMapFile(name))
         {
-            throw new GarminExportException(GarminExportError.Protected, "Keine TD-Kartendatei, Zugriff verweigert: " + name);
+            throw new GarminExportException(GarminExportError.ForbiddenFileName, "Keine TD-Kartendatei, Zugriff verweigert: " + name);
         }
     }
 

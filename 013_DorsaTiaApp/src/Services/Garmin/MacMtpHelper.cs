@@ -100,7 +100,7 @@ internal static class MacMtpHelper
       // A generic I/O exit is reported as DeviceNotFound only when a fresh device listing no
       // longer contains this id; a failing listing counts as "not present".
       if(r.ExitCode == ExitIo && !ListDevicesSafe().Any(d => d.Id == deviceId))
-         throw new GarminExportException(GarminExportError.DeviceNotFound, "Geraet nicht mehr verbunden: " + name);
+         throw new GarminExportException(GarminExportError.DeviceGone, "Geraet nicht mehr verbunden: " + name);
       Check(r, name);
    }
 
@@ -144,7 +144,7 @@ internal static class MacMtpHelper
    private static Result Run(string[] args, TimeSpan? timeout, Action<string>? onLine = null,
                              CancellationToken ct = default)
    {
-      var path = HelperPath ?? throw new GarminExportException(GarminExportError.ProcessFailed, "MTP-Helfer garmin-mtp fehlt");
+      var path = HelperPath ?? throw new GarminExportException(GarminExportError.TransferFailed, "MTP-Helfer garmin-mtp fehlt");
       // All helper processes run one at a time under this lock, so a long upload blocks listing,
       // watch-independent calls and deletes until it ends.
       lock(Gate)
@@ -173,7 +173,7 @@ internal static class MacMtpHelper
             ? new Timer(_ =>
          {
             // The flag replaces the real exit code with ExitKilled, so a timeout maps to
-            // GarminExportError.Timeout rather than whatever code the killed process reports.
+            // GarminExportError.TransferTimeout rather than whatever code the killed process reports.
             timedOut = true;
             try { p.Kill(); } catch(Exception) { }
          }, null, to, Timeout.InfiniteTimeSpan) : null;
@@ -222,14 +222,14 @@ internal static class MacMtpHelper
       var where = string.IsNullOrEmpty(name) ? detail : name + ": " + detail;
       return exitCode switch
       {
-         3 => new GarminExportException(GarminExportError.DeviceNotFound, "Geraet nicht mehr verbunden - " + where),
+         3 => new GarminExportException(GarminExportError.DeviceGone, "Geraet nicht mehr verbunden - " + where),
          ExitCancelled => new OperationCanceledException(where),
-         7 => new GarminExportException(GarminExportError.IoFailure, "Zieldatei existiert bereits - " + where),
-         8 => new GarminExportException(GarminExportError.PermissionDenied, "Zugriff verweigert - " + where),
-         9 => new GarminExportException(GarminExportError.DestinationFull, "Kein Platz - " + where),
-         ExitKilled => new GarminExportException(GarminExportError.Timeout, "MTP: Zeitueberschreitung - " + where),
+         7 => new GarminExportException(GarminExportError.TargetExists, "Zieldatei existiert bereits - " + where),
+         8 => new GarminExportException(GarminExportError.ForbiddenFileName, "Zugriff verweigert - " + where),
+         9 => new GarminExportException(GarminExportError.NotEnoughSpace, "Kein Platz - " + where),
+         ExitKilled => new GarminExportException(GarminExportError.TransferTimeout, "MTP: Zeitueberschreitung - " + where),
          4 or ExitNotFound or ExitIo or 11
-            => new GarminExportException(GarminExportError.ProcessFailed, "MTP: " + where),
+            => new GarminExportException(GarminExportError.TransferFailed, "MTP: " + where),
          _ => new GarminExportException(GarminExportError.Unknown, "MTP: " + where)
       };
    }

@@ -62,7 +62,7 @@ public static class ZiehgabenLeser
 
             ZiehgabenArt art = ZiehgabenDeutung.Deute(inhalt);
             // The first recognised format wins; later formats are not fetched at all.
-            if (art != ZiehgabenArt.Kein) return new Ziehgabe(format, inhalt, art);
+            if (art != ZiehgabenArt.Unbekannt) return new Ziehgabe(format, inhalt, art);
         }
         return null;
     }

@@ -28,7 +28,7 @@ public sealed class GoogleStreetViewImageService : IStreetViewImageService
             if (string.IsNullOrWhiteSpace(zielDatei)) return null;
             if (!StreetViewStandbild.Erlaubt) return null;
 
-            var schluessel = DorsaTia.Core.Maps.MapApiKeys.Fuer(DorsaTia.Core.Maps.MapApiKeys.Dienst.Google);
+            var schluessel = DorsaTia.Core.Maps.MapApiKeys.Fuer(DorsaTia.Core.Maps.MapApiKeys.Dienst.GoogleMaps);
             if (string.IsNullOrWhiteSpace(schluessel)) return null;
 
             var url = BaueUrl(breite, laenge, heading, pitch, schluessel);

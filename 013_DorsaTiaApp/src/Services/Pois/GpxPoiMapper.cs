@@ -105,7 +105,7 @@ public static class GpxPoiMapper
         using var fs = File.OpenRead(gpxFile!);
         using var reader = new GpxReader(fs);
         while (reader.Read())
-            if (reader.ObjectType == GpxObjectType.Point && reader.WayPoint != null)
+            if (reader.ObjectType == GpxObjectType.WayPoint && reader.WayPoint != null)
                 list.Add(reader.WayPoint);
         return list;
     }

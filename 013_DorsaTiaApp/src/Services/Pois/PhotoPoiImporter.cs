@@ -201,7 +201,7 @@ public static class PhotoPoiImporter
         {
             var ext = Path.GetExtension(source);
             var name = DatabaseFileHelper.NewAttachmentName(guid ?? Guid.NewGuid().ToString(), ext);
-            var dest = Path.Combine(DatabaseFileHelper.GetFolder(DatabaseFileKind.POIs), name);
+            var dest = Path.Combine(DatabaseFileHelper.GetFolder(DatabaseFileKind.POI), name);
             // Overwriting replaces an older file with the same derived name instead of failing the
             // import.
             File.Copy(source, dest, overwrite: true);

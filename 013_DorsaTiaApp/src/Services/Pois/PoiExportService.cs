@@ -257,7 +257,7 @@ namespace DorsaTia.App.Services.Pois
                     point.Alert = new GpiAlert
                     {
                         ProximityMeters = radius,
-                        AlertType = options.TourGuide ? GpiAlertType.TourGuide : GpiAlertType.Standard,
+                        AlertType = options.TourGuide ? GpiAlertType.TourGuide : GpiAlertType.Proximity,
                     };
                     if (warningSound != null)
                         point.Alert.CustomSound = warningSound;

@@ -82,7 +82,7 @@ namespace DorsaTia.App.Services.Pois
                     // about an empty name.
                     return !string.IsNullOrEmpty(Attachment)
                         && StreetViewImageMarker.IsStreetViewUrl(WebSite)
-                        && DatabaseFileHelper.Exists(DatabaseFileKind.Attachments, Attachment!);
+                        && DatabaseFileHelper.Exists(DatabaseFileKind.POI, Attachment!);
                 }
                 catch (Exception ex) { Trace.WriteLine($"PoiImportItem.HasStreetSideImage failed: {ex}", "Error"); return false; }
             }
@@ -91,7 +91,7 @@ namespace DorsaTia.App.Services.Pois
         /// <summary>The on-disk path of the Data-Files attachment, or an empty string.</summary>
         public string AttachmentFullPath
         {
-            get { return string.IsNullOrEmpty(Attachment) ? string.Empty : DatabaseFileHelper.Resolve(DatabaseFileKind.Attachments, Attachment!); }
+            get { return string.IsNullOrEmpty(Attachment) ? string.Empty : DatabaseFileHelper.Resolve(DatabaseFileKind.POI, Attachment!); }
         }
 
         /// <summary>The name to show for an unnamed point.</summary>

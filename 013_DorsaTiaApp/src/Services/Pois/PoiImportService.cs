@@ -180,7 +180,7 @@ public static class PoiImportService
         {
             // A POI without a GUID gets a throwaway GUID just to make a unique file name.
             var attachmentName = DatabaseFileHelper.NewAttachmentName(poi.GUID ?? Guid.NewGuid().ToString(), ".jpg");
-            var target = Path.Combine(DatabaseFileHelper.GetFolder(DatabaseFileKind.PointOfInterest), attachmentName);
+            var target = Path.Combine(DatabaseFileHelper.GetFolder(DatabaseFileKind.POI), attachmentName);
             File.WriteAllBytes(target, item.ImageJpeg);
             poi.Attachment = attachmentName;
             // The item is updated too, and its bytes are dropped so a repeated import does not

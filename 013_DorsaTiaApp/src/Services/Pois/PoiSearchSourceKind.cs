@@ -14,4 +14,13 @@ public enum PoiSearchSourceKind
     OpenStreetMap,
     Photo,
     Manual,
+
+    /// <summary>HERE Search API</summary>
+    HereMaps,
+
+    /// <summary>Microsoft Azure Maps</summary>
+    AzureMaps,
+
+    /// <summary>Google Maps</summary>
+    GoogleMaps,
 }

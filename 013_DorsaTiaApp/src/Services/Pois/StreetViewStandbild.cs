@@ -83,7 +83,7 @@ public static class StreetViewStandbild
         // Only POIs whose current image is a Street View image with a heading marker can be
         // turned; others are left alone.
         if (!Erlaubt || !IstStreetViewBild(poi) || !poi.HasLocation) return false;
-        var schluessel = MapApiKeys.Fuer(MapApiKeys.Dienst.Google);
+        var schluessel = MapApiKeys.Fuer(MapApiKeys.Dienst.GoogleMaps);
         if (string.IsNullOrWhiteSpace(schluessel)) return false;
 
         var heading = Geschwenkt(Heading(poi.ExifInfo), schritt);
@@ -95,7 +95,7 @@ public static class StreetViewStandbild
 
             // Assumes a Street View POI always has an Attachment; a null one throws and is logged
             // by the catch below.
-            var ziel = Path.Combine(DorsaTia.Data.DatabaseFileHelper.GetFolder(DorsaTia.Data.DatabaseFileKind.Poi), poi.Attachment!);
+            var ziel = Path.Combine(DorsaTia.Data.DatabaseFileHelper.GetFolder(DorsaTia.Data.DatabaseFileKind.POI), poi.Attachment!);
 
             // Erst in eine Nebendatei schreiben, dann ersetzen — so bleibt das alte Bild bei einem Abbruch erhalten.
             var neben = ziel + ".neu";
@@ -122,7 +122,7 @@ public static class StreetViewStandbild
     public static async Task<bool> NachNordenHolenAsync(POI poi, TdDatabase db, CancellationToken ct = default)
     {
         if (!Erlaubt || poi is null || !poi.HasLocation) return false;
-        var key = MapApiKeys.Fuer(MapApiKeys.Dienst.Google);
+        var key = MapApiKeys.Fuer(MapApiKeys.Dienst.GoogleMaps);
         if (string.IsNullOrWhiteSpace(key)) return false;
 
         double lat = poi.Latitude!.Value, lon = poi.Longitude!.Value;
@@ -141,7 +141,7 @@ public static class StreetViewStandbild
             // A missing GUID is assigned here, since the attachment name is derived from it.
             poi.GUID ??= Guid.NewGuid().ToString();
             var name = DorsaTia.Data.DatabaseFileHelper.NewAttachmentName(poi.GUID, ".jpg");
-            var ordner = DorsaTia.Data.DatabaseFileHelper.GetFolder(DorsaTia.Data.DatabaseFileKind.Poi);
+            var ordner = DorsaTia.Data.DatabaseFileHelper.GetFolder(DorsaTia.Data.DatabaseFileKind.POI);
             Directory.CreateDirectory(ordner);
             var ziel = Path.Combine(ordner, name);
             var neben = ziel + ".neu";

@@ -194,12 +194,12 @@ public sealed class TrackAnimationLayerManager
         var (x, y) = SphericalMercator.FromLonLat(position.Longitude, position.Latitude);
         var feature = new GeometryFeature(new Point(x, y));
         var faktor = SymbolFaktor(nadelBild);
-        feature.Styles.Add(new SymbolStyle
+        feature.Styles.Add(new ImageStyle
         {
-            ImageSource = nadelBild,
+            Image = new Mapsui.Styles.Image { Source = nadelBild },
             SymbolScale = faktor,
             // Das Symbol nach oben versetzen, damit die Spitze der Nadel am Punkt sitzt.
-            SymbolOffset = new Offset(0, 20.5 / faktor),
+            Offset = new Offset(0, 20.5 / faktor),
         });
 
         _map.Layers.Add(new MemoryLayer

@@ -20,7 +20,7 @@ public static class FfmpegKodierer
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true,
         };
-        foreach (var argument in VideoRegeln.FfmpegArgumente(bildOrdner, zieldatei, e, ergaenzen: true))
+        foreach (var argument in VideoRegeln.FfmpegArgumente(bildOrdner, zieldatei, e, mitFortschritt: true))
         {
             startInfo.ArgumentList.Add(argument);
         }

@@ -41,7 +41,7 @@ namespace DorsaTia.App.ViewModels.CacheExplorer
             // Initialize the item type options - the index has to match CacheItemTypes.
             CacheItemTypes = new ObservableCollection<CacheItemTypeOption>
             {
-                new CacheItemTypeOption(CacheItemTypeFilter.Undefined, Loc.Instance["Ce_TypeNoFilter"]),
+                new CacheItemTypeOption(CacheItemTypeFilter.All, Loc.Instance["Ce_TypeNoFilter"]),
                 new CacheItemTypeOption(CacheItemTypeFilter.Track, Loc.Instance["Ce_TypeTracksOnly"]),
                 new CacheItemTypeOption(CacheItemTypeFilter.Route, Loc.Instance["Ce_TypeRoutesOnly"]),
                 new CacheItemTypeOption(CacheItemTypeFilter.Waypoint, Loc.Instance["Ce_TypeWaypointsOnly"]),
@@ -260,7 +260,7 @@ namespace DorsaTia.App.ViewModels.CacheExplorer
             var selected = SelectedCacheItem;
             CacheItems.Clear();
 
-            CacheItemTypeFilter typeFilter = SelectedCacheItemType?.Type ?? CacheItemTypeFilter.Undefined;
+            CacheItemTypeFilter typeFilter = SelectedCacheItemType?.Type ?? CacheItemTypeFilter.All;
             foreach (var item in _allItems)
             {
                 if (item.MatchesTypeFilter(typeFilter) && item.MatchesSearchParameters(SearchParameters))

@@ -6,6 +6,7 @@ using DorsaTia.App.Helpers;
 using DorsaTia.App.Localization;
 using DorsaTia.App.ViewModels.Database;
 using DorsaTia.App.ViewModels.Pois;
+using PoiLookupItem = DorsaTia.App.ViewModels.Pois.PoiLookupItem;
 using DorsaTia.Core.Services;
 using DorsaTia.Data;
 

@@ -14,6 +14,7 @@ using DorsaTia.App.Services.Database;
 using DorsaTia.Core.Gpx;
 using DorsaTia.Core.Models;
 using DorsaTia.Data;
+using GpxItemType = DorsaTia.Data.GpxItemType;
 using DorsaTia.Data.Entities;
 using DorsaTia.Data.Repositories;
 using DorsaTia.Data.Search;
@@ -219,7 +220,7 @@ namespace DorsaTia.App.ViewModels.Database
         {
             DatabaseCategory.Tracks => HasSelectedTracks,
             DatabaseCategory.Routes => HasSelectedRoutes,
-            DatabaseCategory.Pois => HasSelectedPois,
+            DatabaseCategory.POIs => HasSelectedPois,
             _ => false
         };
 
@@ -1333,7 +1334,7 @@ namespace DorsaTia.App.ViewModels.Database
             {
                 using (SuppressChanges())
                 {
-                    await Main.RequestManageHashTagsAsync(GpxItemType.Poi,
+                    await Main.RequestManageHashTagsAsync(GpxItemType.POI,
                         SelectedPois.Select(r => r.Id).ToList());
                 }
                 Main.RefreshPoisOnMapFromDatabase();
@@ -1419,7 +1420,7 @@ namespace DorsaTia.App.ViewModels.Database
             {
                 GpxItemType.Track => DatabaseCategory.Tracks,
                 GpxItemType.Route => DatabaseCategory.Routes,
-                _ => DatabaseCategory.Pois
+                _ => DatabaseCategory.POIs
             };
 
             // A single id goes through the search text, so the box shows "id=…". For example, ids
@@ -1458,7 +1459,7 @@ namespace DorsaTia.App.ViewModels.Database
         // ------------------------------------------------------------------
         public void FilterByHashTag(string hashTag)
         {
-            SelectedCategory = DatabaseCategory.Pois;
+            SelectedCategory = DatabaseCategory.POIs;
             SearchParameters = hashTag;
             FilterPois();
         }
@@ -1665,7 +1666,7 @@ namespace DorsaTia.App.ViewModels.Database
             {
                 // Any POI filter ends the duplicate view.
                 HasDuplicatePois = false;
-                var parsed = DatabaseSearchParser.Parse(DatabaseCategory.Pois, SearchParameters, TypeIdsByName(), CategoryIdsByName());
+                var parsed = DatabaseSearchParser.Parse(DatabaseCategory.POIs, SearchParameters, TypeIdsByName(), CategoryIdsByName());
                 var result = Db.Pois.Query(parsed.IsEmpty ? null : parsed.Where, parsed.Parameters, SortOrder.OrderBy, SortOrder.Limit);
                 Replace(Pois, result.Select(p => new PoiRow(p)));
             }

@@ -11,7 +11,7 @@ namespace DorsaTia.App.ViewModels.Database;
 /// <summary>
 /// View-Model der Font-Awesome-Icon-Auswahl.
 /// </summary>
-public class FontAwesomeViewModel : ViewModelBase
+public partial class FontAwesomeViewModel : ViewModelBase
 {
   private FontAwesomeSymbol _currentIcon;
   private string _filterCategory;

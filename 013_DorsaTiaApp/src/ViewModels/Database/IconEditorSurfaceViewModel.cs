@@ -11,7 +11,7 @@ namespace DorsaTia.App.ViewModels.Database;
 /// Federbreite), Zeichenmodus, Untergrund, die vier Vorschaubilder
 /// (20/24/48/128) sowie das Bestaetigungs-Kommando.
 /// </summary>
-public class IconEditorSurfaceViewModel : ViewModelBase
+public partial class IconEditorSurfaceViewModel : ViewModelBase
 {
   #region Konstanten fuer den aktuell gewaehlten Stift
 

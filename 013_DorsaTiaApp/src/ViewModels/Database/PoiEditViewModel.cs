@@ -11,7 +11,6 @@ using DorsaTia.App.Localization;
 using DorsaTia.App.Services;
 using DorsaTia.App.Services.Pois;
 using DorsaTia.App.ViewModels.HashTags;
-using DorsaTia.App.ViewModels.Shell;
 using DorsaTia.Core.Services;
 using DorsaTia.Data;
 using DorsaTia.Data.Entities;
@@ -117,7 +116,7 @@ public partial class PoiEditViewModel : ViewModelBase
         get
         {
             if (!HasAttachment) return null;
-            return DatabaseFileHelper.Resolve(DatabaseFileKind.Pictures, Attachment);
+            return DatabaseFileHelper.Resolve(DatabaseFileKind.POI, Attachment);
         }
     }
 
@@ -269,7 +268,7 @@ public partial class PoiEditViewModel : ViewModelBase
 
             // The POI just got a new attachment — the old one is no longer referenced by anything.
             if (!string.Equals(oldFile, Attachment, StringComparison.OrdinalIgnoreCase))
-                DatabaseFileHelper.TryDeleteFile(DatabaseFileKind.Pictures, oldFile);
+                DatabaseFileHelper.TryDeleteFile(DatabaseFileKind.POI, oldFile);
 
             // Keeps the existing EXIF text when the new photo yields none, so a picture without
             // metadata does not wipe earlier info.
@@ -296,7 +295,7 @@ public partial class PoiEditViewModel : ViewModelBase
             Original.GUID = Guid.NewGuid().ToString();
 
         var fileName = DatabaseFileHelper.NewAttachmentName(Original.GUID!, Path.GetExtension(sourceFile).ToLowerInvariant());
-        var destination = Path.Combine(DatabaseFileHelper.GetFolder(DatabaseFileKind.Pictures), fileName);
+        var destination = Path.Combine(DatabaseFileHelper.GetFolder(DatabaseFileKind.POI), fileName);
         // The name from NewAttachmentName is expected to be fresh, so overwrite only matters if it
         // collides; the source file is copied, never moved, so the user's original stays where it
         // was.

@@ -53,7 +53,7 @@ public partial class GarageSettingsViewModel : ViewModelBase
         OnPropertyChanged(nameof(HasVehicles));
     }
 
-    public void ReloadProfiles(string? selectGuid)
+    public void ReloadProfiles(string? selectGuid = null)
     {
         Profiles.Clear();
         // A null store gives an empty list instead of throwing.

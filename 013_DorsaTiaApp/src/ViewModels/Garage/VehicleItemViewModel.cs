@@ -4,6 +4,7 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DorsaTia.App.Localization;
 using DorsaTia.App.Services.Garage;
+using DorsaTia.App.Services.Routing;
 using DorsaTia.Core.Helpers;
 using DorsaTia.Core.Models;
 
@@ -305,7 +306,7 @@ namespace DorsaTia.App.ViewModels.Garage
         public string DisplayTitle => Vehicle.LocalizedDisplayName(Loc.Instance.Culture.TwoLetterISOLanguageName);
         public string BrandText => Vehicle.Brand ?? string.Empty;
         public string ModelText => Vehicle.Model ?? string.Empty;
-        public string FuelText => Vehicle.FuelType != FuelTypeEnum.None
+        public string FuelText => Vehicle.FuelType != FuelTypeEnum.Undefined
             ? GarageOptions.TextFor(Vehicle.FuelType)
             : string.Empty;
 

@@ -8,6 +8,7 @@ using DorsaTia.App.Localization;
 using DorsaTia.App.Services;
 using DorsaTia.App.Services.HashTags;
 using DorsaTia.Data;
+using GpxItemType = DorsaTia.Data.GpxItemType;
 
 namespace DorsaTia.App.ViewModels.HashTags;
 
@@ -329,7 +330,7 @@ public partial class HashTagsManageViewModel : ViewModelBase
                     // ones stay applied and the rest are skipped.
                     HashTagUpdateService.ApplyToAll(_db, GpxItemType.Track, SelectedAction, hashTags, HashtagNewName, _main);
                     HashTagUpdateService.ApplyToAll(_db, GpxItemType.Route, SelectedAction, hashTags, HashtagNewName, _main);
-                    HashTagUpdateService.ApplyToAll(_db, GpxItemType.Poi, SelectedAction, hashTags, HashtagNewName, _main);
+                    HashTagUpdateService.ApplyToAll(_db, GpxItemType.POI, SelectedAction, hashTags, HashtagNewName, _main);
                 }
 
                 // Loaded rows are updated too so the lists show the new tags without reloading;

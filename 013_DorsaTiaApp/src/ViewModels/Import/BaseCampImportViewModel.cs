@@ -100,7 +100,7 @@ public sealed partial class BaseCampImportViewModel : ObservableObject
 
     public int AnzahlRouten => BaseCampInhalt.Zaehle(Zeilen.Select(z => z.Eintrag), BaseCampArt.Route);
 
-    public int AnzahlWegpunkte => BaseCampInhalt.Zaehle(Zeilen.Select(z => z.Eintrag), BaseCampArt.Waypoint);
+    public int AnzahlWegpunkte => BaseCampInhalt.Zaehle(Zeilen.Select(z => z.Eintrag), BaseCampArt.Wegpunkt);
 
     public int AnzahlTracks => Zeilen.Count(z => z.Art == BaseCampArt.Track);
 
@@ -144,7 +144,7 @@ public sealed partial class BaseCampImportViewModel : ObservableObject
     private void AlleRouten() => Ergaenze(BaseCampArt.Route);
 
     [RelayCommand]
-    private void AlleWegpunkte() => Ergaenze(BaseCampArt.Waypoint);
+    private void AlleWegpunkte() => Ergaenze(BaseCampArt.Wegpunkt);
 
     [RelayCommand]
     private void AlleTracks() => Ergaenze(BaseCampArt.Track);
@@ -190,7 +190,7 @@ public sealed partial class BaseCampImportViewModel : ObservableObject
     {
         // The summary counts only routes and waypoints; chosen tracks do not appear in the text.
         var routen = Zeilen.Count(z => z.Gewaehlt && z.Art == BaseCampArt.Route);
-        var wegpunkte = Zeilen.Count(z => z.Gewaehlt && z.Art == BaseCampArt.Waypoint);
+        var wegpunkte = Zeilen.Count(z => z.Gewaehlt && z.Art == BaseCampArt.Wegpunkt);
         AuswahlText = string.Format(Loc.Instance["Bc_Sel_Chosen"], routen, wegpunkte);
         OnPropertyChanged(nameof(HatAuswahl));
         OnPropertyChanged(nameof(Auswahl));

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DorsaTia.App.Localization;
-using DorsaTia.Core.Poi;
+using DorsaTia.App.Services.Pois;
 
 namespace DorsaTia.App.ViewModels.Pois
 {

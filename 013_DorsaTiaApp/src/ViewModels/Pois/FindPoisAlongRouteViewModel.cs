@@ -69,7 +69,7 @@ public partial class FindPoisAlongRouteViewModel : ViewModelBase
             Types.Add(new CheckableItemViewModel(
                 t.Name ?? string.Empty,
                 savedTypes.Contains(t.Name ?? string.Empty, StringComparer.OrdinalIgnoreCase),
-                App.Helpers.PoiIcons.GetIconPath(null, t),
+                DorsaTia.App.Helpers.PoiIcons.GetIconPath(null, t),
                 t.Id));
         }
 
@@ -80,7 +80,7 @@ public partial class FindPoisAlongRouteViewModel : ViewModelBase
             Categories.Add(new CheckableItemViewModel(
                 c.Name ?? string.Empty,
                 savedCategories.Contains(c.Name ?? string.Empty, StringComparer.OrdinalIgnoreCase),
-                App.Helpers.PoiIcons.GetIconPath(c, null),
+                DorsaTia.App.Helpers.PoiIcons.GetIconPath(c, null),
                 c.Id));
         }
 

@@ -561,7 +561,7 @@ public partial class PoiInfoPopupViewModel : ViewModelBase
         // made.
         poi.GUID   ??= Guid.NewGuid().ToString();
         var name   = DatabaseFileHelper.NewAttachmentName(poi.GUID, Path.GetExtension(sourceFile));
-        var target = Path.Combine(DatabaseFileHelper.GetFolder(DatabaseFileKind.Attachment), name);
+        var target = Path.Combine(DatabaseFileHelper.GetFolder(DatabaseFileKind.POI), name);
         // Overwrite lets a repeated copy under the same name replace the earlier file instead of
         // throwing.
         File.Copy(sourceFile, target, overwrite: true);

@@ -12,7 +12,6 @@ using DorsaTia.Core.Gpx;
 using DorsaTia.Core.Models;
 using DorsaTia.Core.Services;
 using DorsaTia.Data.Entities;
-using DorsaTia.Data.Model.Queries;
 using DorsaTia.Data.Repositories;
 
 namespace DorsaTia.App.ViewModels.Pois

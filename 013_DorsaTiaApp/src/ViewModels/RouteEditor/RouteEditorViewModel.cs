@@ -61,7 +61,7 @@ public partial class RouteEditorViewModel : ViewModelBase
     /// </summary>
     public Dictionary<GpxTimeType, string> TimeTypes { get; } = new()
     {
-        [GpxTimeType.None] = Loc.Instance["Mvm_TimeIgnore"],
+        [GpxTimeType.Undefined] = Loc.Instance["Mvm_TimeIgnore"],
         [GpxTimeType.Departure] = Loc.Instance["Mvm_TimeDeparture"],
         [GpxTimeType.Arrival] = Loc.Instance["Mvm_TimeArrival"]
     };
@@ -89,7 +89,7 @@ public partial class RouteEditorViewModel : ViewModelBase
     /// <summary>
     /// Ob eine Zeitsteuerung gewählt ist.
     /// </summary>
-    public bool IsCurrentRouteTimeEnabled => CurrentRouteTimeType != GpxTimeType.None;
+    public bool IsCurrentRouteTimeEnabled => CurrentRouteTimeType != GpxTimeType.Undefined;
 
     /// <summary>
     /// Höchster Wert des Routen-Sliders (Index des letzten Routenpunkts).

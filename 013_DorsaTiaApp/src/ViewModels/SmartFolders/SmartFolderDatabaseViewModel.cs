@@ -10,8 +10,8 @@ using DorsaTia.App.Services;
 using DorsaTia.App.Services.HashTags;
 using DorsaTia.App.ViewModels.Database;
 using DorsaTia.App.ViewModels.HashTags;
-using DorsaTia.Core.Interfaces;
 using DorsaTia.Data;
+using GpxItemType = DorsaTia.Data.GpxItemType;
 using DorsaTia.Data.Entities;
 
 namespace DorsaTia.App.ViewModels.SmartFolders
@@ -112,7 +112,7 @@ namespace DorsaTia.App.ViewModels.SmartFolders
         {
             0 => GpxItemType.Track,
             1 => GpxItemType.Route,
-            _ => GpxItemType.Poi
+            _ => GpxItemType.POI
         };
 
         /// <summary>
@@ -264,7 +264,7 @@ namespace DorsaTia.App.ViewModels.SmartFolders
                         break;
                     // This case compares against Poi explicitly, unlike SetSelection's default
                     // branch.
-                    case GpxItemType.Poi:
+                    case GpxItemType.POI:
                         if (SelectedPois.Count > 0)
                         {
                             // Draw only this POI as a preview, then centre the map on it.

@@ -6,6 +6,7 @@ using DorsaTia.App.Localization;
 using DorsaTia.App.Services;
 using DorsaTia.Core.Helpers;
 using DorsaTia.Data;
+using GpxItemType = DorsaTia.Data.GpxItemType;
 using DorsaTia.Data.Entities;
 
 namespace DorsaTia.App.ViewModels.SmartFolders
@@ -49,7 +50,7 @@ namespace DorsaTia.App.ViewModels.SmartFolders
 
         public bool IsTrack => ItemType == GpxItemType.Track;
         public bool IsRoute => ItemType == GpxItemType.Route;
-        public bool IsPOI => ItemType == GpxItemType.Poi;
+        public bool IsPOI => ItemType == GpxItemType.POI;
 
         /// <summary>
         /// A missing name becomes an empty string, but missing hashtags or GUIDs stay null.

@@ -6,6 +6,7 @@ using DorsaTia.App.Services;
 using DorsaTia.App.Services.HashTags;
 using DorsaTia.App.Localization;
 using DorsaTia.Data;
+using GpxItemType = DorsaTia.Data.GpxItemType;
 using DorsaTia.Data.Entities;
 
 namespace DorsaTia.App.ViewModels.SmartFolders;
@@ -74,9 +75,9 @@ public partial class SmartFolderViewModel : ViewModelBase
     if (db == null) return;
 
     foreach (var track in db.Tracks.GetByIds(TrackIds))
-      Items.Add(new(_main, this, GpxItemType.TRACK, track.Id, track));
+      Items.Add(new(_main, this, GpxItemType.Track, track.Id, track));
     foreach (var route in db.Routes.GetByIds(RouteIds))
-      Items.Add(new(_main, this, GpxItemType.ROUTE, route.Id, route));
+      Items.Add(new(_main, this, GpxItemType.Route, route.Id, route));
     foreach (var poi in db.Pois.GetByIds(PoiIds))
       Items.Add(new(_main, this, GpxItemType.POI, poi.Id, poi));
     _itemsRead = true;

@@ -15,6 +15,7 @@ using DorsaTia.App.Services;
 using DorsaTia.App.Services.HashTags;
 using DorsaTia.App.ViewModels.Database;
 using DorsaTia.Data;
+using GpxItemType = DorsaTia.Data.GpxItemType;
 using DorsaTia.Data.Entities;
 using DorsaTia.Data.Repositories;
 
@@ -315,7 +316,7 @@ namespace DorsaTia.App.ViewModels.SmartFolders
          int updated = 0;
          // The folder is rebuilt from the database instead of taken from _allFolders, so the id
          // lists reflect the current state.
-         var folder = SmartFolders.Build(database).FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
+         var folder = DorsaTia.Data.SmartFolders.Build(database).FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
          if (folder == null)
             return 0;
          updated += HashTagUpdateService.ApplyToDatabase(database, GpxItemType.Track, folder.TrackIds,
@@ -496,7 +497,7 @@ namespace DorsaTia.App.ViewModels.SmartFolders
             {
                // Folders are sorted by name with the current culture, while lookups elsewhere
                // match names case-insensitively and ordinally.
-               foreach (var folder in SmartFolders.Build(Main.Database).OrderBy(f => f.Name, StringComparer.CurrentCulture))
+               foreach (var folder in DorsaTia.Data.SmartFolders.Build(Main.Database).OrderBy(f => f.Name, StringComparer.CurrentCulture))
                   _allFolders.Add(new SmartFolderViewModel(Main, this, folder));
             }
 
@@ -535,7 +536,7 @@ namespace DorsaTia.App.ViewModels.SmartFolders
          if (Main.Database != null)
          {
             // The untagged counts mean extra database queries on every status update.
-            var (tracks, routes, pois) = SmartFolders.CountUntagged(Main.Database);
+            var (tracks, routes, pois) = DorsaTia.Data.SmartFolders.CountUntagged(Main.Database);
             UntaggedElementCount = $"{tracks} Tracks {routes} Routes {pois} POIs";
          }
       }

@@ -8,7 +8,6 @@ using DorsaTia.App.Localization;
 using DorsaTia.App.Services;
 using DorsaTia.App.Services.Pois;
 using DorsaTia.App.Services.Video;
-using DorsaTia.App.Services.Video.Export;
 using DorsaTia.Core.Helpers;
 using DorsaTia.Core.Maps;
 using DorsaTia.Core.Models;

@@ -34,6 +34,11 @@ public partial class CacheExplorerView : UserControl
       set => SetValue(ShowRowButtonsProperty, value);
    }
 
+   public CacheExplorerView()
+   {
+      InitializeComponent();
+   }
+
    /// <summary>
    /// Null while the DataContext is not a CacheExplorerViewModel; every handler then does nothing.
    /// </summary>

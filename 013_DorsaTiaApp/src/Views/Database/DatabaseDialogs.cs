@@ -118,7 +118,7 @@ public static class DatabaseDialogs
     /// Verwaltet POI-Types oder -Categories.
     /// Liefert das Dialogergebnis und bei OK die ID des gewählten Eintrags, sonst null.
     /// </summary>
-    public static async Task<(bool ok, int? newLookupId)> ShowLookupEditorAsync(Window owner, TdDatabase db, PoiLookupKind kind, POI? poi)
+    public static async Task<(bool ok, int? newLookupId)> ShowLookupEditorAsync(Window owner, TdDatabase db, PoiLookupKind kind, POI? poi = null)
     {
         var vm = new PoiLookupEditViewModel(db, kind, poi);
         var window = new PoiLookupEditView(vm);

@@ -96,13 +96,13 @@ public partial class DatabaseView : UserControl
 
     // ─── Selektion an das ViewModel übergeben ──────────────────────────────
     private void OnTracksSelectionChanged(object? sender, SelectionChangedEventArgs e)
-        => _vm?.SetSelection(DatabaseCategory.Track, TracksGrid.SelectedItems.Cast<object>());
+        => _vm?.SetSelection(DatabaseCategory.Tracks, TracksGrid.SelectedItems.Cast<object>());
 
     private void OnRoutesSelectionChanged(object? sender, SelectionChangedEventArgs e)
-        => _vm?.SetSelection(DatabaseCategory.Route, RoutesGrid.SelectedItems.Cast<object>());
+        => _vm?.SetSelection(DatabaseCategory.Routes, RoutesGrid.SelectedItems.Cast<object>());
 
     private void OnPoisSelectionChanged(object? sender, SelectionChangedEventArgs e)
-        => _vm?.SetSelection(DatabaseCategory.Poi, PoisGrid.SelectedItems.Cast<object>());
+        => _vm?.SetSelection(DatabaseCategory.POIs, PoisGrid.SelectedItems.Cast<object>());
 
     // ─── Doppelklick öffnet die markierte Zeile ────────────────────────────
     private void OnGridDoubleTapped(object? sender, Avalonia.Input.TappedEventArgs e)
@@ -171,8 +171,8 @@ public partial class DatabaseView : UserControl
     {
         var grid = category switch
         {
-            DatabaseCategory.Track => TracksGrid,
-            DatabaseCategory.Route => RoutesGrid,
+            DatabaseCategory.Tracks => TracksGrid,
+            DatabaseCategory.Routes => RoutesGrid,
             _ => PoisGrid,
         };
         // The selection is replaced, not merged; rows whose type is neither GpxItemRow nor PoiRow
@@ -202,8 +202,8 @@ public partial class DatabaseView : UserControl
 
     private static IEnumerable<int> SelectedIds(DatabaseViewModel vm) => vm.SelectedCategory switch
     {
-        DatabaseCategory.Track => vm.SelectedTracks.Select(r => r.Id),
-        DatabaseCategory.Route => vm.SelectedRoutes.Select(r => r.Id),
+        DatabaseCategory.Tracks => vm.SelectedTracks.Select(r => r.Id),
+        DatabaseCategory.Routes => vm.SelectedRoutes.Select(r => r.Id),
         _ => vm.SelectedPois.Select(r => r.Id),
     };
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Microsoft.Extensions.DependencyInjection;
 using DorsaTia.App.Helpers;
 using DorsaTia.App.Localization;
@@ -191,8 +192,8 @@ namespace DorsaTia.App.Views.Garage
                 var newVehicle = new Vehicle
                 {
                     DisplayName = Loc.Instance["Veh_NewVehicleName"],
-                    VehicleType = VehicleTypeEnum.Auto,
-                    FuelType = FuelTypeEnum.Benzin
+                    VehicleType = VehicleTypeEnum.Car,
+                    FuelType = FuelTypeEnum.Gasoline
                 };
 
                 var vm = new VehicleEditViewModel(newVehicle, Profiles);

@@ -137,7 +137,7 @@ namespace DorsaTia.App.Views.LicenseUtility
                 var response = await cloud.PostUserAsync(
                     new UserRequest
                     {
-                        Action = UserRequest.ActionEnum.Userdate,
+                        Action = UserRequest.ActionEnum.CheckUserData,
                         UserInfo = new UserInfo
                         {
                             Name = userName,

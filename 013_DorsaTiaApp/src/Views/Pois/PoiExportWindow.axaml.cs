@@ -6,7 +6,6 @@ using Avalonia.Platform.Storage;
 using DorsaTia.App.Helpers;
 using DorsaTia.App.Localization;
 using DorsaTia.App.Services;
-using DorsaTia.App.Utilities;
 using DorsaTia.App.ViewModels.Pois;
 
 namespace DorsaTia.App.Views.Pois;

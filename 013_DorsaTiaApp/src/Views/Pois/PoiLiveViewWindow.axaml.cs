@@ -8,7 +8,6 @@ using DorsaTia.App.Helpers;
 using DorsaTia.App.Localization;
 using DorsaTia.App.Services;
 using DorsaTia.App.ViewModels;
-using DorsaTia.App.ViewModels.MapObjects;
 using DorsaTia.App.ViewModels.Pois;
 
 namespace DorsaTia.App.Views.Pois;

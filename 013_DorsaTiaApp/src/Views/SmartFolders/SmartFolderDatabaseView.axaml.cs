@@ -45,7 +45,7 @@ public partial class SmartFolderDatabaseView : UserControl
         }
         else if (ReferenceEquals(grid, UntaggedPoisGrid))
         {
-            Vm.SetSelection(GpxItemType.Poi, items);
+            Vm.SetSelection(GpxItemType.POI, items);
         }
     }
 

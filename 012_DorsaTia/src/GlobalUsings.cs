@@ -1,0 +1,57 @@
+// The program's enums and small model classes that DorsaTia.Core (and DorsaTia.Data) hold as the one shared copy.
+// 012's files name them without a namespace; these aliases point those names at the shared copy.
+
+global using AIDescriptionDetailsEnum = DorsaTia.Core.Models.AIDescriptionDetailsEnum;
+global using AIDescriptionPerspectiveEnum = DorsaTia.Core.Models.AIDescriptionPerspectiveEnum;
+global using AIDescriptionPerspectives = DorsaTia.Core.Models.AIDescriptionPerspectives;
+global using AIDescriptionRoutePointTypeEnum = DorsaTia.Core.Models.AIDescriptionRoutePointTypeEnum;
+global using AIOption = DorsaTia.Core.Models.AIOption;
+global using AIOptionType = DorsaTia.Core.Models.AIOption.AIOptionType;
+global using AddItemToDatabaseActionEnum = DorsaTia.Core.Models.AddItemToDatabaseActionEnum;
+global using AllanexWaypointTypeEnum = DorsaTia.Core.Models.AllanexWaypointTypeEnum;
+global using BrowserFavorite = DorsaTia.Core.Models.BrowserFavorite;
+global using CacheItemTypeEnum = DorsaTia.Core.Models.CacheItemTypeEnum;
+global using DatabaseCategoryEnum = DorsaTia.Core.Models.DatabaseCategoryEnum;
+global using DifficultyEnum = DorsaTia.Core.Models.DifficultyEnum;
+global using ExportRouteProviderTypeEnum = DorsaTia.Core.Models.ExportRouteProviderTypeEnum;
+global using ExportRouteTargetEnum = DorsaTia.Core.Models.ExportRouteTargetEnum;
+global using FuelTypeEnum = DorsaTia.Core.Models.FuelTypeEnum;
+global using GeoLocation = DorsaTia.Core.Models.GeoLocation;
+global using GpxDataTypeEnum = DorsaTia.Core.Models.GpxDataTypeEnum;
+global using ImportPeriodEnum = DorsaTia.Core.Models.ImportPeriodEnum;
+global using MapCachingModeEnum = DorsaTia.Core.Models.MapCachingModeEnum;
+global using MapFamilyEnum = DorsaTia.Core.Models.MapFamilyEnum;
+global using NavigateTrackOrRouteEnum = DorsaTia.Core.Models.NavigateTrackOrRouteEnum;
+global using OfflineMapQualityEnum = DorsaTia.Core.Models.OfflineMapQualityEnum;
+global using POICategoryGoogleEnum = DorsaTia.Core.Models.POICategoryGoogleEnum;
+global using POIColumnFormatEnum = DorsaTia.Core.Models.POIColumnFormatEnum;
+global using POIExportProcedureEnum = DorsaTia.Core.Models.POIExportProcedureEnum;
+global using POIImportFileTypeEnum = DorsaTia.Core.Models.POIImportFileTypeEnum;
+global using RoundTripTargetEnum = DorsaTia.Core.Models.RoundTripTargetEnum;
+global using RouteConversionEnum = DorsaTia.Core.Models.RouteConversionEnum;
+global using RouteExportFileFormatEnum = DorsaTia.Core.Models.RouteExportFileFormatEnum;
+global using RoutePointTypeEnum = DorsaTia.Core.Models.RoutePointTypeEnum;
+global using RoutingOptimizationEnum = DorsaTia.Core.Models.RoutingOptimizationEnum;
+global using RoutingPreferenceEnum = DorsaTia.Core.Models.RoutingPreferenceEnum;
+global using RoutingTypeEnum = DorsaTia.Core.Models.RoutingTypeEnum;
+global using ShapingPointOptionEnum = DorsaTia.Core.Models.ShapingPointOptionEnum;
+global using ShapingPointSizeEnum = DorsaTia.Core.Models.ShapingPointSizeEnum;
+global using TrackAutoSplitOptionEnum = DorsaTia.Core.Models.TrackAutoSplitOptionEnum;
+global using TravelModeEnum = DorsaTia.Core.Models.TravelModeEnum;
+global using UserProfileModeEnum = DorsaTia.Core.Models.UserProfileModeEnum;
+global using VehicleTypeEnum = DorsaTia.Core.Models.VehicleTypeEnum;
+global using WayPointImportOptionEnum = DorsaTia.Core.Models.WayPointImportOptionEnum;
+
+global using MapModeEnum = DorsaTia.Core.Maps.MapModeEnum;
+global using BaseMapModeEnum = DorsaTia.Core.Models.BaseMapModeEnum;
+global using ExportRouteFormatEnum = DorsaTia.Core.Export.ExportRouteFormat;
+global using CSVHelper = DorsaTia.Core.Helpers.CSVHelper;
+global using BearingHelper = DorsaTia.Core.Helpers.BearingHelper;
+global using DisplayMapCatalog = DorsaTia.Core.OfflineMaps.DisplayMapCatalog;
+global using DisplayMapRegion = DorsaTia.Core.OfflineMaps.DisplayMapRegion;
+global using DisplayMapDiag = DorsaTia.Core.OfflineMaps.DisplayMapDiag;
+global using WinterFilter = DorsaTia.Core.Passes.WinterFilter;
+global using AllanexWaypointPlanner = DorsaTia.Core.Routing.Allanex.AllanexWaypointPlanner;
+global using DatabaseFileKind = DorsaTia.Data.DatabaseFileKind;
+global using TdbComponent = DorsaTia.Data.Backup.TdbComponent;
+global using DistanceUnitEnum = DorsaTia.Core.Gpx.GpxDistanceUnit;

@@ -1,0 +1,12 @@
+namespace DorsaTia
+{
+    /// <summary>
+    /// Which database items a job covers.
+    /// </summary>
+    public enum ItemTypeEnum
+    {
+        All,
+        Tracks,
+        Routes
+    }
+}

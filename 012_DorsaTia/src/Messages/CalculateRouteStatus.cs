@@ -1,0 +1,14 @@
+namespace DorsaTia.Messages
+{
+    /// <summary>
+    /// State of a route calculation.
+    /// </summary>
+    public enum CalculateRouteStatus
+    {
+        Undefined,
+        Active,
+        Success,
+        WithErrors,
+        Failed
+    }
+}

@@ -1,0 +1,13 @@
+namespace DorsaTia.Models
+{
+    /// <summary>
+    /// How POIs are drawn on the map.
+    /// </summary>
+    public enum POIDisplayTypeEnum
+    {
+        Standard,
+        Small,
+        Large,
+        NamedFlag
+    }
+}

@@ -1,0 +1,12 @@
+namespace DorsaTia.Models
+{
+    /// <summary>
+    /// Direction of a user interface scale step.
+    /// </summary>
+    public enum UIScaleType
+    {
+        Enlarge,
+        Shrink,
+        Reduce
+    }
+}
