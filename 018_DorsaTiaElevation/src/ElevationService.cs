@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Core.Models;
 
 namespace DorsaTia.Elevation;
@@ -27,6 +28,45 @@ public class ElevationService
     /// so order matches the input.
     /// </summary>
     private const int BatchSize = 100;
+
+    /// <summary>
+    /// Shared instance for callers that use the service as a singleton.
+    /// </summary>
+    public static ElevationService Instance { get; } = new();
+
+    /// <summary>
+    /// Height from the local ETOPO file (in steep terrain the highest neighbouring pixel); null
+    /// without a valid local file or outside its area.
+    /// </summary>
+    public double? TryGetElevationSmart(double latitude, double longitude)
+    {
+        if (!ElevationDataConfiguration.IsElevationDataValid) return null;
+        try
+        {
+            using var reader = new TiffElevationReader(ElevationDataConfiguration.ElevationDataFilePath);
+            return reader.GetElevationSmart(latitude, longitude);
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Sets the elevation of each point from the local ETOPO file; points the file has no value
+    /// for keep theirs.
+    /// </summary>
+    public void FillElevations(IEnumerable<GpxPoint> points)
+    {
+        var list = points.ToList();
+        if (list.Count == 0 || !ElevationDataConfiguration.IsElevationDataValid) return;
+
+        var values = FillFromLocalTiff(list.Select(p => new GeoLocation(p.Latitude, p.Longitude)).ToList());
+        for (var i = 0; i < list.Count; i++)
+        {
+            if (values[i].HasValue) list[i].Elevation = values[i];
+        }
+    }
 
     public async Task<double?> GetElevationAsync(GeoLocation location, CancellationToken cancellationToken = default)
     {

@@ -758,8 +758,8 @@ namespace DorsaTia.DataModel
 
 				// The default POI types and categories are inserted again after the wipe, then the
 				// managers refresh their cached copies.
-				Configuration.InsertPOITypes(db);
-				Configuration.InsertPOICategories(db);
+				DorsaTia.Migrations.Configuration.InsertPOITypes(db);
+				DorsaTia.Migrations.Configuration.InsertPOICategories(db);
 
 				POITypeManager.Current.Refresh();
 				POICategoryManager.Current.Refresh();
@@ -881,8 +881,8 @@ namespace DorsaTia.DataModel
 							Environment.Exit(0);
 						}
 
-						Configuration.InsertPOITypes(db);
-						Configuration.InsertPOICategories(db);
+						DorsaTia.Migrations.Configuration.InsertPOITypes(db);
+						DorsaTia.Migrations.Configuration.InsertPOICategories(db);
 
 
 

@@ -108,7 +108,7 @@ namespace DorsaTia.Diagnostics
                 {
                     // Only the last 100 lines are returned. The listener is paused while reading,
                     // so nothing is appended during the read.
-                    var lines = File.ReadAllLines(TraceFilename).TakeLast(100);
+                    var lines = Enumerable.TakeLast(File.ReadAllLines(TraceFilename), 100);
                     foreach (var line in lines)
                     {
                         stringBuilder.Append(line);

@@ -161,7 +161,7 @@ namespace DorsaTia.Export
             // When auto-split is off and no option is set, ViaPoints is chosen so that a later
             // switch-on starts from a valid option.
             if (settings.IsTrackAutoSplitEnabled == false &&
-                settings.TrackAutoSplitOption == TrackAutoSplitOptionEnum.OFF)
+                settings.TrackAutoSplitOption == TrackAutoSplitOptionEnum.Undefined)
             {
                 settings.TrackAutoSplitOption = TrackAutoSplitOptionEnum.ViaPoints;
             }

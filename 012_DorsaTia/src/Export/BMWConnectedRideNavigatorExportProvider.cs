@@ -146,7 +146,7 @@ namespace DorsaTia.Export
             IsCheckBoxTrackAutoSplitEnabled = IsEmbedTrackSupported;
             // When splitting is off and no option is chosen yet, ViaPoints is preselected. Turning
             // the checkbox on then starts with a real option instead of None.
-            if (settings.IsTrackAutoSplitEnabled == false && settings.TrackAutoSplitOption == TrackAutoSplitOptionEnum.None)
+            if (settings.IsTrackAutoSplitEnabled == false && settings.TrackAutoSplitOption == TrackAutoSplitOptionEnum.Undefined)
                 settings.TrackAutoSplitOption = TrackAutoSplitOptionEnum.ViaPoints;
             if (!IsCheckBoxTrackAutoSplitEnabled)
                 settings.IsTrackAutoSplitEnabled = false;
@@ -241,7 +241,7 @@ namespace DorsaTia.Export
             {
                 // Closed in finally so the progress window disappears on success, failure or
                 // timeout alike.
-                ProgressInfoManager.Current.Close(updateWindowTitle: false, nameof(CloudExportCore));
+                ProgressInfoManager.Current.Close(forceClose: false, nameof(CloudExportCore));
             }
 
             return result;
@@ -291,7 +291,7 @@ namespace DorsaTia.Export
             }
             finally
             {
-                ProgressInfoManager.Current.Close(updateWindowTitle: false, nameof(ExportToFilesystem));
+                ProgressInfoManager.Current.Close(forceClose: false, nameof(ExportToFilesystem));
             }
         }
 
@@ -340,7 +340,7 @@ namespace DorsaTia.Export
             }
             finally
             {
-                ProgressInfoManager.Current.Close(updateWindowTitle: false, nameof(ExportToInstantSharing));
+                ProgressInfoManager.Current.Close(forceClose: false, nameof(ExportToInstantSharing));
             }
         }
 
@@ -405,7 +405,7 @@ namespace DorsaTia.Export
             }
             finally
             {
-                ProgressInfoManager.Current.Close(updateWindowTitle: false, nameof(ExportToDeviceAsync));
+                ProgressInfoManager.Current.Close(forceClose: false, nameof(ExportToDeviceAsync));
             }
         }
     }

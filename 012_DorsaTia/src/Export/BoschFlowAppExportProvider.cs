@@ -168,7 +168,7 @@ namespace DorsaTia.Export
 
             // With auto-split off and no option chosen, ViaPoints becomes the stored option, so a
             // later enable starts from a concrete choice.
-            if (settings.IsTrackAutoSplitEnabled == false && settings.TrackAutoSplitOption == TrackAutoSplitOptionEnum.None)
+            if (settings.IsTrackAutoSplitEnabled == false && settings.TrackAutoSplitOption == TrackAutoSplitOptionEnum.Undefined)
             {
                 settings.TrackAutoSplitOption = TrackAutoSplitOptionEnum.ViaPoints;
             }
@@ -212,7 +212,7 @@ namespace DorsaTia.Export
             try
             {
                 if (string.IsNullOrEmpty(Properties.Settings.Default.LastExportFolder) || !Directory.Exists(Properties.Settings.Default.LastExportFolder)) Properties.Settings.Default.LastExportFolder = PathHelper.GetAppDataFolder();
-                ProgressInfoManager.Current.Open(parent, minimum: 0, maximum: 3, value: 1, caption: Resources.Text_Exporting + " " + route.Name, showDelay: 500, identifier: nameof(CloudExportCore));
+                ProgressInfoManager.Current.Open(parent, minimum: 0, maximum: 3, value: 1, text: Resources.Text_Exporting + " " + route.Name, waitInMilliseconds: 500, instanceName: nameof(CloudExportCore));
 
                 //Determine file name for GPX file that we want to share
                 string filenameGPX = FilenameHelper.AddPrefix(route.FilenameGPX, settings.ExportFilenamePrefix);
@@ -261,7 +261,7 @@ namespace DorsaTia.Export
             }
             finally
             {
-                ProgressInfoManager.Current.Close(identifier: nameof(CloudExportCore));
+                ProgressInfoManager.Current.Close(instanceName: nameof(CloudExportCore));
             }
 
             return retVal;
@@ -293,7 +293,7 @@ namespace DorsaTia.Export
                     Settings.Default.LastExportFolder = Path.GetDirectoryName(dialog.FileName);
                     Settings.Default.Save();
 
-                    ProgressInfoManager.Current.Open(parent, minimum: 0, maximum: 50, value: 20, caption: Resources.Text_Exporting + " " + routeViewModel.Name, showDelay: 500, identifier: nameof(ExportToFilesystem));
+                    ProgressInfoManager.Current.Open(parent, minimum: 0, maximum: 50, value: 20, text: Resources.Text_Exporting + " " + routeViewModel.Name, waitInMilliseconds: 500, instanceName: nameof(ExportToFilesystem));
 
                     await GpxHelper.ExportRouteCoreV6Async(routeViewModel, dialog.FileName, settings);
                 }
@@ -305,7 +305,7 @@ namespace DorsaTia.Export
             }
             finally
             {
-                ProgressInfoManager.Current.Close(identifier: nameof(ExportToFilesystem));
+                ProgressInfoManager.Current.Close(instanceName: nameof(ExportToFilesystem));
             }
 
             return true;
@@ -325,7 +325,7 @@ namespace DorsaTia.Export
                     return false;
                 }
 
-                ProgressInfoManager.Current.Open(parent, minimum: 0, maximum: InstantSharingManager.Folders.Count, value: 0, caption: Resources.Text_Exporting + " " + routeViewModel.Name, showDelay: 500, identifier: nameof(ExportToInstantSharing));
+                ProgressInfoManager.Current.Open(parent, minimum: 0, maximum: InstantSharingManager.Folders.Count, value: 0, text: Resources.Text_Exporting + " " + routeViewModel.Name, waitInMilliseconds: 500, instanceName: nameof(ExportToInstantSharing));
 
                 foreach (var folder in InstantSharingManager.Folders)
                 {
@@ -349,7 +349,7 @@ namespace DorsaTia.Export
             }
             finally
             {
-                ProgressInfoManager.Current.Close(identifier: nameof(ExportToInstantSharing));
+                ProgressInfoManager.Current.Close(instanceName: nameof(ExportToInstantSharing));
             }
 
             return true;
@@ -383,7 +383,7 @@ namespace DorsaTia.Export
                     return false;
                 }
 
-                ProgressInfoManager.Current.Open(parent, minimum: 0, maximum: 3, value: 1, caption: Resources.Text_Exporting + " " + routeViewModel.FilenameGPX, showDelay: 500, identifier: nameof(ExportToDeviceAsync));
+                ProgressInfoManager.Current.Open(parent, minimum: 0, maximum: 3, value: 1, text: Resources.Text_Exporting + " " + routeViewModel.FilenameGPX, waitInMilliseconds: 500, instanceName: nameof(ExportToDeviceAsync));
 
                 // Step 1: Get target device folder
                 var targetFolder = device.GetDirectoryInfo(supportedDeviceRouteFolder);
@@ -418,7 +418,7 @@ namespace DorsaTia.Export
             }
             finally
             {
-                ProgressInfoManager.Current.Close(identifier: nameof(ExportToDeviceAsync));
+                ProgressInfoManager.Current.Close(instanceName: nameof(ExportToDeviceAsync));
             }
         }
 

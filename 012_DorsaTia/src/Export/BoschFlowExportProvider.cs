@@ -198,7 +198,7 @@ namespace DorsaTia.Export
                 if (string.IsNullOrEmpty(Properties.Settings.Default.LastExportFolder) || !Directory.Exists(Properties.Settings.Default.LastExportFolder)) Properties.Settings.Default.LastExportFolder = PathHelper.GetAppDataFolder();
                 // Progress runs from 0 to 3 starting at 1. It is incremented once after the GPX is
                 // written, and the finally block always closes it.
-                ProgressInfoManager.Current.Open(parent, minimum: 0, maximum: 3, value: 1, caption: Resources.Text_Exporting + " " + route.Name, showDelay: 500, identifier: nameof(CloudExportCore));
+                ProgressInfoManager.Current.Open(parent, minimum: 0, maximum: 3, value: 1, text: Resources.Text_Exporting + " " + route.Name, waitInMilliseconds: 500, instanceName: nameof(CloudExportCore));
 
                 //Determine file name for GPX file that we want to share
                 string filenameGPX = FilenameHelper.AddPrefix(route.FilenameGPX, settings.ExportFilenamePrefix);
@@ -241,7 +241,7 @@ namespace DorsaTia.Export
             }
             finally
             {
-                ProgressInfoManager.Current.Close(identifier: nameof(CloudExportCore));
+                ProgressInfoManager.Current.Close(instanceName: nameof(CloudExportCore));
             }
 
             return retVal;
@@ -277,7 +277,7 @@ namespace DorsaTia.Export
 
                     // Progress starts at 20 of 50. It is opened only after the dialog is accepted,
                     // and closing it in finally is harmless when it was never opened.
-                    ProgressInfoManager.Current.Open(parent, minimum: 0, maximum: 50, value: 20, caption: Resources.Text_Exporting + " " + routeViewModel.Name, showDelay: 500, identifier: nameof(ExportToFilesystem));
+                    ProgressInfoManager.Current.Open(parent, minimum: 0, maximum: 50, value: 20, text: Resources.Text_Exporting + " " + routeViewModel.Name, waitInMilliseconds: 500, instanceName: nameof(ExportToFilesystem));
 
                     await GpxHelper.ExportRouteAsTrackAsync(routeViewModel, dialog.FileName, settings);
                 }
@@ -289,7 +289,7 @@ namespace DorsaTia.Export
             }
             finally
             {
-                ProgressInfoManager.Current.Close(identifier: nameof(ExportToFilesystem));
+                ProgressInfoManager.Current.Close(instanceName: nameof(ExportToFilesystem));
             }
 
             return true;
@@ -314,7 +314,7 @@ namespace DorsaTia.Export
                 // The maximum equals the folder count, and each folder advances progress by one
                 // before it is written. With no folders the loop writes nothing and the method
                 // returns true.
-                ProgressInfoManager.Current.Open(parent, minimum: 0, maximum: InstantSharingManager.Folders.Count, value: 0, caption: Resources.Text_Exporting + " " + routeViewModel.Name, showDelay: 500, identifier: nameof(ExportToInstantSharing));
+                ProgressInfoManager.Current.Open(parent, minimum: 0, maximum: InstantSharingManager.Folders.Count, value: 0, text: Resources.Text_Exporting + " " + routeViewModel.Name, waitInMilliseconds: 500, instanceName: nameof(ExportToInstantSharing));
 
                 foreach (var folder in InstantSharingManager.Folders)
                 {
@@ -341,7 +341,7 @@ namespace DorsaTia.Export
             }
             finally
             {
-                ProgressInfoManager.Current.Close(identifier: nameof(ExportToInstantSharing));
+                ProgressInfoManager.Current.Close(instanceName: nameof(ExportToInstantSharing));
             }
 
             return true;

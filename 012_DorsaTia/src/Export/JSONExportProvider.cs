@@ -154,7 +154,7 @@ namespace DorsaTia.Export
             }
             finally
             {
-                ProgressInfoManager.Current.Close(especiallyDuringExport: false, nameof(ExportToFilesystemAsync));
+                ProgressInfoManager.Current.Close(forceClose: false, nameof(ExportToFilesystemAsync));
             }
 
             return true;
@@ -212,7 +212,7 @@ namespace DorsaTia.Export
             }
             finally
             {
-                ProgressInfoManager.Current.Close(especiallyDuringExport: false, nameof(ExportToInstantSharing));
+                ProgressInfoManager.Current.Close(forceClose: false, nameof(ExportToInstantSharing));
             }
 
             return true;

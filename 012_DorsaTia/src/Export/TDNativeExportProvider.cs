@@ -166,7 +166,7 @@ namespace DorsaTia.Export
             }
             finally
             {
-                ProgressInfoManager.Current.Close(especiallyDuringExport: false, nameof(ExportToFileSystem));
+                ProgressInfoManager.Current.Close(forceClose: false, nameof(ExportToFileSystem));
             }
 
             return true;
@@ -205,7 +205,7 @@ namespace DorsaTia.Export
             }
             finally
             {
-                ProgressInfoManager.Current.Close(especiallyDuringExport: false, nameof(ExportToInstantSharing));
+                ProgressInfoManager.Current.Close(forceClose: false, nameof(ExportToInstantSharing));
             }
 
             return true;
@@ -267,7 +267,7 @@ namespace DorsaTia.Export
             }
             finally
             {
-                ProgressInfoManager.Current.Close(especiallyDuringExport: false, nameof(CloudExportCore));
+                ProgressInfoManager.Current.Close(forceClose: false, nameof(CloudExportCore));
             }
 
             return result;

@@ -145,7 +145,7 @@ namespace DorsaTia.Export
 
             // When auto-split is switched off and no option is chosen, a default of ViaPoints is
             // set so a later enable has a valid option.
-            if (!settings.IsTrackAutoSplitEnabled && TrackAutoSplitOptionEnum.None == settings.TrackAutoSplitOption)
+            if (!settings.IsTrackAutoSplitEnabled && TrackAutoSplitOptionEnum.Undefined == settings.TrackAutoSplitOption)
             {
                 settings.TrackAutoSplitOption = TrackAutoSplitOptionEnum.ViaPoints;
             }

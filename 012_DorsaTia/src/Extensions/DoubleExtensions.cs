@@ -94,9 +94,10 @@ public static class DoubleExtensions
 
     /// <summary>
     /// Both values are rounded with banker's rounding before they are compared. With precision 1,
-    /// 0.25 and 0.2 are equal, because 0.25 rounds to 0.2.
+    /// 0.25 and 0.2 are equal, because 0.25 rounds to 0.2. Without a precision whole numbers are
+    /// compared (window and screen positions).
     /// </summary>
-    public static bool EqualsWithPrecision(this double a, double b, int precision)
+    public static bool EqualsWithPrecision(this double a, double b, int precision = 0)
     {
         return Math.Round(a, precision, MidpointRounding.ToEven).Equals(Math.Round(b, precision, MidpointRounding.ToEven));
     }

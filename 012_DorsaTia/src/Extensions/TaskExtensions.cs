@@ -54,4 +54,13 @@ public static class TaskExtensions
             catch { }
         }, TaskContinuationOptions.OnlyOnFaulted);
     }
+
+    /// <summary>
+    /// Blocks until the task has finished and rethrows its own exception (not wrapped in an
+    /// AggregateException).
+    /// </summary>
+    public static void SyncResult(this Task task)
+    {
+        task.GetAwaiter().GetResult();
+    }
 }

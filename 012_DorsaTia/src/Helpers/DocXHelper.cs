@@ -209,7 +209,7 @@ namespace DorsaTia.Helpers
           AddRun($"{System.DateTime.Today.ToShortDateString()}", ColorGray, SizeSmall, false, true, paragraphHeader);
           if (track.Start != null)
             AddRun($"{Resources.DOCX_Time}: {track.Start.Value.ToString("dd.MM.yyyy HH:mm")} - {TimeCalculationsHelper.GetDisplayTextFromTimeSpan(track.Duration, false)}", ColorBlue, SizeStandard, true, true, paragraphHeader);
-          if (Settings.Default.CurrentDistanceUnit == DistanceUnitEnum.Kilometres)
+          if ((DistanceUnitEnum)Settings.Default.CurrentDistanceUnit == DistanceUnitEnum.Kilometres)
             AddRun($"{Resources.DOCX_Distance}: {track.Distance.ToString("0.00", CultureInfo.InvariantCulture)} {Resources.Text_Kilometres}", ColorBlue, SizeStandard, true, true, paragraphHeader);
           else
             AddRun($"{Resources.DOCX_Distance}: {track.Distance.KilometresToMiles().ToString("0.00", CultureInfo.InvariantCulture)} {Resources.Text_Miles}", ColorBlue, SizeStandard, true, true, paragraphHeader);
@@ -344,7 +344,7 @@ namespace DorsaTia.Helpers
           AddRun($"{System.DateTime.Today.ToShortDateString()}", ColorGray, SizeSmall, false, true, paragraphHeader);
           if (route.Start != null)
             AddRun($"{Resources.DOCX_Time}: {route.Start.Value.ToString("dd.MM.yyyy HH:mm")} - {route.ArrivalDisplayText}", ColorBlue, SizeStandard, true, true, paragraphHeader);
-          if (Settings.Default.CurrentDistanceUnit == DistanceUnitEnum.Kilometres)
+          if ((DistanceUnitEnum)Settings.Default.CurrentDistanceUnit == DistanceUnitEnum.Kilometres)
             AddRun($"{Resources.DOCX_Distance}: {route.Distance.ToString("0.00", CultureInfo.InvariantCulture)} {Resources.Text_Kilometres}", ColorBlue, SizeStandard, true, true, paragraphHeader);
           else
             AddRun($"{Resources.DOCX_Distance}: {route.Distance.KilometresToMiles().ToString("0.00", CultureInfo.InvariantCulture)} {Resources.Text_Miles}", ColorBlue, SizeStandard, true, true, paragraphHeader);
@@ -564,7 +564,7 @@ namespace DorsaTia.Helpers
           AddRun($"{System.DateTime.Today.ToShortDateString()}", ColorGray, SizeSmall, false, true, paragraphHeader);
           if (route.Start != null)
             AddRun($"{Resources.DOCX_Time}: {route.Start.Value.ToString("dd.MM.yyyy HH:mm")} - {route.ArrivalDisplayText}", ColorBlue, SizeStandard, true, true, paragraphHeader);
-          if (Settings.Default.CurrentDistanceUnit == DistanceUnitEnum.Kilometres)
+          if ((DistanceUnitEnum)Settings.Default.CurrentDistanceUnit == DistanceUnitEnum.Kilometres)
             AddRun($"{Resources.DOCX_Distance}: {route.Distance.ToString("0.00", CultureInfo.InvariantCulture)} {Resources.Text_Kilometres}", ColorBlue, SizeStandard, true, true, paragraphHeader);
           else
             AddRun($"{Resources.DOCX_Distance}: {route.Distance.KilometresToMiles().ToString("0.00", CultureInfo.InvariantCulture)} {Resources.Text_Miles}", ColorBlue, SizeStandard, true, true, paragraphHeader);

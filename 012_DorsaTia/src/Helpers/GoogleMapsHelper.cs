@@ -11,7 +11,6 @@ using DorsaTia.CustomControls;
 using DorsaTia.Extensions;
 using DorsaTia.ViewModels;
 using DorsaTia.Views;
-using FileHelper = Common.Helpers.FileHelper;
 using Resources = DorsaTia.Properties.Resources;
 
 namespace DorsaTia.Helpers
@@ -64,7 +63,7 @@ namespace DorsaTia.Helpers
                 {
                     // The route name is user text, so characters that are invalid in file names
                     // are stripped.
-                    filename = (DateTime.Now.ToString("yyyy-MM-dd") + " " + route.Name + ".html").RemoveInvalidCharactersFromFilename();
+                    filename = FilenameHelper.RemoveInvalidCharactersFromFilename(DateTime.Now.ToString("yyyy-MM-dd") + " " + route.Name + ".html");
                 }
             }
 
@@ -117,7 +116,7 @@ namespace DorsaTia.Helpers
         /// </summary>
         public static string ExportRoutesToInstantSharing(Window window, string routeName, List<RouteViewModel> routes, List<string> googleMapsRouteUrls, bool showSuccessMessageBox = true)
         {
-            var filename = (DateTime.Now.ToString("yyyy-MM-dd") + " " + routeName + ".html").RemoveInvalidCharactersFromFilename();
+            var filename = FilenameHelper.RemoveInvalidCharactersFromFilename(DateTime.Now.ToString("yyyy-MM-dd") + " " + routeName + ".html");
 
             var pathToFile = new List<string>();
             

@@ -33,7 +33,7 @@ namespace DorsaTia.Helpers
         /// <param name="tracks">The tracks.</param>
         /// <param name="routes">The routes.</param>
         /// <param name="db">The database.</param>
-        public static async Task ReadGpxFileAsync(string filename, GpxDataTypeEnum gpxDataTypeEnum, ObservableCollection<TrackViewModel> tracks, ObservableCollection<RouteViewModel> routes, GpxDataModel db)
+        public static async Task ReadGpxFileAsync(string filename, ObservableCollection<TrackViewModel> tracks, ObservableCollection<RouteViewModel> routes, GpxDataTypeEnum gpxDataTypeEnum, GpxDataModel db = null)
         {
             // von Options lesen:
             var waypointOption = (WayPointImportOptionEnum)Settings.Default.WayPointImportOption;
@@ -84,7 +84,7 @@ namespace DorsaTia.Helpers
                         if (reader.ObjectType == GpxObjectType.None)
                             break; // EOF
 
-                        if (reader.ObjectType == GpxObjectType.Track && (gpxDataTypeEnum == GpxDataTypeEnum.Track || gpxDataTypeEnum == GpxDataTypeEnum.AllDataTypes))
+                        if (reader.ObjectType == GpxObjectType.Track && (gpxDataTypeEnum == GpxDataTypeEnum.Track || gpxDataTypeEnum == GpxDataTypeEnum.Undefined))
                         {
                             MainViewModel.Current.ClearTrackAndRouteSelection();
 
@@ -152,7 +152,7 @@ namespace DorsaTia.Helpers
                                 ViewModel = null;
                             }
                         }
-                        else if (reader.ObjectType == GpxObjectType.Route && (gpxDataTypeEnum == GpxDataTypeEnum.Route || gpxDataTypeEnum == GpxDataTypeEnum.AllDataTypes))
+                        else if (reader.ObjectType == GpxObjectType.Route && (gpxDataTypeEnum == GpxDataTypeEnum.Route || gpxDataTypeEnum == GpxDataTypeEnum.Undefined))
                         {
                             // The same applies to a route: waypoints after it go into a fresh
                             // container.
@@ -200,7 +200,7 @@ namespace DorsaTia.Helpers
                                     return;
                             }
                         }
-                        else if (reader.ObjectType == GpxObjectType.WayPoint && (gpxDataTypeEnum == GpxDataTypeEnum.WayPoint || gpxDataTypeEnum == GpxDataTypeEnum.AllDataTypes))
+                        else if (reader.ObjectType == GpxObjectType.WayPoint && (gpxDataTypeEnum == GpxDataTypeEnum.WayPoint || gpxDataTypeEnum == GpxDataTypeEnum.Undefined))
                         {
                             if (waypointOption == WayPointImportOptionEnum.TreatAsPOIs)
                             {
@@ -212,7 +212,7 @@ namespace DorsaTia.Helpers
                                 // waypoint so that newly created POI kinds show up.
                                 POIIconManager.Current.RefreshAllIcons(); POITypeManager.Current.Refresh(); POICategoryManager.Current.Refresh();
                             }
-                            else if (waypointOption != WayPointImportOptionEnum.DiscardCompletely)
+                            else if (waypointOption != WayPointImportOptionEnum.Ignore)
                             {
                                 // The first waypoint after the start or after a track or route
                                 // opens a new container. Later waypoints are appended to it.

@@ -56,7 +56,7 @@ namespace DorsaTia.Helpers
                 // The progress range is one step per file plus the four refresh steps after the
                 // loop. For example, 3 files give a maximum of 7.
                 ProgressInfoManager.Current.Open(parent, 0, files.Count + 4, 0, Resources.Progress_ProcessingPOIs,
-                    caller: "ImportPOIsFromGpxFiles");
+                    instanceName: "ImportPOIsFromGpxFiles");
 
                 var pins = 0;
 
@@ -161,7 +161,7 @@ namespace DorsaTia.Helpers
                 // Unlike the GPX import, this progress range is the total number of waypoints
                 // counted beforehand.
                 ProgressInfoManager.Current.Open(parent, 0, progressMax, 0, Resources.Progress_ProcessingPOIs,
-                    caller: "ImportPOIsFromKAKFiles");
+                    instanceName: "ImportPOIsFromKAKFiles");
 
                 var pins = 0;
 
@@ -532,7 +532,7 @@ namespace DorsaTia.Helpers
                 // One progress step is taken per file name, including names that are skipped
                 // because the file does not exist.
                 ProgressInfoManager.Current.Open(MainViewModel.GetMainWindow(), 0, filenames.Count(), 0,
-                    Resources.Progress_GPXImportActive, caller: "ReadGpxFilesSplittedAsync");
+                    Resources.Progress_GPXImportActive, instanceName: "ReadGpxFilesSplittedAsync");
                 // Keyed by exact track start time. The value is the track name to reuse when a
                 // split day starts at that time.
                 var trackNamesByStartDate = new Dictionary<DateTime, string>();
@@ -632,7 +632,7 @@ namespace DorsaTia.Helpers
                     return;
                 }
 
-                ProgressInfoManager.Current.ReportProgress(Resources.Progress_Processing, caller: "ReadGpxFilesSplittedAsync");
+                ProgressInfoManager.Current.ReportProgress(Resources.Progress_Processing, instanceName: "ReadGpxFilesSplittedAsync");
 
                 // Points are grouped by DayOfYear only, with no year. Points from, say, 5 March of
                 // two different years fall into the same group. They are told apart only by the
@@ -655,7 +655,7 @@ namespace DorsaTia.Helpers
                         // Cancellation is checked per file group. The break leaves only the inner
                         // loop, so later days still report progress and check again.
                         ProgressInfoManager.Current.ReportProgress(
-                            Resources.Progress_Processing + ": " + day.First().Time.Value.ToShortDateString(), caller: "ReadGpxFilesSplittedAsync");
+                            Resources.Progress_Processing + ": " + day.First().Time.Value.ToShortDateString(), instanceName: "ReadGpxFilesSplittedAsync");
                         if (ProgressInfoManager.Current.IsCancellationRequested)
                         {
                             break;

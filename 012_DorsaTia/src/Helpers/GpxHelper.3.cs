@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using DorsaTia.Core.Gpx;
-using GpxTools.TrackAnalyses;
 using Microsoft.Win32;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using DorsaTia.Common;
@@ -65,16 +64,10 @@ namespace DorsaTia.Helpers
                                 ProgressInfoManager.Current.ReportProgress(
                                    "Exporting " + Path.GetFileName(saveFileDialog.FileName), c0Tagging);
 
-                                // The Gpx11 document is disposed as soon as its XML text has been
-                                // written, whether or not the write succeeded.
-                                using (var track = new Gpx11(trackViewModel.DisplayName))
-                                {
-                                    // The view model fills the empty document; the output then
-                                    // holds exactly what Save put into it.
-                                    trackViewModel.Save(track);
-
-                                    track.OutputXml().AsMemory().WriteToFile(saveFileDialog.FileName);
-                                }
+                                // The track is written by ExportTrackCore (the GPX writer of the other
+                                // track exports); a track it refuses is reported by name below.
+                                if (!ExportTrackCore(trackViewModel, saveFileDialog.FileName))
+                                    fehlgeschlagenBei = trackViewModel.Name;
 
                             }
                             catch (Exception ex)
@@ -90,7 +83,7 @@ namespace DorsaTia.Helpers
                                 // when building or writing the track throws.
                                 ProgressInfoManager.Current.ReportProgress(
                                    "Export finished", c0Tagging);
-                                ProgressInfoManager.Current.Close(trace: true, tag: c0Tagging);
+                                ProgressInfoManager.Current.Close(forceClose: true, instanceName: c0Tagging);
                             }
                         });
 

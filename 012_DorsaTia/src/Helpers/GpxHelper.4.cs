@@ -102,13 +102,13 @@ namespace DorsaTia.Helpers
                 // progress
                 if (routeFormatEnum == RouteExportFileFormatEnum.ITN)
                 {
-                    ProgressInfoManager.Current.Open(parent as MainWindow, current: 0, max: 1, seconds: 0, message: DorsaTia.Properties.Resources.Text_ITNExportToDevice, isCancelable: true, progressItem: "ExportToDeviceAsync");
-                    ProgressInfoManager.Current.ReportProgress(DorsaTia.Properties.Resources.Text_Exporting + " " + routeViewModel.FilenameITN, progressItem: "ExportToDeviceAsync");
+                    ProgressInfoManager.Current.Open(parent as MainWindow, minimum: 0, maximum: 1, value: 0, text: DorsaTia.Properties.Resources.Text_ITNExportToDevice, disableMainWindow: true, instanceName: "ExportToDeviceAsync");
+                    ProgressInfoManager.Current.ReportProgress(DorsaTia.Properties.Resources.Text_Exporting + " " + routeViewModel.FilenameITN, instanceName: "ExportToDeviceAsync");
                 }
                 else
                 {
-                    ProgressInfoManager.Current.Open(parent as MainWindow, current: 0, max: 1, seconds: 0, message: DorsaTia.Properties.Resources.Text_GpxExportToDevice, isCancelable: true, progressItem: "ExportToDeviceAsync");
-                    ProgressInfoManager.Current.ReportProgress(DorsaTia.Properties.Resources.Text_Exporting + " " + routeViewModel.FilenameGPX, progressItem: "ExportToDeviceAsync");
+                    ProgressInfoManager.Current.Open(parent as MainWindow, minimum: 0, maximum: 1, value: 0, text: DorsaTia.Properties.Resources.Text_GpxExportToDevice, disableMainWindow: true, instanceName: "ExportToDeviceAsync");
+                    ProgressInfoManager.Current.ReportProgress(DorsaTia.Properties.Resources.Text_Exporting + " " + routeViewModel.FilenameGPX, instanceName: "ExportToDeviceAsync");
                 }
 
                 Thread.Sleep(500);
@@ -163,7 +163,7 @@ namespace DorsaTia.Helpers
                     }
                 }
 
-                ProgressInfoManager.Current.ReportProgress(DorsaTia.Properties.Resources.Text_ExportFinished, progressItem: "ExportToDeviceAsync");
+                ProgressInfoManager.Current.ReportProgress(DorsaTia.Properties.Resources.Text_ExportFinished, instanceName: "ExportToDeviceAsync");
                 return true;
             }
             catch (Exception)
@@ -173,7 +173,7 @@ namespace DorsaTia.Helpers
             finally
             {
                 Thread.Sleep(500);
-                ProgressInfoManager.Current.Close(isCancelRequested: false, progressItem: "ExportToDeviceAsync");
+                ProgressInfoManager.Current.Close(forceClose: false, instanceName: "ExportToDeviceAsync");
             }
             return false;
         }
@@ -185,7 +185,7 @@ namespace DorsaTia.Helpers
         [Obsolete]
         public static void ReduceWayPoints(RouteViewModel routeViewModel)
         {
-            if (MainViewModel.ExportRouteFormat == ExportRouteFormatEnum.Unlimited)
+            if (MainViewModel.ExportRouteFormat == ExportRouteFormatEnum.AllPoints)
             {
                 return;
             }
@@ -303,7 +303,7 @@ namespace DorsaTia.Helpers
                         {
                             try
                             {
-                                ProgressInfoManager.Current.Open(parent as MainWindow, current: 0, max: tracks.Count, seconds: 0, message: DorsaTia.Properties.Resources.Text_GpxExportStarted, isCancelable: true, progressItem: "ExportTracks");
+                                ProgressInfoManager.Current.Open(parent as MainWindow, minimum: 0, maximum: tracks.Count, value: 0, text: DorsaTia.Properties.Resources.Text_GpxExportStarted, disableMainWindow: true, instanceName: "ExportTracks");
 
                                 // save all tracks
                                 foreach (var track in tracks)
@@ -315,7 +315,7 @@ namespace DorsaTia.Helpers
                                     }
 
                                     // progress
-                                    ProgressInfoManager.Current.ReportProgress(DorsaTia.Properties.Resources.Text_Exporting + " " + Path.GetFileName(track.FilenameGPX), progressItem: "ExportTracks");
+                                    ProgressInfoManager.Current.ReportProgress(DorsaTia.Properties.Resources.Text_Exporting + " " + Path.GetFileName(track.FilenameGPX), instanceName: "ExportTracks");
                                     if (ProgressInfoManager.Current.IsCancellationRequested)
                                     {
                                         return;
@@ -324,7 +324,7 @@ namespace DorsaTia.Helpers
                             }
                             finally
                             {
-                                ProgressInfoManager.Current.Close(isCancelRequested: false, progressItem: "ExportTracks");
+                                ProgressInfoManager.Current.Close(forceClose: false, instanceName: "ExportTracks");
                             }
                         });
                     });

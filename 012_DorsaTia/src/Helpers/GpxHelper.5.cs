@@ -28,7 +28,7 @@ namespace DorsaTia.Helpers
         #region Public methods
 
         internal static async Task<string> ExportRouteCoreAsync(RouteViewModel routeToExport, string filename, bool isEmbedPOIsIntoRouteEnabled,
-            bool isAppendPOINameToRoutePointsEnabled, ExportRouteFormatEnum? exportRouteOption, bool isExportSubPointsEnabled, ExportRouteSettings settings)
+            bool isAppendPOINameToRoutePointsEnabled, ExportRouteFormatEnum? exportRouteOption = null, bool isExportSubPointsEnabled = false, ExportRouteSettings settings = null)
         {
             // EnsureHydrated reloads the points from the source file. If that fails, nothing is
             // written, the failure is logged and null is returned instead of a path.

@@ -597,8 +597,8 @@ namespace DorsaTia.Helpers
                             Longitude = p.Longitude,
                             Elevation = p.Elevation,
                             Speed = p.Speed,
-                            SpeedLimit = p.SpeedLimit,
-                            TruckSpeedLimit = p.TruckSpeedLimit,
+                            SpeedLimit = (int?)p.SpeedLimit,
+                            TruckSpeedLimit = (int?)p.TruckSpeedLimit,
                             Description = p.RoutePoint.Description,
                             Comment = p.RoutePoint.Comment
                         };

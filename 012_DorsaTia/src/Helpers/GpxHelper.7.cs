@@ -350,8 +350,8 @@ namespace DorsaTia.Helpers
                     //Save bearing (heading), speed and speed limit
                     routePoint.RoutePoint.Bearing        = routePoint.Bearing;
                     routePoint.RoutePoint.Speed          = routePoint.Speed;
-                    routePoint.RoutePoint.SpeedLimit     = routePoint.SpeedLimit;
-                    routePoint.RoutePoint.TruckSpeedLimit = routePoint.TruckSpeedLimit;
+                    routePoint.RoutePoint.SpeedLimit     = (int?)routePoint.SpeedLimit;
+                    routePoint.RoutePoint.TruckSpeedLimit = (int?)routePoint.TruckSpeedLimit;
                     // Itinerary items are stored as Base64 text and are null when no route has
                     // been calculated.
                     routePoint.RoutePoint.ItineraryItems = routePoint.CurrentCalculatedRoute?.Route?.ItineraryItemsBase64 ?? null;

@@ -624,7 +624,7 @@ namespace DorsaTia.Helpers
                     string filename = FileHelper.GetUniqueFilename(Path.Combine(Settings.Default.InstantSharingLocationOneDrive, route.FilenameGPX));
 
                     // ITN export writes only calculated points and takes no POI-embedding option.
-                    if (Settings.Default.ExportRouteFormat == (int)ExportRouteFormatEnum.OnlyCalculatedPoints_ITN)
+                    if (Settings.Default.ExportRouteFormat == (int)ExportRouteFormatEnum.ITN)
                         ExportITN(route, filename, MainViewModel.IsAppendPOINameToRoutePointsEnabled);
                     else
                         await ExportRouteAsync(route, filename, MainViewModel.IsEmbedPOIsIntoRouteEnabled, MainViewModel.IsAppendPOINameToRoutePointsEnabled, null, false);
@@ -637,7 +637,7 @@ namespace DorsaTia.Helpers
                     {
                         string filename = FileHelper.GetUniqueFilename(Path.Combine(Settings.Default.InstantSharingLocationGoogleDrive, route.FilenameGPX));
 
-                        if (Settings.Default.ExportRouteFormat == (int)ExportRouteFormatEnum.OnlyCalculatedPoints_ITN)
+                        if (Settings.Default.ExportRouteFormat == (int)ExportRouteFormatEnum.ITN)
                             ExportITN(route, filename, MainViewModel.IsAppendPOINameToRoutePointsEnabled);
                         else
                             await ExportRouteAsync(route, filename, MainViewModel.IsEmbedPOIsIntoRouteEnabled, MainViewModel.IsAppendPOINameToRoutePointsEnabled, null, false);
@@ -648,7 +648,7 @@ namespace DorsaTia.Helpers
                 {
                     string filename = FileHelper.GetUniqueFilename(Path.Combine(Settings.Default.InstantSharingLocationICloudDrive, route.FilenameGPX));
 
-                    if (Settings.Default.ExportRouteFormat == (int)ExportRouteFormatEnum.OnlyCalculatedPoints_ITN)
+                    if (Settings.Default.ExportRouteFormat == (int)ExportRouteFormatEnum.ITN)
                         ExportITN(route, filename, MainViewModel.IsAppendPOINameToRoutePointsEnabled);
                     else
                         await ExportRouteAsync(route, filename, MainViewModel.IsEmbedPOIsIntoRouteEnabled, MainViewModel.IsAppendPOINameToRoutePointsEnabled, null, false);
@@ -686,14 +686,14 @@ namespace DorsaTia.Helpers
                 {
                     // Each object type needs a separate pass over the content, because each scan
                     // stops at the first match.
-                    if (GpxHelper.DoesStreamContainGpxObjectType(filecontent, GpxObjectType.GpxTrackPoint))
-                        resultList.Add(GpxObjectType.GpxTrackPoint);
+                    if (GpxHelper.DoesStreamContainGpxObjectType(filecontent, GpxObjectType.Track))
+                        resultList.Add(GpxObjectType.Track);
 
-                    if (GpxHelper.DoesStreamContainGpxObjectType(filecontent, GpxObjectType.GpxWaypoint))
-                        resultList.Add(GpxObjectType.GpxWaypoint);
+                    if (GpxHelper.DoesStreamContainGpxObjectType(filecontent, GpxObjectType.WayPoint))
+                        resultList.Add(GpxObjectType.WayPoint);
 
-                    if (GpxHelper.DoesStreamContainGpxObjectType(filecontent, GpxObjectType.GpxRoutePoint))
-                        resultList.Add(GpxObjectType.GpxRoutePoint);
+                    if (GpxHelper.DoesStreamContainGpxObjectType(filecontent, GpxObjectType.Route))
+                        resultList.Add(GpxObjectType.Route);
                 }
             }
             catch (Exception exc)
@@ -745,7 +745,7 @@ namespace DorsaTia.Helpers
                         // of the readable content.
                         gpsReader.Read();
 
-                        if (gpsReader.ObjectType == GpxObjectType.NotSet)
+                        if (gpsReader.ObjectType == GpxObjectType.None)
                             return false;
 
                     } while (gpsReader.ObjectType != objectType);

@@ -93,7 +93,7 @@ namespace DorsaTia.Helpers
             {
                 var filesCount = filenames.Count();
                 var filesIndex = 1;
-                ProgressInfoManager.Current.Open(MainViewModel.GetMainWindow(), 0, filesCount, 0, Resources.Progress_ImportActive, reason: "ReadGpxFilesAsync");
+                ProgressInfoManager.Current.Open(MainViewModel.GetMainWindow(), 0, filesCount, 0, Resources.Progress_ImportActive, instanceName: "ReadGpxFilesAsync");
                 foreach (var filename in filenames)
                 {
                     try
@@ -129,7 +129,7 @@ namespace DorsaTia.Helpers
             }
             finally
             {
-                ProgressInfoManager.Current.Close(reason: "ReadGpxFilesAsync");
+                ProgressInfoManager.Current.Close(instanceName: "ReadGpxFilesAsync");
             }
         }
 
@@ -298,7 +298,7 @@ namespace DorsaTia.Helpers
                     while (true)
                     {
                         reader.Read();
-                        if (reader.ObjectType == GpxObjectType.Root)
+                        if (reader.ObjectType == GpxObjectType.None)
                         {
                             break;
                         }
@@ -339,7 +339,7 @@ namespace DorsaTia.Helpers
                     while (true)
                     {
                         reader.Read();
-                        if (reader.ObjectType == GpxObjectType.Root)
+                        if (reader.ObjectType == GpxObjectType.None)
                         {
                             break;
                         }
@@ -379,7 +379,7 @@ namespace DorsaTia.Helpers
                     while (true)
                     {
                         reader.Read();
-                        if (reader.ObjectType == GpxObjectType.Root)
+                        if (reader.ObjectType == GpxObjectType.None)
                         {
                             break;
                         }

@@ -44,6 +44,7 @@ using DorsaTia.Valhalla;
 using static DorsaTia.DataModel.GpxDataModel;
 using POIEntityType = DorsaTia.Models.POIEntityType;
 using Process = System.Diagnostics.Process;
+using Action = System.Action;
 using DorsaTia.Contracts;
 
 namespace DorsaTia.Helpers
@@ -830,7 +831,7 @@ namespace DorsaTia.Helpers
                         gpiPoint.Alert = new GpiAlert
                         {
                             ProximityMeters = (int)Math.Round(poi.Proximity.Value),
-                            AlertType = GpiAlertType.AudioVisual
+                            AlertType = GpiAlertType.Proximity
                         };
                         if (sharedAlertSound != null)
                         {
@@ -2855,7 +2856,7 @@ namespace DorsaTia.Helpers
                     List<Task> tasks = new List<Task>();
                     GpxPointCollection<GpxRoutePoint> gpxPoints = new GpxPointCollection<GpxRoutePoint>();
                     gpxPoints.AddRange(locations.Select(p => new GpxRoutePoint(p.Latitude, p.Longitude)));
-                    gpxPoints.CalculateDistanceFromStart();
+                    RoutePointHelper.CalculateDistanceFromStart(gpxPoints);
                     foreach (GpxRoutePoint point in gpxPoints)
                     {
                         // A point without a distance counts as the start (0 km), so the fallback

@@ -99,11 +99,11 @@ namespace DorsaTia.Helpers
                 string winter = Settings.Default.PassesFilterWinter;
                 if (string.Equals(winter, "Open", StringComparison.OrdinalIgnoreCase))
                 {
-                    filter.Winter = WinterFilter.OpenOnly;
+                    filter.Winter = WinterFilter.Open;
                 }
                 else if (string.Equals(winter, "Closed", StringComparison.OrdinalIgnoreCase))
                 {
-                    filter.Winter = WinterFilter.ClosedOnly;
+                    filter.Winter = WinterFilter.Closed;
                 }
                 else
                 {

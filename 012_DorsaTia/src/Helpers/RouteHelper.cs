@@ -129,7 +129,7 @@ namespace DorsaTia.Helpers
                     if (next != null)
                     {
                         next.DistanceFromPrevious = next.GetDistanceFrom(current);
-                        distanceFromStart = next.DistanceFromStart = distanceFromStart + next.DistanceFromPrevious.Value;
+                        next.DistanceFromStart = distanceFromStart = distanceFromStart + next.DistanceFromPrevious.Value;
                     }
                 }
 
@@ -242,7 +242,7 @@ namespace DorsaTia.Helpers
                 {
                     var next = artificialPoints.GetNext(pos);
 
-                    var routePoints = calculatedPoints.TryGetRange(pos.RoutePoint, next.RoutePoint);
+                    var routePoints = RoutePointHelper.TryGetRange(calculatedPoints, pos.RoutePoint, next.RoutePoint);
 
                     // Create a route.
                     var distUnit = GpxDistanceUnitHelper.FromText(Properties.Settings.Default.AverageDrivingSpeedUnit);
@@ -339,7 +339,7 @@ namespace DorsaTia.Helpers
                         refinedRoute.SetStart(route.Start.Value, route.TimeType.Value);
                     }
                 }
-                var timeType = refinedRoute.TimeType == null ? GpxTimeType.RouteStart : refinedRoute.TimeType.Value;
+                var timeType = refinedRoute.TimeType == null ? GpxTimeType.Departure : refinedRoute.TimeType.Value;
                 refinedRoute.ValidateRoutingSegments(timeType);
             }
             catch (Exception ex)
@@ -403,7 +403,7 @@ namespace DorsaTia.Helpers
                 resettedRoute.StartPoint.CurrentCalculatedRoute = resettedRoute.StartPoint.CalculatedRoutes.First();
                 resettedRoute.RenumberRoutepoints();
                 await CalculateRouteMetricsAsync(resettedRoute);
-                var timeType = resettedRoute.TimeType == null ? GpxTimeType.RouteStart : resettedRoute.TimeType.Value;
+                var timeType = resettedRoute.TimeType == null ? GpxTimeType.Departure : resettedRoute.TimeType.Value;
                 resettedRoute.ValidateRoutingSegments(timeType);
             }
             catch (Exception crap2)
@@ -590,7 +590,7 @@ namespace DorsaTia.Helpers
 
                     if (nextPoint != null)
                     {
-                        var routePoints = points.TryGetRange(newPoint.RoutePoint, nextPoint.RoutePoint);
+                        var routePoints = RoutePointHelper.TryGetRange(points, newPoint.RoutePoint, nextPoint.RoutePoint);
 
                         // Create a route.
                         var distUnit = GpxDistanceUnitHelper.FromText(Properties.Settings.Default.AverageDrivingSpeedUnit);
@@ -614,7 +614,7 @@ namespace DorsaTia.Helpers
                 restoredRoute.RenumberRoutepoints();
                 restoredRoute.ReCalculateDuration(route);
                 await CalculateRouteMetricsAsync(restoredRoute);
-                var timeType = restoredRoute.TimeType == null ? GpxTimeType.RouteStart : restoredRoute.TimeType.Value;
+                var timeType = restoredRoute.TimeType == null ? GpxTimeType.Departure : restoredRoute.TimeType.Value;
                 restoredRoute.ValidateRoutingSegments(timeType);
 
                 return restoredRoute;

@@ -305,7 +305,7 @@ namespace DorsaTia.Helpers
 						GpxRoutePoint routePoint = TryGetRoutePoint(location, points.ToList(), 2);
 						if (routePoint != null)
 						{
-							double distance = routePoint.GetDistanceFrom(location.Latitude, location.Longitude);
+							double distance = routePoint.GetDistanceFrom(new GpxPoint(location.Latitude, location.Longitude));
 							// Routes are keyed by distance, so when two routes are exactly as far
 							// from the click, the first one found is kept.
 							if (!distances.ContainsKey(distance))
@@ -358,7 +358,7 @@ namespace DorsaTia.Helpers
 					GpxTrackPoint trackPoint = TryGetTrackPoint(location, track.TrackPoints, 2);
 					if (trackPoint != null)
 					{
-						double trackDistance = trackPoint.GetDistanceFrom(location.Latitude, location.Longitude);
+						double trackDistance = trackPoint.GetDistanceFrom(new GpxPoint(location.Latitude, location.Longitude));
 						if (!distances.ContainsKey(trackDistance))
 						{
 							distances.Add(trackDistance, track);

@@ -276,7 +276,7 @@ namespace DorsaTia.Helpers
 				{
 					return SplitRouteToTracksAtPOIs(route, MainViewModel.Current.POIs.ToList());
 				}
-				else if (settings.TrackAutoSplitOption >= TrackAutoSplitOptionEnum.Km)
+				else if (settings.TrackAutoSplitOption >= TrackAutoSplitOptionEnum.MinDistance25)
 				{
 					var minDistance = TrackAutoSplitOptionHelper.GetMinDistance(settings.TrackAutoSplitOption);
 					return SplitRouteAtMinDistance(route, minDistance);
@@ -882,7 +882,7 @@ namespace DorsaTia.Helpers
 
 						// DateTime berechnen
 						DateTime? startTime = (tempRange.Time.HasValue ? tempRange.Time.Value : DateTime.Now);
-						GpxRouteEx calculatedRoute = new GpxRouteEx(Settings.Default.RoutingUnit, startTime, GpxTimeType.DurationInSeconds, duration, duration);
+						GpxRouteEx calculatedRoute = new GpxRouteEx(Settings.Default.RoutingUnit, startTime, GpxTimeType.Departure, duration, duration);
 						foreach (GpxRoutePoint tmpPoint in points)
 						{
 							calculatedRoute.RoutePoints.Add(tmpPoint.Clone());

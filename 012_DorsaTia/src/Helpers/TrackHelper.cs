@@ -361,13 +361,13 @@ namespace DorsaTia.Helpers
                     }
 
                     track.AverageSpeed = AverageSpeed?.Round(0, track.TopSpeed);
-                    track.TopSpeed = TopSpeed?.Round();
+                    track.TopSpeed = TopSpeed?.Round(0);
                 }
 
                 ProgressInfoManager.Current.IncrementProgress("CalculateTrackMetricsCoreAsync");
 
                 track.Distance = TotalDistance;
-                track.MaxElevation = ElevationMax?.Round();
+                track.MaxElevation = ElevationMax?.Round(0);
                 track.CurvesTotal = CurvesTotal;
                 track.Curviness = Curviness?.Round(2);
                 track.ElevationDeltaUp = ElevationDeltaUp;

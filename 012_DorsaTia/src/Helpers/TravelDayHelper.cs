@@ -93,7 +93,7 @@ namespace DorsaTia.Helpers
                     routeVM.UpdateDuration();
                     // Every day route starts on the day after the previous one; the time of day
                     // comes from StartDate and is reused for each day.
-                    routeVM.SetStart(startDate, GpxTimeType.OriginalValue);
+                    routeVM.SetStart(startDate, GpxTimeType.Departure);
 
                     // n is post-incremented here, so the description on the next statement reads n
                     // after the increment and shows one more than the number in the name.
@@ -373,7 +373,7 @@ namespace DorsaTia.Helpers
                 foreach (RouteViewModel routeVM in partialRoutes.Where(r => r.HasCalculatedPoints))
                 {
                     routeVM.UpdateDuration();
-                    routeVM.SetStart(startDate, GpxTimeType.OriginalValue);
+                    routeVM.SetStart(startDate, GpxTimeType.Departure);
 
                     routeVM.Name = string.Format("{0} - {1} - #{2}", route.Name, routeVM.Start.Value.Date.ToShortDateString(), n++);
                     routeVM.Description = string.Format("Route: {0}\nDay {1} of {2}\nStart:{3} - {4}",

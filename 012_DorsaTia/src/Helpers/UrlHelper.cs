@@ -293,7 +293,7 @@ namespace DorsaTia.Helpers
                             segments.Count,
                             0,
                             $"{Properties.Resources.Progress_ProcessingGoogleMapsRoute}...",
-                            tag: nameof(GetRoutePointsFromGoogleMapsDirectionUrlAsync));
+                            instanceName: nameof(GetRoutePointsFromGoogleMapsDirectionUrlAsync));
 
                         foreach (string text in segments)
                         {
@@ -342,7 +342,7 @@ namespace DorsaTia.Helpers
             }
             finally
             {
-                Managers.ProgressInfoManager.Current.Close(tag: nameof(GetRoutePointsFromGoogleMapsDirectionUrlAsync));
+                Managers.ProgressInfoManager.Current.Close(instanceName: nameof(GetRoutePointsFromGoogleMapsDirectionUrlAsync));
             }
 
             return null;
@@ -369,7 +369,7 @@ namespace DorsaTia.Helpers
             {
                 // Closes the progress window opened in TryParseGoogleMapsUrlV7 as well, since both
                 // use the same tag.
-                Managers.ProgressInfoManager.Current.Close(tag: nameof(GetRoutePointsFromGoogleMapsDirectionUrlAsyncV7));
+                Managers.ProgressInfoManager.Current.Close(instanceName: nameof(GetRoutePointsFromGoogleMapsDirectionUrlAsyncV7));
             }
 
             return null;
@@ -426,7 +426,7 @@ namespace DorsaTia.Helpers
             }
             finally
             {
-                Managers.ProgressInfoManager.Current.Close(tag: nameof(TryParseGoogleMapsUrlV7));
+                Managers.ProgressInfoManager.Current.Close(instanceName: nameof(TryParseGoogleMapsUrlV7));
             }
 
             return null;

@@ -1,5 +1,6 @@
 using System;
 using System.Net.Http;
+using System.Net.Http.Json;
 using System.Runtime.Serialization.Json;
 using System.Threading.Tasks;
 using DorsaTia.Contracts;
@@ -69,7 +70,7 @@ namespace DorsaTia.Managers
                 
                 var request = new AdClickRequest()
                 {
-                    Action = AdClickRequest.ActionEnum.Read,
+                    Action = AdClickRequest.ActionEnum.Click,
                     Url = adUrl,
                     Key = key,
                     ISOCode = UiCulture.CurrentCulture.ISOCode,

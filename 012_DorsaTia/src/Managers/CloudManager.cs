@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.Http.Json;
 using System.Runtime.Serialization.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -206,10 +207,10 @@ namespace DorsaTia.Managers
                                     // Update attributes
                                     gpxFilename.Distance = track.Distance;
                                     gpxFilename.Duration = track.Duration;
-                                    // A missing difficulty becomes DifficultyEnum.none rather than
+                                    // A missing difficulty becomes DifficultyEnum.Unknown rather than
                                     // a null cast.
                                     gpxFilename.Difficulty = (track.Difficulty == null)
-                                        ? DifficultyEnum.none
+                                        ? DifficultyEnum.Unknown
                                         : (DifficultyEnum)track.Difficulty;
 
                                     gpxFilename.ElevationDeltaDown = track.ElevationDeltaDown;
@@ -319,7 +320,7 @@ namespace DorsaTia.Managers
             try
             {
                 Uri uri = new Uri(MainViewModel.CloudBaseUrl + "api/GpxItem/");
-                GpxItemRequest request = new GpxItemRequest { Action = GpxItemRequest.ActionEnum.GetUploadUriTrack, Key = licenseKey.GetSHA1() };
+                GpxItemRequest request = new GpxItemRequest { Action = GpxItemRequest.ActionEnum.GetSasUriTrack, Key = licenseKey.GetSHA1() };
                 GpxItemResponse response = await PostGpxItemRequestAsync(uri, request);
                 if (response.HasError)
                     throw new Exception(response.Error);
@@ -344,7 +345,7 @@ namespace DorsaTia.Managers
             try
             {
                 Uri uri = new Uri(MainViewModel.CloudBaseUrl + "api/GpxItem/");
-                GpxItemRequest request = new GpxItemRequest { Action = GpxItemRequest.ActionEnum.GetUploadUriRoute, Key = licenseKey.GetSHA1() };
+                GpxItemRequest request = new GpxItemRequest { Action = GpxItemRequest.ActionEnum.GetSasUriRoute, Key = licenseKey.GetSHA1() };
                 GpxItemResponse response = await PostGpxItemRequestAsync(uri, request);
                 if (response.HasError)
                     throw new Exception(response.Error);
@@ -368,7 +369,7 @@ namespace DorsaTia.Managers
             try
             {
                 Uri uri = new Uri(MainViewModel.CloudBaseUrl + "api/GpxItem/");
-                GpxItemRequest request = new GpxItemRequest { Action = GpxItemRequest.ActionEnum.GetUploadUriScenicRoute, Key = licenseKey.GetSHA1() };
+                GpxItemRequest request = new GpxItemRequest { Action = GpxItemRequest.ActionEnum.GetSasUriScenicRoute, Key = licenseKey.GetSHA1() };
                 GpxItemResponse response = await PostGpxItemRequestAsync(uri, request);
                 if (response.HasError)
                     throw new Exception(response.Error);
@@ -424,7 +425,7 @@ namespace DorsaTia.Managers
                 // Updatemethod
                 GpxItemRequest request = new GpxItemRequest
                 {
-                    Action = GpxItemRequest.ActionEnum.NewRoute,
+                    Action = GpxItemRequest.ActionEnum.UploadRoute,
                     Key = licenseKey.GetSHA1(),
                     ItemId = info.ItemId,
                     
@@ -542,7 +543,7 @@ namespace DorsaTia.Managers
                 // Updatemethod
                 GpxItemRequest request = new GpxItemRequest
                 {
-                    Action = GpxItemRequest.ActionEnum.OpenInScenic,
+                    Action = GpxItemRequest.ActionEnum.UploadRouteToScenic,
                     Key = licenseKey.GetSHA1(),
                     ItemId = info.ItemId,
                     Name = (settings != null) ? settings.ExportFilenamePrefix + route.Name : route.Name,
@@ -639,7 +640,7 @@ namespace DorsaTia.Managers
                 // Updatemethod
                 GpxItemRequest request = new GpxItemRequest
                 {
-                    Action = GpxItemRequest.ActionEnum.NewTrack,
+                    Action = GpxItemRequest.ActionEnum.UploadTrack,
                     Key = licenseKey.GetSHA1(),
                     ItemId = info.ItemId,
                     Name = track.Name,
@@ -748,7 +749,7 @@ namespace DorsaTia.Managers
                 // Updatemethod
                 GpxItemRequest request = new GpxItemRequest
                 {
-                    Action = GpxItemRequest.ActionEnum.NewTrack,
+                    Action = GpxItemRequest.ActionEnum.UploadTrack,
                     Key = licenseKey.GetSHA1(),
                     ItemId = info.ItemId,
                     Name = track.Name,
@@ -840,7 +841,7 @@ namespace DorsaTia.Managers
                 // Updatemethod
                 GpxItemRequest request = new GpxItemRequest
                 {
-                    Action = GpxItemRequest.ActionEnum.GetMetaData,
+                    Action = GpxItemRequest.ActionEnum.GetSearchMetaData,
                     Key = licenseKey.GetSHA1(),
                     KeyFreeEdition = freeKey
                 };
@@ -894,7 +895,7 @@ namespace DorsaTia.Managers
                 // Updatemethod
                 GpxItemRequest request = new GpxItemRequest
                 {
-                    Action = GpxItemRequest.ActionEnum.Search,
+                    Action = GpxItemRequest.ActionEnum.RunSearch,
                     SearchType = searchParameters.SearchType,
                     SearchParameters = searchParameters,
                     Key = licenseKey.GetSHA1(),
@@ -968,7 +969,7 @@ namespace DorsaTia.Managers
                 // Updatemethod
                 GpxItemRequest request = new GpxItemRequest
                 {
-                    Action = GpxItemRequest.ActionEnum.ListMyTracks,
+                    Action = GpxItemRequest.ActionEnum.GetMyTracks,
                     Key = licenseKey.GetSHA1()
                 };
 
@@ -1007,7 +1008,7 @@ namespace DorsaTia.Managers
                 // Updatemethod
                 GpxItemRequest request = new GpxItemRequest
                 {
-                    Action = GpxItemRequest.ActionEnum.GetMyTrackbyItemId,
+                    Action = GpxItemRequest.ActionEnum.GetMyTrackByItemId,
                     Key = licenseKey.GetSHA1(),
                     ItemId = itemId
                 };
@@ -1046,7 +1047,7 @@ namespace DorsaTia.Managers
                 // Updatemethod
                 GpxItemRequest request = new GpxItemRequest
                 {
-                    Action = GpxItemRequest.ActionEnum.ListMyRoutes,
+                    Action = GpxItemRequest.ActionEnum.GetMyRoutes,
                     Key = licenseKey.GetSHA1()
                 };
 
@@ -1084,7 +1085,7 @@ namespace DorsaTia.Managers
                 // Updatemethod
                 GpxItemRequest request = new GpxItemRequest
                 {
-                    Action = GpxItemRequest.ActionEnum.GetMyRoutebyItemId,
+                    Action = GpxItemRequest.ActionEnum.GetMyRouteByItemId,
                     Key = licenseKey.GetSHA1(),
                     ItemId = itemId
                 };
@@ -1289,7 +1290,7 @@ namespace DorsaTia.Managers
                 // Updatemethod
                 GpxItemRequest request = new GpxItemRequest
                 {
-                    Action = GpxItemRequest.ActionEnum.GetDownLoadTrackInfo,
+                    Action = GpxItemRequest.ActionEnum.GetSasUriDownloadTrack,
                     ItemId = track.ItemId,
                     Key = licenseKey.GetSHA1(),
                     KeyFreeEdition = freeKey
@@ -1341,7 +1342,7 @@ namespace DorsaTia.Managers
                 // Updatemethod
                 GpxItemRequest request = new GpxItemRequest
                 {
-                    Action = GpxItemRequest.ActionEnum.GetDownLoadRouteInfo,
+                    Action = GpxItemRequest.ActionEnum.GetSasUriDownloadRoute,
                     ItemId = route.ItemId,
                     Key = licenseKey.GetSHA1(),
                     KeyFreeEdition = freeKey
@@ -1548,7 +1549,7 @@ namespace DorsaTia.Managers
                 // Updatemethod
                 GpxItemRequest request = new GpxItemRequest
                 {
-                    Action = GpxItemRequest.ActionEnum.UpdateTrack,
+                    Action = GpxItemRequest.ActionEnum.UpdateTrackNameDescriptionHashTags,
                     ItemId = track.ItemId,
                     Key = licenseKey.GetSHA1(),
                     Name = track.Name,
@@ -1591,7 +1592,7 @@ namespace DorsaTia.Managers
                 // Updatemethod
                 GpxItemRequest request = new GpxItemRequest
                 {
-                    Action = GpxItemRequest.ActionEnum.UpdateRoute,
+                    Action = GpxItemRequest.ActionEnum.UpdateRouteNameDescriptionHashTags,
                     ItemId = route.ItemId,
                     Key = licenseKey.GetSHA1(),
                     Name = route.Name,

@@ -485,7 +485,7 @@ namespace DorsaTia.Managers
 		{
 			try
 			{
-				if (exportBehavior == ExportRouteTargetEnum.None)
+				if (exportBehavior == ExportRouteTargetEnum.Undefined)
 				{
 					return;
 				}
@@ -510,7 +510,7 @@ namespace DorsaTia.Managers
 				// export to file system
 				if (exportBehavior == ExportRouteTargetEnum.FileSystem)
 				{
-					if (Settings.Default.ExportRouteFormat == (int)ExportRouteFormatEnum.Itn)
+					if (Settings.Default.ExportRouteFormat == (int)ExportRouteFormatEnum.ITN)
 					{
 						// garmin itn
 						if (isExportAllRequested)
@@ -527,7 +527,7 @@ namespace DorsaTia.Managers
 					}
 
 					// BMW Bimmer.XML
-					if (Settings.Default.ExportRouteFormat == (int)ExportRouteFormatEnum.BMWBimmerXml)
+					if (Settings.Default.ExportRouteFormat == (int)ExportRouteFormatEnum.BMWBimmerXML)
 					{
 						if (isExportAllRequested)
 						{
@@ -542,7 +542,7 @@ namespace DorsaTia.Managers
 					}
 
 					// JSON format - single file with all routes
-					if (Settings.Default.ExportRouteFormat == (int)ExportRouteFormatEnum.RouteCollectionJson)
+					if (Settings.Default.ExportRouteFormat == (int)ExportRouteFormatEnum.JSON)
 					{
 						// The JSON export always receives every route, and the flag is passed on
 						// to it.
@@ -557,7 +557,7 @@ namespace DorsaTia.Managers
 					}
 					else
 					{
-						await GpxHelper.ExportRouteToFileSystemAsync(owner, mainViewModel.CurrentRoute);
+						await GpxHelper.ExportRouteAsync(mainViewModel.CurrentRoute, owner);
 					}
 
 					return;

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Json;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
@@ -315,7 +316,7 @@ namespace DorsaTia.Managers
                 }
 
                 // Download the elevation config file if not already downloaded.
-                if (!Configuration.IsElevationDataValid)
+                if (!ElevationDataConfiguration.IsElevationDataValid)
                 {
                     await MainViewModel.Current.SettingsViewModel.DownloadElevationDataAsync();
                 }
@@ -815,7 +816,7 @@ namespace DorsaTia.Managers
             var uri = new Uri(MainViewModel.CloudBaseUrl + @"api/credentials/");
             var request = new CredentialsRequest
             {
-                Action = CredentialsRequest.ActionEnum.CheckCredentials,
+                Action = CredentialsRequest.ActionEnum.Check,
                 Culture = CultureInfo.CurrentCulture.Name,
                 LICH = licenseKey.GetSHA1(),
                 Name = userName,
@@ -837,7 +838,7 @@ namespace DorsaTia.Managers
             var uri = new Uri(MainViewModel.CloudBaseUrl + @"api/credentials/");
             var request = new CredentialsRequest
             {
-                Action = CredentialsRequest.ActionEnum.SendLicenseCredentialsByEmail,
+                Action = CredentialsRequest.ActionEnum.EmailCredentials,
                 Culture = UiCulture.CurrentCulture.ISOCode,
                 LICH = string.IsNullOrEmpty(licenseKey) ? null : licenseKey.GetSHA1(),
                 Email = email
@@ -856,7 +857,7 @@ namespace DorsaTia.Managers
             var uri = new Uri(MainViewModel.CloudBaseUrl + @"api/credentials/");
             var request = new CredentialsRequest
             {
-                Action = CredentialsRequest.ActionEnum.SendPasswordResetByEmail,
+                Action = CredentialsRequest.ActionEnum.ResetPassword,
                 Culture = UiCulture.CurrentCulture.ISOCode,
                 LICH = string.IsNullOrEmpty(licenseKey) ? null : licenseKey.GetSHA1()
             };
@@ -875,7 +876,7 @@ namespace DorsaTia.Managers
             var uri = new Uri(MainViewModel.CloudBaseUrl + @"api/credentials/");
             var request = new CredentialsRequest
             {
-                Action = CredentialsRequest.ActionEnum.SendEmailResetByEmail,
+                Action = CredentialsRequest.ActionEnum.ResetEmail,
                 Culture = UiCulture.CurrentCulture.ISOCode,
                 LICH = string.IsNullOrEmpty(licenseKey) ? null : licenseKey.GetSHA1(),
                 Email = alternativeEmail
@@ -904,7 +905,7 @@ namespace DorsaTia.Managers
             var userInfo = new UserInfo {  Name = name, Email = email, Password = password };
             var request = new LicenseRequest
             {
-                Action = LicenseRequest.ActionEnum.DonwloadCredentials,
+                Action = LicenseRequest.ActionEnum.Credentials,
                 LicenseInfo = licenseInfo,
                 UserInfo = userInfo
             };
@@ -939,7 +940,7 @@ namespace DorsaTia.Managers
             var userInfo = new UserInfo { Name = name, Email = email, PWH = password.GetSHA1() };
             var request = new UserRequest
             {
-                Action = UserRequest.ActionEnum.CheckV7,
+                Action = UserRequest.ActionEnum.CheckUserData,
                 UserInfo = userInfo
             };
             return await PostUserRequestAsync(uri, request);
@@ -966,7 +967,7 @@ namespace DorsaTia.Managers
                 };
                 var request = new LicenseRequest
                 {
-                    Action = LicenseRequest.ActionEnum.GetRegistrationDate,
+                    Action = LicenseRequest.ActionEnum.RegistrationDate,
                     LicenseInfo = licenseInfo
                 };
                 var response = await PostLicenseRequestAsync(uri, request);
@@ -1032,7 +1033,7 @@ namespace DorsaTia.Managers
                 };
                 var request = new UserRequest
                 {
-                    Action = UserRequest.ActionEnum.UpdateName,
+                    Action = UserRequest.ActionEnum.UpdateUserName,
                     UserInfo = userInfo
                 };
                 return await PostUserRequestAsync(uri, request);
@@ -1126,7 +1127,7 @@ namespace DorsaTia.Managers
                 };
                 var request = new UserRequest
                 {
-                    Action = UserRequest.ActionEnum.UpdatePwh,
+                    Action = UserRequest.ActionEnum.UpdatePassword,
                     UserInfo = userInfo
                 };
 
@@ -1160,7 +1161,7 @@ namespace DorsaTia.Managers
                 };
                 var request = new UserRequest
                 {
-                    Action = UserRequest.ActionEnum.GetUserWithLicense,
+                    Action = UserRequest.ActionEnum.Read,
                     UserInfo = userInfo
                 };
                 return await PostUserRequestAsync(uri, request);
@@ -1299,7 +1300,7 @@ namespace DorsaTia.Managers
                 var licenseKey = GetLicenseKey();
                 if (!string.IsNullOrEmpty(licenseKey))
                 {
-                    await ReportUsage(UsageRequest.ActionEnum.Login);
+                    await ReportUsage(UsageRequest.ActionEnum.ApplicationStart);
 
                     // Do not proceed if the license key becomes the default license (free edition).
                     if (!IsSerialNumberValid(licenseKey))
@@ -1669,7 +1670,7 @@ namespace DorsaTia.Managers
 
                 // Close progress info.
                 Thread.Sleep(500);
-                ProgressInfoManager.Current.Close(immediately: false, "ActivateLicense");
+                ProgressInfoManager.Current.Close(forceClose: false, "ActivateLicense");
 
                 if (result != null && result.HasInfoText && result.InfoText == "Success")
                 {
@@ -1721,7 +1722,7 @@ namespace DorsaTia.Managers
             }
             catch (CloudAccessException ex)
             {
-                ProgressInfoManager.Current.Close(immediately: false, "ActivateLicense");
+                ProgressInfoManager.Current.Close(forceClose: false, "ActivateLicense");
                 MessageBoxEx.Show(
                     windows,
                     ex.MessageEx,
@@ -1731,7 +1732,7 @@ namespace DorsaTia.Managers
             }
             catch (Exception ex)
             {
-                ProgressInfoManager.Current.Close(immediately: false, "ActivateLicense");
+                ProgressInfoManager.Current.Close(forceClose: false, "ActivateLicense");
                 MessageBoxEx.Show(
                     windows,
                     ex.Message,
@@ -1742,7 +1743,7 @@ namespace DorsaTia.Managers
             finally
             {
                 // Close progress info.
-                ProgressInfoManager.Current.Close(immediately: false, "ActivateLicense");
+                ProgressInfoManager.Current.Close(forceClose: false, "ActivateLicense");
             }
 
             return success;

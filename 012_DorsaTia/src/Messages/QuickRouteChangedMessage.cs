@@ -12,6 +12,17 @@ namespace DorsaTia.Messages
             Undo,
             PointAdded,
             PointMoved,
+            Start,
+            Cancel,
+            UndoAll,
+            WaypointDeleted,
+            Finish,
+            Saved,
+            Close,
+            Calculate,
+            CalculateStarted,
+            CalculateFinished,
+            CalculateCanceled,
         }
         public ActionEnum Action { get; set; }
         public QuickRouteChangedMessage(ActionEnum action) 

@@ -33,8 +33,8 @@ namespace DorsaTia.Models
                 IsSnappedToRoad = true,
                 Latitude = Latitude,
                 Longitude = Longitude,
-                SpeedLimit = SpeedLimit,
-                TruckSpeedLimit = TruckSpeedLimit
+                SpeedLimit = (int?)SpeedLimit,
+                TruckSpeedLimit = (int?)TruckSpeedLimit
             };
         }
 

@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using DorsaTia.AzureMaps.Api;
+using AddressSearchResponse = DorsaTia.AzureMaps.Api.AddressSearchResponse;
 using DorsaTia.Managers;
 
 using System.Globalization;

@@ -17,6 +17,7 @@ namespace DorsaTia.Routing
     using System.Threading.Tasks;
     using System.Windows;
     using DorsaTia.AzureMaps.Api.CalculateRouteResponse;
+    using CalculateRouteResponse = DorsaTia.AzureMaps.Api.CalculateRouteResponse;
     using DorsaTia.Extensions;
     using ViewModels;
 
@@ -129,7 +130,7 @@ namespace DorsaTia.Routing
             }
             finally
             {
-                ProgressInfoManager.Current.Close(calledBy: nameof(CalculateRouteLegsSpecificProviderAsync));
+                ProgressInfoManager.Current.Close(instanceName: nameof(CalculateRouteLegsSpecificProviderAsync));
             }
 
             return alternativeRoutes;

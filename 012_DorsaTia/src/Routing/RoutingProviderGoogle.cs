@@ -50,7 +50,7 @@ namespace DorsaTia.Routing
                 // Example: 60 points / 26 = 2.31, so 2 is used although three batches are
                 // iterated.
                 int batchCount = (int)Math.Round((double)points.Count / batchSizeInt, MidpointRounding.AwayFromZero);
-                ProgressInfoManager.Current.Open(MainViewModel.GetMainWindow(), 0, batchCount, 0, Resources.RoutingProgress_CalculatingRoute, caller: "CalculateRouteLegsSpecificProviderAsync");
+                ProgressInfoManager.Current.Open(MainViewModel.GetMainWindow(), 0, batchCount, 0, Resources.RoutingProgress_CalculatingRoute, instanceName: "CalculateRouteLegsSpecificProviderAsync");
                 int batchIndex = 0;
 
                 var batchesList = points.BatchWithTail(batchSizeInt);
@@ -95,7 +95,7 @@ namespace DorsaTia.Routing
                         }
                     }
 
-                    ProgressInfoManager.Current.IncrementProgress(caller: "CalculateRouteLegsSpecificProviderAsync");
+                    ProgressInfoManager.Current.IncrementProgress(instanceName: "CalculateRouteLegsSpecificProviderAsync");
 
                     // Cancellation is checked only after a batch has finished. The request already
                     // in flight still completes, and null is returned instead of partial routes.
@@ -125,7 +125,7 @@ namespace DorsaTia.Routing
             {
                 // The progress dialog is closed on every exit path, including cancellation and
                 // exceptions.
-                ProgressInfoManager.Current.Close(caller: "CalculateRouteLegsSpecificProviderAsync");
+                ProgressInfoManager.Current.Close(instanceName: "CalculateRouteLegsSpecificProviderAsync");
             }
 
             return null;
@@ -309,7 +309,7 @@ namespace DorsaTia.Routing
                             {
                                 foreach (string warning in route.warnings)
                                 {
-                                    gpxRoute.Warnings.Add(new GpxWarning() { Text = warning, WarningType = GpxWarningType.GeneralWarning });
+                                    gpxRoute.Warnings.Add(new GpxWarning() { Text = warning, WarningType = GpxWarningType.Other });
                                 }
                             }
 

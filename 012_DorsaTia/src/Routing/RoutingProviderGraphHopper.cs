@@ -78,7 +78,7 @@ namespace DorsaTia.Routing
                     numberOfPages,
                     0,
                     Resources.RoutingProgress_CalculatingRoute,
-                    id: nameof(CalculateRouteLegsSpecificProviderAsync));
+                    instanceName: nameof(CalculateRouteLegsSpecificProviderAsync));
 
                 var batchIndex = 0;
 
@@ -326,7 +326,7 @@ namespace DorsaTia.Routing
                     5,
                     1,
                     Resources.Text_CalculatingRoundtrip,
-                    id: nameof(GenerateRoundTripAsync));
+                    instanceName: nameof(GenerateRoundTripAsync));
 
                 var uri = BuildRoutingRequestRoundTripGraphHopper(roundTripParametersViewModel);
                 var response = await GetRoundTripFromGraphHopperAsync(uri);

@@ -173,7 +173,7 @@ namespace DorsaTia.Routing
                                     { 
                                         Text = notice.title, 
                                         Severity = notice.severity,
-                                        WarningType = DorsaTia.Core.Gpx.GpxWarningType.Attention
+                                        WarningType = DorsaTia.Core.Gpx.GpxWarningType.Info
                                     };
                                     currentGpxRoute.Warnings.Add(warning);
                                 }
@@ -367,7 +367,7 @@ namespace DorsaTia.Routing
                                     { 
                                         Text = notice.title, 
                                         Severity = notice.severity,
-                                        WarningType = DorsaTia.Core.Gpx.GpxWarningType.Attention
+                                        WarningType = DorsaTia.Core.Gpx.GpxWarningType.Info
                                     };
                                     currentGpxRoute.Warnings.Add(warning);
                                 }

@@ -574,7 +574,7 @@ namespace DorsaTia.Routing
                 return null;
             }
             // Reserved characters are removed before the text becomes part of the query string.
-            searchParameters = searchParameters.RemoveReservedCharacters();
+            searchParameters = UrlHelper.RemoveReservedCharacters(searchParameters);
             List<Location> locations = new List<Location>();
             try
             {
@@ -684,7 +684,7 @@ namespace DorsaTia.Routing
             {
                 return null;
             }
-            searchParameters = searchParameters.RemoveReservedCharacters();
+            searchParameters = UrlHelper.RemoveReservedCharacters(searchParameters);
             List<Location> locations = new List<Location>();
             try
             {
@@ -749,7 +749,7 @@ namespace DorsaTia.Routing
             {
                 return null;
             }
-            searchCriteria = searchCriteria.RemoveReservedCharacters();
+            searchCriteria = UrlHelper.RemoveReservedCharacters(searchCriteria);
             List<Location> results = new List<Location>();
             try
             {

@@ -1463,7 +1463,7 @@ namespace DorsaTia.ViewModels
                 {
                     Key = license?.GetSHA1(),
                     KeyFreeEdition = licenseFreeEdition,
-                    Action = AiRequest.ActionEnum.Ask,
+                    Action = AiRequest.ActionEnum.ProcessPrompt,
                     MaxTokens = maxTokens,
                     Temperature = temperature,
                     Prompt = prompt,

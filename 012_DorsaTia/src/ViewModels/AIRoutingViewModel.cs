@@ -862,7 +862,7 @@ namespace DorsaTia.ViewModels
                 {
                     Key = licenseKey?.GetSHA1(),
                     KeyFreeEdition = freeLicenseKey,
-                    Action = AiRequest.ActionEnum.GetCompletions,
+                    Action = AiRequest.ActionEnum.ProcessPrompt,
                     MaxTokens = maxTokens,
                     Temperature = temperature,
                     Prompt = prompt,

@@ -601,7 +601,7 @@ namespace DorsaTia.ViewModels
         {
             // Only the None width disables the cockpit; an unknown enum value keeps it enabled but
             // with zero width.
-            IsEnabled = Settings.Default.CockpitWidthEnum != (int)CockpitWidth.None;
+            IsEnabled = Settings.Default.CockpitWidthEnum != (int)CockpitWidthEnum.Off;
             
             if (IsEnabled == false)
             {

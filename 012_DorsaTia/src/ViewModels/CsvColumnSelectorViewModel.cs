@@ -470,13 +470,13 @@ namespace DorsaTia.ViewModels
                 // When the flag is false, POIType and POICategory stay unset.
                 if (createMissingTypeAndCategory)
                 {
-                    poi.POIType = POITypeManager.Current.GetItemAddIfNotExists(poiType, save: false);
+                    poi.POIType = POITypeManager.Current.GetItemAddIfNotExists(poiType, isTemporaryTypeEnabled: true);
                     if (poi.POIType == null)
                     {
                         poi.POIType = POITypeManager.Current.LastSelectedType;
                     }
 
-                    poi.POICategory = POICategoryManager.Current.GetItemAddIfNotExists(poiCategory, save: false);
+                    poi.POICategory = POICategoryManager.Current.GetItemAddIfNotExists(poiCategory, isTemporaryCategoryEnabled: true);
                     if (poi.POICategory == null)
                     {
                         poi.POICategory = POICategoryManager.Current.LastSelectedCategory;

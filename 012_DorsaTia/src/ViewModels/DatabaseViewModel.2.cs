@@ -107,7 +107,7 @@ namespace DorsaTia.ViewModels
                 {
                     // Only the last two selected items are previewed, however many are selected.
                     // OfType skips any entry that is not a Track.
-                    PreviewViewTracks(SelectedTracks.OfType<Track>().TakeLast(2).ToList());
+                    PreviewViewTracks(Enumerable.TakeLast(SelectedTracks.OfType<Track>(), 2).ToList());
                 }
 
                 // The count text is updated even when the selection is empty, so clearing the
@@ -119,7 +119,7 @@ namespace DorsaTia.ViewModels
             {
                 if (SelectedRoutes.Count > 0)
                 {
-                    PreViewRoutes(SelectedRoutes.OfType<Route>().TakeLast(2).ToList());
+                    PreViewRoutes(Enumerable.TakeLast(SelectedRoutes.OfType<Route>(), 2).ToList());
                 }
 
                 SelectedItemsDisplayText = string.Format("{0} {1}", SelectedRoutes.Count, Resources.Text_ItemsSelected);
@@ -129,7 +129,7 @@ namespace DorsaTia.ViewModels
             {
                 if (SelectedPOIs.Count > 0)
                 {
-                    PreViewPOIs(SelectedPOIs.OfType<POI>().TakeLast(2).ToList());
+                    PreViewPOIs(Enumerable.TakeLast(SelectedPOIs.OfType<POI>(), 2).ToList());
                 }
 
                 SelectedItemsDisplayText = string.Format("{0} {1}", SelectedPOIs.Count, Resources.Text_ItemsSelected);

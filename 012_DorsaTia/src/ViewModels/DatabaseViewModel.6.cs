@@ -76,7 +76,7 @@ namespace DorsaTia.ViewModels
                 {
                     var index = 1;
                     var max = files.Count();
-                    ProgressInfoManager.Current.Open(MainViewModel.Parent, 0, max, 0, Resources.Progress_ImportingRoutes, logCaller: nameof(ImportRoutesCoreAsync));
+                    ProgressInfoManager.Current.Open(MainViewModel.Parent, 0, max, 0, Resources.Progress_ImportingRoutes, instanceName: nameof(ImportRoutesCoreAsync));
 
                     var helper = new RouteHelper();
                     foreach (var file in files)

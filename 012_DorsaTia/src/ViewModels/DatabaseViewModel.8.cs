@@ -258,13 +258,13 @@ public partial class DatabaseViewModel : ViewModelBase, IWindowPersistance
                         gpxFiles.Any())
                     {
                         // Verarbeite die Tracks (nach dem Import wird nicht mehr aktualisiert (für große Datenmengen))
-                        await ImportTracksCoreAsync(gpxFiles, updateView: false);
+                        await ImportTracksCoreAsync(gpxFiles, skipExistingTracks: false);
 
                         // Abbruch?
                         if (!ProgressInfoManager.Current.IsCancellationRequested)
                         {
                             // Verarbeite die Routen (nach dem Import wird nicht mehr aktualisiert (für große Datenmengen))
-                            await ImportRoutesCoreAsync(gpxFiles, updateView: false);
+                            await ImportRoutesCoreAsync(gpxFiles, skipExistingRoutes: false);
                         }
 
                         // Abbruch?
@@ -332,7 +332,7 @@ public partial class DatabaseViewModel : ViewModelBase, IWindowPersistance
                 // the messages read 1/3, 2/3, 3/3. A cancel stops before the current file is read.
                 int max = vcfFiles.Count();
 
-                ProgressInfoManager.Current.Open(MainViewModel.Parent, 0, max, message: $"{Resources.Progress_ReadingContacts}... 0/{max}");
+                ProgressInfoManager.Current.Open(MainViewModel.Parent, 0, max, 0, text: $"{Resources.Progress_ReadingContacts}... 0/{max}");
 
                 int counter = 1;
 
@@ -346,7 +346,7 @@ public partial class DatabaseViewModel : ViewModelBase, IWindowPersistance
                     }
 
                     // Read VCard file
-                    await ContactsHelper.ReadVCardAsync(file, MainViewModel, addToDB: false);
+                    await ContactsHelper.ReadVCardAsync(file, MainViewModel, addToPOIListAndMap: false);
                 }
             }
 
@@ -381,7 +381,7 @@ public partial class DatabaseViewModel : ViewModelBase, IWindowPersistance
             {
                 int max = msgFiles.Count();
 
-                ProgressInfoManager.Current.Open(MainViewModel.Parent, 0, max, message: $"{Resources.Progress_ReadingContacts}... 0/{max}");
+                ProgressInfoManager.Current.Open(MainViewModel.Parent, 0, max, 0, text: $"{Resources.Progress_ReadingContacts}... 0/{max}");
 
                 int counter = 1;
 
@@ -395,7 +395,7 @@ public partial class DatabaseViewModel : ViewModelBase, IWindowPersistance
                     }
 
                     // Read Msg file
-                    await ContactsHelper.ReadMsgFileAsync(file, MainViewModel, addToDB: false);
+                    await ContactsHelper.ReadMsgFileAsync(file, MainViewModel, addToPOIListAndMap: false);
                 }
             }
 

@@ -171,7 +171,7 @@ namespace DorsaTia.ViewModels
         {
             get
             {
-                return DorsaTia.Properties.Settings.Default.ExportRouteFormat != (int)ExportRouteFormatEnum.Itn ? RouteExportFileFormatEnum.GPX : RouteExportFileFormatEnum.ITN;
+                return DorsaTia.Properties.Settings.Default.ExportRouteFormat != (int)ExportRouteFormatEnum.ITN ? RouteExportFileFormatEnum.GPX : RouteExportFileFormatEnum.ITN;
             }
         }
 
@@ -488,7 +488,7 @@ namespace DorsaTia.ViewModels
                 {
                     if((MainViewModel.IsFreeEdition == false) || ((MainViewModel.IsFreeEdition == true) && (CurrentSettings?.Provider?.ProviderType == ExportRouteProviderTypeEnum.TDNative)))
                     {
-                        if((CurrentSettings != null) && (CurrentSettings.ExportRouteTarget != ExportRouteTargetEnum.None) && ((CurrentSettings.ExportRouteTarget != ExportRouteTargetEnum.Device) || (CurrentSettings.ExportRouteTarget == ExportRouteTargetEnum.Device && SelectedDeviceDescription != null)) &&
+                        if((CurrentSettings != null) && (CurrentSettings.ExportRouteTarget != ExportRouteTargetEnum.Undefined) && ((CurrentSettings.ExportRouteTarget != ExportRouteTargetEnum.Device) || (CurrentSettings.ExportRouteTarget == ExportRouteTargetEnum.Device && SelectedDeviceDescription != null)) &&
                         (MainViewModel.IsOfflineModeActive == false || (CurrentSettings?.Provider?.IsOfflineSupported ?? false)))
                         {
                             return true;
@@ -756,8 +756,8 @@ namespace DorsaTia.ViewModels
                     // Every profile is disabled and validated before the selection is made. The
                     // following lines re-enable only the chosen translated profile, so exactly one
                     // profile ends up enabled.
-                    ExportRouteManager.Current.SettingsList.ForEach(s => s.IsEnabled = false);
-                    ExportRouteManager.Current.SettingsList.ForEach(s => s.Validate());
+                    ExportRouteManager.Current.SettingsList.ToList().ForEach(s => s.IsEnabled = false);
+                    ExportRouteManager.Current.SettingsList.ToList().ForEach(s => s.Validate());
                     ExportRouteManager.Current.CurrentSettings = translatedSettings.FirstOrDefault(s => s.Culture == UiCulture.CurrentCulture.ISOCode);
                     if(ExportRouteManager.Current.CurrentSettings != null)
                     {

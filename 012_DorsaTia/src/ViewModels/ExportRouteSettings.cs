@@ -298,7 +298,7 @@ namespace DorsaTia.ViewModels
         }
 
         [JsonIgnore]
-        public bool HasExportRouteTarget => ExportRouteTarget != ExportRouteTargetEnum.None;
+        public bool HasExportRouteTarget => ExportRouteTarget != ExportRouteTargetEnum.Undefined;
 
         [JsonIgnore]
         public string ExportRouteTargetDisplayName => ExportRouteTargets.GetDisplayText(ExportRouteTarget);
@@ -592,7 +592,7 @@ namespace DorsaTia.ViewModels
                     return false;
                 }
 
-                if (route == null || route.HasCalculatedPoints == false || route.HasRouteMetrics == false || TrackAutoSplitOption == TrackAutoSplitOptionEnum.None)
+                if (route == null || route.HasCalculatedPoints == false || route.HasRouteMetrics == false || TrackAutoSplitOption == TrackAutoSplitOptionEnum.Undefined)
                 {
                     return false;
                 }

@@ -537,7 +537,7 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
                 // Make sure there is Elevation Data
                 if (track.HasMissingElevationData)
                 {
-                    track.CalculateTrackMetrics(filter: false);
+                    track.CalculateTrackMetrics(forceCalculateMetrics: false);
                 }
 
                 ElevationProfile.DefaultFilename = track.DefaultName;
@@ -577,7 +577,7 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
         }
         catch (Exception ex)
         {
-            Trace.WriteLine($"{nameof(ElevationProfilePopupViewModel)}.{nameof(CalculateElevationProfile)} failed: {ex}",
+            Trace.WriteLine($"{nameof(InspectorDialogViewModel)}.{nameof(CalculateElevationProfile)} failed: {ex}",
                 category: "Error");
         }
         finally
@@ -730,7 +730,7 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
                 }
                 catch (Exception ex)
                 {
-                    Trace.WriteLine($"{nameof(ElevationProfilePopupViewModel)}: Adding points to elevation profile failed: {ex}", "Error");
+                    Trace.WriteLine($"{nameof(InspectorDialogViewModel)}: Adding points to elevation profile failed: {ex}", "Error");
                 }
                 finally
                 {
@@ -749,7 +749,7 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
         }
         catch (Exception ex)
         {
-            Trace.WriteLine($"{nameof(ElevationProfilePopupViewModel)}.{nameof(CalculateElevationProfile)} failed: {ex}",
+            Trace.WriteLine($"{nameof(InspectorDialogViewModel)}.{nameof(CalculateElevationProfile)} failed: {ex}",
                 category: "Error");
         }
         finally
@@ -898,7 +898,7 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
         }
         catch (Exception ex)
         {
-            Trace.WriteLine($"{nameof(ElevationProfilePopupViewModel)}.{nameof(CalculateElevationProfile)} failed: {ex}", category: "Error");
+            Trace.WriteLine($"{nameof(InspectorDialogViewModel)}.{nameof(CalculateElevationProfile)} failed: {ex}", category: "Error");
         }
         finally
         {
@@ -910,7 +910,7 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
 
     #region RefreshElevationProfileCommand
 
-    public ICommand RefreshElevationProfileCommand => refreshElevationProfileCommand ??= new CommandHandler(async () => await ExecuteRefreshElevationProfileCommand(), true);
+    public ICommand RefreshElevationProfileCommand => refreshElevationProfileCommand ??= new CommandHandler(async () => await ExecuteRefreshElevationProfileCommand(), () => true);
     ICommand refreshElevationProfileCommand;
 
     /// <summary>
@@ -924,7 +924,7 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
             {
                 // Elevation data is removed before it is fetched again, so HasElevationData
                 // reflects only the new fetch; if nothing was fetched, the chart is cleared.
-                Track.TrackViewModels.RemoveElevationData();
+                ElevationHelper.RemoveElevationData(Track.TrackViewModels);
                 await ElevationHelper.CalculateElevationData(MainViewModel.Parent, Track.TrackViewModels);
                 if (Track.HasElevationData)
                 {
@@ -937,8 +937,8 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
             }
             else if (Route != null)
             {
-                Route.RemoveElevationData();
-                await Route.CalculateElevationData();
+                ElevationHelper.RemoveElevationData(Route);
+                await ElevationHelper.CalculateElevationData(Route);
                 if (Route.HasElevationData)
                 {
                     await CalculateElevationProfileAsync(Route);
@@ -951,7 +951,7 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
         }
         catch (Exception ex)
         {
-            Trace.WriteLine($"{nameof(ElevationProfilePopupViewModel)}.{nameof(ExecuteRefreshElevationProfileCommand)} failed: {ex}", "Error");
+            Trace.WriteLine($"{nameof(InspectorDialogViewModel)}.{nameof(ExecuteRefreshElevationProfileCommand)} failed: {ex}", "Error");
         }
     }
 
@@ -961,7 +961,7 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
 
     #region CloseCommand
 
-    public ICommand CloseCommand => closeCommand ??= new CommandHandler(() => ExecuteCloseCommand(), true);
+    public ICommand CloseCommand => closeCommand ??= new CommandHandler(() => ExecuteCloseCommand(), () => true);
     ICommand closeCommand;
 
     /// <summary>
@@ -1027,7 +1027,7 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
 
     #region PreviousTrackOrRouteCommand
 
-    public ICommand PreviousTrackOrRouteCommand => previousTrackOrRouteCommand ??= new CommandHandler(() => ExecutePreviousTrackOrRouteCommand(), true);
+    public ICommand PreviousTrackOrRouteCommand => previousTrackOrRouteCommand ??= new CommandHandler(() => ExecutePreviousTrackOrRouteCommand(), () => true);
     ICommand previousTrackOrRouteCommand;
 
     /// <summary>
@@ -1042,7 +1042,7 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
 
     #region NextTrackOrRouteCommand
 
-    public ICommand NextTrackOrRouteCommand => nextTrackOrRouteCommand ??= new CommandHandler(() => ExecuteNextTrackOrRouteCommand(), true);
+    public ICommand NextTrackOrRouteCommand => nextTrackOrRouteCommand ??= new CommandHandler(() => ExecuteNextTrackOrRouteCommand(), () => true);
     ICommand nextTrackOrRouteCommand;
 
     /// <summary>

@@ -820,7 +820,7 @@ namespace DorsaTia.ViewModels
 			try
 			{
 				// Starts at 1 of 3 until the first progress callback replaces the maximum.
-				ProgressInfoManager.Current.Open(this.MainViewModel.Parent, minimum: 0, maximum: 3, value: 1, message: Resources.Progress_ResolvingSurfaceData, isCancellable: true);
+				ProgressInfoManager.Current.Open(this.MainViewModel.Parent, minimum: 0, maximum: 3, value: 1, text: Resources.Progress_ResolvingSurfaceData);
 
 				// Called by the resolver with (current, total); it also polls the progress dialog
 				// so its cancel button cancels this resolve.

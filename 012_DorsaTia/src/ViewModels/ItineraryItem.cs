@@ -82,7 +82,7 @@ namespace DorsaTia.ViewModels
             }
         }
 
-        public ItineraryItem(CalculateRouteResponse.Instruction instruction)
+        public ItineraryItem(AzureMaps.Api.CalculateRouteResponse.Instruction instruction)
         {
             if (instruction != null)
             {

@@ -229,7 +229,7 @@ namespace DorsaTia.ViewModels
 
 		private void OnJumpStartDownloadChanged(JumpStartDownloadMessage message)
 		{
-			if (message.Action == JumpStartDownloadMessage.ActionEnum.Downloaded)
+			if (message.Action == JumpStartDownloadMessage.ActionEnum.Refresh)
 			{
 				RefreshTutorials();
 				return;

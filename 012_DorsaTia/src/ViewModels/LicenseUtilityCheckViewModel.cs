@@ -345,7 +345,7 @@ namespace DorsaTia.ViewModels
                 this.IsLicenseKeyValid = false;
                 this.IsUserDataValid = false;
 
-                ProgressInfoManager.Current.Open(View, 0, 2, 1, Resources.Progress_LicenseCheckActive, key: nameof(CheckLicense));
+                ProgressInfoManager.Current.Open(View, 0, 2, 1, Resources.Progress_LicenseCheckActive, instanceName: nameof(CheckLicense));
                 var licenseResponse = await LicenseManager.Current.CheckLicenseKeyV7Async(LicenseKey);
                 ProgressInfoManager.Current.IncrementProgress(nameof(CheckLicense));
 
@@ -354,7 +354,7 @@ namespace DorsaTia.ViewModels
                 Thread.Sleep(500);
                 // The dialog is closed again in finally; both calls use the same key, so the
                 // second close must be harmless when the dialog is already gone.
-                ProgressInfoManager.Current.Close(key: nameof(CheckLicense));
+                ProgressInfoManager.Current.Close(instanceName: nameof(CheckLicense));
 
                 // The online result counts only when the service answered without error and with
                 // the exact text "Success"; any other text without an error falls through to the
@@ -463,7 +463,7 @@ namespace DorsaTia.ViewModels
             }
             finally
             {
-                ProgressInfoManager.Current.Close(key: nameof(CheckLicense));
+                ProgressInfoManager.Current.Close(instanceName: nameof(CheckLicense));
             }
         }
 

@@ -201,7 +201,7 @@ namespace DorsaTia.ViewModels
         {
             try
             {
-                var response = await LicenseManager.Current.GetRegistrationDateAsync(licenseKey, allowInvalid: false);
+                var response = await LicenseManager.Current.GetRegistrationDateAsync(licenseKey, retry: false);
                 if (response != null && response.HasInfoText && response.InfoText == "Success")
                 {
                     return response.LicenseInfo?.InstalledAt?.ToDateTime();
@@ -486,7 +486,7 @@ namespace DorsaTia.ViewModels
                     var response = await LicenseManager.Current.CheckLicenseKeyAsync(this.LicenseKey, this.UserName, this.Email, this.Password.GetSHA1());
                     if (response != null && !response.HasError && response.LicenseInfo?.RemainingDays > 0)
                     {
-                        ProgressInfoManager.Current.Close(restoreWindowState: false);
+                        ProgressInfoManager.Current.Close(forceClose: false);
                         MessageBoxEx.Show(this.View, $"{Properties.Resources.Message_LicenseAlreadyRegistered}: {response.LicenseInfo.InstalledAt}", Properties.Resources.Text_Success, MessageBoxButton.OK, MessageBoxImage.Information);
                         return;
                     }
@@ -510,7 +510,7 @@ namespace DorsaTia.ViewModels
                     ProgressInfoManager.Current.ReportProgress(Properties.Resources.Progress_RegisterLicense);
                     result = await LicenseManager.Current.AddLicenseToLicenseStoreAsync(this.LicenseKey, this.UserName, this.Email, this.Password.GetSHA1());
                     Thread.Sleep(500);
-                    ProgressInfoManager.Current.Close(restoreWindowState: false);
+                    ProgressInfoManager.Current.Close(forceClose: false);
                     if (result)
                     {
                         this.IsLicenseKeyValid = true;
@@ -532,7 +532,7 @@ namespace DorsaTia.ViewModels
             catch (CloudAccessException exCAE)
             {
                 this.IsLicenseKeyValid = false;
-                ProgressInfoManager.Current.Close(restoreWindowState: false);
+                ProgressInfoManager.Current.Close(forceClose: false);
                 if (!String.IsNullOrEmpty(exCAE.InfoText))
                 {
                     MessageBoxEx.Show(this.View, exCAE.InfoText, Properties.Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
@@ -545,12 +545,12 @@ namespace DorsaTia.ViewModels
             catch (Exception ex)
             {
                 this.IsLicenseKeyValid = false;
-                ProgressInfoManager.Current.Close(restoreWindowState: false);
+                ProgressInfoManager.Current.Close(forceClose: false);
                 MessageBoxEx.Show(this.View, $"{Properties.Resources.Error_RegisterLicenseFailed}\n\n{ex.Message}", Properties.Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
-                ProgressInfoManager.Current.Close(restoreWindowState: false);
+                ProgressInfoManager.Current.Close(forceClose: false);
             }
         }
 

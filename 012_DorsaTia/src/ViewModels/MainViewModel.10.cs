@@ -170,17 +170,17 @@ namespace DorsaTia.ViewModels
                             var path = Path.Combine(SettingsViewModel.InstantSharingLocationOneDrive, $"Route-{CurrentRoute.GUID}.gpx");
                             // Folders are exported one after another, and each export finishes
                             // before the next starts.
-                            await GpxHelper.ExportRouteAsync(CurrentRoute, path);
+                            await GpxHelper.ExportRouteAsync(CurrentRoute, path, IsEmbedPOIsIntoRouteEnabled, IsAppendPOINameToRoutePointsEnabled);
                         }
                         if (Settings.Default.IsInstantSharingEnabledGoogleDrive)
                         {
                             var path = Path.Combine(SettingsViewModel.InstantSharingLocationGoogleDrive, $"Route-{CurrentRoute.GUID}.gpx");
-                            await GpxHelper.ExportRouteAsync(CurrentRoute, path);
+                            await GpxHelper.ExportRouteAsync(CurrentRoute, path, IsEmbedPOIsIntoRouteEnabled, IsAppendPOINameToRoutePointsEnabled);
                         }
                         if (Settings.Default.IsInstantSharingEnabledICloudDrive)
                         {
                             var path = Path.Combine(SettingsViewModel.InstantSharingLocationICloudDrive, $"Route-{CurrentRoute.GUID}.gpx");
-                            await GpxHelper.ExportRouteAsync(CurrentRoute, path);
+                            await GpxHelper.ExportRouteAsync(CurrentRoute, path, IsEmbedPOIsIntoRouteEnabled, IsAppendPOINameToRoutePointsEnabled);
                         }
                     }
                 }

@@ -149,7 +149,7 @@ namespace DorsaTia.ViewModels
                         streetViewUrl,
                         routePoint.RoutePoint?.Description,
                         routePoint.RoutePoint?.Comment,
-                        writeToDataBase: true);
+                        tryFindStreetViewImage: true);
 
                     if (poi != null)
                     {

@@ -64,7 +64,7 @@ namespace DorsaTia.ViewModels
                 // this view model.
                 if (this.streetViewBrowserViewModel == null)
                 {
-                    this.streetViewBrowserViewModel = new BrowserViewModel2(this, Messages.BrowserInstanceEnum.Steetview);
+                    this.streetViewBrowserViewModel = new BrowserViewModel2(this, Messages.BrowserInstanceEnum.StreetView);
                 }
 
                 return this.streetViewBrowserViewModel;

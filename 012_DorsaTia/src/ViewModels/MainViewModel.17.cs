@@ -1,6 +1,5 @@
 using Microsoft.WindowsAPICodePack.Dialogs;
 using SharpKml.Dom;
-using SharpKml.Dom.Atom;
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -220,7 +220,7 @@ namespace DorsaTia.ViewModels
       {
         // Usage is reported and awaited before shutdown is announced, window positions are stored
         // and the window is closed. If any step throws, the later steps do not run.
-        await LicenseManager.Current.ReportUsage(UsageRequest.ActionEnum.Closed);
+        await LicenseManager.Current.ReportUsage(UsageRequest.ActionEnum.ApplicationStop);
 
         Messenger.Default.Send(new ApplicationShutdownRequestMessage());
 

@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using DorsaTia.AzureMaps.Api.Models;
 using DorsaTia.Commands;
 using DorsaTia.Contracts;
 using DorsaTia.CustomControls;
@@ -34,7 +33,6 @@ using DorsaTia.Controls;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Forms;
-using DorsaTia.HERE.Api.Models;
 using static Azure.Core.HttpHeader;
 using Control = System.Windows.Controls.Control;
 using Point = System.Windows.Point;
@@ -44,7 +42,6 @@ using LicenseManager = DorsaTia.Managers.LicenseManager;
 using DorsaTia.TdmFormat;
 using System.IO.Compression;
 using System.Device.Location;
-using DorsaTia.MapRendering.Types.Database.Routes;
 using DorsaTia.Offline;
 using DorsaTia.GraphHopper;
 using Track = DorsaTia.DataModel.Track;
@@ -134,7 +131,7 @@ namespace DorsaTia.ViewModels
                 // from a file. So with 3 guids that each hold one track, it stops at 3 of 6. The
                 // same key "OpenTracksFromDatabase" must be used for Open, IncrementProgress and
                 // Close.
-                ProgressInfoManager.Current.Open(Parent, 0, trackGUIDs.Count * 2, 0, DorsaTia.Properties.Resources.Progress_ReadingTracks, source: "OpenTracksFromDatabase");
+                ProgressInfoManager.Current.Open(Parent, 0, trackGUIDs.Count * 2, 0, DorsaTia.Properties.Resources.Progress_ReadingTracks, instanceName: "OpenTracksFromDatabase");
 
                 foreach (string guid in trackGUIDs)
                 {
@@ -270,7 +267,7 @@ namespace DorsaTia.ViewModels
             {
                 // The maximum is twice the guid count, and it moves once per route read. The key
                 // string must match the one passed to IncrementProgress and Close.
-                ProgressInfoManager.Current.Open(Parent, 0, routeGUIDs.Count * 2, 0, DorsaTia.Properties.Resources.Progress_ReadingRoutes, source: "OpenRoutesFromDatabaseAsync");
+                ProgressInfoManager.Current.Open(Parent, 0, routeGUIDs.Count * 2, 0, DorsaTia.Properties.Resources.Progress_ReadingRoutes, instanceName: "OpenRoutesFromDatabaseAsync");
 
                 foreach (string guid in routeGUIDs)
                 {
@@ -369,7 +366,7 @@ namespace DorsaTia.ViewModels
                     RemovePOIsFromMap();
                 }
 
-                if (viewModel.SearchType == FindPOIsAlongRouteViewModel.SearchTypeEnum.CategoryType)
+                if (viewModel.SearchType == FindPOIsAlongRouteViewModel.SearchTypeEnum.TypeAnCategory)
                 {
                     var selectedTypes = viewModel.POITypesViewModel.GetCheckedTypesAsCSV();
                     var selectedCategories = viewModel.POICategoriesViewModel.GetCheckedCategoriesAsCSV();

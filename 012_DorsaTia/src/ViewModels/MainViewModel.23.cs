@@ -22,7 +22,6 @@ using DorsaTia.CustomControls;
 using DorsaTia.Extensions;
 using DorsaTia.Helpers;
 using DorsaTia.Managers;
-using DorsaTia.MapRendering.Extensions;
 using DorsaTia.Models;
 using DorsaTia.Offline;
 using DorsaTia.Properties;
@@ -459,14 +458,14 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
             {
                 offlineMaps.CancelRegionDownload(regionId);
             }
-            else if (status == CoverageStatus.Downloaded)
+            else if (status == CoverageStatus.InstalledInactive)
             {
                 offlineMaps.ActivateRegion(regionId);
                 // The viewer is redrawn so the newly active region is shown as such.
                 OfflineCoverageViewer.Instance.Redraw();
                 RefreshQuickOfflineSelection(regionId);
             }
-            else if (status == CoverageStatus.Available)
+            else if (status == CoverageStatus.NotInstalled)
             {
                 offlineMaps.DownloadRegionFromMapAsync(regionId);
             }
@@ -558,7 +557,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
             {
                 passes.SetFilter(PassFilterSettings.Load());
                 passes.Show(Map);
-                PassFilterSettings.SaveVisible(visible: true);
+                PassFilterSettings.SaveVisible(isVisible: true);
                 OnPropertyChanged("IsPassesShown");
             }
             // Only one manage view at a time; a repeat request activates the open one.

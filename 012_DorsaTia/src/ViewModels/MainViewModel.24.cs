@@ -829,11 +829,11 @@ namespace DorsaTia.ViewModels
                 var trackViewModel = Tracks.FirstOrDefault(t => t.IsSelected);
                 if (trackViewModel != null)
                 {
-                    ProgressInfoManager.Current.Open(View, min: 0, max: 100, step: 25, message: Resources.Progress_UploadingTrack, source: nameof(ExecuteShareTrackCommand));
+                    ProgressInfoManager.Current.Open(View, minimum: 0, maximum: 100, value: 25, text: Resources.Progress_UploadingTrack, instanceName: nameof(ExecuteShareTrackCommand));
                     // Progress is suspended during the upload and resumed afterwards. If the
                     // upload throws, the catch and finally blocks close the dialog instead.
                     ProgressInfoManager.Current.SuspendProgress();
-                    await CloudManager.Current.UploadTrackAsync(trackViewModel, skipTrackVersion: true);
+                    await CloudManager.Current.UploadTrackAsync(trackViewModel, "", true);
                     ProgressInfoManager.Current.ResumeProgress();
                     Messenger.Default.Send(new GpxItemsChangedMessage(GpxItemType.Track));
                 }

@@ -116,7 +116,7 @@ namespace DorsaTia.ViewModels
 						{
 								// The map's name is sent with the message so that only that map's
 								// controls change their mode.
-								Messenger.Default.Send(new Messages.MapControlsMessage(Map.Name, Messages.MapControlsAction.ChangeMapMode, mapModeEnum));
+								Messenger.Default.Send(new Messages.MapControlsMessage(Map.Name, MapControlsAction.ChangeMapMode, mapModeEnum));
 						}
 						catch (Exception ex)
 						{

@@ -107,7 +107,7 @@ namespace DorsaTia.ViewModels
                 else if (CurrentRoute?.IsValid ?? false)
                 {
                     ShapingPointSize = ShapingPointSizeHelper.Next(ShapingPointSize);
-                    IsPushpinsEnabled = ShapingPointSize != ShapingPointSizeEnum.None;
+                    IsPushpinsEnabled = ShapingPointSize != ShapingPointSizeEnum.Off;
                     DisplayRouteOnMap(CurrentRoute, true, false);
                     return;
                 }

@@ -602,7 +602,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
                     poi.Elevation = await ElevationResolver.GetElevationDataAsync(location.Latitude, location.Longitude);
                     poi.HashTags = CurrentTrack.HashTags;
                     var photoPath = DatabaseFileHelper.GetPathForNewFile(DatabaseFileKind.POI, poi.GUID + ".jpg");
-                    var streetSideImageUrl = StreetSideImageHelper.TryFindStreetSideImage(location, photoPath);
+                    var streetSideImageUrl = StreetSideImageHelper.TryFindStreetSideImage(location, photoPath, 1, 0, 0);
                     // The image is attached only if the helper actually wrote a file at photoPath.
                     // The website URL is stored only in that case.
                     if (File.Exists(photoPath))

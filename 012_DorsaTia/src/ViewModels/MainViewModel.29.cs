@@ -180,7 +180,7 @@ namespace DorsaTia.ViewModels
 
         private void OnHashTagClicked(HashTagClickedMessage message)
         {
-            if (this.HasHashTags && message.ActionType == HashTagClickedMessage.ActionTypeEnum.FilterTracksAndRoutes)
+            if (this.HasHashTags && message.ActionType == Views.HashTagLinkView.ActionTypeEnum.FilterTracksAndRoutes)
             {
                 this.HashTagFilter = message.HashTag;
             }
@@ -197,7 +197,7 @@ namespace DorsaTia.ViewModels
         {
             try
             {
-                if (message.Data != null && message.Format == ClipboardDataType.Text)
+                if (message.Data != null && message.Format == ClipboardFormat.Text)
                 {
                     string text = (string)message.Data;
 

@@ -266,7 +266,7 @@ namespace DorsaTia.ViewModels
                         var route = Routes.FirstOrDefault(r => r.IsSelected);
                         var exportRouteTarget = ShowExportSingleRouteOptionsDialog(route, false);
 
-                        if (exportRouteTarget == ExportRouteTargetEnum.Cancel)
+                        if (exportRouteTarget == ExportRouteTargetEnum.Undefined)
                         {
                             return; // User canceled
                         }
@@ -303,7 +303,7 @@ namespace DorsaTia.ViewModels
                                     // The route format is read from the settings on each pass.
                                     // Tomtom writes ITN data into a file that still carries the
                                     // GPX file name.
-                                    if (Settings.Default.ExportRouteFormat == ExportRouteFormatEnum.Tomtom)
+                                    if (Settings.Default.ExportRouteFormat == (int)ExportRouteFormatEnum.ITN)
                                     {
                                         GpxHelper.ExportITN(route1, safeFilenameGPX, MainViewModel.IsAppendPOINameToRoutePointsEnabled);
                                     }
@@ -316,7 +316,7 @@ namespace DorsaTia.ViewModels
                                 if (Settings.Default.IsInstantSharingEnabledGoogleDrive && Directory.Exists(Settings.Default.InstantSharingLocationGoogleDrive))
                                 {
                                     string safeFilenameGPX = FileHelper.GetUniqueFilename(Path.Combine(Settings.Default.InstantSharingLocationGoogleDrive, route1.FilenameGPX));
-                                    if (Settings.Default.ExportRouteFormat == ExportRouteFormatEnum.Tomtom)
+                                    if (Settings.Default.ExportRouteFormat == (int)ExportRouteFormatEnum.ITN)
                                     {
                                         GpxHelper.ExportITN(route1, safeFilenameGPX, MainViewModel.IsAppendPOINameToRoutePointsEnabled);
                                     }
@@ -329,7 +329,7 @@ namespace DorsaTia.ViewModels
                                 if (Settings.Default.IsInstantSharingEnabledICloudDrive)
                                 {
                                     string safeFilenameGPX = FileHelper.GetUniqueFilename(Path.Combine(Settings.Default.InstantSharingLocationICloudDrive, route1.FilenameGPX));
-                                    if (Settings.Default.ExportRouteFormat == ExportRouteFormatEnum.Tomtom)
+                                    if (Settings.Default.ExportRouteFormat == (int)ExportRouteFormatEnum.ITN)
                                     {
                                         GpxHelper.ExportITN(route1, safeFilenameGPX, MainViewModel.IsAppendPOINameToRoutePointsEnabled);
                                     }

@@ -112,7 +112,7 @@ namespace DorsaTia.ViewModels
 
 				// The dialog appears only when the setting is AskAccordingly and the import
 				// collected at least one embedded waypoint.
-				if (Settings.Default.WayPointImportOption != (int)WayPointImportOptionEnum.AskAccordingly || !TransientWayPointList.Any())
+				if (Settings.Default.WayPointImportOption != (int)WayPointImportOptionEnum.AskUser || !TransientWayPointList.Any())
 				{
 					return;
 				}

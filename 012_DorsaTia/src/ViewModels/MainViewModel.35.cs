@@ -165,7 +165,7 @@ namespace DorsaTia.ViewModels
                         p.Pushpin.Background = new SolidColorBrush(p.Color);
                     }
 
-                    this.SetPushpinTemplate(p);
+                    SetPushpinTemplate(p);
                     pushpinList.Add(p.Pushpin);
                 }
 
@@ -537,7 +537,7 @@ namespace DorsaTia.ViewModels
                     // colour is not recalculated here.
                     if (p.Pushpin.Template == null)
                     {
-                        this.SetPushpinTemplate(p);
+                        SetPushpinTemplate(p);
                     }
 
                     pushpinList.Add(p.Pushpin);

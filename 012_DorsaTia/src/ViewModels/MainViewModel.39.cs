@@ -404,7 +404,7 @@ namespace DorsaTia.ViewModels
                 }
 
                 // Neuere Fassung im Store: Update anbieten und ausführen.
-                IntPtr handle = new WindowInteropHelper(this.GetMainWindow()).Handle;
+                IntPtr handle = new WindowInteropHelper(GetMainWindow()).Handle;
                 await StoreSelfUpdate.BieteAnUndFuehreAusAsync(store, eigene, handle);
             }
             catch (Exception exc)

@@ -704,7 +704,7 @@ namespace DorsaTia.ViewModels
         #endregion
 
         #region
-        public static bool IsMilesEnabled => Settings.Default.CurrentDistanceUnit == (int)MeasureUnitEnum.Miles;
+        public static bool IsMilesEnabled => Settings.Default.CurrentDistanceUnit == (int)DistanceUnitEnum.Miles;
         #endregion
 
         #region Misc helpers

@@ -145,7 +145,7 @@ namespace DorsaTia.ViewModels
                         Settings.Default.UIZoomFactor = UIZoomFactor;
                         Settings.Default.Save();
                         RefreshMapElements(true);
-                        RouteEditor.MouseActions.OnPropertyChanged(nameof(MouseActionListViewModel.PopupWidth));
+                        RouteEditor.MouseActions.OnPropertyChanged(nameof(MouseActionsViewModel.PopupWidth));
                         Messenger.Default.Send(new UIZoomFactorChangedMessage(UIZoomFactor));
                     }
                 }
@@ -594,28 +594,12 @@ namespace DorsaTia.ViewModels
                 }
 
                 // Merged from the MainViewModel.13.cs override: the map GUI follows a map mode
-                // change, the hash tag filter its on/off switch, the sort modes their lists, and
-                // the clipboard monitor its track/route mode switches.
+                // change and the hash tag filter its on/off switch. Its TrackSortMode/RouteSortMode
+                // and clipboard track/route mode cases are older names of the SelectedTrackSorting,
+                // SelectedRouteSorting and IsClipboardMonitorEnabled cases handled above.
                 if (propertyName == nameof(IsHashTagFilterActive))
                 {
                     UpdateHashtagFilter();
-                }
-
-                if (propertyName == nameof(TrackSortMode))
-                {
-                    UpdateTrackSortMode();
-                }
-
-                if (propertyName == nameof(RouteSortMode))
-                {
-                    UpdateRouteSortMode();
-                }
-
-                if (propertyName == nameof(IsClipboardMonitorEnabledInTrackMode) || propertyName == nameof(IsClipboardMonitorEnabledInRouteMode))
-                {
-                    // The monitor stays running whenever it has already been started, even if the
-                    // general setting is off.
-                    SetClipboardMonitorStatus(ClipboardMonitor.Instance.IsStarted || IsClipboardMonitorEnabled);
                 }
 
                 if (propertyName == nameof(MapMode))

@@ -514,7 +514,7 @@ namespace DorsaTia.ViewModels
                 // end this pass.
                 if (LicenseManager.Current.TileServiceAuthToken == null)
                 {
-                    await LicenseManager.Current.GetTileServiceAuthTokenAsync(throwExceptionOnFailure: false);
+                    await LicenseManager.Current.GetTileServiceAuthTokenAsync(retry: false);
                 }
 
                 // With a valid licence only the bound property is refreshed. The free-edition
@@ -549,7 +549,7 @@ namespace DorsaTia.ViewModels
                 {
                     if (LicenseManager.Current.TileServiceAuthToken == null)
                     {
-                        await LicenseManager.Current.GetTileServiceAuthTokenAsync(throwExceptionOnFailure: false);
+                        await LicenseManager.Current.GetTileServiceAuthTokenAsync(retry: false);
                     }
 
                     // Only the caller that swaps 0 to 1 updates the map modes, so repeated ticks

@@ -572,7 +572,7 @@ namespace DorsaTia.ViewModels
 
                 // These two procedures need a connected device. The check runs before any file is
                 // written.
-                if (Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.GPXConvertedToGPIWithGpsbabel ||
+                if (Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.GPSBabelToGarminDevice ||
                     Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.GPXUploadedToDevice)
                 {
                     if (IsDeviceConnected == false)
@@ -642,10 +642,10 @@ namespace DorsaTia.ViewModels
                     // && binds tighter than ||, so Garmin always enters this branch, while None
                     // enters only with POILoaderUsed.
                     if (message.POITargetDeviceType == POITargetDeviceType.Garmin ||
-                        message.POITargetDeviceType == POITargetDeviceType.None && Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.POILoaderUsed)
+                        message.POITargetDeviceType == POITargetDeviceType.None && Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.POILoaderToHdOrGarminDevice)
                     {
                         // Check whether the export is meant for GPX/GPI or for executing POI_Loader
-                        if (Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.GPXConvertedToGPIWithGpsbabel ||
+                        if (Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.GPSBabelToGarminDevice ||
                             Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.GPXUploadedToDevice)
                         {
                             // A missing tool ends the whole export at the first category reaching
@@ -654,18 +654,18 @@ namespace DorsaTia.ViewModels
                             {
                                 this.IsSharingActive = false;
 
-                                this.ShowGpsBabelInstallHint();
+                                ShowGpsBabelInstallHint();
 
                                 return;
                             }
                         }
-                        else if (Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.POILoaderUsed)
+                        else if (Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.POILoaderToHdOrGarminDevice)
                         {
                             if (IsPOILoaderInstalled == false)
                             {
                                 this.IsSharingActive = false;
 
-                                this.ShowPOILoaderInstallHint();
+                                ShowPOILoaderInstallHint();
 
                                 return;
                             }
@@ -674,7 +674,7 @@ namespace DorsaTia.ViewModels
                         if (File.Exists(gpxFilename))
                         {
                             // Check whether the export is meant for GPX/GPI or for executing POI_Loader
-                            if (Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.GPXConvertedToGPIWithGpsbabel ||
+                            if (Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.GPSBabelToGarminDevice ||
                                 Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.GPXUploadedToDevice)
                             {
                                 // This checks all POIs, not only the current category, so one POI
@@ -697,7 +697,7 @@ namespace DorsaTia.ViewModels
                                         gpxTargetFilename);
                                 }
                             }
-                            else if (Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.POILoaderUsed)
+                            else if (Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.POILoaderToHdOrGarminDevice)
                             {
                                 // File.Move throws if the target exists; the directory was cleared
                                 // above, so this only happens when two categories get the same
@@ -719,11 +719,11 @@ namespace DorsaTia.ViewModels
                     }
                 }
 
-                if (Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.POILoaderUsed)
+                if (Settings.Default.POIExportProcedure == (int)POIExportProcedureEnum.POILoaderToHdOrGarminDevice)
                 {
                     // The loader is started once after all categories are moved, and the UI thread
                     // blocks until it exits.
-                    Process p = Process.Start(this.GetPOILoaderExecutable());
+                    Process p = Process.Start(GetPOILoaderExecutable());
                     p.WaitForExit();
                 }
             }

@@ -375,14 +375,14 @@ namespace DorsaTia.ViewModels
                     {
                         // The cached calculated segments on every route point are cleared first,
                         // so the recalculation cannot reuse legs from the first result.
-                        route.RoutePoints.ForEach(p => p.ClearCalculatedRoutes());
+                        route.RoutePoints.ToList().ForEach(p => p.ClearCalculatedRoutes());
                         route = await graphhopper.ReCalculateRoundtripGraphHopperAsync(route, dialogviewmodel);
                     }
 
                     // Deselect all other tracks and routes.
-                    Tracks.ForEach(r => r.IsSelected = false);
+                    Tracks.ToList().ForEach(r => r.IsSelected = false);
                     CurrentTrack = null;
-                    Routes.ForEach(r => r.IsSelected = false);
+                    Routes.ToList().ForEach(r => r.IsSelected = false);
                     CurrentRoute = null;
 
                     // Setup the new route.
@@ -699,7 +699,7 @@ namespace DorsaTia.ViewModels
                     RemovePOIsFromMap();
                 }
 
-                if (dialogviewmodel.SearchType == FindPOIsAlongRouteViewModel.SearchTypeEnum.SpecificPOIType)
+                if (dialogviewmodel.SearchType == FindPOIsAlongRouteViewModel.SearchTypeEnum.TypeAnCategory)
                 {
                     string typeIds = dialogviewmodel.POITypesViewModel.GetCheckedTypesAsCSV();
                     string categoryIds = dialogviewmodel.POICategoriesViewModel.GetCheckedCategoriesAsCSV();
@@ -797,7 +797,7 @@ namespace DorsaTia.ViewModels
                     RemovePOIsFromMap();
                 }
 
-                if (dialogviewmodel.SearchType == FindPOIsAlongRouteViewModel.SearchTypeEnum.SpecificPOIType)
+                if (dialogviewmodel.SearchType == FindPOIsAlongRouteViewModel.SearchTypeEnum.TypeAnCategory)
                 {
                     string typeIds = dialogviewmodel.POITypesViewModel.GetCheckedTypesAsCSV();
                     string categoryIds = dialogviewmodel.POICategoriesViewModel.GetCheckedCategoriesAsCSV();

@@ -490,7 +490,7 @@ namespace DorsaTia.ViewModels
 
                 // Opens the URL in the browser view under the title "POI Search". This uses the
                 // overload with flags and autoSize, unlike the route directions link.
-                ModalBrowserView2.NavigateTo("POI Search", url, false, true, autoSize: true);
+                ModalBrowserView2.NavigateTo("POI Search", url, false, true, isModalWindow: true);
             }
             catch (Exception ex)
             {

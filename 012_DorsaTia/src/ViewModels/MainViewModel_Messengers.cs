@@ -26,19 +26,14 @@ namespace DorsaTia.ViewModels
     using DorsaTia.CustomControls;
     using DorsaTia.Extensions;
     using DorsaTia.GoogleMaps.Api;
-    using DorsaTia.GoogleMaps.Api.Directions.Request;
     using DorsaTia.GraphHopper.Api;
-    using DorsaTia.GraphHopper.Api.Models;
-    using DorsaTia.GraphHopper.Api.Routing;
     using DorsaTia.HERE.Api;
     using DorsaTia.Helpers;
     using DorsaTia.Managers;
-    using DorsaTia.MapRendering.TileMaps;
     using DorsaTia.Messages;
     using DorsaTia.Models;
     using DorsaTia.Properties;
     using DorsaTia.Valhalla;
-    using CustomMapControlHelper = DorsaTia.MapRendering.Helpers.CustomMapControlHelper;
 
     public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopupProvider
     {
@@ -332,12 +327,12 @@ namespace DorsaTia.ViewModels
 
         private void OnRouteExportedToDevice(RouteExportedToDeviceMessage message)
         {
-            this.DisplayRouteOnMap(this.currentRoute, displayWayPoints: true);
+            this.DisplayRouteOnMap(this.currentRoute, setMapCenter: true);
         }
 
         private void OnRouteChanged(RouteChangedMessage message)
         {
-            this.DisplayRouteOnMap(this.currentRoute, displayWayPoints: true);
+            this.DisplayRouteOnMap(this.currentRoute, setMapCenter: true);
         }
 
         private void OnSelectedRoutePointChanged(SelectedRoutePointChangedMessage message)
@@ -493,7 +488,7 @@ namespace DorsaTia.ViewModels
                                 // must not be null here.
                                 if (message.DownloadSourceUrl.Contains("overpass-turbo.eu"))
                                 {
-                                    if (types.Contains(GpxObjectType.Waypoint))
+                                    if (types.Contains(GpxObjectType.WayPoint))
                                     {
                                         this.Parent.Dispatcher.Invoke(() =>
                                         {
@@ -522,7 +517,7 @@ namespace DorsaTia.ViewModels
                                         });
                                     }
 
-                                    if (types.Contains(GpxObjectType.Waypoint))
+                                    if (types.Contains(GpxObjectType.WayPoint))
                                     {
                                         this.Parent.Dispatcher.Invoke(() =>
                                         {

@@ -204,7 +204,7 @@ namespace DorsaTia.ViewModels
 
                 // In kilometres, any distance below 1 is shown in metres, for example 0.42 shows
                 // as "420 Meter".
-                if (Properties.Settings.Default.CurrentDistanceUnit == DistanceUnitTypes.Kilometers) //km
+                if (Properties.Settings.Default.CurrentDistanceUnit == (int)DistanceUnitEnum.Kilometres) //km
                 {
                     string units = Distance < 1 ? "Meter" : "Kilometer";
                     double distanceInMeters = Distance < 1 ? Distance.Value * 1000 : Distance.Value;

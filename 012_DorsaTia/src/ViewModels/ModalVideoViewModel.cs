@@ -111,7 +111,7 @@ namespace DorsaTia.ViewModels
 				// start playing the video on the player
 				if (VideoSource != null)
 				{
-					Messenger.Default.Send(new VideoPlayerMessage("VideoPlayerView", VideoPlayerCommandEnum.SourcePath, VideoSource));
+					Messenger.Default.Send(new VideoPlayerMessage("VideoPlayerView", VideoPlayerCommandEnum.Open, VideoSource));
 				}
 				else
 				{

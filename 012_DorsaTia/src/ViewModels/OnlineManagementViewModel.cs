@@ -632,9 +632,9 @@ namespace DorsaTia.ViewModels
             {
                 // Search text that starts with '#' turns any non-custom search into a hashtag
                 // search. For example, "#alps" with SearchByName becomes SearchByHashTag.
-                if ((searchType != SearchTypesEnum.CustomSearch) && !string.IsNullOrEmpty(this.SearchParameters) && this.SearchParameters.StartsWith("#"))
+                if ((searchType != SearchTypesEnum.CombinedSearch) && !string.IsNullOrEmpty(this.SearchParameters) && this.SearchParameters.StartsWith("#"))
                 {
-                    searchType = SearchTypesEnum.SearchByHashTag;
+                    searchType = SearchTypesEnum.HashTag;
                 }
                 this.RunSearchCore(searchType, this.SearchParameters);
             }
@@ -656,23 +656,23 @@ namespace DorsaTia.ViewModels
                 var searchParms = new SearchParameters { SearchType = searchType };
                 switch (searchType)
                 {
-                    case SearchTypesEnum.SearchByName:
+                    case SearchTypesEnum.Name:
                         searchParms.Name = searchName;
                         break;
-                    case SearchTypesEnum.SearchByHashTag:
+                    case SearchTypesEnum.HashTag:
                         // Every '#' is removed, not only the leading one. For example, "#a#b"
                         // becomes "ab".
                         searchParms.HashTag = searchName.Replace("#", "");
                         break;
-                    case SearchTypesEnum.SearchByUserName:
+                    case SearchTypesEnum.UserName:
                         searchParms.UserName = searchName;
                         break;
-                    case SearchTypesEnum.SearchBySharingToken:
+                    case SearchTypesEnum.SharingToken:
                         searchParms.SharingToken = searchName;
                         break;
-                    case SearchTypesEnum.CustomSearch:
+                    case SearchTypesEnum.CombinedSearch:
                         searchParms.Name = searchName;
-                        searchParms.UserName = searchType == SearchTypesEnum.SearchByUserName ? searchName : null;
+                        searchParms.UserName = searchType == SearchTypesEnum.UserName ? searchName : null;
                         searchParms.Country = this.Country?.Name;
                         searchParms.Difficulty = (int)this.Difficulty == 0 ? (int?)0 : (int)this.Difficulty;
                         searchParms.DistanceLowerBound = this.Distance?.LowerBound;

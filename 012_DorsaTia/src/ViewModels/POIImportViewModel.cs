@@ -78,7 +78,7 @@ namespace DorsaTia.ViewModels
 
             // The handler is removed in OnViewClosed. throwOnActionIsNull false keeps registration
             // from throwing on a null action.
-            Messenger.Default.Register<POIDatabaseItemChangedMessage>(this, OnPOIDatabaseItemChanged, throwOnActionIsNull: false);
+            Messenger.Default.Register<POIDatabaseItemChangedMessage>(this, OnPOIDatabaseItemChanged, keepTargetAlive: false);
         }
         #endregion Constructors
 
@@ -868,7 +868,7 @@ namespace DorsaTia.ViewModels
                     {
                         // The progress range 0..10 matches Take(10) below, so each record moves
                         // the bar by one step.
-                        ProgressInfoManager.Current.Open(this.View ?? this.MainViewModel.Parent, 0, 10, 0, Resources.Progress_UpdatingPreview, operationId: nameof(UpdatePreviewCSV));
+                        ProgressInfoManager.Current.Open(this.View ?? this.MainViewModel.Parent, 0, 10, 0, Resources.Progress_UpdatingPreview, instanceName: nameof(UpdatePreviewCSV));
                         foreach (var csvRecord in CsvColumnSelectorViewModel.CsvRecords.Take(10))
                         {
                             // Progress is incremented before the cancellation check, so a
@@ -922,7 +922,7 @@ namespace DorsaTia.ViewModels
                 {
                     // The progress window is closed in finally. This runs even when Open was never
                     // reached, so Close must tolerate an operation that was never opened.
-                    ProgressInfoManager.Current.Close(operationId: nameof(UpdatePreviewCSV));
+                    ProgressInfoManager.Current.Close(instanceName: nameof(UpdatePreviewCSV));
                 }
             }
             catch (Exception ex)
@@ -1013,12 +1013,12 @@ namespace DorsaTia.ViewModels
                         count = 20;
                     }
 
-                    ProgressInfoManager.Current.Open(this.View ?? this.MainViewModel.Parent, 0, count, 0, Resources.Progress_UpdatingPreview, operationId: nameof(UpdatePreviewGeoJSON));
+                    ProgressInfoManager.Current.Open(this.View ?? this.MainViewModel.Parent, 0, count, 0, Resources.Progress_UpdatingPreview, instanceName: nameof(UpdatePreviewGeoJSON));
                     foreach (var feature in collection.Features.Take(count))
                     {
                         // The index is shown before it is incremented, so the text runs from
                         // 0/count up to count-1/count.
-                        ProgressInfoManager.Current.ReportProgress($"{Resources.Progress_ProcessingPOI} {index++}/{count}", operationId: nameof(UpdatePreviewGeoJSON));
+                        ProgressInfoManager.Current.ReportProgress($"{Resources.Progress_ProcessingPOI} {index++}/{count}", instanceName: nameof(UpdatePreviewGeoJSON));
                         if (ProgressInfoManager.Current.IsCancellationRequested)
                         {
                             break;
@@ -1036,7 +1036,7 @@ namespace DorsaTia.ViewModels
                 }
                 finally
                 {
-                    ProgressInfoManager.Current.Close(operationId: nameof(UpdatePreviewGeoJSON));
+                    ProgressInfoManager.Current.Close(instanceName: nameof(UpdatePreviewGeoJSON));
                 }
             }
             catch (Exception ex)
@@ -1080,7 +1080,7 @@ namespace DorsaTia.ViewModels
                 {
                     // The progress window is opened only when there are POIs. Close in finally
                     // must tolerate the case where it was never opened.
-                    ProgressInfoManager.Current.Open(this.View ?? this.MainViewModel.Parent, 0, 10, 0, Resources.Progress_UpdatingPreview, operationId: nameof(UpdatePreviewAllanex));
+                    ProgressInfoManager.Current.Open(this.View ?? this.MainViewModel.Parent, 0, 10, 0, Resources.Progress_UpdatingPreview, instanceName: nameof(UpdatePreviewAllanex));
                     var waypointResolver = new WayPointResolver();
                     foreach (var poi in poiList.Take(10))
                     {
@@ -1130,12 +1130,12 @@ namespace DorsaTia.ViewModels
             {
                 // Close is called both here and in finally, so on failure it runs twice. The
                 // message box then appears after the progress window is gone.
-                ProgressInfoManager.Current.Close(operationId: nameof(UpdatePreviewAllanex));
+                ProgressInfoManager.Current.Close(instanceName: nameof(UpdatePreviewAllanex));
                 MessageBoxEx.Show(Resources.Message_FailedToUpdatePreview + ex.Message, Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
-                ProgressInfoManager.Current.Close(operationId: nameof(UpdatePreviewAllanex));
+                ProgressInfoManager.Current.Close(instanceName: nameof(UpdatePreviewAllanex));
                 IsViewEnabled = true;
             }
         }
@@ -1168,7 +1168,7 @@ namespace DorsaTia.ViewModels
 
                 // In this preview the progress window opens before the file is read, so it is
                 // visible even for files that turn out to have no POIs.
-                ProgressInfoManager.Current.Open(this.View ?? this.MainViewModel.Parent, 0, 10, 0, Resources.Progress_UpdatingPreview, operationId: nameof(UpdatePreviewGPX));
+                ProgressInfoManager.Current.Open(this.View ?? this.MainViewModel.Parent, 0, 10, 0, Resources.Progress_UpdatingPreview, instanceName: nameof(UpdatePreviewGPX));
                 var poiList = GpxHelper.ReadPOIsFromGpxFile(this.CurrentImportFile.Pathname);
                 if (poiList != null && poiList.Count > 0)
                 {
@@ -1218,7 +1218,7 @@ namespace DorsaTia.ViewModels
                             // The file is named after the POI GUID. This ties the image to this
                             // POI, and a repeated lookup for the same POI targets the same path.
                             var filename = DatabaseFileHelper.GetPathForNewFile(DatabaseFileKind.POI, $"{poi.GUID}.jpg");
-                            var url = StreetSideImageHelper.TryFindStreetSideImage(poi.Location, filename, zoom: 1);
+                            var url = StreetSideImageHelper.TryFindStreetSideImage(poi.Location, filename, zoom: 1, heading: 0, pitch: 0);
                             // Success is judged by whether the file now exists, not by the
                             // returned URL. The URL is stored as the website only when an image
                             // was actually written. Otherwise the website is cleared.
@@ -1240,12 +1240,12 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                ProgressInfoManager.Current.Close(operationId: nameof(UpdatePreviewGPX));
+                ProgressInfoManager.Current.Close(instanceName: nameof(UpdatePreviewGPX));
                 MessageBoxEx.Show(Resources.Message_FailedToUpdatePreview + ex.Message, Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
-                ProgressInfoManager.Current.Close(operationId: nameof(UpdatePreviewGPX));
+                ProgressInfoManager.Current.Close(instanceName: nameof(UpdatePreviewGPX));
                 IsViewEnabled = true;
             }
         }
@@ -1275,7 +1275,7 @@ namespace DorsaTia.ViewModels
                     return;
                 }
 
-                ProgressInfoManager.Current.Open(this.View ?? this.MainViewModel.Parent, 0, 10, 0, Resources.Progress_UpdatingPreview, operationId: nameof(UpdatePreviewKML));
+                ProgressInfoManager.Current.Open(this.View ?? this.MainViewModel.Parent, 0, 10, 0, Resources.Progress_UpdatingPreview, instanceName: nameof(UpdatePreviewKML));
                 var poiList = GpxHelper.ReadPOIsFromKMLFile(this.CurrentImportFile.Pathname);
                 if (poiList != null && poiList.Count > 0)
                 {
@@ -1324,12 +1324,12 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                ProgressInfoManager.Current.Close(operationId: nameof(UpdatePreviewKML));
+                ProgressInfoManager.Current.Close(instanceName: nameof(UpdatePreviewKML));
                 MessageBoxEx.Show(Resources.Message_FailedToUpdatePreview + ex.Message, Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
-                ProgressInfoManager.Current.Close(operationId: nameof(UpdatePreviewKML));
+                ProgressInfoManager.Current.Close(instanceName: nameof(UpdatePreviewKML));
                 IsViewEnabled = true;
             }
         }
@@ -1360,7 +1360,7 @@ namespace DorsaTia.ViewModels
                     return;
                 }
 
-                ProgressInfoManager.Current.Open(this.View ?? this.MainViewModel.Parent, 0, 10, 0, Resources.Progress_UpdatingPreview, operationId: nameof(UpdatePreviewGPI));
+                ProgressInfoManager.Current.Open(this.View ?? this.MainViewModel.Parent, 0, 10, 0, Resources.Progress_UpdatingPreview, instanceName: nameof(UpdatePreviewGPI));
                 var poiList = POIHelper.ReadPOIsFromGPIFile(this.CurrentImportFile.Pathname);
                 if (poiList != null && poiList.Count > 0)
                 {
@@ -1409,12 +1409,12 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                ProgressInfoManager.Current.Close(operationId: nameof(UpdatePreviewGPI));
+                ProgressInfoManager.Current.Close(instanceName: nameof(UpdatePreviewGPI));
                 MessageBoxEx.Show(Resources.Message_FailedToUpdatePreview + ex.Message, Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
-                ProgressInfoManager.Current.Close(operationId: nameof(UpdatePreviewGPI));
+                ProgressInfoManager.Current.Close(instanceName: nameof(UpdatePreviewGPI));
                 IsViewEnabled = true;
             }
         }
@@ -1611,10 +1611,10 @@ namespace DorsaTia.ViewModels
                         var count = this.CsvColumnSelectorViewModel.CsvRecords.Count();
                         // Here the progress maximum is the full record count, compared with a
                         // fixed 10 in the preview.
-                        ProgressInfoManager.Current.Open(this.View ?? this.MainViewModel.Parent, 0, count, 0, Resources.Progress_ProcessingPOI, operationId: nameof(ImportPOIsFromCSVFile));
+                        ProgressInfoManager.Current.Open(this.View ?? this.MainViewModel.Parent, 0, count, 0, Resources.Progress_ProcessingPOI, instanceName: nameof(ImportPOIsFromCSVFile));
                         foreach (var csvRecord in CsvColumnSelectorViewModel.CsvRecords)
                         {
-                            ProgressInfoManager.Current.ReportProgress($"{Resources.Progress_ProcessingPOI} {index++}/{count}", operationId: nameof(ImportPOIsFromCSVFile));
+                            ProgressInfoManager.Current.ReportProgress($"{Resources.Progress_ProcessingPOI} {index++}/{count}", instanceName: nameof(ImportPOIsFromCSVFile));
                             if (ProgressInfoManager.Current.IsCancellationRequested)
                             {
                                 break;
@@ -1642,7 +1642,7 @@ namespace DorsaTia.ViewModels
                 }
                 finally
                 {
-                    ProgressInfoManager.Current.Close(operationId: nameof(ImportPOIsFromCSVFile));
+                    ProgressInfoManager.Current.Close(instanceName: nameof(ImportPOIsFromCSVFile));
                 }
             }
             catch (Exception ex)
@@ -1690,7 +1690,7 @@ namespace DorsaTia.ViewModels
                     // The progress maximum comes from the file's line count, not from the POI
                     // count.
                     var count = records.Count();
-                    ProgressInfoManager.Current.Open(this.View ?? this.MainViewModel.Parent, 0, count, 0, Resources.Progress_ProcessingPOI, operationId: nameof(ImportPOIsFromKMLFile));
+                    ProgressInfoManager.Current.Open(this.View ?? this.MainViewModel.Parent, 0, count, 0, Resources.Progress_ProcessingPOI, instanceName: nameof(ImportPOIsFromKMLFile));
 
                     var poiList = GpxHelper.ReadPOIsFromKMLFile(importFile.Pathname);
                     // A null list returns without a message. The inner finally still closes the
@@ -1701,7 +1701,7 @@ namespace DorsaTia.ViewModels
                     }
                     foreach (var poi in poiList)
                     {
-                        ProgressInfoManager.Current.ReportProgress($"{Resources.Progress_ProcessingPOI} {index++}/{count}", operationId: nameof(ImportPOIsFromKMLFile));
+                        ProgressInfoManager.Current.ReportProgress($"{Resources.Progress_ProcessingPOI} {index++}/{count}", instanceName: nameof(ImportPOIsFromKMLFile));
                         if (ProgressInfoManager.Current.IsCancellationRequested)
                         {
                             break;
@@ -1730,7 +1730,7 @@ namespace DorsaTia.ViewModels
                 }
                 finally
                 {
-                    ProgressInfoManager.Current.Close(operationId: nameof(ImportPOIsFromKMLFile));
+                    ProgressInfoManager.Current.Close(instanceName: nameof(ImportPOIsFromKMLFile));
                 }
             }
             catch (Exception ex)
@@ -1885,7 +1885,7 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                ProgressInfoManager.Current.Close(operationId: nameof(ExecuteImportPOICommand));
+                ProgressInfoManager.Current.Close(instanceName: nameof(ExecuteImportPOICommand));
                 MessageBoxEx.Show("Failed to import the selected poi: " + ex.Message, Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

@@ -1358,7 +1358,7 @@ namespace DorsaTia.ViewModels
 					{
 						// Delete all POIs with a progress indicator
 						ProgressInfoManager.Current.Open(View, 0, pois.Count, 0, Properties.Resources.Progress_DeletingPOIs,
-							caller: nameof(ExecuteDeleteAllPOIsOnMap));
+							instanceName: nameof(ExecuteDeleteAllPOIsOnMap));
 						foreach (var poi in pois)
 						{
 							// The progress is incremented before the cancellation check, so the
@@ -1382,7 +1382,7 @@ namespace DorsaTia.ViewModels
 			{
 				// Runs on every path, including when the user answers No and no indicator was
 				// opened, so Close must tolerate being called without a matching Open.
-				ProgressInfoManager.Current.Close(caller: nameof(ExecuteDeleteAllPOIsOnMap));
+				ProgressInfoManager.Current.Close(instanceName: nameof(ExecuteDeleteAllPOIsOnMap));
 			}
 		}
 

@@ -301,7 +301,7 @@ namespace DorsaTia.ViewModels
 			{
 				RestoreWindowPosition();
 				RefreshPOICategories();
-				POICategoriesViewModel.Categories.ForEach(c => c.IsChecked = true);
+				POICategoriesViewModel.Categories.ToList().ForEach(c => c.IsChecked = true);
 				RefreshPOIList();
 				ShowListedPOIs();
 			}

@@ -2065,7 +2065,7 @@ namespace DorsaTia.ViewModels
                             // the same POI targets the same path.
                             string pathname = DatabaseFileHelper.GetPathForNewFile(DatabaseFileKind.POI, poi.GUID + ".jpg");
 
-                            string baseUrl = StreetSideImageHelper.TryFindStreetSideImage(poi.Location, pathname, 1);
+                            string baseUrl = StreetSideImageHelper.TryFindStreetSideImage(poi.Location, pathname, 1, 0, 0);
                             // Success is judged by the file existing, not by the returned URL.
                             if (File.Exists(pathname))
                             {

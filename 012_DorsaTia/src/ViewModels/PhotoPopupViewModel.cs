@@ -469,7 +469,7 @@ namespace DorsaTia.ViewModels
                 if (poi != null)
                 {
                     MainViewModel.Current.CreateRouteFromPOI(new PoiViewModel(poi));
-                    MainViewModel.Current.DisplayRouteOnMap(MainViewModel.Current.CurrentRoute, zoomOnRoute: true);
+                    MainViewModel.Current.DisplayRouteOnMap(MainViewModel.Current.CurrentRoute, setMapCenter: true);
                 }
             }
             catch (Exception ex)
@@ -501,7 +501,7 @@ namespace DorsaTia.ViewModels
                     // The map is not zoomed here, so the view of the existing route stays where it
                     // is after the via point is added. Starting or ending a route zooms onto the
                     // new route instead.
-                    MainViewModel.Current.DisplayRouteOnMap(MainViewModel.Current.CurrentRoute, zoomOnRoute: false);
+                    MainViewModel.Current.DisplayRouteOnMap(MainViewModel.Current.CurrentRoute, setMapCenter: false);
                 }
             }
             catch (Exception ex)
@@ -530,7 +530,7 @@ namespace DorsaTia.ViewModels
                 if (poi != null)
                 {
                     MainViewModel.Current.CreateRouteToPOI(new PoiViewModel(poi));
-                    MainViewModel.Current.DisplayRouteOnMap(MainViewModel.Current.CurrentRoute, zoomOnRoute: true);
+                    MainViewModel.Current.DisplayRouteOnMap(MainViewModel.Current.CurrentRoute, setMapCenter: true);
                 }
             }
             catch (Exception ex)
@@ -696,7 +696,7 @@ namespace DorsaTia.ViewModels
                 // user answers Yes.
                 if (MessageBoxEx.Show(Resources.Message_DeletePOIPermanently, Resources.Text_Caution, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
-                    var message = new DeletePOIMessage(this, permanently: true);
+                    var message = new DeletePOIMessage(this, deletePermanently: true);
                     Messenger.Default.Send(message);
                 }
             }

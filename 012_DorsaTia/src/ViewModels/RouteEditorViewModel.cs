@@ -196,7 +196,7 @@ namespace DorsaTia.ViewModels
 
         public bool IsCurrentRouteTimeEnabled
         {
-            get { return CurrentRouteTimeType != GpxTimeType.NotDefined; }
+            get { return CurrentRouteTimeType != GpxTimeType.Undefined; }
         }
 
         private RoutingProfileViewModel SelectedRoutingProfile => MainViewModel.Current?.RoutingOptionsViewModel?.SelectedRoutingProfile;
@@ -285,7 +285,7 @@ namespace DorsaTia.ViewModels
             IsShowAllPushpinsActive = Settings.Default.IsShowAllPushpinsActive;
             // Assigning through the properties writes into RoutingManager.Current, which is shared
             // beyond this view model.
-            CurrentRouteTimeType = GpxTimeType.NotDefined;
+            CurrentRouteTimeType = GpxTimeType.Undefined;
             // Default planned time is the start of the next full hour today. For example, at 14:37
             // it becomes 15:00.
             CurrentRouteTime = DateTime.Today.AddHours(DateTime.Now.Hour + 1);
@@ -488,7 +488,7 @@ namespace DorsaTia.ViewModels
                     }
                     else if (!Route.HasCalculatedPoints && Route.RoutePoints.Any())
                     {
-                        Route.RoutePoints.ForEach(p => p.DistanceFromStart = null);
+                        Route.RoutePoints.ToList().ForEach(p => p.DistanceFromStart = null);
                     }
                 }
             }
@@ -2092,7 +2092,7 @@ namespace DorsaTia.ViewModels
                     rp.ClearCalculatedRoutes();
                 }
 
-                Route.RoutePoints.ForEach(p => p.DistanceFromStart = null);
+                Route.RoutePoints.ToList().ForEach(p => p.DistanceFromStart = null);
 
                 PublishChanges();
             }
@@ -2206,7 +2206,7 @@ namespace DorsaTia.ViewModels
         private void ExecuteTogglePushPinsCommand()
         {
             MainViewModel.ShapingPointSize = ShapingPointSizeHelper.Next(MainViewModel.ShapingPointSize);
-            MainViewModel.IsPushpinsEnabled = MainViewModel.ShapingPointSize != ShapingPointSizeEnum.None;
+            MainViewModel.IsPushpinsEnabled = MainViewModel.ShapingPointSize != ShapingPointSizeEnum.Off;
             IsShowAllPushpinsActive = MainViewModel.IsPushpinsEnabled;
             Settings.Default.IsShowAllPushpinsActive = IsShowAllPushpinsActive;
             // The selected point keeps its pin, and the others follow the toggle.

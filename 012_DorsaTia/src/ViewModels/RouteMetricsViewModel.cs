@@ -68,10 +68,10 @@ namespace DorsaTia.ViewModels
         /// </summary>
         public static string DistanceUnitKmMi
                     => DistanceUnitHelper.GetLocalizedKilometresMiles(
-                        (DorsaTia.Core.Gpx.GpxDistanceUnit)Settings.Default.CurrentDistanceUnit, showSpaceBetweenValueAndDistanceUnit: true);
+                        (DorsaTia.Core.Gpx.GpxDistanceUnit)Settings.Default.CurrentDistanceUnit, plural: true);
         public static string DistanceUnitMetresFeet
                     => DistanceUnitHelper.GetLocalizedMetresFeet(
-                        (DorsaTia.Core.Gpx.GpxDistanceUnit)Settings.Default.CurrentDistanceUnit, showSpaceBetweenValueAndDistanceUnit: true);
+                        (DorsaTia.Core.Gpx.GpxDistanceUnit)Settings.Default.CurrentDistanceUnit, plural: true);
         /// <summary>
         /// CurrentDistanceUnit 0 means kilometres. Any other value gives the imperial label.
         /// </summary>
@@ -276,7 +276,7 @@ namespace DorsaTia.ViewModels
         /// <summary>
         /// A missing difficulty is shown as DifficultyEnum.None rather than as an empty text.
         /// </summary>
-        public string DifficultyDisplayText => DifficultyLevel.GetDisplayText(Difficulty.HasValue ? Difficulty.Value : DifficultyEnum.None);
+        public string DifficultyDisplayText => DifficultyLevel.GetDisplayText(Difficulty.HasValue ? Difficulty.Value : DifficultyEnum.Unknown);
 
 
         /// <summary>

@@ -12,12 +12,10 @@ using System.Net.Http.Headers;
 using System.Windows;
 using System.Windows.Media;
 using DorsaTia.AzureMaps.Api;
-using DorsaTia.AzureMaps.Api.Models;
 using DorsaTia.Commands;
 using DorsaTia.Contracts;
 using DorsaTia.Extensions;
 using DorsaTia.GoogleMaps.Api;
-using DorsaTia.GoogleMaps.Api.Models;
 using DorsaTia.GraphHopper.Api;
 using DorsaTia.HERE.Api;
 using DorsaTia.Helpers;
@@ -217,7 +215,7 @@ namespace DorsaTia.ViewModels
 
 				// Garmin files from the named creator keep their via points as real stops with a
 				// 5-minute pause. Every other case reshapes automatically.
-				if (Settings.Default.ShapingPointOption == ShapingPointMode.None)
+				if (Settings.Default.ShapingPointOption == (int)ShapingPointOptionEnum.Disabled)
 				{
 					DoAutoShaping();
 				}

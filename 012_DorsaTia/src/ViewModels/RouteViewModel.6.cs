@@ -327,7 +327,7 @@ namespace DorsaTia.ViewModels
 
         public void ClearCalculatedRoutes()
         {
-            RoutePoints.ForEach(p => { p?.ClearCalculatedRoutes(); });
+            RoutePoints.ToList().ForEach(p => { p?.ClearCalculatedRoutes(); });
         }
 
         public void RenumberCalculatedRoutes()
@@ -390,7 +390,7 @@ namespace DorsaTia.ViewModels
             {
                 if (RoutePoints.IsNullOrEmpty() == false)
                 {
-                    RoutePoints.ForEach(p => { p.IsSnappedToRoad = null; });
+                    RoutePoints.ToList().ForEach(p => { p.IsSnappedToRoad = null; });
                 }
             }
             catch (Exception ex)

@@ -73,7 +73,7 @@ namespace DorsaTia.ViewModels
             {
                 OnPropertyChanged("RoutingProfilesViewModel");
             }
-            else if (message.Action == SelectedRoutingProfileChangedMessage.ActionEnum.Changed)
+            else if (message.Action == SelectedRoutingProfileChangedMessage.ActionEnum.SelectionChanged)
             {
                 SelectedRoutingProfile = message.SelectedRoutingProfile;
             }
@@ -126,7 +126,7 @@ namespace DorsaTia.ViewModels
             {
                 RoutingProfileViewModel profile = RoutingProfilesViewModel.RoutingProfiles.FirstOrDefault<RoutingProfileViewModel>(p => p.GUID == message.RoutingProfileGUID);
                 RoutingProfileViewModel next = null;
-                if (message.Direction == JumpToRoutingProfileMessage.DirectionEnum.Previous)
+                if (message.Direction == JumpToRoutingProfileMessage.DirectionEnum.Prev)
                 {
                     // GetPrevious returning null is taken as "at the start", so the jump wraps to
                     // the last profile.

@@ -104,7 +104,7 @@ namespace DorsaTia.ViewModels
         {            
             GUID = routingProfileV602.GUID;
             Enum.TryParse(routingProfileV602.RoutingTravelMode, out routingTravelMode);
-            if (RoutingTravelMode == TravelModeEnum.Unknown)
+            if (RoutingTravelMode == TravelModeEnum.None)
                 RoutingTravelMode = TravelModeEnum.Car;
             DisplayName = routingProfileV602.DisplayName;
             RoutingType = (RoutingTypeEnum)routingProfileV602.RoutingType;
@@ -150,7 +150,7 @@ namespace DorsaTia.ViewModels
         {
             try
             {
-                if (RoutingTravelMode == TravelModeEnum.Unknown)
+                if (RoutingTravelMode == TravelModeEnum.None)
                     RoutingTravelMode = TravelModeEnum.Car;
                 RoutingAvoidsViewModel.Validate(RoutingType, RoutingTravelMode);
             }
@@ -179,7 +179,7 @@ namespace DorsaTia.ViewModels
                 OnPropertyChanged("TravelModeList");
                 // Setting RoutingTravelMode re-enters this method through SetProperty, and the
                 // explicit raise that follows repeats the RoutingTravelMode step.
-                this.RoutingTravelMode = TravelModeList?.FirstOrDefault().Key ?? TravelModeEnum.Unknown;
+                this.RoutingTravelMode = TravelModeList?.FirstOrDefault().Key ?? TravelModeEnum.None;
                 OnPropertyChanged("RoutingTravelMode");
                 RefreshIsCreateItinerarySupported(RoutingType);
             }
@@ -191,13 +191,13 @@ namespace DorsaTia.ViewModels
                 RoutingAvoidsViewModel.Refresh();
 
                 OnPropertyChanged("OptimizationList");
-                this.RoutingOptimizations = OptimizationList?.FirstOrDefault().Key ?? RoutingOptimizationEnum.Unknown;
+                this.RoutingOptimizations = OptimizationList?.FirstOrDefault().Key ?? RoutingOptimizationEnum.None;
                 OnPropertyChanged("RoutingOptimizations");
             }
 
             if (propertyName == "OptimizationList")
             {
-                this.RoutingOptimizations = OptimizationList?.FirstOrDefault().Key ?? RoutingOptimizationEnum.Unknown;
+                this.RoutingOptimizations = OptimizationList?.FirstOrDefault().Key ?? RoutingOptimizationEnum.None;
                 OnPropertyChanged("RoutingPreferenceList");
             }
 
@@ -649,7 +649,7 @@ namespace DorsaTia.ViewModels
         {
             get
             {
-                if (routingOptimizations == RoutingOptimizationEnum.Unknown) //backward compatibility
+                if (routingOptimizations == RoutingOptimizationEnum.None) //backward compatibility
                     routingOptimizations = OptimizationList.First().Key;
                 return routingOptimizations;
             }
@@ -805,7 +805,7 @@ namespace DorsaTia.ViewModels
         {
             get
             {
-                if (Properties.Settings.Default.CurrentDistanceUnit == (int)DistanceUnitEnum.Kilometers)
+                if (Properties.Settings.Default.CurrentDistanceUnit == (int)DistanceUnitEnum.Kilometres)
                 {
                     if (!Models.AverageSpeed.ItemsKilometres.Any(o => o.Key == RoutingAverageDrivingSpeed))
                         return null;

@@ -629,7 +629,7 @@ namespace DorsaTia.ViewModels
                 // Search POIs in App.DB 1
                 // Show Results 1
 
-                ProgressInfoManager.Current.Open(this.MainViewModel.Parent, 0, 3, 1, Resources.Progress_PerformingSearch, uniqueKey: nameof(ExecuteSearch));
+                ProgressInfoManager.Current.Open(this.MainViewModel.Parent, 0, 3, 1, Resources.Progress_PerformingSearch, instanceName: nameof(ExecuteSearch));
                 // Earlier results are dropped first, so geocoded places and POIs from an older
                 // query never mix with the new ones.
                 SearchResultDialogViewModel.Clear();
@@ -685,7 +685,7 @@ namespace DorsaTia.ViewModels
             {
                 // This runs on every path, including the early return for empty text and after an
                 // exception, so the progress window is always asked to close.
-                ProgressInfoManager.Current.Close(uniqueKey: nameof(ExecuteSearch));
+                ProgressInfoManager.Current.Close(instanceName: nameof(ExecuteSearch));
             }
         }
     }

@@ -434,7 +434,7 @@ namespace DorsaTia.ViewModels
                 }
 
                 // Each folder refreshes itself only after the whole list is built.
-                Folders.ForEach(f => f.Refresh());
+                Folders.ToList().ForEach(f => f.Refresh());
 
                 RefreshStatusBarInfo();
 

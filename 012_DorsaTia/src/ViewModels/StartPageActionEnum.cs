@@ -12,6 +12,7 @@ namespace DorsaTia.ViewModels
         JumpStart,
         ManageUserProfiles,
         Open,
+        Open3DTerrainViewer,
         OpenADAC,
         OpenCacheExplorer,
         OpenCalimoto,

@@ -24,7 +24,7 @@ namespace DorsaTia.ViewModels
                 {
                     ExportRouteManager.Current.Open();
                 }
-                DeviceSelectorViewModel.ShowDialog(owner, MainViewModel.Current, showDialog: false);
+                DeviceSelectorViewModel.ShowDialog(owner, MainViewModel.Current, forceShowDialog: false);
                 // forceShowDialog overrides the user's choice not to show the start page, so the
                 // page can still be opened on demand.
                 if (Settings.Default.DisplayStartPage || forceShowDialog)
@@ -105,7 +105,7 @@ namespace DorsaTia.ViewModels
         {
             try
             {
-                JumpStartViewModel.Show(MainViewModel.GetMainWindow(), showHeader: true);
+                JumpStartViewModel.Show(MainViewModel.GetMainWindow(), forceShowDialog: true);
             }
             catch (Exception ex)
             {

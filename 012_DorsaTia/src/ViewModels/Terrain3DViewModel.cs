@@ -301,7 +301,7 @@ namespace DorsaTia.ViewModels
             {
                 // The server is opened before the localhost URI is built, since the page loads the
                 // GPX from that URI.
-                HttpServer.Current.Open();
+                Servers.HttpServer.Current.Open();
 
                 if (this.MainViewModel.CurrentTrack != null)
                 {

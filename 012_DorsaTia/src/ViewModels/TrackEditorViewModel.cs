@@ -179,7 +179,7 @@ namespace DorsaTia.ViewModels
             if (Parent?.CurrentTrack?.TrackPoints?.Any(p => !p.Bearing.HasValue || p.Bearing.Value > 360) == true)
             {
                 // Make sure the track has bearings, which basically have the calculation done in the getter:
-                Parent.CurrentTrack.CalculateTrackMetrics(suppressPublish: true);
+                Parent.CurrentTrack.CalculateTrackMetrics(forceCalculateMetrics: true);
             }
 
             // Clear any selected points if any still exist:

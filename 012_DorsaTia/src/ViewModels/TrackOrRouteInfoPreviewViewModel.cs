@@ -136,12 +136,12 @@ namespace DorsaTia.ViewModels {
             DurationDisplayText = TimeCalculationsHelper.GetDisplayTextFromTimeSpan(TimeSpan.FromHours(duration));
 
             double distance = Tracks.Where(t => t.Distance != null).Select(t => t.Distance.Value).Sum();
-            if (Properties.Settings.Default.CurrentDistanceUnit == DistanceUnit.km) {
+            if (Properties.Settings.Default.CurrentDistanceUnit == (int)DistanceUnitEnum.Kilometres) {
                 // The "0." format drops the decimals, so 12.345 shows as "12km". Miles keep two
                 // decimals, as in "7.67mi".
                 DistanceDisplayText = Math.Round(distance, 2).ToString("0.") + "km";
             } else {
-                DistanceDisplayText = Math.Round(distance.ToMiles(), 2).ToString("0.00") + "mi";
+                DistanceDisplayText = Math.Round(distance.KilometresToMiles(), 2).ToString("0.00") + "mi";
             }
 
             // Null tracks and tracks without track points are skipped, so "--" means no points at
@@ -182,10 +182,10 @@ namespace DorsaTia.ViewModels {
 
             // Every route contributes a distance; none is skipped as nullable.
             double distance = Routes.Select(t => t.Distance).Sum();
-            if (Properties.Settings.Default.CurrentDistanceUnit == DistanceUnit.km) {
+            if (Properties.Settings.Default.CurrentDistanceUnit == (int)DistanceUnitEnum.Kilometres) {
                 DistanceDisplayText = Math.Round(distance, 2).ToString("0.") + "km";
             } else {
-                DistanceDisplayText = Math.Round(distance.ToMiles(), 2).ToString("0.00") + "mi";
+                DistanceDisplayText = Math.Round(distance.KilometresToMiles(), 2).ToString("0.00") + "mi";
             }
 
             IEnumerable<EditGpxRoutePointViewModel> routePoints = Routes.SelectMany(t => t.RoutePoints);

@@ -23,7 +23,7 @@ namespace DorsaTia.ViewModels
     /// where only the header metrics exist until EnsureHydrated loads the points from
     /// GpxSourceFilePath.
     /// </summary>
-    public class TrackViewModel : ViewModelBase, IInfoProvider, IComparable<TrackViewModel>
+    public partial class TrackViewModel : ViewModelBase, IInfoProvider, IComparable<TrackViewModel>
     {
         #region Properties
         string IInfoProvider.GUID => GUID;

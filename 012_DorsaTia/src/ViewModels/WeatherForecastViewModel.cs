@@ -244,14 +244,14 @@ namespace DorsaTia.ViewModels
                 {
                     // Only a successful calculation triggers a fetch. Every other status clears
                     // the forecasts so they never stay from a stale route.
-                    case Routing.CalculateRouteStatus.Success:
+                    case Messages.CalculateRouteStatus.Success:
                         await UpdateForecastAsync();
                         break;
 
-                    case Routing.CalculateRouteStatus.Undefined:
-                    case Routing.CalculateRouteStatus.Active:
-                    case Routing.CalculateRouteStatus.WithErrors:
-                    case Routing.CalculateRouteStatus.Failed:
+                    case Messages.CalculateRouteStatus.Undefined:
+                    case Messages.CalculateRouteStatus.Active:
+                    case Messages.CalculateRouteStatus.WithErrors:
+                    case Messages.CalculateRouteStatus.Failed:
                         ClearForcast();
                         break;
                 }

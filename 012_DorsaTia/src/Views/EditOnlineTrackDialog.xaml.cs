@@ -66,7 +66,7 @@ namespace DorsaTia.Views
                 // Split never returns null, so the null guard only ever yields the Any result.
                 if (hashTagStrings?.Any(s => !s.StartsWith("#")) ?? false)
                 {
-                    MessageBoxEx.Show(this, Resources.Error_HashTagFormatting, Resources.Error_FormattingError, MessageBoxButton.OK, MessageBoxImage.Warning);
+                    MessageBoxEx.Show(this, Properties.Resources.Error_HashTagFormatting, Properties.Resources.Error_FormattingError, MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
             }

@@ -271,7 +271,7 @@ namespace DorsaTia.Views
                         {
                             // The player is addressed by the name "VideoPlayerView", which must
                             // match the name the player listens for.
-                            Messenger.Default.Send<VideoPlayerMessage>(new VideoPlayerMessage("VideoPlayerView", VideoPlayerCommandEnum.StopVideo));
+                            Messenger.Default.Send<VideoPlayerMessage>(new VideoPlayerMessage("VideoPlayerView", VideoPlayerCommandEnum.Stop));
                             this.Close();
                         }
                     };
@@ -283,7 +283,7 @@ namespace DorsaTia.Views
         {
             // Playback is also stopped on unload, which covers closes that bypass CloseAction,
             // such as the Close button.
-            Messenger.Default.Send<VideoPlayerMessage>(new VideoPlayerMessage("VideoPlayerView", VideoPlayerCommandEnum.StopVideo));
+            Messenger.Default.Send<VideoPlayerMessage>(new VideoPlayerMessage("VideoPlayerView", VideoPlayerCommandEnum.Stop));
         }
 
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)

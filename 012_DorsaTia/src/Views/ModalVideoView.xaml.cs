@@ -233,7 +233,7 @@ namespace DorsaTia.Views
 					{
 						// The player is told to remove itself before the window closes so playback
 						// stops along with it.
-						Messenger.Default.Send(new VideoPlayerMessage("VideoPlayerView", VideoPlayerCommandEnum.Remove));
+						Messenger.Default.Send(new VideoPlayerMessage("VideoPlayerView", VideoPlayerCommandEnum.Close));
 						this.Close();
 					}
 				};
@@ -243,7 +243,7 @@ namespace DorsaTia.Views
 		private void OnUnloaded(object sender, RoutedEventArgs e)
 		{
 			// This action may not be called if the user presses X on our title bar, since we just close and dispose the view
-			Messenger.Default.Send(new VideoPlayerMessage("VideoPlayerView", VideoPlayerCommandEnum.Remove));
+			Messenger.Default.Send(new VideoPlayerMessage("VideoPlayerView", VideoPlayerCommandEnum.Close));
 		}
 
 		/// <summary>

@@ -102,13 +102,13 @@ namespace DorsaTia.Views
         {
             if (string.IsNullOrEmpty(NewName))
             {
-                MessageBoxEx.Show(this, Resources.Error_NameNotValid, Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBoxEx.Show(this, Properties.Resources.Error_NameNotValid, Properties.Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
             if (SelectedProviderType == ExportRouteProviderTypeEnum.Undefined)
             {
-                MessageBoxEx.Show(this, Resources.Error_NoExportProviderSelected, Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBoxEx.Show(this, Properties.Resources.Error_NoExportProviderSelected, Properties.Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 

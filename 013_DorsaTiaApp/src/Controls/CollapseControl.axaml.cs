@@ -79,6 +79,18 @@ public partial class CollapseControl : UserControl
     }
 
     /// <summary>
+    /// The host calls this after the column beside the control was resized by a splitter drag: the
+    /// buttons are brought in line with the state and the control is laid out again, so it sits at
+    /// the new edge of the expanded column.
+    /// </summary>
+    public void RecalcExpandedWidth()
+    {
+        UpdateVisualState();
+        InvalidateMeasure();
+        InvalidateArrange();
+    }
+
+    /// <summary>
     /// Exactly one of the four buttons is visible at a time: the orientation picks the grid, and
     /// IsCollapsed picks collapse or expand within it. Both grids are always set, so switching
     /// orientation hides the old one.

@@ -162,6 +162,32 @@ namespace DorsaTia.App.Helpers
             return tcs.Task;
         }
 
+        // Wahl zwischen frei benannten Knöpfen; Ergebnis ist der Text des
+        // gewählten Knopfs, Schließen oder Escape ergibt null.
+        public static Task<string?> ChoiceAsync(Window owner, string message,
+            string title, string[] choices,
+            MessageBoxIcon icon = MessageBoxIcon.Question)
+        {
+            var tcs = new TaskCompletionSource<string?>();
+            var win = BuildMitSymbol(message, title, icon, out var knoepfe);
+
+            foreach (var choice in choices)
+            {
+                var knopf = MakeKnopf(choice);
+                knopf.Click += (_, _) => { tcs.TrySetResult(choice); win.Close(); };
+                knoepfe.Children.Add(knopf);
+            }
+            if (knoepfe.Children.FirstOrDefault() is Button erster)
+                erster.IsDefault = true;
+            KnoepfeAnordnen(knoepfe, choices);
+
+            win.Closed += (_, _) => tcs.TrySetResult(null);
+            win.KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Escape) { tcs.TrySetResult(null); win.Close(); } };
+
+            win.ShowDialog(owner);
+            return tcs.Task;
+        }
+
         // Eingabefeldmeldung analog zu ConfirmAsync, mit [OK] [Abbrechen],
         // Schließen des Fensters = Abbrechen.
         public static Task<string?> PromptAsync(Window owner, string message,

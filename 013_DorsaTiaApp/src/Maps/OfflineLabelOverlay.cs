@@ -150,7 +150,7 @@ public sealed class OfflineLabelOverlay : Mapsui.Layers.BaseLayer, IDisposable
     /// <summary>
     /// Registriert den Beschriftungs-Renderer für den Ebenenstil.
     /// </summary>
-    public static void RegisterRenderer(Mapsui.Rendering.IRenderer renderer)
+    public static void RegisterRenderer(Mapsui.Rendering.IMapRenderer? renderer)
     {
         if (renderer is null) return;
         // Registering overwrites any earlier entry, so registering again is harmless.

@@ -127,6 +127,26 @@ namespace DorsaTia.App.Maps
                 OnActiveStyleChanged();
         }
 
+        /// <summary>
+        /// The PRO state decides whether the user style or the factory style applies; when the key
+        /// that would now apply differs from the one last handed to the map (day or night), the
+        /// change is announced so the map is rebuilt with the right style.
+        /// </summary>
+        public static void NotifyProStateChanged()
+        {
+            string lastDay, lastNight;
+            lock (Gate)
+            {
+                lastDay = LastAppliedKeys[0] ?? "";
+                lastNight = LastAppliedKeys[1] ?? "";
+            }
+            ResolveActiveStyleJson(false, out var dayKey);
+            ResolveActiveStyleJson(true, out var nightKey);
+            if (!string.Equals(dayKey, lastDay, StringComparison.Ordinal)
+                || !string.Equals(nightKey, lastNight, StringComparison.Ordinal))
+                OnActiveStyleChanged();
+        }
+
         public static void ResetCache()
         {
             lock (Gate)

@@ -128,7 +128,7 @@ public sealed class EinzelinstanzWache : IDisposable
                     }
                     break;
 
-                case InstanzAntwort.NeueBeenden:
+                case InstanzAntwort.Wechseln:
                     // Vorhandenes Fenster nach vorn holen und den neuen Start aufgeben.
                     foreach (var p in andere)
                     {

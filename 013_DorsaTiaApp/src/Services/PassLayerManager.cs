@@ -62,6 +62,13 @@ public sealed class PassLayerManager
 
     public int TotalCount => _data.Passes.Count;
 
+    /// <summary>
+    /// How many passes a filter would show, and how many there are, without applying the filter
+    /// (the filter dialog shows the count while the user edits).
+    /// </summary>
+    public (int Visible, int Total) CountFiltered(PassFilter filter) =>
+        (_data.Passes.Count(p => filter.Matches(p)), _data.Passes.Count);
+
     /// <summary>Loads the embedded GPX once.</summary>
     public void EnsureLoaded()
     {
@@ -180,11 +187,11 @@ public sealed class PassLayerManager
                     var (mx, my, pass) = bucket[0];
                     _displayed.Add(new DisplayedItem(mx, my, HitRadius: 16, Single: pass, Cluster: null));
                     var feature = new GeometryFeature(new Point(mx, my));
-                    feature.Styles.Add(new SymbolStyle
+                    feature.Styles.Add(new ImageStyle
                     {
-                        ImageSource = PassMarkerRenderer.GetPin(pass.CountryColor),
+                        Image = PassMarkerRenderer.GetPin(pass.CountryColor),
                         SymbolScale = 1.0,
-                        SymbolOffset = new Offset(0, 12)
+                        Offset = new Offset(0, 12)
                     });
                     features.Add(feature);
                 }
@@ -227,11 +234,11 @@ public sealed class PassLayerManager
                     double diameter = PassMarkerRenderer.ClusterScale(bucket.Count) * 32 + 6;
                     _displayed.Add(new DisplayedItem(cx, cy, HitRadius: diameter, Single: null, Cluster: hit));
                     var feature = new GeometryFeature(new Point(cx, cy));
-                    feature.Styles.Add(new SymbolStyle
+                    feature.Styles.Add(new ImageStyle
                     {
-                        ImageSource = PassMarkerRenderer.GetCluster(domFill, bucket.Count),
+                        Image = PassMarkerRenderer.GetCluster(domFill, bucket.Count),
                         SymbolScale = 1.0,
-                        SymbolOffset = new Offset(0, 0)
+                        Offset = new Offset(0, 0)
                     });
                     features.Add(feature);
                 }

@@ -66,12 +66,12 @@ public sealed class StreetViewPegmanLayer
             var point = new GeometryFeature(new Point(x, y));
             // With 68x66 and the anchor (0.234, 0.948) the offset is (34 - 15.912, 62.568 - 33) =
             // (18.088, 29.568) pixels, moving the feet onto the point.
-            point.Styles.Add(new SymbolStyle
+            point.Styles.Add(new ImageStyle
             {
-                ImageSource = svgPath,
+                Image = svgPath,
                 SymbolScale = 1.0,
                 // Keyed on the anchor above — see the note there.
-                SymbolOffset = new Offset(TargetWidth * 0.5 - TargetWidth * AnchorX,
+                Offset = new Offset(TargetWidth * 0.5 - TargetWidth * AnchorX,
                                           TargetHeight * AnchorY - 0.5 * TargetHeight)
             });
             _map.Layers.Add(new MemoryLayer

@@ -119,7 +119,7 @@ public partial class KakListEditorViewModel : ViewModelBase
             foreach (int? kategorieId in pois.Select(p => p.POICategoryId).Distinct())
             {
                 if (kategorieId is not null && kategorien.TryGetValue(kategorieId.Value, out POICategory? k))
-                    PoiCategories.Add(new KakKategorieEintrag(k, PoiIcons.GetIconPath(k)));
+                    PoiCategories.Add(new KakKategorieEintrag(k, PoiIcons.GetIconPath(k, null)));
             }
         }
         finally

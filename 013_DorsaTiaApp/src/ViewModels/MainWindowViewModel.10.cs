@@ -427,7 +427,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public static IReadOnlyList<TrackRouteViewerUrls.ViewerPoint> ViewerPointsOf(RouteItemViewModel item)
         => item.SourceRoute != null
             ? item.SourceRoute.RoutePoints.Select(p => new TrackRouteViewerUrls.ViewerPoint(new GeoLocation(p.Latitude, p.Longitude, p.Elevation), p.IsShapingPoint == true, p.Name)).ToList()
-            : item.Points.Select(p => new TrackRouteViewerUrls.ViewerPoint(p, false)).ToList();
+            : item.Points.Select(p => new TrackRouteViewerUrls.ViewerPoint(p, false, null)).ToList();
 
     /// <summary>Google-Maps-Anzeigenlink für Track oder Route, inkl. Kartenausschnitt; null ohne Ziel oder unter zwei Punkten.</summary>
     public string? BuildGoogleMapsUrlForCurrent()
@@ -445,7 +445,7 @@ public partial class MainWindowViewModel : ViewModelBase
         var item = RoutesList.SelectedItem;
         if (item?.SourceRoute == null || item.Points.Count < 2) return null;
         // Without a selected profile, the balanced preference is used for the weighting.
-        var preference = Routing.SelectedRoutingProfile?.RoutingPreferenceEnum ?? RoutingPreferenceEnum.Balanced_03;
+        var preference = (RoutingPreferenceEnum?)Routing.SelectedRoutingProfile?.RoutingPreferenceEnum ?? RoutingPreferenceEnum.Balanced_03;
         return TrackRouteViewerUrls.BuildKurvigerUrl(ViewerPointsOf(item), TrackRouteViewerUrls.KurvigerWeighting(preference));
     }
 

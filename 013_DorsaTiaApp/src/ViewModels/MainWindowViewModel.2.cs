@@ -167,10 +167,10 @@ namespace DorsaTia.App.ViewModels
                                 || Maps.ValhallaTileCoverage.CoversAll(routing.TarPath(regionId), points)));
 
             var strs = Loc.Instance;
-            // The "or" pattern is evaluated first, so the HERE fallback applies only to
-            // NotCoverable or NoBounds results, and only when the offline provider allows the
-            // fallback. In that case the calculation goes ahead.
-            if (result.Status is Maps.RouteCoverage.NotCoverable or Maps.RouteCoverage.NoBounds
+            // The HERE fallback applies only to NotCoverable results (Check also reports an empty
+            // corridor so), and only when the offline provider allows the fallback. In that case
+            // the calculation goes ahead.
+            if (result.Status is Maps.RouteCoverage.NotCoverable
                 && HereFallbackMoeglich())
             {
                 StatusText = strs["Routing_HereFallbackUsed"];

@@ -363,7 +363,7 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>Preview from the cloud – without a local file.</summary>
-    public void SetCloudPreview(GpxTrack? track, GpxRoute? route, string? fileName)
+    public void SetCloudPreview(GpxTrack? track = null, GpxRoute? route = null, string? fileName = null)
     {
         // Passing neither a track nor a route clears the preview; if both are given, the track
         // wins.

@@ -177,4 +177,42 @@ public partial class MainWindowViewModel
 	/// <summary>Öffnet die Garage über das Fenster.</summary>
 	[RelayCommand]
 	private void OpenGarage() => OpenGarageRequested?.Invoke();
+
+	// ------------------------------------------------
+	// Farbe und Blitzer-Suche
+	// ------------------------------------------------
+
+	/// <summary>Gibt dem ausgewählten Track die Farbe (#RRGGBB).</summary>
+	public void SetTrackColor(string hex)
+	{
+		var item = TrackList.SelectedItem;
+		if (item == null)
+			return;
+		item.ColorHex = hex;
+		UpdateMapRoutesRequested?.Invoke();
+	}
+
+	/// <summary>Gibt der ausgewählten Route die Farbe (#RRGGBB).</summary>
+	public void SetRouteColor(string hex)
+	{
+		var item = RoutesList.SelectedItem;
+		if (item == null)
+			return;
+		item.ColorHex = hex;
+		UpdateMapRoutesRequested?.Invoke();
+	}
+
+	/// <summary>Blitzer-Suche entlang der Route an (Einstellung "IsSpeedCameraFinderEnabled").</summary>
+	public bool IsSpeedCameraFinderEnabled
+	{
+		get => _settings.Get("IsSpeedCameraFinderEnabled", true);
+		set
+		{
+			if (IsSpeedCameraFinderEnabled == value)
+				return;
+			_settings.Set("IsSpeedCameraFinderEnabled", value);
+			_settings.Save();
+			OnPropertyChanged(nameof(IsSpeedCameraFinderEnabled));
+		}
+	}
 }

@@ -184,7 +184,7 @@ public partial class OfflineExtraItemViewModel : ObservableObject
     public void RefreshState() {
         // Setting IsInstalled also raises the hint properties and refreshes commands through
         // OnIsInstalledChanged.
-        this.IsInstalled = this._setup.IsInstalled(this.Kind);
+        this.IsInstalled = this._setup.IsInstalled(this.Kind, null);
         this.OnPropertyChanged("SizeText");
         this.DownloadCommand.NotifyCanExecuteChanged();
         this.DeleteCommand.NotifyCanExecuteChanged();

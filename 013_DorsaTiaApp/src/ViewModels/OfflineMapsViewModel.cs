@@ -305,8 +305,8 @@ public partial class OfflineMapsViewModel : ViewModelBase
         if (_coordinator == null || IsUpdatingAllMaps) return;
 
         var loc = Loc.Instance;
-        var scope = onlyOutdated ? OfflineDownloadScope.NewerVersionsOnly
-                                 : OfflineDownloadScope.ReinstallInstalled;
+        var scope = onlyOutdated ? OfflineDownloadScope.OutdatedAndMissing
+                                 : OfflineDownloadScope.Everything;
 
         // Refreshing first makes HasUpdate and the size estimate reflect the latest remote
         // catalog; rows are rebuilt here, so targets must be read after this await.

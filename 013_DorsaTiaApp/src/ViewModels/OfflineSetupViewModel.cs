@@ -21,7 +21,7 @@ public partial class OfflineSetupItemViewModel : ObservableObject
 
     /// <summary>Feature headline (for a region map the region name wrapped in a localized
     /// template). Separate from <see cref="Description"/>.</summary>
-    public string Name => Item.Kind == OfflineSetupKind.RegionMap
+    public string Name => Item.Kind == OfflineSetupItemKind.Region
         ? string.Format(Loc.Instance["Setup_RegionMap"], Item.DisplayName)
         : Item.DisplayName;
 
@@ -288,7 +288,7 @@ public partial class OfflineSetupViewModel : ViewModelBase
                 // Each item is installed on its own call so its outcome can be told apart. A row
                 // counts as done only if it appears in the returned list. The token is shared, so
                 // one cancel stops the current item and the loop ends at the next check.
-                var installed = await _service.RunAsync(new[] { row.Item }, progress, _cts.Token, bypassDeclined: false);
+                var installed = await _service.RunAsync(new[] { row.Item }, progress, _cts.Token);
                 row.IsRunning = false;
                 row.IsDone = installed.Count > 0;
                 if (row.IsDone)

@@ -126,7 +126,7 @@ public partial class RoundTripParametersViewModel : ViewModelBase
         // Engine selection: offline vs GraphHopper
         Engines = new List<RoundTripEngineItem>
         {
-            new(true,  Loc.Instance["AbDlg_RtEngineOffline"]),
+            new(true,  Loc.Instance["AbDlg_RtEngineOffline"], false),
             new(false, Loc.Instance["AbDlg_RtEngineGraphHopper"], LicenseGate.IsFreeEdition)
         };
         // Default: offline only if an offline data set is available and GraphHopper is not allowed.

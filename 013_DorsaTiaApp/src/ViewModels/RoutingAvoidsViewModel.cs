@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using DorsaTia.App.Localization;
 using DorsaTia.Core.Models;
 using DorsaTia.Core.Routing;
+using DorsaTia.App.Services.Routing;
 using DorsaTia.Valhalla;
 
 namespace DorsaTia.App.ViewModels;

@@ -8,6 +8,7 @@ using DorsaTia.Core.Maps;
 using DorsaTia.Core.Models;
 using DorsaTia.Core.Routing;
 using DorsaTia.Core.Services;
+using DorsaTia.App.Services.Routing;
 
 namespace DorsaTia.App.ViewModels;
 
@@ -175,6 +176,30 @@ public partial class RoutingProfileEditViewModel : ViewModelBase
         Load(_alle[_index]);
     }
     public void ApplyToAll() => ApplyTo(Profile);
+
+    /// <summary>
+    /// Schreibt die Dialogwerte in das Profil (Gegenstück zu Load). Die Geschwindigkeit wird nur
+    /// übernommen, wenn sie seit dem Laden geändert wurde; sonst bleibt der gespeicherte Wert, auch
+    /// wenn die Liste beim Laden nur den nächstliegenden Eintrag fand.
+    /// </summary>
+    public void ApplyTo(RoutingProfile target)
+    {
+        target.DisplayName = DisplayName;
+        target.IsSnapToRoadEnabled = IsSnapToRoadEnabled;
+        if (SelectedIcon != null) target.Icon = SelectedIcon.File;
+        if (SelectedProvider != null) target.RoutingType = (int)SelectedProvider.Value;
+        if (SelectedTravelMode != null) target.RoutingTravelMode = (int)SelectedTravelMode.Value;
+        if (SelectedOptimization != null) target.RoutingOptimizations = (int)SelectedOptimization.Value;
+        if (SelectedPreference != null) target.RoutingPreferenceEnum = (int)SelectedPreference.Value;
+        target.RoutingAvoids = GetAvoidsCsv() ?? "";
+        if (SelectedDistanceUnit != null) target.RoutingDistanceUnit = SelectedDistanceUnit.Value;
+        if (SelectedAverageSpeed != null && !Equals(SelectedAverageSpeed, _geladenesTempo))
+            target.RoutingAverageDrivingSpeed = SelectedAverageSpeed.Value;
+        target.IsRouterSpecificMapEnabled = IsRouterSpecificMapEnabled;
+        if (SelectedMapMode != null) target.MapMode = SelectedMapMode.Value;
+        target.IsCreateItineraryEnabled = IsCreateItineraryEnabled;
+        target.IsProcessWarningsEnabled = IsProcessWarningsEnabled;
+    }
 
     private static string Loc(string key) => DorsaTia.App.Localization.Loc.Instance[key];
 

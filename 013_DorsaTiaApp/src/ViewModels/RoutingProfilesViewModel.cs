@@ -6,6 +6,7 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DorsaTia.Core.Models;
 using DorsaTia.Core.Routing;
+using DorsaTia.App.Services.Routing;
 using DorsaTia.Valhalla;
 
 namespace DorsaTia.App.ViewModels;

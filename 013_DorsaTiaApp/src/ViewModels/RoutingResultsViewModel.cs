@@ -178,7 +178,7 @@ public partial class RoutingResultsViewModel : ViewModelBase
         var closestDistance = double.MaxValue;
         foreach (var routePoint in points)
         {
-            var abstand = origin.GetDistanceFrom(routePoint.RoutePoint.Latitude, routePoint.RoutePoint.Longitude);
+            var abstand = origin.GetDistanceFrom(routePoint.RoutePoint);
             if (abstand < closestDistance)
             {
                 closestDistance = abstand;

@@ -97,32 +97,32 @@ public partial class RoutingViewModel : ViewModelBase
             Optimization = opt is RoutingOptimizationEnum.Distance or RoutingOptimizationEnum.Shortest
                 ? RouteOptimization.Shortest : RouteOptimization.Fastest,
             RawOptimization = opt,
-        };
-        // ThreeToOne always yields Curvy. Integrated routing maps Curves to Low and Other to
-        // Curvy. Other types use windingness only for ShortRoute or Roundabout, where Fast maps to
-        // None and the rest to Low; everything else gets None.
-        o.Windingness = opt == RoutingOptimizationEnum.Allanex
-            ? RouteWindingness.Curvy
-            : p.RoutingType == (int)RoutingTypeEnum.Valhalla
-                ? pref switch
-                {
-                    RoutingPreferenceEnum.WindingnessNormal => RouteWindingness.Low,
-                    RoutingPreferenceEnum.WindingnessHigh => RouteWindingness.Curvy,
-                    _ => RouteWindingness.None
-                }
-                : opt is RoutingOptimizationEnum.Thrilling or RoutingOptimizationEnum.ThrillingIgnoreTraffic
+            // ThreeToOne always yields Curvy. Integrated routing maps Curves to Low and Other to
+            // Curvy. Other types use windingness only for ShortRoute or Roundabout, where Fast maps to
+            // None and the rest to Low; everything else gets None.
+            Windingness = opt == RoutingOptimizationEnum.Allanex
+                ? RouteWindingness.Curvy
+                : p.RoutingType == (int)RoutingTypeEnum.Valhalla
                     ? pref switch
                     {
-                        RoutingPreferenceEnum.WindingnessLow => RouteWindingness.None,
+                        RoutingPreferenceEnum.WindingnessNormal => RouteWindingness.Low,
                         RoutingPreferenceEnum.WindingnessHigh => RouteWindingness.Curvy,
-                        _ => RouteWindingness.Low
+                        _ => RouteWindingness.None
                     }
-                    : RouteWindingness.None;
-        o.Allanex = opt == RoutingOptimizationEnum.Allanex;
-        o.PreferScenic = opt == RoutingOptimizationEnum.Allanex && pref == RoutingPreferenceEnum.Scenic;
-        o.BicycleType = tm switch { TravelModeEnum.MountainBike => RouteBicycleType.Mountain, TravelModeEnum.RacingBike => RouteBicycleType.Road, _ => RouteBicycleType.Default };
-        // Hiking gets a fixed difficulty of 3; every other mode uses 0.
-        o.HikingDifficulty = tm == TravelModeEnum.Hiking ? 3 : 0;
+                    : opt is RoutingOptimizationEnum.Thrilling or RoutingOptimizationEnum.ThrillingIgnoreTraffic
+                        ? pref switch
+                        {
+                            RoutingPreferenceEnum.WindingnessLow => RouteWindingness.None,
+                            RoutingPreferenceEnum.WindingnessHigh => RouteWindingness.Curvy,
+                            _ => RouteWindingness.Low
+                        }
+                        : RouteWindingness.None,
+            Allanex = opt == RoutingOptimizationEnum.Allanex,
+            PreferScenic = opt == RoutingOptimizationEnum.Allanex && pref == RoutingPreferenceEnum.Scenic,
+            BicycleType = tm switch { TravelModeEnum.MountainBike => RouteBicycleType.Mountain, TravelModeEnum.RacingBike => RouteBicycleType.Road, _ => RouteBicycleType.Default },
+            // Hiking gets a fixed difficulty of 3; every other mode uses 0.
+            HikingDifficulty = tm == TravelModeEnum.Hiking ? 3 : 0,
+        };
         // For integrated routing, IntegratedRoutingCosting.Apply gets the final say on the
         // options.
         return integrated ? IntegratedRoutingCosting.Apply(o, p) : o;

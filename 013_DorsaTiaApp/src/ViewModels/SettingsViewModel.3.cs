@@ -75,6 +75,48 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
+    /// Vorgaben der Einstellungen, die LoadExtendedSettings liest; es gelten dieselben Werte
+    /// wie bei den übrigen Lesern dieser Schlüssel.
+    /// </summary>
+    private static readonly IReadOnlyDictionary<string, object> ExtendedDefaults = new Dictionary<string, object>
+    {
+        ["RangeMarkerDistance"] = 100,
+        ["IsAutomaticRoutingEnabled"] = true,
+        ["IsAllanexEnabled"] = false,
+        ["IsTrackVersioningEnabled"] = true,
+        ["IsRouteVersioningEnabled"] = true,
+        ["IsHighliteWarningsEnabled"] = false,
+        ["IsRenameRoutePointsAutomaticallyEnabled"] = false,
+        ["IsCustomRoutePointColorsEnabled"] = false,
+        ["RoutingTimeout"] = 15000,
+        ["WayPointImportOption"] = 4,
+        ["IsSkipDuplicatePOIsEnabled"] = true,
+        ["ActionButtonGridHeight"] = 120,
+        ["IsSynchronizeAllEnabled"] = false,
+        ["IsSyncAdditionalDataEnabled"] = true,
+        ["IsClipboardMonitorAvailable"] = false,
+        ["IsTracingEnabled"] = false,
+        ["IsWindowPositionManagerEnabled"] = true,
+        ["IsMultipleModelessWindowsEnabled"] = false,
+        ["IsTrafficMapEnabled"] = true,
+        ["IsWeatherMapEnabled"] = true,
+        ["IsGasStationFinderEnabled"] = true,
+        ["IsCampSiteFinderAvailable"] = true,
+        ["IsRVParkingPitchFinderAvailable"] = true,
+        ["IsSpeedCameraFinderEnabled"] = true,
+        ["IsPOIPowerSearchEnabled"] = true,
+        ["IsGeoCachingEnabled"] = true,
+        ["Is3DTerrainViewerEnabled"] = true,
+        ["IsGoogleEarthViewerEnabled"] = true,
+        ["IsGoogleMapsViewerEnabled"] = true,
+        ["IsOnlineShopEnabled"] = true,
+        ["IsAutoCollapseMainMenuEnabled"] = false,
+        ["IsAutoSaveChangesEnabled"] = false,
+        ["IsMainMenuEnabled"] = false,
+        ["IsRegionalOffersEnabled"] = true,
+    };
+
+    /// <summary>
     /// Knopf "Online-Verwaltung einschalten" (Vorgabe an).
     /// </summary>
     public bool IsOnlineManagementEnabled
@@ -188,8 +230,7 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
 
     // Die wählbaren Bildraten je Sekunde.
     public IReadOnlyList<SettingsOption> VideoFrameRateOptions { get; }
-        = Enumerable.Range(Core.Video.VideoSperren.MindestBildrate,
-            Core.Video.VideoSperren.HoechstBildrate - Core.Video.VideoSperren.MindestBildrate + 1)
+        = Core.Video.VideoSperren.Bildraten
             .Select(n => new SettingsOption(
                 n.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 n.ToString(System.Globalization.CultureInfo.InvariantCulture)))

@@ -193,7 +193,7 @@ public static class StartPageActionRunner
                 break;
             case StartPageActionKind.OpenEula:
                 if (settings != null)
-                    await EulaWindow.ShowAsync(owner, settings, allowDecline: false);
+                    await EulaWindow.ShowAsync(owner, settings, onlyIfRequested: false);
                 break;
         }
 

@@ -99,7 +99,7 @@ public sealed partial class SurfaceBarViewModel : ObservableObject
 
     public static IBrush SurfaceColor(SurfaceEnum surface)
     {
-        // Asphalt and Pavemented create a new brush on every call; unlisted values fall back to
+        // Asphalt and Paved create a new brush on every call; unlisted values fall back to
         // light gray.
         return surface switch
         {

@@ -464,9 +464,9 @@ public partial class TdCloudViewModel : ViewModelBase, IEinheitenAbhaengig
             var tracks = await _cloud.GetMyTracksAsync();
             var routes = await _cloud.GetMyRoutesAsync();
             Tracks.Clear();
-            foreach (var t in tracks) Tracks.Add(new TdCloudItemViewModel(this, t, isMine: true));
+            foreach (var t in tracks) Tracks.Add(new TdCloudItemViewModel(this, t, isOwn: true));
             Routes.Clear();
-            foreach (var r in routes) Routes.Add(new TdCloudItemViewModel(this, r, isMine: true));
+            foreach (var r in routes) Routes.Add(new TdCloudItemViewModel(this, r, isOwn: true));
             ApplyTrackSort();
             ApplyRouteSort();
             StatusText = string.Format(L("TdCloud_MineLoaded"), Tracks.Count, Routes.Count);
@@ -555,8 +555,8 @@ public partial class TdCloudViewModel : ViewModelBase, IEinheitenAbhaengig
             Routes.Clear();
             if (response is not null)
             {
-                foreach (var t in response.TrackInfos ?? []) Tracks.Add(new TdCloudItemViewModel(this, t));
-                foreach (var r in response.RouteInfos ?? []) Routes.Add(new TdCloudItemViewModel(this, r));
+                foreach (var t in response.TrackInfos ?? []) Tracks.Add(new TdCloudItemViewModel(this, t, isOwn: false));
+                foreach (var r in response.RouteInfos ?? []) Routes.Add(new TdCloudItemViewModel(this, r, isOwn: false));
             }
             ApplyTrackSort();
             ApplyRouteSort();
@@ -1049,7 +1049,7 @@ public partial class TdCloudViewModel : ViewModelBase, IEinheitenAbhaengig
         {
             marke = progress.Open(
                 L(isTracks ? "Lk_Cloud_ProgressImportingTracks" : "Lk_Cloud_ProgressImportingRoutes"),
-                0, items.Count);
+                0, items.Count, 0);
 
             foreach (var item in items)
             {

@@ -40,30 +40,30 @@ public partial class TrafficIncidentPopupViewModel : ObservableObject
 	{
 		// Raw numeric codes are cast unchecked; codes outside the enums fall through to the
 		// "unknown" text.
-		Category = GetCategoryDisplayText((CategoryEnum)incident.Ic);
-		var magnitude = (DelayMagnitudeEnum)incident.Ty;
+		Category = GetCategoryDisplayText((CategoryEnum)incident.IconCode);
+		var magnitude = (DelayMagnitudeEnum)incident.Kind;
 		// Magnitude zero or below is hidden entirely rather than shown as "unknown".
 		DelayMagnitude = (int)magnitude > 0
 		? GetDelayMagnitudeDisplayText(magnitude)
 		: null;
-		Cause = incident.D;
-		Details = incident.C;
-		RoadNumber = incident.R is null ? null : Loc.Instance["Traffic_Road"] + ": " + incident.R;
-		RoadFrom = incident.F is null ? null : Loc.Instance["Traffic_From"] + ": " + incident.F;
-		RoadTo = incident.T is null ? null : Loc.Instance["Traffic_To"] + ": " + incident.T;
+		Cause = incident.Description;
+		Details = incident.Cause;
+		RoadNumber = incident.RoadNumber is null ? null : Loc.Instance["Traffic_Road"] + ": " + incident.RoadNumber;
+		RoadFrom = incident.From is null ? null : Loc.Instance["Traffic_From"] + ": " + incident.From;
+		RoadTo = incident.To is null ? null : Loc.Instance["Traffic_To"] + ": " + incident.To;
 		// Length arrives in metres and is passed on in kilometres, e.g. 2500 becomes 2.5.
-		Length = incident.L > 0 ? Loc.Instance["Traffic_Length"] + ": " + Einheiten.KurzeDistanz(incident.L / 1000d) : null;
+		Length = incident.Length > 0 ? Loc.Instance["Traffic_Length"] + ": " + Einheiten.KurzeDistanz(incident.Length / 1000d) : null;
 		// Delay arrives in seconds; integer division truncates, so 150 shows as 2 minutes and
 		// anything under 60 as 0.
-		Delay = incident.Dl > 0 ? $"{Loc.Instance["Traffic_Delay"]}: {incident.Dl/60} {Loc.Instance["Traffic_Minutes"]}" : null;
+		Delay = incident.DelayMagnitude > 0 ? $"{Loc.Instance["Traffic_Delay"]}: {incident.DelayMagnitude/60} {Loc.Instance["Traffic_Minutes"]}" : null;
 		// Unparsable or missing dates leave the field empty instead of failing; parsing uses the
 		// current culture.
-		StartDate = DateTime.TryParse(incident.Sd, out var startDate) ? startDate.ToShortDateString() : null;
-		EndDate = DateTime.TryParse(incident.Ed, out var endDate) ? endDate.ToShortDateString() : null;
-		if (incident.P is not null)
+		StartDate = DateTime.TryParse(incident.StartTime, out var startDate) ? startDate.ToShortDateString() : null;
+		EndDate = DateTime.TryParse(incident.EndTime, out var endDate) ? endDate.ToShortDateString() : null;
+		if (incident.Location is not null)
 		{
 			// The point stores X as longitude and Y as latitude, hence the swapped order.
-			Location = new GeoLocation(incident.P.Y, incident.P.X);
+			Location = new GeoLocation(incident.Location.Y, incident.Location.X);
 			// Invariant culture keeps the dot as decimal separator so the comma between the two
 			// values stays unambiguous.
 			var latitude = Location.Latitude.ToString("0,0.00000", CultureInfo.InvariantCulture);

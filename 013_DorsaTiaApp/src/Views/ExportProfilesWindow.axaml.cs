@@ -31,7 +31,7 @@ public partial class ExportProfilesWindow : Window, IWindowPersistance
     {
         // Only a left press outside buttons and other interactive controls starts a window drag,
         // so clicks on the close button still reach it.
-        if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed && !WindowDragHelper.IsOnInteractiveControl(e.Source))
+        if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed && !WindowDrag.IsOnInteractiveControl(e.Source))
             BeginMoveDrag(e);
     }
 

@@ -62,7 +62,7 @@ public partial class ExportRouteWindow : Window
         // Dragging starts only on a left press outside interactive controls so clicks on buttons
         // in the title bar still work.
         if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed &&
-            !Helpers.WindowDragHelper.IsOnInteractiveControl(e.Source))
+            !Helpers.WindowDrag.IsOnInteractiveControl(e.Source))
             BeginMoveDrag(e);
     }
 
@@ -250,8 +250,8 @@ public partial class ExportRouteWindow : Window
         var store = App.Services?.GetService<ExportProfileStore>();
         if (store is null) return;
 
-        if (await DeviceSelectorWindow.ShowAsync(this, store, _settings, exportRoute: false))
-            _vm.Reload(store.Profiles);
+        await DeviceSelectorWindow.ShowAsync(this, store, _settings);
+        _vm.Reload(store.Profiles);
     }
 
     // -- Export ---------------------------------------------------------

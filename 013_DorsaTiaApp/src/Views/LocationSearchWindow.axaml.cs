@@ -98,7 +98,7 @@ public partial class LocationSearchWindow : Window
 
             map.Info += (_, args) =>
             {
-                var worldPos = args.MapInfo?.WorldPosition;
+                var worldPos = args.WorldPosition;
                 if (worldPos is null) return;
                 // Mapsui works in spherical-mercator metres, and ToLonLat returns longitude first,
                 // so the pair is swapped before reaching the view model, which takes latitude
@@ -196,11 +196,11 @@ public partial class LocationSearchWindow : Window
                 // Invariant culture keeps the pin label free of locale digit formatting.
                 pinNumber = rp.Number.ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
-            pia.Styles.Add(new SymbolStyle
+            pia.Styles.Add(new ImageStyle
             {
-                ImageSource = Helpers.PushpinRenderer.GetViaPoint(pinR, pinG, pinB, pinNumber),
+                Image = Helpers.PushpinRenderer.GetViaPoint(pinR, pinG, pinB, pinNumber),
                 SymbolScale = 1.0,
-                SymbolOffset = new Offset(0, 14)
+                Offset = new Offset(0, 14)
             });
             // Assigning a new array and calling DataHasChanged is what makes the layer redraw;
             // changing features in place would not be picked up.

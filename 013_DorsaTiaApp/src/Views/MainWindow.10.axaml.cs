@@ -116,7 +116,7 @@ namespace DorsaTia.App.Views
             if (auswahl is null) return; // Abbrechen → nichts importieren
 
             var anzahl = await ContactImportService.ImportAsync(
-                pfade, auswahl.Value.Gruppe, auswahl.Value.OlkKlasse);
+                pfade, auswahl.Value.Item1, auswahl.Value.Item2);
             if (_vm is not null)
                 _vm.StatusText = string.Format(Loc.Instance["Ct_ContactsImported"], anzahl);
             _vm?.RefreshPoisOnMapFromDatabase();

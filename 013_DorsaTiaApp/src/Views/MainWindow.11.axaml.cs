@@ -604,8 +604,7 @@ public partial class MainWindow : Window
         // A POI is created only when the database is available. Otherwise the request ends without
         // effect.
         if (!await EnsureDatabaseAsync() || _vm?.Database == null) return;
-        // The duplicate check stays active for search results, and the view switches to locations
-        // after creation.
+        // Created like a POI placed on the map: the POI editor opens after creation.
         await CreatePoiAtAsync(loc, null, null, null, null, null);
     }
 }

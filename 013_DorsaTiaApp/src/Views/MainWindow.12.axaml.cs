@@ -248,7 +248,7 @@ public partial class MainWindow : Window
             // adding to them.
             _vm.ClearPoisOnMap();
             _vm.ArePoisVisibleOnMap = true;
-            _vm.AddPoisToMap(pois, zoomTo: false);
+            _vm.AddPoisToMap(pois);
             _vm.StatusText = string.Format(L("Poi_SnapshotRead"), pois.Count, Path.GetFileName(path));
         }
         catch (Exception ex)
@@ -362,7 +362,7 @@ public partial class MainWindow : Window
             var neu = db.Pois.Get(poi.Id) ?? poi;
 
             _vm.ArePoisVisibleOnMap = true;
-            _vm.AddPoisToMap(new[] { neu }, zoomTo: false);
+            _vm.AddPoisToMap(new[] { neu });
             _vm.SelectPoiOnMap(_vm.FindPoiOnMap(neu));
             _vm.StatusText = string.Format(L("Poi_Created"), neu.Name);
 

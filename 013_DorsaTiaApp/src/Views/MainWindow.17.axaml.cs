@@ -615,8 +615,8 @@ public partial class MainWindow : Window
     _weatherForecastVm = new WeatherForecastViewModel(
         _vm!,
         settingsService,
-        apiKey: null,
-        geocodingService: geocodingService);
+        service: null,
+        geocoding: geocodingService);
 
     _weatherForecastWindow = new WeatherForecastWindow
     {

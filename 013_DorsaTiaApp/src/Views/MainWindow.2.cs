@@ -614,13 +614,13 @@ public partial class MainWindow : Window
     private async void OnAddShapingPointClick(object? sender, RoutedEventArgs e)
     {
         if (_lastRightClickLocation == null || _vm == null) return;
-        await _vm.InsertViaPointAtNearestSegmentAsync(_lastRightClickLocation, shapingPoint: true);
+        await _vm.InsertViaPointAtNearestSegmentAsync(_lastRightClickLocation, alsShapingPunkt: true);
     }
 
     private async void OnStartRoundtripHereClick(object? sender, RoutedEventArgs e)
     {
         if (_lastRightClickLocation == null || _vm == null) return;
-        await _vm.RundtourHierStartenAsync(_lastRightClickLocation);
+        await RundtourErzeugenAsync(_lastRightClickLocation);
     }
 
     private async void OnStartRouteHereClick(object? sender, RoutedEventArgs e)

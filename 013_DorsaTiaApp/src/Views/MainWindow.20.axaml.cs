@@ -68,22 +68,19 @@ public partial class MainWindow : Window
             case PassDialogAction.IntegrateIntoRoute:
                 await _vm!.InsertViaPointAtNearestSegmentAsync(
                     clickedPoint,
-                    name: pass.Name,
-                    description: null);
+                    pointName: pass.Name);
                 break;
 
             case PassDialogAction.StartNewRoute:
                 _vm!.StartNewRouteAt(
                     clickedPoint,
-                    name: pass.Name,
-                    description: null);
+                    pointName: pass.Name);
                 break;
 
             case PassDialogAction.EndRouteHere:
                 await _vm!.AppendPointToCurrentRouteAsync(
                     clickedPoint,
-                    name: pass.Name,
-                    description: null);
+                    pointName: pass.Name);
                 break;
         }
     }
@@ -158,8 +155,8 @@ public partial class MainWindow : Window
                 }
                 ok = await cloud.UploadTrackAsync(
                         track,
-                        name: name, artist: string.Empty, notes: string.Empty,
-                        shareWithCommunity: true,
+                        name: name, description: string.Empty, hashTags: string.Empty,
+                        isPrivate: false,
                         startLat: startLat, startLon: startLon,
                         metriken: DorsaTia.App.Helpers.CloudUploadMetriken.AusListeneintrag(item));
             }
@@ -177,8 +174,8 @@ public partial class MainWindow : Window
                 }
                 ok = await cloud.UploadRouteAsync(
                         route,
-                        name: name, artist: string.Empty, notes: string.Empty,
-                        shareWithCommunity: true,
+                        name: name, description: string.Empty, hashTags: string.Empty,
+                        isPrivate: false,
                         startLat: startLat, startLon: startLon,
                         metriken: DorsaTia.App.Helpers.CloudUploadMetriken.AusListeneintrag(item));
             }

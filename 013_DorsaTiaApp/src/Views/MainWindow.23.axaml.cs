@@ -47,7 +47,7 @@ public partial class MainWindow : Window
             Dispatcher.UIThread.Post(() =>
             {
                 if (DataContext is MainWindowViewModel vm)
-                    vm.TrackListViewModel.RefreshFilter();
+                    vm.TrackList.RefreshFilter();
             });
         }, RoutingStrategies.Bubble);
     }

@@ -159,6 +159,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Der Offline-Routenrechner (Valhalla auf den installierten Regionen), wenn er verfügbar ist; sonst null.
+    /// </summary>
+    private IRoutingProvider? OfflineRoutenrechner() =>
+        _vm?.Routing.Providers.FirstOrDefault(p => p.Name == "ValhallaOffline" && p.IsAvailable);
+
+    /// <summary>
     /// Zweiter Durchgang: ausgewählte Punkte der Rundtour als Wegpunkte neu routen, um Sackgassen zu entfernen.
     /// Bei Fehlern oder zu wenigen Punkten bleibt die ursprüngliche Punktliste erhalten.
     /// </summary>

@@ -158,7 +158,7 @@ public partial class MainWindow : Window
             var result = await DatabaseDialogs.ShowLookupEditorAsync(this, _vm!.Database, PoiLookupKind.Category);
             // The map and the database view are refreshed only when the editor reports a change,
             // which avoids reloading on cancel.
-            if (result.Changed)
+            if (result.ok)
             {
                 _vm.RefreshPoisOnMapFromDatabase();
                 _vm.DatabaseVm?.RefreshView();
@@ -176,7 +176,7 @@ public partial class MainWindow : Window
         try
         {
             var result = await DatabaseDialogs.ShowLookupEditorAsync(this, _vm!.Database, PoiLookupKind.Type);
-            if (result.Changed)
+            if (result.ok)
             {
                 _vm.RefreshPoisOnMapFromDatabase();
                 _vm.DatabaseVm?.RefreshView();

@@ -618,7 +618,7 @@ public partial class MainWindow : Window
             item.Click += async (s, args) =>
             {
                 if (s is MenuItem mi && mi.Tag is string path)
-                    await _vm.LoadFromFileAsync(path);
+                    _vm.LoadGpxFromFile(path);
             };
             menu.Items.Add(item);
         }

@@ -280,10 +280,12 @@ public partial class MainWindow : Window {
     /// </summary>
     /// <param name="pass">Der Pass.</param>
 
+    // No caller; uses members that exist nowhere (MakePassDialogViewModel, PassDialogAction.Modify*, RouteManager, GetMotorschaden).
+#if BEWERTEPASS_OHNE_AUFRUFER
     private async Task BewertePassAsync(Pass pass) {
         if (_vm == null) return;
         var viewModel = _vm.MakePassDialogViewModel();
-        var dd = new PassDialog(viewModel) { Owner = this };
+        var dd = new PassDialogWindow(viewModel);
         try {
             var aus = await dd.ShowDialog<PassDialogAction>(this);   // Modal
             // The dialog reopens for as long as the user picks a modify action. Any other result,
@@ -306,4 +308,5 @@ public partial class MainWindow : Window {
         PassDialogViewModel.Remove_deselected();
         _vm.GetMotorschaden(pass);
     }
+#endif
 }

@@ -554,7 +554,7 @@ public partial class MainWindow : Window
         // Horizontal scrolling is turned off so long descriptions wrap instead of widening the
         // dialog. The height is capped at 520 and scrolls vertically beyond that.
         var scroll = new ScrollViewer { Content = sp, MaxHeight = 520, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto };
-        await MessageBox.ShowAsync(this, scroll, loc["Shortcuts_ShortcutsTitle"]);
+        await new Window { Title = loc["Shortcuts_ShortcutsTitle"], Content = scroll, SizeToContent = SizeToContent.WidthAndHeight, WindowStartupLocation = WindowStartupLocation.CenterOwner }.ShowDialog(this);
     }
 
 // ===========================================================================

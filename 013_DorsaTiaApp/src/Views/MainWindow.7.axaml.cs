@@ -409,7 +409,7 @@ public partial class MainWindow : Window
             new GeoLocation(lat, lon).DistanceTo(new GeoLocation(p.Latitude, p.Longitude)) <= 500);
         var punktArt = Core.Helpers.ShapingPunktRegel.Bestimme(
             _vm.ShapingMode,
-            Core.Helpers.ShapingPunktRegel.GummibandErzeugtViaPunkt(_vm.ShapingMode, hitsKnownPoi: hitsKnownPoi));
+            Core.Helpers.ShapingPunktRegel.GummibandErzeugtViaPunkt(_vm.ShapingMode, poiInDerNaehe: hitsKnownPoi));
         var newPoint = new Core.Gpx.GpxRoutePoint
         {
             Latitude  = lat,

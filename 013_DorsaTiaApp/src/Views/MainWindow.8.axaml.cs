@@ -339,7 +339,7 @@ public partial class MainWindow : Window
                      && e.InitialPressMouseButton == MouseButton.Left)
             {
                 // Klick ohne Verschiebung auf elipsenförmiger Markierung: Auswahlmarkierung in der Karte setzen.
-                WaehleRoutenPunktPerKlick(rv, dragIndex, e.GetPosition(MapControl), waehleRoute: true);
+                WaehleRoutenPunktPerKlick(rv, dragIndex, e.GetPosition(MapControl), linkeTaste: true);
             }
         }
         else
@@ -567,7 +567,7 @@ public partial class MainWindow : Window
             _lastRightClickLocation = new GeoLocation(lat, lon);
             HideTrafficIncidentPopup();
             // Getroffenen Routenpunkt auswählen, ohne die Route zu wechseln.
-            WaehleRoutenPunktPerKlick(hitPoint.Value.Item1, hitPoint.Value.Item2, point, waehleRoute: false);
+            WaehleRoutenPunktPerKlick(hitPoint.Value.Item1, hitPoint.Value.Item2, point, linkeTaste: false);
             return;
         }
 

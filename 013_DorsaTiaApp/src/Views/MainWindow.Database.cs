@@ -479,7 +479,7 @@ public partial class MainWindow
         if (item?.SourceTrack is null || item.Points.Count == 0) return;
         try
         {
-            _vm.GpxDatabase!.AddTrack(item, deduplicieren: true);
+            _vm.GpxDatabase!.AddTrack(item, replace: false);
             ShowDatabaseCategory(Data.Search.DatabaseCategory.Tracks);
         }
         catch (Exception ex)
@@ -515,7 +515,7 @@ public partial class MainWindow
                 // cancel takes effect before the next track is stored and the tracks already added
                 // stay in the database.
                 if (ProgressInfoManager.Current.IsCancellationRequested) break;
-                _vm.GpxDatabase!.AddTrack(item, deduplicieren: true);
+                _vm.GpxDatabase!.AddTrack(item, replace: false);
             }
             // The track category is also shown after a cancelled run.
             ShowDatabaseCategory(Data.Search.DatabaseCategory.Tracks);

@@ -82,7 +82,7 @@ public partial class MainWindow
         Mapsui.Map map = MapControl.Map;
 
         // Backend logging (tile errors like 503):
-        Mapsui.Widgets.InfoWidgets.LoggingWidget.ShowLoggingInMap = ShowLoggingInMap.WhenDebuggerIsAttached;
+        Mapsui.Widgets.InfoWidgets.LoggingWidget.ShowLoggingInMap = Mapsui.Widgets.ActiveMode.OnlyInDebugMode;
 
         // Guards against a second scale bar when the map is set up again.
         if (map.Widgets.Any(w => w is Mapsui.Widgets.ScaleBar.ScaleBarWidget))

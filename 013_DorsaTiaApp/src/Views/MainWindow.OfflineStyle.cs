@@ -170,7 +170,7 @@ public partial class MainWindow
         };
         vm.Map.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(MapSettingsViewModel.ShowCoverageFrames))
+            if (e.PropertyName == nameof(MapViewModel.ShowCoverageFrames))
             {
                 MenuetexteNachziehen();
             }
@@ -268,7 +268,7 @@ public partial class MainWindow
                 lon = mlon;
                 zoom = ZoomstufeAus(v.Resolution);
             }
-            await OfflineStyleEditorWindow.ShowEditorAsync(owner, lat, lon, zoom);
+            await Styling.OfflineStyleEditorWindow.ShowEditorAsync(owner, lat, lon, zoom);
         }
         catch (Exception ex)
         {

@@ -19,6 +19,7 @@ using DorsaTia.Core.Models;
 using DorsaTia.Data;
 using DorsaTia.Data.Entities;
 using DorsaTia.Data.Repositories;
+using Mapsui.Extensions;
 
 namespace DorsaTia.App.Views;
 
@@ -415,7 +416,7 @@ public partial class MainWindow
 
                 // A waypoint whose GUID matches a stored POI uses the stored entity; otherwise it
                 // is mapped fresh, and it is kept only when it has a location.
-                candidate ??= GpxPoiMapper.ToPoi(wp);
+                candidate ??= GpxPoiMapper.ToPoi(wp, db!);
 
                 if (candidate.HasLocation)
                     pois.Add(candidate);
@@ -427,7 +428,7 @@ public partial class MainWindow
             // The POIs are shown on the map before the option is applied, so they appear even when
             // no database is open and the method returns early.
             _vm.ArePoisVisibleOnMap = true;
-            _vm.AddPoisToMap(pois, center: false);
+            _vm.AddPoisToMap(pois);
 
             if (db == null)
                 return;
@@ -472,7 +473,7 @@ public partial class MainWindow
                         var imported = new List<POI>();
                         foreach (var wp in wps)
                         {
-                            var item = GpxPoiParser.FromWayPoint(wp, centerMap: false);
+                            var item = GpxPoiParser.FromWayPoint(wp);
                             if (item == null)
                                 continue;
                             var result = PoiImportService.Import(db, item, importOptions);
@@ -487,7 +488,7 @@ public partial class MainWindow
                             if (existing != null)
                                 existing.RefreshFromEntity(poi);
                             else
-                                _vm.AddPoisToMap(new[] { poi }, center: false);
+                                _vm.AddPoisToMap(new[] { poi });
                         }
 
                         // Every waypoint that was not imported counts as skipped, whether it

@@ -426,9 +426,9 @@ public partial class MainWindow
             // Empty segments are skipped. The tempo factor is only logged here and does not change
             // the points.
             var segmente = item.SourceTrack.Segments
-                .Where(s => s.Points.Count > 0)
-                .Select(s => s.Points.Select(p => new VideoPunkt(
-                    p.Longitude, p.Latitude, p.Elevation, p.Time)).ToList()).ToList();
+                .Where(s => s.TrackPoints.Count > 0)
+                .Select(s => s.TrackPoints.Select(p => new VideoPunkt(
+                    p.Latitude, p.Longitude, p.Elevation, p.Time)).ToList()).ToList();
             // Tempo-Einheit des Tracks bestimmen
             var faktor = VideoBildfolge.TempoFaktor(segmente.SelectMany(s => s).ToList(), item.GpxCreator);
             DebugLog.Write($"[Video] Tempo-Einheit des Tracks: Faktor {faktor} (Ersteller '{item.GpxCreator}')");
@@ -443,13 +443,13 @@ public partial class MainWindow
             return
             [
                 route.RoutePoints
-                    .Select(p => new VideoPunkt(p.Lon, p.Lat, p.Ele, p.Time))
+                    .Select(p => new VideoPunkt(p.Latitude, p.Longitude, p.Elevation, p.Time))
                     .ToList()
             ];
 
         return
         [
-            item.Points.Select(p => new VideoPunkt(p.Longitude, p.Latitude, p.Elevation, p.Time)).ToList()
+            item.Points.Select(p => new VideoPunkt(p.Latitude, p.Longitude, p.Altitude)).ToList()
         ];
     }
 

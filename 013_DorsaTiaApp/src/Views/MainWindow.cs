@@ -276,7 +276,7 @@ public partial class MainWindow : Window
             // item. Only SelectedItem counts.
             _vm.TrackList.PropertyChanged += (_, args) =>
             {
-                if (args.PropertyName == nameof(TrackListViewModel.SelectedItem))
+                if (args.PropertyName == nameof(ItemListViewModel<RouteItemViewModel>.SelectedItem))
                 {
                     StopAnimation(leeren: true);
                     _vm.MeldeAnimationKommando();
@@ -286,7 +286,7 @@ public partial class MainWindow : Window
             // animation.
             _vm.RoutesList.PropertyChanged += (_, args) =>
             {
-                if (args.PropertyName == nameof(RouteListViewModel.SelectedItem))
+                if (args.PropertyName == nameof(ItemListViewModel<RouteItemViewModel>.SelectedItem))
                 {
                     StopAnimation(leeren: true);
                     _vm.MeldeAnimationKommando();

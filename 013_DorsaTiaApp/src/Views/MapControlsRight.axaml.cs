@@ -244,7 +244,7 @@ public partial class MapControlsRight : UserControl
             Icon = Glyphe("\uE790", Brushes.Orange, FontWeight.Normal),
         };
         ToolTip.SetTip(eintrag, frei ? L["Tooltip_RequiresProLicense"] : L["MapStyle_OpenTooltip"]);
-        eintrag.Click += (sender, _) =>
+        eintrag.Click += (_, _) =>
         {
             if (Hauptfenster(eintrag) is { } ansicht)
                 _ = ansicht.OeffneKartenstilEditorAsync(ansicht);

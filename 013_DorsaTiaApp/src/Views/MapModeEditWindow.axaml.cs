@@ -22,7 +22,7 @@ public partial class MapModeEditWindow : Window
     public MapModeEditWindow(MapModeEditViewModel vm) : this()
     {
         DataContext = vm;
-        vm.CloseRequested = () =>
+        vm.CloseRequested += () =>
         {
             // CloseRequested may fire again while the window is already closing; calling Close a
             // second time is skipped.
@@ -32,7 +32,7 @@ public partial class MapModeEditWindow : Window
             _closingByCommand = true;
             Close();
         };
-        vm.HinweisAnzeigen = text =>
+        vm.ShowMessage = text =>
             MessageBox.ShowAsync(this, text, Loc.Instance["Title_MapSettings"], MessageBoxIcon.Information);
         // Closing from the title bar or the system runs the cancel command once, which keeps it
         // the same as pressing cancel.

@@ -57,7 +57,7 @@ public partial class OfflineStyleConflictWindow : Window
 
             if (info.HasDayPreview)
             {
-                var day = await client.GetPreviewAsync(info.Id);
+                var day = await client.GetPreviewAsync(info.Id, false);
                 // The await can finish after the user has already answered; the IsVisible check
                 // keeps a late result from touching a closed window. A failed fetch leaves the "no
                 // preview" text showing.

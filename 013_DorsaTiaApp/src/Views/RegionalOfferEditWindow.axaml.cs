@@ -157,11 +157,11 @@ namespace DorsaTia.App.Views
             {
                 Styles =
                 {
-                    new SymbolStyle
+                    new ImageStyle
                     {
-                        ImageSource = PushpinRenderer.GetViaPoint(245, 125, 0, text),
+                        Image = PushpinRenderer.GetViaPoint(245, 125, 0, text),
                         SymbolScale = 1,
-                        SymbolOffset = new Offset(0, 14),
+                        Offset = new Offset(0, 14),
                     },
                 },
             };

@@ -88,7 +88,7 @@ namespace DorsaTia.App.Views
                 // profile.
                 var guid = p.GUID;
                 eintraege.Add(Eintrag(RoutingProfileItemViewModel.ResolveDisplayName(p),
-                    string.IsNullOrEmpty(p.Icon) ? null : RoutingProfileImages.Icon(p.Icon),
+                    string.IsNullOrEmpty(p.Icon) ? null : Services.Routing.RoutingProfileImages.Icon(p.Icon),
                     () => editor.SetRoutingProfileCommand.Execute($"{zeile.GUID}|{guid}")));
             }
             ProfileMenu.ItemsSource = eintraege;

@@ -29,7 +29,7 @@ public partial class SearchResultWindow : Window, IWindowPersistance
     /// Key under which the position is stored; it must stay unchanged or previously saved positions
     /// are no longer found.
     /// </summary>
-    public string PersistanceName => nameof(SearchResultDialogViewModel);
+    public string PersistanceName => "SearchResultDialogViewModel";
 
     public SearchResultWindow()
     {

@@ -293,7 +293,7 @@ public partial class SettingsView : UserControl
         {
             var report = await BackupProgressDialog.RunAsync(owner, loc["Bk_Integrity_TitleFindings"],
                 loc["Bk_Text_BackupPleaseWait"],
-                progress => DatabaseIntegrityChecker.Check(db, progress));
+                progress => DatabaseIntegrityChecker.Check(db, step => progress(BackupTexts.IntegrityProgress(step))));
 
             var orphans = report.OrphanPoiImages;
             // When nothing was found the action ends here without asking the user to delete
@@ -689,7 +689,7 @@ public partial class SettingsView : UserControl
             // A null progress callback runs the check without a progress dialog, off the UI
             // thread.
             var report = await Task.Run(() => DatabaseIntegrityChecker.Check(db, null));
-            await MessageBox.ShowAsync(owner, string.Format(Loc.Instance["Set_Db_IntegrityResult"], report.BuildSummary()), "",
+            await MessageBox.ShowAsync(owner, string.Format(Loc.Instance["Set_Db_IntegrityResult"], BackupTexts.IntegritySummary(report)), "",
                 MessageBoxIcon.Information);
         }
         catch (Exception ex)

@@ -47,7 +47,7 @@ public partial class SupportRequestWindow : Window
             () =>
             {
                 ClampToWorkArea();
-                FindControl<TextBox>("DescriptionBox")?.Focus();
+                this.FindControl<TextBox>("DescriptionBox")?.Focus();
             }, Avalonia.Threading.DispatcherPriority.Loaded);
     }
 

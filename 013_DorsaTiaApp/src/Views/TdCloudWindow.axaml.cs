@@ -104,7 +104,7 @@ public partial class TdCloudWindow : Window, IWindowPersistance
         File.WriteAllText(tempFile, gpx);
         // readTracks and readRoutes are mutually exclusive, so only the requested kind is imported
         // from the file.
-        var (tourCount, routeCount, anzahl) = db.AddGpxFile(tempFile, createMapCache: true, readTracks: isTrack, readRoutes: !isTrack);
+        var (tourCount, routeCount, anzahl) = db.AddGpxFile(tempFile, importTracks: isTrack, importRoutes: !isTrack);
         // Reports the count for the requested kind, together with the overall count returned by
         // the database.
         return Task.FromResult((isTrack ? tourCount : routeCount, anzahl));

@@ -103,7 +103,7 @@ public class GpxPoint
     /// <summary>
     /// Copies every field of this point into the target; lists are copied, not shared.
     /// </summary>
-    protected void CopyTo(GpxPoint target)
+    protected internal void CopyTo(GpxPoint target)
     {
         target.Latitude = Latitude;
         target.Longitude = Longitude;

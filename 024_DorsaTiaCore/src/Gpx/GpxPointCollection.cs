@@ -17,4 +17,10 @@ public class GpxPointCollection<T> : List<T> where T : GpxPoint
             length += this[i].GetDistanceFrom(this[i - 1]);
         return length;
     }
+
+    /// <summary>The points from lower to upper, both included.</summary>
+    public List<T> GetRangeInclUpper(int lower, int upper)
+    {
+        return GetRange(lower, upper - lower + 1);
+    }
 }

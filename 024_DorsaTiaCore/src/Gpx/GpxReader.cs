@@ -101,6 +101,65 @@ public class GpxReader : IDisposable
         reader.Dispose();
     }
 
+    /// <summary>
+    /// Number of way points, routes and tracks in the file; count receives the same number.
+    /// </summary>
+    public static int GetNumberOfElements(string filename, ref int count)
+    {
+        count = GetNumberOfElements(filename, new List<GpxObjectType> { GpxObjectType.WayPoint, GpxObjectType.Route, GpxObjectType.Track });
+        return count;
+    }
+
+    /// <summary>
+    /// Number of the objects of the given kinds (way point, route, track) in the file; the file
+    /// is scanned without building the objects.
+    /// </summary>
+    public static int GetNumberOfElements(string filename, List<GpxObjectType> types)
+    {
+        using var stream = File.OpenRead(filename);
+        using var xml = XmlReader.Create(stream, new XmlReaderSettings { IgnoreComments = true, IgnoreWhitespace = true, DtdProcessing = DtdProcessing.Ignore });
+
+        int count = 0;
+        while (xml.Read())
+        {
+            if (xml.NodeType != XmlNodeType.Element || xml.Depth != 1)
+                continue;
+
+            GpxObjectType type = xml.LocalName switch
+            {
+                "wpt" => GpxObjectType.WayPoint,
+                "rte" => GpxObjectType.Route,
+                "trk" => GpxObjectType.Track,
+                _ => GpxObjectType.None
+            };
+            if (type != GpxObjectType.None && types.Contains(type))
+                count++;
+        }
+        return count;
+    }
+
+    /// <summary>
+    /// True when the stream is well-formed XML with a gpx root element.
+    /// </summary>
+    public static bool IsGpxStreamValid(Stream stream)
+    {
+        try
+        {
+            using var xml = XmlReader.Create(stream, new XmlReaderSettings { CloseInput = false, DtdProcessing = DtdProcessing.Ignore });
+            if (xml.MoveToContent() != XmlNodeType.Element || xml.LocalName != "gpx")
+                return false;
+
+            while (xml.Read())
+            {
+            }
+            return true;
+        }
+        catch (XmlException)
+        {
+            return false;
+        }
+    }
+
     private bool MoveToRoot()
     {
         // ReadToFollowing stops at the end when the root carries a prefix or the document has

@@ -254,7 +254,7 @@ public class GpxRouteEx : GpxRoute, INotifyPropertyChanged
     /// <param name="timeType"></param>
     /// <param name="duration"></param>
     /// <param name="durationWithTraffic"></param>
-    public GpxRouteEx(string distanceUnit, DateTime? time, GpxTimeType timeType, double? duration, double? durationWithTraffic)
+    public GpxRouteEx(string distanceUnit, DateTime? time, GpxTimeType timeType = GpxTimeType.Undefined, double? duration = null, double? durationWithTraffic = null)
     {
         // Null or double.MaxValue seconds, seen as "no value", becomes a zero span, which the
         // Duration getter then treats as unset.

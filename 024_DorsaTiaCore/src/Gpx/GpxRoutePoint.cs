@@ -31,6 +31,9 @@ public class GpxRoutePoint : GpxPoint
 
     public bool HasWarnings => !string.IsNullOrEmpty(Warnings);
 
+    /// <summary>Marks a calculated point taken over into a Garmin BaseCamp style route export.</summary>
+    public bool IsGarminBaseCampStyle { get; set; }
+
     public GpxRoutePoint() { }
 
     /// <summary>
@@ -54,6 +57,7 @@ public class GpxRoutePoint : GpxPoint
         copy.CustomColorHex = CustomColorHex;
         copy.ItineraryItems = ItineraryItems;
         copy.Vehicle = Vehicle;
+        copy.IsGarminBaseCampStyle = IsGarminBaseCampStyle;
         foreach (var p in RoutePoints)
             copy.RoutePoints.Add(p.Clone());
         return copy;

@@ -9,6 +9,16 @@ public class GpxTrackPoint : GpxPoint
 
     public GpxTrackPoint(double latitude, double longitude) : base(latitude, longitude) { }
 
+    /// <summary>
+    /// A track point with every field of the way point (used to build a track from way points).
+    /// </summary>
+    public static GpxTrackPoint FromWayPoint(GpxWayPoint wayPoint)
+    {
+        var trackPoint = new GpxTrackPoint();
+        wayPoint.CopyTo(trackPoint);
+        return trackPoint;
+    }
+
     public new GpxTrackPoint Clone()
     {
         var copy = new GpxTrackPoint();

@@ -33,6 +33,14 @@ public class GpxWriter : IDisposable
         writer.WriteAttributeString("xmlns", GpxNamespaces.AppPrefix, null, GpxNamespaces.App);
     }
 
+    /// <summary>
+    /// True when the creator attribute of a read file names this program as its writer.
+    /// </summary>
+    public static bool IsCreatorDorsaTia(string creator)
+    {
+        return creator != null && creator.StartsWith(Creator, StringComparison.Ordinal);
+    }
+
     public void WriteMetadata(GpxMetadata metadata)
     {
         if (metadata == null)

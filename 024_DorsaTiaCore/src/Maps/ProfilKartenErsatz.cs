@@ -26,5 +26,18 @@ namespace DorsaTia.Core.Maps
             // HereStandard.
             return offlineKarte == MapModeEnum.OfflineMapNight ? MapModeEnum.HereRoadDark : MapModeEnum.HereStandard;
         }
+
+        /// <summary>
+        /// Welche installierte Region für den Ausschnitt aktiviert wird; null lässt die aktive Region.
+        /// <para>Eine Region unter der Ausschnittsmitte geht einer vor, die nur den Rand berührt; die
+        /// aktive Region bleibt, solange sie den Ausschnitt noch so gut deckt wie die Auswahl.</para>
+        /// </summary>
+        public static string? RegionZumAktivieren(IReadOnlyList<string> imAusschnitt, IReadOnlyList<string> amMittelpunkt, string? aktiv)
+        {
+            if (amMittelpunkt.Count > 0)
+                return aktiv != null && amMittelpunkt.Contains(aktiv) ? null : amMittelpunkt[0];
+            if (imAusschnitt.Count == 0 || (aktiv != null && imAusschnitt.Contains(aktiv))) return null;
+            return imAusschnitt[0];
+        }
     }
 }

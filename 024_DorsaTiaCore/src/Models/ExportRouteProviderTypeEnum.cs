@@ -25,6 +25,7 @@ namespace DorsaTia.Core.Models
         Track = 17,
         BoschFlow = 18,
         DMDHub = 19,
-        MRA = 20
+        MRA = 20,
+        TDM = 21
     }
 }

@@ -7,5 +7,6 @@ namespace DorsaTia.Core.Models
         GPSBabelToTomTomDevice,
         POILoaderToHdOrGarminDevice,
         ASCToFileSystem,
+        GPIToHdOrGarminDevice,
     }
 }

@@ -7,6 +7,7 @@ namespace DorsaTia.Core.Models
         KAK = 2,
         KML = 3,
         KMZ = 4,
-        GPX = 5
+        GPX = 5,
+        GPI = 6
     }
 }

@@ -71,6 +71,69 @@ public static class TeilstueckBuendelung
     }
 
     /// <summary>
+    /// Rechnet die Teilstücke zwischen den Punkten: je Gruppe gleicher Einstellungen eine Anfrage,
+    /// deren Linie an den Gruppenpunkten wieder in Teilstücke geteilt wird. Gelingt die Zuordnung
+    /// nicht, wird jedes Teilstück der Gruppe einzeln gerechnet. Fehler, die
+    /// <paramref name="durchreichen"/> nennt, sowie Abbruch und fehlende Pro-Lizenz werden
+    /// weitergereicht; andere landen in <see cref="Ergebnis.Fehler"/>, das Teilstück bleibt null.
+    /// </summary>
+    public static async Task<Ergebnis> BerechneAsync(IRoutingProvider anbieter, IReadOnlyList<GeoLocation> punkte,
+        IReadOnlyList<RoutingOptions> optionenJeTeilstueck, Func<Exception, bool> durchreichen,
+        Action<int, int>? fortschritt, CancellationToken abbruch)
+    {
+        ArgumentNullException.ThrowIfNull(anbieter);
+        ArgumentNullException.ThrowIfNull(punkte);
+        int anzahl = Math.Max(0, punkte.Count - 1);
+
+        var ergebnis = new Ergebnis(anzahl);
+        ergebnis.Gruppen.AddRange(Gruppiere(optionenJeTeilstueck));
+        int fertig = 0;
+        foreach (var gruppe in ergebnis.Gruppen)
+        {
+            // A group of Anzahl segments spans Anzahl + 1 points.
+            var gruppenPunkte = Ausschnitt(punkte, gruppe.ErstesTeilstueck, gruppe.LetztesTeilstueck + 1);
+            var route = await RechneAsync(anbieter, gruppenPunkte, optionenJeTeilstueck[gruppe.ErstesTeilstueck], durchreichen, ergebnis, abbruch);
+            var stellen = route == null ? null : Zuordnung(gruppenPunkte, route);
+            if (stellen != null)
+            {
+                for (int k = 0; k < gruppe.Anzahl; k++)
+                    ergebnis.Setze(gruppe.ErstesTeilstueck + k, Ausschnitt(route!.Points, stellen[k], stellen[k + 1]));
+            }
+            else if (route != null && gruppe.Anzahl > 1)
+            {
+                // The line could not be split at the group points: each segment is asked for on its own.
+                for (int t = gruppe.ErstesTeilstueck; t <= gruppe.LetztesTeilstueck; t++)
+                {
+                    var einzeln = await RechneAsync(anbieter, Ausschnitt(punkte, t, t + 1), optionenJeTeilstueck[t], durchreichen, ergebnis, abbruch);
+                    if (einzeln is { Points.Count: >= 2 })
+                        ergebnis.Setze(t, einzeln.Points);
+                }
+            }
+            fertig += gruppe.Anzahl;
+            fortschritt?.Invoke(fertig, anzahl);
+        }
+        return ergebnis;
+    }
+
+    private static async Task<RouteResult?> RechneAsync(IRoutingProvider anbieter, IReadOnlyList<GeoLocation> punkte,
+        RoutingOptions optionen, Func<Exception, bool> durchreichen, Ergebnis ergebnis, CancellationToken abbruch)
+    {
+        abbruch.ThrowIfCancellationRequested();
+        ergebnis.Anfragen++;
+        try
+        {
+            var route = await anbieter.CalculateRouteAsync(punkte, optionen, abbruch);
+            ergebnis.Warnungen.AddRange(route.Warnings);
+            return route;
+        }
+        catch (Exception ex) when (!IstStandardAbbruch(ex) && !(durchreichen?.Invoke(ex) ?? false))
+        {
+            ergebnis.Fehler.Add(ex);
+            return null;
+        }
+    }
+
+    /// <summary>
     /// Abbruch oder fehlende Pro-Lizenz – solche Fehler werden nicht als Teilfehler behandelt.
     /// </summary>
     public static bool IstStandardAbbruch(Exception ex)

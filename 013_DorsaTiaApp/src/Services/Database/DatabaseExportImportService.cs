@@ -145,6 +145,13 @@ public sealed class DatabaseExportImportService
     }
 
     /// <summary>
+    /// Reads an exported database folder back: the type and category lists among
+    /// <paramref name="files"/>, the tracks, routes and waypoints of <paramref name="gpxFiles"/>.
+    /// </summary>
+    public DatabaseImportSummary Import(IEnumerable<string> files, IEnumerable<string> gpxFiles, IDatabaseProgress progress)
+        => ImportAll(files.Where(f => !f.EndsWith(".gpx", StringComparison.OrdinalIgnoreCase)).Concat(gpxFiles).Distinct(), progress);
+
+    /// <summary>
     /// Stores the tracks and/or routes of the GPX files; returns the numbers of added tracks,
     /// added routes and skipped duplicates.
     /// </summary>

@@ -282,11 +282,11 @@ public static class GarageUpgradeV8
     public static string? ProfilFuerTyp(VehicleTypeEnum typ) => typ switch
     {
         VehicleTypeEnum.Motorbike => "6b0e1a01-7d3c-4c1e-9a10-000000000001",
-        VehicleTypeEnum.Scooter or VehicleTypeEnum.Bicycle => "6b0e1a01-7d3c-4c1e-9a10-000000000002",
-        VehicleTypeEnum.Snowmobile => "6b0e1a01-7d3c-4c1e-9a10-000000000003",
+        VehicleTypeEnum.Bus or VehicleTypeEnum.Car => "6b0e1a01-7d3c-4c1e-9a10-000000000002",
+        VehicleTypeEnum.RV => "6b0e1a01-7d3c-4c1e-9a10-000000000003",
         VehicleTypeEnum.Van or VehicleTypeEnum.Truck => "6b0e1a01-7d3c-4c1e-9a10-000000000004",
-        VehicleTypeEnum.Car => "6b0e1a01-7d3c-4c1e-9a10-000000000005",
-        VehicleTypeEnum.Wheelchair => "6b0e1a01-7d3c-4c1e-9a10-000000000009",
+        VehicleTypeEnum.Bicycle => "6b0e1a01-7d3c-4c1e-9a10-000000000005",
+        VehicleTypeEnum.Walking => "6b0e1a01-7d3c-4c1e-9a10-000000000009",
         _ => "6b0e1a01-7d3c-4c1e-9a10-00000000000a",
     };
 

@@ -3,7 +3,7 @@ namespace DorsaTia.App.Services.Import;
 /// <summary>
 /// Ordnerlayout und Datei-Operationen des Gesamtaustauschs.
 /// </summary>
-public static class Gesamtaustausch
+public static partial class Gesamtaustausch
 {
     public const string DatabaseOrdner = "Database";
     public const string TracksOrdner = "Tracks";

@@ -9,7 +9,7 @@ namespace DorsaTia.App.Services.Pois;
 /// </summary>
 public static class GpxPoiMapper
 {
-    public static POI ToPoi(GpxWayPoint wp, TdDatabase db, string? fallbackTypeName = null, string? fallbackCategoryName = null,
+    public static POI ToPoi(GpxWayPoint wp, TdDatabase? db = null, string? fallbackTypeName = null, string? fallbackCategoryName = null,
         bool copyTypeToHashtags = false, bool copyCategoriesToHashtags = false, string? customHashtags = null)
     {
         var poi = new POI

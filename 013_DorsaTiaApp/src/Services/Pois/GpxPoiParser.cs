@@ -36,7 +36,7 @@ public static class GpxPoiParser
         if (wp is null)
             return null;
 
-        var mapped = GpxPoiMapper.ToPoi(wp, guid: null, defaultType: defaultType, defaultCategory: defaultCategory, copyTypeToHashtags: copyTypeToHashtags, copyCategoriesToHashtags: copyCategoriesToHashtags);
+        var mapped = GpxPoiMapper.ToPoi(wp, fallbackTypeName: defaultType, fallbackCategoryName: defaultCategory, copyTypeToHashtags: copyTypeToHashtags, copyCategoriesToHashtags: copyCategoriesToHashtags);
         var item = new PoiImportItem
         {
             Guid = mapped.GUID ?? Guid.NewGuid().ToString(),

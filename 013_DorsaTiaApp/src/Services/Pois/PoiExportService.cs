@@ -127,7 +127,7 @@ namespace DorsaTia.App.Services.Pois
             foreach (var poi in pois)
             {
                 if (!poi.HasLocation) continue;
-                var wp = GpxPoiMapper.ToWayPoint(poi, includeExtensions: true, garminStyleDescription: options.GarminStyleDescription);
+                var wp = GpxPoiMapper.ToWayPoint(poi, includeTdExtensions: true, garminStyleDescription: options.GarminStyleDescription);
                 // A zero or negative alarm distance leaves the waypoint's proximity as the mapper
                 // set it.
                 if (options.AlarmDistanceMeters > 0)

@@ -216,20 +216,20 @@ public sealed class PoiLayerManager : IDisposable
                     var feature = new GeometryFeature(new Point(worldX, worldY));
                     // Background disc first, then the icon on top of it; a selected POI
                     // gets its own background.
-                    feature.Styles.Add(new SymbolStyle
+                    feature.Styles.Add(new ImageStyle
                     {
-                        ImageSource = item.IsSelected
+                        Image = item.IsSelected
                             ? PushpinRenderer.GetPoiHintergrundGewaehlt()
                             : PushpinRenderer.GetPoiHintergrund(),
                         SymbolScale = (size + 6) / 64.0,
-                        SymbolOffset = new Offset(0, 0),
+                        Offset = new Offset(0, 0),
                         Opacity = item.IsPreviewItem ? 0.75f : 1f,
                     });
-                    feature.Styles.Add(new SymbolStyle
+                    feature.Styles.Add(new ImageStyle
                     {
-                        ImageSource = "file://" + file.Replace('\\', '/'),
+                        Image = "file://" + file.Replace('\\', '/'),
                         SymbolScale = scale,
-                        SymbolOffset = new Offset(0, 0),
+                        Offset = new Offset(0, 0),
                         Opacity = item.IsPreviewItem ? 0.75f : 1f,
                     });
                     if (ShowNames && !string.IsNullOrWhiteSpace(item.Name))

@@ -51,7 +51,7 @@ public sealed class BilderStreetViewSuche
     {
         // An injected handler belongs to the caller, so it is not disposed with this client.
         _http = handler == null ? Gemeinsam : new HttpClient(handler, disposeHandler: false) { Timeout = TimeSpan.FromSeconds(20) };
-        _schluessel = schluessel ?? new Func<string?>(() => MapApiKeys.Fuer(MapApiKeys.Dienst.StreetView));
+        _schluessel = schluessel ?? new Func<string?>(() => MapApiKeys.Fuer(MapApiKeys.Dienst.GoogleMaps));
         _istPro = istPro ?? (() => ProFeatures.IsAllowedWithOwnKey(MapApiKeys.PersonalGoogleKey));
         _ordner = ordner ?? StandardOrdner;
     }

@@ -393,9 +393,9 @@ namespace DorsaTia.App.ViewModels.Database
                         break;
                     default:
                         // With no POIs marked, every listed POI is shown on the map.
-                        var pois = (SelectedPois.Count > 0 ? SelectedPois : Pois).Select(r => r.Poi).ToList();
+                        var pois = (SelectedPois.Count > 0 ? SelectedPois : (IEnumerable<PoiRow>)Pois).Select(r => r.Poi).ToList();
                         if (pois.Count == 0) { return; }
-                        Main.AddPoisToMap(pois, centerMap: false);
+                        Main.AddPoisToMap(pois, isPreview: false);
                         Main.ArePoisVisibleOnMap = true;
                         // The map centers on the first POI that has a location; POIs without
                         // coordinates are still added but never used for centering.
@@ -1578,7 +1578,7 @@ namespace DorsaTia.App.ViewModels.Database
         {
             try
             {
-                Main.AddPoisToMap(pois, centerMap: true);
+                Main.AddPoisToMap(pois, isPreview: true);
                 var last = pois.LastOrDefault(p => p.HasLocation);
                 if (last != null) { Main.CenterMapAt(last.Latitude!.Value, last.Longitude!.Value); }
             }

@@ -227,7 +227,7 @@ public partial class PoiLookupEditViewModel : ViewModelBase
                 var affected = IsTypeEditor
                     ? Db.Pois.GetByType(item.Id)
                     : Db.Pois.GetByCategory(item.Id);
-                Db.Pois.DeleteMany(affected.Select(p => p.Id), includeAudioMemos: true);
+                Db.Pois.DeleteMany(affected.Select(p => p.Id), deleteAttachments: true);
 
                 if (IsTypeEditor) Db.PoiTypes.Delete(item.Id);
                 else Db.PoiCategories.Delete(item.Id);

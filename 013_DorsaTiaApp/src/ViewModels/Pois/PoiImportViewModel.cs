@@ -577,7 +577,7 @@ public partial class PoiImportViewModel : ViewModelBase
             if (db.PoiTypes.FindByName(file.NameWithoutExtension) != null)
                 continue;
             db.PoiTypes.GetOrAdd(file.NameWithoutExtension,
-                iconFilePath: UebernimmBegleitbild(file));
+                thumbnailName: UebernimmBegleitbild(file));
         }
         RefreshTypes();
         if (CurrentImportFile != null)
@@ -595,7 +595,7 @@ public partial class PoiImportViewModel : ViewModelBase
             if (db.PoiCategories.FindByName(file.NameWithoutExtension) != null)
                 continue;
             db.PoiCategories.GetOrAdd(file.NameWithoutExtension,
-                iconFilePath: UebernimmBegleitbild(file));
+                thumbnailName: UebernimmBegleitbild(file));
         }
         RefreshCategories();
         if (CurrentImportFile != null)
@@ -633,7 +633,7 @@ public partial class PoiImportViewModel : ViewModelBase
         if (string.IsNullOrWhiteSpace(name)) return;
         // nur anlegen, wenn kein Datensatz unter dem Namen vorhanden ist
         if (db.PoiTypes.FindByName(name) == null)
-            db.PoiTypes.GetOrAdd(name, iconFilePath: UebernimmBegleitbild(file));
+            db.PoiTypes.GetOrAdd(name, thumbnailName: UebernimmBegleitbild(file));
         RefreshTypes();
         SelectedType = Types.FirstOrDefault(t => t.Name == name) ?? SelectedType;
     }
@@ -646,7 +646,7 @@ public partial class PoiImportViewModel : ViewModelBase
         var name = CapitalizeFirstLetter(file.NameWithoutExtension);
         if (string.IsNullOrWhiteSpace(name)) return;
         if (db.PoiCategories.FindByName(name) == null)
-            db.PoiCategories.GetOrAdd(name, iconFilePath: UebernimmBegleitbild(file));
+            db.PoiCategories.GetOrAdd(name, thumbnailName: UebernimmBegleitbild(file));
         RefreshCategories();
         SelectedCategory = Categories.FirstOrDefault(c => c.Name == name) ?? SelectedCategory;
     }
@@ -746,7 +746,7 @@ public partial class PoiImportViewModel : ViewModelBase
             var sichtbar = parsed.Take(PreviewLimit).ToList();
             if (zeigeFortschritt)
                 fortschritt.Open(Loc.Instance["Poi_Progress_UpdatingPreview"], 0,
-                    sichtbar.Count);
+                    sichtbar.Count, 0);
             var index = 0;
             foreach (var item in sichtbar)
             {
@@ -845,7 +845,8 @@ public partial class PoiImportViewModel : ViewModelBase
         if (item == null) return;
         Main.ArePoisVisibleOnMap = true;
         // The preview replaces any earlier preview point on the map.
-        Main.AddPoisToMap(new[] { item.ToDetachedPoi() }, deletePreview: true);
+        Main.RemovePreviewPoisFromMap();
+        Main.AddPoisToMap(new[] { item.ToDetachedPoi() }, isPreview: true);
         Main.CenterMapAt(item.Latitude, item.Longitude);
     }
 
@@ -1082,7 +1083,7 @@ public partial class PoiImportViewModel : ViewModelBase
 
         try
         {
-            fortschritt.Open(Loc.Instance["Poi_Progress_ImportingPOIs"], 0, ImportFiles.Count);
+            fortschritt.Open(Loc.Instance["Poi_Progress_ImportingPOIs"], 0, ImportFiles.Count, 0);
             var options = BuildOptions();
             int fileIndex = 0;
             foreach (var file in ImportFiles.ToList())

@@ -225,7 +225,7 @@ public partial class PoiInfoPopupViewModel : ViewModelBase
         // handler clears or changes Item.
         var poi = Item;
         CloseRequested?.Invoke();
-        await Main.InsertViaPointAtNearestSegmentAsync(poi.Location, poi.Name, poi.Poi.GUID, manual: false);
+        await Main.InsertViaPointAtNearestSegmentAsync(poi.Location, poi.Name, poi.Poi.GUID, alsShapingPunkt: false);
     }
 
     [RelayCommand]
@@ -266,7 +266,7 @@ public partial class PoiInfoPopupViewModel : ViewModelBase
 
         // POI visibility is switched on first so that the added POI is actually shown.
         Main.ArePoisVisibleOnMap = true;
-        Main.AddPoisToMap(new[] { Item.Poi }, autoImported: false);
+        Main.AddPoisToMap(new[] { Item.Poi }, isPreview: false);
         // Adding the POI to the map turns the open button off, so its state is notified here.
         OnPropertyChanged(nameof(IsOpenEnabled));
     }

@@ -8,6 +8,7 @@ using DorsaTia.Core.Gpx;
 using DorsaTia.Core.Helpers;
 using DorsaTia.Core.Models;
 using DorsaTia.Core.Routing;
+using DorsaTia.App.Services.Routing;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using System;

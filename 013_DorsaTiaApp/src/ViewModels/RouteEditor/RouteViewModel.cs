@@ -166,7 +166,7 @@ public partial class RouteViewModel: ViewModelBase, IEinheitenAbhaengig
 
                 var segment = CalculatedRouteViewModel.FromSegment(
                     rp, viaPoints, route.RoutePoints[naechsteSichtbar],
-                    startOrder: 0, endOrder: 1, distanceUnit: DistanceUnit);
+                    index: 0, totalCount: 1, distanceUnit: DistanceUnit);
                 // The segment takes the stop's pause after PauseBeimLaden has set it, so the order
                 // of these steps matters.
                 segment.PauseInMinutes = vm.PauseViewModel.DurationInMinutes;

@@ -222,10 +222,10 @@ namespace DorsaTia.App.ViewModels.SmartFolders
                 switch (CurrentType)
                 {
                     case GpxItemType.Track:
-                        db.Tracks.DeleteMany(ids, deleteAssociated: true);
+                        db.Tracks.DeleteMany(ids, deleteAttachments: true);
                         break;
                     case GpxItemType.Route:
-                        db.Routes.DeleteMany(ids, deleteAssociated: true);
+                        db.Routes.DeleteMany(ids, deleteAttachments: true);
                         break;
                     default:
                         db.Pois.DeleteMany(ids, true);
@@ -272,7 +272,7 @@ namespace DorsaTia.App.ViewModels.SmartFolders
                             // Earlier preview POIs are cleared first, so only one preview POI is
                             // shown at a time.
                             _main.RemovePreviewPoisFromMap();
-                            _main.AddPoisToMap(new[] { poi }, preview: true);
+                            _main.AddPoisToMap(new[] { poi }, isPreview: true);
                             if (poi.HasLocation)
                                 _main.CenterMapAt(poi.Latitude.Value, poi.Longitude.Value, 7);
                         }

@@ -142,7 +142,7 @@ namespace DorsaTia.App.ViewModels.SmartFolders
                     // Any preview POIs are removed before this POI is added as a normal,
                     // non-preview POI.
                     _main.RemovePreviewPoisFromMap();
-                    _main.AddPoisToMap(new[] { poi }, preview: false);
+                    _main.AddPoisToMap(new[] { poi }, isPreview: false);
                     if (poi.HasLocation)
                         _main.CenterMapAt(poi.Latitude.Value, poi.Longitude.Value);
                 }

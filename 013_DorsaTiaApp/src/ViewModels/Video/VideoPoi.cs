@@ -17,6 +17,24 @@ public sealed partial class VideoPoi : ObservableObject
 		Eintrag = e;
 	}
 
+	/// <summary>
+	/// POI aus der Datenbank oder von der Karte; sein Anhang ist das Bild.
+	/// </summary>
+	public VideoPoi(DorsaTia.Data.Entities.POI poi, VideoBildQuelle quelle)
+		: this(new VideoRechtsEintrag
+		{
+			Name = poi.Name ?? string.Empty,
+			Pfad = poi.AttachmentFullPath,
+			Latitude = poi.Latitude ?? 0,
+			Longitude = poi.Longitude ?? 0,
+			Quelle = quelle,
+			PoiId = poi.Id,
+			TypName = poi.POIType?.Name,
+			KategorieName = poi.POICategory?.Name,
+		})
+	{
+	}
+
 	public VideoRechtsEintrag Eintrag { get; }
 
 	/// <summary>

@@ -63,7 +63,7 @@ public partial class DatabaseView : UserControl
         }
     }
 
-    private void OnLoaded(object? sender, EventArgs e) => AttachViewModel();
+    private void OnLoaded(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => AttachViewModel();
 
     private void AttachViewModel()
     {

@@ -146,7 +146,7 @@ public partial class LicenseUtilityCredentialsView : WizardPageBase
         string json;
         try
         {
-            Progress.Open(L("Licc_ProgressProcessingRequest"), 0, 2, interval: 1, name: FortschrittZugangsdaten);
+            Progress.Open(L("Licc_ProgressProcessingRequest"), 0, 2, 1, FortschrittZugangsdaten);
             var data = new
             {
                 Key = LicenseUtilityRules.TrimLicenseKey(KeyBox.Text) ?? "",

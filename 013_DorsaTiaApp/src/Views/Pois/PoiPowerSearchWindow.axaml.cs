@@ -196,8 +196,8 @@ partial class PoiPowerSearchWindow:Avalonia.Controls.Window,DorsaTia.App.Service
                 {
                     var (x,y)=Mapsui.Projections.SphericalMercator.FromLonLat(r.Item.Longitude,r.Item.Latitude);
                     var feature=new Mapsui.Layers.PointFeature(new Mapsui.MPoint(x,y));
-                    feature.Styles.Add(new Mapsui.Styles.SymbolStyle{
-                        ImageSource=DorsaTia.App.Helpers.PushpinRenderer.GetPowerSearchPoi(r.IsFallbackItem),
+                    feature.Styles.Add(new Mapsui.Styles.ImageStyle{
+                        Image=DorsaTia.App.Helpers.PushpinRenderer.GetPowerSearchPoi(r.IsFallbackItem),
                         SymbolScale=0.8
                     });
                     features.Add(feature);
@@ -362,10 +362,10 @@ partial class PoiPowerSearchWindow:Avalonia.Controls.Window,DorsaTia.App.Service
     private void OnKarteAngeklickt(object? sender,Mapsui.MapInfoEventArgs e)
     {
         // Clicks without a world position are ignored.
-        if(_vm==null || e.MapInfo?.WorldPosition==null) return;
+        if(_vm==null || e.WorldPosition==null) return;
         try
         {
-            var treffer=NadelUnter(e.MapInfo.WorldPosition.X,e.MapInfo.WorldPosition.Y);
+            var treffer=NadelUnter(e.WorldPosition.X,e.WorldPosition.Y);
             // A click that hits no pin closes any open result details.
             if(treffer==null) {_vm.SchliesseTrefferDetails();return;}
             ZeigePopupAnDerNadel(treffer);

@@ -24,7 +24,7 @@ namespace DorsaTia.App.Views.SmartFolders
             ApplyHintWidthRule(e.NewSize.Width);
         }
 
-        private void UserControl_OnAttachedToVisualTree(object sender, EventArgs e)
+        private void UserControl_OnAttachedToVisualTree(object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
         {
             AttachViewModel();
         }

@@ -1,4 +1,4 @@
-namespace DorsaTia.Routing
+namespace DorsaTia.Helpers
 {
     /// <summary>
     /// What to do when no online routing is possible.
