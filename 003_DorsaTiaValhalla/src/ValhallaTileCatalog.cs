@@ -84,7 +84,9 @@ public sealed class ValhallaTileCatalog
                     // A missing or non-integer sizeBytes becomes 0.
                     var size = r.TryGetProperty("sizeBytes", out var vS) && vS.TryGetInt64(out var sv) ? sv : 0L;
                     list.Add(new ValhallaRegion(id, name, url, size, ReadOptionalNames(r),
-                                               ReadOptionalBuiltAtUtc(r)));
+                                               ReadOptionalBuiltAtUtc(r),
+                                               r.TryGetProperty("crossBorder", out var vC) && vC.ValueKind == JsonValueKind.True,
+                                               ReadOptionalBounds(r)));
                 }
             }
         }
@@ -125,6 +127,27 @@ public sealed class ValhallaTileCatalog
             ValhallaDiag.Log("Valhalla pack: index.json - builtAt nicht lesbar (" + ex.GetType().Name + ")");
             return null;
         }
+    }
+
+    /// <summary>
+    /// "bounds": [minLon, minLat, maxLon, maxLat]; corners in either order are normalised, anything
+    /// else (missing, not four numbers, zero width or height) gives null.
+    /// </summary>
+    static ValhallaRegionBounds? ReadOptionalBounds(JsonElement r)
+    {
+        if (!r.TryGetProperty("bounds", out var v) || v.ValueKind != JsonValueKind.Array) return null;
+        var values = new List<double>(4);
+        foreach (var item in v.EnumerateArray())
+        {
+            if (item.ValueKind == JsonValueKind.Number && item.TryGetDouble(out var d)) values.Add(d);
+        }
+        if (values.Count != 4) return null;
+        var minLon = Math.Min(values[0], values[2]);
+        var maxLon = Math.Max(values[0], values[2]);
+        var minLat = Math.Min(values[1], values[3]);
+        var maxLat = Math.Max(values[1], values[3]);
+        if (maxLon <= minLon || maxLat <= minLat) return null;
+        return new ValhallaRegionBounds(minLon, minLat, maxLon, maxLat);
     }
 
     public bool IsRemoteCatalogLoaded => _remoteCatalog != null;

@@ -25,5 +25,6 @@ namespace DorsaTia.Contracts
         public const string SendEmailError = "SendEmailError";
         public const string UserNameAlreadyExists = "UserNameAlreadyExists";
         public const string EmailAlreadyExists = "EmailAlreadyExists";
+        public const int StandardBySerial90 = 90;
     }
 }

@@ -21,6 +21,11 @@ namespace DorsaTia.Contracts
 
         public string SasUri { get; set; }
 
+        /// <summary>
+        /// True when the entry names both the file (ItemId) and the address to fetch it from (SasUri).
+        /// </summary>
+        public bool IsValid => !String.IsNullOrEmpty(ItemId) && !String.IsNullOrEmpty(SasUri);
+
         public int? Difficulty { get; set; }
         public double? Distance { get; set; }
         public double? Duration { get; set; }

@@ -244,7 +244,9 @@ namespace DorsaTia.Diagnostics
                 System.Diagnostics.StackTrace stack;
                 try
                 {
-                    stack = new System.Diagnostics.StackTrace(uiThread, true);
+                    // StackTrace(Thread, bool) is .NET Framework only; on this runtime another
+                    // thread's stack cannot be read, and the catch below logs that.
+                    throw new PlatformNotSupportedException("StackTrace(Thread)");
                 }
                 finally
                 {

@@ -368,7 +368,7 @@ namespace DorsaTia.Export
                     // folder.
                     if (File.Exists(targetPath))
                     {
-                        targetPath = targetPath.GetUniqueFilename();
+                        targetPath = FileHelper.GetUniqueFilename(targetPath);
                     }
 
                     // Reduce number of via points if wanted

@@ -554,7 +554,7 @@ namespace DorsaTia.Export
                     Settings.Default.Save();
 
                     var map = MainViewModel.Current.Map;
-                    settings.ExportFilename = GoogleMapsHelper.ExportRouteToHTML(routeViewModel, CreateGoogleMapsURL(routeViewModel, settings, map), dialog.FileName);
+                    settings.ExportFilename = GoogleMapsHelper.ExportRouteToHTML(routeViewModel, CreateGoogleMapsURL(routeViewModel, settings, map), dialog.FileName, true);
                 }
                 else
                 {

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.Linq;
 using DorsaTia.Core.Gpx;
+using DorsaTia.Helpers;
 
 namespace DorsaTia.Extensions
 {
@@ -45,6 +47,24 @@ namespace DorsaTia.Extensions
                 return collection[index - 1];
 
             return null;
+        }
+
+        /// <summary>
+        /// Sum of the distances between neighbouring points (GpxHelper.GetTotalDistance); 0 for
+        /// fewer than two points.
+        /// </summary>
+        public static double GetTotalDistance<T>(this GpxPointCollection<T> collection) where T : GpxPoint
+        {
+            return GpxHelper.GetTotalDistance(collection.Cast<GpxPoint>().ToList());
+        }
+
+        extension<T>(GpxPointCollection<T> collection) where T : GpxPoint
+        {
+            /// <summary>The first point, or null when the collection is empty.</summary>
+            public T StartPoint => collection.FirstOrDefault();
+
+            /// <summary>The last point, or null when the collection is empty.</summary>
+            public T EndPoint => collection.LastOrDefault();
         }
     }
 }

@@ -115,7 +115,7 @@ namespace DorsaTia.Helpers
       {
         try
         {
-          var catalog = offlineMaps.EnsureRemoteCatalogReadyAsync(forceRefresh: false);
+          var catalog = offlineMaps.EnsureRemoteCatalogReadyAsync(forceRetry: false);
           // The catalogue task is not cancelled on timeout. It keeps running, and this call
           // continues with whatever region bounds are already loaded.
           if (await Task.WhenAny(catalog, Task.Delay(TimeSpan.FromSeconds(5))).ConfigureAwait(true) != catalog)
@@ -147,7 +147,7 @@ namespace DorsaTia.Helpers
           break;
         }
 
-        var status = OfflineRegionInfo.StatusOf(declared, candidate, ownPackageExists: false);
+        var status = OfflineRegionInfo.StatusOf(declared, candidate, isDownloading: false);
         if (OfflineRegionInfo.HasRoutingData(candidate))
         {
           // Installed with routing data, yet the route is still not covered: not offered again.

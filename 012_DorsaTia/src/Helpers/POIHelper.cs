@@ -2142,7 +2142,7 @@ namespace DorsaTia.Helpers
                 if (!DatabaseFileHelper.Exists(DatabaseFileKind.POI, poi.Attachment))
                 {
                     string fileName = DatabaseFileHelper.GetPathForNewFile(DatabaseFileKind.POI, poi.GUID + ".jpg");
-                    string webSite = StreetSideImageHelper.TryFindStreetSideImage(poi.Location, fileName);
+                    string webSite = StreetSideImageHelper.TryFindStreetSideImage(poi.Location, fileName, 1, 0, 0);
                     if (File.Exists(fileName))
                     {
                         poi.Attachment = DatabaseFileHelper.ToAttachmentValue(fileName);

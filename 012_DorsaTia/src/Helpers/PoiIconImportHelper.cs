@@ -102,11 +102,11 @@ namespace DorsaTia.Helpers
                 string iconFile = Path.Combine(CachedFileHelper.GetPOIIconPath(), iconName);
                 if (hatKat)
                 {
-                    _ = POIIconManager.Current.AddIcon(kategorie, iconFile);
+                    POIIconManager.Current.AddIcon(kategorie, iconFile);
                 }
                 else
                 {
-                    _ = POIIconManager.Current.AddIcon(typ, iconFile);
+                    POIIconManager.Current.AddIcon(typ, iconFile);
                 }
             }
             catch (Exception ex)

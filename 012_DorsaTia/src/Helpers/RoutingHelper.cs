@@ -1118,7 +1118,7 @@ namespace DorsaTia.Helpers
 				if (Settings.Default.AllanexWaypointType == 0 || Settings.Default.AllanexWaypointType == 1)
 				{
 					var pois = GpxHelper.FindPOIsAlongRoute(MainViewModel.Current, tempAllanexRoute, kakimeterLevel * 5.0d,
-															Settings.Default.AllanexPOIType);
+															Settings.Default.AllanexPOIType, null);
 
 					if (!pois.IsNullOrEmpty())
 					{
@@ -1328,7 +1328,7 @@ namespace DorsaTia.Helpers
 			CalculatedRouteViewModel calcRoute1 = startpoint.CurrentCalculatedRoute;
 			// Compares the first leg with the last leg read backwards, to find a loop route that
 			// starts and ends on the same road.
-			var deadEnds01 = TryGetFirstNotMatchingPoint(endpoint.CurrentCalculatedRoute.RoutePoints.Reverse().ToList(), calcRoute1.RoutePoints.ToList());
+			var deadEnds01 = TryGetFirstNotMatchingPoint(endpoint.CurrentCalculatedRoute.RoutePoints.AsEnumerable().Reverse().ToList(), calcRoute1.RoutePoints.ToList());
 			if (deadEnds01.Count > 0)
 			{
 				var last = deadEnds01.Last();
@@ -1344,7 +1344,7 @@ namespace DorsaTia.Helpers
 				{
 					var calcRoute = routePoint.CurrentCalculatedRoute;
 					var calcRouteNext = nextRoutePoint.CurrentCalculatedRoute;
-					var deadEnds = TryGetFirstNotMatchingPoint(calcRoute.RoutePoints.Reverse().ToList(), calcRouteNext.RoutePoints.ToList());
+					var deadEnds = TryGetFirstNotMatchingPoint(calcRoute.RoutePoints.AsEnumerable().Reverse().ToList(), calcRouteNext.RoutePoints.ToList());
 					if (deadEnds.Count > 0)
 					{
 						geaendert = true;

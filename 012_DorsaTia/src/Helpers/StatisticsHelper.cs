@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DorsaTia.Models;
+using DorsaTia.Core.Gpx;
 
 namespace DorsaTia.Helpers
 {
@@ -35,7 +35,7 @@ namespace DorsaTia.Helpers
         /// The highest speed that is not an outlier among the points' speeds; 0 when no point has
         /// a speed.
         /// </summary>
-        public static double GetTopSpeed(List<GpxTrackPointAnalysis> trackPoints)
+        public static double GetTopSpeed(IEnumerable<GpxTrackPoint> trackPoints)
         {
             var speeds = trackPoints?.Where(p => p.Speed.HasValue).Select(p => (double)p.Speed.Value).ToList() ?? new List<double>();
             var valid = GetOutLiers(speeds);

@@ -394,7 +394,7 @@ namespace DorsaTia.Helpers
                         pointsToResolve.Count,
                         0,
                         $"{Properties.Resources.Progress_ProcessingGoogleMapsRoute}...",
-                        tag: nameof(TryParseGoogleMapsUrlV7));
+                        instanceName: nameof(TryParseGoogleMapsUrlV7));
 
                         foreach (var pointToResolve in pointsToResolve)
                         {

@@ -465,7 +465,7 @@ namespace DorsaTia.Managers
 
                 // Route Metrics. 
                 if (route.HasRouteMetrics == false)
-                    await RouteHelper.CalculateRouteMetricsAsync(route, showProgressBar: true);
+                    await RouteHelper.CalculateRouteMetricsAsync(route, calculateElevation: true);
 
                 if (route.HasRouteMetrics == true)
                 {

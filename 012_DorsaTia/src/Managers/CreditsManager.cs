@@ -11,6 +11,8 @@ namespace DorsaTia.Managers
     /// </summary>
     public class CreditsManager
     {
+        public enum CreditType { Login = 1 }
+
         private static CreditsManager current;
         private int CBDRate { get; set; }
         public static CreditsManager Current

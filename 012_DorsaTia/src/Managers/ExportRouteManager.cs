@@ -346,7 +346,7 @@ namespace DorsaTia.Managers
 
 		public void ResetSelection()
 		{
-			SettingsList.ForEach(s => s.IsEnabled = false);
+			SettingsList.ToList().ForEach(s => s.IsEnabled = false);
 
 			CurrentSettings = null;
 		}

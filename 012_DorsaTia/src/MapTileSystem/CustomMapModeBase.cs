@@ -144,8 +144,8 @@ namespace DorsaTia.MapTileSystem
                 }
                 // Added after the base layer so it draws above it, with the user's opacity letting
                 // the base show through.
-                map.Children.Add(TileLayer);
-                TileLayer.Opacity = Settings.MapLayerOpacity;
+                map.Children.Add((UIElement)TileLayer);
+                ((UIElement)TileLayer).Opacity = Settings.MapLayerOpacity;
                 MapRenderDiagnostics.Log(
                     $"KARTE aktiviert: {Settings.MapModeEnum} / Basis {Settings.BaseMapMode} | Deckkraft {Settings.MapLayerOpacity} | Caching {Settings.CachingMode} | Adresse: {(string.IsNullOrEmpty(this.UriFormat) ? "(leer)" : this.UriFormat)}");
                 map.Background = new SolidColorBrush(Settings.BackgroundColor);

@@ -18,7 +18,7 @@ namespace DorsaTia.Routing
     ///
     /// Auswahl der Abschnitte: zuerst der Kurven-Lotto
     /// (DorsaTia.Offline.Allanex.AllanexLottoPlanner), ohne Ergebnis die
-    /// Korridor-Planung DorsaTia.Offline.Allanex.AllanexWaypointPlanner.Plan.
+    /// Korridor-Planung DorsaTia.Core.Routing.Allanex.AllanexWaypointPlanner.Plan.
     /// </summary>
     internal static class AllanexRouteBuilder
     {
@@ -179,8 +179,8 @@ namespace DorsaTia.Routing
                         int zoom = MathClamp(10, archive.MinZoom, archive.MaxZoom);
                         Func<AllanexBounds, IReadOnlyList<CurvySegment>> loadLegCandidates = bounds =>
                             AllanexCurvySegmentLoader.LoadSegmentsInBounds(archive.GetTile, zoom, bounds, trace, cancellationToken);
-                        Func<double, IReadOnlyList<CurvySegment>> loadCorridorCandidates = corridorKm =>
-                            AllanexCurvySegmentLoader.LoadSegments(archive.GetTile, zoom, basePoints, corridorKm, trace, cancellationToken);
+                        Func<double, IReadOnlyList<DorsaTia.Core.Routing.Allanex.CurvySegment>> loadCorridorCandidates = corridorKm =>
+                            DorsaTia.Core.Routing.Allanex.AllanexCurvySegmentLoader.LoadSegments(archive.GetTile, zoom, basePoints, corridorKm, trace, cancellationToken);
                         IReadOnlyList<AllanexPlannedSegment> segments = PlanSegmentsWithFallback(
                             userPoints, basePoints, baseResult.DistanceMeters, planBudget,
                             plannerSeed, loadLegCandidates, loadCorridorCandidates, trace, tiers);
@@ -219,7 +219,7 @@ namespace DorsaTia.Routing
             IReadOnlyList<GeoLocation> waypoints, IReadOnlyList<GeoLocation> basePoints,
             double baseDistanceMeters, int pointBudget, int seed,
             Func<AllanexBounds, IReadOnlyList<CurvySegment>> loadLegCandidates,
-            Func<double, IReadOnlyList<CurvySegment>> loadCorridorCandidates,
+            Func<double, IReadOnlyList<DorsaTia.Core.Routing.Allanex.CurvySegment>> loadCorridorCandidates,
             Action<string> log, CurvyTierSelection tiers)
         {
             if (log == null) log = delegate(string _) { };
@@ -251,13 +251,13 @@ namespace DorsaTia.Routing
 
             log("ALLANEX: Kurven-Lotto ohne waehlbare Abschnitte (" + lottoPlan.CandidatesSeen + " Kandidaten) - "
                 + "Rueckfall auf die Korridor-Planung");
-            AllanexPlannerOptions options = new AllanexPlannerOptions
+            DorsaTia.Core.Routing.Allanex.AllanexPlannerOptions options = new DorsaTia.Core.Routing.Allanex.AllanexPlannerOptions
             {
                 MaxThroughPoints = pointBudget,
-                EnabledTiers = tiers
+                EnabledTiers = new DorsaTia.Core.Maps.CurvyTierSelection(tiers.Tier1, tiers.Tier2, tiers.Tier3)
             };
-            IReadOnlyList<CurvySegment> corridorCandidates = loadCorridorCandidates(options.CorridorKm);
-            AllanexPlan plan = AllanexWaypointPlanner.Plan(basePoints, baseDistanceMeters, corridorCandidates, options);
+            IReadOnlyList<DorsaTia.Core.Routing.Allanex.CurvySegment> corridorCandidates = loadCorridorCandidates(options.CorridorKm);
+            DorsaTia.Core.Routing.Allanex.AllanexPlan plan = AllanexWaypointPlanner.Plan(basePoints, baseDistanceMeters, corridorCandidates, options);
             if (plan.Segments.Count == 0)
             {
                 log("ALLANEX: keine einfuegbaren Kurven-Abschnitte (" + corridorCandidates.Count
@@ -267,7 +267,7 @@ namespace DorsaTia.Routing
 
             log("ALLANEX: " + plan.Segments.Count + " Kurven-Abschnitte / " + plan.ThroughPoints.Count + " Durchfahrtspunkte "
                 + "aus der Korridor-Planung eingefuegt (Umweg-Schaetzung " + (plan.DetourSpentMeters / 1000.0).ToString("F1") + " km)");
-            return plan.Segments;
+            return plan.Segments.Select(s => new AllanexPlannedSegment(s.Entry, s.Exit, s.EntryAlongMeters, s.ExitAlongMeters)).ToList();
         }
 
         /// <summary>
@@ -516,7 +516,7 @@ namespace DorsaTia.Routing
                 })
                 .OrderBy(p => p.Value)
                 .ToList();
-            List<GeoLocation> points = AllanexWaypointPlanner.MergeIntoWaypoints(originalWaypoints, basePoints, through).ToList();
+            List<GeoLocation> points = AllanexWaypointPlanner.MergeIntoWaypoints(originalWaypoints, basePoints, through.Select(p => (p.Key, p.Value)).ToList()).ToList();
             foreach (KeyValuePair<GeoLocation, GeoLocation> helper in helpers)
             {
                 // Helpers were added in via order, so each one lands directly behind its via. A

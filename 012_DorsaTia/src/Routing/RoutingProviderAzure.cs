@@ -95,7 +95,7 @@ namespace DorsaTia.Routing
                                 // routes from the first batch, so alternative N of every batch
                                 // extends alternative N of the first. ElementAt throws if a later
                                 // batch returns more routes than the first did.
-                                _ = alternativeRoutes.ElementAt(index++).Append(route);
+                                alternativeRoutes.ElementAt(index++).Append(route);
                             }
                         }
                     }
@@ -190,7 +190,7 @@ namespace DorsaTia.Routing
                         {
                             foreach (var point in leg.points)
                             {
-                                _ = routeResult.RoutePoints.Add(new GpxRoutePoint
+                                routeResult.RoutePoints.Add(new GpxRoutePoint
                                 {
                                     Latitude = point.latitude,
                                     Longitude = point.longitude,
@@ -502,7 +502,7 @@ namespace DorsaTia.Routing
             }
 
             // Reset first.
-            routeViewModel.RoutePoints.ForEach(p => p.ClearCalculatedRoutes());
+            routeViewModel.RoutePoints.ToList().ForEach(p => p.ClearCalculatedRoutes());
 
             try
             {
@@ -526,7 +526,7 @@ namespace DorsaTia.Routing
 
                             foreach (var point in leg.points)
                             {
-                                _ = routeResult.RoutePoints.Add(new GpxRoutePoint
+                                routeResult.RoutePoints.Add(new GpxRoutePoint
                                 {
                                     Latitude = point.latitude,
                                     Longitude = point.longitude,

@@ -93,7 +93,7 @@ namespace DorsaTia.ViewModels
       "```"
     };
 
-    public AIRouteViewModel(string? start, string? end, string? vias, string? result)
+    public AIRouteViewModel(string? start, string? end, string? vias, string? result = null)
     {
       // save parameters
       this.Start = start?.Trim();

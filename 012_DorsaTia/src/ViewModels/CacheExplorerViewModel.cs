@@ -548,9 +548,9 @@ namespace DorsaTia.ViewModels
                     {
                         ProgressInfoManager.Current.IncrementProgress();
 
-                        // Forces PreserveWayPointFilterIcons for this import only; the finally
+                        // Forces AskUser for this import only; the finally
                         // block puts the user's setting back even when the import fails.
-                        Settings.Default.WayPointImportOption = (int)WayPointImportOptionEnum.PreserveWayPointFilterIcons;
+                        Settings.Default.WayPointImportOption = (int)WayPointImportOptionEnum.AskUser;
 
                         // The file is read three times, once per data type, into the session's
                         // track and route collections. Waypoints read from the file end up in
@@ -652,7 +652,7 @@ namespace DorsaTia.ViewModels
 
                 this.MainViewModel.TransientWayPointList.Clear();
 
-                Settings.Default.WayPointImportOption = (int)WayPointImportOptionEnum.PreserveWayPointFilterIcons;
+                Settings.Default.WayPointImportOption = (int)WayPointImportOptionEnum.AskUser;
 
                 if (File.Exists(cacheItem.FullName))
                 {
@@ -833,7 +833,7 @@ namespace DorsaTia.ViewModels
 
                 this.MainViewModel.TransientWayPointList.Clear();
 
-                Settings.Default.WayPointImportOption = (int)WayPointImportOptionEnum.PreserveWayPointFilterIcons;
+                Settings.Default.WayPointImportOption = (int)WayPointImportOptionEnum.AskUser;
 
                 foreach (CacheItemViewModel nextCacheItem in this.CacheItems)
                 {

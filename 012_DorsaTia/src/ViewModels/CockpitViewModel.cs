@@ -22,7 +22,7 @@ namespace DorsaTia.ViewModels
     /// <summary>
     /// View model implementing Cockpit section
     /// </summary>
-    public class CockpitViewModel : ViewModelBase
+    public partial class CockpitViewModel : ViewModelBase
     {
         // process variable
 

@@ -144,7 +144,7 @@ namespace DorsaTia.ViewModels
                     if (!preParsedRecords.IsNullOrEmpty())
                     {
                         //Make sure it has line breaks
-                        return preParsedRecords.ReplaceText("[newline]", "\r\n");
+                        return ListExtensions.ReplaceText(preParsedRecords, "[newline]", "\r\n");
                     }
 
                     return preParsedRecords;

@@ -464,7 +464,7 @@ namespace DorsaTia.ViewModels
                             RoutingProfileViewModel routingProfileFromJson = JsonConvert.DeserializeObject<RoutingProfileViewModel>(routePoint.RoutingProfile);
                             if (routingProfileFromJson != null)
                             {
-                                IEnumerable<RoutingProfileViewModel> vorhandeneRoutingprofile = MainViewModel.Current.RoutingOptionsViewModel.RoutingProfilesViewModel.RoutingProfiles;
+                                IList<RoutingProfileViewModel> vorhandeneRoutingprofile = MainViewModel.Current.RoutingOptionsViewModel.RoutingProfilesViewModel.RoutingProfiles;
 
                                 RoutingProfileViewModel routingProfile = DorsaTia.Helpers.TdmImportHelper.WaehleProfil(
                                     routingProfileFromJson,
@@ -1771,7 +1771,7 @@ namespace DorsaTia.ViewModels
             {
                 if (this.RoutePoint.SpeedLimit != value)
                 {
-                    this.RoutePoint.SpeedLimit = value;
+                    this.RoutePoint.SpeedLimit = (int?)value;
                     this.OnPropertyChanged("SpeedLimit");
                 }
             }
@@ -1787,7 +1787,7 @@ namespace DorsaTia.ViewModels
             {
                 if (this.RoutePoint.TruckSpeedLimit != value)
                 {
-                    this.RoutePoint.TruckSpeedLimit = value;
+                    this.RoutePoint.TruckSpeedLimit = (int?)value;
                     this.OnPropertyChanged("TruckSpeedLimit");
                 }
             }

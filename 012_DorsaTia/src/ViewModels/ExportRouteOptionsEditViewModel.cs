@@ -851,9 +851,9 @@ namespace DorsaTia.ViewModels
 
             ARRoutePointNumbers.Clear();
 
-            // Both branches offer the same keys except 102, which only the non-Navigation list
+            // Both branches offer the same keys except 102, which only the list for an enabled shaping option
             // contains.
-            if (MainViewModel.ShapingPointOption == RefineRouteShapingPointOptionTypeEnum.Navigation)
+            if (MainViewModel.ShapingPointOption == ShapingPointOptionEnum.Disabled)
             {
                 ARRoutePointNumbers.Add(new RefineRouteOption(0, Resources.Text_RefineRouteMaxPoints_Individual));
                 ARRoutePointNumbers.Add(new RefineRouteOption(2, Resources.Text_RefineRouteMaxPoints_2));

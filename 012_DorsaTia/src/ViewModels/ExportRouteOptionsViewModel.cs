@@ -597,9 +597,9 @@ namespace DorsaTia.ViewModels
                     else
                     {
                         isExported = await CurrentSettings.Provider.RunCloudExportAsync(View, route, CurrentSettings);
-                        // Cloud exports change the set of GPX items, so listeners are told to
-                        // reload all GPX files after each upload.
-                        Messenger.Default.Send<GpxItemsChangedMessage>(new GpxItemsChangedMessage(GpxItemType.AllGpxFiles));
+                        // Cloud exports change the set of cloud routes, so listeners are told to
+                        // reload their route list after each upload.
+                        Messenger.Default.Send<GpxItemsChangedMessage>(new GpxItemsChangedMessage(Contracts.GpxItemType.Route));
                     }
                     if(isExported == false)
                     {

@@ -875,7 +875,7 @@ namespace DorsaTia.ViewModels
                     }
                     catch (Exception ex)
                     {
-                        Trace.WriteLine($"{nameof(wayPointResolver)}.{nameof(wayPointResolver.GetWayPoints)} failed: {ex} Searchparameters: {searchParameters}", "Error");
+                        Trace.WriteLine($"{nameof(wayPointResolver)}.{nameof(wayPointResolver.GetWayPointsAsync)} failed: {ex} Searchparameters: {searchParameters}", "Error");
                     }
 
                     // No results for the name: search again by the route point's own coordinates,

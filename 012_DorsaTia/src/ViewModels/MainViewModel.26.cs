@@ -603,7 +603,7 @@ namespace DorsaTia.ViewModels
 				{
 						try
 						{
-								BaseRoute route = (CurrentTrack != null) ? CurrentTrack as BaseRoute : CurrentRoute as BaseRoute;
+								Contracts.IInfoProvider route = (CurrentTrack != null) ? CurrentTrack as Contracts.IInfoProvider : CurrentRoute as Contracts.IInfoProvider;
 						}
 						catch (Exception ex)
 						{

@@ -546,7 +546,7 @@ namespace DorsaTia.ViewModels
                 videoHelper.Open(this.Parent, this.CurrentTrack.DefaultName, width, height);
 
                 // Mark last map image in order to append it at the end for a couple of seconds.
-                Screenshot mapImage = null;
+                System.Windows.Media.Imaging.BitmapSource mapImage = null;
                 bool isFirstMapImage = true;
 
                 this.Parent.Dispatcher.Invoke(() =>
@@ -587,7 +587,7 @@ namespace DorsaTia.ViewModels
                             //Remove existing POIs on change.
                             this.Parent.Dispatcher.Invoke(() =>
                             {
-                                this.Map.ClearPOIs();
+                                this.Map.RemoveItemsOfType<PoiViewModel>();
                             });
 
                             // Add Trackpoint if not previous Trackpoint.
@@ -603,7 +603,7 @@ namespace DorsaTia.ViewModels
                                     totalDistance += trackPoint.GetDistanceFrom(lastTrackPoint);
                                     this.Parent.Dispatcher.Invoke(() =>
                                     {
-                                        this.CockpitViewModel.UpdateValues(this.Cockpit, totalDistance, trackPoint.Speed, trackPoint.Elevation);
+                                        this.Cockpit.UpdateValues(totalDistance, trackPoint.Speed, trackPoint.Elevation);
                                     });
                                 }
 
@@ -620,7 +620,7 @@ namespace DorsaTia.ViewModels
                                     videoAnimationSkipCount = 0;
                                     this.Map.Dispatcher.Invoke(() =>
                                     {
-                                        this.UpdateLine(polyline.Locations, lineColor);
+                                        this.UpdateAnimatedMap(trackPoints, currentPushPin, totalDistance, lineColor, polyline);
                                     });
                                     trackPoints.Clear();
                                     trackPoints.Add(trackPoint);

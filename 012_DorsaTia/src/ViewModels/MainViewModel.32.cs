@@ -281,7 +281,7 @@ namespace DorsaTia.ViewModels
             {
                 // The enum value itself is used as the number of tracks to take, newest first by
                 // date.
-                if (importPeriod != null && importPeriod != ImportPeriodEnum.Never)
+                if (importPeriod != null && importPeriod != ImportPeriodEnum.All)
                 {
                     foreach (var track in downloadedTracks.OrderByDescending(t => t.Date).Take((int)importPeriod))
                     {

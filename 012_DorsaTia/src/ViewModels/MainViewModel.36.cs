@@ -218,7 +218,7 @@ namespace DorsaTia.ViewModels
                         int iindex = Map.Children.Add(MapRouteMap);
 
                         // Opacity aus dem Settings-Slider (in Prozent)
-                        Map.Children[iindex].Opacity = StrokeOpacity / 100d;
+                        Map.Children[iindex].Opacity = (int)StrokeOpacity / 100d;
 
                         if(IsPushpinsEnabled)
                         {

@@ -576,7 +576,7 @@ namespace DorsaTia.ViewModels
                 var routePoint = new EditGpxRoutePointViewModel(startPoint, 0, startPoint.Name, System.Windows.Media.Color.FromRgb(0, 0, 0));
                 // The new point is inserted with index 0 and then the route is queued for
                 // recalculation before it is drawn.
-                this.CurrentRoute.InsertRoutePoint(routePoint, true);
+                this.CurrentRoute.InsertRoutePoint(routePoint, true, true);
 
                 RoutingManager.Current.CalculateRouteQueued(this.CurrentRoute);
                 DisplayRouteOnMap(this.CurrentRoute);

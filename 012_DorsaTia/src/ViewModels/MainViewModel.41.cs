@@ -269,16 +269,16 @@ namespace DorsaTia.ViewModels
             // whatever they held before, which matters for a replaced route.
             if (vm.RouteMetrics != null && vm.RouteMetrics.IsValid)
             {
-              route.TopSpeed = new double?(vm.RouteMetrics.TopSpeed.Round(2));
-              route.AverageSpeed = new double?(vm.RouteMetrics.AverageSpeed.Round(2));
-              route.Curves = new double?(vm.RouteMetrics.CurvesTotal.Round(0));
-              route.Curviness = new double?(vm.RouteMetrics.Curviness.Round(2));
+              route.TopSpeed = vm.RouteMetrics.TopSpeed.Round(2);
+              route.AverageSpeed = vm.RouteMetrics.AverageSpeed.Round(2);
+              route.Curves = vm.RouteMetrics.CurvesTotal.Round(0);
+              route.Curviness = vm.RouteMetrics.Curviness.Round(2);
               route.Difficulty = new int?(vm.RouteMetrics.Difficulty.HasValue ? (int) vm.RouteMetrics.Difficulty.Value : 0);
               route.DifficultyDisplayText = vm.RouteMetrics.DifficultyDisplayText;
-              route.ElevationMax = new double?(vm.RouteMetrics.MaxElevation.Round(2));
-              route.ElevationDeltaTotal = new double?(vm.RouteMetrics.ElevationDeltaTotal.Round(2));
-              route.ElevationDeltaUp = new double?(vm.RouteMetrics.ElevationDeltaUp.Round(2));
-              route.ElevationDeltaDown = new double?(vm.RouteMetrics.ElevationDeltaDown.Round(2));
+              route.ElevationMax = vm.RouteMetrics.MaxElevation.Round(2);
+              route.ElevationDeltaTotal = vm.RouteMetrics.ElevationDeltaTotal.Round(2);
+              route.ElevationDeltaUp = vm.RouteMetrics.ElevationDeltaUp.Round(2);
+              route.ElevationDeltaDown = vm.RouteMetrics.ElevationDeltaDown.Round(2);
             }
             // The GPX copy is named after the route GUID, so a replaced route writes over its
             // earlier file; any existing file is deleted before export.

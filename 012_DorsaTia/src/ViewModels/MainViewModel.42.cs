@@ -44,7 +44,7 @@ namespace DorsaTia.ViewModels
                     {
                         if (!string.IsNullOrEmpty(Settings.Default.LastActiveProMapMode))
                         {
-                            MapModeViewModel mvm = MapModesViewModel.Modes.FirstOrDefault(mode => mode.Id == Settings.Default.LastActiveProMapMode);
+                            MapModeViewModel mvm = MapModesViewModel.Modes.FirstOrDefault(mode => mode.MapModeEnum.ToString() == Settings.Default.LastActiveProMapMode);
                             if (mvm != null)
                             {
                                 if (mvm.MapModeEnum != MapMode)
@@ -604,7 +604,7 @@ namespace DorsaTia.ViewModels
 
                 if (propertyName == nameof(MapMode))
                 {
-                    await SetMapMode();
+                    SetMapMode(MapMode, false);
                 }
             }
             catch (Exception ex)

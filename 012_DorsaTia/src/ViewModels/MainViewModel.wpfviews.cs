@@ -130,5 +130,58 @@ namespace DorsaTia.ViewModels
             public MainViewModel viewModel;
             public VideoHelper videoHelper;
         }
+
+        /// <summary>
+        /// Position of the cockpit in the track video; the track worker hands it to
+        /// CreateAndShowCockpit and DestroyCockpit. The cockpit is one panel of the main window,
+        /// so there is only the one position 0.
+        /// </summary>
+        private int index = 0;
+
+        /// <summary>
+        /// Shows the cockpit for the track video, as the route worker does for routes: read the
+        /// settings again and, when the cockpit is switched on, start it with the track length.
+        /// </summary>
+        private void CreateAndShowCockpit(int cockpitIndex)
+        {
+            Cockpit.Initialize();
+            if (Cockpit.IsEnabled)
+            {
+                OnPropertyChanged(nameof(AnimationSymbol));
+                Cockpit.Start(CurrentTrack != null ? CurrentTrack.Distance : 0);
+            }
+        }
+
+        /// <summary>
+        /// Hides the cockpit shown by CreateAndShowCockpit.
+        /// </summary>
+        private void DestroyCockpit(int cockpitIndex)
+        {
+            Cockpit.IsVisible = false;
+        }
+
+        /// <summary>
+        /// A new, empty line for one segment of the track video; the worker sets colour and width
+        /// and adds it to the map.
+        /// </summary>
+        private MapPolyline NewTrackLine()
+        {
+            var line = new MapPolyline();
+            line.StrokeStartLineCap = System.Windows.Media.PenLineCap.Round;
+            line.StrokeEndLineCap = System.Windows.Media.PenLineCap.Round;
+            line.StrokeLineJoin = System.Windows.Media.PenLineJoin.Round;
+            line.Locations = new LocationCollection();
+            line.Tag = CurrentTrack?.GUID;
+
+            return line;
+        }
+
+        /// <summary>
+        /// Removes the lines the track video has drawn so far (on cancel).
+        /// </summary>
+        private void ClearCurrentTrackLines()
+        {
+            Map.ClearChildren<MapPolyline>();
+        }
     }
 }

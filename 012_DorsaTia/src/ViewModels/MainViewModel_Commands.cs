@@ -764,7 +764,7 @@ namespace DorsaTia.ViewModels
                 dm.HashTags = vm.HashTags;
 
                 var filename = DatabaseFileHelper.GetPathForNewFile(DatabaseFileKind.Track, $"{dm.GUID}.gpx");
-                dm.Attachment = filename.ToAttachmentValue();
+                dm.Attachment = DatabaseFileHelper.ToAttachmentValue(filename);
                 // Any existing GPX file at the target path is deleted before the export writes a
                 // new one.
                 if (File.Exists(filename))

@@ -479,7 +479,7 @@ namespace DorsaTia.ViewModels
                             message.MimeType == "application/xml" ||
                             message.MimeType == "text/xml")
                         {
-                            if (GpxReader.IsGpxFileValid(message.Filename))
+                            if (GpxHelper.IsGpxFileValid(message.Filename))
                             {
                                 // now we check for the types of GPX Objects
                                 List<GpxObjectType> types = GpxHelper.GetObjectTypesFromGpxFile(message.Filename);
@@ -685,7 +685,7 @@ namespace DorsaTia.ViewModels
                                 else
                                 {
                                     // default set to category "Import from Azure Maps"
-                                    poi.POIType = POITypeManager.Current.GetItemAddIfNotExists(MapFamily.GetDisplayText(this.MapMode, "Azure Maps"));
+                                    poi.POIType = POITypeManager.Current.GetItemAddIfNotExists(DorsaTia.Models.MapFamily.GetDisplayText(this.MapMode, "Azure Maps"));
                                 }
 
                                 if (!string.IsNullOrEmpty(message.POI.Category))

@@ -317,7 +317,7 @@ namespace DorsaTia.ViewModels
 
                     // Attachment data is written to this view model's PoiViewModel, not to the poi
                     // passed in with the message.
-                    POI p = ImageHelper.AttachPhoto(openFileDialog.FileName, poi, MainViewModel.DB);
+                    POI p = ImageHelper.AttachPhoto(openFileDialog.FileName, MainViewModel.DB.POIs.FirstOrDefault(x => x.GUID == poi.GUID), MainViewModel.DB);
                     if (p != null)
                     {
                         // Only the file name is kept for the point, not the full path returned by

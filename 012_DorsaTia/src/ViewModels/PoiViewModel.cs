@@ -1671,7 +1671,7 @@ namespace DorsaTia.ViewModels
 				{
 					// The distance from start is the preceding route point's distance from start
 					// plus the gap to the calculated point. For example, 1200 plus 35 gives 1235.
-					this.DistanceToPrecedingRoutePoint = precedingCalculatedRoutePoint.GetDistanceFrom(precedingRoutePoint.Latitude, precedingRoutePoint.Longitude);
+					this.DistanceToPrecedingRoutePoint = precedingCalculatedRoutePoint.GetDistanceFrom(precedingRoutePoint.RoutePoint);
 					this.DistanceToTrackOrRouteStart = this.DistanceToPrecedingRoutePoint + precedingRoutePoint.DistanceFromStart;
 				}
 				else

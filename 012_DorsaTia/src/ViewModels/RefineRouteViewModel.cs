@@ -118,8 +118,8 @@ namespace DorsaTia.ViewModels
             RoutePointNumbers.Clear();
 
             // The two lists differ only in the entry 102, which is offered just when
-            // ShapingPointOption is not ExtremePoints.
-            if (MainViewModel.ShapingPointOption == ShapingPointOption.ExtremePoints)
+            // ShapingPointOption is not Disabled.
+            if (MainViewModel.ShapingPointOption == ShapingPointOptionEnum.Disabled)
             {
                 RoutePointNumbers.Add(new RefineRouteOption(0, Resources.Text_RefineRouteMaxPoints_Individual));
                 RoutePointNumbers.Add(new RefineRouteOption(2, Resources.Text_RefineRouteMaxPoints_2));
@@ -146,7 +146,7 @@ namespace DorsaTia.ViewModels
             }
 
             // Reassigned only when the old key still exists in the new list, e.g. 102 saved and
-            // the option switched to ExtremePoints leaves the value as the binding set it.
+            // the option switched to Disabled leaves the value as the binding set it.
             if (RoutePointNumbers.Any(n => n.Key == routePointNumberTemp))
             {
                 RoutePointNumber = routePointNumberTemp;

@@ -680,7 +680,7 @@ namespace DorsaTia.ViewModels
 			var duration = TimeCalculationsHelper.GetDuration(first, last).TotalSeconds;
 			// The leg uses the current distance unit, and its duration is set both with and
 			// without traffic to the time between the two stops.
-			var route = new GpxRouteEx(Settings.Default.CurrentDistanceUnit == GpxDistanceUnit.Kilometres ? GpxDistanceUnit.Kilometres.ToString() : GpxDistanceUnit.Miles.ToString(), first.Time, GpxTimeType.Arrival, duration, duration);
+			var route = new GpxRouteEx(Settings.Default.CurrentDistanceUnit == (int)GpxDistanceUnit.Kilometres ? GpxDistanceUnit.Kilometres.ToString() : GpxDistanceUnit.Miles.ToString(), first.Time, GpxTimeType.Arrival, duration, duration);
 			foreach (var p in routePoints.Skip(1))
 			{
 				route.RoutePoints.Add(p.Clone());

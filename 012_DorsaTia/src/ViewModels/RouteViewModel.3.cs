@@ -32,7 +32,7 @@ namespace DorsaTia.ViewModels
           EditGpxRoutePointViewModel point = new EditGpxRoutePointViewModel(p.Locations.First(), 1);
           RoutePoints.Add(point);
 
-          GpxRouteEx calculatedRoute = new GpxRouteEx(Properties.Resources.RoutingDistanceUnitKilometer, DateTime.Now, GpxTimeType.NotLogged);
+          GpxRouteEx calculatedRoute = new GpxRouteEx(Properties.Resources.RoutingDistanceUnitKilometer, DateTime.Now, GpxTimeType.Undefined);
           point.CalculatedRoutes.Add(new CalculatedRouteViewModel(calculatedRoute, point.Name, ColorHelper.GetColor(0)));
           point.CurrentCalculatedRoute = point.CalculatedRoutes.First();
 

@@ -495,9 +495,9 @@ namespace DorsaTia.ViewModels
         {
             try
             {
-                // Only routes planned by departure/arrival are shifted; all other time types are
+                // Only routes planned by arrival time are shifted; all other time types are
                 // left unchanged.
-                if (TimeType != DorsaTia.Core.Gpx.GpxTimeType.DepartureArrival)
+                if (TimeType != DorsaTia.Core.Gpx.GpxTimeType.Arrival)
                 {
                     return;
                 }

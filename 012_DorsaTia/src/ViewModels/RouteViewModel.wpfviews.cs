@@ -1,3 +1,7 @@
+using System.Linq;
+using System.Threading.Tasks;
+using DorsaTia.Helpers;
+
 namespace DorsaTia.ViewModels
 {
     public partial class RouteViewModel
@@ -7,5 +11,15 @@ namespace DorsaTia.ViewModels
         /// one), so it counts as visible then.
         /// </summary>
         public bool IsVisible => IsSelected;
+
+        /// <summary>
+        /// Moves the route points onto the nearest roads (RoutingProviderBase retries a leg that
+        /// found no route between its waypoints with snapped points). With forceSnapToRoad every
+        /// point is sent again, also those already snapped or tried before.
+        /// </summary>
+        public async Task SnapToRoadAsync(RoutingProfileViewModel routingProfile, bool forceSnapToRoad = false)
+        {
+            await SnapToRoadHelperAzureMaps.SnapPointsToRoadsAsync(RoutePoints.ToList(), routingProfile, forceSnapToRoad);
+        }
     }
 }

@@ -134,7 +134,7 @@ namespace DorsaTia.ViewModels
                             // Each warning takes its checked state from the stored filter
                             // settings. A warning with no WarningType keeps whatever IsChecked it
                             // already had.
-                            warning.IsChecked = WarningFilterManager.Current.GetIsChecked((WarningType)warning.WarningType);
+                            warning.IsChecked = WarningFilterManager.Current.GetIsChecked((GpxWarningType)warning.WarningType);
                         }
                         Warnings.Add(warning);
                     }

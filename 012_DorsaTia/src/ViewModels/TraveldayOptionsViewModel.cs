@@ -68,7 +68,7 @@ namespace DorsaTia.ViewModels
         {
 	        get
 	        {
-				return Route.End.GetDisplayTextFromDateTime();
+				return TimeCalculationsHelper.GetDisplayTextFromDateTime(Route.End, "--.--.---- --:--", false);
 			}
         }
 
@@ -76,7 +76,7 @@ namespace DorsaTia.ViewModels
         {
 	        get
 	        {
-				return Route.Duration.GetDisplayTextFromTimeSpan();
+				return TimeCalculationsHelper.GetDisplayTextFromTimeSpan(Route.Duration, "--:--", false);
 			}
         }
 
@@ -84,7 +84,7 @@ namespace DorsaTia.ViewModels
         {
 	        get
 	        {
-				return Route.DurationWithTraffic.GetDisplayTextFromTimeSpan();
+				return TimeCalculationsHelper.GetDisplayTextFromTimeSpan(Route.DurationWithTraffic, "--:--", false);
 			}
         }
 		#endregion

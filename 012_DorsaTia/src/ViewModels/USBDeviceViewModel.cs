@@ -59,7 +59,7 @@ namespace DorsaTia.ViewModels
                         if (this.deviceRoot != null)
                         {
                             // The tree root is disposed before the device it reads from.
-                            this.deviceRoot.Dispose();
+                            ((System.IDisposable)this.deviceRoot).Dispose();
                         }
 
                         if (this.Device != null)

@@ -706,7 +706,7 @@ namespace DorsaTia.ViewModels
                 // icon changes.
                 if (iconSource == null)
                 {
-                    this.iconSource = this.IconPath.GetIconSource();
+                    this.iconSource = IconHelper.GetIconSource(this.IconPath);
                 }
 
                 return this.iconSource;

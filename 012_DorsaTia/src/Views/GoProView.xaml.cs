@@ -128,9 +128,9 @@ namespace DorsaTia.Views
          // Only the German UI culture gets the German comparison page; every other culture gets
          // the English one.
          if (UiCulture.CurrentCulture == UiCulture.UiCulture_German)
-            this.ModalBrowserView2.NavigateTo("https://www.routeplanner.example/pro-versus-free");
+            ModalBrowserView2.NavigateTo("https://www.routeplanner.example/pro-versus-free");
          else
-            this.ModalBrowserView2.NavigateTo("https://www.routeplanner.example/en/pro-vs-free");
+            ModalBrowserView2.NavigateTo("https://www.routeplanner.example/en/pro-vs-free");
       }
 
       public ICommand OpenShopCommand => this.openShopCommand ?? (this.openShopCommand = new CommandHandler(() => this.ExecuteOpenShopCommand(), () => !MainViewModel.Current.IsOfflineModeActive));

@@ -134,7 +134,7 @@ public partial class SmartFoldersWindowView : Window, IDisposable {
                 WindowObserver.Current.ActivateWindow( this );
         }
         catch (Exception ex) {
-            Diagnostics.WriteLine( $"SmartFoldersWindowView.Show failed: {ex}", "Error" );
+            System.Diagnostics.Trace.WriteLine( $"SmartFoldersWindowView.Show failed: {ex}", "Error" );
         }
     }
 

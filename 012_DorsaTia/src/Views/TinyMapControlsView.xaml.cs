@@ -44,7 +44,7 @@ namespace DorsaTia.Views
         private static void Map_TargetViewChanged(object sender, MapEventArgs e)
         {
             var map = (Map)sender;
-            var tinyMapControlsView = Window.GetWindow(map).FindLogicalChildren<TinyMapControlsView>().OfType<TinyMapControlsView>().FirstOrDefault();
+            var tinyMapControlsView = VisualTreeHelperEx.FindLogicalChildren<TinyMapControlsView>(Window.GetWindow(map)).OfType<TinyMapControlsView>().FirstOrDefault();
             // With the heading locked, any rotation of the map is reset to north.
             if ((tinyMapControlsView != null) && 
                 tinyMapControlsView.IsHeadingLocked && 

@@ -21,7 +21,9 @@ public sealed class DesktopPlatformService : IPlatformService
 
     public string GetAppDataFolder()
     {
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppFolderName);
+        // Create: where the user's configuration folder does not exist yet (a new account), .NET
+        // would answer an empty path and the folder would land in the working directory.
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), AppFolderName);
         Directory.CreateDirectory(folder);
         return folder;
     }

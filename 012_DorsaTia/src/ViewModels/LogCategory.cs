@@ -1,0 +1,11 @@
+namespace DorsaTia.ViewModels
+{
+    /// <summary>
+    /// Trace categories; their names are written as the category of Trace.WriteLine.
+    /// </summary>
+    public enum LogCategory
+    {
+        Error,
+        Warning
+    }
+}
