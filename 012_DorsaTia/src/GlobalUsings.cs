@@ -53,5 +53,4 @@ global using DisplayMapDiag = DorsaTia.Core.OfflineMaps.DisplayMapDiag;
 global using WinterFilter = DorsaTia.Core.Passes.WinterFilter;
 global using AllanexWaypointPlanner = DorsaTia.Core.Routing.Allanex.AllanexWaypointPlanner;
 global using DatabaseFileKind = DorsaTia.Data.DatabaseFileKind;
-global using TdbComponent = DorsaTia.Data.Backup.TdbComponent;
 global using DistanceUnitEnum = DorsaTia.Core.Gpx.GpxDistanceUnit;

@@ -10,6 +10,15 @@ namespace DorsaTia.Helpers
     public class FileHelper
     {
         /// <summary>
+        /// Extension of the dropped mail items that go through DroppedFilesMessage; its only
+        /// handler (MainViewModel.29, "Dropped .Msg Files") takes Outlook .msg files.
+        /// </summary>
+        public static string GetCloudRouteExtension()
+        {
+            return ".msg";
+        }
+
+        /// <summary>
         /// Reads at most four bytes and returns an encoding only for a known byte-order mark.
         /// Without a mark, the text content decides, and Encoding.Default is the last resort.
         /// </summary>

@@ -856,7 +856,7 @@ namespace DorsaTia.Helpers
         /// </summary>
         /// <param name="filename"></param>
         /// <param name="newName"></param>
-        public static async void UpdateTrackNameAsync(string filename, string newName)
+        public static async Task UpdateTrackNameAsync(string filename, string newName)
         {
             try
             {

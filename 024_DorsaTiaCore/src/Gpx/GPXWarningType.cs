@@ -52,5 +52,7 @@ namespace DorsaTia.Core.Gpx
         Unpaved,
         Restricted,
         OverwriteOfRestrictionsOnRoad,
+        // Von 012 benutzt (Hinweise aus Routing-Fehlern); hinten angefuegt, damit die Nummern davor bleiben.
+        RoutingError,
     }
 }

@@ -17,4 +17,16 @@ public class GpxTrack : GpxTrackOrRoute
             points.AddRange(segment.TrackPoints);
         return points;
     }
+
+    /// <summary>
+    /// A deep copy: header, links and every segment with copies of its points.
+    /// </summary>
+    public GpxTrack Clone()
+    {
+        var copy = new GpxTrack();
+        CopyHeaderTo(copy);
+        copy.Links = Links == null ? new List<GpxLink>() : Links.Select(l => l == null ? null : new GpxLink(l.Href, l.Text) { MimeType = l.MimeType }).ToList();
+        copy.Segments = Segments == null ? new List<GpxTrackSegment>() : Segments.Select(s => s?.Clone()).ToList();
+        return copy;
+    }
 }

@@ -8,5 +8,7 @@ namespace DorsaTia.Core.Models
         POILoaderToHdOrGarminDevice,
         ASCToFileSystem,
         GPIToHdOrGarminDevice,
+        // Von 012 benutzt (wie GPSBabelToGarminDevice: braucht ein verbundenes Geraet und GPSBabel); hinten angefuegt.
+        GPXUploadedToDevice,
     }
 }

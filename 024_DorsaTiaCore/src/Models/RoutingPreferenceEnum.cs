@@ -16,6 +16,8 @@ namespace DorsaTia.Core.Models
         WindingnessNormal,
         WindingnessHigh,
         Scenic,
+        // Von 012 benutzt: keine Vorliebe, wenn der Anbieter keine anbietet; hinten angefuegt.
+        Unknown,
 
     }
 }

@@ -12,6 +12,8 @@ namespace DorsaTia.Core.Models
         Google = 4,
         GraphHopper = 5,
         AsTheCrowFlies = 6,
-        Valhalla = 7
+        Valhalla = 7,
+        // Von 012 benutzt: alter, unbekannter Routing-Typ eines gespeicherten Profils (wird auf Azure umgestellt).
+        Unknown = 8
     }
 }

@@ -1,17 +1,31 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using DorsaTia.App.Localization;
 using DorsaTia.App.Platform;
 using DorsaTia.App.Services;
+using DorsaTia.App.Services.Routing;
 using DorsaTia.App.ViewModels;
-using DorsaTia.Core.Export;
+using DorsaTia.App.Views;
 using DorsaTia.Core.Licensing;
+using DorsaTia.Core.Models;
+using DorsaTia.Core.OfflineMaps;
 using DorsaTia.Core.Routing;
 using DorsaTia.Core.Services;
 using DorsaTia.Data;
 using DorsaTia.Tests.Data;
+using DorsaTia.Valhalla;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -19,124 +33,238 @@ using Xunit;
 namespace DorsaTia.Tests.App;
 
 /// <summary>
-/// The start of App.OnFrameworkInitializationCompleted, step for step. The program builds its
-/// ServiceCollection inside that override, only under a classic desktop lifetime, in a Task.Run
-/// lambda, and keeps the provider in App.Services (private setter); so the same registrations and
-/// calls are made here with the program's own classes, in the start's order. LicenseGate.Initialize
-/// is left out: LicenseGateTests needs the gate empty and runs in another collection.
+/// The program's own start: App.OnFrameworkInitializationCompleted under a classic desktop
+/// lifetime on the headless platform, as a new user starts it (empty app-data and data folders,
+/// no licence, no network), with the start dialogs answered the way a user would.
 /// </summary>
-public sealed class ProgramStart : IDisposable
-{
-    private readonly string? _home = Environment.GetEnvironmentVariable("HOME");
-    private readonly string? _xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-    private readonly string? _dataEnv = Environment.GetEnvironmentVariable(TdPaths.DataFolderEnvironmentVariable);
-
-    public string Root { get; } = Path.Combine(Path.GetTempPath(), "dorsatia-app-" + Guid.NewGuid().ToString("N"));
-    public ServiceProvider Services { get; }
-    public MainWindowViewModel Vm { get; }
-    public string AppDataFolder { get; }
-
-    public ProgramStart()
-    {
-        // Everything the start touches goes below Root: app data (HOME/.config), data folder.
-        Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "home", ".config"));
-        // A user's home has its config folder; without it the runtime reports no app-data folder
-        // and DesktopPlatformService would fall back to a relative "DorsaTia-Mac" (see report).
-        Directory.CreateDirectory(Path.Combine(Root, "home", ".config"));
-        Environment.SetEnvironmentVariable(TdPaths.DataFolderEnvironmentVariable, Path.Combine(Root, "data"));
-        TdPaths.OverrideDataFolder(Path.Combine(Root, "data"));
-
-        var platform = new DesktopPlatformService();
-        AppDataFolder = platform.GetAppDataFolder();
-        var settingsService = new JsonSettingsService(Path.Combine(AppDataFolder, "settings.json"));
-        settingsService.Load();
-        // Elevation for loaded routes comes from a server; the run has none.
-        settingsService.Set("AutoCalculateElevation", false);
-        Loc.Instance.SetCulture("en");
-
-        UserProfileService.Instance.Initialize(settingsService);
-        var services = new ServiceCollection();
-        services.AddSingleton<IPlatformService>(platform);
-        services.AddSingleton<ISettingsService>(settingsService);
-        services.AddSingleton<IGeocodingService, NominatimGeocodingService>();
-        services.AddSingleton<IRoadNameResolver, AzureMapsRoadNameResolver>();
-        var profileStore = new ExportProfileStore(Path.Combine(AppDataFolder, "ExportProfiles.json"));
-        profileStore.Load();
-        services.AddSingleton(profileStore);
-        var routingProfileStore = new RoutingProfileStore(
-            Path.Combine(TdPaths.DataFolder, "RoutingProfiles"),
-            Path.Combine(AppDataFolder, "RoutingProfiles", "RoutingProfiles.json"),
-            () => LicenseManager.LocalProState(settingsService),
-            "TD-Mac " + typeof(DorsaTia.App.App).Assembly.GetName().Version?.ToString(3));
-        routingProfileStore.Load();
-        services.AddSingleton(routingProfileStore);
-        services.AddSingleton(new CloudLicenseService());
-        services.AddSingleton(sp => new LicenseManager(
-            sp.GetRequiredService<ISettingsService>(), sp.GetRequiredService<CloudLicenseService>()));
-        services.AddSingleton(sp => new MainWindowViewModel(
-            sp.GetRequiredService<ISettingsService>(), sp.GetRequiredService<IGeocodingService>()));
-        services.AddSingleton(sp =>
-        {
-            var db = new TdDatabase();
-            db.EnsureCreated(
-                localize: key => Loc.Instance.TryGet(key) ?? DefaultPoiData.EnglishName(key),
-                copyDefaultIcon: DorsaTia.App.Helpers.PoiIcons.EnsureBundledIcon,
-                appVersion: typeof(DorsaTia.App.App).Assembly.GetName().Version?.ToString(3));
-            DorsaTia.App.Helpers.PoiIcons.EnsureAllBundledIcons();
-            return db;
-        });
-        Services = services.BuildServiceProvider();
-
-        Vm = Services.GetRequiredService<MainWindowViewModel>();
-        Vm.InitializeDatabase(Services.GetRequiredService<TdDatabase>());
-
-        // The providers as the start registers them on the UI thread (the offline Valhalla
-        // provider needs an installed region and is left out), Pro routers in the licence wrapper.
-        Vm.Routing.RegisterProvider(new OsrmRoutingProvider("https://router.project-osrm.org"));
-        Vm.Routing.RegisterProvider(new CrowFliesRoutingProvider());
-        Vm.Routing.RegisterProvider(new LizenzgeschuetzterAnbieter(
-            new DorsaTia.Api.HERE.HereRoutingProvider(DorsaTia.Core.Maps.MapApiKeys.Fuer(DorsaTia.Core.Maps.MapApiKeys.Dienst.HereMaps)),
-            DorsaTia.Core.Models.RoutingTypeEnum.Here));
-        Vm.Routing.RegisterProvider(new LizenzgeschuetzterAnbieter(
-            new DorsaTia.Api.GraphHopper.GraphHopperRoutingProvider(DorsaTia.Core.Maps.MapApiKeys.Fuer(DorsaTia.Core.Maps.MapApiKeys.Dienst.GraphHopper)),
-            DorsaTia.Core.Models.RoutingTypeEnum.GraphHopper));
-        Vm.Routing.LoadProfiles(routingProfileStore.Profiles, settingsService);
-    }
-
-    public void Dispose()
-    {
-        Services.Dispose();
-        SqliteConnection.ClearAllPools();
-        Environment.SetEnvironmentVariable("HOME", _home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _xdg);
-        Environment.SetEnvironmentVariable(TdPaths.DataFolderEnvironmentVariable, _dataEnv);
-        try { Directory.Delete(Root, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-    }
-}
-
 [Collection(DataFolderCollection.Name)]
 public sealed class StartPathTests
 {
+    private static readonly GeoLocation[] Two = { new(48.0, 11.0), new(48.1, 11.1) };
+
     [AvaloniaFact]
-    public void StartBuildsServicesMainViewModelAndDatabaseInTheFreeEdition()
+    public async Task StartBuildsServicesMainViewModelAndDatabaseInTheFreeEdition()
     {
-        using var start = new ProgramStart();
-        var vm = start.Vm;
+        var app = Assert.IsType<DorsaTia.App.App>(Application.Current);
+        using var sandbox = new StartSandbox();
+        var desktop = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        SetLifetime(app, desktop);
+        var seen = new List<string>();
+        try
+        {
+            app.OnFrameworkInitializationCompleted();
 
-        // One view model for the whole program, its database opened in the data folder.
-        Assert.Same(vm, start.Services.GetRequiredService<MainWindowViewModel>());
-        Assert.True(vm.IsDatabaseAvailable);
-        Assert.NotNull(vm.DatabaseVm);
-        Assert.True(File.Exists(Path.Combine(start.Root, "data", TdPaths.DatabaseFileName)));
-        Assert.StartsWith(start.Root, start.AppDataFolder);
+            // Splash, single-instance guard, services, main window, then EULA → devices → start page.
+            await PumpUntil(() =>
+            {
+                AnswerStartDialogs(desktop, seen);
+                return seen.Contains(nameof(StartPageWindow))
+                    && desktop.Windows.All(w => w is MainWindow);
+            }, seen, desktop);
 
-        // No licence key: the free edition, whose Pro routers refuse and free ones may calculate.
-        Assert.True(start.Services.GetRequiredService<LicenseManager>().IsFreeEdition);
-        Assert.Equal(new[] { true, true, false, false },
-            vm.Routing.Providers.Select(RoutingViewModel.DarfAnbieterRechnen));
-        Assert.NotNull(vm.Routing.SelectedProvider);
-        Assert.Empty(vm.RoutesList.Items);
-        Assert.Empty(vm.TrackList.Items);
+            // Only the main window is left: it replaced the splash as the lifetime's main window.
+            var mainWindow = Assert.IsType<MainWindow>(desktop.MainWindow);
+            Assert.Same(mainWindow, Assert.Single(desktop.Windows));
+            Assert.True(mainWindow.IsVisible);
+            Assert.Equal(ShutdownMode.OnMainWindowClose, desktop.ShutdownMode);
+            Assert.Contains(nameof(EulaWindow), seen);   // first start: the EULA is asked for
+            var vm = Assert.IsType<MainWindowViewModel>(mainWindow.DataContext);
+
+            // The provider the start built: one view model, settings and database below the sandbox.
+            var services = Assert.IsAssignableFrom<IServiceProvider>(DorsaTia.App.App.Services);
+            Assert.Same(vm, services.GetRequiredService<MainWindowViewModel>());
+            var settings = Assert.IsType<JsonSettingsService>(services.GetRequiredService<ISettingsService>());
+            Assert.StartsWith(sandbox.Root, services.GetRequiredService<IPlatformService>().GetAppDataFolder());
+            Assert.NotNull(services.GetRequiredService<TdDatabase>());
+            Assert.True(vm.IsDatabaseAvailable);
+            Assert.NotNull(vm.DatabaseVm);
+            Assert.True(File.Exists(Path.Combine(sandbox.Root, "data", TdPaths.DatabaseFileName)));
+            // The device selector comes whenever there are export profiles to choose from.
+            if (services.GetRequiredService<DorsaTia.Core.Export.ExportProfileStore>().Profiles.Count > 0)
+                Assert.Contains(nameof(DeviceSelectorWindow), seen);
+            Assert.NotNull(services.GetRequiredService<RoutingProfileStore>());
+            Assert.NotNull(services.GetRequiredService<ValhallaTileCatalog>());
+            Assert.NotNull(services.GetRequiredService<DisplayMapCatalog>());
+
+            // No licence key: the free edition, and the gate answers with the start's manager.
+            var licence = services.GetRequiredService<LicenseManager>();
+            Assert.True(licence.IsFreeEdition);
+            Assert.Same(licence, LicenseGate.Current);
+            Assert.True(LicenseGate.IsFreeEdition);
+            Assert.False(ProFeatures.IsProValid);
+
+            // The routers in the start's order: free ones may calculate, the Pro ones refuse.
+            var providers = vm.Routing.Providers.ToList();
+            Assert.Equal(7, providers.Count);
+            Assert.IsType<OsrmRoutingProvider>(providers[0]);
+            var crowFlies = Assert.IsType<CrowFliesRoutingProvider>(providers[1]);
+            Assert.IsType<DorsaTia.Api.Valhalla.ValhallaOfflineRoutingProvider>(providers[2]);
+            Assert.Equal(new[] { true, true, true, false, false, false, false },
+                providers.Select(RoutingViewModel.DarfAnbieterRechnen));
+            var route = await crowFlies.CalculateRouteAsync(Two, new RoutingOptions());
+            Assert.Equal(Two[0].DistanceTo(Two[1]), route.DistanceMeters, 6);
+            var pro = providers.Skip(3).Cast<LizenzgeschuetzterAnbieter>().ToList();
+            Assert.Equal(new[] { RoutingTypeEnum.GraphHopper, RoutingTypeEnum.Here, RoutingTypeEnum.Azure, RoutingTypeEnum.Google },
+                pro.Select(p => p.Art));
+            foreach (var p in pro)
+                await Assert.ThrowsAsync<ProLizenzErforderlichException>(() => p.CalculateRouteAsync(Two, new RoutingOptions()));
+            Assert.NotNull(vm.Routing.SelectedProvider);
+            Assert.Empty(vm.RoutesList.Items);
+            Assert.Empty(vm.TrackList.Items);
+
+            // The EULA's unticked "show at start" is kept in the settings: the next start skips it.
+            Assert.False(settings.Get("DisplayEulaView", true));
+        }
+        finally
+        {
+            // Close as a user would, but never through the lifetime's shutdown: it would stop the
+            // dispatcher every headless test shares.
+            desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            foreach (var w in desktop.Windows.Reverse().ToList())
+                w.Close();
+            Dispatcher.UIThread.RunJobs();
+            desktop.Dispose();
+            SetLifetime(app, null);
+            sandbox.AfterStart();
+        }
+    }
+
+    /// <summary>
+    /// What SetupWithLifetime does before the set-up, done afterwards: Avalonia 11.3 refuses a new
+    /// ApplicationLifetime once the application is set up (the headless session sets it up without
+    /// one), so the lifetime goes into the field the getter reads; and the lifetime's window list is
+    /// only kept after its BeforeInit (internal ISetupApplicationLifetime), which subscribes to
+    /// every window's open and close.
+    /// </summary>
+    private static void SetLifetime(Application app, ClassicDesktopStyleApplicationLifetime? lifetime)
+    {
+        typeof(Application).GetField("_applicationLifetime", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .SetValue(app, lifetime);
+        if (lifetime is not null)
+            typeof(ClassicDesktopStyleApplicationLifetime).GetMethod("BeforeInit", BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(lifetime, null);
+    }
+
+    /// <summary>Answers whichever start dialog is open, as a user would, and notes which it was.</summary>
+    private static void AnswerStartDialogs(IClassicDesktopStyleApplicationLifetime desktop, List<string> seen)
+    {
+        foreach (var w in desktop.Windows.ToList())
+        {
+            if (!w.IsVisible) continue;
+            switch (w)
+            {
+                case SplashWindow:
+                case MainWindow:
+                    break;
+                case EulaWindow eula:
+                    seen.Add(nameof(EulaWindow));
+                    // "Show at start" unticked, then OK.
+                    eula.GetVisualDescendants().OfType<CheckBox>().Single().IsChecked = false;
+                    Click(Buttons(eula).Single(b => b.IsDefault));
+                    break;
+                case DeviceSelectorWindow devices:
+                    seen.Add(nameof(DeviceSelectorWindow));
+                    Click(devices.FindControl<Button>("OkButton")!);
+                    break;
+                case StartPageWindow start:
+                    seen.Add(nameof(StartPageWindow));
+                    Click(Buttons(start).Single(b => b.IsCancel));
+                    break;
+                default:
+                    // Another instance holds the single-instance lock (say, the program itself runs
+                    // on this machine): "end the other one" kills nothing the lock alone found and
+                    // lets the start go on. Any other message box is a fault of the start.
+                    var other = Buttons(w).FirstOrDefault(b => Equals(b.Content, Loc.Instance["App_InstanceTerminateOther"]));
+                    Assert.True(other is not null, "Unexpected window at start: " + w.GetType().Name + " " + w.Title + ": "
+                        + string.Join(" | ", w.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text)));
+                    seen.Add("SingleInstance");
+                    Click(other!);
+                    break;
+            }
+        }
+    }
+
+    private static IEnumerable<Button> Buttons(Window w) => w.GetVisualDescendants().OfType<Button>().Where(b => b.IsEffectivelyVisible);
+
+    private static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Runs the dispatcher in short steps until done, bounded to a minute.</summary>
+    private static async Task PumpUntil(Func<bool> done, List<string> seen, IClassicDesktopStyleApplicationLifetime desktop)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(60); ; await Task.Delay(20))
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (done()) return;
+            Assert.True(DateTime.UtcNow < end, "start not finished within 60 s; dialogs seen: " + string.Join(", ", seen)
+                + "; App.Services " + (DorsaTia.App.App.Services is null ? "unset" : "set")
+                + "; main window " + desktop.MainWindow?.GetType().Name
+                + "; windows " + string.Join(", ", desktop.Windows.Select(w => w.GetType().Name + (w.IsVisible ? "" : " (hidden)"))));
+        }
+    }
+
+    /// <summary>
+    /// A new user's machine below a temp folder (HOME, XDG_CONFIG_HOME, data folder), and the
+    /// process-wide state the start sets, put back afterwards for the other tests.
+    /// </summary>
+    private sealed class StartSandbox : IDisposable
+    {
+        private static readonly string[] EnvNames = { "HOME", "XDG_CONFIG_HOME", TdPaths.DataFolderEnvironmentVariable };
+        private readonly Dictionary<string, string?> _oldEnv = new();
+        private readonly CultureInfo? _defaultCulture = CultureInfo.DefaultThreadCurrentCulture;
+        private readonly CultureInfo? _defaultUiCulture = CultureInfo.DefaultThreadCurrentUICulture;
+        private readonly CultureInfo _culture = CultureInfo.CurrentCulture;
+        private readonly CultureInfo _uiCulture = CultureInfo.CurrentUICulture;
+        private readonly CultureInfo _locCulture = Loc.Instance.Culture;
+        private readonly Func<bool> _offlineRouting = ProFeatures.OfflineRoutingAvailableProvider;
+        private readonly Func<bool> _elevationLocal = ProFeatures.ElevationDataLocalProvider;
+        private readonly string? _iconFolder = RoutingProfileImages.CustomIconFolder;
+        private readonly string _displayAppId = DisplayMapCatalog.AppId;
+        private readonly string _valhallaAppId = ValhallaTileCatalog.AppId;
+        private readonly string _lockAppId = DorsaTia.Common.Downloads.OfflineDownloadLock.AppId;
+
+        public string Root { get; } = Path.Combine(Path.GetTempPath(), "dorsatia-start-" + Guid.NewGuid().ToString("N"));
+
+        public StartSandbox()
+        {
+            foreach (string name in EnvNames) _oldEnv[name] = Environment.GetEnvironmentVariable(name);
+            Environment.SetEnvironmentVariable("HOME", Path.Combine(Root, "home"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "home", ".config"));
+            // A user's home has its config folder; without it the runtime reports no app-data folder.
+            Directory.CreateDirectory(Path.Combine(Root, "home", ".config"));
+            Environment.SetEnvironmentVariable(TdPaths.DataFolderEnvironmentVariable, Path.Combine(Root, "data"));
+            TdPaths.OverrideDataFolder(Path.Combine(Root, "data"));
+
+            // The one setting given beforehand: no mounting of cloud drives (gio) from a test.
+            var settings = new JsonSettingsService(Path.Combine(new DesktopPlatformService().GetAppDataFolder(), "settings.json"));
+            settings.Load();
+            settings.Set(CloudMountWarmup.SettingKey, false);
+            settings.Save();
+        }
+
+        /// <summary>Releases what the start built and puts the process-wide state back.</summary>
+        public void AfterStart()
+        {
+            (DorsaTia.App.App.Services as IDisposable)?.Dispose();
+            typeof(DorsaTia.App.App).GetProperty(nameof(DorsaTia.App.App.Services))!.SetValue(null, null);
+            LicenseGate.Initialize(null!);
+            ProFeatures.OfflineRoutingAvailableProvider = _offlineRouting;
+            ProFeatures.ElevationDataLocalProvider = _elevationLocal;
+            RoutingProfileImages.CustomIconFolder = _iconFolder;
+            DisplayMapCatalog.AppId = _displayAppId;
+            ValhallaTileCatalog.AppId = _valhallaAppId;
+            DorsaTia.Common.Downloads.OfflineDownloadLock.AppId = _lockAppId;
+            Loc.Instance.Culture = _locCulture;
+            CultureInfo.DefaultThreadCurrentCulture = _defaultCulture;
+            CultureInfo.DefaultThreadCurrentUICulture = _defaultUiCulture;
+            CultureInfo.CurrentCulture = _culture;
+            CultureInfo.CurrentUICulture = _uiCulture;
+        }
+
+        public void Dispose()
+        {
+            SqliteConnection.ClearAllPools();
+            foreach (var (name, value) in _oldEnv) Environment.SetEnvironmentVariable(name, value);
+            try { Directory.Delete(Root, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
     }
 }

@@ -2,12 +2,16 @@ using DorsaTia.Core.Licensing;
 using DorsaTia.Core.Maps;
 using DorsaTia.Core.Models;
 using DorsaTia.Core.Routing;
+using DorsaTia.Tests.Data;
 using Xunit;
 
 namespace DorsaTia.Tests.Core;
 
-/// <summary>LicenseGate is static state: no test here initialises a licence manager.</summary>
-[Collection("LicenseGate")]
+/// <summary>
+/// LicenseGate is static state: this test starts from an empty gate, and runs in the collection of
+/// the tests that fill it (the program's start, the licence wizard), never beside them.
+/// </summary>
+[Collection(DataFolderCollection.Name)]
 public class LicenseGateTests
 {
     private static readonly GeoLocation[] Two = { new(48.0, 11.0), new(48.1, 11.1) };
@@ -15,6 +19,7 @@ public class LicenseGateTests
     [Fact]
     public async Task WithoutLicenceManagerTheFreeEditionApplies()
     {
+        LicenseGate.Initialize(null!);
         Assert.Null(LicenseGate.Current);
         Assert.True(LicenseGate.IsFreeEdition);
         Assert.False(ProFeatures.IsProValid);
