@@ -201,6 +201,10 @@ public partial class MainWindow
         // The menu is refreshed a second time only when startup files added recent entries.
         if (Program.StartupFiles.Length > 0)
             UpdateRecentFilesMenu();
+        // OnLoaded wires the list handlers that redraw the map only after this method, so the
+        // files loaded here are drawn here.
+        if (Program.StartupFiles.Length > 0)
+            UpdateMapRoutes();
 
         // Restore sidebar and home settings.
         ApplySidebarState();

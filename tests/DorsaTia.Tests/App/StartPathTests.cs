@@ -155,6 +155,7 @@ public sealed class StartPathTests
             {
                 case SplashWindow:
                 case MainWindow:
+                case ProgressInfoWindow:   // the main window's start reads the archive; it closes itself
                     break;
                 case EulaWindow eula:
                     seen.Add(nameof(EulaWindow));
