@@ -32,7 +32,7 @@ public class PmTilesTests
     private static uint Zig(int v) => (uint)((v << 1) ^ (v >> 31));
 
     /// <summary>Layer "roads" (extent 4096) with one line (0,0)→(2048,2048)→(4096,4096) named A1.</summary>
-    private static byte[] RoadTile()
+    internal static byte[] RoadTile()
     {
         var feature = new List<byte>();
         Field(feature, 2, Packed(0, 0));                       // tags: key 0 = value 0
@@ -52,19 +52,19 @@ public class PmTilesTests
         return tile.ToArray();
     }
 
-    private static byte[] Gzip(byte[] data)
+    internal static byte[] Gzip(byte[] data)
     {
         var ms = new MemoryStream();
         using (var gz = new GZipStream(ms, CompressionLevel.Fastest, true)) gz.Write(data);
         return ms.ToArray();
     }
 
-    /// <summary>A PMTiles v3 archive with one gzipped tile at z1/x1/y0.</summary>
-    private static byte[] Archive(byte[] tile)
+    /// <summary>A PMTiles v3 archive (zoom 0 to <paramref name="maxZoom"/>) with one gzipped tile, by default at z1/x1/y0.</summary>
+    internal static byte[] Archive(byte[] tile, int z = 1, int x = 1, int y = 0, byte maxZoom = 14)
     {
         var dir = new List<byte>();
         Varint(dir, 1);                                          // one entry
-        Varint(dir, PmTilesArchive.ZxyToTileId(1, 1, 0));        // tile id delta
+        Varint(dir, PmTilesArchive.ZxyToTileId(z, x, y));        // tile id delta
         Varint(dir, 1);                                          // run length
         Varint(dir, (ulong)tile.Length);                         // length
         Varint(dir, 1);                                          // offset + 1
@@ -81,7 +81,7 @@ public class PmTilesTests
         BinaryPrimitives.WriteUInt64LittleEndian(h.AsSpan(40), (ulong)dataOff);
         BinaryPrimitives.WriteUInt64LittleEndian(h.AsSpan(56), (ulong)dataOff);
         BinaryPrimitives.WriteUInt64LittleEndian(h.AsSpan(64), (ulong)tile.Length);
-        h[97] = 2; h[98] = 2; h[99] = 1; h[100] = 0; h[101] = 14;
+        h[97] = 2; h[98] = 2; h[99] = 1; h[100] = 0; h[101] = maxZoom;
         return h.Concat(root).Concat(meta).Concat(tile).ToArray();
     }
 
