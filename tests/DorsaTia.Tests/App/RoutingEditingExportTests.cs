@@ -15,7 +15,7 @@ using Xunit;
 
 namespace DorsaTia.Tests.App;
 
-/// <summary>Issue 7's jobs through the main view model the start builds (see <see cref="ProgramStart"/>).</summary>
+/// <summary>Issue 7's jobs through the main view model the start builds (see <see cref="RealStart"/>).</summary>
 [Collection(DataFolderCollection.Name)]
 public sealed class RoutingEditingExportTests
 {
@@ -35,18 +35,18 @@ public sealed class RoutingEditingExportTests
         </gpx>
         """;
 
-    private static RouteItemViewModel OpenSample(ProgramStart start)
+    private static RouteItemViewModel OpenSample(RealStart start)
     {
-        string path = Path.Combine(start.Root, "Alpenrunde.gpx");
+        string path = Path.Combine(start.Sandbox.Root, "Alpenrunde.gpx");
         File.WriteAllText(path, Gpx);
         start.Vm.LoadGpxFromFile(path);
         return Assert.Single(start.Vm.RoutesList.Items);
     }
 
     [AvaloniaFact]
-    public void OpenedGpxShowsItsRouteAndTrackInTheLists()
+    public async Task OpenedGpxShowsItsRouteAndTrackInTheLists()
     {
-        using var start = new ProgramStart();
+        using var start = await RealStart.RunAsync();
         var route = OpenSample(start);
 
         var track = Assert.Single(start.Vm.TrackList.Items);
@@ -56,13 +56,13 @@ public sealed class RoutingEditingExportTests
         Assert.Equal(3, track.Points.Count);
         // The track of the file becomes the selection, so the map and profile show it.
         Assert.Same(track, start.Vm.TrackList.SelectedItem);
-        Assert.Contains(Path.Combine(start.Root, "Alpenrunde.gpx"), start.Vm.LoadedFilePaths);
+        Assert.Contains(Path.Combine(start.Sandbox.Root, "Alpenrunde.gpx"), start.Vm.LoadedFilePaths);
     }
 
     [AvaloniaFact]
     public async Task CrowFliesCalculatesARouteThroughThreeClickedPoints()
     {
-        using var start = new ProgramStart();
+        using var start = await RealStart.RunAsync();
         var vm = start.Vm;
         vm.Routing.SelectedProvider = vm.Routing.Providers.Single(p => p.Name == "CrowFlies");
 
@@ -85,7 +85,7 @@ public sealed class RoutingEditingExportTests
     [AvaloniaFact]
     public async Task ProRouterInTheFreeEditionGivesTheProNoticeAndNoRoute()
     {
-        using var start = new ProgramStart();
+        using var start = await RealStart.RunAsync();
         var vm = start.Vm;
         vm.Routing.SelectedProvider = vm.Routing.Providers.Single(p => p.Name == "HERE");
         bool notice = false;
@@ -102,9 +102,9 @@ public sealed class RoutingEditingExportTests
     }
 
     [AvaloniaFact]
-    public void RoutePointEditedInTheRouteEditorChangesTheRoute()
+    public async Task RoutePointEditedInTheRouteEditorChangesTheRoute()
     {
-        using var start = new ProgramStart();
+        using var start = await RealStart.RunAsync();
         var route = OpenSample(start);
         start.Vm.RoutesList.SelectedItem = route;
         start.Vm.OpenEditor();
@@ -122,12 +122,12 @@ public sealed class RoutingEditingExportTests
     [AvaloniaFact]
     public async Task RouteExportsAsGpxAndItnToAFolderAndTheGpxOpensAgain()
     {
-        using var start = new ProgramStart();
+        using var start = await RealStart.RunAsync();
         var route = OpenSample(start);
-        string folder = Directory.CreateDirectory(Path.Combine(start.Root, "export")).FullName;
+        string folder = Directory.CreateDirectory(Path.Combine(start.Sandbox.Root, "export")).FullName;
 
         // A new user's profiles, made in the export profile editor; the export window lists them.
-        var store = start.Services.GetRequiredService<ExportProfileStore>();
+        var store = DorsaTia.App.App.Services.GetRequiredService<ExportProfileStore>();
         var editor = new ExportProfilesEditorViewModel(store, "en-US");
         editor.AddWithProvider("GPX", ExportRouteProviderType.GenericGPX);
         editor.AddWithProvider("TomTom", ExportRouteProviderType.TomTomITN);
@@ -168,11 +168,11 @@ public sealed class RoutingEditingExportTests
     [AvaloniaFact]
     public async Task WrongInputGivesItsMessage()
     {
-        using var start = new ProgramStart();
+        using var start = await RealStart.RunAsync();
         var vm = start.Vm;
 
         // An empty file: the loading error names the file, nothing is added.
-        string empty = Path.Combine(start.Root, "leer.gpx");
+        string empty = Path.Combine(start.Sandbox.Root, "leer.gpx");
         File.WriteAllText(empty, "");
         vm.LoadGpxFromFile(empty);
         Assert.StartsWith(string.Format(Loc.Instance["Mvm_ErrorLoading"], "leer.gpx", "").TrimEnd(), vm.StatusText);
@@ -186,7 +186,7 @@ public sealed class RoutingEditingExportTests
         Assert.Equal(Loc.Instance["Mvm_PlaceTwoWaypoints"], vm.StatusText);
 
         // A route of one point cannot be recalculated.
-        string one = Path.Combine(start.Root, "eins.gpx");
+        string one = Path.Combine(start.Sandbox.Root, "eins.gpx");
         File.WriteAllText(one, """<?xml version="1.0"?><gpx version="1.1" xmlns="http://www.topografix.com/GPX/1/1"><rte><name>Eins</name><rtept lat="47.5" lon="11.1"><ele>700</ele></rtept></rte></gpx>""");
         vm.LoadGpxFromFile(one);
         vm.RoutesList.SelectedItem = Assert.Single(vm.RoutesList.Items);
