@@ -33,6 +33,13 @@ public partial class SettingsView : UserControl
         "OfflineMapsFolder", "WindowX", "WindowY", "WindowWidth", "WindowHeight", "WindowState"
     };
 
+    public SettingsView()
+    {
+        InitializeComponent();
+        WireExpanderPersistence();
+        DataContextChanged += (_, _) => InitializeForViewModel();
+    }
+
     /// <summary>Eltern-Fenster eines (Dialog-)Controls – Backup-Dialoge brauchen ihn für den modalen Parent.</summary>
     private static Window? OwnerOf(Avalonia.Visual v) =>
         v.FindAncestorOfType<Window>();

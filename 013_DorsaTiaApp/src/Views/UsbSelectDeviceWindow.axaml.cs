@@ -9,6 +9,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using MediaDevices;
+using Microsoft.Extensions.DependencyInjection;
 using DorsaTia.App.Helpers;
 using DorsaTia.App.Localization;
 using DorsaTia.App.Services;
@@ -52,6 +53,13 @@ public partial class UsbSelectDeviceWindow : Window
 
     public DetectedDevice? SelectedDevice { get; private set; }
     public string? SelectedFolder { get; private set; }
+
+    public UsbSelectDeviceWindow()
+    {
+        InitializeComponent();
+        _detection = App.Services?.GetService<IDeviceDetectionService>()!;
+        _knownDevices = App.Services?.GetService<KnownDevicesStore>()!;
+    }
 
     private void UpdateSubtitleVisibility()
     {

@@ -28,6 +28,11 @@ public partial class DatabaseView : UserControl
     public const int AbwahlVerzoegerungMs = 200;
     private bool _abwahlOffen;
 
+    public DatabaseView()
+    {
+        InitializeComponent();
+    }
+
     internal static DatabaseView? Docked { get; private set; }
     internal bool IsUndockedInstance { get; set; }
 

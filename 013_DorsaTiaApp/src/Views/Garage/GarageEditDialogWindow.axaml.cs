@@ -12,6 +12,13 @@ public partial class GarageEditDialogWindow : Window, IWindowPersistance
 {
   public string PersistanceName => "GarageEditDialogWindow";
 
+  public GarageEditDialogWindow()
+  {
+    InitializeComponent();
+    Loaded += OnLoaded;
+    Closing += OnClosing;
+  }
+
   private void OnCloseClick(object? sender, RoutedEventArgs e)
   {
     Close();

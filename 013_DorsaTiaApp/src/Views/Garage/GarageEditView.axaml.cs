@@ -37,6 +37,11 @@ namespace DorsaTia.App.Views.Garage
         /// <summary>Garage- oder Profil-Daten geändert.</summary>
         public event EventHandler? DataChanged;
 
+        public GarageEditView()
+        {
+            InitializeComponent();
+        }
+
         /// <summary>
         /// Einstellungs-Service aus dem DI-Container — <c>null</c>, wenn der Container noch nicht steht
         /// (Design-Time-Vorschau, frühe Verdrahtung).
