@@ -115,8 +115,8 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
     public void ResetCurvyDataPath() => CurvyDataPath = "";
     public event Action? CoverageFramesToggled;
 
-    public IReadOnlyList<DeviceTemplate> DeviceTemplates { get; }
-    public ObservableCollection<KnownDevice> KnownDevices { get; }
+    public IReadOnlyList<DeviceTemplate> DeviceTemplates { get; } = DeviceTemplateCatalog.All;
+    public ObservableCollection<KnownDevice> KnownDevices { get; } = new();
     public bool HasKnownDevices => KnownDevices.Count > 0;
     public bool CanApplyDevice => !string.IsNullOrWhiteSpace(SupportedDevice);
 

@@ -7,6 +7,9 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using DorsaTia.App.Platform;
+using Avalonia.VisualTree;
+using Avalonia.Threading;
 using DorsaTia.App.Localization;
 using DorsaTia.App.Services.Database;
 using DorsaTia.App.ViewModels;
@@ -31,15 +34,21 @@ public sealed class SettingsLicenceTests
     private const string UnreachableLicenceServer = "http://localhost:9/";
 
     [AvaloniaFact]
-    public void ChangedSettingIsKeptAfterRestart()
+    public async Task ChangedSettingIsKeptAfterRestart()
     {
-        using var s = new AppDataSandbox(withDatabase: false);
-        s.Main.OpenSettings();
-        Assert.Equal(4, s.Main.SettingsVm.StrokeThickness);
-        s.Main.SettingsVm.StrokeThickness = 7;
-        s.Main.CloseSettingsCommand.Execute(null);
+        using var start = await RealStart.RunAsync();
+        string settingsPath = Path.Combine(new DesktopPlatformService().GetAppDataFolder(), "settings.json");
+        // F7 / the settings button: the settings panel over the map shows the stored values.
+        start.Vm.OpenSettings(null);
+        Dispatcher.UIThread.RunJobs();
+        var view = start.Main.GetVisualDescendants().OfType<SettingsView>().Single();
+        var stroke = view.GetVisualDescendants().OfType<TextBox>().Single(b => b.Text == "4");
+        stroke.Text = "7";
+        var close = view.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, Loc.Instance["St_Close"]));
+        close.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.False(start.Vm.IsSettingsVisible);
 
-        var restarted = new JsonSettingsService(s.SettingsPath);
+        var restarted = new JsonSettingsService(settingsPath);
         restarted.Load();
         using var settings = new SettingsViewModel(restarted);
         Assert.Equal(7, settings.StrokeThickness);
