@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using DorsaTia.App.Localization;
 using DorsaTia.App.ViewModels;
 using DorsaTia.App.ViewModels.Video;
@@ -65,15 +66,18 @@ public sealed class VideoTests
             Dispatcher.UIThread.Post(() => ((VideoOptionsViewModel)w.DataContext!).CreateVideoCommand.Execute(null)));
         vm.RenderVideoCommand.Execute(null);
         string[] videos = [];
+        bool watermark = false;
         for (var end = DateTime.UtcNow.AddSeconds(90); vm.IsRenderVideoActive || videos.Length == 0; await Task.Delay(50))
         {
             Dispatcher.UIThread.RunJobs();
             videos = Directory.GetFiles(MainWindowViewModel.VideoTempOrdner, "*.mp4");
+            watermark |= vm.IsRenderVideoActive && start.Main.GetVisualDescendants().OfType<VideoWatermarkView>().Any(w => w.IsEffectivelyVisible);
             Assert.True(DateTime.UtcNow < end, "no video; status: " + vm.StatusText + "; windows "
                 + string.Join(", ", start.Desktop.Windows.Select(w => w.GetType().Name)));
         }
 
-        // Saved, and the single frames are cleared away.
+        // The free edition records with its watermark over the map; saved, and the single frames are cleared away.
+        Assert.True(watermark);
         string video = Assert.Single(videos);
         Assert.Equal(string.Format(Loc.Instance["Vid_Status_Saved"], video), vm.StatusText);
         Assert.Empty(Directory.GetFiles(MainWindowViewModel.VideoTempOrdner, "frame_*.png"));
