@@ -272,17 +272,18 @@ public sealed class CurvyOverlayTileSource : ILocalTileSource, IDisposable
 
     /// <summary>Tile DataSource for VEX's VectorTilesSource, backed by the
     /// already-open CurvySubset archive (shared handle).</summary>
-    private sealed class PmTilesArchiveDataSource : VexTile.Common.Sources.ITileDataSource
+    internal sealed class PmTilesArchiveDataSource : VexTile.Common.Sources.ITileDataSource
     {
         private readonly PmTilesArchive _archive;
-        public PmTilesArchiveDataSource(PmTilesArchive archive) => _archive = archive;
+        private readonly string _name;
+        public PmTilesArchiveDataSource(PmTilesArchive archive, string name = "curvy") { _archive = archive; _name = name; }
 
         public System.Collections.Generic.IEnumerable<VexTile.Common.Data.IMetaData> GetMetaData()
         {
             // Reports the archive's real zoom range so the renderer requests tiles only within it.
             yield return new Meta("minzoom", _archive.MinZoom.ToString());
             yield return new Meta("maxzoom", _archive.MaxZoom.ToString());
-            yield return new Meta("name", "curvy");
+            yield return new Meta("name", _name);
             yield return new Meta("format", "pbf");
         }
 

@@ -124,7 +124,8 @@ public class OfflineVectorTileSource : ILocalTileSource, IDisposable
     // VexTile verändert den Stil je Lauf; Renders laufen deshalb nacheinander durch das globale Tor.
     private static async Task<byte[]?> RenderAsync(PmTilesArchive archive, VectorStyle style, int z, int x, int y)
     {
-        var dataSource = new PmTilesArchiveDataSource(archive);
+        // The archive stays this source's own (see Dispose); the curvy overlay's data source serves its raw tiles.
+        var dataSource = new CurvyOverlayTileSource.PmTilesArchiveDataSource(archive, SourceName);
         await VexTileRenderGate.Global.WaitAsync().ConfigureAwait(false);
         try
         {
@@ -255,44 +256,5 @@ public class OfflineVectorTileSource : ILocalTileSource, IDisposable
         }
         _regionRenders.Clear();
         _worldRenders.Clear();
-    }
-
-    /// <summary>Rohkacheln eines geöffneten <see cref="PmTilesArchive"/> als VexTile-Datenquelle.</summary>
-    private sealed class PmTilesArchiveDataSource : VexTile.Common.Sources.ITileDataSource
-    {
-        private readonly PmTilesArchive _archive;
-        public PmTilesArchiveDataSource(PmTilesArchive archive) => _archive = archive;
-
-        public System.Collections.Generic.IEnumerable<VexTile.Common.Data.IMetaData> GetMetaData()
-        {
-            yield return new Meta("minzoom", _archive.MinZoom.ToString());
-            yield return new Meta("maxzoom", _archive.MaxZoom.ToString());
-            yield return new Meta("name", SourceName);
-            yield return new Meta("format", "pbf");
-        }
-
-        public VexTile.Common.Data.ITile? GetTile(int x, int y, int zoom)
-        {
-            var data = _archive.GetTile(zoom, x, y);
-            return data == null ? null : new Tile { X = x, Y = y, Zoom = zoom, TileData = data };
-        }
-
-        /// <summary>Das Archiv gehört der Kachelquelle (siehe deren Dispose).</summary>
-        public void Dispose() { }
-    }
-
-    private sealed class Tile : VexTile.Common.Data.ITile
-    {
-        public int X { get; set; }
-        public int Y { get; set; }
-        public int Zoom { get; set; }
-        public byte[] TileData { get; set; } = Array.Empty<byte>();
-    }
-
-    private sealed class Meta : VexTile.Common.Data.IMetaData
-    {
-        public string Name { get; set; }
-        public string Value { get; set; }
-        public Meta(string n, string v) { Name = n; Value = v; }
     }
 }

@@ -8,6 +8,8 @@ namespace DorsaTia.Core.Models
         /// Values are fixed numbers that may be stored, so keep them stable.
         /// </summary>
         Undefined = 0,
+        /// <summary>No format chosen (the POI import's name for <see cref="Undefined"/>).</summary>
+        None = Undefined,
         Latitude = 1,
         Longitude = 2,
         Elevation = 3,
