@@ -29,11 +29,11 @@ public partial class MainWindow : Window
 
         var map = MapControl.Map;
 
-        // Every route and segment layer from the last call is removed first, so routes that are no
-        // longer selected vanish and layers are not stacked. Only names starting with "Route_" or
-        // "Seg_" are touched; the waypoint, start/end and break layers are left alone.
+        // Every route, segment, waypoint, start/end and break layer from the last call is removed
+        // first, so routes that are no longer selected vanish and layers are not stacked.
         var routeLayers = map.Layers.Where(l =>
-            l.Name != null && (l.Name.StartsWith("Route_") || l.Name.StartsWith("Seg_"))).ToList();
+            l.Name != null && (l.Name.StartsWith("Route_") || l.Name.StartsWith("Seg_")
+                               || l.Name is "Waypoints" or "StartEnd" or "Breaks")).ToList();
         foreach (var l in routeLayers) map.Layers.Remove(l);
 
         // Welche Routen zeichnen? Im Übersichtsmodus alle aktiven, sonst nur die angeklickte.
@@ -179,8 +179,6 @@ public partial class MainWindow : Window
                     
                     return feature;
                 }).ToList();
-            // The layers named "Waypoints", "StartEnd" and "Breaks" do not match the cleanup
-            // prefixes, so they are not removed at the top of this method.
             map.Layers.Add(new MemoryLayer { Name = "Waypoints", Features = wpFeatures, Style = null });
         }
 
