@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Windows.Input;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Maps.MapControl.WPF;
 using DorsaTia.DataModel;
@@ -13,6 +14,7 @@ using DorsaTia.Helpers;
 using DorsaTia.Messages;
 using DorsaTia.Models;
 using DorsaTia.Properties;
+using CommandHandler = DorsaTia.Commands.CommandHandler;
 
 namespace DorsaTia.ViewModels
 {
@@ -25,6 +27,16 @@ namespace DorsaTia.ViewModels
         {
             RefreshViewCore();
         }
+
+        /// <summary>
+        /// The search box's start button: runs the search text against the current category.
+        /// </summary>
+        public ICommand StartSearchCommand => startSearchCommand ?? (startSearchCommand = new CommandHandler(() => ExecuteStartSearchCommand(), () => true));
+
+        /// <summary>
+        /// The search box's clear button: empties the search text and lists the category again.
+        /// </summary>
+        public ICommand ClearSearchCommand => clearSearchCommand ?? (clearSearchCommand = new CommandHandler(() => { SearchParameters = string.Empty; ExecuteStartSearchCommand(); }, () => true));
 
         /// <summary>
         /// Runs the search text against the list of the current category.
