@@ -833,6 +833,8 @@ namespace DorsaTia.App.ViewModels
             }
 
             await Routing.CalculateRouteCommand.ExecuteAsync(points);
+            // Success and failure alike: the routing status reaches the status bar.
+            StatusText = Routing.RoutingStatus;
         }
     }
 }

@@ -212,6 +212,7 @@ public partial class MainWindowViewModel
 		item.RebuildFromSource();
 		UpdateMapRoutesRequested?.Invoke();
 		StatusText = string.Format(Loc.Instance["Mvm_RoutePointDeleted"], idx + 1);
+		RecordVersion(item);
 
 		// Terminal-Löschung: die Strecke endet nun woanders, braucht keine Neuberechnung –
 		// ein verbundenes Ende zieht trotzdem nach.
@@ -274,6 +275,7 @@ public partial class MainWindowViewModel
 		}
 
 		StatusText = string.Format(Loc.Instance["Mvm_RoutePointDeletedRecalc"], idx + 1);
+		RecordVersion(item);
 	}
 
 	private static void PromoteEdgeToWaypoint(GpxPointCollection<GpxRoutePoint> rp, int index)
@@ -492,6 +494,7 @@ public partial class MainWindowViewModel
 		await RecalculateAffectedSegmentsAsync(realIdx);
 
 		await VerbundeneRoutenNachVerschiebungAsync(item, realIdx, abhaengige, ziel, routenpunkt.Name);
+		RecordVersion(item);
 
 		// Ist die Route im Routen-Editor geöffnet, dort neu laden und den Punkt auswählen.
 		if (IsRouteEditorVisible

@@ -57,6 +57,7 @@ public partial class MainWindowViewModel
 		}
 		StatusText = string.Format(Loc.Instance["Mw_WaypointAdded"], loc);
 		await VerbundeneRoutenNachEndpunktAenderungAsync(item, altesEnde, amAnfang: false);
+		RecordVersion(item);
 	}
 
 	// ------------------------------------------------

@@ -72,9 +72,9 @@ public partial class RoutingProfileEditViewModel : ViewModelBase
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowJumpButtons))]
     private bool _isSettingsViewActive;
 
-    [ObservableProperty] private string _displayName;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsValid))] private string _displayName;
     [ObservableProperty] private bool _isSnapToRoadEnabled;
-    [ObservableProperty] private IconItem? _selectedIcon;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsValid))] private IconItem? _selectedIcon;
     [ObservableProperty] private RpItem<RoutingTypeEnum>? _selectedProvider;
     [ObservableProperty] private RpItem<TravelModeEnum>? _selectedTravelMode;
     [ObservableProperty] private RpItem<RoutingOptimizationEnum>? _selectedOptimization;

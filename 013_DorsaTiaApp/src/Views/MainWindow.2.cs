@@ -310,13 +310,18 @@ public partial class MainWindow : Window
         if (gdbPfade.Count > 0)
             await ImportiereBaseCampAsync(gdbPfade);
 
+        var anderePfade = new List<string>();
         foreach (var item in files)
         {
-            // Only items whose name ends in .gpx, in any case, are loaded; other files are
-            // ignored.
+            // Items whose name ends in .gpx, in any case, are loaded here; the other local files
+            // go the way opening a file takes.
             if (item is IStorageFile file && file.Name.EndsWith(".gpx", StringComparison.OrdinalIgnoreCase))
                 await LoadGpxFile(file);
+            else if (item is IStorageFile && item.TryGetLocalPath() is { } pfad && !gdbPfade.Contains(pfad))
+                anderePfade.Add(pfad);
         }
+        if (anderePfade.Count > 0)
+            await VerteileNachEndungAsync(anderePfade);
     }
 
     private async void OnExportKmlClick(object? sender, RoutedEventArgs e)

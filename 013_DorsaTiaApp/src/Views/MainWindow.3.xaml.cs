@@ -42,8 +42,9 @@ public partial class MainWindow : Window
                     LiesKmlTracks(pfade);
                     if (Services.Import.KmlTrackReader.ContainsPlacemark(pfade)) await OpenPoiImportAsync(pfade, PoiImportFileType.KML);
                     break;
-                // KMZ gets no track reading here, only the POI import when a placemark is found.
+                // KMZ like KML: its tracks, then the POI import when a placemark is found.
                 case ".kmz":
+                    LiesKmlTracks(pfade);
                     if (Services.Import.KmlTrackReader.ContainsPlacemark(pfade)) await OpenPoiImportAsync(pfade, PoiImportFileType.KMZ);
                     break;
                 case ".kak":
@@ -53,7 +54,12 @@ public partial class MainWindow : Window
                     await OpenPoiImportAsync(pfade, PoiImportFileType.GeoJSON);
                     break;
                 case ".gpx":
-                    foreach (string pfad in pfade) _vm?.LoadGpxFromFile(pfad);
+                    foreach (string pfad in pfade)
+                    {
+                        _vm?.LoadGpxFromFile(pfad);
+                        _vm?.AddRecentFile(pfad);
+                    }
+                    UpdateRecentFilesMenu();
                     break;
                 case ".rov":
                     // Each route file is added first and the layer refreshed once afterwards, not
