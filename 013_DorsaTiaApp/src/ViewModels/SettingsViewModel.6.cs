@@ -23,9 +23,9 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
     partial void OnDistanceUnitChanged(string value)
     {
         PersistComboKey("DistanceUnit", value);
-        // The value is saved first and then applied through Einheiten.Setze, so the stored setting
-        // and the applied unit stay the same.
-        Einheiten.Setze(value);
+        // The value is saved first and the stored setting is applied through Einheiten.Setze, so the
+        // two stay the same (an empty value of a combo box between two lists changes neither).
+        Einheiten.Setze(_settings.Get("DistanceUnit", "km"));
     }
 
     partial void OnGraphHopperApiKeyChanged(string value) =>
