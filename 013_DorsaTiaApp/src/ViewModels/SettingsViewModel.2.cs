@@ -151,6 +151,15 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
             OfflineMaps = new OfflineMapsViewModel(catalog, displayCatalog,
                 App.Services.GetService(typeof(OfflineDownloadService)) as OfflineDownloadService,
                 NativeOfflineEngineAvailable);
+            // Die Liste folgt dem Download-Dienst: Zustand und Fortschritt, im UI-Thread.
+            if (OfflineMaps.Coordinator is { } downloads)
+            {
+                var maps = OfflineMaps;
+                _downloadsChanged = () => Avalonia.Threading.Dispatcher.UIThread.Post(maps.NotifyChanged);
+                _downloadProgress = (id, done, total) => Avalonia.Threading.Dispatcher.UIThread.Post(() => maps.ReportProgress(id, done, total));
+                downloads.StateChanged += _downloadsChanged;
+                downloads.ProgressChanged += _downloadProgress;
+            }
         }
         // Offline-Setup-Unterbereich
         if (App.Services?.GetService(typeof(OfflineSetupService)) is OfflineSetupService setup &&

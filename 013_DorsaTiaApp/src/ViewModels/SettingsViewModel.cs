@@ -23,6 +23,8 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
 
     private readonly Action? _licenseStateChanged;
     private readonly PropertyChangedEventHandler? _locChanged;
+    private readonly Action? _downloadsChanged;
+    private readonly Action<string, long, long>? _downloadProgress;
 
     [ObservableProperty] private double _homeLatitude;
     [ObservableProperty] private double _homeLongitude;
@@ -527,5 +529,10 @@ public partial class SettingsViewModel : ViewModelBase, IDisposable
             LicenseGate.Current.StateChanged -= _licenseStateChanged;
         if (_locChanged is not null)
             Loc.Instance.PropertyChanged -= _locChanged;
+        if (OfflineMaps?.Coordinator is { } downloads)
+        {
+            downloads.StateChanged -= _downloadsChanged;
+            downloads.ProgressChanged -= _downloadProgress;
+        }
     }
 }
