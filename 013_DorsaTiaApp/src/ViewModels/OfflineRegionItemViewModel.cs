@@ -191,8 +191,10 @@ public partial class OfflineRegionItemViewModel : ObservableObject
         else if (!coordBusy && wasBusy)
         {
             ProgressPercent = 0;
-            // "Cancelled" only while staged bytes are left for a later Resume.
-            StatusText = PartialSizeBytes > 0 ? loc["OfflineMaps_Cancelled"] : string.Empty;
+            // "Cancelled" only while staged bytes are left for a later Resume; a region that left
+            // the queue with nothing staged and not installed failed to download.
+            StatusText = PartialSizeBytes > 0 ? loc["OfflineMaps_Cancelled"]
+                : IsInstalled ? string.Empty : loc["OfflineMaps_DownloadFailed"];
         }
 
         // Update prompt with an explicit action rather than a silent re-download.
