@@ -149,6 +149,8 @@ namespace DorsaTia.App.ViewModels
             UpdateMapRoutesRequested += () => OnPropertyChanged(nameof(AktuelleRouteIstRundtour));
             RouteEditor = new RouteEditorViewModel(this);
             RouteEditor.CloseRequested += () => CloseEditor();
+            // The embedded editor's visibility and the undock switch follow the editor's state.
+            PropertyChanged += (_, e) => EditorAbdockenMelden(e.PropertyName);
             RouteEditor.FitToRouteRequested += () =>
             {
                 if (CurrentItem is null)

@@ -72,19 +72,22 @@ public partial class MainWindow : Window
             SetTrackRowLevelVisibility(manageHashtags, serviceProvider, "Advanced");
 
             var convertTrack = AddTrackRowMenuItem(menu, serviceProvider, "Menu_ConvertTrackToRoute", TrackRowSymbolIcon("\ue72d"));
-            convertTrack.Bind(MenuItem.CommandProperty, TrackRowListBinding("ConvertTrackCommand"));
+            convertTrack.Bind(MenuItem.CommandProperty, TrackRowListBinding("ConvertTrackToRouteCommand"));
 
             var convertAllTracks = AddTrackRowMenuItem(menu, serviceProvider, "Menu_ConvertAllTracksToRoutes", TrackRowSymbolIcon("\ue72d"));
-            convertAllTracks.Bind(MenuItem.CommandProperty, TrackRowListBinding("ConvertAllTracksCommand"));
+            convertAllTracks.Bind(MenuItem.CommandProperty, TrackRowListBinding("ConvertAllTracksToRoutesCommand"));
+
+            var mergeChecked = AddTrackRowMenuItem(menu, serviceProvider, "MenuItem_MergeSelectedTracks", TrackRowSymbolIcon("\ue71b"));
+            mergeChecked.Bind(MenuItem.CommandProperty, TrackRowListBinding("MergeCheckedTracksCommand"));
 
             var reverseTrack = AddTrackRowMenuItem(menu, serviceProvider, "Menu_ReverseTrack", TrackRowSymbolIcon("\ue1ca"));
-            reverseTrack.Bind(MenuItem.CommandProperty, TrackRowListBinding("TrackList.ReverseTrackCommand"));
+            reverseTrack.Bind(MenuItem.CommandProperty, TrackRowListBinding("TrackList.ReverseSelectedCommand"));
 
             var renameTrack = AddTrackRowMenuItem(menu, serviceProvider, "Menu_RenameTrack", TrackRowSymbolIcon("\ue087"));
             renameTrack.Click += window.OnRenameTrackClick;
 
             var duplicate = AddTrackRowMenuItem(menu, serviceProvider, "Menu_Duplicate", TrackRowSymbolIcon("\ue8f2"));
-            duplicate.Bind(MenuItem.CommandProperty, TrackRowListBinding("TrackList.DuplicateTrackCommand"));
+            duplicate.Bind(MenuItem.CommandProperty, TrackRowListBinding("TrackList.DuplicateSelectedCommand"));
 
             var calculateElevation = AddTrackRowMenuItem(menu, serviceProvider, "Tr_CalculateElevation", TrackRowSymbolIcon("\ue9d9"));
             calculateElevation.Click += window.OnCalculateElevationClick;

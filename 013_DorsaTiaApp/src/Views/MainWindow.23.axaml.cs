@@ -37,6 +37,12 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
 
+        // The track and route rows are built by their row builders, which give every row its
+        // context menu; the builders read the window from the template's root object.
+        var zeilenDienste = new ZeilenDienste(this);
+        TrackListBox.ItemTemplate = new FuncDataTemplate<RouteItemViewModel>((_, _) => (Control)XamlClosure_47.Build_5(zeilenDienste), true);
+        RouteListBox.ItemTemplate = new FuncDataTemplate<RouteItemViewModel>((_, _) => BuildRouteListItem(zeilenDienste), true);
+
         // Text changes can fire inside the DataGrid's own collection processing,
         // causing reentrant change notifications. Defer the filter refresh
         // to the next dispatcher tick to break the chain.
@@ -50,5 +56,13 @@ public partial class MainWindow : Window
                     vm.TrackList.RefreshFilter();
             });
         }, RoutingStrategies.Bubble);
+    }
+
+    /// <summary>The services a row builder asks of its template: the window as the root object.</summary>
+    private sealed class ZeilenDienste(MainWindow fenster) : System.IServiceProvider, Avalonia.Markup.Xaml.IRootObjectProvider
+    {
+        public object RootObject => fenster;
+        public object IntermediateRootObject => fenster;
+        public object? GetService(System.Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
     }
 }

@@ -41,7 +41,7 @@ namespace DorsaTia.App.Views
             panel.ContextMenu = menu;
 
             var removeAllExceptThis = AddMenuItem(menu, "Menu_RemoveAllExceptThis", CreateSymbolIcon("\uE107"), serviceProvider);
-            removeAllExceptThis.Bind(MenuItem.CommandProperty, ViewModelBinding("RouteCommands.RemoveAllExceptThisCommand"));
+            removeAllExceptThis.Bind(MenuItem.CommandProperty, ViewModelBinding("RoutesList.RemoveAllExceptThisCommand"));
 
             var editRoute = AddMenuItem(menu, "Menu_EditRoute", CreateSymbolIcon("\uE104"), serviceProvider);
             editRoute.Click += OnEditRouteClick;
@@ -49,7 +49,7 @@ namespace DorsaTia.App.Views
 
             var closeEditor = AddMenuItem(menu, "Menu_CloseRouteEditor", CreateSymbolIcon("\uE109"), serviceProvider);
             closeEditor.Click += OnCloseEditorClick;
-            closeEditor.Bind(Visual.IsVisibleProperty, ViewModelBinding("IsRouteEditorOpen"));
+            closeEditor.Bind(Visual.IsVisibleProperty, ViewModelBinding("IsRouteEditorVisible"));
 
             // Negative top margin pulls the large "#" up so it lines up with the 16-point symbol
             // icons.
@@ -74,13 +74,13 @@ namespace DorsaTia.App.Views
             convertAllToTracks.Bind(MenuItem.CommandProperty, ViewModelBinding("ConvertAllRoutesToTracksCommand"));
 
             var reverseRoute = AddMenuItem(menu, "Menu_ReverseRoute", CreateSymbolIcon("\uE1CA"), serviceProvider);
-            reverseRoute.Bind(MenuItem.CommandProperty, ViewModelBinding("RouteCommands.ReverseRouteCommand"));
+            reverseRoute.Bind(MenuItem.CommandProperty, ViewModelBinding("RoutesList.ReverseSelectedCommand"));
 
             var renameRoute = AddMenuItem(menu, "Menu_RenameRoute", CreateSymbolIcon("\uE087"), serviceProvider);
             renameRoute.Click += OnRenameRouteClick;
 
             var duplicate = AddMenuItem(menu, "Menu_Duplicate", CreateSymbolIcon("\uE8F2"), serviceProvider);
-            duplicate.Bind(MenuItem.CommandProperty, ViewModelBinding("RouteCommands.DuplicateRouteCommand"));
+            duplicate.Bind(MenuItem.CommandProperty, ViewModelBinding("RoutesList.DuplicateSelectedCommand"));
 
             var splitIntoDays = AddMenuItem(menu, "Rt_Menu_SplitIntoTravelingDays", CreateSymbolIcon("\uE8C6"), serviceProvider);
             splitIntoDays.Click += OnSplitIntoTravelingDaysClick;
