@@ -207,7 +207,9 @@ namespace DorsaTia.App.Views
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
-                    AncestorType = typeof(ListBox)
+                    AncestorType = typeof(ListBox),
+                    // The menu opens in its own popup: only the logical tree leads back to the list.
+                    Tree = TreeType.Logical
                 },
                 Converter = negate ? BoolConverters.Not : null
             };

@@ -98,7 +98,10 @@ public sealed class EditorRowMenuTests
     {
         using var start = await StartWithSampleAsync();
         var route = start.Vm.RoutesList.Items.Single();
-        start.Vm.RoutesList.SelectedItem = route;
+        var rowMenu = RightClickRow(start, "RouteListBox", 0);
+        // The row's menu reaches the main view model: no "close editor" while none is open.
+        Assert.False(Entry(rowMenu, "Menu_CloseRouteEditor").IsVisible);
+        rowMenu.Close();
 
         Click(Entry(start.Main.FindControl<Menu>("Hauptmenue")!, "Mn_EditTrackOrRoute"));
         Layout(start);
