@@ -99,6 +99,14 @@ public partial class DatabaseView : UserControl
         NarrowToolbar.IsVisible = layout == DatabaseToolbarLayout.Narrow;
     }
 
+    // ─── Enter in einer Such-Box startet den Suchlauf ───────────────────────
+    private void OnSearchKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter || _vm == null) return;
+        _vm.StartSearchCommand.Execute(null);
+        e.Handled = true;
+    }
+
     // ─── Selektion an das ViewModel übergeben ──────────────────────────────
     private void OnTracksSelectionChanged(object? sender, SelectionChangedEventArgs e)
         => _vm?.SetSelection(DatabaseCategory.Tracks, TracksGrid.SelectedItems.Cast<object>());
