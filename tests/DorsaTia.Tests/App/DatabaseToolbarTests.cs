@@ -12,6 +12,7 @@ using DorsaTia.App.Localization;
 using DorsaTia.App.Services.Database;
 using DorsaTia.App.Services.Pois;
 using DorsaTia.App.ViewModels.Database;
+using DorsaTia.App.ViewModels.Pois;
 using DorsaTia.App.Views.Database;
 using DorsaTia.App.Views.Pois;
 using DorsaTia.App.Views.SmartFolders;
@@ -132,9 +133,10 @@ public sealed class DatabaseToolbarTests
     [AvaloniaFact]
     public void PoiPinWithoutItsOwnIconGetsTheBundledDefault()
     {
-        using var s = new AppDataSandbox(withDatabase: false);
-        string file = PoiLayerManager.ResolveIconFile(null);
-        Assert.True(File.Exists(file));
+        using var s = new AppDataSandbox();
+        // A POI of no type and no category: its pin draws the default icon file.
+        string file = new PoiItemViewModel(new POI { Name = "Stilfser Joch", Latitude = 46.5286, Longitude = 10.4531 }).IconPath;
+        Assert.StartsWith(s.Root, file);
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(file).Take(4));
     }
 
@@ -149,10 +151,11 @@ public sealed class DatabaseToolbarTests
         _ = start.Vm.RequestExportPoisAsync(start.Vm.Database.Pois.GetAll());
         Dispatcher.UIThread.RunJobs();
         var window = start.Desktop.Windows.OfType<PoiExportWindow>().Single();
-        var procedures = Visible<ComboBox>(window, c => c.Items.OfType<DorsaTia.App.ViewModels.Pois.PoiExportProcedureItem>().Any());
-        procedures.SelectedItem = procedures.Items.OfType<DorsaTia.App.ViewModels.Pois.PoiExportProcedureItem>().Single(p => p.Kind == PoiExportProcedureKind.Gpi);
+        var procedures = Visible<ComboBox>(window, c => c.Items.OfType<PoiExportProcedureItem>().Any());
+        procedures.SelectedItem = procedures.Items.OfType<PoiExportProcedureItem>().Single(p => p.Kind == PoiExportProcedureKind.Gpi);
         Visible<TextBox>(window, t => t.Watermark != null).Text = outDir;
-        Click(Visible<Button>(window, b => b.Command is CommunityToolkit.Mvvm.Input.IAsyncRelayCommand c && c == ((DorsaTia.App.ViewModels.Pois.PoiExportViewModel)window.DataContext!).ExportPoisCommand));
+        var export = Assert.IsType<PoiExportViewModel>(window.DataContext);
+        Click(Visible<Button>(window, b => b.Command == export.ExportPoisCommand));
         await AppDataSandbox.Until(() => Directory.Exists(outDir) && Directory.GetFiles(outDir, "*.gpi").Length == 1, 60);
     }
 }
