@@ -157,5 +157,8 @@ public sealed class DatabaseToolbarTests
         var export = Assert.IsType<PoiExportViewModel>(window.DataContext);
         Click(Visible<Button>(window, b => b.Command == export.ExportPoisCommand));
         await AppDataSandbox.Until(() => Directory.Exists(outDir) && Directory.GetFiles(outDir, "*.gpi").Length == 1, 60);
+        // The export ends in its message over the export window; close it before the program ends.
+        await AppDataSandbox.Until(() => start.Desktop.Windows.Any(w => w.Owner == window), 30);
+        start.Desktop.Windows.First(w => w.Owner == window).Close();
     }
 }
