@@ -6,8 +6,8 @@ namespace DorsaTia.Core.Gpx;
 /// </summary>
 public class GpxPoint
 {
-    /// <summary>Mean earth radius in metres.</summary>
-    private const double EarthRadius = 6371000.0;
+    /// <summary>Mean earth radius in kilometres.</summary>
+    private const double EarthRadius = 6371.0;
 
     public double Latitude { get; set; }
     public double Longitude { get; set; }
@@ -61,10 +61,11 @@ public class GpxPoint
     public string Attachment { get; set; }
     public string RoutingProfile { get; set; }
 
-    /// <summary>Running distance from the first point in metres; not written to the file.</summary>
+    /// <summary>Running distance from the first point in kilometres as GpxRouteEx reckons it (013's route
+    /// editor stores metres here); not written to the file.</summary>
     public double? DistanceFromStart { get; set; }
 
-    /// <summary>Distance from the previous point in metres; not written to the file.</summary>
+    /// <summary>Distance from the previous point in kilometres; not written to the file.</summary>
     public double? DistanceFromPrevious { get; set; }
 
     /// <summary>Position in its list; not written to the file.</summary>
@@ -82,7 +83,7 @@ public class GpxPoint
     }
 
     /// <summary>
-    /// Great-circle (haversine) distance to the other point in metres; elevation is ignored.
+    /// Great-circle (haversine) distance to the other point in kilometres; elevation is ignored.
     /// </summary>
     public double GetDistanceFrom(GpxPoint other)
     {

@@ -9,7 +9,7 @@ public class GpxPointCollection<T> : List<T> where T : GpxPoint
 
     public GpxPointCollection(IEnumerable<T> points) : base(points) { }
 
-    /// <summary>Sum of the distances between consecutive points in metres.</summary>
+    /// <summary>Sum of the distances between consecutive points in kilometres.</summary>
     public double GetLength()
     {
         double length = 0;

@@ -134,9 +134,9 @@ public class GpxReadWriteTests
         var points = route.ToGpxPoints();
 
         Assert.Equal(new[] { (47.0, 11.0), (47.05, 11.2), (47.1, 11.0) }, points.Select(p => (p.Latitude, p.Longitude)));
-        double expected = new GeoLocation(47.0, 11.0).DistanceTo(new GeoLocation(47.05, 11.2))
-                          + new GeoLocation(47.05, 11.2).DistanceTo(new GeoLocation(47.1, 11.0));
-        Assert.Equal(expected, points.GetLength(), 6);
-        Assert.InRange(expected, 30000, 34000); // ~2 x 16 km: the haversine itself is sane
+        double expected = (new GeoLocation(47.0, 11.0).DistanceTo(new GeoLocation(47.05, 11.2))
+                           + new GeoLocation(47.05, 11.2).DistanceTo(new GeoLocation(47.1, 11.0))) / 1000;
+        Assert.Equal(expected, points.GetLength(), 9); // kilometres
+        Assert.InRange(expected, 30, 34); // ~2 x 16 km: the haversine itself is sane
     }
 }
