@@ -499,6 +499,7 @@ public partial class MainWindowViewModel : ViewModelBase
         OnPropertyChanged(nameof(CurrentItem));
         OnPropertyChanged(nameof(CurrentEditorHeader));
         OnPropertyChanged(nameof(IsInfoViewVisible));
+        OnPropertyChanged(nameof(CanClipPoints));
         MeldeKontextmenueKommandos();
         MeldeEinfaerbungNachAuswahlwechsel();
 

@@ -8,7 +8,7 @@ namespace DorsaTia.App.Views
     {
         /// <summary>
         /// Commands come from the DataContext of this UserControl through RelativeSource bindings.
-        /// Only share and track import use click handlers.
+        /// Open, track import, save all, close all and share use click handlers.
         /// </summary>
         public SideColumnTopView()
         {
