@@ -1,0 +1,188 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Input;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using DorsaTia.App.Localization;
+using DorsaTia.App.Services;
+using DorsaTia.App.Support;
+using DorsaTia.App.ViewModels;
+using DorsaTia.App.Views;
+using DorsaTia.Core.Services;
+using DorsaTia.Tests.Data;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace DorsaTia.Tests.App;
+
+/// <summary>
+/// Issue 17 (side column, action grid, menus, surface bar, quit) through the main window the start
+/// builds (see <see cref="RealStart"/>): each job is reached from its button or menu entry.
+/// </summary>
+[Collection(DataFolderCollection.Name)]
+public sealed class SideColumnActionTests
+{
+    private static string SampleGpx()
+    {
+        var trk = new StringBuilder();
+        for (int i = 0; i < 20; i++)
+            trk.Append($"<trkpt lat=\"{48.0 + i * 0.001:0.000}\" lon=\"{8.0 + i * 0.001:0.000}\"><ele>{300 + i}</ele></trkpt>");
+        return $"""
+            <?xml version="1.0" encoding="UTF-8"?>
+            <gpx version="1.1" creator="test" xmlns="http://www.topografix.com/GPX/1/1">
+              <rte><name>Rundweg</name>
+                <rtept lat="48.00" lon="8.00"/><rtept lat="48.05" lon="8.05"/><rtept lat="48.10" lon="8.00"/>
+              </rte>
+              <trk><name>Feldweg</name><trkseg>{trk}</trkseg></trk>
+            </gpx>
+            """;
+    }
+
+    private static void OpenSample(RealStart start)
+    {
+        string path = Path.Combine(start.Sandbox.Root, "Rundweg.gpx");
+        File.WriteAllText(path, SampleGpx());
+        start.Vm.LoadGpxFromFile(path);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static MenuItem MenuEntry(RealStart start, string key) =>
+        start.Main.GetLogicalDescendants().OfType<MenuItem>().First(m => Equals(m.Header, Loc.Instance[key]));
+
+    private static Button ButtonWithTip(Control root, string key) =>
+        root.GetVisualDescendants().OfType<Button>().Single(b => Equals(ToolTip.GetTip(b), Loc.Instance[key]));
+
+    /// <summary>What a click on an enabled command button or menu entry does (a closed menu's entries have no visual parent).</summary>
+    private static void Run(ICommand? command, Control control)
+    {
+        Assert.NotNull(command);
+        Assert.True(control.IsEnabled && command!.CanExecute(null));
+        command.Execute(null);
+    }
+
+    private static async Task<T> WaitFor<T>(Func<T?> probe) where T : class
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(20))
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (probe() is { } found) return found;
+            Assert.True(DateTime.UtcNow < end, "not there within 30 s: " + typeof(T).Name);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task ClipButtonOfTheActionGridThinsTheSelectedTrack()
+    {
+        using var start = await RealStart.RunAsync();
+        OpenSample(start);
+        var track = Assert.Single(start.Vm.TrackList.Items);
+        start.Vm.TrackList.SelectedItem = track;
+        Dispatcher.UIThread.RunJobs();
+
+        var clip = ButtonWithTip(start.Main.GetVisualDescendants().OfType<ActionButtonGrid>().Single(), "Sh_Tooltip_Clipping");
+        Run(clip.Command, clip);
+
+        Assert.Equal(11, track.SourceTrack!.Segments.Single().TrackPoints.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task RefineRouteFromTheRouteMenuAddsTheRefinedRoute()
+    {
+        using var start = await RealStart.RunAsync();
+        OpenSample(start);
+        start.Vm.RoutesList.SelectedItem = start.Vm.RoutesList.Items.Single();
+
+        MenuEntry(start, "Mn_RefineRoute").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        var dialog = await WaitFor(() => start.Desktop.Windows.OfType<RefineRouteWindow>().FirstOrDefault(w => w.IsVisible));
+        var ok = RealStart.Buttons(dialog).Single(b => b.IsDefault);
+        Run(ok.Command, ok);
+
+        await WaitFor(() => start.Vm.RoutesList.Items.Count == 2 ? start.Vm.RoutesList.Items[1] : null);
+        Assert.Same(start.Vm.RoutesList.Items[1], start.Vm.RoutesList.SelectedItem);
+    }
+
+    [AvaloniaFact]
+    public async Task SupportRequestFromTheHelpMenuMakesItsPackage()
+    {
+        using var start = await RealStart.RunAsync();
+        OpenSample(start);
+        // Nothing listens here: the upload fails and the package is kept in the downloads folder.
+        DorsaTia.App.App.Services!.GetRequiredService<ISettingsService>().Set(SupportPackageFactory.PortalSettingKey, "http://localhost:9/");
+
+        MenuEntry(start, "Mn_SupportRequest").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        var dialog = await WaitFor(() => start.Desktop.Windows.OfType<SupportRequestWindow>().FirstOrDefault(w => w.IsVisible));
+        var vm = Assert.IsType<SupportRequestViewModel>(dialog.DataContext);
+        dialog.FindControl<TextBox>("DescriptionBox")!.Text = "The track list stays empty after opening a file twice.";
+        var send = RealStart.Buttons(dialog).Single(b => b.IsDefault);
+        Run(send.Command, send);
+
+        string saved = await WaitFor(() => vm.SavedPath);
+        using var zip = ZipFile.OpenRead(saved);
+        using var info = new StreamReader(zip.GetEntry("support.json")!.Open());
+        Assert.Contains("The track list stays empty after opening a file twice.", info.ReadToEnd());
+        Assert.NotNull(zip.GetEntry("route.gpx"));
+    }
+
+    [AvaloniaFact]
+    public async Task SurfaceBarShownFromTheViewMenuFillsTheInspectorsBar()
+    {
+        using var start = await RealStart.RunAsync(appData =>
+        {
+            // The surface data of the track's tile, as an earlier download left it.
+            Directory.CreateDirectory(Path.Combine(appData, "SurfaceData"));
+            File.WriteAllText(Path.Combine(appData, "SurfaceData", "tile_96_16.json"), """
+                {"elements":[
+                  {"type":"way","id":1,"tags":{"surface":"gravel"},"geometry":[{"lat":48.000,"lon":8.000},{"lat":48.010,"lon":8.010}]},
+                  {"type":"way","id":2,"tags":{"surface":"asphalt"},"geometry":[{"lat":48.010,"lon":8.010},{"lat":48.019,"lon":8.019}]}]}
+                """);
+        });
+        OpenSample(start);
+        start.Vm.TrackList.SelectedItem = start.Vm.TrackList.Items.Single();
+
+        var show = MenuEntry(start, "Mn_ShowSurfaceBar");
+        Run(show.Command, show);
+
+        var bar = start.Main.GetLogicalDescendants().OfType<InspectorView>().Single()
+            .GetLogicalDescendants().OfType<ItemsControl>().Single(c => c.Name == "SurfaceBar");
+        var segments = await WaitFor(() => bar.ItemCount > 0 ? bar.Items.Cast<SurfaceSegmentVisual>().ToList() : null);
+        Assert.Equal(new[] { DorsaTia.Core.Maps.SurfaceEnum.Gravel, DorsaTia.Core.Maps.SurfaceEnum.Asphalt }, segments.Select(s => s.Surface));
+    }
+
+    [AvaloniaFact]
+    public async Task CloseAllFromTheSideColumnEmptiesBothLists()
+    {
+        using var start = await RealStart.RunAsync();
+        OpenSample(start);
+
+        var closeAll = ButtonWithTip(start.Main.GetVisualDescendants().OfType<SideColumnTopView>().Single(), "Sh_Tooltip_ClearAllOpen");
+        RealStart.Click(closeAll);
+        // "Save all before closing?" — No.
+        var question = await WaitFor(() => start.Desktop.Windows.FirstOrDefault(w => w.IsVisible && w is not MainWindow));
+        RealStart.Click(RealStart.Buttons(question).Single(b => Equals(b.Content, Loc.Instance["Msg_No"])));
+
+        await WaitFor(() => start.Vm.TrackList.Items.Count + start.Vm.RoutesList.Items.Count == 0 ? "" : null);
+    }
+
+    [AvaloniaFact]
+    public async Task QuittingKeepsTheOpenRoutesAndTracksAndTheWindowPlace()
+    {
+        using var start = await RealStart.RunAsync();
+        OpenSample(start);
+
+        start.Main.Close();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(new[] { "Feldweg", "Rundweg" }, LastLoadedManager.GetAll().Select(e => e.Name).OrderBy(n => n));
+        var settings = new JsonSettingsService(Path.Combine(new DorsaTia.App.Platform.DesktopPlatformService().GetAppDataFolder(), "settings.json"));
+        settings.Load();
+        Assert.NotNull(settings.Get<double?>("WindowWidth"));
+    }
+}
