@@ -177,6 +177,9 @@ public sealed class SideColumnActionTests
         using var start = await RealStart.RunAsync();
         OpenSample(start);
 
+        // The start made closing the main window end the program; here it must not stop the
+        // dispatcher the other headless tests share.
+        start.Desktop.ShutdownMode = Avalonia.Controls.ShutdownMode.OnExplicitShutdown;
         start.Main.Close();
         Dispatcher.UIThread.RunJobs();
 
