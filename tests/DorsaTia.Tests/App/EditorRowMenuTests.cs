@@ -84,15 +84,6 @@ public sealed class EditorRowMenuTests
     /// <summary>A menu item's click runs its Click handlers and its command.</summary>
     private static void Click(MenuItem item) => item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
 
-    private static async Task PumpUntil(Func<bool> done)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(20); !done(); await Task.Delay(20))
-        {
-            Dispatcher.UIThread.RunJobs();
-            Assert.True(DateTime.UtcNow < end, "not done within 20 s");
-        }
-    }
-
     [AvaloniaFact]
     public async Task RouteMenuOpensTheRouteEditorBesideTheMapAndItsListChangesAPoint()
     {
@@ -137,7 +128,7 @@ public sealed class EditorRowMenuTests
 
         Click(Entry(RightClickRow(start, "RouteListBox", 0), "MenuItem_AddRouteToLocalGPXDatabase"));
 
-        await PumpUntil(() => start.Vm.GpxDatabase!.RouteNameExists("Alpenrunde"));
+        await RealStart.Until(() => start.Vm.GpxDatabase!.RouteNameExists("Alpenrunde"));
     }
 
     [AvaloniaFact]
@@ -147,7 +138,7 @@ public sealed class EditorRowMenuTests
 
         Click(Entry(RightClickRow(start, "RouteListBox", 0), "Tr_GpxPreview"));
 
-        await PumpUntil(() => start.Desktop.Windows.OfType<GpxPreviewDialog>().Any());
+        await RealStart.Until(() => start.Desktop.Windows.OfType<GpxPreviewDialog>().Any());
         var preview = start.Desktop.Windows.OfType<GpxPreviewDialog>().Single();
         Assert.Contains(preview.GetVisualDescendants().OfType<TextBox>(), t => t.Text?.Contains("Alpenrunde") == true);
     }
@@ -158,7 +149,7 @@ public sealed class EditorRowMenuTests
         using var start = await StartWithSampleAsync();
 
         Click(Entry(RightClickRow(start, "RouteListBox", 0), "Rt_Menu_SplitIntoTravelingDays"));
-        await PumpUntil(() => start.Desktop.Windows.OfType<TravelDayOptionsWindow>().Any());
+        await RealStart.Until(() => start.Desktop.Windows.OfType<TravelDayOptionsWindow>().Any());
         var options = start.Desktop.Windows.OfType<TravelDayOptionsWindow>().Single();
         var plan = Assert.IsType<RoutingTravelDayViewModel>(options.DataContext);
         plan.IsCustomSplittingEnabled = true;
@@ -168,7 +159,7 @@ public sealed class EditorRowMenuTests
         ok.Command!.Execute(ok.CommandParameter);
 
         // The route stays; 15 + 15 km of about 37 km give three days beside it.
-        await PumpUntil(() => start.Vm.RoutesList.Items.Count == 4);
+        await RealStart.Until(() => start.Vm.RoutesList.Items.Count == 4);
     }
 
     [AvaloniaFact]

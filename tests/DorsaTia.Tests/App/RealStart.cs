@@ -156,6 +156,17 @@ internal sealed class RealStart : IDisposable
 
     internal static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
+    /// <summary>Runs the dispatcher in short steps until done, failing with <paramref name="what"/> after the given time.</summary>
+    internal static async Task Until(Func<bool> done, Func<string>? what = null, int seconds = 30)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(seconds); ; await Task.Delay(20))
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (done()) return;
+            Assert.True(DateTime.UtcNow < end, what?.Invoke() ?? "timed out");
+        }
+    }
+
     /// <summary>Runs the dispatcher in short steps until done, bounded to a minute.</summary>
     private static async Task PumpUntil(Func<bool> done, List<string> seen, IClassicDesktopStyleApplicationLifetime desktop)
     {

@@ -64,7 +64,7 @@ public sealed class RoutingImportUndoTests
         providers.SelectedItem = providers.Items.OfType<RpItem<RoutingTypeEnum>>().Single(p => p.Value == RoutingTypeEnum.AsTheCrowFlies);
         Assert.NotNull(edit.FindControl<ComboBox>("IconBox")!.SelectedItem);
         RealStart.Click(RealStart.Buttons(edit).Single(b => b.IsDefault));
-        await Until(() => start.Vm.Routing.Profiles.Any(p => p.DisplayName == "Meine Luftlinie"));
+        await RealStart.Until(() => start.Vm.Routing.Profiles.Any(p => p.DisplayName == "Meine Luftlinie"));
 
         var own = start.Vm.Routing.Profiles.Single(p => p.DisplayName == "Meine Luftlinie");
         Assert.Equal((int)RoutingTypeEnum.AsTheCrowFlies, own.RoutingType);
@@ -110,7 +110,7 @@ public sealed class RoutingImportUndoTests
 
         var import = await WindowOf<PoiImportWindow>(start);
         var poiVm = Assert.IsType<PoiImportViewModel>(import.DataContext);
-        await Until(() => poiVm.PoiPreview.Count == 2);
+        await RealStart.Until(() => poiVm.PoiPreview.Count == 2);
         Assert.Equal(new[] { "Punkt Eins", "Punkt Zwei" }, poiVm.PoiPreview.Select(p => p.Name));
         var track = Assert.Single(start.Vm.TrackList.Items);
         Assert.Equal("Linie", track.Name);
@@ -239,16 +239,7 @@ public sealed class RoutingImportUndoTests
 
     private static async Task<T> WindowOf<T>(RealStart start) where T : Window
     {
-        await Until(() => start.Desktop.Windows.OfType<T>().Any(w => w.IsVisible));
+        await RealStart.Until(() => start.Desktop.Windows.OfType<T>().Any(w => w.IsVisible));
         return start.Desktop.Windows.OfType<T>().First();
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(20); !done(); await Task.Delay(20))
-        {
-            Dispatcher.UIThread.RunJobs();
-            Assert.True(DateTime.UtcNow < end, "timed out");
-        }
     }
 }

@@ -112,7 +112,7 @@ public sealed class SettingsOfflineCloudTests
         var region = (OfflineRegionItemViewModel)download.DataContext!;
         // What the button's click does: its command.
         download.Command!.Execute(download.CommandParameter);
-        await Until(() => region.StatusText == Loc.Instance["OfflineMaps_DownloadFailed"],
+        await RealStart.Until(() => region.StatusText == Loc.Instance["OfflineMaps_DownloadFailed"],
             () => "status stays " + region.StatusText);
         Assert.False(region.IsBusy);
     }
@@ -128,7 +128,7 @@ public sealed class SettingsOfflineCloudTests
         window.Show(start.Main);
         var status = window.FindControl<TextBlock>("StatusLine")!;
         // The free edition's first command (own uploads) ends in its hint.
-        await Until(() => status.Text == Loc.Instance["TdCloud_FreeEditionHint"], () => "status " + status.Text);
+        await RealStart.Until(() => status.Text == Loc.Instance["TdCloud_FreeEditionHint"], () => "status " + status.Text);
 
         var lists = window.GetVisualDescendants().OfType<ListBox>().Select(l => l.ItemsSource).ToList();
         Assert.Equal(new object[] { vm.Tracks, vm.Routes }, lists);
@@ -174,21 +174,11 @@ public sealed class SettingsOfflineCloudTests
         RealStart.Click(grid.GetVisualDescendants().OfType<Button>()
             .First(b => Equals(ToolTip.GetTip(b), Loc.Instance["Sh_Tooltip_MapMode"])));
         MapSelectionWindow? selection = null;
-        await Until(() => (selection = start.Desktop.Windows.OfType<MapSelectionWindow>().FirstOrDefault()) is not null, () => "no map selection");
+        await RealStart.Until(() => (selection = start.Desktop.Windows.OfType<MapSelectionWindow>().FirstOrDefault()) is not null, () => "no map selection");
         RealStart.Click(selection!.GetVisualDescendants().OfType<Button>()
             .First(b => b.IsEffectivelyVisible && b.Tag is MapModeChoice { IsOfflineMode: true } && Equals(b.Content, "\uE838")));
         OfflineMapsWindow? window = null;
-        await Until(() => (window = start.Desktop.Windows.OfType<OfflineMapsWindow>().FirstOrDefault()) is not null, () => "no offline maps window");
+        await RealStart.Until(() => (window = start.Desktop.Windows.OfType<OfflineMapsWindow>().FirstOrDefault()) is not null, () => "no offline maps window");
         return window!;
-    }
-
-    private static async Task Until(Func<bool> done, Func<string> what)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(20))
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (done()) return;
-            Assert.True(DateTime.UtcNow < end, what());
-        }
     }
 }

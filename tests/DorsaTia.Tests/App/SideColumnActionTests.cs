@@ -70,12 +70,9 @@ public sealed class SideColumnActionTests
 
     private static async Task<T> WaitFor<T>(Func<T?> probe) where T : class
     {
-        for (var end = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(20))
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (probe() is { } found) return found;
-            Assert.True(DateTime.UtcNow < end, "not there within 30 s: " + typeof(T).Name);
-        }
+        T? found = null;
+        await RealStart.Until(() => (found = probe()) is not null, () => "not there within 30 s: " + typeof(T).Name);
+        return found!;
     }
 
     [AvaloniaFact]
