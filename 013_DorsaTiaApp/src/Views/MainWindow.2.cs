@@ -175,31 +175,33 @@ public partial class MainWindow : Window
     {
         if (_vm == null) return;
         int written = 0;
-        foreach (var item in _vm.TrackList.Items.Concat(_vm.RoutesList.Items))
+        // Items without a source file are skipped and not counted in the status; items of one file
+        // are written into it together, routes before tracks as GPX orders them.
+        foreach (var file in _vm.TrackList.Items.Concat(_vm.RoutesList.Items)
+                     .Where(i => !string.IsNullOrEmpty(i.SourceFilePath)).GroupBy(i => i.SourceFilePath))
         {
-            // Items without a source file are skipped and not counted in the status.
-            if (string.IsNullOrEmpty(item.SourceFilePath)) continue;
             try
             {
-                // File.Create truncates the existing file, so the source file is replaced by the
-                // written content.
-                using var fs = File.Create(item.SourceFilePath);
+                using var fs = File.Create(file.Key);
                 using var writer = new GpxWriter(fs);
-                if (item.SourceRoute != null)
-                    writer.WriteRoute(item.SourceRoute);
-                else if (item.SourceTrack != null)
-                    writer.WriteTrack(item.SourceTrack);
-                written++;
+                foreach (var item in file.OrderBy(i => i.SourceRoute == null))
+                {
+                    if (item.SourceRoute != null)
+                        writer.WriteRoute(item.SourceRoute);
+                    else if (item.SourceTrack != null)
+                        writer.WriteTrack(item.SourceTrack);
+                    written++;
 
-                var l = Localization.Loc.Instance;
-                DorsaTia.App.Helpers.Hinweisfenster.Zeige(this,
-                    l["Db_Text_Success"],
-                    l[item.SourceRoute != null ? "Nt_RouteSaved" : "Nt_TrackSaved"],
-                    item.Name);
+                    var l = Localization.Loc.Instance;
+                    DorsaTia.App.Helpers.Hinweisfenster.Zeige(this,
+                        l["Db_Text_Success"],
+                        l[item.SourceRoute != null ? "Nt_RouteSaved" : "Nt_TrackSaved"],
+                        item.Name);
+                }
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("SaveAll failed for " + item.Name + ": " + ex.Message, "Error");
+                Trace.WriteLine("SaveAll failed for " + file.Key + ": " + ex.Message, "Error");
             }
         }
         _vm.StatusText = string.Format(Localization.Loc.Instance["Mw_SavedAll"], written);

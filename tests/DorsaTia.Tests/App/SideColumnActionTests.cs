@@ -24,7 +24,7 @@ using Xunit;
 namespace DorsaTia.Tests.App;
 
 /// <summary>
-/// Issue 17 (side column, action grid, menus, surface bar, quit) through the main window the start
+/// Issues 17 and 24 (side column, action grid, menus, surface bar, inspector, map chips, quit) through the main window the start
 /// builds (see <see cref="RealStart"/>): each job is reached from its button or menu entry.
 /// </summary>
 [Collection(DataFolderCollection.Name)]
@@ -154,6 +154,38 @@ public sealed class SideColumnActionTests
     }
 
     [AvaloniaFact]
+    public async Task InspectorOpenedFromTheViewMenuClosesWithItsButton()
+    {
+        using var start = await RealStart.RunAsync();
+        OpenSample(start);
+        start.Vm.TrackList.SelectedItem = start.Vm.TrackList.Items.Single();
+        // The inspector is for the advanced profile: the map toolbar's Profile button switches to it.
+        RealStart.Click(start.Main.GetVisualDescendants().OfType<Button>().Single(b => Equals(b.Content, "Profile")));
+        var show = MenuEntry(start, "Mn_InspectorMenuItem1");
+        Run(show.Command, show);
+        var inspector = start.Main.GetVisualDescendants().OfType<InspectorView>().Single();
+        Assert.True(inspector.IsVisible);
+
+        var close = inspector.GetLogicalDescendants().OfType<Button>().First();
+        Run(close.Command, close);
+
+        Assert.False(inspector.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task MapToolbarChipsShowTheirTitlesAndTheModeChipOpensTheMapChoice()
+    {
+        using var start = await RealStart.RunAsync();
+        var chips = start.Main.GetVisualDescendants().OfType<MapModeChipView>().ToList();
+        var titles = chips.Select(c => c.GetVisualDescendants().OfType<Button>().First()).ToList();
+        Assert.Equal(new object?[] { start.Vm.Map.SelectedMode!.DisplayName, Loc.Instance["Passes_Title"] }, titles.Select(b => b.Content));
+
+        RealStart.Click(titles[0]);
+
+        await WaitFor(() => start.Desktop.Windows.OfType<MapSelectionWindow>().FirstOrDefault(w => w.IsVisible));
+    }
+
+    [AvaloniaFact]
     public async Task CloseAllFromTheSideColumnEmptiesBothLists()
     {
         using var start = await RealStart.RunAsync();
@@ -166,6 +198,20 @@ public sealed class SideColumnActionTests
         RealStart.Click(RealStart.Buttons(question).Single(b => Equals(b.Content, Loc.Instance["Msg_No"])));
 
         await WaitFor(() => start.Vm.TrackList.Items.Count + start.Vm.RoutesList.Items.Count == 0 ? "" : null);
+    }
+
+    [AvaloniaFact]
+    public async Task SaveAllFromTheSideColumnKeepsEveryItemOfTheFile()
+    {
+        using var start = await RealStart.RunAsync();
+        OpenSample(start);
+
+        RealStart.Click(ButtonWithTip(start.Main.GetVisualDescendants().OfType<SideColumnTopView>().Single(), "Sh_Tooltip_SaveAllExceptGps"));
+
+        // One route and one track came from Rundweg.gpx; both are written back into it.
+        var saved = System.Xml.Linq.XDocument.Load(Path.Combine(start.Sandbox.Root, "Rundweg.gpx")).Root!.Elements()
+            .Select(e => e.Name.LocalName + ":" + e.Elements().First(n => n.Name.LocalName == "name").Value);
+        Assert.Equal(new[] { "rte:Rundweg", "trk:Feldweg" }, saved);
     }
 
     [AvaloniaFact]
