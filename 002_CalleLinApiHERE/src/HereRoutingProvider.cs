@@ -134,6 +134,7 @@ public class HereRoutingProvider : IRoutingProvider
             // Each notice is located at the first decoded point of its own section. A section
             // without a polyline, or with an empty one, leaves its notices without a coordinate.
             GeoLocation? sectionOrigin = null;
+            var sectionStart = allPoints.Count;
 
             if (section.Polyline != null)
             {
@@ -176,7 +177,7 @@ public class HereRoutingProvider : IRoutingProvider
                 {
                     allManeuvers.Add(new RouteManeuver
                     {
-                        Location = allPoints[System.Math.Min(action.Offset, allPoints.Count - 1)],
+                        Location = allPoints[System.Math.Min(sectionStart + action.Offset, allPoints.Count - 1)],
                         Instruction = action.Instruction ?? "",
                         DistanceMeters = action.Length,
                         Duration = System.TimeSpan.FromSeconds(action.Duration)
