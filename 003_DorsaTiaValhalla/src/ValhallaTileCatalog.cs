@@ -82,7 +82,7 @@ public sealed class ValhallaTileCatalog
                     // baseUrl, and a missing url falls back to "<id>.tar".
                     var url = rel.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? rel : baseUrl + "/" + rel.TrimStart('/');
                     // A missing or non-integer sizeBytes becomes 0.
-                    var size = r.TryGetProperty("sizeBytes", out var vS) && vS.TryGetInt64(out var sv) ? sv : 0L;
+                    var size = r.TryGetProperty("sizeBytes", out var vS) && vS.ValueKind == JsonValueKind.Number && vS.TryGetInt64(out var sv) ? sv : 0L;
                     list.Add(new ValhallaRegion(id, name, url, size, ReadOptionalNames(r),
                                                ReadOptionalBuiltAtUtc(r),
                                                r.TryGetProperty("crossBorder", out var vC) && vC.ValueKind == JsonValueKind.True,
