@@ -46,14 +46,14 @@ namespace LineChartControl.Commands
         }
 
         /// <summary>
-        /// A null parameter always runs the parameterless action. Exceptions are written to Trace
+        /// A null parameter runs the parameterless action, if one was given. Exceptions are written to Trace
         /// and never reach the caller.
         /// </summary>
         public void Execute(object parameter)
         {
             try
             {
-                if (parameter == null)
+                if (parameter == null && action != null)
                 {
                     action();
                 }
