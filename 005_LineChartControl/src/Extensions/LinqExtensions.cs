@@ -29,7 +29,7 @@ namespace LineChartControl.Extensions
                 var current = source.Last();
                 if (current != null)
                 {
-                    return GetPrevious(source, current);
+                    return source.Reverse().Skip(1).FirstOrDefault();
                 }
             }
             return default(T);
@@ -115,9 +115,9 @@ namespace LineChartControl.Extensions
         }
 
         /// <summary>
-        /// Thins the list by sampling every (Count / max)th item, then makes sure the last item is
-        /// included. Index 0 is added twice, once as First and once by GetNth. For example, 10
-        /// items with max 3 gives step 3: [0, 0, 3, 6, 9].
+        /// Thins the list by sampling every nth item, with the step chosen so that no more than max
+        /// items remain, then makes sure the last item is included. For example, 10 items with
+        /// max 3 gives step 5: [0, 5, 9].
         /// </summary>
         public static List<T> TakeMax<T>(this List<T> list, int max)
         {
@@ -131,8 +131,8 @@ namespace LineChartControl.Extensions
                 return list;
             }
 
-            int n = list.Count / max;
-            List<T> temp = new List<T>() { list.First() };
+            int n = (list.Count - 1 + Math.Max(1, max - 1) - 1) / Math.Max(1, max - 1);
+            List<T> temp = new List<T>();
             foreach (var item in list.GetNth(n))
             {
                 temp.Add(item);
