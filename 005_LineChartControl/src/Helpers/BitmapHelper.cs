@@ -8,12 +8,12 @@ namespace LineChartControl.Helpers
     public static class BitmapHelper
     {
         /// <summary>
-        /// Always labels the pixels as Bgr32 whatever the source format, so the input is expected
-        /// to use 4 bytes per pixel.
+        /// Locks the pixels as 32bpp RGB, so any source format is converted before being
+        /// labelled as Bgr32.
         /// </summary>
         public static BitmapSource Convert(System.Drawing.Bitmap bitmap)
         {
-            System.Drawing.Imaging.BitmapData bitmapData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
+            System.Drawing.Imaging.BitmapData bitmapData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
 
             // BitmapSource.Create copies the buffer, which is why the bits can be unlocked
             // straight afterwards.
@@ -33,7 +33,10 @@ namespace LineChartControl.Helpers
                 BitmapEncoder enc = new PngBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(bitmapsource));
                 enc.Save(outStream);
-                bitmap = new System.Drawing.Bitmap(outStream);
+                using (System.Drawing.Bitmap streamBitmap = new System.Drawing.Bitmap(outStream))
+                {
+                    bitmap = new System.Drawing.Bitmap(streamBitmap);
+                }
             }
             return bitmap;
         }
