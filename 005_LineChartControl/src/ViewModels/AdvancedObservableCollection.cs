@@ -37,8 +37,7 @@ namespace LineChartControl.ViewModels
                 _hasChanges = false;
                 // Single notification after bulk changes
                 OnCollectionChanged(new NotifyCollectionChangedEventArgs(
-                    NotifyCollectionChangedAction.Add,
-                    this.ToList()));
+                    NotifyCollectionChangedAction.Reset));
             }
         }
 
@@ -67,7 +66,7 @@ namespace LineChartControl.ViewModels
             // enumerating the items throws, suppression stays on.
             SuspendNotifications();
             foreach (var item in items)
-                this.Items.Add(item);
+                this.Add(item);
             ResumeNotifications();
         }
 
@@ -78,7 +77,7 @@ namespace LineChartControl.ViewModels
         {
             SuspendNotifications();
             foreach (var item in items)
-                this.Items.Remove(item);
+                this.Remove(item);
             ResumeNotifications();
         }
     }
