@@ -638,9 +638,11 @@ namespace DorsaTia.GPIWriterReader
                     }
                     break;
 
-                // Category references are read with the image layout: one byte, a u32 length and
-                // the bytes.
+                // Category references hold category ids, not an image, and are skipped.
                 case RecCategoryRef:
+                    break;
+
+                // Images hold one byte, a u32 length and the bytes.
                 case RecImage:
                     if (point == null || mainLength < 5) break;
                     long imageLength = U32(data, mainStart + 1);
