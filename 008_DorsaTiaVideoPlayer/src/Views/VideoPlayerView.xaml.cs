@@ -215,6 +215,8 @@ namespace DorsaTia.VideoPlayer.Views
 
         private void OnMediaLoaded(object sender, RoutedEventArgs e)
         {
+            Messenger.Default.Unregister<VideoPlayerMessage>(this);
+            Messenger.Default.Register<VideoPlayerMessage>(this, OnVideoPlayerMessage);
         }
 
         private void OnVideoPlayerMessage(VideoPlayerMessage message)
