@@ -210,7 +210,7 @@ namespace DorsaTia.Controls
 
             foreach (var item in ItemsSource)
             {
-                double barHeight = (item.Value / maxValue) * height;
+                double barHeight = Math.Max(0, (item.Value / maxValue) * height);
                 double xPos = MapX(item.Key, minX, maxX, width);
 
                 double barXWidth = barWidth;
