@@ -14,7 +14,7 @@ namespace DorsaTia.Controls.Helpers
 			// The copy below reads the locked memory, so it must happen before UnlockBits.
 			var bmpData = bitmap.LockBits(
 				new Rectangle( 0, 0, bitmap.Width, bitmap.Height ),
-				ImageLockMode.ReadOnly, bitmap.PixelFormat );
+				ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppRgb );
 
 			var bitmapSource = BitmapSource.Create( bmpData.Width,
 				bmpData.Height,
@@ -40,7 +40,10 @@ namespace DorsaTia.Controls.Helpers
 				enc.Frames.Add( BitmapFrame.Create( bitmapsource ) );
 				enc.Save( outStream );
 				// The Bitmap is created while the stream is still open.
-				bitmap = new Bitmap( outStream );
+				using ( var streamBitmap = new Bitmap( outStream ) )
+				{
+					bitmap = new Bitmap( streamBitmap );
+				}
 			}
 
 			return bitmap;
