@@ -152,7 +152,7 @@ namespace DorsaTia.Controls.Helpers
                     // Build bounding boxes following each track segment (centerline boxes)
                     const double segmentBuffer = 0.01; // ~1 km buffer expressed in degrees (approx)
                     // This makes one overlapping box per consecutive point pair, with no tile cap.
-                    // Each box goes through the default-grid cache key.
+                    // Each box gets its own cache key from its bounds.
                     bboxes = BuildSegmentBBoxes(pointList, segmentBuffer).ToList();
                 }
                 else
@@ -205,8 +205,8 @@ namespace DorsaTia.Controls.Helpers
                             Interlocked.Increment(ref tilesDone);
                             progressCallback?.Invoke(tilesDone, progressTotal);
 
-                            // The caller's tileSize is passed on, but it does not change which
-                            // cache cell or tile-service tile is used.
+                            // The caller's tileSize is passed on. Only boxes that match a default
+                            // grid cell use the shared cell cache and the tile service.
                             var tileJson = await QueryOverpassWithMirrorsAsync(bbox.minLat, bbox.minLon, bbox.maxLat, bbox.maxLon, tileSize, mirrorLocks, perMirrorDelayMs, cancellationToken);
 
                             // A null or empty result is a tile that was skipped or failed. Points
@@ -373,7 +373,12 @@ namespace DorsaTia.Controls.Helpers
             int latIndex = (int)Math.Floor(minLat / DefaultTileSize);
             int lonIndex = (int)Math.Floor(minLon / DefaultTileSize);
 
-            string cacheFile = $"tile_{latIndex}_{lonIndex}.json";
+            bool isDefaultCell = minLat == latIndex * DefaultTileSize && minLon == lonIndex * DefaultTileSize
+                && maxLat == minLat + DefaultTileSize && maxLon == minLon + DefaultTileSize;
+
+            string cacheFile = isDefaultCell
+                ? $"tile_{latIndex}_{lonIndex}.json"
+                : string.Format(System.Globalization.CultureInfo.InvariantCulture, "bbox_{0:R}_{1:R}_{2:R}_{3:R}.json", minLat, minLon, maxLat, maxLon);
 
             // Ensure cache folder exists
             if (!Directory.Exists(CacheFolder))
@@ -417,10 +422,10 @@ namespace DorsaTia.Controls.Helpers
             }
 
             // Attempt to download precomputed tile first
-            var tileFromServer = await TryDownloadFromTileServiceAsync(latIndex, lonIndex, cachePath, cancellationToken);
+            var tileFromServer = isDefaultCell ? await TryDownloadFromTileServiceAsync(latIndex, lonIndex, cachePath, cancellationToken) : null;
             // A tile from the tile service is used as it is and Overpass is not asked. The service
-            // is queried by the default-grid indices only, so it returns that cell whatever bbox
-            // was requested.
+            // is queried by the default-grid indices only, so it is asked only when the bbox is
+            // exactly that cell.
             if (!string.IsNullOrEmpty(tileFromServer))
             {
                 return tileFromServer;
@@ -831,14 +836,18 @@ namespace DorsaTia.Controls.Helpers
             // is just to its first end; this also keeps the division below from dividing by zero.
             if (c < 0.0001) return a;
 
+            // If the angle at either end is obtuse, the nearest point is that end.
+            if (b * b > a * a + c * c) return a;
+            if (a * a > b * b + c * c) return b;
+
             // Heron's formula for height of triangle
             double s = (a + b + c) / 2.0;
             // Rounding can push Heron's product slightly below zero for nearly collinear points;
             // clamping to 0 keeps Math.Sqrt from returning NaN.
             double area = Math.Sqrt(Math.Max(s * (s - a) * (s - b) * (s - c), 0));
-            // Height of the triangle over base c is 2*area/c. This is the distance to the infinite
-            // line through the segment, so a point beyond either end can still get a small
-            // distance. Example: sides 30, 40 and 50 m give s = 60, area = 600 and a height of 24
+            // Height of the triangle over base c is 2*area/c. Points beyond either end were handled
+            // above, so this is the distance to the segment itself. Example: sides 30, 40 and 50 m
+            // give s = 60, area = 600 and a height of 24
             // m.
             return (2 * area) / c;
         }
