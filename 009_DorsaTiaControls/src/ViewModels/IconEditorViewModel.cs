@@ -131,6 +131,12 @@ namespace DorsaTia.Controls.ViewModels
 			{
 				if ( handle )
 				{
+					foreach ( var stroke in e.Removed )
+					{
+						if ( StrokesAdded.Contains( stroke ) )
+							StrokesAdded.Remove( stroke );
+					}
+
 					foreach ( var stroke in e.Added )
 					{
 						// Added strokes are kept in event order; Undo removes the last one.
