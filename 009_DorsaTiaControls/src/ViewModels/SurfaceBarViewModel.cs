@@ -31,7 +31,7 @@ namespace DorsaTia.Controls.ViewModels
         }
 
         /// <summary>
-        /// At least two points are needed, because widths divide by Count - 1.
+        /// At least two points are needed to draw the bar.
         /// </summary>
         public bool HasData => SourcePoints != null && SourcePoints.Count > 1;
 
@@ -100,10 +100,10 @@ namespace DorsaTia.Controls.ViewModels
             if (!HasData || totalWidth <= 0)
                 return;
 
-            double totalPoints = SourcePoints.Count - 1;
-            // Scale uses Count - 1 while each run counts all its points, so the widths add up to
-            // totalWidth × Count / (Count - 1); e.g. 5 points over 400 px gives 100 px per point
-            // and 500 px in total.
+            double totalPoints = SourcePoints.Count;
+            // Scale uses Count and each run counts all its points, so the widths add up to
+            // totalWidth; e.g. 5 points over 400 px gives 80 px per point
+            // and 400 px in total.
             double scale = totalWidth / totalPoints;
 
             int i = 0, idx = 0;
