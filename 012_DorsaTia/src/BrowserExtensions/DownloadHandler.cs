@@ -144,10 +144,10 @@ namespace DorsaTia.BrowserExtensions
                                     // stays visible.
                                     Thread.Sleep(1000);
                                 }
-                                else
+                                else if (download.TotalBytesToReceive.HasValue)
                                 {
                                     // TotalBytesToReceive is null when the server sends no length;
-                                    // .Value then throws inside the handler. Example: 512 of 2048
+                                    // no percentage is reported then. Example: 512 of 2048
                                     // bytes gives 25%.
                                     double progressPercentage = 100.0 * download.BytesReceived / (double)download.TotalBytesToReceive.Value;
                                     Managers.ProgressInfoManager.Current.ReportProgress($"{Resources.Progress_Downloading}... {progressPercentage}%", (int)progressPercentage, 100);
