@@ -57,9 +57,9 @@ namespace DorsaTia.Commands
         {
             try
             {
-                // A null parameter selects the parameterless action, so an action taking an object
-                // never receives null.
-                if (parameter == null)
+                // The constructor used selects the action, so an action taking an object
+                // may receive null.
+                if (this.actionWithParameter == null)
                 {
                     this.action.Invoke();
                 }
