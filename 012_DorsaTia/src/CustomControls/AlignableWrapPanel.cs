@@ -109,11 +109,15 @@ namespace DorsaTia.CustomControls
                     // can take the whole width.
                     if (sz.Width > arrangeBounds.Width || (child as FrameworkElement)?.HorizontalAlignment == HorizontalAlignment.Stretch) //if the element is wider then the constraint or stretches - give it a separate line                        
                     {
-                        ArrangeLine(x, sz, arrangeBounds.Width, i, ++i);
+                        ArrangeLine(x, sz, arrangeBounds.Width, i, i + 1);
                         x += sz.Height;
                         curLineSize = new Size();
+                        firstInLine = i + 1;
                     }
-                    firstInLine = i;
+                    else
+                    {
+                        firstInLine = i;
+                    }
                 }
                 else //continue to accumulate a line
                 {
