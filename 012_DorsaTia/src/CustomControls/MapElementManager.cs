@@ -142,6 +142,7 @@ namespace DorsaTia.CustomControls
         {
             public PolylineSource Source;
             public PolylineTile Tile;
+            public bool Changed;
         }
 
         /// <param name="map">Die Karte, auf der gezeichnet wird.</param>
@@ -208,6 +209,7 @@ namespace DorsaTia.CustomControls
                     // Quelle fuer dieses Zoom-Niveau in Stuecke zerlegen und vereinfachen,
                     // sofern nicht schon geschehen.
                     PreparedSource prep;
+                    bool changed = true;
                     if (!prepared.TryGetValue(source.Key, out prep) || prep.ZoomLevel != zoomLevel || !prep.Matches(source.Points))
                     {
                         Stopwatch split = Stopwatch.StartNew();
@@ -243,6 +245,7 @@ namespace DorsaTia.CustomControls
                     {
                         // The tiles are reused but the source is swapped in, so the newest colour,
                         // tag and hook are used for lines created from now on.
+                        changed = prep.Source.Color != source.Color || prep.Source.Thickness != source.Thickness || prep.Source.Opacity != source.Opacity;
                         prep.Source = source;
                     }
 
@@ -262,9 +265,9 @@ namespace DorsaTia.CustomControls
 
                         // Schluessel aus Quelle, Stueck, Position und Zoom-Niveau.
                         string tileKey = source.Key + "|" + tile.TileKey.ToString(System.Globalization.CultureInfo.InvariantCulture) + "|" + i.ToString(System.Globalization.CultureInfo.InvariantCulture) + "@" + zoomLevel.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                        // A source's style changes leave an already drawn tile untouched, because
-                        // its key stays the same.
-                        visible[tileKey] = new PreparedTile { Source = source, Tile = tile };
+                        // A rebuilt or restyled source marks its tiles as changed, so already drawn
+                        // lines with the same key are replaced.
+                        visible[tileKey] = new PreparedTile { Source = source, Tile = tile, Changed = changed };
                     }
                 }
 
@@ -309,13 +312,24 @@ namespace DorsaTia.CustomControls
                 MapPolyline existing;
                 if (drawn.TryGetValue(entry.Key, out existing))
                 {
-                    // Bereits gezeichnet; fehlt sie in der Karte, wieder einhaengen.
-                    if (!map.Children.Contains(existing))
+                    if (entry.Value.Changed)
                     {
-                        map.Children.Add(existing);
-                        kept++;
+                        if (map.Children.Contains(existing))
+                        {
+                            map.Children.Remove(existing);
+                        }
+                        drawn.Remove(entry.Key);
                     }
-                    continue;
+                    else
+                    {
+                        // Bereits gezeichnet; fehlt sie in der Karte, wieder einhaengen.
+                        if (!map.Children.Contains(existing))
+                        {
+                            map.Children.Add(existing);
+                            kept++;
+                        }
+                        continue;
+                    }
                 }
 
                 PolylineSource source = entry.Value.Source;
