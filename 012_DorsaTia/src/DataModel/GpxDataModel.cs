@@ -152,9 +152,9 @@ namespace DorsaTia.DataModel
 						MessageBoxResult messageBoxResult = MessageBox.Show(SplashScreenHelper.Current.Window, Resources.Message_CreateSqlServerDatabase, Resources.Text_Question, MessageBoxButton.YesNo, MessageBoxImage.Question);
 						if (messageBoxResult == MessageBoxResult.Yes)
 						{
-							// Both the data and the log file must exist to attach; otherwise a new
-							// database is created.
-							if (CheckDatabaseFilesExist())
+							// An unregistered database is attached when both the data and the log
+							// file exist; otherwise a new database is created.
+							if (!databaseIsRegistered && CheckDatabaseFilesExist())
 							{
 								AttachExistingDatabase();
 							}
