@@ -111,7 +111,7 @@ namespace DorsaTia.Diagnostics
                     var lines = Enumerable.TakeLast(File.ReadAllLines(TraceFilename), 100);
                     foreach (var line in lines)
                     {
-                        stringBuilder.Append(line);
+                        stringBuilder.AppendLine(line);
                     }
                 }
 
