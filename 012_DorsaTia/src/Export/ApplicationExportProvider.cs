@@ -149,7 +149,7 @@ namespace DorsaTia.Export
                     var psi = new ProcessStartInfo(settings.Application);
                     psi.WindowStyle = ProcessWindowStyle.Maximized;
                     // Passes the file path as the only argument to the chosen application.
-                    psi.Arguments = result;
+                    psi.Arguments = "\"" + result + "\"";
                     Process.Start(psi);
                     return true;
                 }
