@@ -370,6 +370,17 @@ namespace DorsaTia.Export
                 // The maximum is the folder count, and progress moves up by one at the start of
                 // each folder.
                 ProgressInfoManager.Current.Open(parent, 0, InstantSharingManager.Folders.Count, 0, Resources.Text_Exporting + " " + routeViewModel.Name, 500, "ExportToInstantSharing");
+
+                // ReduceWayPoints runs once on a copy, so the caller's route keeps all its points
+                // and every folder gets the same reduced route.
+                var exportRouteViewModel = routeViewModel;
+                if (settings.ExportRouteFormat == ExportRouteFormatEnum.MaxViaPoints)
+                {
+                    exportRouteViewModel = routeViewModel.Clone(Guid.NewGuid().ToString());
+                    exportRouteViewModel.Name = routeViewModel.Name;
+                    GpxHelper.ReduceWayPoints(exportRouteViewModel, settings.RoutingPointsMaximum);
+                }
+
                 foreach (var folder in InstantSharingManager.Folders)
                 {
                     ProgressInfoManager.Current.IncrementProgress("ExportToInstantSharing");
@@ -385,15 +396,7 @@ namespace DorsaTia.Export
                         exportPath = FileHelper.GetUniqueFilename(exportPath);
                     }
 
-                    // ReduceWayPoints is called on the shared routeViewModel in every pass of the
-                    // loop, not on a copy, so its result carries over to later folders and to the
-                    // caller.
-                    if (settings.ExportRouteFormat == ExportRouteFormatEnum.MaxViaPoints)
-                    {
-                        GpxHelper.ReduceWayPoints(routeViewModel, settings.RoutingPointsMaximum);
-                    }
-
-                    await GpxHelper.ExportRouteCoreV6Async(routeViewModel, exportPath, settings);
+                    await GpxHelper.ExportRouteCoreV6Async(exportRouteViewModel, exportPath, settings);
                 }
             }
             catch (Exception ex)
