@@ -352,6 +352,14 @@ namespace DorsaTia.Export
                     500,
                     "ExportToInstantSharing");
 
+                // Reduce number of via points if wanted, once and on a copy of the route
+                RouteViewModel exportRoute = routeViewModel;
+                if (settings.ExportRouteFormat == ExportRouteFormatEnum.MaxViaPoints)
+                {
+                    exportRoute = routeViewModel.Clone(Guid.NewGuid().ToString());
+                    GpxHelper.ReduceWayPoints(exportRoute, settings.RoutingPointsMaximum);
+                }
+
                 List<string> instantSharingFolders = InstantSharingManager.Folders;
                 foreach (string folder in instantSharingFolders)
                 {
@@ -371,18 +379,10 @@ namespace DorsaTia.Export
                         targetPath = FileHelper.GetUniqueFilename(targetPath);
                     }
 
-                    // Reduce number of via points if wanted
-                    if (settings.ExportRouteFormat == ExportRouteFormatEnum.MaxViaPoints)
-                    {
-                        // Reduces the points on the route itself, not on a copy, and this runs
-                        // again for every folder.
-                        GpxHelper.ReduceWayPoints(routeViewModel, settings.RoutingPointsMaximum);
-                    }
-
                     settings.IsExportSubPointsEnabled = true;
 
                     // Export
-                    await GpxHelper.ExportRouteCoreV6Async(routeViewModel, targetPath, settings);
+                    await GpxHelper.ExportRouteCoreV6Async(exportRoute, targetPath, settings);
                 }
 
                 return true;
