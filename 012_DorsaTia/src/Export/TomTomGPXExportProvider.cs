@@ -264,16 +264,18 @@ namespace DorsaTia.Export
                         pathname = FileHelper.GetUniqueFilename(pathname);
                     }
 
+                    var exportRoute = routeViewModel;
                     if (settings.ExportRouteFormat == ExportRouteFormatEnum.MaxViaPoints)
                     {
-                        // The route view model itself is reduced in place on each pass, so the
-                        // limit is applied again to a route that was already reduced.
-                        GpxHelper.ReduceWayPoints(routeViewModel, settings.RoutingPointsMaximum);
+                        // A copy of the route view model is reduced on each pass, so the user's
+                        // route keeps all its points.
+                        exportRoute = routeViewModel.Clone(Guid.NewGuid().ToString());
+                        GpxHelper.ReduceWayPoints(exportRoute, settings.RoutingPointsMaximum);
                     }
 
                     // The first folder that fails stops the loop; folders already written keep
                     // their files.
-                    await GpxHelper.ExportRouteCoreV6Async(routeViewModel, pathname, settings);
+                    await GpxHelper.ExportRouteCoreV6Async(exportRoute, pathname, settings);
                 }
             }
             catch (Exception ex)
