@@ -129,7 +129,10 @@ namespace DorsaTia.Extensions
 
             if (MainViewModel.Current.POIs.Any(p => p.GUID == poi.GUID))
             {
-                MainViewModel.Current.POIs.Remove(poi);
+                foreach (var match in MainViewModel.Current.POIs.Where(p => p.GUID == poi.GUID).ToList())
+                {
+                    MainViewModel.Current.POIs.Remove(match);
+                }
             }
         }
 
@@ -194,9 +197,8 @@ namespace DorsaTia.Extensions
                 return;
             }
 
-            // TryRemovePOI drops pins with this GUID and removes this exact instance from POIs.
-            // Another instance with the same GUID can remain in the list, hence the GUID check
-            // below.
+            // TryRemovePOI drops pins and POIs entries with this GUID; the GUID check below
+            // guards the add.
             map.TryRemovePOI(poi);
             // The pin is added without a duplicate check; the removal just above is what keeps the
             // GUID from appearing twice.
