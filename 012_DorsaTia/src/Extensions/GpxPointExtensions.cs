@@ -69,7 +69,7 @@ namespace DorsaTia.Extensions
                 DistanceFromStart = gpxPoint.DistanceFromStart,
                 PoiGuid = gpxPoint.PoiGuid,
                 IsAllanexRoutePoint = gpxPoint.IsAllanexRoutePoint,
-                IsShapingPoint = gpxPoint.IsAllanexRoutePoint,
+                IsShapingPoint = gpxPoint.IsShapingPoint,
                 IsRefinedRoutePoint = gpxPoint.IsRefinedRoutePoint
             };
         }
@@ -94,7 +94,7 @@ namespace DorsaTia.Extensions
                 DistanceFromStart = gpxPoint.DistanceFromStart,
                 PoiGuid = gpxPoint.PoiGuid,
                 IsAllanexRoutePoint = gpxPoint.IsAllanexRoutePoint,
-                IsShapingPoint = gpxPoint.IsAllanexRoutePoint,
+                IsShapingPoint = gpxPoint.IsShapingPoint,
                 IsRefinedRoutePoint = gpxPoint.IsRefinedRoutePoint
             };
         }
