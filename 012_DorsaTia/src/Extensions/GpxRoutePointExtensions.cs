@@ -60,10 +60,10 @@ public static class GpxRoutePointExtensions
 
     public static (int, int, decimal) Parse4ByteHexGeoTag(string hex)
     {
-        var latDeg = Convert.ToInt32(hex.Substring(0, 2));
-        var longDeg = Convert.ToDecimal(hex.Substring(3)) / 60;
+        var latDeg = Convert.ToInt32(hex.Substring(0, 2), 16);
+        var longDeg = (decimal)Convert.ToInt64(hex.Substring(3), 16) / 60;
         var longMins = (int)longDeg;
-        var longSecs = (longDeg % 60) * 60;
+        var longSecs = (longDeg - longMins) * 60;
         return (latDeg, longMins, longSecs);
     }
 
