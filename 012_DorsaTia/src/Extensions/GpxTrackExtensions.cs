@@ -183,7 +183,7 @@ public static class GpxTrackExtensions
                 if (track.Segments?.Any() == true)
                     if (track.Segments.First().TrackPoints?.Any() == true)
                         if (track.Segments.First().TrackPoints.Count > to)
-                            track.Segments.First().TrackPoints.RemoveRange(from, to);
+                            track.Segments.First().TrackPoints.RemoveRange(from, to - from);
         }
         catch (Exception ex)
         {
