@@ -389,7 +389,7 @@ namespace DorsaTia.Extensions
                     text = text.Replace("!1d", "").Replace("!2d", ",");
                 }
 
-                if (text.IsLocation() == false)
+                if (text.IsLocationDecimal() == false)
                     return null;
 
                 // The first and last decimals are taken, so any other decimals in the text between
