@@ -152,8 +152,8 @@ namespace DorsaTia.Extensions
                 // control yields 1024x768; when the page size is not read, the visible render size
                 // is used.
                 var clipSize = (parameters != null) ? new Size(
-                   ((int)parameters.w) > browser.Width ? (int)parameters.w : browser.Width,
-                   ((int)parameters.h) > browser.Height ? (int)parameters.h : browser.Height) : 
+                   ((int)parameters.w) > browser.ActualWidth ? (int)parameters.w : browser.ActualWidth,
+                   ((int)parameters.h) > browser.ActualHeight ? (int)parameters.h : browser.ActualHeight) : 
                     browser.RenderSize;
 
                 // Both sides are scaled by the UI zoom factor; at 1.25 a 1024x768 clip becomes
