@@ -58,7 +58,7 @@ namespace DorsaTia.Helpers
                             wc.DownloadFileCompleted += WebClient_DownloadFileCompleted;
                             wc.DownloadFileAsync(sasUri, targetVideoName);
                             // Set after starting the download; the completion handler clears it,
-                            // which ends the wait loop below.
+                            // and the wait loop below also ends once the client is no longer busy.
                             IsDownloadActive = true;
 
                             var progress = 1;
@@ -66,8 +66,9 @@ namespace DorsaTia.Helpers
                             ProgressInfoManager.Current.Open(window, 0, progress, max, Resources.Progress_DownloadingVideo, null, nameof(DownloadTutorialVideo));
 
                             // Blocks the calling thread, polling once a second until the
-                            // completion handler clears the flag or the user cancels.
-                            while (IsDownloadActive)
+                            // client finishes, the completion handler clears the flag or the
+                            // user cancels.
+                            while (IsDownloadActive && wc.IsBusy)
                             {
                                 // The real size is unknown, so the maximum grows with each step
                                 // and the bar never reaches the end; it only shows that work is
