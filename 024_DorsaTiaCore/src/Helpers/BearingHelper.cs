@@ -60,6 +60,17 @@ namespace DorsaTia.Core.Helpers
             return (ToDegrees(radians) + 360) % 360;
         }
 
+        private static double CircularMean(IEnumerable<double> bearings)
+        {
+            double sinSum = 0, cosSum = 0;
+            foreach (var b in bearings)
+            {
+                sinSum += Math.Sin(ToRad(b));
+                cosSum += Math.Cos(ToRad(b));
+            }
+            return ToBearing(Math.Atan2(sinSum, cosSum));
+        }
+
         /// <summary>
         /// Smallest angle between two bearings, 0 to 180: bearings 350 and 10 give 20.
         /// </summary>
@@ -70,8 +81,8 @@ namespace DorsaTia.Core.Helpers
 
         /// <summary>
         /// Averages a window of bearings starting at the point; near the end the last window is
-        /// used instead. This is an arithmetic mean, so bearings around north (350 and 10) average
-        /// to 180.
+        /// used instead. This is a circular mean, so bearings around north (350 and 10) average
+        /// to 0.
         /// </summary>
         public static double GetAverageBearing(GpxTrackPoint trackPoint, List<GpxTrackPoint> gpxTrackPoints, int numberOfAverageElements = 10)
         {
@@ -99,11 +110,11 @@ namespace DorsaTia.Core.Helpers
             int indexOfPoint = pointsWithBearings.IndexOf(trackPoint);
             if (indexOfPoint < (totalCount - numberOfAverageElements))
             {
-                averageBearing = pointsWithBearings.Skip(indexOfPoint).Take(numberOfAverageElements).Average(p => p.Bearing.Value);
+                averageBearing = CircularMean(pointsWithBearings.Skip(indexOfPoint).Take(numberOfAverageElements).Select(p => (double)p.Bearing.Value));
             }
             else
             {
-                averageBearing = pointsWithBearings.TakeLast(numberOfAverageElements).Average(p => p.Bearing.Value);
+                averageBearing = CircularMean(pointsWithBearings.TakeLast(numberOfAverageElements).Select(p => (double)p.Bearing.Value));
             }
 
             return averageBearing;
@@ -134,11 +145,11 @@ namespace DorsaTia.Core.Helpers
             int indexOfPoint = pointsWithBearings.IndexOf(routePoint);
             if (indexOfPoint < (totalCount - numberOfAverageElements))
             {
-                averageBearing = pointsWithBearings.Skip(indexOfPoint).Take(numberOfAverageElements).Average(p => p.Bearing.Value);
+                averageBearing = CircularMean(pointsWithBearings.Skip(indexOfPoint).Take(numberOfAverageElements).Select(p => (double)p.Bearing.Value));
             }
             else
             {
-                averageBearing = pointsWithBearings.TakeLast(numberOfAverageElements).Average(p => p.Bearing.Value);
+                averageBearing = CircularMean(pointsWithBearings.TakeLast(numberOfAverageElements).Select(p => (double)p.Bearing.Value));
             }
 
             return averageBearing;
