@@ -23,6 +23,7 @@ namespace DorsaTia.Helpers
             if (filePath == null)
             {
                 CustomControls.MessageBoxEx.Show("Failed to export map image.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return null;
             }
             using (var nfs = new System.IO.FileStream(filePath, System.IO.FileMode.Create))
             {
@@ -59,13 +60,13 @@ namespace DorsaTia.Helpers
         }
 
         /// <summary>
-        /// The pixel data is always treated as Bgr32 whatever the source format, so sources that
-        /// are not 32 bits per pixel are read with the wrong layout.
+        /// The pixel data is locked as 32bpp RGB, so GDI+ converts any source format to the
+        /// Bgr32 layout before it is copied.
         /// </summary>
         public static BitmapSource Convert(System.Drawing.Bitmap bitmap)
         {
             var bitmapData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
-            System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
+            System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
 
             // Create copies the pixels, which is why the bits can be unlocked right after.
             var bitmapSource = BitmapSource.Create(
@@ -90,7 +91,11 @@ namespace DorsaTia.Helpers
                 BitmapEncoder enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
                 enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmapsource));
                 enc.Save(outStream);
-                bitmap = new System.Drawing.Bitmap(outStream);
+                using (var streamBitmap = new System.Drawing.Bitmap(outStream))
+                {
+                    bitmap = new System.Drawing.Bitmap(streamBitmap);
+                    bitmap.SetResolution(streamBitmap.HorizontalResolution, streamBitmap.VerticalResolution);
+                }
             }
             return bitmap;
         }
