@@ -44,6 +44,10 @@ namespace DorsaTia.Helpers
                     return null;
                 }
                 object value = property2.GetValue( obj, (object[])null );
+                if (value == null)
+                {
+                    return null;
+                }
                 // Only reference-type arrays cast to object[]; for other values that are neither
                 // array nor IList, obj keeps its previous value.
                 if (value.GetType().IsArray)
