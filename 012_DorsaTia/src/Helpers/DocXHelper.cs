@@ -439,7 +439,7 @@ namespace DorsaTia.Helpers
               {
                 if (next != null && point.DistanceFromStart != null && next.DistanceFromStart != null)
                   AddRun($"{Distance}: {Math.Round(next.DistanceFromStart.Value - point.DistanceFromStart.Value, 2)} {routingUnit}", ColorBlack, SizeStandard, false, true, paragraph);
-                else if (next.DistanceFromStart != null)
+                else if (next != null && next.DistanceFromStart != null)
                   AddRun($"{Distance}: {Math.Round(next.DistanceFromStart.Value, 2)} {routingUnit}", ColorBlack, SizeStandard, false, true, paragraph);
               }
               if (!routePoints.IsFirst(point))
@@ -652,7 +652,7 @@ namespace DorsaTia.Helpers
               {
                 if (next != null && point.DistanceFromStart != null && next.DistanceFromStart != null)
                   AddRun($"{Distance}: {Math.Round(next.DistanceFromStart.Value - point.DistanceFromStart.Value, 2)} {routingUnit}", ColorBlack, SizeStandard, false, true, paragraph);
-                else if (next.DistanceFromStart != null)
+                else if (next != null && next.DistanceFromStart != null)
                   AddRun($"{Distance}: {Math.Round(next.DistanceFromStart.Value, 2)} {routingUnit}", ColorBlack, SizeStandard, false, true, paragraph);
               }
               if (!routePoints.IsFirst(point))
