@@ -408,7 +408,8 @@ namespace DorsaTia.Helpers
 
         /// <summary>
         /// Fills one run with evenly spaced steps between its neighbours. When the run sits at the
-        /// very start or end of the list, the run's own first or last point stands in as the bound.
+        /// very start of the list, the upper bound also stands in as the lower bound; at the very
+        /// end, the run's own last point stands in as the upper bound.
         /// </summary>
         private static void InterpolateElevationTrackCore(List<GpxPoint> points, List<GpxPoint> elevationMissing)
         {
@@ -420,7 +421,7 @@ namespace DorsaTia.Helpers
                 var upperBound = points.GetNext(last);
                 if (lowerBound == null)
                 {
-                    lowerBound = first;
+                    lowerBound = upperBound ?? first;
                 }
 
                 if (upperBound == null)
