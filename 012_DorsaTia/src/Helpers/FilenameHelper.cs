@@ -164,7 +164,7 @@ namespace DorsaTia.Helpers
                 {
                     foreach (var c in invalidPathChars)
                     {
-                        path = path.Replace(c.ToString(), "");
+                        path = path.Substring(0, rootLength) + path.Substring(rootLength).Replace(c.ToString(), "");
                     }
                 }
                 return path;
