@@ -24,7 +24,7 @@ namespace DorsaTia.Helpers
                 formattedText.SetFontSize((fontSize + 4) * (96.0 / 72.0));
                 formattedText.SetFontWeight(FontWeights.Normal);
                 formattedText.SetForegroundBrush(foreGround);
-                formattedText.SetFontStyle(FontStyles.Normal, 28, 28);
+                formattedText.SetFontStyle(FontStyles.Normal);
 
                 // Offset 10 units from the left edge, flush with the top.
                 dc.DrawText(formattedText, new Point(10, 0));
