@@ -58,7 +58,7 @@ namespace DorsaTia.Helpers
                 {
                     // The export runs through the dispatcher because it opens the progress window
                     // and changes the track list and current track, which belong to the UI thread.
-                    parent.Dispatcher.Invoke(async () =>
+                    return parent.Dispatcher.InvokeAsync(async () =>
                     {
                         try
                         {
@@ -110,8 +110,8 @@ namespace DorsaTia.Helpers
                                 // name.
                                 String trackName = trackViewModel.TrackViewModels?.FirstOrDefault((t) => t == null || t.HasHydrationFailed)?.Name ?? trackViewModel.Name;
 
-                                // This value is captured by the lambda and is not read again in
-                                // this method.
+                                // This value is captured by the lambda and is reported once the
+                                // export has finished.
                                 fehlgeschlagenBei = trackName;
                             }
 
@@ -122,8 +122,13 @@ namespace DorsaTia.Helpers
                             Thread.Sleep(500);
                             ProgressInfoManager.Current.Close(false);
                         }
-                    });
+                    }).Task.Unwrap();
                 });
+
+                if (fehlgeschlagenBei != null)
+                {
+                    MainViewModel.Current?.ReportFailedHydration(fehlgeschlagenBei);
+                }
             }
 
         }
