@@ -174,7 +174,7 @@ namespace DorsaTia.Helpers
                                     {
                                         // The new route sorts one above the highest existing
                                         // SortingId, and its colour follows that id.
-                                        route.SortingId = routes.Select(r => r.SortingId).Max() + 1;
+                                        route.SortingId = routes.Count > 0 ? routes.Select(r => r.SortingId).Max() + 1 : 0;
                                         route.Color = ColorHelper.GetColor(route.SortingId);
                                         route.IsSelected = true;
                                         routes.Add(route);
