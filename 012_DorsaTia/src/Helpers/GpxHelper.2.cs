@@ -342,7 +342,7 @@ namespace DorsaTia.Helpers
 
             try
             {
-                using (var stream = new FileStream(filename, FileMode.Open))
+                using (var stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
                 {
                     KmlFile kml = null;
 
@@ -395,7 +395,7 @@ namespace DorsaTia.Helpers
                 return result;
             }
 
-            using (var fs = new FileStream(filenameGPX, FileMode.Open))
+            using (var fs = new FileStream(filenameGPX, FileMode.Open, FileAccess.Read))
             {
                 using (var reader = new GpxReader(fs))
                 {
@@ -634,10 +634,9 @@ namespace DorsaTia.Helpers
 
                 ProgressInfoManager.Current.ReportProgress(Resources.Progress_Processing, instanceName: "ReadGpxFilesSplittedAsync");
 
-                // Points are grouped by DayOfYear only, with no year. Points from, say, 5 March of
-                // two different years fall into the same group. They are told apart only by the
-                // per-file split below and the year check before a track is added.
-                var daygroups = points.Where(p => p.Time != null).OrderBy(p => p.Time).GroupBy(p => p.Time.Value.DayOfYear)
+                // Points are grouped by calendar date, year included. Points from, say, 5 March of
+                // two different years fall into separate groups.
+                var daygroups = points.Where(p => p.Time != null).OrderBy(p => p.Time).GroupBy(p => p.Time.Value.Date)
                     .ToList();
 
                 // A day group with two or fewer timed points makes no track at all. Single points
