@@ -72,10 +72,11 @@ namespace DorsaTia.Helpers
                             }
                             catch (Exception ex)
                             {
-                                // Exceptions inside the worker are traced and swallowed, so the
-                                // outer catch and its message box only see errors from the
-                                // settings and the dialog.
+                                // Exceptions inside the worker are traced and recorded as the
+                                // failure name, so the outer catch and its message box only see
+                                // errors from the settings and the dialog.
                                 Trace.WriteLine(ex.Message, c0Tagging);
+                                fehlgeschlagenBei = saveFileDialog.FileName;
                             }
                             finally
                             {
@@ -141,7 +142,7 @@ namespace DorsaTia.Helpers
                         Settings.Default.Save();
 
                         // Every route in the list is written, selected or not; count rises once
-                        // per route and does not depend on the write result.
+                        // per route that was written without an error.
                         foreach (var routeViewModel in routeViewModels)
                         {
                             string filePath = Path.Combine(Settings.Default.LastExportFolder, routeViewModel.FilenameJSON);
@@ -208,13 +209,13 @@ namespace DorsaTia.Helpers
             {
                 // The outer task only queues work onto the UI dispatcher, because the progress
                 // window and the view model are touched inside and belong to the UI thread.
-                await Task.Factory.StartNew(
+                await await Task.Factory.StartNew(
                   () =>
                   {
-                      // Dispatcher.Invoke is given an async lambda here, so Invoke returns at the
-                      // first await inside it, and the awaited outer task can complete before the
-                      // JSON file is written.
-                      parent.Dispatcher.Invoke(
+                      // Dispatcher.Invoke is given an async lambda typed as Func<Task>, so the
+                      // task it returns is awaited and the outer wait ends only after the JSON
+                      // file is written or the write throws.
+                      return parent.Dispatcher.Invoke<Task>(
                   async () =>
                   {
                      try
@@ -243,9 +244,10 @@ namespace DorsaTia.Helpers
             }
             catch (Exception ex)
             {
-                // Failures here are only traced, never shown, so callers cannot tell a failed JSON
+                // Failures here are traced and then passed on, so callers can tell a failed JSON
                 // export from a successful one.
                 Trace.WriteLine($"ExportRouteToJsonAsync failed: {ex}", "Error");
+                throw;
             }
         }
 
@@ -520,8 +522,8 @@ namespace DorsaTia.Helpers
                     int count = 0;
                     foreach (var routeViewModel in routes)
                     {
-                        // This prefixed name is computed per route but not passed on; the write
-                        // below receives the folder path.
+                        // This prefixed name is computed per route and combined with the chosen
+                        // folder for the write below.
                         string filenameITN = ExportRouteManager.Current.GetPathnameWithPrefix(routeViewModel.FilenameITN);
 
                         Settings.Default.LastExportFolder = Path.GetDirectoryName(folderPickerDialog.FileName);
@@ -539,7 +541,7 @@ namespace DorsaTia.Helpers
                             ProgressInfoManager.Current.ReportProgress(
                                Resources.Text_Exporting + " " + Path.GetFileName(folderPickerDialog.FileName), "ExportRoutesITNAsync");
                             Thread.Sleep(500);
-                            ExportITN(routeViewModel, folderPickerDialog.FileName, isAppendPOINameToRoutePointsEnabled);
+                            ExportITN(routeViewModel, Path.Combine(folderPickerDialog.FileName, filenameITN), isAppendPOINameToRoutePointsEnabled);
                             ProgressInfoManager.Current.ReportProgress(Resources.Text_ExportFinished, "ExportRoutesITNAsync");
                             count++;
                         }
