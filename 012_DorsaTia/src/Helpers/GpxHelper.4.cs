@@ -161,6 +161,10 @@ namespace DorsaTia.Helpers
                             File.Delete(tempFileGPX);
                         }
                     }
+                    else
+                    {
+                        return false;
+                    }
                 }
 
                 ProgressInfoManager.Current.ReportProgress(DorsaTia.Properties.Resources.Text_ExportFinished, instanceName: "ExportToDeviceAsync");
