@@ -318,7 +318,7 @@ namespace DorsaTia.Helpers
             DoAutoShaping(routeToExport, settings);
             RouteViewModel routeToExportInternal = null;
             // When AR is on but the format is not one of the three refine formats,
-            // routeToExportInternal stays null and the following access to its Name fails.
+            // the route is exported as it is, without refining.
             if (settings.IsAREnabled)
             {
                 // The refine limit is the user's own number when that is enabled, otherwise the
@@ -335,6 +335,10 @@ namespace DorsaTia.Helpers
                 else if (settings.ExportRouteFormat == ExportRouteFormatEnum.DMDHubAutoRefine)
                 {
                     routeToExportInternal = await RouteHelper.RefineRouteCore(routeToExport, arMaxCount);
+                }
+                else
+                {
+                    routeToExportInternal = routeToExport;
                 }
             }
             else
