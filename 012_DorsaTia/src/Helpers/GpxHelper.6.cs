@@ -434,8 +434,8 @@ namespace DorsaTia.Helpers
                         {
                             // Try with poi found
                             var poi = MainViewModel.Current.POIs.First(p => p.Location.GetLocationRect().Intersects(pointLocationRect));
-                            // gpxRoutePoint.Name was copied above, so the names changed here land
-                            // on the view model and not on this exported route point.
+                            // gpxRoutePoint.Name was copied above, so it is refreshed from the
+                            // view model once the POI info has been applied.
                             if (string.IsNullOrEmpty(point.Name))
                             {
                                 point.Name = "POI:" + poi.Name;
@@ -448,6 +448,7 @@ namespace DorsaTia.Helpers
                             {
                                 point.Name = point.Name + " (POI:" + poi.Name + ")";
                             }
+                            gpxRoutePoint.Name = point.Name;
                         }
                     }
 
