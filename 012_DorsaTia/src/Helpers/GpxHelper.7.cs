@@ -153,7 +153,7 @@ namespace DorsaTia.Helpers
                         }
                         else if (routePoint.IsViaPoint ?? false)
                         {
-                            gpxRoutePart = new GpxRoutePoint { Name = $"{routePoint.Name} - Stop {iStopLabel++} (Via {iLabel++})",
+                            gpxRoutePart = new GpxRoutePoint { Name = routePoint.Name,
                                                                Latitude = routePoint.Latitude,
                                                                Longitude = routePoint.Longitude };
                             gpxRoutePart.RoutePoints.Add(new GpxRoutePoint { Latitude = routePoint.Latitude, Longitude = routePoint.Longitude });
