@@ -148,6 +148,8 @@ public partial class GpxHelper
             // await, so exceptions thrown after that point are not caught by the outer catch.
             parent.Dispatcher.Invoke(async () =>
             {
+                try
+                {
                 USBDeviceViewModel device = null;
 
                 var devices = DeviceManager.Current.Devices;
@@ -236,6 +238,11 @@ public partial class GpxHelper
 
                     Thread.Sleep(100);
                     ProgressInfoManager.Current.Close(false, "ExportPOIsToDevice");
+                }
+                }
+                catch (Exception ex)
+                {
+                    Trace.WriteLine($"ExportPOIsToDevice failed: {ex}", "Error");
                 }
             });
         }
