@@ -489,6 +489,11 @@ namespace DorsaTia.Helpers
                         currentTime = currentTime.AddMilliseconds(duration);
                     }
                 }
+
+                if (trackPointsLength > 1)
+                {
+                    timeBoundPoints[trackPointsLength - 1].Time = currentTime;
+                }
             }
             catch (Exception ex)
             {
