@@ -37,18 +37,11 @@ namespace DorsaTia.Helpers
 
       GpxRoutePoint middle = new GpxRoutePoint(loc.Latitude, loc.Longitude);
 
-      // A missing elevation is written back to the point as 0, so calling this changes Left and
-      // Right and a null elevation averages as sea level.
-      if (Left.Elevation == null)
+      // Elevation is left unset unless both ends have one; Left and Right are not changed.
+      if (Left.Elevation.HasValue && Right.Elevation.HasValue)
       {
-        Left.Elevation = 0;
+        middle.Elevation = (Left.Elevation.Value + Right.Elevation.Value) / 2;
       }
-
-      if (Right.Elevation == null)
-      {
-        Right.Elevation = 0;
-      }
-      middle.Elevation = (Left.Elevation.Value + Right.Elevation.Value) / 2;
 
       if (Left.Time.HasValue && Right.Time.HasValue)
       {
