@@ -27,10 +27,22 @@ namespace DorsaTia.Helpers
                 foreach (var filename in filenames)
                 {
                     var parser = new Parser();
-                    // Reads the whole file as text, so this path parses plain KML only.
-                    parser.ParseString(File.ReadAllText(filename), false);
+                    Kml kml;
+                    if (Path.GetExtension(filename).ToLowerInvariant() == ".kmz")
+                    {
+                        // Reads the default KML document inside the archive.
+                        using (var stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
+                        {
+                            kml = KmzFile.Open(stream).GetDefaultKmlFile()?.Root as Kml;
+                        }
+                    }
+                    else
+                    {
+                        // Reads the whole file as text for plain KML.
+                        parser.ParseString(File.ReadAllText(filename), false);
 
-                    Kml kml = parser.Root as Kml;
+                        kml = parser.Root as Kml;
+                    }
 
                     // Files whose root is not a kml element are skipped silently.
                     if (kml == null)
