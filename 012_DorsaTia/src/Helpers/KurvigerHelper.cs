@@ -48,8 +48,8 @@ namespace DorsaTia.Helpers
                         if (!string.IsNullOrEmpty(routePoint.Name))
                         {
                             int ind = routePoints.IndexOf(routePoint);
-                            // The name is appended without URL encoding.
-                            sb.Append(string.Format("&pname.{0}={1}", ind, routePoint.Name));
+                            // The name is URL encoded before it is appended.
+                            sb.Append(string.Format("&pname.{0}={1}", ind, Uri.EscapeDataString(routePoint.Name)));
                         }
 
                         if (!routePoints.IsLast(routePoint))
