@@ -125,17 +125,25 @@ namespace DorsaTia.Helpers
             // any data
             if (string.IsNullOrEmpty(formattedString))
             {
-                // With text but no comma, or with only one part, splits[1] throws; unparsable
-                // numbers throw a FormatException. Null comes back only for null or empty input.
+                // Null also comes back when the text has fewer than two parts or a part does
+                // not parse as a number.
                 return null;
             }
 
             // split location
             var splits = formattedString.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
+            double latitude;
+            double longitude;
+            if (splits.Length < 2 ||
+                !double.TryParse(splits[0], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out latitude) ||
+                !double.TryParse(splits[1], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out longitude))
+            {
+                return null;
+            }
+
             // create location
-            return new Location(double.Parse(splits[0], CultureInfo.InvariantCulture),
-                double.Parse(splits[1], CultureInfo.InvariantCulture));
+            return new Location(latitude, longitude);
         }
 
         /// <summary>
@@ -662,12 +670,10 @@ namespace DorsaTia.Helpers
                 return a.Latitude == b.Latitude && a.Longitude == b.Longitude;
             }
 
-            var lat = Math.Abs(a.Latitude - b.Latitude);
-            var lng = Math.Abs(a.Longitude - b.Longitude);
+            // The distance in meters between both points must lie within the tolerance.
+            var distance = GetDistance(a, b) * 1000;
 
-            // Both axes must lie within the tolerance, which gives a box rather than a circle. The
-            // value is compared directly with the differences in latitude and longitude.
-            return lat <= tolerance && lng <= tolerance;
+            return distance <= tolerance;
         }
     }
 }
