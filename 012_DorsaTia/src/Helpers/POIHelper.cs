@@ -2271,16 +2271,24 @@ namespace DorsaTia.Helpers
                     ValidatePoiTypeAndName(poi, db, p);
 
                     // Save POI
-                    db.SaveChanges();
+                    try
+                    {
+                        db.SaveChanges();
+                    }
+                    catch
+                    {
+                        db.Entry(p).State = EntityState.Detached;
+                        throw;
+                    }
 
                     // Other views are notified only after SaveChanges has succeeded.
                     Messenger.Default.Send(new POIDatabaseItemChangedMessage(p.GUID));
                 }
                 else
                 {
-                    // The record to update is found by name and description only. If none matches,
-                    // nothing is saved.
-                    POI p = db.POIs.FirstOrDefault(x => (x.Name == poi.Name) && (x.Description == poi.Description));
+                    // The record to update is found by the same criteria as the duplicate check. If
+                    // none matches, nothing is saved.
+                    POI p = db.POIs.FirstOrDefault(x => (x.Name == poi.Name) && (x.Address == poi.Address) && (x.Description == poi.Description) && (Math.Abs((double)x.Latitude - poi.Location.Latitude) < 0.0001) && (Math.Abs((double)x.Longitude - poi.Location.Longitude) < 0.0001));
                     if (p != null)
                     {
                         poi.GUID = p.GUID;
@@ -2351,7 +2359,9 @@ namespace DorsaTia.Helpers
                 {
                     // Overpass is queried by a box around the location. The loop below then drops
                     // hits farther than radius, which reduces the box to a circle.
-                    LocationRect mapBoundingRectangle = new LocationRect(location, radius, radius);
+                    double kmPerDegreeLatitude = LocationExtensions.DistanceFrom(location, new Location(location.Latitude + 1, location.Longitude));
+                    double kmPerDegreeLongitude = LocationExtensions.DistanceFrom(location, new Location(location.Latitude, location.Longitude + 1));
+                    LocationRect mapBoundingRectangle = new LocationRect(location, 2 * radius / kmPerDegreeLongitude, 2 * radius / kmPerDegreeLatitude);
                     List<PoiViewModel> pois = RunPowerSearchOSM(mainViewModel, "relation[\"type\"=\"enforcement\"][\"enforcement\"=\"maxspeed\"]", mapBoundingRectangle, maxNumberOfSearchResults);
                     foreach (PoiViewModel poi in pois.ToList())
                     {
@@ -2963,7 +2973,9 @@ namespace DorsaTia.Helpers
                     {
                         return false;
                     }
-                    return (poi.IsQuickRoutingPOI == isQuickRoutingPOI);
+                    return (poi.IsQuickRoutingPOI == isQuickRoutingPOI)
+                        && (poi.POICategory?.Name == Resources.POICategories_Items_Gas_Station)
+                        && (poi.POIType?.Name == "Bing Maps");
                 }).ToList();
                 if (pushpins.Any())
                 {
