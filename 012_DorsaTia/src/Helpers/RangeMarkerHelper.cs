@@ -73,7 +73,7 @@ namespace DorsaTia.Helpers
                 {
                     // Writes a default into the settings when the stored colour is missing or
                     // empty, so the getter also changes settings.
-                    Properties.Settings.Default.RangeMarkerColorHex = $"#FF000";
+                    Properties.Settings.Default.RangeMarkerColorHex = $"#FF0000";
                 }
                 return ColorHelper.FromHexString(Properties.Settings.Default.RangeMarkerColorHex);
             }
