@@ -36,7 +36,7 @@ namespace DorsaTia.Helpers
                 }
             }
 
-            return true;
+            return null;
         }
     }
 }
