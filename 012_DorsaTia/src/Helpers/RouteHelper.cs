@@ -1151,7 +1151,7 @@ namespace DorsaTia.Helpers
                     }
 
                     // Check for U-turn.
-                    if (GetBearingDiff(previousPoint.GetBearing(currentPoint), nextPoint.GetBearing(currentPoint)) > 5 || previousPoint == null)
+                    if (previousPoint == null || nextPoint == null || GetBearingDiff(previousPoint.GetBearing(currentPoint), nextPoint.GetBearing(currentPoint)) > 5)
                     {
                         break;
                     }
@@ -1287,7 +1287,7 @@ namespace DorsaTia.Helpers
             // Routes without a duration are ignored for the minimum. The match below reads the
             // duration of each route it checks until a match is found.
             var seconds = calculatedRoutes.Where(r => r.Route.Duration.HasValue).Min(r => r.Route.Duration.Value.TotalSeconds);
-            return calculatedRoutes.First(r => r.Route.Duration.Value.TotalSeconds == seconds);
+            return calculatedRoutes.First(r => r.Route.Duration.HasValue && r.Route.Duration.Value.TotalSeconds == seconds);
         }
 
         public static CalculatedRouteViewModel GetMinDistance(List<CalculatedRouteViewModel> calculatedRoutes)
@@ -1303,7 +1303,7 @@ namespace DorsaTia.Helpers
             }
 
             var distance = calculatedRoutes.Where(r => r.Route.Distance.HasValue).Min(r => r.Route.Distance.Value);
-            return calculatedRoutes.First(r => r.Route.Distance.Value == distance);
+            return calculatedRoutes.First(r => r.Route.Distance.HasValue && r.Route.Distance.Value == distance);
         }
 
         public static CalculatedRouteViewModel GetMaxTime(List<CalculatedRouteViewModel> calculatedRoutes)
@@ -1319,7 +1319,7 @@ namespace DorsaTia.Helpers
             }
 
             var seconds = calculatedRoutes.Where(r => r.Route.Duration.HasValue).Max(r => r.Route.Duration.Value.TotalSeconds);
-            return calculatedRoutes.First(r => r.Route.Duration.Value.TotalSeconds == seconds);
+            return calculatedRoutes.First(r => r.Route.Duration.HasValue && r.Route.Duration.Value.TotalSeconds == seconds);
         }
 
         public static CalculatedRouteViewModel GetMaxDistance(List<CalculatedRouteViewModel> calculatedRoutes)
@@ -1335,7 +1335,7 @@ namespace DorsaTia.Helpers
             }
 
             var distance = calculatedRoutes.Where(r => r.Route.Distance.HasValue).Max(r => r.Route.Distance.Value);
-            return calculatedRoutes.First(r => r.Route.Distance.Value == distance);
+            return calculatedRoutes.First(r => r.Route.Distance.HasValue && r.Route.Distance.Value == distance);
         }
 
         public static CalculatedRouteViewModel GetBalanced(List<CalculatedRouteViewModel> calculatedRoutes)
