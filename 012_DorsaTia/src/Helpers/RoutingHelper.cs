@@ -260,9 +260,9 @@ namespace DorsaTia.Helpers
 				}
 				else if (settings.TrackAutoSplitOption == TrackAutoSplitOptionEnum.ViaPoints)
 				{
-					// Splitting at via points needs at least three edge via points, which gives at
+					// Splitting at via points needs at least three edge or via points, which gives at
 					// least two parts; with fewer, pauses are tried instead.
-					if (route.RoutePoints.Count(p => p.IsEdge == true && p.IsViaPoint == true) >= 3)
+					if (route.RoutePoints.Count(p => p.IsEdge == true || p.IsViaPoint == true) >= 3)
 					{
 						return SplitRouteToTracksAtViaPoints(route);
 					}
@@ -829,9 +829,9 @@ namespace DorsaTia.Helpers
 						tmp.Add(trackpoint.ToGpxRoutePoint());
 					}
 
-					// Floor can give 0 when tmp.Count is less than maxRoutePointNumber after the
-					// zero-distance points are removed; what GetNth does with 0 is not shown here.
-					int skipNr = (int)Math.Floor((double)tmp.Count / (double)maxRoutePointNumber);
+					// Ceiling keeps the step at least 1 and spreads the taken points over the
+					// whole track.
+					int skipNr = (int)Math.Ceiling((double)tmp.Count / (double)maxRoutePointNumber);
 					foreach (GpxRoutePoint gpxPoint in tmp.GetNth(skipNr))
 					{
 						gpxRoute.RoutePoints.Add(gpxPoint);
@@ -1331,6 +1331,7 @@ namespace DorsaTia.Helpers
 			var deadEnds01 = TryGetFirstNotMatchingPoint(endpoint.CurrentCalculatedRoute.RoutePoints.AsEnumerable().Reverse().ToList(), calcRoute1.RoutePoints.ToList());
 			if (deadEnds01.Count > 0)
 			{
+				geaendert = true;
 				var last = deadEnds01.Last();
 				startpoint.SetLocation(last.B.GetLocation());
 				route.RoutePoints.Last().SetLocation(new Location(last.A.GetLocation()));
@@ -1534,9 +1535,9 @@ namespace DorsaTia.Helpers
 
 			try
 			{
-				// This uses the same start point search as the subsequent case.
+				// This searches for a route whose end point lies at the contact point.
 				var precedingRoute = mainViewModel.FilteredRoutes
-					.FirstOrDefault(r => r.RoutePoints.Any() && r.RoutePoints.First().IsInRange(contactPoint, 2));
+					.FirstOrDefault(r => r.RoutePoints.Any() && r.RoutePoints.Last().IsInRange(contactPoint, 2));
 
 				if (precedingRoute != null && precedingRoute != currentRoute)
 				{
@@ -1544,7 +1545,7 @@ namespace DorsaTia.Helpers
 										 new object[] { Resources.Text_Question, MessageBoxButton.YesNo, MessageBoxImage.Question })
 										== MessageBoxResult.Yes)
 					{
-						var endpoint = currentRoute.RoutePoints.Last();
+						var endpoint = currentRoute.RoutePoints.First();
 						var wpResolver = new WayPointResolver();
 						var startLocationName = await wpResolver.TryFindLocationNameAsync(endpoint.Latitude, endpoint.Longitude);
 						var routePoint = new EditGpxRoutePointViewModel(new GpxRoutePoint { Latitude = endpoint.Latitude, Longitude = endpoint.Longitude }, 1, startLocationName, ColorHelper.GetColor(0));
