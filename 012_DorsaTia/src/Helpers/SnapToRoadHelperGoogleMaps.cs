@@ -278,11 +278,11 @@ namespace DorsaTia.Helpers
         using (var client = new System.Net.Http.HttpClient())
         {
           var responseTask = client.GetAsync(uri);
-          // Wait blocks the calling thread for up to 5 s. If the task has not finished, reading
-          // Result still blocks until it completes.
-          responseTask.Wait(TimeSpan.FromSeconds(5));
+          // Waits asynchronously for up to 5 s. If the task has not finished, awaiting it still
+          // waits until it completes, without blocking the calling thread.
+          await Task.WhenAny(responseTask, Task.Delay(TimeSpan.FromSeconds(5)));
 
-          using (var response = responseTask.Result)
+          using (var response = await responseTask)
           {
             if (response.StatusCode == HttpStatusCode.OK)
             {
