@@ -59,7 +59,7 @@ namespace DorsaTia.Helpers
             {
                 // A literal or _ is tried before %, so a literal % in the text matches only
                 // through a wildcard.
-                if (pi < pattern.Length && (pattern[pi] == '_' || SindGleich(pattern[pi], text[si])))
+                if (pi < pattern.Length && (pattern[pi] == '_' || (pattern[pi] != '%' && SindGleich(pattern[pi], text[si]))))
                 {
                     pi++;
                     si++;
