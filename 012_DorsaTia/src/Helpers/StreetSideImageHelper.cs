@@ -135,14 +135,18 @@ namespace DorsaTia.Helpers
                         heading = 0;
 
                     string fileName = CachedFileHelper.GetAttachedPicturePath(poi.Attachment);
-                    // The photo is downloaded again over the existing attachment file with the new
-                    // heading.
-                    string webSite = TryFindStreetSideImage(poi.GetLocation(), fileName, 1, heading, 0);
+                    // The photo is downloaded again with the new heading into a temporary file,
+                    // which then replaces the existing attachment file.
+                    string tempFileName = fileName + ".tmp";
+                    string webSite = TryFindStreetSideImage(poi.GetLocation(), tempFileName, 1, heading, 0);
                     if (!string.IsNullOrEmpty(webSite))
                     {
+                        File.Copy(tempFileName, fileName, true);
                         poi.ExifInfo = webSite;
                         MainViewModel.Current.DB.SaveChanges();
                     }
+                    if (File.Exists(tempFileName))
+                        File.Delete(tempFileName);
                 }
             }
             catch (Exception ex)
