@@ -472,7 +472,7 @@ namespace DorsaTia.Helpers
                     // The walk only continues while the bearings from both sides toward the turn
                     // point differ by at most 5 degrees. Any larger difference ends the stretch,
                     // and the point is then not kept as a dead end.
-                    if (GetBearingDiff(prevPoint.GetBearing(point), nextPoint.GetBearing(point)) <= 5 && prevPoint != null && nextPoint != null)
+                    if (prevPoint != null && nextPoint != null && GetBearingDiff(prevPoint.GetBearing(point), nextPoint.GetBearing(point)) <= 5)
                     {
                         continue;
                     }
