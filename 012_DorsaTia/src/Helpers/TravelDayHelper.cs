@@ -79,6 +79,10 @@ namespace DorsaTia.Helpers
                         }
                     }
                 }
+                if (tail.Distance > 0 && !partialRoutes.Contains(tail))
+                {
+                    partialRoutes.Add(tail);
+                }
 
                 DateTime startDate = TraveldayOptionsViewModel.StartDate.Value;
                 int n = 1;
@@ -342,8 +346,8 @@ namespace DorsaTia.Helpers
                 while (true)
                 {
                     // dailyDistance is a nullable double; if it is null the comparison is always
-                    // false, no split point is found and the loop never ends because nothing
-                    // inside it breaks.
+                    // false, no split point is found and the loop stops, leaving the tail as the
+                    // last day.
                     GpxRoutePoint splitPoint = tail.CalculatedPoints.FirstOrDefault(p => p.DistanceFromStart >= dailyDistance);
                     if (splitPoint != null)
                     {
@@ -363,6 +367,14 @@ namespace DorsaTia.Helpers
                                 break;
                             }
                         }
+                        else
+                        {
+                            break;
+                        }
+                    }
+                    else
+                    {
+                        break;
                     }
                 }
                 partialRoutes.Add(tail);
