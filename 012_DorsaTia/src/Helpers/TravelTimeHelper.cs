@@ -17,8 +17,7 @@ namespace DorsaTia.Helpers
 
             // A zero speed is rejected to avoid dividing by zero.
             if (routingProfile.RoutingAverageDrivingSpeed == null ||
-                routingProfile.RoutingAverageDrivingSpeed == 0 ||
-                route.Duration == null)
+                routingProfile.RoutingAverageDrivingSpeed == 0)
             {
                 return;
             }
@@ -28,7 +27,7 @@ namespace DorsaTia.Helpers
                 route.CalculateDistance();
             }
 
-            if (route.DurationWithTraffic != null)
+            if (route.DurationWithTraffic != null && route.Duration != null)
             {
                 // The delay must be taken before Duration is overwritten.
                 var trafficDelay = route.DurationWithTraffic - route.Duration;
