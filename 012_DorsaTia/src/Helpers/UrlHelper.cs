@@ -315,8 +315,7 @@ namespace DorsaTia.Helpers
                         {
                             // The data part lists !1d/!2d pairs in stop order; the n-th point
                             // without a location takes the n-th pair. Pairs whose name lookup
-                            // returns nothing are dropped, which shifts all later stops onto the
-                            // wrong pair.
+                            // returns nothing are kept without a name.
                             var locations = await GetLocationsFromDataSegmentAsync(dataSegment);
                             var locationIndex = 0;
                             foreach (GpxPoint point in points.Where(p => !p.HasLocation()))
@@ -498,10 +497,7 @@ namespace DorsaTia.Helpers
                     if (location != null)
                     {
                         string name = await DorsaTia.Routing.WayPointResolver.TryGetLocationName(location);
-                        if (!string.IsNullOrEmpty(name))
-                        {
-                            locations.Add(new GpxRoutePoint(location.Latitude, location.Longitude) { Name = name });
-                        }
+                        locations.Add(new GpxRoutePoint(location.Latitude, location.Longitude) { Name = name });
                     }
                 }
             }
@@ -524,8 +520,6 @@ namespace DorsaTia.Helpers
                 }
 
                 var p = url.IndexOf("/data=");
-                // Without a data part null is returned before any other pattern is tried.
-                if (p == -1) { return null; }
 
                 var m = new[]
                 {
@@ -581,6 +575,8 @@ namespace DorsaTia.Helpers
                     }
 
                     p = url.IndexOf("/data=");
+                    // Without a data part there is nothing more to try.
+                    if (p == -1) { return null; }
                     // Takes the text after "/data=" onward, cut at '!' and '?' below into tagged
                     // parts such as "3d47.59".
                     var s = url.Substring(p + 1, url.Length - p - 1);
@@ -707,11 +703,11 @@ namespace DorsaTia.Helpers
 
                 if (segments.Length >= 3)
                 {
-                    // Coordinates and zoom start at zero, not null, so the HasValue check below
-                    // always passes once any decimal is found in the url.
+                    // Coordinates start at null and zoom at zero, so the HasValue check below
+                    // passes only once both coordinates were parsed.
                     const double defaultZoomLevel = 0d;
-                    double? latitude = 0d;
-                    double? longitude = 0d;
+                    double? latitude = null;
+                    double? longitude = null;
                     double? zoomLevel = 0d;
 
                     if (segments.Length >= 3)
@@ -787,7 +783,7 @@ namespace DorsaTia.Helpers
                         }
                     }
 
-                    // Only reached when no decimal was found; then the third segment, such as
+                    // Only reached when no coordinates were parsed; then the third segment, such as
                     // "212m", gives the zoom digits.
                     if (segments.Length == 3)
                     {
