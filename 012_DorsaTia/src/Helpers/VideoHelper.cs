@@ -48,11 +48,16 @@ namespace DorsaTia.Helpers
                 if (string.IsNullOrEmpty(ffmpegPath) || string.IsNullOrEmpty(ffprobePath))
                 {
                     var choice = MessageBoxEx.Show(Resources.Message_FFMPEGNotFoundInstall, Resources.Message_ComponentMissing, MessageBoxButton.OKCancel, MessageBoxImage.Warning);
-                    if (choice == MessageBoxResult.OK && !FFMPEGInstaller.TryInstallFFMPEG(parent))
+                    if (choice != MessageBoxResult.OK)
+                    {
+                        return;
+                    }
+                    if (!FFMPEGInstaller.TryInstallFFMPEG(parent))
                     {
                         MessageBoxEx.Show(Resources.Message_FFMPEGInstallationFailed, Resources.Message_ComponentMissing, MessageBoxButton.OK, MessageBoxImage.Error);
                         return;
                     }
+                    ffmpegPath = File.Exists(Path.Combine(PathHelper.GetFFMPEGFolder(), "ffmpeg.exe")) ? Path.Combine(PathHelper.GetFFMPEGFolder(), "ffmpeg.exe") : PathHelper.GetFullPath("ffmpeg.exe");
                 }
 
                 FFmpeg.SetExecutablesPath(Path.GetDirectoryName(ffmpegPath), "ffmpeg", "ffprobe");
@@ -62,6 +67,7 @@ namespace DorsaTia.Helpers
             VideoTempPath = PathHelper.GetVideoTemp();
             VideoFilenameTemp = Path.Combine(VideoTempPath, Path.GetFileNameWithoutExtension(CurrentTrackDefaultName) + ".mp4");
             Frames = new List<string>();
+            frameCounter = 0;
 
             this.width = width;
             this.height = height;
@@ -165,6 +171,7 @@ namespace DorsaTia.Helpers
                     }
                     else
                     {
+                        ProgressInfoManager.Current.Close(false, nameof(RenderVideoAsync));
                         Messenger.Default.Send(new VideoRendererMessage(VideoRendererMessage.StatusEnum.Error));
                     }
                 }
@@ -172,6 +179,7 @@ namespace DorsaTia.Helpers
                 {
 
                     System.Diagnostics.Trace.WriteLine($"Rendering video with ffmpeg failed: {ex}");
+                    ProgressInfoManager.Current.Close(false, nameof(RenderVideoAsync));
                     Messenger.Default.Send(new VideoRendererMessage(VideoRendererMessage.StatusEnum.Error));
                 }
             }
