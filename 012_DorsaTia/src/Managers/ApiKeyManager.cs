@@ -86,6 +86,11 @@ namespace DorsaTia.Managers
         /// </summary>
         internal void Refresh()
         {
+            if (this.KeyStore == null)
+            {
+                this.KeyStore = new ObservableCollection<ApiKey>();
+            }
+
             this.KeyStore.Clear();
         }               
 
