@@ -431,7 +431,7 @@ namespace DorsaTia.Managers
                     
                     Name = (settings != null) ? settings.ExportFilenamePrefix + route.Name : route.Name,
                     Description = route.Description,
-                    Comment = settings?.DisplayName ?? null,
+                    Comment = comment ?? settings?.DisplayName,
                     HashTags = route.HashTags,
                     Country = countryName,
                     Latitude = route.StartPoint.Latitude,
