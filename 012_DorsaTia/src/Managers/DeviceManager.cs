@@ -512,11 +512,10 @@ namespace DorsaTia.Managers
         {
             try
             {
-                // IsOpen is set before the file is read, so a failed load still counts as open and
-                // is not tried again. A later Close would then save only what is in memory.
+                // IsOpen is set only after the file has been read, so a failed load does not count
+                // as open and a later Close leaves the file untouched.
                 if (!IsOpen)
                 {
-                    IsOpen = true;
                     // Known device descriptions are kept as a JSON array in the cache folder. Null
                     // entries and entries that fail IsValid are skipped on load.
                     var filename = Path.Combine(PathHelper.GetGpxCache(), KnowDevicesFilename);
@@ -531,6 +530,7 @@ namespace DorsaTia.Managers
                             }
                         }
                     }
+                    IsOpen = true;
                     RefreshConnectedDevices();
                 }
             }
@@ -549,8 +549,8 @@ namespace DorsaTia.Managers
                 // refreshes.
                 Devices.CleanUp();
                 var devices = MediaDevice.GetDevices();
-                // When the scan finds nothing, ConnectedDeviceIds is left as it was rather than
-                // cleared.
+                // When the scan finds nothing, ConnectedDeviceIds is left empty.
+                ConnectedDeviceIds.Clear();
                 if (devices != null && devices.Any())
                 {
                     var filtered = devices.Where(d => !string.IsNullOrEmpty(d.DeviceId) && !string.IsNullOrEmpty(d.FriendlyName)).ToList();
