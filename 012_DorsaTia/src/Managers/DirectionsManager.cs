@@ -46,7 +46,7 @@ namespace DorsaTia.Managers
                 case ManeuverType.BearRightThenBearRight:
                     return $"direction_fork_slight_right.png";
                 case ManeuverType.BearRightThenTurnLeft:
-                    return $"direction_fork_slight_left.png";
+                    return $"direction_fork_slight_right.png";
                 case ManeuverType.BearRightThenTurnRight:
                     return $"direction_fork_slight_right.png";
                 case ManeuverType.BearThenKeep:
