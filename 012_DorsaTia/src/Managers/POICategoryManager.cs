@@ -43,7 +43,7 @@ namespace DorsaTia.Managers
                     {
                         // Falls back to the first stored category. This is null when Items is
                         // empty, so callers must handle null.
-                        lastSelectedCategory = items.FirstOrDefault();
+                        lastSelectedCategory = Items.FirstOrDefault();
                     }
                 }
 
