@@ -303,15 +303,14 @@ namespace DorsaTia.Managers
                     File.Copy(file, destinationFilename, true);
                 }
 
-                // The POI subfolder receives the routing profile icons. Files already in it are
-                // not removed.
+                // The POI subfolder receives the POI icons. Files already in it are not removed.
                 exportDirectory = Path.Combine(exportDirectory, "POI");
                 if (!Directory.Exists(exportDirectory))
                 {
                     Directory.CreateDirectory(exportDirectory);
                 }
 
-                foreach (var file in Directory.GetFiles(PathHelper.GetRoutingProfilesIconFolder()).ToList())
+                foreach (var file in Directory.GetFiles(PathHelper.GetPoiIconsFolder()).ToList())
                 {
                     var destinationFilename = Path.Combine(exportDirectory, Path.GetFileName(file));
                     File.Copy(file, destinationFilename, true);
@@ -353,8 +352,8 @@ namespace DorsaTia.Managers
 
                 foreach (var file in Directory.GetFiles(importAllDirectory).ToList())
                 {
-                    // The POI subfolder is imported into the POI icons folder, a different target
-                    // from the one used by export.
+                    // The POI subfolder is imported into the POI icons folder, the same folder
+                    // used as the source by export.
                     var destinationFilename = Path.Combine(PathHelper.GetPoiIconsFolder(), Path.GetFileName(file));
                     try
                     {
