@@ -39,7 +39,7 @@ namespace DorsaTia.Managers
 					{
 						// Falls back to the first loaded type when the saved name is empty or no
 						// longer exists; stays null while Items is empty.
-						lastSelectedType = items.FirstOrDefault();
+						lastSelectedType = Items.FirstOrDefault();
 					}
 				}
 				return lastSelectedType;
