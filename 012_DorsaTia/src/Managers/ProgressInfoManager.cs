@@ -212,10 +212,8 @@ namespace DorsaTia.Managers
 		{
 			try
 			{
-				// Windows are re-enabled before the stack is checked, so closing an inner instance
-				// also re-enables them while the progress window stays open.
-				SetIsEnabledForAllWindows(true);
-
+				// Windows are re-enabled only once the instance stack is empty and the progress
+				// window closes.
 				if (forceClose)
 				{
 					// Dropping every instance means this call closes the window even if other
@@ -239,6 +237,7 @@ namespace DorsaTia.Managers
 							{
 								return;
 							}
+							SetIsEnabledForAllWindows(true);
 							ProgressView.Close();
 							// Cleared so the next Open creates a new view, since a closed WPF
 							// window cannot be shown again.
@@ -278,6 +277,7 @@ namespace DorsaTia.Managers
 				{
 					return;
 				}
+				SetIsEnabledForAllWindows(true);
 				ProgressView.Close();
 				progressView = null;
 				IsProgressSuspended = false;
