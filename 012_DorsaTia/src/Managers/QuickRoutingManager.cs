@@ -541,6 +541,11 @@ namespace DorsaTia.Managers
                     {
                         MapPolyline line = CreatePolyLine(ColorHelper.GetColor(PolyLines.Count()));
                         await CalculateSegment(pointA.GetLocation(), pointB.GetLocation(), line);
+                        if (line.Locations.Count == 0)
+                        {
+                            line.Locations.Add(pointA.GetLocation());
+                            line.Locations.Add(pointB.GetLocation());
+                        }
                         if (line != null)
                         {
                             polyLines.Add(line);
