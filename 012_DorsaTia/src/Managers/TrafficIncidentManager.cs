@@ -26,6 +26,7 @@ namespace DorsaTia.Managers
         private MainViewModel MainViewModel { get; set; }
         private CustomMap Map { get; set; }
         public bool IsOpen { get; private set; }
+        private int requestVersion;
 
         public static TrafficIncidentManager Current
         {
@@ -136,12 +137,14 @@ namespace DorsaTia.Managers
                 // Old incidents are cleared before the zoom check, so zooming out below level 9
                 // leaves the map empty of incidents.
                 CleanupIncidents(Map);
+                var version = ++requestVersion;
 
                 if (Map.ZoomLevel < 9) return; // Don't show too much detail!
 
                 LocationRect mapBounds = Map.BoundingRectangle;
                 // The zoom level is truncated to an int, for example 12.7 becomes 12.
                 var incidents = await DorsaTia.AzureMaps.Api.TrafficApi.GetTrafficIncidents(mapBounds.Southwest.GetAzureApiPositon(), mapBounds.Northeast.GetAzureApiPositon(), (int)Map.ZoomLevel, UiCulture.CurrentCulture.ISOCode, ApiKeyManager.Current.GetApiKeyByType(ApiKeyType.AzureMaps));
+                if (version != requestVersion) return; // A newer view change superseded this request
                 if (incidents?.tm != null && !incidents.tm.poi.IsNullOrEmpty())
                 {
                     // Add the incidents to the map
