@@ -58,11 +58,17 @@ namespace DorsaTia.MapTileSystem
                 {
                     // Strassenkarten
                     case BaseMapModeEnum.Mercator:
-                    // These base modes add no extra layer; only the Mercator projection is set.
-                    case BaseMapModeEnum.Road:
-                    case BaseMapModeEnum.Aerial:
-                    case BaseMapModeEnum.AerialNoLabels:
                         map.Mode = new MercatorMode();
+                        break;
+                    // These base modes add no extra layer; the built-in map mode supplies the imagery.
+                    case BaseMapModeEnum.Road:
+                        map.Mode = new RoadMode();
+                        break;
+                    case BaseMapModeEnum.Aerial:
+                        map.Mode = new AerialMode(true);
+                        break;
+                    case BaseMapModeEnum.AerialNoLabels:
+                        map.Mode = new AerialMode(false);
                         break;
                     case BaseMapModeEnum.AzureRoad:
                         map.Mode = new MercatorMode();
