@@ -40,7 +40,7 @@ namespace DorsaTia.MapTileSystem
 
             // The tile source copies the settings in its constructor, so the format has to be set
             // before this line.
-            TileSource = new GoogleMapsRoadModeTileSource(settings);
+            TileSource = new GoogleMapsTerrainTileSource(settings);
 
             // This writes the format through to the tile source, so the source sees it even if its
             // constructor did not read it.
