@@ -24,7 +24,7 @@ namespace DorsaTia.MapTileSystem
             // The default is written into settings, so it persists on the caller's object.
             if (string.IsNullOrEmpty(settings.UriFormat))
             {
-                settings.UriFormat = $"https://image.maps.hereapi.com/v3/base/mc/{{z}}/{{x}}/{{y}}/png8/&style=topo.day";
+                settings.UriFormat = $"https://image.maps.hereapi.com/v3/base/mc/{{z}}/{{x}}/{{y}}/png8?style=topo.day";
             }
 
             // Created before UriFormat is set, because the setter writes to TileSource.
