@@ -52,12 +52,12 @@ namespace DorsaTia.MapTileSystem
                 {
                     // Quadkey for x=3, y=5, zoom 3 is "213". With no placeholder match, Uri stays
                     // null.
-                    Uri = new Uri(UriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+                    Uri = new Uri(pUriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
                 }
 
                 else if (pUriFormat.Contains("{quadkey}"))
                 {
-                    Uri = new Uri(UriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+                    Uri = new Uri(pUriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
                 }
 
                 // Every source shares TileCache.Current, so the folder is set again before each
