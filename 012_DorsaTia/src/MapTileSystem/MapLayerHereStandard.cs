@@ -15,9 +15,9 @@ namespace DorsaTia.MapTileSystem
 		public MapLayerHereStandard()
 		{
 			TileSource = new MapLayerHereStandardTileSource(new CustomMapSettings { IsEnabled = true, CachingMode = MapCachingModeEnum.NoCaching});
-			UriFormat = "https://image.maps.hereapi.com//v3/base/mc/{z}/{x}/{y}/png8&style=topo.day";
+			UriFormat = "https://image.maps.hereapi.com//v3/base/mc/{z}/{x}/{y}/png8?style=topo.day";
 			// The key is looked up by the template before it is appended.
-			UriFormat += "?apiKey=" + ApiKeyManager.Current.GetApiKeyByUrl(UriFormat);
+			UriFormat += "&apiKey=" + ApiKeyManager.Current.GetApiKeyByUrl(UriFormat);
 		}
 
 		public string UriFormat
