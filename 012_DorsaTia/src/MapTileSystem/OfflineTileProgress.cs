@@ -34,6 +34,7 @@ namespace DorsaTia.MapTileSystem
         /// </summary>
         private static readonly Dictionary<string, bool> tiles = new Dictionary<string, bool>(StringComparer.Ordinal);
         private static int doneCount;
+        private static int compactedDone;
         private static int lastNotifiedTotal;
         private static Timer notifier;
         private static bool isRunning;
@@ -114,10 +115,11 @@ namespace DorsaTia.MapTileSystem
             }
             tiles.Clear();
             foreach (string k in keep) tiles.Add(k, false);
+            compactedDone += doneCount;
             doneCount = 0;
 
             // Damit die verkleinerte Liste nicht als wachsend gilt.
-            lastNotifiedTotal = tiles.Count;
+            lastNotifiedTotal = Math.Min(lastNotifiedTotal, tiles.Count + compactedDone);
         }
 
         private static void EnsureNotifier()
@@ -131,8 +133,8 @@ namespace DorsaTia.MapTileSystem
         // Bruch = erledigte / alle angefragten Kacheln.
         private static OfflineTileProgressState BuildState(long sequence)
         {
-            int total = tiles.Count;
-            int done = doneCount;
+            int total = tiles.Count + compactedDone;
+            int done = doneCount + compactedDone;
             if (!isRunning || total <= 0)
             {
                 return new OfflineTileProgressState(sequence, false, false, 0, 0, 0);
@@ -157,8 +159,8 @@ namespace DorsaTia.MapTileSystem
                 lock (gate)
                 {
                     long sequence = ++notifySequence;
-                    int total = tiles.Count;
-                    bool finished = total > 0 && doneCount >= total;
+                    int total = tiles.Count + compactedDone;
+                    bool finished = total > 0 && doneCount + compactedDone >= total;
                     double msSinceEvent = (DateTime.UtcNow - lastEventUtc).TotalMilliseconds;
                     bool stalled = msSinceEvent > StallTimeoutMs;
 
@@ -181,10 +183,11 @@ namespace DorsaTia.MapTileSystem
                     {
                         finishedTicks = 0;
                         if (stalled && !finished && total > 0)
-                            Trace.WriteLine($"OfflineTileProgress: Stapel haengt ({doneCount}/{total}) - Anzeige wird zurueckgesetzt.", "Warning");
+                            Trace.WriteLine($"OfflineTileProgress: Stapel haengt ({doneCount + compactedDone}/{total}) - Anzeige wird zurueckgesetzt.", "Warning");
 
                         tiles.Clear();
                         doneCount = 0;
+                        compactedDone = 0;
                         isRunning = false;
                         disposing = true;
                         state_ = new OfflineTileProgressState(sequence, false, false, 0, 0, 0);
