@@ -367,7 +367,7 @@ namespace DorsaTia.MapTileSystem
                     // check existing file - delete it if the file is invalid
                     var extension = Path.GetExtension(download.Filename).ToLowerInvariant();
                     // An existing file with another extension is deleted and the item failed; an
-                    // existing .png or .jpg leaves the status at Created.
+                    // existing .png or .jpg counts as finished.
                     if (extension != ".png" &&
                         extension != ".jpg")
                     {
@@ -381,6 +381,10 @@ namespace DorsaTia.MapTileSystem
 
                         download.Status = TileDownloadItem.StatusEnum.FinishedWithErrors;
                         download.Error = "Name of map tile is invalid";
+                    }
+                    else
+                    {
+                        download.Status = TileDownloadItem.StatusEnum.FinishedSuccessFully;
                     }
                 }
             }
@@ -419,8 +423,8 @@ namespace DorsaTia.MapTileSystem
 
                 using (var response = request.GetResponse())
                 {
-                    // Any status other than OK leaves the item Active without error and without
-                    // counting a host failure.
+                    // Any status other than OK ends the item with an error, without counting a
+                    // host failure.
                     if (response is HttpWebResponse resp && resp.StatusCode == HttpStatusCode.OK)
                     {
                         var stream = response.GetResponseStream();
@@ -433,6 +437,11 @@ namespace DorsaTia.MapTileSystem
                         SaveImage(ms, download);
                         download.Status = TileDownloadItem.StatusEnum.FinishedSuccessFully;
                         ReportHostSuccess(download.Uri);
+                    }
+                    else
+                    {
+                        download.Status = TileDownloadItem.StatusEnum.FinishedWithErrors;
+                        download.Error = "Unexpected response status";
                     }
                 }
             }
@@ -463,6 +472,12 @@ namespace DorsaTia.MapTileSystem
                 download.Status = TileDownloadItem.StatusEnum.FinishedWithErrors;
                 download.Error = nex.Message;
                 Trace.WriteLine($"TileLoader.DownloadBitmap failed: {nex}", "Error");
+            }
+            catch (Exception ex)
+            {
+                download.Status = TileDownloadItem.StatusEnum.FinishedWithErrors;
+                download.Error = ex.Message;
+                Trace.WriteLine($"TileLoader.DownloadBitmap failed: {ex}", "Error");
             }
             finally
             {
@@ -525,6 +540,13 @@ namespace DorsaTia.MapTileSystem
             catch (IOException ioex)
             {
                 Trace.WriteLine($"TileLoader.SaveImage failed: {ioex}", "Error");
+            }
+            catch (Exception) when (fileStream != null)
+            {
+                fileStream.Dispose();
+                fileStream = null;
+                File.Delete(localName);
+                throw;
             }
             finally
             {
