@@ -133,9 +133,9 @@ namespace DorsaTia.Models
             // Miles?
             if (Settings.Default.AverageDrivingSpeedUnit.ToLowerInvariant().StartsWith("mi"))
             {
-                // Distance is converted to kilometres and divided by the setting, e.g. 10 miles at
-                // 50 is about 16.09 / 50 * 60 = 19.31 minutes.
-                return Math.Round(distance.MilesToKilometres() / averageDrivingSpeed * 60, 2);
+                // The distance is in kilometres, so the speed is converted to kilometres per hour,
+                // e.g. 16.09 km at 50 is about 16.09 / 80.47 * 60 = 12 minutes.
+                return Math.Round(distance / averageDrivingSpeed.MilesToKilometres() * 60, 2);
             }
             // Example: 75 km at 50 gives 75 / 50 * 60 = 90 minutes.
             return Math.Round(distance / averageDrivingSpeed * 60, 2);
