@@ -47,7 +47,7 @@ namespace DorsaTia.Models
             new BearingDeltaToDeceleration(90, 100, 0.60),
             new BearingDeltaToDeceleration(100, 110, 0.50),
             new BearingDeltaToDeceleration(110, 120, 0.40),
-            new BearingDeltaToDeceleration(120, 130, 0.50),
+            new BearingDeltaToDeceleration(120, 130, 0.35),
             new BearingDeltaToDeceleration(130, 140, 0.30),
             new BearingDeltaToDeceleration(140, 150, 0.20),
             new BearingDeltaToDeceleration(150, 160, 0.10),
