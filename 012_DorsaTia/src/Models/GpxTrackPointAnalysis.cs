@@ -321,6 +321,8 @@ namespace DorsaTia.Models
             }
 
             GpxTrackPointAnalysis previous = trackpoints.First();
+            result += previous.Elevation.Value;
+            int count = 1;
 
             foreach (var current in trackpoints.Skip(1))
             {
@@ -337,14 +339,14 @@ namespace DorsaTia.Models
                 if (totalHours > 0 && distance > 0)
                 {
                     result += current.Elevation.Value;
+                    count++;
                     previous = current;
                 }
             }
 
-            // The sum covers only points that moved in positive time, yet the divisor is the full
-            // count, so skipped points pull the average down. Example: elevations 100 and 200
-            // summed over 4 points give 75.
-            return result / trackpoints.Count;
+            // The sum covers the first point and the points that moved in positive time, and the
+            // divisor counts exactly those points, so skipped points do not affect the average.
+            return result / count;
         }
 
         public static double GetAverageSpeed(List<GpxTrackPoint> trackpoints)
