@@ -38,7 +38,7 @@ namespace DorsaTia.Models
             Start = trackPoint.Time.Value;
             Longitude = trackPoint.Longitude;
             Latitude = trackPoint.Latitude;
-            Elevation = trackPoint.Elevation.Value;
+            Elevation = trackPoint.Elevation.HasValue ? trackPoint.Elevation.Value : 0;
         }
         public GpxTrackPointBreak(GpxTrackPoint trackPoint1, GpxTrackPoint trackPoint2)
         {
@@ -128,7 +128,7 @@ namespace DorsaTia.Models
         }
         public override string ToString()
         {
-            return $"Start: {Start.Value.ToShortTimeString()} End: {End.Value.ToShortTimeString()} Duration: {TotalMinutes}  Elevation: {Elevation} Logitude: {Longitude} Latitude: {Latitude}";
+            return $"Start: {Start.Value.ToShortTimeString()} End: {End?.ToShortTimeString()} Duration: {TotalMinutes}  Elevation: {Elevation} Logitude: {Longitude} Latitude: {Latitude}";
         }
     }
 }
