@@ -61,7 +61,7 @@ namespace DorsaTia.Models
                 case POICategoryGoogleEnum.hardware_store:        return Properties.Resources.POICategory_Hardware_store;
                 case POICategoryGoogleEnum.hindu_temple:          return Properties.Resources.POICategory_Hindu_temple;
                 case POICategoryGoogleEnum.home_goods_store:      return Properties.Resources.POICategory_Home_goods_store;
-                case POICategoryGoogleEnum.hospital:              return Properties.Resources.POICategory_Home_goods_store;
+                case POICategoryGoogleEnum.hospital:              return Properties.Resources.POIEntityType_Hospital;
                 case POICategoryGoogleEnum.insurance_agency:      return Properties.Resources.POICategory_Insurance_agency;
                 case POICategoryGoogleEnum.jewelry_store:         return Properties.Resources.POICategory_Jewelry_store;
                 case POICategoryGoogleEnum.laundry:               return Properties.Resources.POICategory_Laundry;
