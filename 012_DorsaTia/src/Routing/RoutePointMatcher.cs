@@ -221,18 +221,20 @@ namespace DorsaTia.Routing
                         bestIndex = i;
                         inRun = true;
                     }
-                    else if (inRun)
+                    else
                     {
                         // Abstand waechst wieder - naechsten Punkt als Vorkommen aufnehmen
-                        result.Add(new Candidate { VertexIndex = bestIndex, AlongDistanceMeters = alongDistance[bestIndex], OffsetMeters = best });
+                        if (inRun)
+                            result.Add(new Candidate { VertexIndex = bestIndex, AlongDistanceMeters = alongDistance[bestIndex], OffsetMeters = best });
                         inRun = false;
-                        best = double.PositiveInfinity;
+                        best = offset;
                         bestIndex = -1;
                     }
                 }
-                else if (inRun)
+                else
                 {
-                    result.Add(new Candidate { VertexIndex = bestIndex, AlongDistanceMeters = alongDistance[bestIndex], OffsetMeters = best });
+                    if (inRun)
+                        result.Add(new Candidate { VertexIndex = bestIndex, AlongDistanceMeters = alongDistance[bestIndex], OffsetMeters = best });
                     inRun = false;
                     best = double.PositiveInfinity;
                     bestIndex = -1;
