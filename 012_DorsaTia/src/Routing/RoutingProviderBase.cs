@@ -136,11 +136,9 @@ namespace DorsaTia.Routing
 
                 if (distances.Max() < minimumDistance.Value)
                 {
-                    // For example, 0.5 summed over 60000 ms gives 0.5 / 60000 * 1000, about
-                    // 0.00833.
-                    double speedKmH = distances.Sum() / time_T * 1000;
-
-                    var route = new GpxRouteEx(units, time, timeType, speedKmH / 3600, speedKmH / 3600);
+                    // The route lasts from the first point's time to the last timed point's;
+                    // GpxRouteEx takes that duration in seconds. Without times it is 0.
+                    var route = new GpxRouteEx(units, time, timeType, time_T / 1000, time_T / 1000);
                     foreach (var rp in points)
                     {
                         // Cloned so the route does not share point objects with the caller's list.
