@@ -87,11 +87,15 @@ namespace DorsaTia.Routing
                             foreach (GpxRouteEx routeBatch in routesBatch)
                             {
                                 // Appends this batch's alternatives by position onto the routes
-                                // from the first batch. If a later batch returns more alternatives
-                                // than the first one did, ElementAt throws and the whole
-                                // calculation ends up in the general catch below.
+                                // from the first batch. Alternatives beyond those from the first
+                                // batch are ignored.
+                                if (routeIndex >= alternativeRoutes.Count)
+                                    break;
                                 alternativeRoutes.ElementAt(routeIndex++).Append(routeBatch);
                             }
+                            // routes that received no leg from this batch are incomplete
+                            if (routeIndex < alternativeRoutes.Count)
+                                alternativeRoutes.RemoveRange(routeIndex, alternativeRoutes.Count - routeIndex);
                         }
                     }
 
@@ -230,8 +234,7 @@ namespace DorsaTia.Routing
                 }
 
                 // A departure time is sent only when the optimization is traffic-aware. In every
-                // branch the local time is formatted with a "Z" suffix, so it is labelled as UTC
-                // without being converted.
+                // branch the time is converted to UTC before it is formatted with a "Z" suffix.
                 if (routingProfile.RoutingOptimizations != RoutingOptimizationEnum.TrafficUnawareGoogle)
                 {
                     // Arrival and Departure both fill departureTime, so an arrival time is sent as
@@ -239,17 +242,17 @@ namespace DorsaTia.Routing
                     if (timeType == GpxTimeType.Arrival)
                     {
                         // Time when the user plans to arrive at the destination. Timestamps must be in RFC 3339 format: YYYY-MM-DDTHH:MM:SS +/-HH:MM (https://learn.microsoft.com/en-us/bingmaps/rest-services/directions/calculate-a-route)
-                        request.departureTime = time.Value.ToString("s") + "Z";
+                        request.departureTime = time.Value.ToUniversalTime().ToString("s") + "Z";
                     }
                     else if (timeType == GpxTimeType.Departure)
                     {
                         // Time when the user plans to travel. Timestamps must be in RFC 3339 format: YYYY-MM-DDTHH:MM:SS +/-HH:MM (https://learn.microsoft.com/en-us/bingmaps/rest-services/directions/calculate-a-route)
-                        request.departureTime = time.Value.ToString("s") + "Z";
+                        request.departureTime = time.Value.ToUniversalTime().ToString("s") + "Z";
                     }
                     else
                     {
                         // if the departure time is not set, it defaults to 'now'
-                        request.departureTime = DateTime.Now.ToString("s") + "Z";
+                        request.departureTime = DateTime.UtcNow.ToString("s") + "Z";
                     }
                 }
 
@@ -273,15 +276,15 @@ namespace DorsaTia.Routing
                 // rethrows it.
                 if (responseCalculateRoutes != null && responseCalculateRoutes.error == null && !responseCalculateRoutes.routes.IsNullOrEmpty())
                 {
-                    // This is declared outside the route loop, so it is never reset between
-                    // alternatives. Each later alternative starts its timestamps where the
-                    // previous one ended.
+                    // This is declared outside the route loop and reset for each alternative,
+                    // so every alternative starts its timestamps at the requested time.
                     double duration = 0; // running duration of the route
 
                     // display alternative routes
                     foreach (Route route in responseCalculateRoutes.routes.Where(r => r.polyline != null))
                     {
                         var polylineLocations = PolylineEncoderDecoder.Decode(route.polyline.encodedPolyline);
+                        duration = 0;
                         if (!polylineLocations.IsNullOrEmpty())
                         {
                             // The service returns a duration such as "754s". The suffix is
