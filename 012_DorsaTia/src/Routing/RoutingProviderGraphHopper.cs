@@ -115,7 +115,7 @@ namespace DorsaTia.Routing
 
                             // Alternatives are matched by position: alternative i of this batch is
                             // appended to alternative i of the first batch.
-                            foreach (var alternativeRoute in gpxRoutes)
+                            foreach (var alternativeRoute in gpxRoutes.Take(alternativeRoutes.Count))
                             {
                                 alternativeRoutes.ElementAt(index++).Append(alternativeRoute);
                             }
@@ -176,6 +176,7 @@ namespace DorsaTia.Routing
 
                     foreach (var path in validPaths)
                     {
+                        currentTime = 0.0;
                         // The service reports time in milliseconds, so this converts it to seconds
                         // and adds 10 percent for the second duration. For example, 600000 ms
                         // gives 600 s and 660 s.
