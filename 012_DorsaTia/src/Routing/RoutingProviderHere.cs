@@ -262,6 +262,7 @@ namespace DorsaTia.Routing
                 {
                     routePoints.AddRange(GetRoutePointsFromPolyline(section.polyline));
                 }
+                Helpers.RoutePointHelper.CalculateDistanceFromStart(routePoints);
 
                 foreach (var section in route.sections)
                 {
@@ -592,10 +593,10 @@ namespace DorsaTia.Routing
                         if (vehicle.Axles != null)
                         {
                             truck += $"&vehicle[axleCount]={vehicle.Axles.Value}";                            
-                            // The per-axle value divides the vehicle Weight as stored. For
-                            // example, 18 over 3 axles gives 6. Zero axles or no weight gives 0,
-                            // which is not sent.
-                            decimal weightPerAxle = vehicle.Weight != null && vehicle.Axles.Value > 0 ? vehicle.Weight.Value / vehicle.Axles.Value : 0;
+                            // The per-axle value divides the gross weight in kilograms, with values
+                            // under 1000 read as tonnes. For example, 18 over 3 axles gives 6000.
+                            // Zero axles or no weight gives 0, which is not sent.
+                            decimal weightPerAxle = vehicle.Weight != null && vehicle.Axles.Value > 0 ? (vehicle.Weight.Value < 1000 ? vehicle.Weight.Value * 1000 : vehicle.Weight.Value) / vehicle.Axles.Value : 0;
                             if (weightPerAxle > 0)
                             {
                                 truck += $"&vehicle[weightPerAxle]=" + weightPerAxle.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
