@@ -87,7 +87,7 @@ public class RoutingProviderTheCrowFlies : RoutingProviderBase
             // Distance divided by km/h gives hours, and multiplying by 3600 gives seconds. For
             // example, 0.5 km at 50 km/h is 36 seconds after the previous point.
             var timeAtLastPoint = distanceToPreviousPoint / speedInKilometersPerHour * 3600;
-            routePoint.Time = previousPoint.Time!.Value.AddSeconds(timeAtLastPoint);
+            routePoint.Time = previousPoint.Time?.AddSeconds(timeAtLastPoint);
             previousPoint = routePoint;
         }
 
