@@ -569,7 +569,7 @@ namespace DorsaTia.Routing
                 throw noRoute;
             }
 
-            GpxRouteEx gpxRoute = new GpxRouteEx(routingProfile.RoutingDistanceUnit, time, timeType, valhallaResult.Duration.TotalHours, valhallaResult.Duration.TotalHours);
+            GpxRouteEx gpxRoute = new GpxRouteEx(routingProfile?.RoutingDistanceUnit ?? default, time, timeType, valhallaResult.Duration.TotalHours, valhallaResult.Duration.TotalHours);
             foreach (ValhallaGeoPoint point in valhallaResult.Points)
             {
                 gpxRoute.RoutePoints.Add(new GpxRoutePoint { Latitude = point.Lat, Longitude = point.Lon });
