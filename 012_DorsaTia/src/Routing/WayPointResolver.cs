@@ -44,11 +44,11 @@ namespace DorsaTia.Routing
         public const double SnapToRoadMaxDistance = 2.5;
 
         /// <summary>
-        /// The pattern is not anchored and its digits are optional, so any text that contains a
-        /// capital E, A or M, or "I-", "Highway" or "Hwy", counts as a highway. For example, "Main
-        /// Street" matches through its "M".
+        /// The pattern matches whole words only, and the E, A, M and I- forms need digits, so road
+        /// numbers such as "A1" or "I-95", or the words "Highway" or "Hwy", count as a highway.
+        /// For example, "Main Street" does not match.
         /// </summary>
-        private static Regex IsHighwayRegex = new Regex(@"E[\d]*|A[\d]*|M[\d]*|I-[\d]*|Highway|Hwy");
+        private static Regex IsHighwayRegex = new Regex(@"\b(?:E[\d]+|A[\d]+|M[\d]+|I-[\d]+|Highway|Hwy)\b");
 
         /// <summary>
         /// Test-Switch to deactivate all remote-service usage.
@@ -1168,7 +1168,7 @@ namespace DorsaTia.Routing
             }
             else
             {
-                return await GetWayPointsAsync(searchCriteria, maxResults);
+                return new List<Location>();
             }
         }
 
@@ -1392,7 +1392,7 @@ namespace DorsaTia.Routing
                 }
                 else
                 {
-                    var location = await TryFindLocationCoreAsync(latitude, longitude).ConfigureAwait(false);
+                    var location = await Task.Run(() => TryFindLocationHereMaps(latitude, longitude)).ConfigureAwait(false);
                     if (location != null)
                     {
                         return location;
