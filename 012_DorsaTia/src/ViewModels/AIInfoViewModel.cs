@@ -185,7 +185,7 @@ namespace DorsaTia.ViewModels
         /// Stops the timer first so that it fires only once per burst of clicks, then takes the
         /// newest location and empties the queue before the lookup begins.
         /// </summary>
-        private void MapClickedQueueTimer_Tick(object sender, EventArgs e)
+        private async void MapClickedQueueTimer_Tick(object sender, EventArgs e)
         {
             MapClickedQueueTimer.Stop();
 
@@ -198,10 +198,10 @@ namespace DorsaTia.ViewModels
             {
                 try
                 {
-                    // Blocks the UI thread for up to five seconds through .Result. A timeout or a
+                    // Waits for up to five seconds without blocking the UI thread. A timeout or a
                     // faulted lookup throws here and is only traced, which leaves Locality and
                     // CountryRegion unchanged.
-                    BingMapsRESTToolkit.Location result = wayPointResolver.TryFindLocationAzureMapsAsync(location.Latitude, location.Longitude).TimeoutAfter(TimeSpan.FromSeconds(5.0)).Result;
+                    BingMapsRESTToolkit.Location result = await wayPointResolver.TryFindLocationAzureMapsAsync(location.Latitude, location.Longitude).TimeoutAfter(TimeSpan.FromSeconds(5.0));
                     if ( result != null )
                     {
                         // Both fields are updated together, and only when both are present, so the
@@ -343,6 +343,7 @@ namespace DorsaTia.ViewModels
 
         protected override void OnViewClosed(object sender, System.EventArgs e)
         {
+            PersistItems();
             Messenger.Default.Unregister<ApplicationShutdownRequestMessage>(this);
             WindowObserver.Current.Remove(View);
             base.OnViewClosed(sender, e);
@@ -1209,8 +1210,8 @@ namespace DorsaTia.ViewModels
                         points = route.RoutePoints.ToList();
                         break;
                     case AIDescriptionRoutePointTypeEnum.ViaPoints:
-                        // ViaPoints leaves out shaping points, but the next point of each leg is
-                        // still taken from the full RoutePoints list in the loop below.
+                        // ViaPoints leaves out shaping points, and the next point of each leg is
+                        // taken from this filtered list in the loop below.
                         points = route.RoutePoints.Where(p => p.IsShapingPoint is not true).ToList();
                         break;
                     case AIDescriptionRoutePointTypeEnum.StartFinish:
@@ -1277,7 +1278,7 @@ namespace DorsaTia.ViewModels
                             return null;
                         }
 
-                        EditGpxRoutePointViewModel next = route.RoutePoints.GetNext(point);
+                        EditGpxRoutePointViewModel next = points.ElementAtOrDefault(points.IndexOf(point) + 1);
                         if ( point != null && next != null )
                         {
                             string pointA;
@@ -1420,33 +1421,31 @@ namespace DorsaTia.ViewModels
                 if ( displayProgressInfo )
                 {
                     // The optional 30-second progress countdown runs on its own STA thread.
-                    // Because its loop runs inside DispatcherHelper.Execute, the Sleep calls may
-                    // run on the dispatcher thread. It stops early when the token is cancelled in
+                    // Only the progress calls go through DispatcherHelper.Execute, so the Sleep
+                    // calls stay on this thread. It stops early when the token is cancelled in
                     // finally.
                     Thread progressThread = new Thread(new ParameterizedThreadStart((obj) =>
                     {
-                        DispatcherHelper.Execute(() =>
+                        try
                         {
-                            try
+                            CancellationToken ct = (CancellationToken)obj;
+                            int seconds = 30;
+                            int maxSeconds = seconds;
+                            DispatcherHelper.Execute(() => ProgressInfoManager.Current.Open(null, 0, maxSeconds, 0, Properties.Resources.Text_WaitingForAiResults, 200, nameof(SendMessageToCloudService)));
+                            while ( seconds-- > 0 )
                             {
-                                CancellationToken ct = (CancellationToken)obj;
-                                int seconds = 30;
-                                ProgressInfoManager.Current.Open(null, 0, seconds, 0, Properties.Resources.Text_WaitingForAiResults, 200, nameof(SendMessageToCloudService));
-                                while ( seconds-- > 0 )
+                                if ( ct.IsCancellationRequested )
                                 {
-                                    if ( ct.IsCancellationRequested )
-                                    {
-                                        return;
-                                    }
-                                    ProgressInfoManager.Current.IncrementProgress(nameof(SendMessageToCloudService));
-                                    Thread.Sleep(1000);
+                                    return;
                                 }
+                                DispatcherHelper.Execute(() => ProgressInfoManager.Current.IncrementProgress(nameof(SendMessageToCloudService)));
+                                Thread.Sleep(1000);
                             }
-                            finally
-                            {
-                                ProgressInfoManager.Current.Close(false, nameof(SendMessageToCloudService));
-                            }
-                        });
+                        }
+                        finally
+                        {
+                            DispatcherHelper.Execute(() => ProgressInfoManager.Current.Close(false, nameof(SendMessageToCloudService)));
+                        }
                     }))
                     { Priority = ThreadPriority.Lowest };
                     progressThread.SetApartmentState(ApartmentState.STA);
@@ -1664,8 +1663,8 @@ namespace DorsaTia.ViewModels
 
                     // The POIs of a leg are those whose distance from the start lies in the
                     // half-open range from this point's distance to the next point's distance. On
-                    // the last point, Next is null and this line throws.
-                    List<PoiViewModel> poiList = mainViewModel.POIs.Where(p => p.DistanceToTrackOrRouteStart >= point.DistanceFromStart && p.DistanceToTrackOrRouteStart < point.Next.DistanceFromStart).ToList();
+                    // the last point, Next is null and all POIs from its distance onward are used.
+                    List<PoiViewModel> poiList = mainViewModel.POIs.Where(p => p.DistanceToTrackOrRouteStart >= point.DistanceFromStart && (point.Next == null || p.DistanceToTrackOrRouteStart < point.Next.DistanceFromStart)).ToList();
                     if ( poiList.Any() == true && options.IsAiIncludePOIsEnabled )
                     {
                         foreach ( PoiViewModel poi in poiList )
@@ -1719,7 +1718,7 @@ namespace DorsaTia.ViewModels
 
         /// <summary>
         /// Asks the service for a CSV list of at most 10 stops from the home address to the search
-        /// result. Every line with a decimal number is read as "lat,lon" from its first two
+        /// result. Every line with two or more decimal numbers is read as "lat,lon" from its first two
         /// numbers, and a valid route is added to the map and selected. Always returns null.
         /// </summary>
         public static async Task<RouteViewModel> CreateAiRoute(MainViewModel mainViewModel, SearchResultItem searchResultItem)
@@ -1741,6 +1740,8 @@ namespace DorsaTia.ViewModels
 
                 AIInfoViewModel aiInfoViewModel = new AIInfoViewModel(mainViewModel);
                 string result = await aiInfoViewModel.SendMessageToCloudService(prompt, maxTokens: 1000, temperature: 1, displayProgressInfo: true);
+                mainViewModel.PropertyChanged -= aiInfoViewModel.MainViewModel_PropertyChanged;
+                Messenger.Default.Unregister<ApplicationShutdownRequestMessage>(aiInfoViewModel);
                 // Checks for a row numbered 1 as a sign that the answer contains the requested CSV
                 // list.
                 if ( result.Contains("1,") )
@@ -1759,7 +1760,7 @@ namespace DorsaTia.ViewModels
                     int color = 1;
                     foreach ( string line in lines )
                     {
-                        if ( regex.IsMatch(line) )
+                        if ( regex.Matches(line).Count > 1 )
                         {
                             MatchCollection? coordinates = regex.Matches(line);
                             Microsoft.Maps.MapControl.WPF.Location location = (coordinates[0].Value + "," + coordinates[1].Value).GetLocation();
