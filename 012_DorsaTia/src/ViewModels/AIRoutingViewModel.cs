@@ -1083,9 +1083,8 @@ namespace DorsaTia.ViewModels
                     }
 
                     // POIs are assigned to the half-open distance range [this point, next point).
-                    // point.Next is dereferenced directly, so a final point without Next throws
-                    // here and the whole method returns null.
-                    var poisBetweenPoints = mainViewModel.POIs.Where(p => p.DistanceToTrackOrRouteStart >= point.DistanceFromStart && p.DistanceToTrackOrRouteStart < point.Next.DistanceFromStart).ToList();
+                    // The final point has no Next, so it takes every POI at or beyond its distance.
+                    var poisBetweenPoints = mainViewModel.POIs.Where(p => p.DistanceToTrackOrRouteStart >= point.DistanceFromStart && (point.Next == null || p.DistanceToTrackOrRouteStart < point.Next.DistanceFromStart)).ToList();
                     if (poisBetweenPoints.Any())
                     {
                         if (options.IsAiIncludePOIsEnabled)
