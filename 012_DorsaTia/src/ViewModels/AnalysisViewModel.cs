@@ -369,9 +369,10 @@ namespace DorsaTia.ViewModels
                 //  We have not yet calculated the metrics for this route, do so now.
                 if (!CurrentRoute.HasElevationData)
                 {
-                    // This is awaited so that the calculated points and elevations exist before
+                    // This is waited on so that the calculated points and elevations exist before
                     // the charts and maps below read them.
-                    await RouteHelper.CalculateRouteMetricsAsync(CurrentRoute, true);
+                    var route = CurrentRoute;
+                    Task.Run(() => RouteHelper.CalculateRouteMetricsAsync(route, true)).GetAwaiter().GetResult();
                 }
 
                 CalculateElevationProfile(CurrentRoute);
