@@ -406,7 +406,7 @@ namespace DorsaTia.ViewModels
                     // control would stay blank until the selection changed.
                     if (Browser != null && IsVisible && CurrentFavorite != null)
                     {
-                        Browser.NavigateToString(CurrentFavorite.Url);
+                        Browser.Navigate(CurrentFavorite.Url);
                     }
                 }
 
