@@ -621,6 +621,7 @@ namespace DorsaTia.ViewModels
                         break;
                     }
 
+                    this.MainViewModel.TransientWayPointList.Clear();
                     await ImportPOIsAsync(cacheItem);
                 }
             }
@@ -868,6 +869,7 @@ namespace DorsaTia.ViewModels
                         break;
                     }
 
+                    this.MainViewModel.TransientWayPointList.Clear();
                     await this.ImportPOIsAsync(nextCacheItem);
                 }
 
