@@ -71,11 +71,11 @@ namespace DorsaTia.ViewModels
             // entry in the list.
             if (HasPOIs && SelectedPOIs.Any(p => p.POICategory != null))
             {
-                SourcePOICategory = TargetCategories.FirstOrDefault(c => c.Id == SelectedPOIs.First().POICategoryId);
+                SourcePOICategory = SourceCategories.FirstOrDefault(c => c.Id == SelectedPOIs.First().POICategoryId);
             }
             else
             {
-                SourcePOICategory = TargetCategories.FirstOrDefault();
+                SourcePOICategory = SourceCategories.FirstOrDefault();
             }
         }
 
