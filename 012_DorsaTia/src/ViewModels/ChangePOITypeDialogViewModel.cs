@@ -388,7 +388,7 @@ namespace DorsaTia.ViewModels
                 {
                     if (SourcePOIType == null || SourcePOIType.Id == 0)
                     {
-                        foreach (var poi in SelectedPOIs)
+                        foreach (var poi in SelectedPOIs.Where(p => p.POITypeId == null).ToList())
                         {
                             if (TargetPOIType == null || TargetPOIType.Id == 0)
                                 poi.POITypeId = null;
