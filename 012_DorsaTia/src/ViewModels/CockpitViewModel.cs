@@ -495,9 +495,9 @@ namespace DorsaTia.ViewModels
 
             if (currentPoint?.Speed.HasValue == true && currentPoint.Speed.Value.IsValid())
             {
-                // This is a running value divided by the count on every point, not the sum over n.
-                // For example, with speeds 40 then 60: (0+40)/1=40, then (40+60)/2=50.
-                TempoAvg = (int)((TempoAvg + currentPoint.Speed.Value) / AverageCount);
+                // The previous average is weighted by the earlier count, giving the mean over n.
+                // For example, with speeds 40 then 60: (0*0+40)/1=40, then (40*1+60)/2=50.
+                TempoAvg = (int)(((double)TempoAvg * (AverageCount - 1) + currentPoint.Speed.Value) / AverageCount);
             }
 
             // calculate Tempo from time (if not set)
@@ -514,7 +514,7 @@ namespace DorsaTia.ViewModels
                         // Distance divided by milliseconds, times 3.6 million, gives km/h when the
                         // distance is in km; for example, 0.5 km over 60000 ms gives 30 km/h.
                         double speed = currentPoint.GetDistanceFrom(lastPoint) / timeDiff * 3600 * 1000; // km/h
-                        double tempoAvg = (TempoAvg + speed) / AverageCount;
+                        double tempoAvg = ((double)TempoAvg * (AverageCount - 1) + speed) / AverageCount;
                         if (tempoAvg.IsValid())
                         {
                             TempoAvg = (int)tempoAvg;
@@ -528,7 +528,7 @@ namespace DorsaTia.ViewModels
 
             if (currentPoint?.Elevation.HasValue == true)
             {
-                double elevationAvg = (ElevationAvg + currentPoint.Elevation.Value) / AverageCount;
+                double elevationAvg = ((double)ElevationAvg * (AverageCount - 1) + currentPoint.Elevation.Value) / AverageCount;
                 if (elevationAvg.IsValid())
                 {
                     ElevationAvg = (int)elevationAvg;
