@@ -156,6 +156,10 @@ namespace DorsaTia.ViewModels
                 this.Tracks = null;
                 this.Track = null;
             }
+            if (propertyName == "IsOpen" && this.IsOpen)
+            {
+                this.SelectedColor = null;
+            }
             if (propertyName == "SelectedColor" && this.SelectedColor != null)
             {
                 // set the color of the tracks in the list
