@@ -63,10 +63,10 @@ namespace DorsaTia.ViewModels
 
             List<string> preParsedRecords = PreParseRecords(records);
 
-            // The pre-parsed lines are kept so that a delimiter change can reparse them without
+            // The original lines are kept so that a delimiter change can reparse them without
             // reading the file again.
             RecordsInternal.Clear();
-            RecordsInternal.AddRange(preParsedRecords);
+            RecordsInternal.AddRange(records);
             CsvRecords.Clear();
 
             try
