@@ -80,11 +80,14 @@ namespace DorsaTia.ViewModels
                 string s_point = RegexPoint.Match(record).Value;
                 System.Text.RegularExpressions.MatchCollection mc_double = RegexDouble.Matches(s_point);
 
-                // Every occurrence of the POINT text is removed. The first two numbers are then
-                // put in front as their own columns, e.g. POINT (7.1 50.2) becomes "7.1,50.2"
-                // followed by the rest of the record.
-                record = record.Replace(s_point, "");
-                record = $"{mc_double[0]},{mc_double[1]}{record}";
+                // If the POINT text holds two decimal numbers, every occurrence of it is removed.
+                // The first two numbers are then put in front as their own columns, e.g.
+                // POINT (7.1 50.2) becomes "7.1,50.2" followed by the rest of the record.
+                if (mc_double.Count >= 2)
+                {
+                    record = record.Replace(s_point, "");
+                    record = $"{mc_double[0]}{delimiter}{mc_double[1]}{record}";
+                }
             }
 
             char[] recordChars = record.ToCharArray();
