@@ -922,8 +922,10 @@ namespace DorsaTia.ViewModels
                 }
             }
 
-            if (message.DeletedTrackPoints?.Count == 0)
+            if (message.DeletedTrackPoints?.Count > 0)
             {
+                this.trackPoints = null;
+                this.breaks = null;
                 Messenger.Default.Send(new ReloadTrackMessage());
             }
         }
@@ -964,7 +966,7 @@ namespace DorsaTia.ViewModels
                     distance += trp.GetDistanceFrom(previousPoint);
                     previousPoint = trp;
                     counter--;
-                    if (counter == 0)
+                    if (counter < 0)
                     {
                         break;
                     }
@@ -1112,8 +1114,14 @@ namespace DorsaTia.ViewModels
                 }
 
                 // Update Timestamps
-                DateTime? endDate = this.Track.Segments.Last().TrackPoints.Last(p => p.Time.HasValue).Time;
-                GpxPointHelper.UpdateTimeStamps(this.Track, endDate);
+                DateTime? endDate = this.Track.Segments.Last().TrackPoints.LastOrDefault(p => p.Time.HasValue)?.Time;
+                if (endDate.HasValue)
+                {
+                    GpxPointHelper.UpdateTimeStamps(this.Track, endDate);
+                }
+
+                this.trackPoints = null;
+                this.breaks = null;
             }
         }
 
