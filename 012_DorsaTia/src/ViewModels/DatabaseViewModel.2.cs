@@ -379,7 +379,7 @@ namespace DorsaTia.ViewModels
                 {
                     // Single quotes are doubled for the SQL literal, so o'neil becomes o''neil.
                     string escaped = term.Replace("'", "''");
-                    conditions.Add(" Name LIKE '%" + escaped + "%' OR Description LIKE '%" + escaped + "%' OR HashTags LIKE '%" + escaped + "%' ");
+                    conditions.Add(" (Name LIKE '%" + escaped + "%' OR Description LIKE '%" + escaped + "%' OR HashTags LIKE '%" + escaped + "%') ");
                 }
 
                 // A term always adds a fragment, so " AND " goes between every pair of terms.
@@ -481,7 +481,7 @@ namespace DorsaTia.ViewModels
                 else if (!string.IsNullOrEmpty(term))
                 {
                     string escaped = term.Replace("'", "''");
-                    conditions.Add(" Name LIKE '%" + escaped + "%' OR Description LIKE '%" + escaped + "%' OR HashTags LIKE '%" + escaped + "%' ");
+                    conditions.Add(" (Name LIKE '%" + escaped + "%' OR Description LIKE '%" + escaped + "%' OR HashTags LIKE '%" + escaped + "%') ");
                 }
 
                 if (!terms.IsLast(term))
