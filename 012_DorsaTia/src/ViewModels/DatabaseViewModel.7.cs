@@ -51,7 +51,7 @@ namespace DorsaTia.ViewModels
 
                     categoryCount++;
                     var categoryName = grp.Key == null ? Resources.Text_NoCategory : POICategoryManager.Current.GetNameById(grp.Key.Value);
-                    var filename = Path.Combine(targetDirectory, DateTime.Now.ToString("yyyy.MM.dd") + "-POI-Export-[" + categoryName + "].gpx");
+                    var filename = Path.Combine(targetDirectory, DateTime.Now.ToString("yyyy.MM.dd") + "-POI-Export-[" + FilenameHelper.RemoveInvalidCharactersFromFilename(categoryName) + "].gpx");
 
                     var poiList = grp.ToList();
                     exportedPOICount += poiList.Count();
@@ -175,9 +175,9 @@ namespace DorsaTia.ViewModels
                         categoryCount++;
                         var categoryName = grp.Key == null ? Resources.Text_NoCategory : POICategoryManager.Current.GetNameById(grp.Key.Value);
                         // The file name holds only the date and the category name, so exports of
-                        // the same category on the same day replace each other. Unlike the type
-                        // export, the category name is not cleaned of invalid characters.
-                        var filename = Path.Combine(targetDirectory, DateTime.Now.ToString("yyyy.MM.dd") + "-POI-Export-[" + categoryName + "].gpx");
+                        // the same category on the same day replace each other. Like the type
+                        // export, the category name is cleaned of invalid characters.
+                        var filename = Path.Combine(targetDirectory, DateTime.Now.ToString("yyyy.MM.dd") + "-POI-Export-[" + FilenameHelper.RemoveInvalidCharactersFromFilename(categoryName) + "].gpx");
 
                         var poiList = grp.ToList();
                         exportedPOICount += poiList.Count();
