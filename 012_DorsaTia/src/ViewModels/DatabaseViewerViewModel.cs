@@ -368,9 +368,9 @@ namespace DorsaTia.ViewModels
                 // The storage class may differ from the column type (e.g. text in numeric columns).
                 // Show it as read instead of skipping it.
                 Trace.WriteLine("DatabaseViewerViewModel: Zeile als Text uebernommen: " + exp.Message, LogLevels.Warning);
-                // Retry with every value as an invariant string and nulls kept as DBNull. This can
-                // still throw if the column's type can't take a string; that exception ends
-                // loading and shows an error.
+                // Retry with every value as an invariant string and nulls kept as DBNull. The
+                // columns are switched to object first, so a typed column can take the string.
+                result = WithObjectColumns(result);
                 result.Rows.Add(values.Select(v => (v == null) || (v == DBNull.Value) ? (object)DBNull.Value : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray());
               }
             }
@@ -396,6 +396,29 @@ namespace DorsaTia.ViewModels
 
       // Runs after a failure as well; table is then null, so Rows and RowCountText are cleared.
       ApplyFilter();
+    }
+
+
+    private static DataTable WithObjectColumns(DataTable source)
+    {
+      if (source.Columns.Cast<DataColumn>().All(c => c.DataType == typeof(object)))
+      {
+        return source;
+      }
+
+      DataTable target = new DataTable(source.TableName);
+
+      foreach (DataColumn column in source.Columns)
+      {
+        target.Columns.Add(new DataColumn(column.ColumnName, typeof(object)) { AllowDBNull = true });
+      }
+
+      foreach (DataRow row in source.Rows)
+      {
+        target.Rows.Add(row.ItemArray);
+      }
+
+      return target;
     }
 
 
