@@ -698,7 +698,8 @@ namespace DorsaTia.ViewModels
                             if (uri != null)
                             {
                                 // get filename from images
-                                string filename = CurrentSettings.ImageFilenames.FirstOrDefault(p => p.Equals(Path.GetFileName(uri.LocalPath), StringComparison.InvariantCultureIgnoreCase));
+                                string filename = CurrentSettings.ImageFilenames.FirstOrDefault(p => p.Equals(FilenameHelper.GetFilenameAndParentDirectory(uri.LocalPath), StringComparison.InvariantCultureIgnoreCase))
+                                    ?? CurrentSettings.ImageFilenames.FirstOrDefault(p => p.Equals(Path.GetFileName(uri.LocalPath), StringComparison.InvariantCultureIgnoreCase));
                                 if (filename != null)
                                 {
                                     // remove key
