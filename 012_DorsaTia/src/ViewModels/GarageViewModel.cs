@@ -89,10 +89,9 @@ namespace DorsaTia.ViewModels
         /// </summary>
         private void UpdateVehicles(SelectedRoutingProfileChangedMessage message)
         {
-            // Only the first vehicle that used the deleted profile is reassigned, and it gets the
+            // Every vehicle that used the deleted profile is reassigned, and each gets the
             // first remaining profile, or null if none remain.
-            var vehicle = Vehicles.FirstOrDefault(v => v.DefaultRoutingProfile == message.SelectedRoutingProfile);
-            if (vehicle != null)
+            foreach (var vehicle in Vehicles.Where(v => v.DefaultRoutingProfile == message.SelectedRoutingProfile).ToList())
             {
                 vehicle.DefaultRoutingProfile = MainViewModel.Current.RoutingOptionsViewModel.RoutingProfilesViewModel.RoutingProfiles.FirstOrDefault();
             }
