@@ -384,16 +384,23 @@ namespace DorsaTia.ViewModels
         /// </summary>
         private void ExecuteDeleteIconCommand(string name)
         {
-            string file = Path.Combine(PathHelper.GetPoiIconsFolder(), name);
-            if (File.Exists(file))
+            try
             {
-                File.Delete(file);
+                string file = Path.Combine(PathHelper.GetPoiIconsFolder(), name);
+                if (File.Exists(file))
+                {
+                    File.Delete(file);
+                }
+
+                POIIconManager.Current.RefreshAllIcons();
+
+                ReadAvailableIcons();
+                OnPropertyChanged(nameof(FilteredIcons));
             }
-
-            POIIconManager.Current.RefreshAllIcons();
-
-            ReadAvailableIcons();
-            OnPropertyChanged(nameof(FilteredIcons));
+            catch (Exception err)
+            {
+                MessageBoxEx.Show(err.Message, Properties.Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
         #endregion //DeleteIconCommand
 
