@@ -658,11 +658,17 @@ namespace DorsaTia.ViewModels
             this.ItemType = infos.GetType();
             this.OnPropertyChanged(() => this.IsAttachmentTypePhoto);
 
-            // POI is only set when a PoiViewModel is passed. For other providers the previous POI
-            // stays, so HasPOI and HasStreetSideImage can still describe an earlier item.
+            // POI is only set when a PoiViewModel is passed. For other providers it is cleared,
+            // so HasPOI and HasStreetSideImage never describe an earlier item.
             if (infos is PoiViewModel)
             {
                 this.POI = (PoiViewModel)infos;
+                this.OnPropertyChanged(() => this.HasImage);
+                this.OnPropertyChanged(() => this.HasStreetSideImage);
+            }
+            else
+            {
+                this.POI = null;
                 this.OnPropertyChanged(() => this.HasImage);
                 this.OnPropertyChanged(() => this.HasStreetSideImage);
             }
