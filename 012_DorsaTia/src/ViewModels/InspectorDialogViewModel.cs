@@ -158,12 +158,13 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
 
     /// <summary>
     /// All reactions, including the drag-end index message, are skipped while a calculation is in
-    /// progress, and base notification is skipped too in that case.
+    /// progress; base notification still takes place in that case.
     /// </summary>
     public override async void OnPropertyChanged([CallerMemberName] string propertyName = null)
     {
         if (IsMessagingSuspended)
         {
+            base.OnPropertyChanged(propertyName);
             return;
         }
 
@@ -207,12 +208,12 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
 
         CancelSurfaceResolve();
 
-        // The selection handler sets Track and then clears Route; each setter triggers its own
+        // The selection handler clears Route and then sets Track; each setter triggers its own
         // recalculation through OnPropertyChanged.
-        Track = message?.CurrentTrack;
-
         // Reset the other panel
         Route = null;
+
+        Track = message?.CurrentTrack;
     }
 
     /// <summary>
@@ -228,10 +229,10 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
 
         CancelSurfaceResolve();
 
-        Route = message?.Route;
-
         // Reset the other panel
         Track = null;
+
+        Route = message?.Route;
     }
 
     /// <summary>
@@ -885,9 +886,8 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
                         ElevationProfile.Points.Add(new Point(distance, t.Elevation.Value));
                     }
 
-                    // This reads the Route property, not the local quick route, so MaxIndex comes
-                    // from the selected route or is 0 when none is selected.
-                    MaxIndex = Route?.CalculatedPoints?.Count() - 1 ?? 0;
+                    // This reads the local quick route, so MaxIndex follows its calculated points.
+                    MaxIndex = route.CalculatedPoints?.Count() - 1 ?? 0;
 
                     // Compute surface-points
                     await ResolveSurfacePoints(trackPoints);
