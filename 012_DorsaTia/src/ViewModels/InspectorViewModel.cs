@@ -115,6 +115,8 @@ namespace DorsaTia.ViewModels
 		/// <param name="propertyName">Name of the property.</param>
 		public override async void OnPropertyChanged([CallerMemberName] string propertyName = null)
 		{
+			base.OnPropertyChanged(propertyName);
+
 			if (propertyName == nameof(IsVisible))
 			{
 				// Reopening the pane only loads a profile when none is shown, with precedence
@@ -161,8 +163,6 @@ namespace DorsaTia.ViewModels
 					Messenger.Default.Send(new ElevationProfileCurrentIndexChangedMessage(CurrentIndex));
 				}
 			}
-
-			base.OnPropertyChanged(propertyName);
 		}
 
 		/// <summary>
@@ -201,8 +201,8 @@ namespace DorsaTia.ViewModels
 			// cancel any surface resolve when route changes
 			CancelSurfaceResolve();
 
-			Route = message?.Route ?? null;
 			Track = null;
+			Route = message?.Route ?? null;
 
 			RaiseDisplayPropertiesChanged();
 		}
@@ -363,6 +363,8 @@ namespace DorsaTia.ViewModels
 			// The index range is reset to 0 so the chart cursor cannot point past the emptied
 			// profile.
 			ElevationProfile.Points.Clear();
+			this.SurfacePoints = null;
+			ResetElevationFigures();
 			MaxIndex = 0;
 			CurrentIndex = 0;
 			ElevationProfile.RefreshView();
