@@ -54,11 +54,11 @@ namespace DorsaTia.ViewModels
         public DateTime? TimeUtc { get; set; }
         
         /// <summary>
-        /// Each read returns a new empty list, so items added to it are not kept.
+        /// The list is created once with the item, so items added to it are kept.
         /// </summary>
-        public List<ItineraryItemDetail> Details => new List<ItineraryItemDetail>();
-        public List<ItineraryItemHint> Hints => new List<ItineraryItemHint>();
-        public List<string> Signs => new List<string>();
+        public List<ItineraryItemDetail> Details { get; } = new List<ItineraryItemDetail>();
+        public List<ItineraryItemHint> Hints { get; } = new List<ItineraryItemHint>();
+        public List<string> Signs { get; } = new List<string>();
         public ItineraryItem() { }
 
         public ItineraryItem(Step step, double totalDistance)
@@ -142,9 +142,8 @@ namespace DorsaTia.ViewModels
                 }
 
                 CompassDirection = "Nord";
-                // Requires a route point. If routePoints is empty, routePoint is null and this
-                // line throws.
-                CompassDegrees = (int)routePoint.Bearing.Value;
+                // If routePoints is empty, routePoint is null and CompassDegrees stays null.
+                CompassDegrees = (int?)routePoint?.Bearing;
                 ManeuverType = ManeuverTypeHelper.BingMapsManeuverTypeHereAction(action);
                 TowardsRoadName = null;
                 SideOfStreet = null;
