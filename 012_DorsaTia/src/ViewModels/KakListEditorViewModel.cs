@@ -65,8 +65,8 @@ namespace DorsaTia.ViewModels
                 if (pushpin == null)
                 {
                     pushpin = new Pushpin();
-                    // Location is created up front because the selection handler writes Latitude
-                    // and Longitude into it rather than replacing it.
+                    // Location is created up front so the pushpin always has a position; the
+                    // selection handler assigns a new Location for each selected POI.
                     Pushpin.Location = new Location();
                 }
                 return pushpin;
@@ -309,8 +309,7 @@ namespace DorsaTia.ViewModels
                         if (CurrentPOI.Longitude.HasValue)
                         {
                             Map.TryAddPushPin(Pushpin);
-                            Pushpin.Location.Latitude = CurrentPOI.Latitude.Value;
-                            Pushpin.Location.Longitude = CurrentPOI.Longitude.Value;
+                            Pushpin.Location = new Location(CurrentPOI.Latitude.Value, CurrentPOI.Longitude.Value);
                             Map.Center = Pushpin.Location;
                         }
                     }
