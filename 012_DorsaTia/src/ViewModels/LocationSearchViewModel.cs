@@ -678,8 +678,9 @@ namespace DorsaTia.ViewModels
                     {
                         if (Locations.Count > 0)
                         {
-                            RoutePoint.Name = Locations.First().Name;
-                            RoutePoint.SetLocation(Locations.First().GetLocation());
+                            var location = SelectedLocation ?? Locations.First();
+                            RoutePoint.Name = location.Name;
+                            RoutePoint.SetLocation(location.GetLocation());
                         }
                         else if (SelectedLocation != null)
                         {
@@ -747,7 +748,10 @@ namespace DorsaTia.ViewModels
                 {
                     MapMode = OpenStreetMap;
                     MapControl.Mode = new MercatorMode();
-                    MapControl.Children.Add(new MapLayerOpenStreetMap());
+                    if (!MapControl.Children.OfType<MapLayerOpenStreetMap>().Any())
+                    {
+                        MapControl.Children.Add(new MapLayerOpenStreetMap());
+                    }
                 }
                 else
                 {
