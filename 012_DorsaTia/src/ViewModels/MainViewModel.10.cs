@@ -549,9 +549,16 @@ namespace DorsaTia.ViewModels
             // Distinct ensures a route with several linked points is recalculated only once;
             // routes are awaited one at a time.
             var routes = message.DependentRoutePoints.Select(p => p.Route).Distinct().ToList();
-            foreach (var route in routes)
+            try
             {
-                await RoutingManager.Current.CalculateRoute(route);
+                foreach (var route in routes)
+                {
+                    await RoutingManager.Current.CalculateRoute(route);
+                }
+            }
+            catch (Exception ex)
+            {
+                Trace.WriteLine($"MainViewModel.OnUpdateDependedRoutes failed: {ex}", "Error");
             }
         }
 
