@@ -706,9 +706,9 @@ namespace DorsaTia.ViewModels
 
             if (nextRoutepoint != null)
             {
-              // The bearing is taken from the next route point towards the current one, the
-              // reverse order of the call used for GpxRoutePoint further down.
-              bearing = nextRoutepoint.RoutePoint.GetBearing(currentRoutePoint.RoutePoint);
+              // The bearing is taken from the current route point towards the next one, the
+              // same order as the call used for GpxRoutePoint further down.
+              bearing = currentRoutePoint.RoutePoint.GetBearing(nextRoutepoint.RoutePoint);
             }
             else if (nextRoutepoint == null && CurrentRoute.HasCalculatedPoints)
             {
@@ -718,7 +718,7 @@ namespace DorsaTia.ViewModels
 
               if (nextCalculatedRouteMarker != null)
               {
-                bearing = nextCalculatedRouteMarker.GetBearing(currentRoutePoint.RoutePoint);
+                bearing = currentRoutePoint.RoutePoint.GetBearing(nextCalculatedRouteMarker);
               }
             }
           }
