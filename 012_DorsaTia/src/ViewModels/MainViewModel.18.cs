@@ -201,7 +201,7 @@ namespace DorsaTia.ViewModels
                                 // Before importing active tracks, update the GUIDs of existing tracks.
                                 // Important for the display of synchronized files in the preview:
                                 // This way, all GUIDs are up to date.
-                                Tracks.ToList().ForEach(async t => await t.UpdateIdentifier());
+                                foreach (TrackViewModel t in Tracks.ToList()) { await t.UpdateIdentifier(); }
 
                                 // Check if any tracks exits before importing
                                 foreach (TrackViewModel? track in tracks)
