@@ -374,7 +374,7 @@ namespace DorsaTia.ViewModels
 
           if (IsCurrentRouteValid)
           {
-            var oldFirstPoint = CurrentRoute.RoutePoints.First();
+            var oldFirstPoint = CurrentRoute.RoutePoints.FirstOrDefault();
             if (CurrentRoute.RoutePoints.Count == 0)
             {
               CurrentRoute.RoutePoints.Add(clickedRoutePoint);
