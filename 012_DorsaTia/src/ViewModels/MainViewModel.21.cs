@@ -215,6 +215,7 @@ namespace DorsaTia.ViewModels
                     if (firstRoute != null)
                     {
                         firstRoute.IsSelected = true;
+                        CurrentRoute = firstRoute;
                         // The map is redrawn on every iteration with whatever CurrentRoute is at
                         // that moment.
                         this.DisplayRouteOnMap(CurrentRoute, true);
