@@ -81,8 +81,12 @@ namespace DorsaTia.ViewModels
                 {
                     // A track counts as inside the view only by its start point, so this builds a
                     // zero-size rectangle there. A track that crosses the view but starts outside
-                    // it is not found. StartLatitude and StartLongitude must have values, or
-                    // .Value throws and the catch ends the whole search.
+                    // it is not found. A track without a start coordinate is skipped.
+                    if (!track.StartLatitude.HasValue || !track.StartLongitude.HasValue)
+                    {
+                        continue;
+                    }
+
                     LocationRect rect = new LocationRect(track.StartLatitude.Value, track.StartLongitude.Value, track.StartLatitude.Value, track.StartLongitude.Value);
 
                     if (mapBounds.Intersects(rect))
