@@ -450,7 +450,7 @@ namespace DorsaTia.ViewModels
             {
                 return closeRouteEditorCommand ?? (closeRouteEditorCommand = new CommandHandler(
                     () => ExecuteCloseRouteEditorCommand(),
-                    () => UserProfileManager.Current.IsEnabled(UserProfileModeEnum.Expert) && !IsCurrentTrackValid && IsCurrentRouteValid
+                    () => UserProfileManager.Current.IsEnabled(UserProfileModeEnum.Advanced) && !IsCurrentTrackValid && IsCurrentRouteValid
                         && IsRouteEditorVisible
                         && !IsSharingActive && !IsAnimateTrackActive && !IsRenderVideoActive && !IsInfoSitesViewActive
                         && !AnalysisViewModel.IsAnalysisActive && !SettingsViewModel.IsSettingsViewActive
