@@ -189,7 +189,7 @@ namespace DorsaTia.ViewModels
 				{
 						get { return displayTrackPreviewCommand ??= new Commands.CommandHandler(
 								() => ExecuteAnimateTrackCommand(), 
-								() => (IsCurrentTrackValid && !AnalysisViewModel.IsAnalysisActive) || (IsCurrentRouteValid && CurrentRoute.HasCalculatedPoints && !IsOfflineModeActive) &&
+								() => ((IsCurrentTrackValid && !AnalysisViewModel.IsAnalysisActive) || (IsCurrentRouteValid && CurrentRoute.HasCalculatedPoints && !IsOfflineModeActive)) &&
 											!IsAnimateTrackActive && !IsDatabaseViewActive && !IsStreetViewActive && !IsInfoSitesViewActive &&
 											!IsTrackEditorVisible && !IsSharingActive && !IsRenderVideoActive && !SettingsViewModel.IsSettingsViewActive); }
 				}
@@ -198,7 +198,7 @@ namespace DorsaTia.ViewModels
 				{
 						get { return toggleBreaksCommand ??= new Commands.CommandHandler(
 								() => ExecuteToggleBreaksCommand(),
-								() => CurrentTrack != null && CurrentTrack.HasBreaks ||
+								() => CurrentTrack != null && CurrentTrack.HasBreaks &&
 											!IsSharingActive && !IsAnimateTrackActive && !IsRenderVideoActive && !IsInfoSitesViewActive &&
 											!SettingsViewModel.IsSettingsViewActive); }
 				}
@@ -207,7 +207,7 @@ namespace DorsaTia.ViewModels
 				{
 						get { return convertBreaksToPOIsCommand ??= new Commands.CommandHandler(
 								async () => await ExecuteConvertBreaksToPOIsCommand(),
-								() => CurrentTrack != null && CurrentTrack.HasBreaks ||
+								() => CurrentTrack != null && CurrentTrack.HasBreaks &&
 											!IsSharingActive && !IsAnimateTrackActive && !IsRenderVideoActive && !IsInfoSitesViewActive &&
 											!SettingsViewModel.IsSettingsViewActive); }
 				}
