@@ -513,7 +513,10 @@ namespace DorsaTia.ViewModels
                 // POI layer on or off.
                 CurrentTrackPoint = CurrentTrack.GetNextTrackPoint(CurrentTrackPoint, navigateTrackEnum, null, IsPOIsVisible);
 
-                Map.Center = CurrentTrackPoint.GetLocation(); // always center new TrackPoint - otherwise user will search the traceable waypoint for minutes
+                if (CurrentTrackPoint != null)
+                {
+                    Map.Center = CurrentTrackPoint.GetLocation(); // always center new TrackPoint - otherwise user will search the traceable waypoint for minutes
+                }
 
                 if (CurrentTrackPoint != null && TrackEditor.IsVisible)
                 {
