@@ -354,6 +354,10 @@ namespace DorsaTia.ViewModels
                             return false;
                         }
                     }
+                    else
+                    {
+                        return false;
+                    }
                 }
 
                 // Already rendering?
@@ -670,13 +674,14 @@ namespace DorsaTia.ViewModels
                         }
                     }
 
-                    // The cockpit is destroyed after each segment, although it is created only
-                    // once before the loop.
-                    this.Parent.Dispatcher.Invoke(() =>
-                    {
-                        this.DestroyCockpit(this.index);
-                    });
                 }
+
+                // The cockpit is destroyed once after all segments, as it is created only
+                // once before the loop.
+                this.Parent.Dispatcher.Invoke(() =>
+                {
+                    this.DestroyCockpit(this.index);
+                });
 
                 // Append the same map image several times to video
                 if (mapImage != null && Settings.Default.StillimageSecondsEnd > 0)
