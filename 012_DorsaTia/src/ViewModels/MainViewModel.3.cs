@@ -235,7 +235,7 @@ namespace DorsaTia.ViewModels
             return null;
         }
 
-        void OnStartExportPOIsToTomTomDeviceCore(StartExportPOIsToDeviceMessage message)
+        async void OnStartExportPOIsToTomTomDeviceCore(StartExportPOIsToDeviceMessage message)
         {
             // The shared file list is reset first so files from a previous export are never
             // offered for upload.
@@ -279,12 +279,14 @@ namespace DorsaTia.ViewModels
 
                 // Create temorary GPX file to convert to OV2
 
-                Extensions.TaskExtensions.FireAndForgetSafe(
-                    GpxHelper.ExportPOIsToGPXFileAsync(Parent, message.POIs.ToList(), outputPath, message.POITargetDeviceType, true),
-                    ex =>
-                    {
-                        System.Diagnostics.Trace.WriteLine($"ExportPOIsToGPXFileAsync failed: {ex}", "Error");
-                    });
+                try
+                {
+                    await GpxHelper.ExportPOIsToGPXFileAsync(Parent, message.POIs.ToList(), outputPath, message.POITargetDeviceType, true);
+                }
+                catch (Exception ex)
+                {
+                    System.Diagnostics.Trace.WriteLine($"ExportPOIsToGPXFileAsync failed: {ex}", "Error");
+                }
 
                 if (File.Exists(outputPath))
                 {
