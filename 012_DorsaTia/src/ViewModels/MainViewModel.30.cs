@@ -188,7 +188,8 @@ namespace DorsaTia.ViewModels
 										using (MemoryStream ms = new())
 										{
 											encoder.Save(ms);
-											BitmapSource? fullMapImage = BitmapHelper.Convert(new System.Drawing.Bitmap(ms));
+											using var drawingBitmap = new System.Drawing.Bitmap(ms);
+											BitmapSource? fullMapImage = BitmapHelper.Convert(drawingBitmap);
 
 											if (IsSideMenuVisible)
 											{
@@ -417,6 +418,13 @@ namespace DorsaTia.ViewModels
 			foreach (var point in gpxPoints.Where(p => p.HasLocation()).ToList().TakeMax(256))
 			{
 				boundsPolyline.Locations.Add(point.GetLocation());
+			}
+
+			if (boundsPolyline.Locations.Count == 0)
+			{
+				Map.Center = MyLocation;
+				Map.ZoomLevel = 5;
+				return;
 			}
 
 			var minLatitude = boundsPolyline.Locations.Min(l => l.Latitude);
