@@ -162,9 +162,8 @@ namespace DorsaTia.ViewModels
                 await ReadGpxFilesSplittedAndAddToUIAsync(localFiles, (ImportPeriodEnum)Settings.Default.SelectedImportPeriod);
                 if (Settings.Default.IsImportUSBScreenshotsEnabled)
                 {
-                    // This is async void and is not awaited, so the disconnect below can run while
-                    // screenshots are still being fetched.
-                    DownLoadScreenshots(device);
+                    // The screenshots are fetched completely before the disconnect below.
+                    await DownLoadScreenshots(device);
                 }
                 DeviceManager.Current.TryDisconnectDevice( device);
             }
@@ -403,7 +402,7 @@ namespace DorsaTia.ViewModels
             }
         }
 
-        private async void DownLoadScreenshots(USBDeviceViewModel device)
+        private async Task DownLoadScreenshots(USBDeviceViewModel device)
         {
             try
             {
@@ -497,10 +496,10 @@ namespace DorsaTia.ViewModels
             }
 
             // The work is posted to the dispatcher from a task; the outer await finishes when
-            // Invoke returns, which can be before the async lambda's own awaits have finished.
-            await Task.Factory.StartNew(new Action(() =>
+            // the async lambda's own awaits have finished.
+            await Task.Factory.StartNew(new Func<Task>(async () =>
             {
-                Parent.Dispatcher.Invoke(async () =>
+                await Parent.Dispatcher.InvokeAsync(async () =>
                 {
                     try
                     {
@@ -544,8 +543,8 @@ namespace DorsaTia.ViewModels
                     {
                         ProgressInfoManager.Current.Close(false, nameof(ReadGpxFilesCoreAsync));
                     }
-                });
-            }));
+                }).Task.Unwrap();
+            })).Unwrap();
         }
 
         private async void ReadAdditionalTrack(string filename)
