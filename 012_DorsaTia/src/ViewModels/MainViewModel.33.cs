@@ -38,13 +38,13 @@ namespace DorsaTia.ViewModels
 
 			#endregion
 
-			await Task.Factory.StartNew(() =>
+			await await Task.Factory.StartNew(() =>
 			{
 				// The import body runs through the dispatcher because it touches Tracks, Routes
 				// and the progress window, which belong to the UI thread. Invoke is given an async
-				// lambda, so it returns at the lambda's first await and the outer await does not
-				// wait for the whole import.
-				Parent.Dispatcher.Invoke(async () =>
+				// lambda and its Task is returned, so the outer await
+				// waits for the whole import.
+				return Parent.Dispatcher.Invoke<Task>(async () =>
 				{
 					try
 					{
