@@ -503,10 +503,16 @@ namespace DorsaTia.ViewModels
 				}
 				else
 				{
-					// Points after the last "EOS" collect in a polyline that is never added to the
-					// map here.
+					// Points after the last "EOS" collect in a polyline that is added to the
+					// map after the loop.
 					MapRouteMap.Locations.Add(point.GetLocation());
 				}
+			}
+
+			if (MapRouteMap.Locations.Count > 0)
+			{
+				var lastIndex = Map.Children.Add(MapRouteMap);
+				Map.Children[lastIndex].Opacity = Properties.Settings.Default.RoutingOverlayOpacity;
 			}
 		}
 
