@@ -404,8 +404,7 @@ namespace DorsaTia.ViewModels
 				foreach (KeyValuePair<int, GpxTrackPoint> current in rangeIndexList.Skip(1))
 				{
 					// The last point always closes the current polyline instead of extending it,
-					// so the final run is flushed to the map inside this loop; without this check
-					// the last colour run would never be added.
+					// so the final run is closed inside this loop and added after it.
 					if (currentIndex == current.Key && current.Value != lastPoint)
 					{
 						currentPolyline.Locations.Add(new Location(current.Value.Latitude, current.Value.Longitude));
@@ -414,10 +413,9 @@ namespace DorsaTia.ViewModels
 					{
 						int index = Map.Children.Add(currentPolyline);
 						Map.Children[index].Opacity = (int)StrokeOpacity / 100d;
-						// The new polyline takes the colour of currentIndex before it is updated
-						// below, which is still the previous run's colour; the key of this point
-						// only takes effect from the next iteration.
-						currentPolyline = CreatePolyLine(SpeedToColorMapping.GetColorFromRangeIndex(currentIndex), currentTrack.GUID);
+						// The new polyline takes the colour of this point's key, which starts the
+						// new run.
+						currentPolyline = CreatePolyLine(SpeedToColorMapping.GetColorFromRangeIndex(current.Key), currentTrack.GUID);
 						// The new run starts at the previous point so adjacent colour runs share a
 						// vertex and the line has no gaps.
 						currentPolyline.Locations.Add(new Location(firstPoint.Latitude, firstPoint.Longitude));
@@ -426,6 +424,8 @@ namespace DorsaTia.ViewModels
 					firstPoint = current.Value;
 					currentIndex = current.Key;
 				}
+				int lastIndex = Map.Children.Add(currentPolyline);
+				Map.Children[lastIndex].Opacity = (int)StrokeOpacity / 100d;
 
 				if (IsPushpinsEnabled)
 				{
@@ -458,8 +458,7 @@ namespace DorsaTia.ViewModels
 				foreach (KeyValuePair<int, GpxTrackPoint> current in rangeIndexList.Skip(1))
 				{
 					// The last point always closes the current polyline instead of extending it,
-					// so the final run is flushed to the map inside this loop; without this check
-					// the last colour run would never be added.
+					// so the final run is closed inside this loop and added after it.
 					if (currentIndex == current.Key && current.Value != lastPoint)
 					{
 						currentPolyline.Locations.Add(new Location(current.Value.Latitude, current.Value.Longitude));
@@ -468,7 +467,7 @@ namespace DorsaTia.ViewModels
 					{
 						int index = Map.Children.Add(currentPolyline);
 						Map.Children[index].Opacity = (int)StrokeOpacity / 100d;
-						currentPolyline = CreatePolyLine(ElevationToColorMapping.GetColorFromRangeIndex(currentIndex), currentTrack.GUID);
+						currentPolyline = CreatePolyLine(ElevationToColorMapping.GetColorFromRangeIndex(current.Key), currentTrack.GUID);
 						// The new run starts at the previous point so adjacent colour runs share a
 						// vertex, e.g. keys 1,1,2 give a run A-B in colour 1 and a run B-C drawn
 						// next.
@@ -478,6 +477,8 @@ namespace DorsaTia.ViewModels
 					firstPoint = current.Value;
 					currentIndex = current.Key;
 				}
+				int lastIndex = Map.Children.Add(currentPolyline);
+				Map.Children[lastIndex].Opacity = (int)StrokeOpacity / 100d;
 
 				if (IsPushpinsEnabled)
 				{
