@@ -50,9 +50,13 @@ namespace DorsaTia.ViewModels
                 step = (int)Math.Round((float)currentTrack.TrackPoints.Count / 10000d, MidpointRounding.ToEven);
             }
 
-            // First throws when the track has points but none carries a time stamp, so a track
-            // without any times cannot get here without an exception.
-            var startPoint = currentTrack.TrackPoints.First(p => p.Time.HasValue);
+            // FirstOrDefault gives null when the track has points but none carries a time stamp,
+            // so a track without any times returns an empty list.
+            var startPoint = currentTrack.TrackPoints.FirstOrDefault(p => p.Time.HasValue);
+            if (startPoint == null)
+            {
+                return results;
+            }
             results.Add(new KeyValuePair<int, GpxTrackPoint>(0, startPoint));
 
             // Only timed points are sampled, so startPoint and endPoint both have a time and the
