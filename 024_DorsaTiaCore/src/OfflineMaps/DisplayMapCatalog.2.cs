@@ -159,7 +159,7 @@ namespace DorsaTia.Core.OfflineMaps
                             string url = urlVal.StartsWith("http", StringComparison.OrdinalIgnoreCase)
                                 ? urlVal
                                 : baseUrl + "/" + urlVal.TrimStart('/');
-                            long size = r.TryGetProperty("sizeBytes", out var s) && s.TryGetInt64(out var sz) ? sz : 0L;
+                            long size = r.TryGetProperty("sizeBytes", out var s) && s.ValueKind == JsonValueKind.Number && s.TryGetInt64(out var sz) ? sz : 0L;
                             // These fields are only counted for a warning; they have no effect in
                             // this catalog.
                             if (r.TryGetProperty("bounds", out _) || r.TryGetProperty("crossBorder", out _))
