@@ -26,8 +26,7 @@ namespace DorsaTia.Extensions
         }
 
         /// <summary>
-        /// Finds the element before the last by value equality, so a null last item or a repeated
-        /// value can give default or an earlier match.
+        /// Returns the element before the last by position; a null last item gives default.
         /// </summary>
         public static T Penultimate<T>(this IEnumerable<T> source)
         {
@@ -36,7 +35,7 @@ namespace DorsaTia.Extensions
                 T last = source.Last();
                 if (last != null)
                 {
-                    return source.GetPrevious(last);
+                    return source.Reverse().Skip(1).FirstOrDefault();
                 }
             }
             return default(T);
@@ -136,9 +135,9 @@ namespace DorsaTia.Extensions
         }
 
         /// <summary>
-        /// Thins the list by stepping through it; the first and last items are always kept, so the
-        /// result can hold a few more than max. Example: 10 items with max 3 gives step 3, so
-        /// positions 0, 3, 6 and 9 are picked.
+        /// Thins the list by stepping through it, with the step chosen so that no more than max
+        /// items remain; the first and last items are always kept. Example: 10 items with max 3
+        /// gives step 5, so positions 0, 5 and 9 are picked.
         /// </summary>
         public static List<T> TakeMax<T>(this List<T> list, int max)
         {
@@ -152,12 +151,9 @@ namespace DorsaTia.Extensions
                 return list;
             }
 
-            var count = list.Count / max;
+            var count = (list.Count - 1 + Math.Max(1, max - 1) - 1) / Math.Max(1, max - 1);
 
             var items = new List<T>();
-            // The first item is also yielded by GetNth at position 0, so it appears twice in the
-            // result.
-            items.Add(list.First());
 
             foreach (var item in list.GetNth(count))
             {
