@@ -13,10 +13,6 @@ namespace LineChartControl.Commands
         private Action<object> actionWithParameter;
         private Func<bool> canExecute;
 
-        /// <summary>
-        /// This constructor leaves actionWithParameter null, so a non-null parameter makes Execute
-        /// fail, and the failure is only traced.
-        /// </summary>
         public CommandHandler(Action action, Func<bool> canExecute)
         {
             this.action = action;
@@ -46,14 +42,15 @@ namespace LineChartControl.Commands
         }
 
         /// <summary>
-        /// A null parameter runs the parameterless action, if one was given. Exceptions are written to Trace
+        /// Runs the action given to the constructor; the parameterised one receives the parameter,
+        /// which may be null. Exceptions are written to Trace
         /// and never reach the caller.
         /// </summary>
         public void Execute(object parameter)
         {
             try
             {
-                if (parameter == null && action != null)
+                if (action != null)
                 {
                     action();
                 }
