@@ -57,17 +57,16 @@ public class CommandHandler : ICommand
         action!.Invoke();
     }
     /// <summary>
-    /// A null parameter runs the parameterless action, any other runs the parameterised one;
-    /// built with the other constructor, the null-forgiven field is null and the resulting
-    /// exception is caught.
+    /// Runs whichever action was supplied to the constructor; the parameterised one
+    /// receives the parameter, which may be null.
     /// </summary>
     public void Execute(object? parameter)
     {
         try
         {
-            if (parameter == null)
+            if (action != null)
             {
-                action!.Invoke();
+                action.Invoke();
             }
             else
             {
