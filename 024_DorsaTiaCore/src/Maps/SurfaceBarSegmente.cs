@@ -57,10 +57,9 @@ namespace DorsaTia.Core.Maps
         public static void Breiten(List<SurfaceBarAbschnitt> abschnitte, int pointCount, double totalWidth)
         {
             if (abschnitte.Count == 0 || pointCount < 2 || totalWidth <= 0) return;
-            // The width is split over pointCount - 1 gaps, but each section counts all its points.
-            // Example: 2 sections of 5 points, with width 90, give 10 per point, so 50 + 50 = 100,
-            // more than totalWidth.
-            double abstand = totalWidth / (pointCount - 1);
+            // The width is split over pointCount points, as each section counts all its points.
+            // Example: 2 sections of 5 points, with width 90, give 9 per point, so 45 + 45 = 90.
+            double abstand = totalWidth / pointCount;
             foreach (var a in abschnitte) a.Width = a.PointCount * abstand;
         }
 
