@@ -57,4 +57,16 @@ public class ValhallaRoutingTests
         Assert.Throws<ArgumentException>(() =>
             ValhallaRequestBuilder.BuildRequestJson(ThreePoints.Take(1).ToList(), null));
     }
+
+    [Fact]
+    public void CatalogRegionWithSizeAsTextKeepsTheRegionsAfterIt()
+    {
+        var regions = ValhallaTileCatalog.ParseCatalogJson(
+            """{"regions":[{"id":"alps","sizeBytes":"1200"},{"id":"corsica","sizeBytes":900}]}""",
+            "https://tiles.example/valhalla");
+
+        Assert.Equal(new[] { "alps", "corsica" }, regions.Select(r => r.Id));
+        Assert.Equal(0L, regions[0].ApproxSizeBytes);
+        Assert.Equal(900L, regions[1].ApproxSizeBytes);
+    }
 }
