@@ -53,4 +53,23 @@ public class GpiRoundTripTests
         Assert.NotEmpty(tolerant.Problems);
         Assert.Throws<InvalidDataException>(() => GpiReader.Read(new byte[64]));
     }
+
+    [Fact]
+    public void CategoryReferenceOfAPointIsNotReadAsAnImage()
+    {
+        var file = new GpiFile();
+        var cat = new GpiCategory("A");
+        cat.Points.Add(new GpiPoint { Latitude = 1, Longitude = 2, Name = "P", ImageJpeg = new byte[] { 0xab } });
+        file.Categories.Add(cat);
+        byte[] data = GpiWriter.ToArray(file);
+        // The point's one-byte image record becomes a category reference to the categories 1, 2 and 3.
+        byte[] image = { 0x0d, 0, 0, 0, 6, 0, 0, 0, 0, 1, 0, 0, 0, 0xab };
+        int at = Enumerable.Range(0, data.Length - image.Length).Single(i => data.Skip(i).Take(image.Length).SequenceEqual(image));
+        new byte[] { 6, 0, 0, 0, 6, 0, 0, 0, 1, 0, 2, 0, 3, 0 }.CopyTo(data, at);
+
+        GpiPoint p = GpiReader.Read(data).Categories.Single().Points.Single();
+
+        Assert.Equal("P", p.Name);
+        Assert.Null(p.ImageJpeg);
+    }
 }
