@@ -239,8 +239,12 @@ public static class RoutePointMatcher {
                     OffsetMeters = nearest
                 });
                 approaching = false;
-                nearest = double.PositiveInfinity;
+                nearest = distance <= maxOffsetMeters ? distance : double.PositiveInfinity;
                 nearestIndex = -1;
+            }
+            else {
+                // Moving away inside the corridor starts no new approach until the distance falls again.
+                nearest = distance <= maxOffsetMeters ? distance : double.PositiveInfinity;
             }
         }
 
