@@ -68,7 +68,7 @@ namespace DorsaTia.Routing
                         {
                             // this is consecutive batch of points
                             int i = 0;
-                            foreach (var route in r)
+                            foreach (var route in r.Take(alternativeRoutes.Count))
                             {
                                 // Alternative i of this batch is appended to alternative i built
                                 // so far, so the pairing relies on each batch returning its
