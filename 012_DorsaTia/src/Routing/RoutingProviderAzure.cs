@@ -89,12 +89,12 @@ namespace DorsaTia.Routing
                         else
                         {
                             var index = 0;
-                            foreach (var route in routes)
+                            foreach (var route in routes.Take(alternativeRoutes.Count))
                             {
                                 // Each later batch's routes are appended by position onto the
                                 // routes from the first batch, so alternative N of every batch
-                                // extends alternative N of the first. ElementAt throws if a later
-                                // batch returns more routes than the first did.
+                                // extends alternative N of the first. Routes beyond those of the
+                                // first batch are left out.
                                 alternativeRoutes.ElementAt(index++).Append(route);
                             }
                         }
