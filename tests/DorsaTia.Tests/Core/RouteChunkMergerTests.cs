@@ -24,4 +24,15 @@ public class RouteChunkMergerTests
         Assert.Equal((48.0, 11.0, 48.4, 11.4),
             (merged.Bounds!.SouthWest.Latitude, merged.Bounds.SouthWest.Longitude, merged.Bounds.NorthEast.Latitude, merged.Bounds.NorthEast.Longitude));
     }
+
+    [Fact]
+    public void WaypointsInAnOrderTheLineDoesNotTakeAreNotMatchedToVerticesAwayFromThem()
+    {
+        // A straight line north, one vertex about every 100 m; the two middle waypoints lie on vertices 12 and 10.
+        var line = Enumerable.Range(0, 31).Select(i => new RoutePointMatcher.GeoPoint(48.0 + i * 0.0009, 11.0)).ToList();
+
+        var result = RoutePointMatcher.Match(new[] { line[0], line[12], line[10], line[30] }, line);
+
+        Assert.False(result.IsComplete);
+    }
 }
