@@ -10,15 +10,16 @@ namespace DorsaTia.Extensions
     public static class MapPolylineExtensions
     {
         /// <summary>
-        /// averageSpeed is in km/h. Miles are converted to kilometres first: 10 km at 20 km/h gives
-        /// 30 minutes. A zero speed gives infinity or NaN before the int cast.
+        /// The line length is in kilometres; with miles, averageSpeed is in mph and is converted to
+        /// km/h first: 10 km at 20 km/h gives 30 minutes. A zero speed gives infinity or NaN before
+        /// the int cast.
         /// </summary>
         public static int GetMinutes(this MapPolyline line, double averageSpeed, GpxDistanceUnit distanceUnit)
         {
             double distance = line.GetDistance();
             if (distanceUnit == GpxDistanceUnit.Miles)
             {
-                return (int)System.Math.Round(distance.MilesToKilometres() / averageSpeed * 60, 0);
+                return (int)System.Math.Round(distance / averageSpeed.MilesToKilometres() * 60, 0);
             }
             else
             {
