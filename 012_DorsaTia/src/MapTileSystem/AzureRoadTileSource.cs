@@ -44,12 +44,12 @@ namespace DorsaTia.MapTileSystem
 				}
 				else if (uriFormat.Contains("{q}"))
 				{
-					// Quadkey addresses are built from UriFormat, without the key.
-					azureUri = new Uri(UriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+					// Quadkey addresses are built from uriFormat, with the key.
+					azureUri = new Uri(uriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
 				}
 				else if (uriFormat.Contains("{quadkey}"))
 				{
-					azureUri = new Uri(UriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+					azureUri = new Uri(uriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
 				}
 
 				// The cache folder is set on the shared cache for every request.
