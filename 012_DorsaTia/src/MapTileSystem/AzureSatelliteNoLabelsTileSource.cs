@@ -45,13 +45,12 @@ namespace DorsaTia.MapTileSystem
 				}
 				else if (uriFormat.Contains("{q}"))
 				{
-					// Quadkey templates are filled from UriFormat, leaving out the subscription
-					// key.
-					azureUri = new Uri(UriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+					// Quadkey templates are filled from uriFormat, with the subscription key.
+					azureUri = new Uri(uriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
 				}
 				else if (uriFormat.Contains("{quadkey}"))
 				{
-					azureUri = new Uri(UriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+					azureUri = new Uri(uriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
 
 				}
 
