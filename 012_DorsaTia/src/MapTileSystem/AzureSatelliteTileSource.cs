@@ -44,12 +44,12 @@ namespace DorsaTia.MapTileSystem
 				}
 				else if (uriFormat.Contains("{q}"))
 				{
-					// Quadkey forms use UriFormat and so lack the key.
-					azureUri = new Uri(UriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+					// Quadkey forms use uriFormat and so carry the key.
+					azureUri = new Uri(uriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
 				}
 				else if (uriFormat.Contains("{quadkey}"))
 				{
-					azureUri = new Uri(UriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+					azureUri = new Uri(uriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
 
 				}
 
