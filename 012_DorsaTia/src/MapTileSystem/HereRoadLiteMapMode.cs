@@ -103,12 +103,12 @@ namespace DorsaTia.MapTileSystem
                 else if (pUriFormat.Contains("{q}"))
                 {
                     // Quadkey example: x=3, y=5, zoom 3 gives "213".
-                    Uri = new Uri(UriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+                    Uri = new Uri(pUriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
                 }
 
                 else if (pUriFormat.Contains("{quadkey}"))
                 {
-                    Uri = new Uri(UriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+                    Uri = new Uri(pUriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
                 }
 
                 // The folder is reset on the shared cache because other sources may point it
