@@ -60,12 +60,12 @@ namespace DorsaTia.MapTileSystem
                 {
                     // With x=3, y=5, zoom 3 the quadkey is "213". If no placeholder matches, Uri
                     // stays null.
-                    Uri = new Uri(UriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+                    Uri = new Uri(mUriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
                 }
 
                 else if (mUriFormat.Contains("{quadkey}"))
                 {
-                    Uri = new Uri(UriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+                    Uri = new Uri(mUriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
                 }
 
                 // TileCache.Current is shared by all sources, so its folder is set again right
