@@ -52,13 +52,13 @@ namespace DorsaTia.MapTileSystem
 				}
 				else if (uriFormat.Contains("{q}"))
 				{
-					// Quadkey forms use UriFormat, so key and language are left off these
-					// addresses.
-					hereUri = new Uri(UriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+					// Quadkey forms use uriFormat, so key and language are on these addresses
+					// too.
+					hereUri = new Uri(uriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
 				}
 				else if (uriFormat.Contains("{quadkey}"))
 				{
-					hereUri = new Uri(UriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+					hereUri = new Uri(uriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
 
 				}
 
