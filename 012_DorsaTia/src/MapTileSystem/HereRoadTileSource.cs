@@ -52,12 +52,12 @@ namespace DorsaTia.MapTileSystem
 				}
 				else if (uriFormat.Contains("{q}"))
 				{
-					// Quadkey addresses are built from UriFormat and so carry no key or language.
-					hereUri = new Uri(UriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+					// Quadkey addresses are built from uriFormat and so carry key and language.
+					hereUri = new Uri(uriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
 				}
 				else if (uriFormat.Contains("{quadkey}"))
 				{
-					hereUri = new Uri(UriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+					hereUri = new Uri(uriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
 
 				}
 
