@@ -51,12 +51,12 @@ namespace DorsaTia.MapTileSystem
                 else if (pUriFormat.Contains("{q}"))
                 {
                     // Quadkey for x=3, y=5, zoom 3 is "213". If nothing matches, Uri stays null.
-                    Uri = new Uri(UriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+                    Uri = new Uri(pUriFormat.Replace("{q}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
                 }
 
                 else if (pUriFormat.Contains("{quadkey}"))
                 {
-                    Uri = new Uri(UriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
+                    Uri = new Uri(pUriFormat.Replace("{quadkey}", TileSystem.TileXYToQuadKey(x, y, zoomLevel)));
                 }
 
                 // The shared cache singleton gets this source's folder before each call.
