@@ -105,10 +105,8 @@ namespace DorsaTia.Core.Models
                     return "POICategory_Hindu_temple";
                 case POICategoryGoogleEnum.home_goods_store:
                     return "POICategory_Home_goods_store";
-                // The hospital case returns the home goods store key, so the two categories share
-                // one text.
                 case POICategoryGoogleEnum.hospital:
-                    return "POICategory_Home_goods_store";
+                    return "POIEntityType_Hospital";
                 case POICategoryGoogleEnum.insurance_agency:
                     return "POICategory_Insurance_agency";
                 case POICategoryGoogleEnum.jewelry_store:
