@@ -249,7 +249,7 @@ namespace DorsaTia.Managers
         /// A moved pin affects only the legs touching it. The first pin affects PolyLines[0], the
         /// last pin affects PolyLines[index-1], and a middle pin affects both PolyLines[index-1]
         /// and PolyLines[index]. Each leg is cleared first. If automatic routing returns nothing,
-        /// that leg stays empty, unlike the fallback used when a point is added.
+        /// that leg falls back to a straight line, as when a point is added.
         /// </summary>
         private async void OnRoutePointMoved(RoutePointMovedMessage message)
         {
@@ -272,7 +272,7 @@ namespace DorsaTia.Managers
                             {
                                 await CalculateSegment(start.Location, target.Location, polylineB);
                             }
-                            else
+                            if (polylineB.Locations.Count == 0)
                             {
                                 polylineB.Locations.Add(start.Location);
                                 polylineB.Locations.Add(target.Location);
@@ -293,7 +293,7 @@ namespace DorsaTia.Managers
                             {
                                 await CalculateSegment(start.Location, target.Location, polylineA);
                             }
-                            else
+                            if (polylineA.Locations.Count == 0)
                             {
                                 polylineA.Locations.Add(start.Location);
                                 polylineA.Locations.Add(target.Location);
@@ -318,10 +318,13 @@ namespace DorsaTia.Managers
                                 await CalculateSegment(start.Location, target.Location, polylineA);
                                 await CalculateSegment(target.Location, next.Location, polylineB);
                             }
-                            else
+                            if (polylineA.Locations.Count == 0)
                             {
                                 polylineA.Locations.Add(start.Location);
                                 polylineA.Locations.Add(target.Location);
+                            }
+                            if (polylineB.Locations.Count == 0)
+                            {
                                 polylineB.Locations.Add(target.Location);
                                 polylineB.Locations.Add(next.Location);
                             }
