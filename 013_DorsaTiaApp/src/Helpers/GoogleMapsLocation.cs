@@ -59,8 +59,7 @@ namespace DorsaTia.App.Helpers
                 var lat = Latitude;
                 var lon = Longitude;
 
-                // Exactly 0,0 (within 1e-9 on both axes) is treated as invalid, since failed
-                // parsing produces that value.
+                // Exactly 0,0 (within 1e-9 on both axes) is treated as invalid.
                 return lat >= -90 && lat <= 90 && lon >= -180 && lon <= 180 && (!(Math.Abs(Latitude) < 1e-9) || !(Math.Abs(Longitude) < 1e-9));
             }
         }

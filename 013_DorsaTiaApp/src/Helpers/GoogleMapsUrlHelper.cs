@@ -125,10 +125,10 @@ namespace DorsaTia.App.Helpers
                     return null;
 
                 double lat, lon;
-                // Defaults are 0, not null, so the null checks below always pass and a failed
-                // parse yields a location at 0,0.
-                double? latitude = 0;
-                double? longitude = 0;
+                // Coordinates start at null and zoom at zero, so the null checks below pass only
+                // once both coordinates were parsed.
+                double? latitude = null;
+                double? longitude = null;
                 double? zoom = 0;
 
                 if (parts.Any(p => RegexDouble.IsMatch(p)))
@@ -191,8 +191,8 @@ namespace DorsaTia.App.Helpers
                             zoom = z;
                     }
 
-                    // This returns before the fallback below, so a link with decimal numbers never
-                    // reaches parts[0]/parts[1] parsing.
+                    // This returns before the fallback below, so a link with parsed coordinates
+                    // never reaches parts[0]/parts[1] parsing.
                     if (latitude != null && longitude != null && zoom != null)
                         return new GoogleMapsLocation(latitude.Value, longitude.Value, zoom.Value);
                 }
@@ -210,7 +210,7 @@ namespace DorsaTia.App.Helpers
                     }
                 }
 
-                // Fallback for links without decimal coordinates: the first two parts must parse
+                // Fallback for links without parsed coordinates: the first two parts must parse
                 // as numbers themselves.
                 if (TryParse(parts[0], out lat) && TryParse(parts[1], out lon))
                     return new GoogleMapsLocation(lat, lon, zoom ?? 0);
