@@ -103,10 +103,10 @@ public partial class MainWindowViewModel : ViewModelBase
         var viaIndices = new HashSet<int> { 0, points.Count - 1 };
         if (n > 2 && points.Count > 2)
         {
-            // Integer division keeps the spacing even but may stop short of N. Example: 101
-            // points, n = 5 gives step 25, so indices 0, 25, 50, 75 and 100. With 10 points and n
-            // = 5, step is 2, and the count cap of 5 stops the loop after indices 2, 4 and 6.
-            var step = Math.Max(1, (points.Count - 1) / (n - 1));
+            // Rounding the step up spreads the points over the whole track but may stop short of
+            // N. Example: 101 points, n = 5 gives step 25, so indices 0, 25, 50, 75 and 100. With
+            // 10 points and n = 5, step is 3, so indices 0, 3, 6 and 9.
+            var step = Math.Max(1, (int)Math.Ceiling((points.Count - 1) / (double)(n - 1)));
             var i = step;
             while (i < points.Count - 1 && viaIndices.Count < n)
             {
