@@ -32,9 +32,9 @@ namespace DorsaTia.Core.Routing
 
             if (n > 2 && punkte.Count > 2)
             {
-                // Integer division, e.g. 11 points and 4 waypoints give step 10/3 = 3, so indices
-                // 0, 3, 6, 10.
-                int schritt = System.Math.Max(1, (punkte.Count - 1) / (n - 1));
+                // Rounded up, e.g. 11 points and 4 waypoints give step 10/3 -> 4, so indices
+                // 0, 4, 8, 10.
+                int schritt = System.Math.Max(1, (int)System.Math.Ceiling((punkte.Count - 1) / (double)(n - 1)));
                 int i = schritt;
 
                 // Stops before the last index and at n chosen points; a step of 1 with few points
