@@ -189,4 +189,22 @@ public sealed class EditorRowMenuTests
         Assert.Equal(2, start.Vm.RoutesList.Items.Count);
         Assert.Contains(start.Vm.RoutesList.Items, r => r.Name == "Heimweg");
     }
+
+    [AvaloniaFact]
+    public async Task TrackToRouteSpreadsTheWaypointsOverTheWholeTrack()
+    {
+        using var start = await RealStart.RunAsync();
+        // Seven points in a row, converted with at most five waypoints.
+        string path = Path.Combine(start.Sandbox.Root, "Sieben.gpx");
+        File.WriteAllText(path, "<gpx version=\"1.1\" creator=\"test\" xmlns=\"http://www.topografix.com/GPX/1/1\"><trk><name>Sieben</name><trkseg>"
+            + string.Concat(Enumerable.Range(0, 7).Select(i => $"<trkpt lat=\"47.{i}\" lon=\"11.0\"/>")) + "</trkseg></trk></gpx>");
+        start.Vm.LoadGpxFromFile(path);
+        Layout(start);
+        start.Vm.TrackConversionWayPointNumber = 5;
+
+        Click(Entry(RightClickRow(start, "TrackListBox", 0), "Menu_ConvertTrackToRoute"));
+
+        var points = start.Vm.RoutesList.Items.Single(r => r.Name == "Sieben").SourceRoute.RoutePoints;
+        Assert.Equal(new[] { 0, 2, 4, 6 }, Enumerable.Range(0, points.Count).Where(i => points[i].Source != "calc"));
+    }
 }
