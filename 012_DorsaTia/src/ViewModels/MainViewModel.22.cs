@@ -156,7 +156,7 @@ namespace DorsaTia.ViewModels
 
                     // Identifiers of the tracks already open are refreshed before comparing, so a
                     // newly read track is matched against current values.
-                    Tracks.ToList().ForEach(async t => await t.UpdateIdentifier());
+                    foreach (TrackViewModel t in Tracks.ToList()) { await t.UpdateIdentifier(); }
                     foreach (TrackViewModel track2 in viewModels)
                     {
                         ProgressInfoManager.Current.IncrementProgress("OpenTracksFromDatabase");
