@@ -447,10 +447,8 @@ namespace DorsaTia.ViewModels
                 if (tracks != null)
                 {
                     // Existing tracks get fresh identifiers before the incoming ones are compared
-                    // against them, so an item already in the list is not added a second time. The
-                    // lambda is async and ForEach does not await it, so these updates may still be
-                    // running when the comparison starts.
-                    Tracks.ToList().ForEach(async t => await t.UpdateIdentifier());
+                    // against them, so an item already in the list is not added a second time.
+                    foreach (TrackViewModel t in Tracks.ToList()) { await t.UpdateIdentifier(); }
                     foreach (var track in tracks)
                     {
                         await track.UpdateIdentifier();
