@@ -226,7 +226,12 @@ namespace DorsaTia.ViewModels
                 foreach (Route route in DB.Routes.ToList())
                 {
                     // Like the track search, a route matches only by its start point, and a
-                    // missing start coordinate ends the whole search through the catch below.
+                    // route without a start coordinate is skipped.
+                    if (!route.StartLatitude.HasValue || !route.StartLongitude.HasValue)
+                    {
+                        continue;
+                    }
+
                     LocationRect rect = new LocationRect(route.StartLatitude.Value, route.StartLongitude.Value, route.StartLatitude.Value, route.StartLongitude.Value);
                     if (mapBounds.Intersects(rect))
                     {
