@@ -579,6 +579,12 @@ namespace DorsaTia.ViewModels
 					}
 				}
 			}
+
+			if (MapRouteMap.Locations.Count > 0)
+			{
+				var lastIndex = Map.Children.Add(MapRouteMap);
+				Map.Children[lastIndex].Opacity = Properties.Settings.Default.RoutingOverlayOpacity;
+			}
 		}
 		#endregion
 
