@@ -559,7 +559,7 @@ namespace DorsaTia.ViewModels
             }
         }
 
-        private void OnStartExportPOIsToDeviceCore(StartExportPOIsToDeviceMessage message)
+        private async void OnStartExportPOIsToDeviceCore(StartExportPOIsToDeviceMessage message)
         {
             try
             {
@@ -626,18 +626,20 @@ namespace DorsaTia.ViewModels
                             $"{DateTime.Now.ToString("yyyy.MM.dd")}-POI-Export-[{categoryName}].gpx");
                     }
 
-                    // Because this export is not awaited, the File.Exists checks below may run
-                    // before the file is written. In that case the category is skipped or an older
-                    // temp file is used.
-                    GpxHelper.ExportPOIsToGPXFileAsync(
-                        Parent,
-                        POIItems.ToList(),
-                        gpxFilename,
-                        message.POITargetDeviceType,
-                        true).FireAndForgetSafe(error =>
-                        {
-                            Trace.WriteLine($"ExportPOIsToGPXFileAsync failed: {error}", "Error");
-                        });
+                    // The export is awaited, so the File.Exists checks below see the written file.
+                    try
+                    {
+                        await GpxHelper.ExportPOIsToGPXFileAsync(
+                            Parent,
+                            POIItems.ToList(),
+                            gpxFilename,
+                            message.POITargetDeviceType,
+                            true);
+                    }
+                    catch (Exception error)
+                    {
+                        Trace.WriteLine($"ExportPOIsToGPXFileAsync failed: {error}", "Error");
+                    }
 
                     // && binds tighter than ||, so Garmin always enters this branch, while None
                     // enters only with POILoaderUsed.
