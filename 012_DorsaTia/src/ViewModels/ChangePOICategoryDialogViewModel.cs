@@ -409,7 +409,7 @@ namespace DorsaTia.ViewModels
                 {
                     if (SourcePOICategory == null || SourcePOICategory.Id == 0)
                     {
-                        foreach (var poi in SelectedPOIs)
+                        foreach (var poi in SelectedPOIs.Where(p => p.POICategoryId == null).ToList())
                         {
                             if (TargetPOICategory == null || TargetPOICategory.Id == 0)
                             {
