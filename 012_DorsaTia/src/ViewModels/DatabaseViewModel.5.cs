@@ -391,6 +391,10 @@ namespace DorsaTia.ViewModels
                             DB.SaveChanges();
                         }
                     }
+
+                    HasDuplicatePOIs = false;
+                    RefreshView();
+                    MainViewModel.RefreshMap();
                 }
             }
             catch (Exception exp)
