@@ -153,10 +153,13 @@ public sealed class CsvPoiParser
         {
             string point = RegexPoint.Match(record).Value;
             var coords = RegexDouble.Matches(point);
-            record = record.Replace(point, "");
             // The POINT field is replaced by leading lon and lat fields in that order, e.g. "POINT
-            // (8.5 47.3)",Zoo becomes 8.5,47.3,Zoo.
-            record = $"{coords[0]},{coords[1]}{record}";
+            // (8.5 47.3)",Zoo becomes 8.5,47.3,Zoo, when it holds two decimal numbers.
+            if (coords.Count >= 2)
+            {
+                record = record.Replace(point, "");
+                record = $"{coords[0]}{delimiter}{coords[1]}{record}";
+            }
         }
 
         var objs = new List<string>();
