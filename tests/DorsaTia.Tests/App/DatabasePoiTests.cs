@@ -207,6 +207,13 @@ public sealed class DatabasePoiTests
         Assert.Equal(new[] { "Berghaus Stilfserjoch", "Stilfser Joch" }, db.Pois.Select(p => p.Poi.Name).OrderBy(n => n));
     }
 
+    [Fact]
+    public void CsvPointColumnSplitsAtTheDelimiterAndWholeNumberPointsAreRead()
+    {
+        Assert.Equal(new[] { "10.4531", "46.5286", "Stilfser Joch" }, CsvPoiParser.ParseRecord("\"POINT (10.4531 46.5286)\";Stilfser Joch", ';'));
+        Assert.Equal(new[] { "POINT (10 46)", "Stilfser Joch", "46.5286", "10.4531" }, CsvPoiParser.ParseRecord("\"POINT (10 46)\",Stilfser Joch,46.5286,10.4531", ','));
+    }
+
     [AvaloniaFact]
     public async Task EmptyOrColumnlessCsvGivesTheImportMessages()
     {
