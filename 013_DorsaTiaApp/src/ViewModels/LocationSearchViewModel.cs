@@ -465,8 +465,8 @@ public partial class LocationSearchViewModel : ViewModelBase
             // back, and the name is kept.
             if (RoutePoint != null && ModifiedRoutePoints.Count == 0)
             {
-                // Nothing manually edited — snap to the first/selected suggestion, if any.
-                var selected = Locations.FirstOrDefault() ?? SelectedLocation;
+                // Nothing manually edited — snap to the selected, else the first, suggestion.
+                var selected = SelectedLocation ?? Locations.FirstOrDefault();
                 if (selected != null)
                 {
                     ApplyToRoutePoint(selected);
