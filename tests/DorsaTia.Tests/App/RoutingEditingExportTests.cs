@@ -6,9 +6,12 @@ using System.Threading.Tasks;
 using Avalonia.Headless.XUnit;
 using DorsaTia.App.Localization;
 using DorsaTia.App.ViewModels;
+using DorsaTia.App.ViewModels.RouteEditor;
 using DorsaTia.Core.Export;
+using DorsaTia.Core.Gpx;
 using DorsaTia.Core.Models;
 using DorsaTia.Core.Routing;
+using DorsaTia.Core.Services;
 using DorsaTia.Tests.Data;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -117,6 +120,21 @@ public sealed class RoutingEditingExportTests
         Assert.Same(route.SourceRoute, start.Vm.RouteEditor.Route.SourceRoute);
         Assert.Equal("Kesselberg", source.Name);
         Assert.Equal(47.45, source.Latitude);
+    }
+
+    [AvaloniaFact]
+    public void LocationSearchClosedWithoutEditsWritesTheSelectedResult()
+    {
+        var point = new EditGpxRoutePointViewModel(new GpxRoutePoint { Latitude = 47.5, Longitude = 11.1 }, 1, "", (0, 0, 0));
+        var search = new LocationSearchViewModel(new NominatimGeocodingService(), 47.5, 11.1);
+        search.AttachRoute(new[] { point }, point, "Kochel");
+        search.Locations.Add(new LocationResult("Kochel am See", 47.65, 11.37));
+        search.Locations.Add(new LocationResult("Kesselberg", 47.62, 11.35));
+        search.SelectedLocation = search.Locations[1];
+
+        search.CloseDialogCommand.Execute(null);
+        Assert.Equal("Kesselberg", point.Name);
+        Assert.Equal(47.62, point.Latitude);
     }
 
     [AvaloniaFact]
