@@ -54,19 +54,17 @@ namespace DorsaTia.ViewModels
 					else if (RoutePoints.Count > 2)
 					{
 						var index = RoutePoints.IndexOf(routePoint);
-						// GetRange(0, index) takes only the points before routePoint, so
-						// routePoint itself is excluded. If routePoint is not in the list, IndexOf
-						// returns -1, GetRange throws, and the catch returns 0. For the first
-						// point, index is 0 and First() on the empty range throws, which also
-						// yields 0.
-						var routePoints = RoutePoints.ToList().GetRange(0, index);
+						// GetRange(0, index + 1) takes the points up to and including routePoint.
+						// If routePoint is not in the list, IndexOf returns -1 and First() on the
+						// empty range throws, and the catch returns 0. For the first point the
+						// range holds only that point, which also yields 0.
+						var routePoints = RoutePoints.ToList().GetRange(0, index + 1);
 						double result = 0;
 						var first = routePoints.First();
 						foreach (var point in routePoints.SkipFirst())
 						{
 							// Straight-line legs between consecutive waypoints are summed. For
-							// points A, B, C, D and routePoint D, this gives AB + BC, which stops
-							// at C.
+							// points A, B, C, D and routePoint D, this gives AB + BC + CD.
 							result += Math.Abs(point.GetDistanceFrom(first));
 							first = point;
 						}
@@ -89,9 +87,8 @@ namespace DorsaTia.ViewModels
 					// means it was not found. Both leave the result at 0.
 					if (id > 0)
 					{
-						// The range covers calculated points before index id only, so the leg from
-						// point id-1 to point id is not added.
-						var routePoints = CalculatedPoints.ToList().GetRange(0, (int)id);
+						// The range covers calculated points up to and including index id.
+						var routePoints = CalculatedPoints.ToList().GetRange(0, (int)id + 1);
 						var first = routePoints.First();
 						foreach (var point in routePoints.SkipFirst())
 						{
