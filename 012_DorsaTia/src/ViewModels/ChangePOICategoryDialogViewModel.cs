@@ -71,11 +71,11 @@ namespace DorsaTia.ViewModels
             // entry in the list.
             if (HasPOIs && SelectedPOIs.Any(p => p.POICategory != null))
             {
-                SourcePOICategory = TargetCategories.FirstOrDefault(c => c.Id == SelectedPOIs.First().POICategoryId);
+                SourcePOICategory = SourceCategories.FirstOrDefault(c => c.Id == SelectedPOIs.First().POICategoryId);
             }
             else
             {
-                SourcePOICategory = TargetCategories.FirstOrDefault();
+                SourcePOICategory = SourceCategories.FirstOrDefault();
             }
         }
 
@@ -409,7 +409,7 @@ namespace DorsaTia.ViewModels
                 {
                     if (SourcePOICategory == null || SourcePOICategory.Id == 0)
                     {
-                        foreach (var poi in SelectedPOIs)
+                        foreach (var poi in SelectedPOIs.Where(p => p.POICategoryId == null).ToList())
                         {
                             if (TargetPOICategory == null || TargetPOICategory.Id == 0)
                             {

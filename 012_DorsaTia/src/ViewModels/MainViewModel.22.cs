@@ -81,8 +81,12 @@ namespace DorsaTia.ViewModels
                 {
                     // A track counts as inside the view only by its start point, so this builds a
                     // zero-size rectangle there. A track that crosses the view but starts outside
-                    // it is not found. StartLatitude and StartLongitude must have values, or
-                    // .Value throws and the catch ends the whole search.
+                    // it is not found. A track without a start coordinate is skipped.
+                    if (!track.StartLatitude.HasValue || !track.StartLongitude.HasValue)
+                    {
+                        continue;
+                    }
+
                     LocationRect rect = new LocationRect(track.StartLatitude.Value, track.StartLongitude.Value, track.StartLatitude.Value, track.StartLongitude.Value);
 
                     if (mapBounds.Intersects(rect))
@@ -152,7 +156,7 @@ namespace DorsaTia.ViewModels
 
                     // Identifiers of the tracks already open are refreshed before comparing, so a
                     // newly read track is matched against current values.
-                    Tracks.ToList().ForEach(async t => await t.UpdateIdentifier());
+                    foreach (TrackViewModel t in Tracks.ToList()) { await t.UpdateIdentifier(); }
                     foreach (TrackViewModel track2 in viewModels)
                     {
                         ProgressInfoManager.Current.IncrementProgress("OpenTracksFromDatabase");
@@ -222,7 +226,12 @@ namespace DorsaTia.ViewModels
                 foreach (Route route in DB.Routes.ToList())
                 {
                     // Like the track search, a route matches only by its start point, and a
-                    // missing start coordinate ends the whole search through the catch below.
+                    // route without a start coordinate is skipped.
+                    if (!route.StartLatitude.HasValue || !route.StartLongitude.HasValue)
+                    {
+                        continue;
+                    }
+
                     LocationRect rect = new LocationRect(route.StartLatitude.Value, route.StartLongitude.Value, route.StartLatitude.Value, route.StartLongitude.Value);
                     if (mapBounds.Intersects(rect))
                     {
