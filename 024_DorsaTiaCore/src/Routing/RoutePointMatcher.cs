@@ -232,17 +232,16 @@ public static class RoutePointMatcher {
                 nearestIndex = i;
                 approaching = true;
             }
-            else if (approaching) {
-                found.Add(new Candidate {
-                    VertexIndex = nearestIndex,
-                    AlongDistanceMeters = alongDistance[nearestIndex],
-                    OffsetMeters = nearest
-                });
-                approaching = false;
-                nearest = distance <= maxOffsetMeters ? distance : double.PositiveInfinity;
-                nearestIndex = -1;
-            }
             else {
+                if (approaching) {
+                    found.Add(new Candidate {
+                        VertexIndex = nearestIndex,
+                        AlongDistanceMeters = alongDistance[nearestIndex],
+                        OffsetMeters = nearest
+                    });
+                    approaching = false;
+                    nearestIndex = -1;
+                }
                 // Moving away inside the corridor starts no new approach until the distance falls again.
                 nearest = distance <= maxOffsetMeters ? distance : double.PositiveInfinity;
             }
