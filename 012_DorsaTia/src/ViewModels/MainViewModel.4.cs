@@ -183,6 +183,7 @@ namespace DorsaTia.ViewModels
                     return;
                 }
 
+                if (message.RemovedPOIs != null)
                 foreach (PoiViewModel poi in message.RemovedPOIs)
                 {
                     if (Map.Children.Contains(poi.Pushpin))
@@ -195,6 +196,7 @@ namespace DorsaTia.ViewModels
                     }
                 }
 
+                if (message.DeletedPOIs != null)
                 foreach (var deletedPOI in message.DeletedPOIs)
                 {
                     // Each deletion is saved on its own. If a later item throws, the earlier rows
@@ -692,7 +694,7 @@ namespace DorsaTia.ViewModels
         public static bool IsSkipDuplicatePOIsEnabled
         {
             get => Settings.Default.IsSkipDuplicatePOIsEnabled;
-            set => Settings.Default.IsSkipDuplicatePOIsEnabled = true;
+            set => Settings.Default.IsSkipDuplicatePOIsEnabled = value;
         }
 
         #endregion
