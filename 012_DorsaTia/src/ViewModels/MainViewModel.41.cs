@@ -77,7 +77,9 @@ namespace DorsaTia.ViewModels
               using (MemoryStream destination = new MemoryStream())
               {
                 pngBitmapEncoder.Save(destination);
-                BitmapSource bitmapSource1 = BitmapHelper.Convert(new System.Drawing.Bitmap(destination));
+                BitmapSource bitmapSource1;
+                using (System.Drawing.Bitmap gdiBitmap = new System.Drawing.Bitmap(destination))
+                  bitmapSource1 = BitmapHelper.Convert(gdiBitmap);
                 if (this.renderContext.viewModel.IsSideMenuVisible)
                 {
                   if (this.renderContext.viewModel.IsFullScreen)
