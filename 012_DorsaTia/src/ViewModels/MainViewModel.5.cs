@@ -447,7 +447,7 @@ namespace DorsaTia.ViewModels
         {
             try
             {
-                if (device is not null)
+                if (device is null)
                 {
                     return false;
                 }
