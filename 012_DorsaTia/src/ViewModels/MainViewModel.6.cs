@@ -915,10 +915,10 @@ namespace DorsaTia.ViewModels
                     }
                     else
                     {
-                        // With location services off, the saved home location is parsed again only
-                        // when a valid location is already cached. If the cache is empty or
-                        // invalid, this block is skipped and the culture default is used below.
-                        if (myLocation.IsValid() && !Settings.Default.IsLocationServicesEnabled &&
+                        // With location services off, the saved home location is parsed only
+                        // when no valid location is cached yet. If a valid location is already
+                        // cached, this block is skipped and the cached location is kept.
+                        if (!myLocation.IsValid() && !Settings.Default.IsLocationServicesEnabled &&
                             !string.IsNullOrEmpty(Settings.Default.HomeLocation))
                         {
                             //Parse the HomeLocation from settings
