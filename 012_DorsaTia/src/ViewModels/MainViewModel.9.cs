@@ -141,7 +141,10 @@ namespace DorsaTia.ViewModels
             {
                 // Only the new image file is deleted; the stored attachment still belongs to the
                 // database item.
-                DatabaseFileHelper.TryDeleteFile(DatabaseFileKind.POI, poi.Attachment);
+                if (message.Image != null)
+                {
+                    DatabaseFileHelper.TryDeleteFile(DatabaseFileKind.POI, poi.Attachment);
+                }
                 return null;
             }
 
@@ -281,16 +284,13 @@ namespace DorsaTia.ViewModels
                             IsStreetViewActive = false;
                         }
 
-                        // When the hotel view is first switched on, HotelMapUrl is not set here.
-                        // The URL is only assigned when the view is already active.
+                        // The hotel view is switched on if needed, and the URL is then assigned in
+                        // either case.
                         if (!IsHotelMapActive)
                         {
                             IsHotelMapActive = true;
                         }
-                        else
-                        {
-                            HotelMapUrl = message.Url;
-                        }
+                        HotelMapUrl = message.Url;
                     });
                 }
             }
