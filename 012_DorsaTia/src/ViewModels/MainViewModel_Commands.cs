@@ -528,23 +528,23 @@ namespace DorsaTia.ViewModels
             }
         }
 
-        private void ExecuteAddAllTracksToLocalDatabase()
+        private async void ExecuteAddAllTracksToLocalDatabase()
         {
             try
             {
-                // Every loaded track GUID is processed, including invalid tracks.
+                // Every loaded track is processed, including invalid tracks.
                 // AddTrackToDatabaseCore skips any track that has no points.
-                var guids = Tracks.Select(t => t.GUID).ToList();
-                if (guids != null && guids.Count > 0)
+                var tracks = Tracks.ToList();
+                if (tracks.Count > 0)
                 {
-                    var maximum = guids.Count;
+                    var maximum = tracks.Count;
                     // The tag string passed to Open, ReportProgress and Close must be identical so
                     // that all three calls address the same progress dialog.
-                    ProgressInfoManager.Current.Open(Parent, 0, guids.Count, 0,
+                    ProgressInfoManager.Current.Open(Parent, 0, tracks.Count, 0,
                         Resources.Progress_AddingTrackToDatabase, true, "ExecuteAddAllTracksToLocalDatabase");
 
                     var index = 1;
-                    foreach (var guid in guids)
+                    foreach (var track in tracks)
                     {
                         ProgressInfoManager.Current.ReportProgress(
                             $"{Resources.Progress_AddingTrackToDatabase} {index++}/{maximum}",
@@ -554,10 +554,10 @@ namespace DorsaTia.ViewModels
                         // save, so a cancel request stops before the next track is written.
                         if (ProgressInfoManager.Current.IsCancellationRequested) break;
 
-                        // AddTrackToDatabaseCore is async void and is not awaited. The loop starts
-                        // the next track without waiting, and exceptions raised after its first
-                        // await do not reach this catch block.
-                        AddTrackToDatabaseCore(guid);
+                        // Each track save is awaited, so tracks are written one at a time and
+                        // exceptions reach this catch block. The tracks are taken before the first
+                        // save, so all are written even if the list is cleared meanwhile.
+                        await AddTrackToDatabaseCoreAsync(track.GUID, track);
                     }
                 }
             }
@@ -676,7 +676,7 @@ namespace DorsaTia.ViewModels
 
                         if (ProgressInfoManager.Current.IsCancellationRequested) break;
 
-                        // Unlike the track loop, each route save is awaited, so routes are written
+                        // As in the track loop, each route save is awaited, so routes are written
                         // one at a time.
                         await AddRouteToDatabaseCoreAsync(guid, null, replaceAction);
                     }
@@ -698,6 +698,11 @@ namespace DorsaTia.ViewModels
         /// trackViewModel is given, it is used instead of a lookup by guid.
         /// </summary>
         internal async void AddTrackToDatabaseCore(string guid, TrackViewModel trackViewModel = null)
+        {
+            await AddTrackToDatabaseCoreAsync(guid, trackViewModel);
+        }
+
+        private async Task AddTrackToDatabaseCoreAsync(string guid, TrackViewModel trackViewModel = null)
         {
             var vm = trackViewModel ?? Tracks.FirstOrDefault(t => t.GUID == guid);
             var trackPoints = vm?.TrackPoints;
