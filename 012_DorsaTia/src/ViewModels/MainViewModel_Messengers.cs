@@ -351,13 +351,16 @@ namespace DorsaTia.ViewModels
                             if (File.Exists(message.Filename))
                             {
                                 // The async lambda makes Invoke return at its first await, so the
-                                // delete below can run before the photo read has finished with the
-                                // file.
-                                this.Parent.Dispatcher.Invoke(async () => await ImageHelper.ReadPhotoAsync(message.Filename, this.db));
-                                if (File.Exists(message.Filename))
-                                {
-                                    File.Delete(message.Filename);
-                                }
+                                // delete runs inside the lambda once the photo read has finished
+                                // with the file.
+                                this.Parent.Dispatcher.Invoke(async () =>
+                                    {
+                                        await ImageHelper.ReadPhotoAsync(message.Filename, this.db);
+                                        if (File.Exists(message.Filename))
+                                        {
+                                            File.Delete(message.Filename);
+                                        }
+                                    });
                             }
                         }
 
@@ -440,7 +443,7 @@ namespace DorsaTia.ViewModels
                                 ProgressInfoManager.Current.Close();
 
                                 // As with JPEG, Invoke returns at the first await, so the vCard
-                                // file deletion below is not ordered after the read completes.
+                                // file is deleted inside the lambda after the read completes.
                                 this.Parent.Dispatcher.Invoke(async () =>
                                     {
                                         try
@@ -451,12 +454,12 @@ namespace DorsaTia.ViewModels
                                         {
                                             Trace.WriteLine(string.Format("MainViewModel.OnFileDownloaded - text/x-vcard: failed: {0}", (object)ex), "Error");
                                         }
-                                    });
 
-                                if (File.Exists(message.Filename))
-                                {
-                                    File.Delete(message.Filename);
-                                }
+                                        if (File.Exists(message.Filename))
+                                        {
+                                            File.Delete(message.Filename);
+                                        }
+                                    });
 
                                 // Turns POIs on so contacts imported as POIs become visible.
                                 this.IsPOIsVisible = true;
