@@ -13,6 +13,7 @@ using DorsaTia.Properties;
 using DorsaTia.Models;
 using DorsaTia.Managers;
 using System.IO;
+using System.Text.RegularExpressions;
 using DorsaTia.MapTileSystem;
 using DorsaTia.CustomControls;
 
@@ -327,13 +328,12 @@ namespace DorsaTia.ViewModels
             try
             {
                 //-- Prepare url
-                string url = TileServerUriScheme.ToLower()
-                    .Replace("{x}", x.ToString())
-                    .Replace("{y}", y.ToString())
-                    .Replace("{z}", z.ToString());
+                string url = Regex.Replace(TileServerUriScheme, @"\{x\}", x.ToString(), RegexOptions.IgnoreCase);
+                url = Regex.Replace(url, @"\{y\}", y.ToString(), RegexOptions.IgnoreCase);
+                url = Regex.Replace(url, @"\{z\}", z.ToString(), RegexOptions.IgnoreCase);
 
-                // A quadkey replaces the x/y/z text; it is built from the original scheme, not the
-                // lowered URL, so the quadkey placeholder must be written in lowercase.
+                // A quadkey replaces the x/y/z text; it is built from the original scheme with a
+                // case-sensitive match, so the quadkey placeholder must be written in lowercase.
                 if (TileServerUriScheme.Contains("{quadkey}"))
                 {
                     string quadKey = TileMath.TileXYToQuadKey(x, y, z);
