@@ -180,6 +180,7 @@ namespace DorsaTia.ViewModels
             catch (Exception)
             {
                 IsVisible = false;
+                throw;
             }
         }
 
