@@ -93,8 +93,8 @@ public class MouseActionsViewModel : ViewModelBase, IScalablePopup, IPopupComman
 				        {
 					        //try to get altitude
 					        var elevation = ElevationService.Instance.TryGetElevationSmart(Location.Latitude, Location.Longitude);
-					        // When no elevation is found, LocationDisplayText is not assigned on
-					        // this path and keeps whatever text it held from the previous opening.
+					        // When no elevation is found, LocationDisplayText shows latitude and
+					        // longitude only.
 					        if (elevation != null)
 					        {
 						        // This writes the altitude into the shared Location object held by
@@ -108,6 +108,11 @@ public class MouseActionsViewModel : ViewModelBase, IScalablePopup, IPopupComman
 						        LocationDisplayText = Math.Round(Location.Latitude, 6).ToString(CultureInfo.InvariantCulture)
 						                              + ", " + Math.Round(Location.Longitude, 6).ToString(CultureInfo.InvariantCulture)
 						                              + ", " + Math.Round(Location.Altitude, 1).ToString(CultureInfo.InvariantCulture) + "m";
+					        }
+					        else
+					        {
+						        LocationDisplayText = Math.Round(Location.Latitude, 6).ToString(CultureInfo.InvariantCulture)
+						                              + ", " + Math.Round(Location.Longitude, 6).ToString(CultureInfo.InvariantCulture);
 					        }
 
 				        }
