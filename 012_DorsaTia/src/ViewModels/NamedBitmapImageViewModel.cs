@@ -65,9 +65,18 @@ namespace DorsaTia.ViewModels
                     string newFile = Path.Combine(PathHelper.GetPoiIconsFolder(), this.Name);
                     if (File.Exists(oldFile))
                     {
-                        // File.Move throws if the new name already exists, and no rename is done
-                        // when the old file is missing, yet OriginalName still moves forward.
-                        File.Move(oldFile, newFile);
+                        // File.Move throws if the new name already exists, and the name is then
+                        // reverted. No rename is done when the old file is missing, yet
+                        // OriginalName still moves forward.
+                        try
+                        {
+                            File.Move(oldFile, newFile);
+                        }
+                        catch (IOException)
+                        {
+                            this.Name = this.OriginalName;
+                            return;
+                        }
                     }
                     this.OriginalName = this.Name;
 
