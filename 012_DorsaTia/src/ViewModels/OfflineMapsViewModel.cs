@@ -1304,6 +1304,7 @@ namespace DorsaTia.ViewModels
                     return;
                 }
 
+                this.ReleaseDisplayMap();
                 foreach (OfflineMapItemViewModel item in this.Maps.Where(m => m.IsInstalled).ToList())
                 {
                     this.DeleteRegionCore(item.Id);
