@@ -1245,8 +1245,7 @@ namespace DorsaTia.ViewModels
 
 		/// <summary>
 		/// A POI counts as referenced if a route point carries its GUID. Matching falls back to
-		/// names only when no route point has a GUID, yet that fallback still requires HasPOIGuid,
-		/// so it never matches. Without a route, every POI is unreferenced.
+		/// names only when no route point has a GUID. Without a route, every POI is unreferenced.
 		/// </summary>
 		private void RemoveUnreferencedPOIs(bool permanently)
 		{
@@ -1269,7 +1268,7 @@ namespace DorsaTia.ViewModels
 					{
 						foreach (var poi in MainViewModel.POIs)
 						{
-							if (routePoints.Any(p => p.HasPOIGuid && p.Name == poi.Name))
+							if (routePoints.Any(p => p.Name == poi.Name))
 								referenced.Add(poi);
 						}
 					}
