@@ -325,6 +325,7 @@ namespace DorsaTia.ViewModels
 			// Assigned to the field directly, so no change notification is raised for this initial
 			// value.
 			this.hashTags = wayPoint.HashTags;
+			this.Attachment = wayPoint.Attachment;
 			if (!string.IsNullOrEmpty(((GpxPoint)wayPoint).Type))
 			{
 				this.POIType = POITypeManager.Current.GetItemAddIfNotExists(((GpxPoint)wayPoint).Type, false);
@@ -413,8 +414,6 @@ namespace DorsaTia.ViewModels
 
 				this.Description = placemark.Description?.Text;
 
-				this.IsVisible = true;
-
 				var point = placemark.Geometry as SharpKml.Dom.Point;
 				if (null != point)
 				{
@@ -426,6 +425,8 @@ namespace DorsaTia.ViewModels
 					};
 					this.Elevation = point.Coordinate.Altitude;
 				}
+
+				this.IsVisible = true;
 
 				var phoneNumber = placemark.PhoneNumber;
 			}
@@ -1968,7 +1969,7 @@ namespace DorsaTia.ViewModels
 		/// </summary>
 		public bool Matches(PoiViewModel other)
 		{
-			if (null == other || null == other.Location)
+			if (null == other || null == other.Location || null == this.Location)
 			{
 				return false;
 			}
