@@ -198,7 +198,7 @@ namespace DorsaTia.ViewModels
 
         public int GetProgressMaximum(string instanceName)
         {
-            var Instance = InstanceStack.FirstOrDefault();
+            var Instance = InstanceStack.FirstOrDefault(i => i.InstanceName == instanceName);
             if (Instance != null)
             {
                 return Instance.Maximum;
