@@ -83,11 +83,12 @@ namespace DorsaTia.ViewModels
         }
 
         /// <summary>
-        /// Only the duration text changes; Minutes keeps the value from the old speed, so a later
-        /// unit change brings back the old duration.
+        /// Recomputes Minutes from the stored (new) speed setting and updates the duration text,
+        /// so a later unit change keeps the new duration.
         /// </summary>
         private void OnAverageDrivingSpeedChanged(AverageDrivingSpeedChangedMessage message)
         {
+            Minutes = AverageSpeed.GetMinutes(Distance, Settings.Default.AverageDrivingSpeedUnit);
             DurationDisplayText = TimeCalculationsHelper.GetAverageDrivingTime(Distance, message.AverageDrivingSpeed);
         }
 
