@@ -58,8 +58,9 @@ namespace DorsaTia.ViewModels
                 if (!MapControl.Children.Contains(RegionMarker))
                 {
                     // The polygon is added before the pins so the pins are drawn above it and stay
-                    // clickable. RegionMarker can be null when the offer has no diameter.
-                    MapControl.Children.Add(RegionMarker);
+                    // clickable. RegionMarker is null when the offer has no diameter and is then skipped.
+                    if (RegionMarker != null)
+                        MapControl.Children.Add(RegionMarker);
                     MapControl.Children.Add(NorthWestPushpin);
                     MapControl.Children.Add(SouthEastPushpin);
                 }
@@ -278,6 +279,8 @@ namespace DorsaTia.ViewModels
         void UpdateRegionMarker(Location northWest, Location southEast)
         {
             ModifiedOffer.UpdateBounds(northWest, southEast);
+            if (regionMarker == null)
+                return;
             
             // The corners are added in ring order NW, NE, SE, SW so the polygon does not cross
             // itself.
