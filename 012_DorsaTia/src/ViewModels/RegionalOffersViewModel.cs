@@ -85,6 +85,8 @@ namespace DorsaTia.ViewModels
 		}
 
 		ObservableCollection<RegionalOffer> customRegionOffers;
+
+        readonly List<RegionalOffer> deletedCustomOffers = new List<RegionalOffer>();
         
         /// <summary>
         /// The list of custom RegionalOffer
@@ -113,7 +115,7 @@ namespace DorsaTia.ViewModels
 
             if (Properties.Settings.Default.IsShowCustomOffersOnlyEnabled)
             {
-                foreach(var o in RegionalOffersManager.Current.RegionalOffers.Where(o => o.IsCustom).ToList())
+                foreach(var o in RegionalOffersManager.Current.RegionalOffers.Where(o => o.IsCustom && !deletedCustomOffers.Contains(o)).ToList())
                     {
                     // The Contains checks stop duplicates when an offer appears in both the
                     // manager list and the pending custom list.
@@ -144,6 +146,11 @@ namespace DorsaTia.ViewModels
                 // pending.
                 foreach (var o in RegionalOffersManager.Current.RegionalOffers)
                 {
+                    if (o.IsCustom && deletedCustomOffers.Contains(o))
+                    {
+                        continue;
+                    }
+
                     if (!RegionalOffers.Contains(o))
                     {
                         RegionalOffers.Add(o);
@@ -322,6 +329,7 @@ namespace DorsaTia.ViewModels
 
                     if (CustomRegionalOffers.Contains(offer))
                     {
+                        deletedCustomOffers.Add(offer);
                         CustomRegionalOffers.Remove(offer);
                     }
                 }
