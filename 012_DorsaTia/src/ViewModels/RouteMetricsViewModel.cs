@@ -280,10 +280,10 @@ namespace DorsaTia.ViewModels
 
 
         /// <summary>
-        /// The maximum elevation is formatted without any conversion. Only the unit label follows
-        /// the distance setting.
+        /// The maximum elevation is stored in metres and converted to feet when miles are enabled.
+        /// The unit label follows the distance setting.
         /// </summary>
-        public string MaxElevationDisplayText => MaxElevation.GetFormattedString(0, DistanceUniMetresShort);
+        public string MaxElevationDisplayText => (MainViewModel.IsMilesEnabled ? MaxElevation?.MetresToFeet() : MaxElevation).GetFormattedString(0, DistanceUniMetresShort);
 
         public string ElevationDeltaUpDisplayText
         {
@@ -291,7 +291,7 @@ namespace DorsaTia.ViewModels
             {
                 if (MainViewModel.IsMilesEnabled)
                 {
-                    return ElevationDeltaUp.KilometresToMiles().GetFormattedString(0, DistanceUniMetresShort);
+                    return ElevationDeltaUp.MetresToFeet().GetFormattedString(0, DistanceUniMetresShort);
                 }
                 else
                 {
@@ -306,7 +306,7 @@ namespace DorsaTia.ViewModels
             {
                 if (MainViewModel.IsMilesEnabled)
                 {
-                    return ElevationDeltaDown.KilometresToMiles().GetFormattedString(0, DistanceUniMetresShort);
+                    return ElevationDeltaDown.MetresToFeet().GetFormattedString(0, DistanceUniMetresShort);
                 }
                 else
                 {
@@ -321,7 +321,7 @@ namespace DorsaTia.ViewModels
             {
                 if (MainViewModel.IsMilesEnabled)
                 {
-                    return ElevationDeltaTotal.KilometresToMiles().GetFormattedString(0, DistanceUniMetresShort);
+                    return ElevationDeltaTotal.MetresToFeet().GetFormattedString(0, DistanceUniMetresShort);
                 }
                 else
                 {
