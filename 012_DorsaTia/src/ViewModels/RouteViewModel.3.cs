@@ -242,14 +242,14 @@ namespace DorsaTia.ViewModels
             else
             {
               // For other points, SetViaPoint(true) is called when a pause exists but the point is
-              // not a via point, and also when there is no pause but the point is a via point.
+              // not a via point, and SetViaPoint(false) when there is no pause but the point is a via point.
               if (point.HasPause && (point.IsViaPoint == false))
               {
                 point.SetViaPoint(true);
               }
               else if (!point.HasPause && (point.IsViaPoint == true))
               {
-                point.SetViaPoint(true);
+                point.SetViaPoint(false);
               }
             }
           }
@@ -526,7 +526,8 @@ namespace DorsaTia.ViewModels
       {
         foreach (var point in RoutePoints.Where(p => (p.CurrentCalculatedRoute != null) && (p.CurrentCalculatedRoute.RoutePoints.Any())))
         {
-          // Each leg keeps its own duration and is moved so that it starts at the given time.
+          // Each leg keeps its own duration and is moved so that it starts at the given time, or
+          // where the previous leg ends.
           // Example: a leg from 08:00 to 09:30 with a new start of 10:00 becomes 10:00 to 11:30.
           TimeSpan diff = TimeCalculationsHelper.GetDuration(point.End.Value, point.Start.Value);
           point.Start = start;
@@ -537,6 +538,7 @@ namespace DorsaTia.ViewModels
           // A traffic duration of zero or less is stored as null rather than as a zero span.
           point.CurrentCalculatedRoute.Route.DurationWithTraffic = (point.CurrentCalculatedRoute.DurationWithTraffic != null) && (point.CurrentCalculatedRoute.DurationWithTraffic.Value.TotalSeconds > 0) ? point.CurrentCalculatedRoute.DurationWithTraffic : null;
           point.CurrentCalculatedRoute.UpdateTimeStamps(point.Number.ToString(), point.Start, point.End);
+          start = point.End.Value;
         }
 
         // The last stop has no leg of its own, so its start and end are both taken from the time
