@@ -481,10 +481,10 @@ namespace DorsaTia.ViewModels
 			if (RoutePoints?.Count > Settings.Default.RoutingPointsMaximum)
 			{
 				// Rounded step between kept points, for example 250 points with a maximum of 100
-				// gives 2.5, rounded away from zero to 3, keeping points 0, 3, 6 and so on (84
-				// points). The step can round so that more than the maximum stay, and the last
+				// gives 2.5, rounded up to 3, keeping points 0, 3, 6 and so on (84
+				// points). Rounding up keeps at most the maximum, and the last
 				// point is kept only when the step lands on it.
-				int interval = (int)Math.Round((double)RoutePoints.Count / ((double)Settings.Default.RoutingPointsMaximum), 0, MidpointRounding.AwayFromZero);
+				int interval = (int)Math.Ceiling((double)RoutePoints.Count / ((double)Settings.Default.RoutingPointsMaximum));
 
 				List<EditGpxRoutePointViewModel> tmpPoints = new List<EditGpxRoutePointViewModel>();
 				// The points are copied first because RoutePoints is cleared and refilled from
