@@ -125,7 +125,7 @@ namespace DorsaTia.ViewModels
                 var averageSpeed = cr.AverageSpeed.HasValue ? cr.AverageSpeed.Value : 50;
                 var ratio = 1d;
 
-                if (cr.DurationWithTraffic.HasValue && cr.Duration.HasValue)
+                if (cr.DurationWithTraffic.HasValue && cr.Duration.HasValue && cr.Duration.Value.TotalMilliseconds > 0)
                 {
                     ratio = cr.DurationWithTraffic.Value.TotalMilliseconds / cr.Duration.Value.TotalMilliseconds;
                 }
