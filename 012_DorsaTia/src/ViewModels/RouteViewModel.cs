@@ -368,10 +368,14 @@ namespace DorsaTia.ViewModels
                     if (nearestPoint != null)
                     {
                         // The new point follows the waypoint whose segment contains the nearest
-                        // calculated point. If no point is found, nothing is inserted here.
+                        // calculated point. If no point is found, it goes before the end.
                         var segmentStart = RoutePoints.FirstOrDefault(p => p.HasCalculatedRoute && p.CurrentCalculatedRoute.RoutePoints.Contains(nearestPoint));
                         int segmentIndex = RoutePoints.IndexOf(segmentStart);
                         RoutePoints.Insert(segmentIndex + 1, routePoint);
+                    }
+                    else
+                    {
+                        RoutePoints.Insert(RoutePoints.Count - 1, routePoint);
                     }
                 }
                 else
