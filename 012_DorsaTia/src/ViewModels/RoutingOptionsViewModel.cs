@@ -92,7 +92,7 @@ namespace DorsaTia.ViewModels
         {
             if (SelectedVehicle == null || SelectedRoutingProfile == null)
             {
-                SelectedVehicle = GarageViewModel.Vehicles.FirstOrDefault();
+                SelectedVehicle = SelectedVehicle ?? GarageViewModel.Vehicles.FirstOrDefault();
 
                 if (SelectedVehicle != null)
                 {
