@@ -179,7 +179,7 @@ namespace DorsaTia.ViewModels
 
             // Overlays match on name, point count, and first and last points lying within 0.0001
             // of each other.
-            return (this.Name == s.Name && this.Points.Count == s.Points.Count && this.Points.First().GetDistanceFrom(s.Points.First()) < 0.0001 && this.Points.Last().GetDistanceFrom(s.Points.Last()) < 0.0001);
+            return (this.Name == s.Name && this.Points.Count == s.Points.Count && (this.Points.Count == 0 || (this.Points.First().GetDistanceFrom(s.Points.First()) < 0.0001 && this.Points.Last().GetDistanceFrom(s.Points.Last()) < 0.0001)));
         }
 
         public ICommand ResetColorCommand
