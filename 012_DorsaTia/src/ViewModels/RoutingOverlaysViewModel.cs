@@ -463,7 +463,7 @@ namespace DorsaTia.ViewModels
 				if (RoutingOverlays.Any(o => o.Matches(overlay)))
 				{
 					// Same track already exists
-					var existingOverlay = RoutingOverlays.First(o => o.Name == overlay.Name);
+					var existingOverlay = RoutingOverlays.First(o => o.Matches(overlay));
 					RoutingOverlays.Remove(existingOverlay);
 				}
 
