@@ -276,6 +276,11 @@ namespace DorsaTia.ViewModels
             try
             {
                 // No CopyTo call is made, so all edits made on the clone are discarded.
+                if (MainViewModel.Current.RoutingOptionsViewModel.SelectedRoutingProfile == this.RoutingProfile)
+                {
+                    MainViewModel.Current.RoutingOptionsViewModel.SelectedRoutingProfile = this.RoutingProfileOriginal;
+                }
+
                 this.View.DialogResult = false;
 
                 this.View.Close();
