@@ -68,7 +68,7 @@ namespace DorsaTia.ViewModels
                 this.OnPropertyChanged("RoutePoint");
                 this.OnPropertyChanged("SelectedProfile");
                 this.OnPropertyChanged("IconPath");
-                this.OnPropertyChanged("IconSource");
+                this.ResetIconSource();
             }
         }
 
