@@ -103,11 +103,11 @@ namespace DorsaTia.ViewModels
         public RoutingProfileViewModel(RoutingProfileV602 routingProfileV602)
         {            
             GUID = routingProfileV602.GUID;
+            RoutingType = (RoutingTypeEnum)routingProfileV602.RoutingType;
             Enum.TryParse(routingProfileV602.RoutingTravelMode, out routingTravelMode);
             if (RoutingTravelMode == TravelModeEnum.None)
                 RoutingTravelMode = TravelModeEnum.Car;
             DisplayName = routingProfileV602.DisplayName;
-            RoutingType = (RoutingTypeEnum)routingProfileV602.RoutingType;
             Description = routingProfileV602.Description;
             Icon = routingProfileV602.Icon;
             Enum.TryParse(routingProfileV602.RoutingOptimizations, out routingOptimizations);
@@ -742,7 +742,7 @@ namespace DorsaTia.ViewModels
         }
 
         /// <summary>
-        /// An empty unit is replaced on read by the Value, not the Key, of the first
+        /// An empty unit is replaced on read by the Key of the first
         /// DistanceUnitList entry.
         /// </summary>
         private string routingDistanceUnit;
@@ -751,7 +751,7 @@ namespace DorsaTia.ViewModels
             get
             {
                 if (routingDistanceUnit.IsNullOrEmpty())
-                    routingDistanceUnit = DistanceUnitList.First().Value;
+                    routingDistanceUnit = DistanceUnitList.First().Key;
                 return routingDistanceUnit;
             }
             set
