@@ -65,6 +65,8 @@ namespace DorsaTia.ViewModels
             {
                 if (string.IsNullOrEmpty(SearchParameter))
                 {
+                    searchQueueTimer?.Stop();
+                    SearchQueue.Clear();
                     Items.Clear();
                 }
                 else if (View?.IsVisible == true)
