@@ -1980,15 +1980,19 @@ namespace DorsaTia.ViewModels
                 {
                     // Den Connectionstring muss ich selber zusammenbauen, weil Settings.Default.DatabaseConnectionString dafür ungeeignet ist
                     string errorMessage = string.Empty;
+                    bool isDatabaseValid = false;
                     string connectionString = "data source=(LocalDb)\\MSSQLLocalDB;AttachDbFilename='" + dlg.FileName + "';Database=DorsaTia.GpxDataModel;integrated security=True;MultipleActiveResultSets=True;App=EntityFramework";
                     try
                     {
                         using (var db = new GpxDataModel(connectionString))
                         {
-                            if (db.Database.Exists())
+                            isDatabaseValid = db.Database.Exists();
+                            if (isDatabaseValid)
                             {
                                 if (MessageBox.Show(Resources.Message_DatabaseConnectionValid, Resources.Text_Information, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                                 {
+                                    DatabaseConnectionString = connectionString;
+                                    Settings.Default.Save();
                                     System.Windows.Forms.Application.Restart();
                                     Application.Current.Shutdown();
                                 }
@@ -2003,7 +2007,7 @@ namespace DorsaTia.ViewModels
                     }
 
                     // Irgendwo gab es ein Problem
-                    if (MainViewModel.DB.Database.Connection.State != System.Data.ConnectionState.Open)
+                    if (!isDatabaseValid)
                     {
                         DatabaseConnectionString = null;
                         MessageDialog.Show(Resources.Error_FailedToOpenDatabase + " " + errorMessage);
