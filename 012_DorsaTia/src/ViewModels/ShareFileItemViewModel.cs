@@ -70,7 +70,7 @@ namespace DorsaTia.ViewModels
         #region Internal
         private static readonly Regex RegexParams = new Regex(@"\[[^[\]]*\]");
         private static readonly Regex RegexCulture = new Regex(@"[a-z\-A-Z]+");
-        private static readonly Regex RegexResolution = new Regex(@"[0-9]*?p");
+        private static readonly Regex RegexResolution = new Regex(@"[0-9]+?p");
         #endregion
 
         #region Computed properties
