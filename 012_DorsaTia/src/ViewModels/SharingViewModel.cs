@@ -269,6 +269,7 @@ namespace DorsaTia.ViewModels
 						using (var stream = new MemoryStream())
 						{
 							encoder.Save(stream);
+							stream.Position = 0;
 							// The System.Drawing bitmap stays bound to the memory stream it was
 							// loaded from, so it is saved to disk while the stream is still open.
 							using (Bitmap bitmap = (Bitmap)System.Drawing.Image.FromStream(stream))
