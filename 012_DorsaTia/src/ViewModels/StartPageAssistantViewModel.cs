@@ -229,10 +229,10 @@ namespace DorsaTia.ViewModels
         var result = dialog.ShowDialog();
         // ShowDialog returns bool?. Only an explicit true (OK) changes anything. False or null
         // leaves the stored home untouched.
-        if (result == true)
+        if (result == true && dialog.DataContext.SelectedLocation != null)
         {
-          // Both values are cleared before a selection is checked. Confirming the dialog with no
-          // location selected therefore removes the saved home address and location.
+          // Both values are cleared only once a selection exists. Confirming the dialog with no
+          // location selected leaves the saved home address and location untouched.
           MainViewModel.Current.SettingsViewModel.HomeAddress = null;
           MainViewModel.Current.SettingsViewModel.HomeLocation = null;
 
