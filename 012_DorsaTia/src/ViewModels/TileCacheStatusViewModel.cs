@@ -58,7 +58,7 @@ namespace DorsaTia.ViewModels
         public int DownloadProgressValue
         {
             get => downloadProgressValue;
-            set => SetProperty(ref downloadProgressValue, value);
+            set { SetProperty(ref downloadProgressValue, value); OnPropertyChanged(nameof(IsDownloadComplete)); }
         }
 
         public bool IsDownloadComplete
