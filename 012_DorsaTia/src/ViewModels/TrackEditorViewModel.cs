@@ -327,7 +327,7 @@ namespace DorsaTia.ViewModels
                 // selected. With several selected, the time editor has no target.
                 if (TrackPoints.Count(p => p.IsSelected) == 1)
                 {
-                    SelectedTrackPoint = pt;
+                    SelectedTrackPoint = TrackPoints.First(p => p.IsSelected);
                 }
                 else
                 {
