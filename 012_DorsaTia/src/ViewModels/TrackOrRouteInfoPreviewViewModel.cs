@@ -114,6 +114,7 @@ namespace DorsaTia.ViewModels {
         private void UpdateTrackInfos() {
             // A null or empty list hides the panel and shows placeholder texts.
             IsVisible = Tracks != null && Tracks.Any();
+            IsRoutingOverlay = false;
             if (Tracks == null || !Tracks.Any()) {
                 DisplayName = "--";
                 DurationDisplayText = "--:--";
@@ -162,6 +163,7 @@ namespace DorsaTia.ViewModels {
             // Only null hides the panel here. An empty list stays visible, with zero totals and
             // "--" points.
             IsVisible = Routes != null;
+            IsRoutingOverlay = false;
             if (Routes == null) {
                 DisplayName = "--";
                 DurationDisplayText = "--:--";
@@ -209,7 +211,7 @@ namespace DorsaTia.ViewModels {
 
         private void UpdateRoutingOverlayInfos() {
             // IsRoutingOverlay is set true on every call, including null. The track and route
-            // updates never set it back.
+            // updates set it back to false.
             IsVisible = !RoutingOverlays.IsNullOrEmpty();
             IsRoutingOverlay = true;
             // Null clears the texts to null rather than placeholders. Duration and distance are
