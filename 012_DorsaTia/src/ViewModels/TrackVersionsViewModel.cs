@@ -146,7 +146,7 @@ namespace DorsaTia.ViewModels
                 // Other tracks are deselected before the restored one is added.
                 TrackViewModel.ClearSelection(MainViewModel.Tracks);
                 MainViewModel.Tracks.Add(clone);
-                version.Track.IsSelected = true;
+                clone.IsSelected = true;
             }
         }
 
