@@ -787,7 +787,16 @@ namespace DorsaTia.ViewModels
                 var metadata = Metadata?.Clone();
                 var segment = Segment?.Clone();
                 var track = Track?.Clone();
+
+                if (track != null && segment != null)
+                {
+                    track.Segments.Clear();
+                    track.Segments.Add(segment);
+                }
+
                 var newTrack = new TrackViewModel(GUID, metadata, segment, track);
+                newTrack.Date = Date;
+                newTrack.TopSpeed = TopSpeed;
 
                 if (!hydrated)
                 {
@@ -1099,9 +1108,9 @@ namespace DorsaTia.ViewModels
             {
                 foreach (var track in sortedTracks.SkipFirst()) // for calculating or reviewing metrics the order must be valid
                 {
-                    // The first check compares the first track's date with itself, so with two or
-                    // more tracks this always returns false and only a single track passes.
-                    if (previousDate <= minDate || previousDate >= track.Date || previousDate >= maxDate)
+                    // Each following track must be dated after the first and after the track before
+                    // it.
+                    if (track.Date <= minDate || previousDate >= track.Date || previousDate >= maxDate)
                     {
                         return false;
                     }
