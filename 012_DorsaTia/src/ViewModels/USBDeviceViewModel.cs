@@ -206,7 +206,7 @@ namespace DorsaTia.ViewModels
                         }
 
                         // If the device is not connected, sleep for a second, and try reconnect
-                        Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() =>
+                        System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                         {
                             // Do not open progress if only a few seconds left
                             if (MainViewModel.GetMainWindow() != null && retries < 28)
@@ -228,8 +228,14 @@ namespace DorsaTia.ViewModels
                             }
                         }));
 
-                        // The callback is queued with BeginInvoke, so abort set by it is seen on a
-                        // later pass, not necessarily this one.
+                        // The callback runs on the UI thread. Called there, this loop blocks it, so
+                        // the callback and pending input are let run here and abort set by it is
+                        // seen on this pass; called from a worker thread, it is seen on a later pass.
+                        if (System.Windows.Application.Current.Dispatcher.CheckAccess())
+                        {
+                            System.Windows.Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() => { }));
+                        }
+
                         if (abort)
                         {
                             return false;
@@ -277,7 +283,7 @@ namespace DorsaTia.ViewModels
             {
                 // Closing is queued to the dispatcher like the opening, so it runs after any
                 // pending progress updates from the loop.
-                Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() =>
+                System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     ProgressInfoManager.Current.Close(false, "Connect");
                 }));
