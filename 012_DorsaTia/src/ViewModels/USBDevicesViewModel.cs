@@ -28,9 +28,8 @@ namespace DorsaTia.ViewModels
                     if (!devices.Contains(item.DeviceId))
                     {
                         item.Dispose();
-                        // Removing through Items bypasses the collection's change notification,
-                        // hence the explicit notification below.
-                        this.Items.Remove(item);
+                        // Removing through the collection raises its change notification.
+                        this.Remove(item);
                     }
                 }
 
