@@ -26,6 +26,9 @@ namespace DorsaTia.ViewModels
             set
             {
                 this.SetProperty(ref this.mode, value, nameof(this.Mode));
+                this.OnPropertyChanged(nameof(this.IsBeginner));
+                this.OnPropertyChanged(nameof(this.IsAdvanced));
+                this.OnPropertyChanged(nameof(this.IsExpert));
             }
         }
 
@@ -54,8 +57,8 @@ namespace DorsaTia.ViewModels
         }
 
         /// <summary>
-        /// IsBeginner, IsAdvanced and IsExpert raise no change notification of their own, so
-        /// bindings see them update only if Mode's notification is honoured.
+        /// IsBeginner, IsAdvanced and IsExpert have their change notification raised by the
+        /// Mode setter, so bindings see them update whenever Mode is set.
         /// </summary>
         public bool IsBeginner
         {
