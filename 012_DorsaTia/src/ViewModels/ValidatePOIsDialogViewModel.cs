@@ -244,19 +244,18 @@ namespace DorsaTia.ViewModels
                         }
                      }
 
-                     if (IsValidateRoadInfoEnabled)
+                     if (IsValidateRoadInfoEnabled && !IsModifyCommentEnabled)
                      {
-                        // Road info overwrites the comment here, after any comment from the dialog
-                        // was applied above, so the road text wins.
+                        // Road info writes the comment here only when no comment from the dialog
+                        // is being applied.
                         ProcessSnappedPoint(await WayPointResolver.SnapPointToRoadAsync(poi.GetLocation()), poi);
                      }
 
                   }
                }
 
-               // Elevation is skipped whenever the comment is being modified, even if the
-               // elevation option is checked.
-               if (IsValidateElevationEnabled && !IsModifyCommentEnabled)
+               // Elevation runs whenever the elevation option is checked.
+               if (IsValidateElevationEnabled)
                {
                   // Elevations are requested in batches of up to 80 POIs, with a shorter final
                   // batch. The index moves by the batch size before the call, so progress runs
@@ -373,8 +372,8 @@ namespace DorsaTia.ViewModels
             await ElevationResolver.GetElevationDataAsync(new List<POI> { poi });
          }
 
-         // This path suppresses road info when the comment is being modified, the reverse of the
-         // all-POIs path, which suppresses elevation.
+         // This path suppresses road info when the comment is being modified, as the all-POIs
+         // path does.
          if (IsValidateRoadInfoEnabled && !IsModifyCommentEnabled)
          {
             ProcessSnappedPoint(await WayPointResolver.SnapPointToRoadAsync(poi.GetLocation()), poi);
