@@ -221,8 +221,13 @@ namespace DorsaTia.ViewModels
                     {
                         var targetFileName = System.IO.Path.Combine(Helpers.PathHelper.GetGarageFolder(), System.IO.Path.GetFileName(pictureFile));
 
-                        // An existing file with the same name is kept and not replaced, so two
-                        // different pictures with the same name both point to the first copy.
+                        // An existing file with the same name is reused only when it holds the
+                        // same picture; otherwise the copy gets a free name with a number added.
+                        for (int i = 1; File.Exists(targetFileName) && !File.ReadAllBytes(targetFileName).SequenceEqual(File.ReadAllBytes(pictureFile)); i++)
+                        {
+                            targetFileName = System.IO.Path.Combine(Helpers.PathHelper.GetGarageFolder(), System.IO.Path.GetFileNameWithoutExtension(pictureFile) + "_" + i + System.IO.Path.GetExtension(pictureFile));
+                        }
+
                         if (!File.Exists(targetFileName))
                         {
                             File.Copy(pictureFile, targetFileName, true);
