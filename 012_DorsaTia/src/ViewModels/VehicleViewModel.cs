@@ -254,9 +254,9 @@ namespace DorsaTia.ViewModels
                                          this.VehicleType != null;
 
         /// <summary>
-        /// The icon must exist in the garage Icons folder. If it does not, Icon is switched to
-        /// "Unknown.png" right away. When a file of the same name exists in the assets Garage\Icons
-        /// folder, it is then copied into the garage folder.
+        /// The icon must exist in the garage Icons folder. If it does not and a file of the same
+        /// name exists in the assets Garage\Icons folder, it is copied into the garage folder.
+        /// Otherwise Icon is switched to "Unknown.png".
         /// </summary>
         private void ValidateIcon(string icon)
         {
@@ -266,15 +266,13 @@ namespace DorsaTia.ViewModels
             }
             else
             {
-                // This runs before the copy below, so this instance keeps "Unknown.png" even when
-                // the copy succeeds. The copied file is found only when the original name is
-                // checked again.
-                Icon = "Unknown.png";
+                // The fallback icon is set only when the file cannot be copied from the assets
+                // folder.
 
                 if (string.IsNullOrEmpty(icon))
                 {
-                    // Nothing to look up for an empty name, and the fallback icon has already been
-                    // set.
+                    // Nothing to look up for an empty name, so the fallback icon is set.
+                    Icon = "Unknown.png";
                     return;
                 }
 
@@ -282,7 +280,11 @@ namespace DorsaTia.ViewModels
                 if (!File.Exists(localIconPath))
                 {
                     var fromAssetsPath=Path.Combine(PathHelper.GetAssetsFolder(), "Garage\\Icons", icon);
-                    if (File.Exists(fromAssetsPath))
+                    if (!File.Exists(fromAssetsPath))
+                    {
+                        Icon = "Unknown.png";
+                    }
+                    else
                     {
                         // The garage Icons folder may not exist yet on a fresh install. File.Copy
                         // would throw without it.
@@ -338,8 +340,8 @@ namespace DorsaTia.ViewModels
             newProfile.DisplayName = this.DisplayName;
             newProfile.LicenseNumber = this.LicenseNumber;
             newProfile.Weight = this.Weight;
-            // FuelUnit and DimensionUnit are not assigned here. They keep the constructor's
-            // values, which come from the current distance unit setting.
+            newProfile.FuelUnit = this.FuelUnit;
+            newProfile.DimensionUnit = this.DimensionUnit;
             newProfile.DistanceUnit = this.DistanceUnit;
             newProfile.WeightUnit = this.WeightUnit;
             newProfile.Width = this.Width;
@@ -664,6 +666,7 @@ namespace DorsaTia.ViewModels
                 }
                 
                 // IconPath is derived from Icon and must be re-notified with it.
+                this.iconSource = null;
                 OnPropertyChanged(nameof(IconPath));
             }
         }
@@ -702,8 +705,8 @@ namespace DorsaTia.ViewModels
         {
             get
             {
-                // Loaded once and cached. Later reads return the cached bitmap, even after the
-                // icon changes.
+                // Loaded once and cached. Later reads return the cached bitmap until the icon
+                // changes.
                 if (iconSource == null)
                 {
                     this.iconSource = IconHelper.GetIconSource(this.IconPath);
