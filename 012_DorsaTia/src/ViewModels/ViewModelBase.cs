@@ -63,7 +63,7 @@ namespace DorsaTia.ViewModels
             // Save only when the window is being hidden; a window that is being shown has no new
             // placement worth keeping.
             if (view != null && (bool)e.NewValue == false)
-                PersistWindowPosition();
+                WindowPositionManager.Current.UpdateWindowPosition(view, null);
         }
         protected virtual void OnViewClosing(object sender, EventArgs e)
         {
