@@ -281,7 +281,14 @@ namespace DorsaTia.Views
                     {
                         if (proc.Id != current.Id)
                         {
-                            proc.Kill();
+                            try
+                            {
+                                proc.Kill();
+                            }
+                            catch (Exception exception)
+                            {
+                                Trace.WriteLine($"DetectRunningInstance: Kill failed: {exception.Message}", "Warning");
+                            }
                         }
                     }
                 }
