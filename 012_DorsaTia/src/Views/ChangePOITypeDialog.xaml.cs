@@ -24,9 +24,10 @@ namespace DorsaTia.Views
             InitializeComponent();
 
             this.SetScaleFactor(this, Properties.Settings.Default.UIZoomFactor);
-            // Static event with no matching unsubscribe, so the handler keeps refitting this
-            // window after it closes.
+            // Static event, unsubscribed when the window closes so the handler stops refitting
+            // this window after it closes.
             Microsoft.Win32.SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+            Closed += (s, e) => Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
         }
 
         private void SystemEvents_DisplaySettingsChanged(object sender, EventArgs e)
