@@ -120,6 +120,7 @@ namespace DorsaTia.Views
             // Static system event: the handler keeps this window reachable from SystemEvents for
             // as long as it stays subscribed.
             Microsoft.Win32.SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+            Closed += ( s, e ) => Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
         }
 
         #endregion Constructor
