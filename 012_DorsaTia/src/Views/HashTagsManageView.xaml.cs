@@ -37,9 +37,10 @@ namespace DorsaTia.Views
     {
       InitializeComponent();
       this.SetScaleFactor(this, Settings.Default.UIZoomFactor);
-      // The handler is static, so the window stays referenced by SystemEvents; nothing shown here
-      // removes it.
+      // The handler is static, so the window stays referenced by SystemEvents until it is removed
+      // when the window closes.
       SystemEvents.DisplaySettingsChanged += new EventHandler(this.SystemEvents_DisplaySettingsChanged);
+      this.Closed += (s, args) => SystemEvents.DisplaySettingsChanged -= new EventHandler(this.SystemEvents_DisplaySettingsChanged);
 
     }
 
