@@ -35,8 +35,8 @@ namespace DorsaTia.Views
         private static void OnZoomFactorChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             HtmlViewer control = (HtmlViewer)d;
-            // Before WebView2 is initialised the zoom is not pushed to the browser, and the
-            // initialisation path below never applies it later either.
+            // Before WebView2 is initialised the zoom is not pushed to the browser; the
+            // initialisation path below applies the current value once the core is ready.
             if (control.Browser?.CoreWebView2 is not null)
             {
                 control.Browser.ZoomFactor = (double)e.NewValue;
@@ -52,6 +52,7 @@ namespace DorsaTia.Views
             Loaded += async (_, _) =>
             {
                 await Browser.EnsureCoreWebView2Async();
+                Browser.ZoomFactor = ZoomFactor;
                 UpdateHtml();
             };
 
