@@ -99,9 +99,10 @@ namespace DorsaTia.Views
         {
             InitializeComponent();
             this.SetScaleFactor(this, Settings.Default.UIZoomFactor);
-            // Refits the window when monitors or resolution change. The handler is never removed,
-            // and SystemEvents holds a static reference to this window.
+            // Refits the window when monitors or resolution change. The handler is removed on close,
+            // since SystemEvents holds a static reference to this window.
             SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+            Closed += (s, e) => SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
         }
 
         private void SystemEvents_DisplaySettingsChanged(object sender, EventArgs e)
