@@ -61,6 +61,16 @@ namespace DorsaTia.Views
         }
 
         /// <summary>
+        /// Called when the window has closed.
+        /// </summary>
+        /// <param name="e">The event args.</param>
+        protected override void OnClosed(EventArgs e)
+        {
+            Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= this.SystemEvents_DisplaySettingsChanged;
+            base.OnClosed(e);
+        }
+
+        /// <summary>
         /// Gets the full screen command.
         /// </summary>
         public ICommand FullScreenCommand
@@ -180,8 +190,7 @@ namespace DorsaTia.Views
         /// <param name="e">The event args.</param>
         private void SystemEvents_DisplaySettingsChanged(object sender, EventArgs e)
         {
-            // The subscription is never removed in this class, so this may fire for a closed
-            // window.
+            // The subscription is removed when the window closes.
             this.FitToScreen();
         }
 
