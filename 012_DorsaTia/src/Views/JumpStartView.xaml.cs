@@ -60,6 +60,7 @@ namespace DorsaTia.Views
                 // field is cleared after the first one.
                 this.videoPlayerView?.Dispose();
                 this.videoPlayerView = null;
+                Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
             }
         }
 
@@ -198,6 +199,7 @@ namespace DorsaTia.Views
             // SystemEvents is static, so this handler stays attached for as long as the
             // subscription exists.
             Microsoft.Win32.SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+            this.Closed += (s, e) => Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
         }
 
         /// <summary>
