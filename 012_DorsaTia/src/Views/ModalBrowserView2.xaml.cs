@@ -603,8 +603,8 @@ namespace DorsaTia.Views
                 // hidden browser still goes on.
                 if (!this.Browser.IsInitialized && this.Browser.IsVisible) { return; }
 
-                this.Url = this.Browser.Source.AbsoluteUri;
                 this.CurrentUrl = this.Browser.Source.AbsoluteUri;
+                this.Url = this.Browser.Source.AbsoluteUri;
 
                 this.CanStartOrEndRoute = true;
                 // The Street View check comes first; Google Maps and then Google Earth parsing run
@@ -1354,7 +1354,7 @@ namespace DorsaTia.Views
                             {
                                 location = UrlHelper.TryGetGasStationLocationFromUrl(this.CurrentUrl);
                                 name = Properties.Resources.Text_GasStation;
-                                var v = this.Browser.Source.AbsoluteUri;
+                                var v = JsonConvert.DeserializeObject<string>(await this.Browser.CoreWebView2.ExecuteScriptAsync("document.documentElement.outerHTML").ConfigureAwait(true));
                                 HtmlDocument doc = new HtmlDocument();
                                 doc.LoadHtml(v);
                                 if (doc != null)
@@ -1814,7 +1814,7 @@ namespace DorsaTia.Views
                 var location = UrlHelper.TryGetGasStationLocationFromUrl(url);
                 var name = Properties.Resources.Text_GasStation;
                 string address = null;
-                string v = this.Browser.Source?.AbsoluteUri;
+                string v = this.Browser.CoreWebView2 == null ? null : JsonConvert.DeserializeObject<string>(await this.Browser.CoreWebView2.ExecuteScriptAsync("document.documentElement.outerHTML").ConfigureAwait(true));
                 if (String.IsNullOrEmpty(v))
                 {
                     return null;
