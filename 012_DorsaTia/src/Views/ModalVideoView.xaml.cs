@@ -155,6 +155,13 @@ namespace DorsaTia.Views
 			this.FitToScreen();
 		}
 
+		/// <inheritdoc />
+		protected override void OnClosed(EventArgs e)
+		{
+			Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= this.SystemEvents_DisplaySettingsChanged;
+			base.OnClosed(e);
+		}
+
 		/// <summary>
 		///   Handles the MouseLeftButtonDown event of the window.
 		/// </summary>
