@@ -187,6 +187,16 @@ namespace DorsaTia.Views
         }
 
         /// <summary>
+        /// Raises the Closed event and detaches from system display events.
+        /// </summary>
+        /// <param name="e">The <see cref="EventArgs"/> instance containing the event data.</param>
+        protected override void OnClosed(EventArgs e)
+        {
+            Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
+            base.OnClosed(e);
+        }
+
+        /// <summary>
         /// Call drag move.
         /// </summary>
         /// <param name="sender">The sender.</param>
@@ -218,8 +228,11 @@ namespace DorsaTia.Views
         /// <param name="e">The <see cref="RoutedEventArgs"/> instance containing the event data.</param>
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
-            // This runs before the null check below, so a missing view model throws here.
-            DataContext.View = this;
+            // The view is handed to the view model first, when one is assigned.
+            if (DataContext != null)
+            {
+                DataContext.View = this;
+            }
 
             // The F11 gesture is added to a static command on every load, so each load appends
             // another identical gesture.
