@@ -167,6 +167,15 @@ namespace DorsaTia.Views
         DataContext.BeforeClose(null);
       }
     }
+
+    /// <summary>
+    /// is called when the window is closed, detaches from the display settings event
+    /// </summary>
+    protected override void OnClosed(EventArgs e)
+    {
+      Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
+      base.OnClosed(e);
+    }
     #endregion
 
   }
