@@ -116,6 +116,7 @@ namespace DorsaTia.Views
             // Refits the window when monitors or resolution change. This static event keeps a
             // reference to the window until the handler is removed.
             Microsoft.Win32.SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+            Closed += (s, e) => Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
         }
 
         private void SystemEvents_DisplaySettingsChanged(object sender, EventArgs e)
