@@ -58,6 +58,7 @@ namespace DorsaTia.Views
 
       // subscribe to the display changed event to be able to keep the window within the visible region
       Microsoft.Win32.SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+      this.Closed += (s, args) => Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
     }
 
     #endregion
