@@ -80,8 +80,8 @@ namespace DorsaTia.Views
                 // by 1080, this window 400 wide, not full screen: Top 40, Left 1500, Height 1020.
                 var dockSpace = mainWindow.DataContext.IsFullScreen ? 5 : 40;
                 this.Top = dockSpace;
-                this.Left = mainWindow.Width - this.Width - 20;
-                this.Height = mainWindow.Height - dockSpace - 20;
+                this.Left = mainWindow.ActualWidth - this.Width - 20;
+                this.Height = mainWindow.ActualHeight - dockSpace - 20;
             }
             else if (mainWindow.WindowState == WindowState.Normal)
             {
