@@ -149,8 +149,7 @@ namespace DorsaTia.Views
             // Applies the stored UI zoom at construction; later changes arrive through
             // UIZoomFactorChangedMessage.
             this.SetScaleFactor(this, Properties.Settings.Default.UIZoomFactor);
-            // A static event holds a reference to this window, and the shown code never
-            // unsubscribes from it.
+            // A static event holds a reference to this window; OnClosed unsubscribes from it.
             SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
         }
 
@@ -207,6 +206,12 @@ namespace DorsaTia.Views
         private void ExecuteCloseCommand()
         {
             Close();
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
+            base.OnClosed(e);
         }
 
         /// <summary>
