@@ -52,6 +52,7 @@ namespace DorsaTia.Views
             // SystemEvents is static, so this handler stays attached for as long as the
             // subscription exists.
             Microsoft.Win32.SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+            this.Closed += (s, args) => Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
         }
 
         /// <summary>
