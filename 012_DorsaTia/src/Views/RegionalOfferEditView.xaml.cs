@@ -37,6 +37,11 @@ namespace DorsaTia.Views
 
             // handle screen size change
             Microsoft.Win32.SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+            Closed += (s, e) =>
+            {
+                Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
+                Messenger.Default.Unregister(this);
+            };
         }
 
         /// <summary>
