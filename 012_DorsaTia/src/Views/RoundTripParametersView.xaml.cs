@@ -34,6 +34,7 @@ namespace DorsaTia.Views
 
             //// Register to the SystemEvents DisplaySettingsChanged
             Microsoft.Win32.SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+            Closed += (s, e) => Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
         }
 
         #endregion
@@ -50,7 +51,10 @@ namespace DorsaTia.Views
             this.FitToScreen();
 
             //// Attach the view to the viewmodel
-            DataContext.View = this;
+            if (DataContext != null)
+            {
+                DataContext.View = this;
+            }
 
             //// Set the commmit and cancel actions
             if (DataContext != null)
