@@ -24,9 +24,10 @@ namespace DorsaTia.Views
 
 			// Zoom is applied before the window is shown so the first layout already uses it.
 			this.SetScaleFactor(this, Properties.Settings.Default.UIZoomFactor);
-			// A resolution change refits the dialog while it stays open; the handler is not
-			// removed here, so the static event keeps a reference to this window.
+			// A resolution change refits the dialog while it stays open; the handler is
+			// removed when the window closes.
 			SystemEvents.DisplaySettingsChanged += this.SystemEvents_DisplaySettingsChanged;
+			this.Closed += (s, args) => SystemEvents.DisplaySettingsChanged -= this.SystemEvents_DisplaySettingsChanged;
 		}
 
 		#region  Public properties - -------------------------------------------------------
