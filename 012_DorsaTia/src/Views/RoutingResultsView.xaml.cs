@@ -155,7 +155,7 @@ namespace DorsaTia.Views
 
                 // For a Normal main window the sidebar lines up with its edges, with a 10 margin
                 // on the right side.
-                Top = sc.Top + window.Top + titleBarHeight + 5;
+                Top = window.Top + titleBarHeight + 5;
 
                 Left = window.Left + window.Width - Width - 10;
 
@@ -253,8 +253,8 @@ namespace DorsaTia.Views
 
             this.SetScaleFactor(this, Settings.Default.UIZoomFactor);
 
-            // This static event is never unsubscribed here, so the window stays referenced by
-            // SystemEvents and refits whenever display settings change.
+            // This static event is unsubscribed when the window closes; until then the window
+            // refits whenever display settings change.
             Microsoft.Win32.SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
         }
 
@@ -332,6 +332,8 @@ namespace DorsaTia.Views
 
         private void OnClosing(object sender, CancelEventArgs e)
         {
+            Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
+
             if (this.DataContext != null)
             {
                 this.DataContext.BeforeClose(null);
