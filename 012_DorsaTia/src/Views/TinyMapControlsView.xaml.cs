@@ -103,8 +103,7 @@ namespace DorsaTia.Views
         /// </summary>
         private void SetMapMode(MapModeEnum roadMode)
         {
-            SetMapMode(MapModeEnum.HereStandard);
-            MapMode = MapModeEnum.HereStandard;
+            MapMode = roadMode;
 
             if (Settings.Default.LocationSearchMapMode != (int)roadMode)
             {
