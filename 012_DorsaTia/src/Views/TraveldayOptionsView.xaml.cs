@@ -42,7 +42,10 @@ namespace DorsaTia.Views
     /// <param name="e">The <see cref="System.Windows.RoutedEventArgs"/> instance containing the event data.</param>
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
-      this.DataContext.View = this;
+      if (this.DataContext != null)
+      {
+        this.DataContext.View = this;
+      }
       if (this.DataContext != null
         && this.DataContext.StartSplittingAction == null)
       {
