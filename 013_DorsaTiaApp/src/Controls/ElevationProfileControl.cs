@@ -145,10 +145,10 @@ namespace DorsaTia.App.Controls
             // Gitter: horizontal und vertikal.
             for (var i = 0; i <= 100; i += 10)
             {
-                var yGrid = plot.Y + plot.Height - plot.Height / MarginLeft * i;
+                var yGrid = plot.Y + plot.Height - plot.Height / 100.0 * i;
                 context.DrawLine(GitterWaagerecht, new Point(plot.X, yGrid), new Point(plot.Right, yGrid));
 
-                var xGrid = plot.Right - plot.Width / MarginLeft * i;
+                var xGrid = plot.Right - plot.Width / 100.0 * i;
                 context.DrawLine(GitterSenkrecht, new Point(xGrid, plot.Bottom), new Point(xGrid, plot.Y));
             }
 
