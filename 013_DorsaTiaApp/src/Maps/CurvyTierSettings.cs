@@ -97,8 +97,8 @@ public static class CurvyTierSettings
     {
         if (settings is null) return;
         // Switching the overlay on while every curvy tier is off would show nothing, so all three
-        // tiers are re-enabled first. Scenic tiers count for IsAnyEnabled, so they can block this
-        // reset.
+        // tiers are re-enabled first. IsAnyEnabled counts only the three curvy tiers, so scenic
+        // tiers do not block this reset.
         if (active && !Read(settings).IsAnyEnabled)
         {
             settings.Set(Tier1Key, true);
