@@ -11,6 +11,6 @@ public static class HillshadeOverlayPolicy
     /// </summary>
     public static bool ShouldShowHillshade(bool isOfflineMode, bool hasActiveRegion, bool online, bool toggleEnabled)
     {
-        return isOfflineMode && hasActiveRegion && online && toggleEnabled;
+        return isOfflineMode && hasActiveRegion && !online && toggleEnabled;
     }
 }
