@@ -364,7 +364,7 @@ public static class OfflineMapsFolder
 	{
 		// The trailing separator stops a sibling prefix from matching. With it, "D:\maps2" is not
 		// treated as being under "D:\maps".
-		string p = parentFull + Path.DirectorySeparatorChar;
+		string p = Path.EndsInDirectorySeparator(parentFull) ? parentFull : parentFull + Path.DirectorySeparatorChar;
 		string c = childFull + Path.DirectorySeparatorChar;
 
 		// The strict length check excludes the path itself. Equality is handled separately as
