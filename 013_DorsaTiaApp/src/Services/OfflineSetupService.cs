@@ -213,7 +213,7 @@ public sealed class OfflineSetupService(
                     }
                     catch (Exception ex) { Trace.WriteLine($"OfflineSetup: Region '{item.RegionId}' nicht aktivierbar: {ex.Message}"); }
                 }
-                return okDisplay && okRouting;
+                return (dr is not null || rr is not null) && okDisplay && okRouting;
             }
             case OfflineSetupItemKind.WorldMap:
             {
