@@ -22,7 +22,7 @@ public sealed class CsvPoiParser
     /// <summary>
     /// Recognises a leading, optionally quoted POINT (...) field whose closing quote is required.
     /// </summary>
-    private static readonly Regex RegexPoint = new("^\\\"*POINT\\ \\([0-9. ]*\\)\\\"", RegexOptions.Compiled);
+    private static readonly Regex RegexPoint = new("^\\\"*POINT\\ \\([-0-9. ]*\\)\\\"", RegexOptions.Compiled);
     private static readonly HashSet<char> ValidCharacters = new()
     {
         '.', ' ', '#', '@', '€', '?', '=', '!', 'ß', '\\', '/', '$', '%', '&',
@@ -129,17 +129,17 @@ public sealed class CsvPoiParser
         {
             if (line.Contains(Delimiter))
             {
-                // Lines containing the delimiter are paired, and lines without it are glued into
-                // the current row. A row is emitted when the second delimited line closes it.
-                if (!isOdd) { row = line; isOdd = true; }
-                else { row = row + "\r\n" + line; lresult.Add(row); isOdd = false; }
+                // Each line containing the delimiter starts a new row, and lines without it are
+                // glued into the current row. A row is emitted when the next delimited line starts.
+                if (isOdd) lresult.Add(row!);
+                row = line; isOdd = true;
             }
             else
             {
                 row = row + "\r\n" + line;
             }
         }
-        // An unpaired last row is still kept.
+        // The last row is still kept.
         if (isOdd && !string.IsNullOrEmpty(row)) lresult.Add(row);
         return lresult.Count > 0 ? lresult : lines.ToList();
     }
@@ -175,12 +175,12 @@ public sealed class CsvPoiParser
             if (c == '"') insideString = !insideString;
             else if (char.IsLetter(c) || char.IsDigit(c) || c == '\r' || c == '\n' || (ValidCharacters.Contains(c) && !(c == delimiter && !insideString)))
                 elem.Append(c);
-            // The last character flushes the final field. Empty fields are not added, so an empty
-            // column shifts every later column one slot to the left.
+            // The last character flushes the final field. Empty fields are kept, so every column
+            // stays in its own slot.
             if ((!insideString && c == delimiter) || iter == len)
             {
                 string element = elem.ToString().Trim();
-                if (element.Length > 0) objs.Add(element);
+                objs.Add(element);
                 elem.Clear();
             }
         }
