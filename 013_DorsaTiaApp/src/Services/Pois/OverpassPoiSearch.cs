@@ -89,9 +89,9 @@ public sealed class OverpassPoiSearch
         // the comma-separated Overpass coordinate list.
         var la = lat.ToString("0.000000", CultureInfo.InvariantCulture);
         var lo = lon.ToString("0.000000", CultureInfo.InvariantCulture);
-        // The radius is rounded to whole metres; "out body N" caps the result count on the server
-        // side as well.
-        return $"[out:json][timeout:45];{category.OsmFilter}(around:{radiusMeters.ToString("0", CultureInfo.InvariantCulture)},{la},{lo});out body {maxResults};";
+        // The radius is rounded to whole metres; the server returns all matches uncapped, so the
+        // caller can sort by distance and keep the nearest ones.
+        return $"[out:json][timeout:45];{category.OsmFilter}(around:{radiusMeters.ToString("0", CultureInfo.InvariantCulture)},{la},{lo});out body;";
     }
 
     /// <summary>Builds an Overpass QL query for POIs around a (simplified) route.</summary>
