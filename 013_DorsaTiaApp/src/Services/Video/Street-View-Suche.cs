@@ -183,7 +183,7 @@ public sealed class BilderStreetViewSuche
                 treffer.Add(new StreetViewTreffer(datei, mlat ?? punkt.Latitude, mlon ?? punkt.Longitude,
                     punkt.Heading, pano));
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 Abgebrochen = true;
                 break;
