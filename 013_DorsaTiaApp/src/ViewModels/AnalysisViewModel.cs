@@ -222,15 +222,15 @@ public sealed class AnalysisViewModel : ViewModelBase
         ElevationBuckets = AnalysisCalculator.ElevationDistribution(legs)
             .Select(b => new AnalysisBucket(Einheiten.HoeheWert(b.From), Einheiten.HoeheWert(b.To), Einheiten.DistanzWert(b.DistanceKm))).ToList();
 
-        // Bewegungsdurchschnitt: Tempo km/h × Strecke, geteilt durch die gemessene Gesamtstrecke
+        // Bewegungsdurchschnitt: gemessene Gesamtstrecke, geteilt durch die Summe der Abschnittszeiten (Strecke / Tempo)
         var measurable = legs.Where(l => l.SpeedKmh is not null).ToList();
         if (measurable.Count > 0)
         {
             double totalKm = measurable.Sum(l => l.DistanceKm);
-            // This is a distance-weighted mean of leg speeds, which equals moving distance divided
-            // by moving time. Example: 1 km at 10 km/h plus 3 km at 30 km/h gives (10 + 90) / 4 =
-            // 25.
-            AverageSpeedKmh = totalKm > 0 ? Einheiten.TempoWert(measurable.Sum(l => l.SpeedKmh!.Value * l.DistanceKm) / totalKm) : 0;
+            // This is moving distance divided by moving time. Example: 1 km at 10 km/h plus 3 km at
+            // 30 km/h takes 0.1 h + 0.1 h, which gives 4 / 0.2 = 20.
+            double totalHours = measurable.Where(l => l.SpeedKmh > 0).Sum(l => l.DistanceKm / l.SpeedKmh!.Value);
+            AverageSpeedKmh = totalKm > 0 && totalHours > 0 ? Einheiten.TempoWert(totalKm / totalHours) : 0;
         }
     }
 
