@@ -192,9 +192,9 @@ public partial class ChangePoiLookupViewModel : ViewModelBase
         {
             SetBusy?.Invoke(true);
             int? quelle = Source?.Id;
-            // A null source always takes every selected POI, so with no source chosen the update
-            // applies to the whole selection, not only to POIs without a value.
-            var ids = (IsUpdateAllEnabled || quelle is null
+            // A null source matches only selected POIs without a value, the same POIs that the
+            // count shown includes.
+            var ids = (IsUpdateAllEnabled
                 ? SelectedPois.Select(p => p.Id)
                 : SelectedPois.Where(p => LookupIdOf(p) == quelle).Select(p => p.Id)).ToList();
             UpdatedCount = Apply(ids);
