@@ -26,6 +26,7 @@ public sealed partial class DatabaseViewerViewModel : ViewModelBase
         // connection, so it never holds the file open between actions.
         DatabasePath = databasePath;
         _databaseViewerHost = databaseViewerHost;
+        RefreshCommand = new RelayCommand(LoadTables);
         OpenFolderCommand = new RelayCommand(OpenFolder);
         ExportCsvCommand = new AsyncRelayCommand(ExportCsvAsync);
         CheckIntegrityCommand = new AsyncRelayCommand(CheckIntegrityAsync);
