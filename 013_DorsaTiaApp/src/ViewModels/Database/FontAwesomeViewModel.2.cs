@@ -7,7 +7,7 @@ namespace DorsaTia.App.ViewModels.Database;
 /// <summary>
 /// View model for the Font Awesome icon selector window.
 /// </summary>
-public sealed class FontAwesomeViewModel : ViewModelBase
+public sealed partial class FontAwesomeViewModel : ViewModelBase
 {
     /// <summary>
     /// Gets the collection of categories.
