@@ -240,7 +240,7 @@ public partial class ValidatePoisViewModel : ViewModelBase
         try
         {
             // Texte/Adresse, Straße und Höhen zählen je POI einmal zum Gesamt; die Höhen laufen in Paketen.
-            bool hoehen = IsValidateElevationEnabled && !IsModifyCommentEnabled && _elevation != null;
+            bool hoehen = IsValidateElevationEnabled && _elevation != null;
             bool strasse = IsValidateRoadInfoEnabled && !IsModifyCommentEnabled && _roadNames != null;
             // Each enabled pass adds one unit per POI, so 120 POIs with road names and elevations
             // give a total of 360. The road step counts all POIs even though only POIs with a
