@@ -61,7 +61,9 @@ public partial class ElevationProfileViewModel : ViewModelBase
             // Figures reset before notifying, so bound chips show 0 rather than the previous
             // route's values.
             ResetFigures();
+            TotalDistanceKm = 0;
             IsVisible = false;
+            OnPropertyChanged(nameof(TotalDistanceKm));
             RaiseFigures();
             return;
         }
