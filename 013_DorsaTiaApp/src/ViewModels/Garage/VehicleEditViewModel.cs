@@ -217,6 +217,7 @@ public class VehicleEditViewModel : ViewModelBase
         if (!IconNames.Contains(name)) IconNames.Insert(0, name);
         Item.IconName = name;
         OnPropertyChanged(nameof(IconNames));
+        OnPropertyChanged(nameof(SelectedIconOption));
     }
 
     public void ApplyTo(Vehicle target)
