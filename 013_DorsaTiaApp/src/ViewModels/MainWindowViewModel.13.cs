@@ -610,7 +610,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             // Alle Routen schließen, die noch NEU (nicht gerechnet) sind — sie
             // ergeben kein Routenmodell und verstopfen die Listbox mit Geisterzeilen.
-            foreach (var route in _shell.GetAlleRouten().Where(r => r.IsGerechnet && r.RoutingMode == "NEW").ToList())
+            foreach (var route in _shell.GetAlleRouten().Where(r => !r.IsGerechnet && r.RoutingMode == "NEW").ToList())
             {
                 _shell.Routes.Remove(route);
             }
