@@ -24,7 +24,7 @@ public partial class MainWindowViewModel : ViewModelBase
     #region Properties
 
     /// <summary>Info-Ansicht aus dem Hauptbereich lösen.</summary>
-    [RelayCommand] private void UndockInspectorView() { IsInspectorViewActive = false; IsElevationVisible = !IsElevationVisible; }
+    [RelayCommand] private void UndockInspectorView() { IsInspectorViewActive = false; }
 
     // Aktuelle Position im Höhenprofil für Sync mit Karte
     public event Action<GeoLocation?>? ElevationPositionChanged;
