@@ -567,7 +567,7 @@ private void CopyStatusLocation()
     if (_lastClickedMapLocation is null) return;
     // The copy always uses six fixed decimals, e.g. "48.100000, 11.500000", unlike the trimmed
     // status-line texts.
-    ShellCopyToClipboardRequested?.Invoke($"{_lastClickedMapLocation.Latitude:F6}, {_lastClickedMapLocation.Longitude:F6}");
+    ShellCopyToClipboardRequested?.Invoke(FormattableString.Invariant($"{_lastClickedMapLocation.Latitude:F6}, {_lastClickedMapLocation.Longitude:F6}"));
 }
 
 // ── Action-button grid (size and layout of the Edit Tab buttons) ────────────────
