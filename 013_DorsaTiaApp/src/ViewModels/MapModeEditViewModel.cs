@@ -217,9 +217,9 @@ public partial class MapModeEditViewModel : ViewModelBase
     [RelayCommand]
     private void Ok()
     {
-        // When nothing changed, nothing is written. A dialog opened and closed with OK leaves the
-        // stored settings untouched.
-        if (HasChanges)
+        // When nothing changed and no preview was saved, nothing is written. A dialog opened and
+        // closed with OK leaves the stored settings untouched.
+        if (HasChanges || _isPreviewApplied)
         {
             Persist(BuildWorkingCopy());
         }
