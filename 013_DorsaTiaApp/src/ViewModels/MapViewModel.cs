@@ -275,13 +275,15 @@ public partial class MapViewModel : ViewModelBase
 		AvailableModes.Clear();
 		foreach (var descriptor in MapModeCatalog.Build("de"))
 			AvailableModes.Add(descriptor);
-		// A mode that is no longer in the rebuilt list matches nothing here, and then neither
-		// branch changes the selection.
+		// A mode that is no longer in the rebuilt list matches nothing here, and then the
+		// fallback is selected.
 		var reSelected = AvailableModes.FirstOrDefault(m => m.Mode == currentMode);
 		if (reSelected is not null && reSelected.IsAvailableInFreeEdition)
 			SelectedMode = reSelected;
 		else if (reSelected is not null)
 			KarteOhneLizenzErsetzen();
+		else
+			SelectedMode = MapModeOrder.StartFallback(AvailableModes, static m => m.Mode) ?? AvailableModes[0];
 		// The coverage layer is raised again after the rebuild so the view can redraw it for the
 		// current mode.
 		if (IsStreetViewCoverageOn)
