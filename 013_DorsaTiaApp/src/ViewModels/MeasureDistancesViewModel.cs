@@ -274,10 +274,10 @@ public partial class MeasureDistanceItemViewModel : ViewModelBase, Helpers.IEinh
                 return string.Empty;
             }
             var label = Localization.Loc.Instance["Label_Distance"];
-            // Kilometres are rounded to two decimals before any conversion, so both unit branches
-            // start from the same value. Example: 1234 m gives 1.23 km, which displays as "1"
+            // Kilometres are taken unrounded before any conversion, so both unit branches
+            // start from the same value. Example: 1234 m gives 1.234 km, which displays as "1"
             // kilometre.
-            var kilometers = Math.Round(DistanceMeters.Value / 1000.0, 2);
+            var kilometers = DistanceMeters.Value / 1000.0;
             if (string.Equals(_distanceUnit, "mi", StringComparison.OrdinalIgnoreCase))
             {
                 var miles = kilometers * 0.621371;
@@ -287,7 +287,7 @@ public partial class MeasureDistanceItemViewModel : ViewModelBase, Helpers.IEinh
                 var value = miles < 1 ? miles * 5280 : miles;
                 return $"{label} {Math.Round(value)} {unit}";
             }
-            // Below one kilometre the value is shown in metres, rebuilt from the rounded
+            // Below one kilometre the value is shown in metres, rebuilt from the unrounded
             // kilometres. Example: 0.456 km shows as 456 metres.
             var metricUnit = Localization.Loc.Instance[kilometers < 1 ? "Measure_Meters" : "Text_Kilometres"];
             var metricValue = kilometers < 1 ? kilometers * 1000 : kilometers;
