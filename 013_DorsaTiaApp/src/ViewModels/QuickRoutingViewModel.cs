@@ -23,6 +23,8 @@ public partial class QuickRoutingViewModel : ViewModelBase
     private bool _offlineNoticeShown;
     private Exception? _pendingOfflineNotice;
     private GeoLocation? _pendingOfflineLocation;
+    // Raised by Undo and Reset so that legs computed before them are discarded.
+    private int _routeVersion;
 
     public List<GeoLocation> Points { get; } = new();
     public List<List<GeoLocation>> Segments { get; } = [];
@@ -174,7 +176,9 @@ public partial class QuickRoutingViewModel : ViewModelBase
         Points.Add(location);
         if (Points.Count >= 2)
         {
+            var version = _routeVersion;
             var segment = await ComputeSegmentAsync(Points[^2], location);
+            if (version != _routeVersion) return;
             Segments.Add(segment);
         }
         UpdateInfos();
@@ -269,8 +273,19 @@ public partial class QuickRoutingViewModel : ViewModelBase
         NamenNachziehenAsync();
         Changed?.Invoke();
 
-        if (hasPrev) Segments[index - 1] = await ComputeSegmentAsync(Points[index - 1], Points[index]);
-        if (hasNext) Segments[index] = await ComputeSegmentAsync(Points[index], Points[index + 1]);
+        var version = _routeVersion;
+        if (hasPrev)
+        {
+            var prev = await ComputeSegmentAsync(Points[index - 1], Points[index]);
+            if (version != _routeVersion) return;
+            Segments[index - 1] = prev;
+        }
+        if (hasNext)
+        {
+            var next = await ComputeSegmentAsync(Points[index], Points[index + 1]);
+            if (version != _routeVersion) return;
+            Segments[index] = next;
+        }
         UpdateInfos();
         NamenNachziehenAsync();
         Changed?.Invoke();
@@ -281,9 +296,11 @@ public partial class QuickRoutingViewModel : ViewModelBase
     private void Undo()
     {
         // Undo drops the last point together with its incoming segment. With a single point
-        // Segments is empty, so only the point goes.
+        // Segments is empty, so only the point goes, as it does while the point's leg is still
+        // being computed and not yet in Segments.
+        _routeVersion++;
         if (Points.Count > 0) Points.RemoveAt(Points.Count - 1);
-        if (Segments.Count > 0) Segments.RemoveAt(Segments.Count - 1);
+        if (Segments.Count > 0 && Segments.Count >= Points.Count) Segments.RemoveAt(Segments.Count - 1);
         UpdateInfos();
         NamenNachziehenAsync();
         Changed?.Invoke();
@@ -292,6 +309,7 @@ public partial class QuickRoutingViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(KannAnDerRouteArbeiten))]
     private void Reset()
     {
+        _routeVersion++;
         Points.Clear();
         Segments.Clear();
         _offlineNoticeShown = false;
