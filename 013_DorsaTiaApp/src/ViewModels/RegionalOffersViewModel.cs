@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
@@ -30,6 +31,8 @@ public partial class RegionalOffersViewModel : ObservableObject
 
     public ObservableCollection<RegionalOffer> RegionalOffers { get; } = new();
     public ObservableCollection<RegionalOffer> CustomRegionalOffers { get; } = new();
+
+    private readonly HashSet<RegionalOffer> _deletedOffers = new();
 
     private bool _isShowCustomOffersOnlyEnabled;
     public bool IsShowCustomOffersOnlyEnabled
@@ -103,7 +106,7 @@ public partial class RegionalOffersViewModel : ObservableObject
         {
             // In custom-only mode, built-in offers are skipped entirely. Each custom offer from
             // the service is also recorded as custom so that it is included in the save.
-            foreach (var offer in offers.Where(o => o.IsCustom))
+            foreach (var offer in offers.Where(o => o.IsCustom && !_deletedOffers.Contains(o)))
             {
                 if (!RegionalOffers.Contains(offer))
                 {
@@ -127,7 +130,7 @@ public partial class RegionalOffersViewModel : ObservableObject
         }
         else
         {
-            foreach (var offer in offers)
+            foreach (var offer in offers.Where(o => !_deletedOffers.Contains(o)))
             {
                 if (!RegionalOffers.Contains(offer))
                 {
@@ -202,6 +205,7 @@ public partial class RegionalOffersViewModel : ObservableObject
         // CloseDialog saves.
         RegionalOffers.Remove(offer);
         CustomRegionalOffers.Remove(offer);
+        _deletedOffers.Add(offer);
     }
 
     /// <summary>
