@@ -224,6 +224,7 @@ public partial class RoundTripParametersViewModel : ViewModelBase
             }
 
             // Fallback: HomeLocation as lat/lon
+            StartLocationName = "";
             var lat = _settings.Get("HomeLatitude", 48.14);
             var lon = _settings.Get("HomeLongitude", 11.58);
             StartLocation = new GeoLocation(lat, lon);
@@ -289,11 +290,11 @@ public partial class RoundTripParametersViewModel : ViewModelBase
 
     private bool CanCommit()
     {
-        // The offline engine needs local data and a start point. GraphHopper only needs to be
-        // online and in the Pro edition.
+        // The offline engine needs local data and a start point. GraphHopper needs to be
+        // online and in the Pro edition, and also needs a start point.
         if (UseOfflineAlgorithm)
             return OfflineAlgorithmusVerfuegbar && StartLocation != null;
-        return IsGraphHopperAllowed;
+        return IsGraphHopperAllowed && StartLocation != null;
     }
 
     [RelayCommand(CanExecute = nameof(CanCommit))]
@@ -330,9 +331,8 @@ public partial class RoundTripParametersViewModel : ViewModelBase
 
     partial void OnStartLocationNameChanged(string value)
     {
-        // Clearing the name also drops the coordinates. That disables Commit for the offline
-        // engine, which needs a StartLocation; the GraphHopper branch of CanCommit does not check
-        // it.
+        // Clearing the name also drops the coordinates. That disables Commit for both engines,
+        // which need a StartLocation.
         if (string.IsNullOrEmpty(value))
             StartLocation = null;
         // The verify command is enabled only while a name is present.
@@ -341,7 +341,7 @@ public partial class RoundTripParametersViewModel : ViewModelBase
 
     partial void OnStartLocationChanged(GeoLocation? value)
     {
-        // Commit depends on StartLocation for the offline engine.
+        // Commit depends on StartLocation for both engines.
         CommitCommand.NotifyCanExecuteChanged();
     }
 
