@@ -383,6 +383,13 @@ public partial class RoutingProfileEditViewModel : ViewModelBase
             try
             {
                 SelectedProvider = fallback;
+                if (fallback != null)
+                {
+                    BuildTravelModes(SelectedTravelMode?.Value);
+                    BuildOptimizations(SelectedOptimization?.Value);
+                    BuildPreferences(SelectedPreference?.Value);
+                    BuildAvoids(GetAvoidsCsv());
+                }
             }
             finally
             {
