@@ -281,7 +281,7 @@ public partial class RoutingTravelDayViewModel : ViewModelBase
 
     public bool IsAutomaticSplittingEnabled => !IsCustomSplittingEnabled;
 
-    public bool CanStart => IsRouteCalculated(_route);
+    public bool CanStart => IsRouteCalculated(_route) && IsCustomSplittingValid;
 
     /// <summary>
     /// Eine geladene GPX-Datei ist noch keine Route. Erst eine berechnete Route
