@@ -272,10 +272,11 @@ public partial class SearchResultViewModel : ViewModelBase
 
     partial void OnSearchParameterChanged(string value)
     {
-        // An empty value clears immediately without debouncing, but a pending debounced search is
-        // not cancelled here and may still repopulate Items.
+        // An empty value clears immediately without debouncing and cancels a pending debounced
+        // search so it cannot repopulate Items.
         if (string.IsNullOrEmpty(value))
         {
+            _debounceCts?.Cancel();
             Items.Clear();
             return;
         }
