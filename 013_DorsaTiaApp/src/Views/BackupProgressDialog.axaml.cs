@@ -47,7 +47,17 @@ namespace DorsaTia.App.Views
           dialog.Close();
         }
       };
-      await dialog.ShowDialog(owner);
+      if (owner != null)
+      {
+        await dialog.ShowDialog(owner);
+      }
+      else
+      {
+        TaskCompletionSource<bool> closed = new();
+        dialog.Closed += (_, _) => closed.TrySetResult(true);
+        dialog.Show();
+        await closed.Task;
+      }
       // Rethrown only after the dialog has closed.
       if (failure != null) throw failure;
       return result;
