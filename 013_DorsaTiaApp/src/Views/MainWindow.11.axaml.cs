@@ -556,9 +556,9 @@ public partial class MainWindow : Window
             int cur = map.SelectedMode == null ? -1 : modes.IndexOf(map.SelectedMode);
             // The next mode is taken only when a following entry exists in the filtered list. For
             // example, with 3 usable modes and cur = 2, the choice wraps to the first element of
-            // AvailableModes, which is the unfiltered list. TrySelectMode then decides whether the
+            // the filtered list. TrySelectMode then decides whether the
             // switch happens.
-            var next = cur >= 0 && cur < modes.Count - 1 ? modes[cur + 1] : map.AvailableModes.FirstOrDefault();
+            var next = cur >= 0 && cur < modes.Count - 1 ? modes[cur + 1] : modes.FirstOrDefault();
             if (next != null) map.TrySelectMode(next);
         }
         catch (Exception ex) { Services.DebugLog.Write($"OnChangeMapClick failed: {ex}"); }
