@@ -494,13 +494,19 @@ public partial class MainWindow : Window
             // photo.
             if (_poiPopupVm.Item == ziel) _poiPopupVm.Refresh();
         }
+        catch (Exception ex)
+        {
+            DebugLog.Write($"OnStreetViewSchnappschuss failed: {ex}");
+            await MessageBox.ShowAsync(this, ex.Message, "DorsaTia", MessageBoxIcon.Error);
+            return;
+        }
         finally
         {
             // The temporary snapshot file is deleted even when attaching fails.
             try { File.Delete(datei); } catch { /* Temp-Datei */ }
         }
         // Snapshot mode is left and the window hidden only after a successful attach, and a failed
-        // attach throws before reaching this point.
+        // attach returns before reaching this point.
         fenster.SchnappschussModus(false);
         fenster.Hide();
         _schnappschussZiel = null;
