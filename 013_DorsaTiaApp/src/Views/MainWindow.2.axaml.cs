@@ -73,7 +73,7 @@ public partial class MainWindow : Window
             // zoom apply the same test, so the index r always matches across all three.
             if (!Routenuebersicht.IstZeichenbar(route.Points.Count)) continue;
 
-            if (useSegmentMapping && route.SourceTrack is not null)
+            if (useSegmentMapping && route == highlighted)
             {
                 continue;
             }
