@@ -56,14 +56,14 @@ public partial class MainWindow : Window
 
             var editTrack = AddTrackRowMenuItem(menu, serviceProvider, "Menu_EditTrack", TrackRowSymbolIcon("\ue104"));
             editTrack.Click += window.OnEditTrackClick;
-            // The item is shown while IsEditing is true and its sibling while IsNotEditing is
-            // true, so exactly one of the pair appears as long as the view model keeps the two
-            // flags opposite.
-            editTrack.Bind(Visual.IsVisibleProperty, TrackRowListBinding("IsEditing"));
+            // The item is shown while no editor is open (IsEditorClosed) and its sibling while
+            // the track editor is open (IsTrackEditorVisible), so the close item stays hidden
+            // until there is an editor to close.
+            editTrack.Bind(Visual.IsVisibleProperty, TrackRowListBinding("IsEditorClosed"));
 
             var closeEditor = AddTrackRowMenuItem(menu, serviceProvider, "Menu_CloseTrackEditor", TrackRowSymbolIcon("\ue104"));
             closeEditor.Click += window.OnCloseEditorClick;
-            closeEditor.Bind(Visual.IsVisibleProperty, TrackRowListBinding("IsNotEditing"));
+            closeEditor.Bind(Visual.IsVisibleProperty, TrackRowListBinding("IsTrackEditorVisible"));
 
             var manageHashtags = AddTrackRowMenuItem(menu, serviceProvider, "Mn_ManageHashtags", TrackRowLetterIcon("#", 24, -8, null));
             manageHashtags.Click += window.OnManageTrackHashTagsClick;
