@@ -431,10 +431,10 @@ public partial class MainWindow : Window
             for (int k = 1; k <= fullIdx; k++)
                 distKm += new GeoLocation(pts[k - 1].Latitude, pts[k - 1].Longitude).DistanceTo(new GeoLocation(pts[k].Latitude, pts[k].Longitude));
         }
-        // Dividing by SchieberAbHoehe converts the summed GeoLocation.DistanceTo value into the
-        // unit Einheiten.Distanz expects; distStr stays null when no distance could be found, so
-        // the info text then leaves it out.
-        double spd = distKm / SchieberAbHoehe;
+        // Both the stored distance and the summed GeoLocation.DistanceTo values are in metres, so
+        // dividing by 1000 gives the kilometres Einheiten.Distanz expects; distStr stays null when
+        // no distance could be found, so the info text then leaves it out.
+        double spd = distKm / 1000.0;
         var distStr = distKm > 0 ? Einheiten.Distanz(spd, _vm.DistanceUnit == "mi", 0) : null;
 
         var currentPointType = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<DorsaTia.Core.Services.ISettingsService>(App.Services).Get<string>("ShapingPointOptionKey", "AUTO");
