@@ -294,6 +294,7 @@ public partial class MainWindow : Window {
                 // A display-option change waits 100 ms before the dialog is shown again; a reroute
                 // reopens it at once.
                 await Task.Delay(aus == PassDialogAction.ModifyReroute ? 0 : 100);
+                dd = new PassDialogWindow(viewModel);
                 aus = await dd.ShowDialog<PassDialogAction>(this);   // Modal
             }
         } catch (Exception ex) {
