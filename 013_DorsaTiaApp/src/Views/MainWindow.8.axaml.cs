@@ -215,12 +215,17 @@ public partial class MainWindow : Window
         if (!_dragRoutePointIndex.HasValue || _vm is null) return;
 
         var sel = _vm.RoutesList.SelectedItem;
-        // If the selection was lost mid-drag, the drag is dropped. Capture and locks are still
-        // released on pointer up, because the release handler checks the quick index and flag
+        // If the selection was lost mid-drag, the drag is dropped. Capture and locks are
+        // released here, because the release handler checks the quick index and flag
         // paths first and otherwise returns early.
         if (sel?.SourceRoute is null)
         {
             _dragRoutePointIndex = null;
+            e.Pointer.Capture(null);
+            MapControl.Map!.Navigator.PanLock = false;
+            MapControl.Map!.Navigator.ZoomLock = false;
+            MapControl.Map!.Navigator.RotationLock = _vm?.IsHeadingLocked == true;
+            RemoveDragPreviewLayer();
             return;
         }
 
