@@ -37,7 +37,7 @@ public partial class MainWindow
         var track = item?.SourceTrack;
         if (track is not null)
         {
-            if (!await AllanexFreiOderHinweisAsync())
+            if (_allanexLaeuft || !await AllanexFreiOderHinweisAsync())
             {
                 return;
             }
