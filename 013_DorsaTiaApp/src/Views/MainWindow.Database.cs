@@ -511,6 +511,7 @@ public partial class MainWindow
                 ProgressInfoManager.Current.Report(
                     $"{Loc.Instance["Db_Progress_AddingTrackToDatabase"]} {i}/{items.Count}",
                     i, progressName);
+                await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
                 // Cancellation is checked after the progress report and before the add, so a
                 // cancel takes effect before the next track is stored and the tracks already added
                 // stay in the database.
