@@ -27,7 +27,7 @@ public partial class MainWindow : Window
 
         PmTilesVectorTileSource? pmtilesSource = null;
         // Bisherige Basis-Tile-Layer entfernen und ihre Quellen freigeben.
-        foreach (var layer in map.Layers.Where(l => l is TileLayer { Name: "OpenStreetMap" } or TileLayer { TileSource: OsmProxyTileSource } or TileLayer { TileSource: OfflineVectorTileSource } or TileLayer { TileSource: PmTilesVectorTileSource }).ToList())
+        foreach (var layer in map.Layers.Where(l => l is TileLayer { Name: "OpenStreetMap" } or TileLayer { TileSource: OsmProxyTileSource } or TileLayer { TileSource: OfflineVectorTileSource } or TileLayer { TileSource: PmTilesVectorTileSource } or TileLayer { TileSource: CurvyOverlayTileSource } or TileLayer { TileSource: OfflineHillshadeTileSource }).ToList())
         {
             // Sources hold open files or caches, so they are disposed before their layer is
             // removed from the map.
@@ -40,6 +40,7 @@ public partial class MainWindow : Window
             map.Layers.Remove(layer);
         }
 
+        var layerCountWithoutBase = map.Layers.Count;
         var mode = _vm?.Map.SelectedMode;
         bool offline = false;
         bool hillshadeInstalled = false;
@@ -149,11 +150,12 @@ public partial class MainWindow : Window
                 "DorsaTia-Mac", "TileCache", "curvyoverlay");
             Directory.CreateDirectory(curvyCacheDir);
             var curvySource = new CurvyOverlayTileSource(effectiveCurvyPath!, curvyCacheDir, curvyTiers);
-            // The overlay goes in at the index equal to the number of custom overlay layers
-            // already present. It therefore lands directly below or among those layers, and the
-            // base tiles inserted earlier at index 0 shift upward.
+            // The overlay goes in at the index equal to the number of base layers inserted at the
+            // front in this rebuild plus the custom overlay layers already present. It therefore
+            // lands above the base tiles and directly below or among those layers.
             var customLayerCount = map.Layers.Count(l => l is TileLayer { Name: "Coverage" or "OfflineRoutes" or "SegmentOverlay" or "CurvyOverlay" });
-            map.Layers.Insert(customLayerCount, new TileLayer(curvySource, 200, 300)
+            var baseLayerCount = map.Layers.Count - layerCountWithoutBase;
+            map.Layers.Insert(baseLayerCount + customLayerCount, new TileLayer(curvySource, 200, 300)
             {
                 Name = "CurvyOverlay",
                 Opacity = OfflineMapStyle.CurvyLayerOpacity(
