@@ -269,7 +269,7 @@ partial class PoiPowerSearchWindow:Avalonia.Controls.Window,DorsaTia.App.Service
         {
             if(!_mapReady || _vm==null) return;
             var points=new System.Collections.Generic.List<DorsaTia.Core.Models.GeoLocation>(_vm.Main.CurrentLinePoints);
-            points.AddRange(_vm.Results.Select(r=>new DorsaTia.Core.Models.GeoLocation(r.Item.Latitude,r.Item.Longitude)));
+            points.AddRange(_vm.Results.Where(r=>r.Item.HasLocation).Select(r=>new DorsaTia.Core.Models.GeoLocation(r.Item.Latitude,r.Item.Longitude)));
             // With no route and no results there is nothing to fit, so the map centers on the main
             // map's center instead.
             if(points.Count==0) {CenterMap(_vm.Main.MapCenterLocation.Latitude,_vm.Main.MapCenterLocation.Longitude);return;}
