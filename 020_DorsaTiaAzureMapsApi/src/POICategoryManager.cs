@@ -92,8 +92,8 @@ namespace DorsaTia.AzureMaps.Api
         {
           await GetPOICategoryList(key, languageIsoCode);
 
-          // Set only after the load task completes; a load that logged its own error still counts
-          // as open, possibly with an empty or partial map.
+          // Set only after the load task completes; a load that logged its own error rethrows it,
+          // so the manager stays closed and a later call retries.
           IsOpen = true;
         }
       }
@@ -145,6 +145,7 @@ namespace DorsaTia.AzureMaps.Api
       catch (Exception ex)
       {
         System.Diagnostics.Trace.WriteLine($"AzureMaps.Api.POICategoryManager.GetPOICategoryList failed: {ex}", "Error");
+        throw;
       }
     }
 
