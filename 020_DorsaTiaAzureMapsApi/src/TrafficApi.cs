@@ -43,11 +43,11 @@ namespace DorsaTia.AzureMaps.Api
       {
         var client = new HttpClient();
 
-        // Blocks on Result for the response and reads the body without checking the HTTP status.
-        using (var stream = await client.GetAsync(uri).Result.Content.ReadAsStreamAsync())
-        {
-          return new DataContractJsonSerializer(typeof(TrafficIncidentsResponse)).ReadObject(stream) as TrafficIncidentsResponse;
-        }
+        // Blocks on Result for the response and throws on a non-success HTTP status.
+        var response = client.GetAsync(uri).Result;
+        response.EnsureSuccessStatusCode();
+        var json = await response.Content.ReadAsStringAsync();
+        return JsonConvert.DeserializeObject<TrafficIncidentsResponse>(json);
       }
       catch (Exception ex)
       {
