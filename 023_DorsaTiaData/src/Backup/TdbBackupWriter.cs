@@ -125,9 +125,8 @@ public static class TdbBackupWriter
                 }
             }
 
-            // Between this delete and the move there is briefly no file at the target path.
-            if (File.Exists(targetFile)) File.Delete(targetFile);
-            File.Move(tmpTarget, targetFile);
+            // The move overwrites an existing target only once it succeeds, so a failed move leaves it in place.
+            File.Move(tmpTarget, targetFile, overwrite: true);
             TdbDiag.Write($"TdbBackupWriter: Sicherung erstellt: {targetFile}");
             return manifest;
         }
