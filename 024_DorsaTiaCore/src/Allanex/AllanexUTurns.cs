@@ -28,7 +28,7 @@ public static class AllanexUTurns
 
     /// <summary>
     /// Compares both lists point by point at the same index; only pairs closer than 1 km are kept,
-    /// and the search stops once a kept pair lies more than 3 km apart.
+    /// and the search stops at the first pair that does not match.
     /// </summary>
     public static List<SackgassenPunkt> TryGetFirstNotMatchingPoint(
         IReadOnlyList<GeoLocation> a, IReadOnlyList<GeoLocation> b)
@@ -43,6 +43,7 @@ public static class AllanexUTurns
                 punkte.Add(new SackgassenPunkt(a[i], b[i]));
                 if (punkte.Max(m => m.AbstandKm) > AbbruchKm) break;
             }
+            else break;
         }
         return punkte;
     }
@@ -96,7 +97,7 @@ public static class AllanexUTurns
             // Der umgekehrte vordere Abschnitt wird mit dem hinteren verglichen; decken
             // sie sich, liegt der Zwischenwegpunkt am Ende einer Sackgasse.
             var z = TryGetFirstNotMatchingPoint(Umgekehrt(abschnitt[k]), abschnitt[k + 1]);
-            if (z.Count > 0)
+            if (z.Count > 1)
             {
                 innen = true;
                 // Waypoint positions are taken from the indices gathered before any move, which is
