@@ -30,12 +30,11 @@ public static class RouteTrackConverter
             // after the last via-point never reach the track.
             if (next < points.Count)
             {
-                var segPoints = new List<GpxRoutePoint>(next - i);
-                for (int j = i + 1; j < next; j++)
+                var segPoints = new List<GpxRoutePoint>(next - i + 1);
+                for (int j = i; j <= next; j++)
                     segPoints.Add(CloneForRefine(points[j]));
                 // Refinement needs two points to interpolate; the first and last refined points
-                // are skipped, so the raw run's end points are emitted only via densification
-                // between them.
+                // are skipped, as they are the bounding points, which are added on their own.
                 if (segPoints.Count >= 2)
                 {
                     var refined = RefineRoutePoints(segPoints);
@@ -90,7 +89,7 @@ public static class RouteTrackConverter
                 accum = dist;
             }
         }
-        crossings.Add(cand.Count - 1);
+        crossings.Add(cand.Count);
         int startIdx = 1;
         for (int i = 0; i < crossings.Count - 1; i++)
         {
@@ -105,12 +104,6 @@ public static class RouteTrackConverter
                 // split point.
                 for (var j = from; j < to; j++)
                     seg.TrackPoints.Add(new GpxTrackPoint { Latitude = cand[j].Latitude, Longitude = cand[j].Longitude });
-                if (seg.TrackPoints.Count > 2)
-                {
-                    // Segments longer than two points lose their first two points.
-                    seg.TrackPoints.RemoveAt(0);
-                    seg.TrackPoints.RemoveAt(0);
-                }
                 var track = new GpxTrack { Name = $"{route.Name} #{startIdx++}" };
                 track.Segments.Add(seg);
                 tracks.Add(track);
