@@ -12,7 +12,7 @@ namespace DorsaTia.Core.Gpx
         Black = 0xFF000000,       /// argb: (255, 0, 0, 0)
         DarkRed = 0xFF8B0000,     /// argb: (255, 139, 0, 0)
         DarkGreen = 0xFF008B00,   /// argb: (255, 0, 139, 0)
-        DarkYellow = 0x8B8B0000,  /// argb: (139, 139, 0, 0)
+        DarkYellow = 0xFF8B8B00,  /// argb: (255, 139, 139, 0)
         DarkBlue = 0xFF00008B,    /// argb: (255, 0, 0, 139)
         DarkMagenta = 0xFF8B008B, /// argb: (255, 139, 0, 139)
         DarkCyan = 0xFF008B8B,    /// argb: (255, 0, 139, 139)
