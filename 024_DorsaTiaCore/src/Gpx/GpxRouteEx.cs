@@ -183,9 +183,14 @@ public class GpxRouteEx : GpxRoute, INotifyPropertyChanged
         set
         {
             pauseInMinutes = value;
-            // Only PauseInMinutes is notified here, so bindings to the WithPause values and their
-            // display texts are not refreshed when the pause changes.
+            // The pause-dependent values and their display texts are notified along with
+            // PauseInMinutes.
             OnPropertyChanged(nameof(PauseInMinutes));
+            OnPropertyChanged(nameof(Pause));
+            OnPropertyChanged(nameof(DurationWithPause));
+            OnPropertyChanged(nameof(DurationWithTrafficWithPause));
+            OnPropertyChanged(nameof(DurationDisplayText));
+            OnPropertyChanged(nameof(DurationWithTrafficDisplayText));
         }
     }
 
@@ -303,9 +308,9 @@ public class GpxRouteEx : GpxRoute, INotifyPropertyChanged
     private void CalculateStartStop(DateTime? time, GpxTimeType timeType)
     {
         
-        // A duration is always set by the constructors, so this first branch wins whenever time is
-        // given and the traffic branch is reached only with a null Duration.
-        if (time != null && Duration != null)
+        // A zero Duration counts as unset, so the traffic duration is used when no plain duration
+        // was given.
+        if (time != null && Duration != null && Duration.Value.TotalSeconds != 0)
         {
             Start = time;
             End = time.Value.AddSeconds(Duration.Value.TotalSeconds);
@@ -327,13 +332,19 @@ public class GpxRouteEx : GpxRoute, INotifyPropertyChanged
     {
         try
         {
-            // Name, Distance and PauseInMinutes are not passed on, so the copy leaves them unset.
+            // Name, Distance, PauseInMinutes and the other values are copied after construction.
             var tmp = new GpxRouteEx(DistanceUnit == GpxDistanceUnit.Miles ? "mi" : "km",
                 Start,
                 TimeType == null ? default(GpxTimeType) : TimeType.Value,
                 Duration == null ? 0.0 : Duration.Value.TotalSeconds,
                 DurationWithTraffic == null ? 0.0 : DurationWithTraffic.Value.TotalSeconds);
 
+            tmp.Name = Name;
+            tmp.Distance = Distance;
+            tmp.Curves = Curves;
+            tmp.PauseInMinutes = PauseInMinutes;
+            tmp.ItineraryItemsBase64 = ItineraryItemsBase64;
+            tmp.End = End;
             tmp.DisplayColorHex = DisplayColorHex;
             tmp.VehicleId = VehicleId;
             tmp.RoutingProfileId = RoutingProfileId;
@@ -364,7 +375,8 @@ public class GpxRouteEx : GpxRoute, INotifyPropertyChanged
     /// </summary>
     public void CalculateDistance()
     {
-        CalculateDistanceFromStart();
+        if (this.RoutePoints.Any())
+            CalculateDistanceFromStart();
         Distance = this.RoutePoints.LastOrDefault()?.DistanceFromStart;
     }
 
