@@ -57,7 +57,7 @@ public static class DouglasPeucker
 
         // Strictly greater, so a point exactly at the tolerance is dropped. Both halves share
         // index as an endpoint, which is already marked.
-        if (maxDist > tolerance)
+        if (maxDist > tolerance && index > first)
         {
             keep[index] = true;
             Reduce(points, first, index, tolerance, keep);
