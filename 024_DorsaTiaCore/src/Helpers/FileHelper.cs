@@ -72,7 +72,7 @@ public class FileHelper
         }
 
         // 2. Teil: ASCII
-        using (var sr = new StreamReader(filename, Encoding.ASCII, false))
+        using (var sr = new StreamReader(filename, Encoding.Latin1, false))
         {
             text = sr.ReadToEnd();
             sr.Close();
@@ -80,7 +80,7 @@ public class FileHelper
 
         if (text != null && text.ToCharArray().Any(c => ansiCharacters.Contains(c)))
         {
-            return Encoding.ASCII;
+            return Encoding.Latin1;
         }
 
         return null;
@@ -92,6 +92,7 @@ public class FileHelper
     /// </summary>
     public static void CopyFilesRecursively(DirectoryInfo source, DirectoryInfo target)
     {
+        target.Create();
         foreach (var dir in source.GetDirectories())
         {
             CopyFilesRecursively(dir, target.CreateSubdirectory(dir.Name));
