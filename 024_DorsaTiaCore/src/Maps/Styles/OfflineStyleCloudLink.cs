@@ -43,21 +43,23 @@ public sealed class OfflineStyleCloudLinks
 
     private string PathName => Path.Combine(Folder, FileName);
 
-    public Dictionary<string, OfflineStyleCloudLink> Load()
+    public Dictionary<string, OfflineStyleCloudLink> Load() => Load(false);
+
+    private Dictionary<string, OfflineStyleCloudLink> Load(bool strict)
     {
         try
         {
             if (File.Exists(PathName))
             {
-                // Any read or parse error ends in an empty dictionary. A following Set then writes
-                // only the new link, and earlier links are lost.
+                // Unless strict, any read or parse error ends in an empty dictionary. Set and Remove
+                // load strictly, so they never write over links they could not read.
                 var loaded = JsonSerializer.Deserialize<Dictionary<string, OfflineStyleCloudLink>>(
                     File.ReadAllText(PathName, Encoding.UTF8), Options);
                 if (loaded != null)
                     return new Dictionary<string, OfflineStyleCloudLink>(loaded, StringComparer.Ordinal);
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!strict)
         {
             System.Diagnostics.Trace.WriteLine($"OfflineStyleCloudLinks: {PathName} nicht lesbar: {ex.Message}",
                 "Warning");
@@ -75,14 +77,14 @@ public sealed class OfflineStyleCloudLinks
     {
         // Load, modify and write run without synchronization. Two concurrent writers can lose one
         // another's entry.
-        var all = Load();
+        var all = Load(true);
         all[id] = new OfflineStyleCloudLink { Version = version, Hash = HashOf(style), SyncedUtc = utcNow };
         Write(all);
     }
 
     public void Remove(string id)
     {
-        var all = Load();
+        var all = Load(true);
         if (all.Remove(id ?? ""))
             Write(all);
     }
