@@ -127,6 +127,7 @@ public static class OfflineStyleComposer
         WidthBase   = spec.WidthBase,
         Dash        = null,
         MinZoom     = spec.MinZoom,
+        MaxZoom     = spec.MaxZoom,
     };
 
     /// <summary>Strichmuster der Tunnel.</summary>
