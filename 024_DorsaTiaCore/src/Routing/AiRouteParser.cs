@@ -65,9 +65,9 @@ public static class AiRouteParser
 
             // The invariant culture requires a dot as the decimal separator, so "52,52" does not
             // parse and its row is dropped.
-            if (!double.TryParse(latStr, System.Globalization.NumberStyles.Any,
+            if (!double.TryParse(latStr, System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out double lat)) continue;
-            if (!double.TryParse(lonStr, System.Globalization.NumberStyles.Any,
+            if (!double.TryParse(lonStr, System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out double lon)) continue;
 
             waypoints.Add(new AiWaypoint(fallbackId++, name, lat, lon, address));
