@@ -17,7 +17,7 @@ public static class IntegratedRoutingCosting
     /// <summary>
     /// The default walking speed, used when the profile has no positive average speed.
     /// </summary>
-    public const double LaufenKmh = 10;
+    public const double LaufenKmh = 5;
     public const int WandernSchwierigkeit = 4;
 
     public static RoutingOptions Apply(RoutingOptions options, RoutingProfile? profile)
