@@ -98,7 +98,7 @@ public static class RoutingProfileCatalog
         RoutingPreferenceEnum.WindingnessNormal => RoutingPreferenceEnum.WindingnessNormal,
 
         RoutingPreferenceEnum.WindingnessHigh => RoutingPreferenceEnum.WindingnessHigh,
-        RoutingPreferenceEnum.Scenic => opt == RoutingOptimizationEnum.Allanex ? RoutingPreferenceEnum.WindingnessHigh : RoutingPreferenceEnum.WindingnessNormal,
+        RoutingPreferenceEnum.Scenic => opt == RoutingOptimizationEnum.Allanex ? RoutingPreferenceEnum.Scenic : RoutingPreferenceEnum.WindingnessNormal,
         _ => RoutingPreferenceEnum.WindingnessLow
     };
 
