@@ -399,9 +399,8 @@ public static class RoadbookDocx
             AddTypUndKategorie(poi, para);
 
             // For a route, the POI is placed after the nearest preceding route point. Its distance
-            // from the start is the cumulative distance of the point before that one plus the
-            // straight-line distance from the preceding point to the POI, so it is only printed
-            // when both points exist.
+            // from the start is the cumulative distance of the preceding point plus the
+            // straight-line distance from that point to the POI.
             var vorigerPunkt = PoiAbstaende.VorigerRoutenpunkt(route, poi.Latitude, poi.Longitude, shapingEingeschaltet);
             if (vorigerPunkt is not null)
             {
@@ -409,7 +408,7 @@ public static class RoadbookDocx
                 var abstand = PoiAbstaende.Km(vorigerPunkt.Latitude, vorigerPunkt.Longitude, poi.Latitude, poi.Longitude);
                 AddRun(" - " + t.Distanz + ": " + DorsaTia.Core.Helpers.Einheiten.DistanzGerundet(abstand, 2), ColorBlack, SizeSmall, true, true, para);
 
-                var punktDavor = PoiAbstaende.VorigerRoutenpunkt(route, vorigerPunkt.Latitude, vorigerPunkt.Longitude, shapingEingeschaltet);
+                var punktDavor = vorigerPunkt;
                 if (punktDavor is not null)
                 {
                     AddRun(t.DistanzVomStart + ": ", ColorRed, SizeSmall, true, false, para);
