@@ -490,7 +490,7 @@ public static class RoadbookXlsx
             row.Append(CreateCell(poi.Name ?? ""));
             row.Append(CreateCell(poi.Typ ?? ""));
             row.Append(CreateCell(poi.Kategorie ?? ""));
-            row.Append(CreateCell(poi.Telefon ?? ""));
+            row.Append(new Cell { StyleIndex = 1U, DataType = CellValues.String, CellValue = new CellValue(poi.Telefon ?? "") });
             row.Append(CreateCell(poi.Adresse ?? ""));
             row.Append(CreateCell(poi.Latitude, 7));
             row.Append(CreateCell(poi.Longitude, 7));
