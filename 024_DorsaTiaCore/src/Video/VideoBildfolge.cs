@@ -151,7 +151,7 @@ public static class VideoBildfolge
 
     public static string DistanzText(double km, bool meilen) =>
         meilen ? Math.Round(km * 0.621371192237334, 2).ToString("0.00", CultureInfo.InvariantCulture) + "mi"
-               : Math.Round(km, 2).ToString("0.", CultureInfo.InvariantCulture) + "km";
+               : Math.Round(km, 2).ToString("0.00", CultureInfo.InvariantCulture) + "km";
 
     public static string ZeitText(DateTime? zeit, TimeSpan? fahrzeit = null)
     {
