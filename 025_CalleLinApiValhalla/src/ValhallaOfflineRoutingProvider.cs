@@ -957,7 +957,7 @@ public class ValhallaOfflineRoutingProvider : IRoutingProvider
         Points = result.Points.Select(p => new GeoLocation(p.Lat, p.Lon)).ToList(),
         DistanceMeters = result.DistanceMeters,
         Duration = result.Duration,
-        Maneuvers = result.Maneuvers
+        Maneuvers = (result.Maneuvers ?? Array.Empty<ValhallaManeuver>())
             .Select(m => new RouteManeuver
             {
                 Location = new GeoLocation(m.Location.Lat, m.Location.Lon),
