@@ -108,9 +108,10 @@ namespace DorsaTia.Offline
                 // Layers whose tiers are all deselected are dropped entirely.
                 if (wanted.Count == 0) continue;
                 // The filter is rewritten only when some of its tiers were removed; for example
-                // ["in","tier",1,2,3] with tiers 1 and 3 becomes ["in","tier","1","3"].
+                // ["in","tier",1,2,3] with tiers 1 and 3 becomes ["in","tier",1,3], and
+                // ["in","tier","1","2","3"] becomes ["in","tier","1","3"].
                 if (wanted.Count != values.Count)
-                    layer["filter"] = BuildFilter(wanted);
+                    layer["filter"] = BuildFilter(wanted, (JsonArray)layer["filter"]);
                 kept.Add(layer);
             }
 
@@ -146,13 +147,15 @@ namespace DorsaTia.Offline
             return values;
         }
 
-        private static JsonArray BuildFilter(IReadOnlyList<int> tiers)
+        private static JsonArray BuildFilter(IReadOnlyList<int> tiers, JsonArray original)
         {
             JsonArray filter = new JsonArray(
                 JsonValue.Create(tiers.Count == 1 ? "==" : "in"),
                 JsonValue.Create(TierProperty));
+            // Each kept value is copied from the original filter, so numbers stay numbers and
+            // strings stay strings, matching the feature properties the filter was written for.
             foreach (int rank in tiers)
-                filter.Add(JsonValue.Create(rank.ToString(CultureInfo.InvariantCulture)));
+                filter.Add(original.Skip(2).First(v => CurvyTierSelection.ParseRank(ValueAsString(v)) == rank).DeepClone());
             return filter;
         }
 
