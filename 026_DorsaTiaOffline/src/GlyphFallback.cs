@@ -49,9 +49,9 @@ public static class GlyphFallback
     /// GetGlyphs returns the notdef glyph (0) for an uncovered character.</summary>
     public static bool CoversCodepoint(SkiaSharp.SKTypeface typeface, int codepoint)
     {
-        // ConvertFromUtf32 throws for a lone surrogate value, and Codepoints can yield one from
-        // malformed text.
-        var glyphs = typeface.GetGlyphs(char.ConvertFromUtf32(codepoint));
+        // Codepoints can yield a lone surrogate value from malformed text, which ToText keeps as
+        // its own character.
+        var glyphs = typeface.GetGlyphs(ToText(codepoint));
         // An empty glyph array counts as not covered, so a face that returns nothing never claims
         // the codepoint.
         return glyphs.Length > 0 && glyphs.All(g => g != 0);
@@ -141,12 +141,18 @@ public static class GlyphFallback
                     currentFace = face;
                 }
             }
-            current.Append(char.ConvertFromUtf32(cp));
+            current.Append(ToText(cp));
         }
         // Emits the last open run; without this the trailing text would be dropped.
         Flush();
         return runs;
     }
+
+    /// <summary>The string for one codepoint; a lone surrogate value becomes its single char.</summary>
+    private static string ToText(int codepoint) =>
+        codepoint >= 0xD800 && codepoint <= 0xDFFF
+            ? ((char)codepoint).ToString()
+            : char.ConvertFromUtf32(codepoint);
 
     /// <summary>Codepoints of <paramref name="text"/> (surrogate-aware).</summary>
     public static IEnumerable<int> Codepoints(string text)
