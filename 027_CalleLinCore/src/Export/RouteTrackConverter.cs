@@ -144,12 +144,6 @@ public static class RouteTrackConverter
                 });
             }
 
-            if (gpxSeg.TrackPoints.Count > 2)
-            {
-                gpxSeg.TrackPoints.RemoveAt(0);
-                gpxSeg.TrackPoints.RemoveAt(0);
-            }
-
             var newSegment = new GpxTrack
             {
                 Name = $"{route.Name} #{trackNumber++}"
