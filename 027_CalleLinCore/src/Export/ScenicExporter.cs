@@ -31,6 +31,18 @@ public static class ScenicExporter
         xml.WriteStartElement("metadata");
         xml.WriteElementString("name", routeName);
         xml.WriteEndElement();
+        if (waypoints != null)
+        {
+            foreach (var w in waypoints)
+            {
+                xml.WriteStartElement("wpt");
+                xml.WriteAttributeString("lat", w.Latitude.ToString("F6", ci));
+                xml.WriteAttributeString("lon", w.Longitude.ToString("F6", ci));
+                if (w.Altitude.HasValue)
+                    xml.WriteElementString("ele", w.Altitude.Value.ToString("F1", ci));
+                xml.WriteEndElement();
+            }
+        }
         xml.WriteStartElement("rte");
         xml.WriteElementString("name", routeName);
         foreach (var p in points)
