@@ -1434,9 +1434,9 @@ namespace DorsaTia.ViewModels
                 LocationSearchView view = new LocationSearchView();
                 view.Owner = (Window)MainViewModel.Parent;
                 view.DataContext = new LocationSearchViewModel(view.locationSearchMap, viewModel, null, HomeLocation);
-                if (view.ShowDialog().GetValueOrDefault())
+                if (view.ShowDialog().GetValueOrDefault() && view.DataContext.SelectedLocation is not null)
                 {
-                    // Immer home löschen
+                    // Home nur löschen, wenn eine neue Adresse gewählt wurde
                     HomeAddress = null;
                     HomeLocation = null;
                     if (view.DataContext.SelectedLocation is not null)
