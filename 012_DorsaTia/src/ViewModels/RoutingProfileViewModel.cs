@@ -596,6 +596,7 @@ namespace DorsaTia.ViewModels
                     SetProperty(ref icon, null);
                 else
                     SetProperty(ref icon, Path.GetFileName(value)); //only store the filename
+                iconSource = null;
                 OnPropertyChanged("IconPath");
             }
         }
@@ -624,8 +625,8 @@ namespace DorsaTia.ViewModels
         }
 
         /// <summary>
-        /// The bitmap is loaded on first read and cached in iconSource. Assigning Icon later does
-        /// not clear this cache.
+        /// The bitmap is loaded on first read and cached in iconSource until Icon is assigned
+        /// again.
         /// </summary>
         [Newtonsoft.Json.JsonIgnore]
         private BitmapSource iconSource;
