@@ -92,6 +92,7 @@ namespace DorsaTia.Views {
             this.SetScaleFactor(this, DorsaTia.Properties.Settings.Default.UIZoomFactor);
             
             global::Microsoft.Win32.SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+            Closed += (s, e) => global::Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
         }
         
         private void SystemEvents_DisplaySettingsChanged(object sender, System.EventArgs e) {
