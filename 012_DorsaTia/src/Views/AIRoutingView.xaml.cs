@@ -134,6 +134,7 @@ namespace DorsaTia.Views
             // A static system event that holds this window alive until it is detached. It refits
             // the window when monitors or resolutions change.
             Microsoft.Win32.SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+            Closed += (s, e) => Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
         }
 
         private void SystemEvents_DisplaySettingsChanged(object sender, EventArgs e)
