@@ -31,6 +31,7 @@ namespace DorsaTia.Views
         this.SetScaleFactor(this, DorsaTia.Properties.Settings.Default.UIZoomFactor);
       }
       Microsoft.Win32.SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+      Closed += (s, e) => Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
     }
 
     private void SystemEvents_DisplaySettingsChanged(object sender, System.EventArgs e)
