@@ -22,6 +22,7 @@ namespace DorsaTia.Views
             // The window refits itself whenever the display settings change, for example
             // resolution or monitor layout.
             SystemEvents.DisplaySettingsChanged += this.SystemEvents_DisplaySettingsChanged;
+            this.Closed += (s, e) => SystemEvents.DisplaySettingsChanged -= this.SystemEvents_DisplaySettingsChanged;
         }
 
         public new EulaViewModel DataContext
