@@ -23,6 +23,7 @@ namespace DorsaTia.Views {
 			InitializeComponent();
             this.SetScaleFactor(this, Settings.Default.UIZoomFactor);
             SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+            Closed += (s, e) => SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
 		}
 
 		private void SystemEvents_DisplaySettingsChanged (object sender, EventArgs e) {
