@@ -23,6 +23,7 @@ namespace DorsaTia.Views
       this.SetScaleFactor(this, Properties.Settings.Default.UIZoomFactor);
       // A change to the display settings refits the window to the current screen.
       Microsoft.Win32.SystemEvents.DisplaySettingsChanged += this.SystemEvents_DisplaySettingsChanged;
+      this.Closed += (s, e) => Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= this.SystemEvents_DisplaySettingsChanged;
     }
 
     /// <summary>
