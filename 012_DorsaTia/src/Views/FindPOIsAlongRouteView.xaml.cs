@@ -25,6 +25,7 @@ namespace DorsaTia.Views
 
             // Register event handler for display-settings changed
             Microsoft.Win32.SystemEvents.DisplaySettingsChanged += this.SystemEvents_DisplaySettingsChanged;
+            this.Closed += (s, e) => Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= this.SystemEvents_DisplaySettingsChanged;
         }
 
         /// <summary>
