@@ -25,6 +25,7 @@ namespace DorsaTia.Views {
                 this.SetScaleFactor(this, Settings.Default.UIZoomFactor);
             }
             SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+            Closed += (s, e) => SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
         }
 
         private void SystemEvents_DisplaySettingsChanged (object sender, EventArgs e) {
