@@ -26,9 +26,10 @@ namespace DorsaTia.Views
 
 			// scale the contents of the view
 			this.SetScaleFactor(this, Settings.Default.UIZoomFactor);
-			// Static event subscription that is never removed in the code shown, so it keeps this
-			// window referenced.
+			// Static event subscription, removed again when the window closes so it no longer keeps
+			// this window referenced.
 			SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+			Closed += (s, e) => SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
 
 		}
 
