@@ -28,6 +28,7 @@ namespace DorsaTia.Views
             Messenger.Default.Register<MapControlsMessage>(this, OnZoomMap);
             // The static SystemEvents handler keeps this window referenced until it is removed.
             SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+            Closed += (s, e) => SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
         }
 
         private void SystemEvents_DisplaySettingsChanged(object sender, EventArgs e)
