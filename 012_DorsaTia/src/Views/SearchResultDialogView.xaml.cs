@@ -88,6 +88,7 @@ namespace DorsaTia.Views {
             // The handler is static, so the window stays referenced until the handler is removed;
             // it re-fits the window when monitors change.
             SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+            Closed += (s, e) => SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
 		}
 
 		private void SystemEvents_DisplaySettingsChanged (object sender, EventArgs e) {
