@@ -31,8 +31,9 @@ namespace DorsaTia.Views
     {
       InitializeComponent();
       this.SetScaleFactor(this, DorsaTia.Properties.Settings.Default.UIZoomFactor);
-      // Static event subscription; the handler keeps this window reachable after it closes.
+      // Static event subscription, removed again when the window closes.
       Microsoft.Win32.SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+      Closed += (s, e) => Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
     }
 
     private void SystemEvents_DisplaySettingsChanged(object sender, EventArgs e)
