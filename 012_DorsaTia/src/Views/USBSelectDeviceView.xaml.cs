@@ -22,6 +22,7 @@ namespace DorsaTia.Views
       InitializeComponent();
       this.SetScaleFactor(this, Settings.Default.UIZoomFactor);
       SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+      Closed += (s, e) => SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
     }
 
     /// <summary>
