@@ -22,9 +22,10 @@ namespace DorsaTia.Views
 			this.InitializeComponent();
 
 			this.SetScaleFactor(this, Properties.Settings.Default.UIZoomFactor);
-			// Like the other dialogs, it stays subscribed to the static display event after
-			// closing.
+			// Like the other dialogs, it unsubscribes from the static display event when it
+			// closes.
 			SystemEvents.DisplaySettingsChanged += this.SystemEvents_DisplaySettingsChanged;
+			this.Closed += (s, e) => SystemEvents.DisplaySettingsChanged -= this.SystemEvents_DisplaySettingsChanged;
 		}
 
 		#region  Public properties - -------------------------------------------------------
