@@ -30,9 +30,10 @@ namespace DorsaTia.Views
 			this.InitializeComponent();
 
 			this.SetScaleFactor(this, Properties.Settings.Default.UIZoomFactor);
-			// The static event holds this window after it closes because the handler is never
-			// unsubscribed.
+			// The static event would hold this window after it closes, so the handler is
+			// unsubscribed on close.
 			SystemEvents.DisplaySettingsChanged += this.SystemEvents_DisplaySettingsChanged;
+			this.Closed += (s, e) => SystemEvents.DisplaySettingsChanged -= this.SystemEvents_DisplaySettingsChanged;
 		}
 
 		#region  Public properties - -------------------------------------------------------
