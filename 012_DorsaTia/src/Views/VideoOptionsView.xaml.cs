@@ -21,6 +21,7 @@ namespace DorsaTia.Views
             
             this.SetScaleFactor(this, Properties.Settings.Default.UIZoomFactor);
             Microsoft.Win32.SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
+            Closed += (s, e) => Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
         }
 
         private void SystemEvents_DisplaySettingsChanged(object sender, EventArgs e)
