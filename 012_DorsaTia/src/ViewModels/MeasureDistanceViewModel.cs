@@ -90,12 +90,12 @@ namespace DorsaTia.ViewModels
             {
                 if (from.IsValid() && to.IsValid())
                 {
-                    Distance = Math.Round(to.DistanceFrom(from), 2);
+                    Distance = to.DistanceFrom(from);
 
                     // Two points that land on the same spot after rounding do not count as a
                     // measurement, so the destination and the route are dropped. Setting To to
                     // null fires the To handler again.
-                    if (Distance == 0)
+                    if (Math.Round(Distance.Value, 2) == 0)
                     {
                         Distance = null;
                         To = null;
