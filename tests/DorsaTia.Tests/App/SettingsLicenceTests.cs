@@ -130,6 +130,28 @@ public sealed class SettingsLicenceTests
     }
 
     [AvaloniaFact]
+    public void AnalysisAverageOfASlowAndAFastLegIsTheDistanceOverTheTime()
+    {
+        using var s = new AppDataSandbox(withDatabase: false);
+        s.Main.LoadGpxFromFile(s.WriteFile("legs.gpx", """
+            <?xml version="1.0" encoding="utf-8"?>
+            <gpx version="1.1" creator="apptests" xmlns="http://www.topografix.com/GPX/1/1">
+              <trk><name>Zwei Tempi</name><trkseg>
+                <trkpt lat="46.50" lon="10.40"><time>2024-05-01T08:00:00Z</time></trkpt>
+                <trkpt lat="46.51" lon="10.40"><time>2024-05-01T08:06:00Z</time></trkpt>
+                <trkpt lat="46.54" lon="10.40"><time>2024-05-01T08:12:00Z</time></trkpt>
+              </trkseg></trk>
+            </gpx>
+            """));
+        RouteItemViewModel track = Assert.Single(s.Main.TrackList.Items);
+
+        var analysis = new AnalysisViewModel(track);
+
+        // About 1.1 km and 3.3 km in 6 minutes each: 4.4 km in 12 minutes, about 22 km/h.
+        Assert.Equal(track.DistanceKm / 0.2, analysis.AverageSpeedKmh, 0);
+    }
+
+    [AvaloniaFact]
     public void OfflineMapsViewModelListsTheCatalogueRegions()
     {
         using var s = new AppDataSandbox(withDatabase: false);
