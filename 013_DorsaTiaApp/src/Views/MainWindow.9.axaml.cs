@@ -56,6 +56,7 @@ public partial class MainWindow
                         $"{Loc.Instance["Db_Progress_AddingRouteToDatabase"]} {index}/{routes.Count}",
                         index,
                         progress);
+                    await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { }, Avalonia.Threading.DispatcherPriority.Background);
 
                     // Cancellation is checked after the progress report and before the add, so
                     // routes already added stay in the database and the rest are skipped.
