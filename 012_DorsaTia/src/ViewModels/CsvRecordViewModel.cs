@@ -116,12 +116,8 @@ namespace DorsaTia.ViewModels
                 // End of an item or of the record
                 if ((!isBetweenString && delimiter.Equals(c)) || charNo == countOfCharsInRecord)
                 {
-                    // Empty items are skipped, so an empty field shifts all later values one
-                    // column to the left.
-                    if (!string.IsNullOrEmpty(item))
-                    {
-                        items.Add(item.Trim());
-                    }
+                    // Empty items are kept, so every value stays in its own column.
+                    items.Add(item?.Trim() ?? string.Empty);
 
                     item = null;
                 }
@@ -295,9 +291,9 @@ namespace DorsaTia.ViewModels
         /// </summary>
         private static Regex RegexDouble { get; } = new Regex(@"-?\d+(?:\.\d+)");
         /// <summary>
-        /// Anchored at the start of the record. The class has no minus sign, so a POINT with
-        /// negative coordinates is not matched and stays as plain text.
+        /// Anchored at the start of the record. The class includes the minus sign, so a POINT with
+        /// negative coordinates is matched too.
         /// </summary>
-        private static Regex RegexPoint { get; } = new Regex(@"^\""*POINT\ \([0-9. ]*\)\""");
+        private static Regex RegexPoint { get; } = new Regex(@"^\""*POINT\ \([-0-9. ]*\)\""");
     }
 }
