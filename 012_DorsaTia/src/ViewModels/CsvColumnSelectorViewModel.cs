@@ -99,10 +99,10 @@ namespace DorsaTia.ViewModels
             }
         }
         /// <summary>
-        /// Lines that lack the delimiter are treated as continuations of a multi-line field. The
-        /// lines are joined until a second delimited line closes the record. For example, "a;b",
-        /// "street" and "c;d" become a single record with "a;b", "street" and "c;d" on separate
-        /// lines. If every line has the delimiter, the input is returned unchanged as a list.
+        /// Lines that lack the delimiter are treated as continuations of a multi-line field. Each
+        /// line with the delimiter starts a new record. For example, "a;b", "street" and "c;d"
+        /// become two records: "a;b" and "street" on separate lines, then "c;d". If every line
+        /// has the delimiter, the input is returned unchanged as a list.
         /// </summary>
         private List<string> PreParseRecords(string[] records)
         {
@@ -118,27 +118,28 @@ namespace DorsaTia.ViewModels
                     {
                         if (readLine.Contains(CurrentDelimiter))
                         {
-                            if (!firstPassThrough)
+                            // The record collected so far ends where the next delimited line
+                            // starts.
+                            if (firstPassThrough)
                             {
-                                newString = readLine;
-                                firstPassThrough = true;
-                            }
-                            else
-                            {
-                                // The "[newline]" marker stands in for line breaks while the lines
-                                // are being joined. It is replaced with CRLF once, after all
-                                // records are built.
-                                newString = $"{newString}[newline]{readLine}";
                                 preParsedRecords.Add(newString);
-                                firstPassThrough = false;
                             }
+                            newString = readLine;
+                            firstPassThrough = true;
                         }
                         else
                         {
-                            // Text collected after a record closes, with no later closing line, is
-                            // never added to the result.
+                            // The "[newline]" marker stands in for line breaks while the lines
+                            // are being joined. It is replaced with CRLF once, after all records
+                            // are built.
                             newString = $"{newString}[newline]{readLine}";
                         }
+                    }
+
+                    // The last record has no following line to close it.
+                    if (firstPassThrough)
+                    {
+                        preParsedRecords.Add(newString);
                     }
 
                     if (!preParsedRecords.IsNullOrEmpty())
