@@ -212,6 +212,7 @@ public sealed class DatabasePoiTests
     {
         Assert.Equal(new[] { "10.4531", "46.5286", "Stilfser Joch" }, CsvPoiParser.ParseRecord("\"POINT (10.4531 46.5286)\";Stilfser Joch", ';'));
         Assert.Equal(new[] { "POINT (10 46)", "Stilfser Joch", "46.5286", "10.4531" }, CsvPoiParser.ParseRecord("\"POINT (10 46)\",Stilfser Joch,46.5286,10.4531", ','));
+        Assert.Equal(new[] { "-3.7038", "40.4168", "", "Madrid" }, CsvPoiParser.ParseRecord("\"POINT (-3.7038 40.4168)\";;Madrid", ';'));
     }
 
     [AvaloniaFact]
