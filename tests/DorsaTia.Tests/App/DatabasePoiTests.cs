@@ -215,6 +215,13 @@ public sealed class DatabasePoiTests
         Assert.Equal(new[] { "-3.7038", "40.4168", "", "Madrid" }, CsvPoiParser.ParseRecord("\"POINT (-3.7038 40.4168)\";;Madrid", ';'));
     }
 
+    [Fact]
+    public void CsvRecordsAroundABlankLineStayApart()
+    {
+        var records = new CsvPoiParser().ParseRecords(new[] { "46.5286,10.4531,2757,Stilfser Joch", "", "46.3536,10.4878,2621,Gaviapass" });
+        Assert.Equal(new[] { "Stilfser Joch", "Gaviapass" }, records.Select(r => r[3]));
+    }
+
     [AvaloniaFact]
     public async Task EmptyOrColumnlessCsvGivesTheImportMessages()
     {
