@@ -172,14 +172,8 @@ namespace DorsaTia.Helpers
                     }
                 }
 
-                // File.Move on .NET Framework does not overwrite, so an existing target has to be
-                // deleted before the rename.
-                if (File.Exists(targetFile))
-                {
-                    File.Delete(targetFile);
-                }
-
-                File.Move(temporaryFile, targetFile);
+                // The move overwrites an existing target only once it succeeds, so a failed move leaves it in place.
+                File.Move(temporaryFile, targetFile, overwrite: true);
                 Trace.WriteLine("TdbBackupWriter: Sicherung erstellt: " + targetFile + "\n" + manifest.ToJson(), "Info");
                 return manifest;
             }
