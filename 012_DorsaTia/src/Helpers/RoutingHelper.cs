@@ -1346,7 +1346,7 @@ namespace DorsaTia.Helpers
 					var calcRoute = routePoint.CurrentCalculatedRoute;
 					var calcRouteNext = nextRoutePoint.CurrentCalculatedRoute;
 					var deadEnds = TryGetFirstNotMatchingPoint(calcRoute.RoutePoints.AsEnumerable().Reverse().ToList(), calcRouteNext.RoutePoints.ToList());
-					if (deadEnds.Count > 0)
+					if (deadEnds.Count > 1)
 					{
 						geaendert = true;
 						var last = deadEnds.Last();
@@ -1363,7 +1363,7 @@ namespace DorsaTia.Helpers
 		{
 			var dead = new List<DeadEndPoint>();
 			// Points are compared pair by pair up to the length of the shorter list; a pair less
-			// than 1 apart counts as shared road.
+			// than 1 apart counts as shared road, and the search stops at the first pair that does not.
 			for (int i = 0; i < a.Count && i < b.Count; i++)
 			{
 				if (a[i].GetDistanceFrom(b[i]) < 1)
@@ -1375,6 +1375,10 @@ namespace DorsaTia.Helpers
 					{
 						break;
 					}
+				}
+				else
+				{
+					break;
 				}
 			}
 
