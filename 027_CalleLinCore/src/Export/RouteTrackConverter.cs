@@ -43,18 +43,17 @@ public static class RouteTrackConverter
             if (k2 < routePoints.Count)
             {
                 // Gap verfeinern und nur die neuen Zwischenpunkte exportieren
-                var gap = new List<GpxRoutePoint>(k2 - i);
-                for (int m = i + 1; m < k2; m++)
+                var gap = new List<GpxRoutePoint>(k2 - i + 1);
+                for (int m = i; m <= k2; m++)
                 {
                     gap.Add(CloneForRefine(routePoints[m]));
                 }
-                // With fewer than two points there is no segment to split, so a single "calc"
-                // point between originals is dropped from the track.
+                // The gap holds both original points, so it always has two points to refine.
                 if (gap.Count >= 2)
                 {
                     var refined = RefineRoutePoints(gap);
-                    // The first and last refined points are skipped, so the exported points lie
-                    // strictly between the gap's ends.
+                    // The first and last refined points are the original points, which are added on
+                    // their own, so they are skipped.
                     for (int m = 0; m < refined.Count; m++)
                         if (m != 0 && m != refined.Count - 1)
                             gpxTrackSegment.TrackPoints.Add(ToGpxTrackPoint(refined[m]));
@@ -120,7 +119,7 @@ public static class RouteTrackConverter
             }
         }
 
-        splitIndices.Add(calcPoints.Count - 1);
+        splitIndices.Add(calcPoints.Count);
         int trackNumber = 1;
         for (int k = 0; k < splitIndices.Count - 1; k++)
         {
