@@ -53,7 +53,7 @@ namespace CalleLin.Core.Helpers
 
             // Only the farthest point is kept, and both halves are searched again with it as a
             // shared endpoint. Recursion depth can reach the point count on long routes.
-            if (maxDist > tolerance)
+            if (maxDist > tolerance && maxIdx > first)
             {
                 keep[maxIdx] = true;
                 Reduce(points, first, maxIdx, tolerance, keep);
