@@ -72,14 +72,14 @@ namespace DorsaTia.Helpers
             if (text != null && text.ToCharArray().Any(c => ansiCharacters.Contains(c)))
                 return Encoding.UTF8;
 
-            using (var sr = new StreamReader(filename, Encoding.ASCII, false))
+            using (var sr = new StreamReader(filename, Encoding.Latin1, false))
             {
                 text = sr.ReadToEnd();
                 sr.Close();
             }
 
             if (text != null && text.ToCharArray().Any(c => ansiCharacters.Contains(c)))
-                return Encoding.ASCII;
+                return Encoding.Latin1;
 
             return null;
         }
@@ -144,6 +144,7 @@ namespace DorsaTia.Helpers
         /// </summary>
         public static void CopyFilesRecursively(DirectoryInfo source, DirectoryInfo target)
         {
+            target.Create();
             foreach (DirectoryInfo dir in source.GetDirectories())
                 CopyFilesRecursively(dir, target.CreateSubdirectory(dir.Name));
 
