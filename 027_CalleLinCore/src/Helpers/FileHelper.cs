@@ -59,9 +59,9 @@ namespace CalleLin.Core.Helpers
                 return Encoding.UTF8;
             }
 
-            // ASCII decoding turns bytes above 127 into '?', so this second check cannot find
-            // those letters.
-            using (StreamReader file = new StreamReader(filename, Encoding.ASCII, false))
+            // Latin-1 decodes every byte above 127 to one character, so this second check finds
+            // those letters in single-byte text.
+            using (StreamReader file = new StreamReader(filename, Encoding.Latin1, false))
             {
                 bom = file.ReadToEnd();
                 file.Close();
@@ -69,7 +69,7 @@ namespace CalleLin.Core.Helpers
 
             if (bom != null && bom.ToCharArray().Any(c => ansiCharacters.Contains(c)))
             {
-                return Encoding.ASCII;
+                return Encoding.Latin1;
             }
             
             return null;
@@ -77,6 +77,7 @@ namespace CalleLin.Core.Helpers
 
         public static void CopyFilesRecursively(DirectoryInfo source, DirectoryInfo target)
         {
+            target.Create();
             // copy the subdirectories recursively
             foreach (DirectoryInfo dir in source.GetDirectories())
             {
