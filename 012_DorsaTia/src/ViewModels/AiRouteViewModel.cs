@@ -156,8 +156,8 @@ namespace DorsaTia.ViewModels
         var lonStr = cols[3].InnerText.Trim();
         // Coordinates are parsed with the invariant culture, so "49.2236" reads correctly in a
         // German locale. A row with either value unparsable is dropped.
-        if (!double.TryParse(latStr, NumberStyles.Any, CultureInfo.InvariantCulture, out double lat) ||
-            !double.TryParse(lonStr, NumberStyles.Any, CultureInfo.InvariantCulture, out double lon))
+        if (!double.TryParse(latStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double lat) ||
+            !double.TryParse(lonStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double lon))
           continue;
 
         var addressRaw = cols[4].InnerText.Trim();
