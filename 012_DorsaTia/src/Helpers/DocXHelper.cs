@@ -931,12 +931,12 @@ namespace DorsaTia.Helpers
           AddRun(precedingPoint.WaterMarkDisplayText, ColorGray, SizeSmall, true, false, paragraph);
           var distance = precedingPoint.RoutePoint.GetDistanceFrom(new GpxPoint() { Latitude = poi.Location.Latitude, Longitude = poi.Location.Longitude });
           AddRun($" - {Distance}: {Math.Round(distance, 2)} km", ColorBlack, SizeSmall, true, true, paragraph);
-          var precedingPrecedingPoint = route.GetPrecedingRoutePoint(precedingPoint.Latitude, precedingPoint.Longitude);
+          var precedingPrecedingPoint = precedingPoint;
           if (precedingPrecedingPoint != null)
           {
             AddRun($"{Resources.Text_DistanceFromStart}: ", ColorRed, SizeSmall, true, false, paragraph);
-            // Example: if the earlier point is 12.5 km from start and the POI lies 0.8 km from the
-            // preceding point, 13.3 km is printed.
+            // Example: if the preceding point is 12.5 km from start and the POI lies 0.8 km from
+            // it, 13.3 km is printed.
             var totalDistance = route.GetDistanceFromStart(precedingPrecedingPoint) + distance;
             AddRun($"{Math.Round(totalDistance, 2)} km", ColorBlack, SizeSmall, true, true, paragraph);
           }
