@@ -887,7 +887,7 @@ namespace DorsaTia.Helpers
             tRow.Append(cell);
             cell = CreateCell(poi.Category);
             tRow.Append(cell);
-            cell = CreateCell(poi.Phone);
+            cell = CreateCell(poi.Phone, DocumentFormat.OpenXml.Spreadsheet.CellValues.String);
             tRow.Append(cell);
             cell = CreateCell(poi.Address);
             tRow.Append(cell);
