@@ -350,9 +350,8 @@ namespace DorsaTia.ViewModels
             {
                 if (Settings.Default.CurrentDistanceUnit == 0)
                 {
-                    // The "0." format drops the fraction, so 12.46 km shows as "12km" even after
-                    // rounding to two places, while miles keep two decimals.
-                    DistanceDisplayText = Math.Round(Distance, 2).ToString("0.") + "km";
+                    // Kilometres keep two decimals like miles, so 12.46 km shows as "12.46km".
+                    DistanceDisplayText = Math.Round(Distance, 2).ToString("0.00") + "km";
                 }
                 else
                 {
