@@ -990,7 +990,7 @@ public class ValhallaOfflineRoutingProvider : IRoutingProvider
             .Select(p => new GeoLocation(p.Lat, p.Lon))
             .ToList();
 
-        var maneuvers = result.Maneuvers
+        var maneuvers = (result.Maneuvers ?? Array.Empty<ValhallaManeuver>())
             .Select(m => new RouteManeuver
             {
                 Location = new GeoLocation(m.Location.Lat, m.Location.Lon),
