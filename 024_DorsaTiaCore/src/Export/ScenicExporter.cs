@@ -10,7 +10,8 @@ namespace DorsaTia.Core.Export;
 public static class ScenicExporter
 {
     /// <summary>
-    /// Export the route points as a GPX route (rte/rtept) with name and elevation.
+    /// Export the waypoints as wpt and the route points as a GPX route (rte/rtept) with name and
+    /// elevation.
     /// </summary>
     public static void Export(Stream stream, string routeName, IReadOnlyList<GeoLocation> points, IReadOnlyList<GeoLocation> waypoints = null)
     {
@@ -31,6 +32,20 @@ public static class ScenicExporter
         writer.WriteStartElement("metadata");
         writer.WriteElementString("name", routeName);
         writer.WriteEndElement();
+
+        // GPX waypoints, which GPX 1.1 puts before the route
+        if (waypoints != null)
+        {
+            foreach (var wp in waypoints)
+            {
+                writer.WriteStartElement("wpt");
+                writer.WriteAttributeString("lat", wp.Latitude.ToString("F6", ci));
+                writer.WriteAttributeString("lon", wp.Longitude.ToString("F6", ci));
+                if (wp.Altitude.HasValue)
+                    writer.WriteElementString("ele", wp.Altitude.Value.ToString("F1", ci));
+                writer.WriteEndElement();
+            }
+        }
 
         // GPX route
         writer.WriteStartElement("rte");
