@@ -75,7 +75,7 @@ public static class CurvyOverlayStyleFilter
                 {
                     // Narrowing runs only when some values were dropped, so untouched filters keep
                     // their original form.
-                    layer["filter"] = BuildFilter(keptRanks, RankProperty);
+                    layer["filter"] = BuildFilter(keptRanks, RankProperty, (JsonArray)layer["filter"]!);
                 }
                 filtered.Add(layer);
                 continue;
@@ -95,7 +95,7 @@ public static class CurvyOverlayStyleFilter
             }
             if (kept.Count != tierValues.Count)
             {
-                layer["filter"] = BuildFilter(kept, TierProperty);
+                layer["filter"] = BuildFilter(kept, TierProperty, (JsonArray)layer["filter"]!);
             }
             filtered.Add(layer);
         }
@@ -155,14 +155,14 @@ public static class CurvyOverlayStyleFilter
     }
 
     /// <summary>Builds ["==", prop, x] for one value, ["in", prop, x, y, ...] otherwise.</summary>
-    private static JsonArray BuildFilter(IReadOnlyList<int> values, string property)
+    private static JsonArray BuildFilter(IReadOnlyList<int> values, string property, JsonArray original)
     {
         var filter = new JsonArray(values.Count == 1 ? "==" : "in", property);
         foreach (var value in values)
         {
-            // Values are written as strings, so a filter that named integers comes out naming
-            // strings after narrowing.
-            filter.Add(value.ToString(CultureInfo.InvariantCulture));
+            // Each value is copied from the original filter, so a filter that named integers
+            // still names integers after narrowing, and one that named strings names strings.
+            filter.Add(original.Skip(2).First(v => CurvyTierSelection.ParseRank(ValueAsString(v)) == value)!.DeepClone());
         }
         return filter;
     }
