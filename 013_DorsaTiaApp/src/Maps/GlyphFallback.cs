@@ -153,9 +153,9 @@ public static class GlyphFallback
                 currentFace = face;
             }
 
-            // ConvertFromUtf32 rebuilds surrogate pairs. It throws for a lone surrogate value
-            // passed through from Codepoints.
-            current.Append(char.ConvertFromUtf32(codepoint));
+            // ToText rebuilds surrogate pairs and keeps a lone surrogate value passed through from
+            // Codepoints as its own character.
+            current.Append(ToText(codepoint));
         }
 
         // Emits the final run, which the loop leaves pending.
@@ -167,9 +167,15 @@ public static class GlyphFallback
     public static bool CoversCodepoint(SKTypeface typeface, int codepoint)
     {
         // Same zero-glyph rule as CoversText, applied to one codepoint.
-        var glyphs = typeface.GetGlyphs(char.ConvertFromUtf32(codepoint));
+        var glyphs = typeface.GetGlyphs(ToText(codepoint));
         return glyphs.Length > 0 && glyphs.All(g => g != 0);
     }
+
+    /// <summary>The string for one codepoint; a lone surrogate value becomes its single char.</summary>
+    private static string ToText(int codepoint) =>
+        codepoint >= 0xD800 && codepoint <= 0xDFFF
+            ? ((char)codepoint).ToString()
+            : char.ConvertFromUtf32(codepoint);
 
     /// <summary>Codepoint enumeration that keeps surrogate pairs (emoji/Plane-1) intact.</summary>
     public static IEnumerable<int> Codepoints(string text)
