@@ -220,8 +220,7 @@ namespace DorsaTia.Core.Models
         /// </summary>
         public static string TryFindCategory(List<string> categories, string defaultValue)
         {
-            // A null or empty list gives defaultValue, but a non-empty list with no recognised
-            // entry gives null, so callers must handle both.
+            // A null or empty list, or a list with no recognised entry, gives defaultValue.
             if (categories.IsNullOrEmpty())
                 return defaultValue;
 
@@ -237,7 +236,7 @@ namespace DorsaTia.Core.Models
                     return POICategoryGoogle.GetDisplayText(poiCategory);
             }
 
-            return null;
+            return defaultValue;
         }
     }
 }
