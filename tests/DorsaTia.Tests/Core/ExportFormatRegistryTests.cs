@@ -85,4 +85,25 @@ public class ExportFormatRegistryTests
         Assert.Equal(new[] { "4", "0", "2" }, lines.Take(3).Select(l => l.Split('|')[3]));
         Assert.StartsWith("1150000|4812346|", lines[0]);
     }
+
+    [Fact]
+    public void ViaPointsTrackKeepsEveryCalculatedPoint()
+    {
+        // Two via-points with three calculated points about 11 m apart between them.
+        var route = new GpxRoute(new[]
+        {
+            new GpxRoutePoint(48.0, 11.0),
+            new GpxRoutePoint(48.0001, 11.0) { Source = "calc" },
+            new GpxRoutePoint(48.0002, 11.0) { Source = "calc" },
+            new GpxRoutePoint(48.0003, 11.0) { Source = "calc" },
+            new GpxRoutePoint(48.0004, 11.0),
+        }) { Name = "Tour" };
+
+        using var rd = new GpxReader(new MemoryStream(Write(ExportRouteFormat.ViaPoints, new RouteExportInput("Tour", route, null, Points, Points), "gpx")));
+        GpxTrack? track = null;
+        while (rd.Read())
+            if (rd.ObjectType == GpxObjectType.Track) track = rd.Track;
+
+        Assert.Equal(route.RoutePoints.Select(p => p.Latitude), track!.Segments.SelectMany(s => s.TrackPoints).Select(p => p.Latitude));
+    }
 }
