@@ -103,11 +103,11 @@ namespace DorsaTia.ViewModels
         public RoutingProfileViewModel(RoutingProfileV602 routingProfileV602)
         {            
             GUID = routingProfileV602.GUID;
+            RoutingType = (RoutingTypeEnum)routingProfileV602.RoutingType;
             Enum.TryParse(routingProfileV602.RoutingTravelMode, out routingTravelMode);
             if (RoutingTravelMode == TravelModeEnum.None)
                 RoutingTravelMode = TravelModeEnum.Car;
             DisplayName = routingProfileV602.DisplayName;
-            RoutingType = (RoutingTypeEnum)routingProfileV602.RoutingType;
             Description = routingProfileV602.Description;
             Icon = routingProfileV602.Icon;
             Enum.TryParse(routingProfileV602.RoutingOptimizations, out routingOptimizations);
@@ -596,6 +596,7 @@ namespace DorsaTia.ViewModels
                     SetProperty(ref icon, null);
                 else
                     SetProperty(ref icon, Path.GetFileName(value)); //only store the filename
+                iconSource = null;
                 OnPropertyChanged("IconPath");
             }
         }
@@ -624,8 +625,8 @@ namespace DorsaTia.ViewModels
         }
 
         /// <summary>
-        /// The bitmap is loaded on first read and cached in iconSource. Assigning Icon later does
-        /// not clear this cache.
+        /// The bitmap is loaded on first read and cached in iconSource until Icon is assigned
+        /// again.
         /// </summary>
         [Newtonsoft.Json.JsonIgnore]
         private BitmapSource iconSource;
@@ -742,7 +743,7 @@ namespace DorsaTia.ViewModels
         }
 
         /// <summary>
-        /// An empty unit is replaced on read by the Value, not the Key, of the first
+        /// An empty unit is replaced on read by the Key of the first
         /// DistanceUnitList entry.
         /// </summary>
         private string routingDistanceUnit;
@@ -751,7 +752,7 @@ namespace DorsaTia.ViewModels
             get
             {
                 if (routingDistanceUnit.IsNullOrEmpty())
-                    routingDistanceUnit = DistanceUnitList.First().Value;
+                    routingDistanceUnit = DistanceUnitList.First().Key;
                 return routingDistanceUnit;
             }
             set
