@@ -13,7 +13,6 @@ using DorsaTia.Properties;
 using DorsaTia.Models;
 using DorsaTia.Managers;
 using System.IO;
-using System.Text.RegularExpressions;
 using DorsaTia.MapTileSystem;
 using DorsaTia.CustomControls;
 
@@ -328,9 +327,10 @@ namespace DorsaTia.ViewModels
             try
             {
                 //-- Prepare url
-                string url = Regex.Replace(TileServerUriScheme, @"\{x\}", x.ToString(), RegexOptions.IgnoreCase);
-                url = Regex.Replace(url, @"\{y\}", y.ToString(), RegexOptions.IgnoreCase);
-                url = Regex.Replace(url, @"\{z\}", z.ToString(), RegexOptions.IgnoreCase);
+                string url = TileServerUriScheme
+                    .Replace("{x}", x.ToString(), StringComparison.OrdinalIgnoreCase)
+                    .Replace("{y}", y.ToString(), StringComparison.OrdinalIgnoreCase)
+                    .Replace("{z}", z.ToString(), StringComparison.OrdinalIgnoreCase);
 
                 // A quadkey replaces the x/y/z text; it is built from the original scheme with a
                 // case-sensitive match, so the quadkey placeholder must be written in lowercase.
