@@ -593,10 +593,10 @@ namespace DorsaTia.ViewModels
                     }
                 }
 
-                // Merged from the MainViewModel.13.cs override: the map GUI follows a map mode
-                // change and the hash tag filter its on/off switch. Its TrackSortMode/RouteSortMode
-                // and clipboard track/route mode cases are older names of the SelectedTrackSorting,
-                // SelectedRouteSorting and IsClipboardMonitorEnabled cases handled above.
+                // The map GUI follows a map mode change and the hash tag filter its on/off switch.
+                // TrackSortMode/RouteSortMode and the clipboard track/route mode are older names of
+                // the SelectedTrackSorting, SelectedRouteSorting and IsClipboardMonitorEnabled cases
+                // handled above.
                 if (propertyName == nameof(IsHashTagFilterActive))
                 {
                     UpdateHashtagFilter();
