@@ -489,7 +489,7 @@ namespace DorsaTia.ViewModels
                     return;
                 }
 
-                // Bugfix #2445 - find track-point based on whether streetview is activated or not.
+                // Find the track point based on whether street view is activated or not.
                 if (CurrentTrackPoint == null)
                 {
                     // With street view active, stepping starts from the point nearest the street

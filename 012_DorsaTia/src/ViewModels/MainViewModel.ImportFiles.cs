@@ -516,7 +516,7 @@ namespace DorsaTia.ViewModels
 				}
 				else
 				{
-					//#816: always try to set the map center, e.g. if the current location is out of map boundries
+					// Always try to set the map center, e.g. if the current location is out of map boundries
 					DisplayTrackOnMap(currentTrack);
 				}
 			}
@@ -580,7 +580,7 @@ namespace DorsaTia.ViewModels
 					}
 				}
 
-				//#816: always try to set the map center, e.g. if the current location is out of map boundries
+				// Always try to set the map center, e.g. if the current location is out of map boundries
 				DisplayRouteOnMap(currentRoute, setMapCenter);
 			}
 		}

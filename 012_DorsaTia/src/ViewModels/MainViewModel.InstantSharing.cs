@@ -46,7 +46,7 @@ namespace DorsaTia.ViewModels
 
                 CurrentTrackPoint = null;
 
-                // [Jitter #217] Sync the StreetView url validity (if any) with the updated selection
+                // Sync the StreetView url validity (if any) with the updated selection
                 if (IsStreetViewActive && ((ListView)args).SelectedItems.Count > 0)
                 {
                     if (StreetViewTrackPointPushpin.Location != null)

@@ -245,7 +245,7 @@ namespace DorsaTia.ViewModels
         }
 
         /// <summary>
-        /// Bugfix to reload color settings for tracks and routes, when no restart of the application is performed
+        /// Reloads the color settings for tracks and routes, so a palette change shows without restarting the application
         /// </summary>
         /// <param name="message"></param>
         private void OnColorPaletteChanged(Messages.ColorPaletteChangedMessage message)
