@@ -111,7 +111,7 @@ namespace DorsaTia.ViewModels
                 // earlier one, so the smallest bracket that fits wins. Example: a 1920x1080 device
                 // at 144 DPI gives scale 1.5 and 1280x720 logical units, which matches up to the
                 // 1280x720 check and ends at 0.7. Reordering the checks changes the result.
-                if ((width <= 3840 && height <= 2160) ||  // 4K-Display-Fallback, CMIYC-303
+                if ((width <= 3840 && height <= 2160) ||  // 4K-Display-Fallback
                     (width <= 2160 && height <= 3840))    // Same but portrait layout
                     UIZoomFactor = 1.2;
                 if ((width <= 3072 && height <= 1728) ||  // Windows-Display-Fallback-152%
@@ -220,7 +220,7 @@ namespace DorsaTia.ViewModels
                 if (parts != null)
                 {
                         var watch = Stopwatch.StartNew();
-                    // KAPITEL 19.1: Das Einlesen der Overlay-Routen geschieht im Hintergrund-Thread;
+                    // Das Einlesen der Overlay-Routen geschieht im Hintergrund-Thread;
                     // die ViewModels entstehen danach auf dem UI-Thread.
                     var loaded = await Task.Run(() =>
                     {
@@ -294,7 +294,7 @@ namespace DorsaTia.ViewModels
                 if (!lastLoadedTracks.IsNullOrEmpty())
                 {
                     // Pro Track wird nur die Huelle angelegt; die uebrigen Dateien werden
-                    // vollstaendig gelesen. CMIYC-268, Kapitel 15.2.
+                    // vollstaendig gelesen.
                     var remaining = RestoreTrackShells(lastLoadedTracks);
 
                     if (remaining.Any())
@@ -316,7 +316,7 @@ namespace DorsaTia.ViewModels
                         $"Routen bereit: {lastLoadedRoutes.Count - remaining.Count} als Huelle, {remaining.Count} vollstaendig gelesen");
                 }
 
-                // CMIYC-169: Auswahl-Zustand der zuletzt geladenen Tracks wiederherstellen.
+                // Auswahl-Zustand der zuletzt geladenen Tracks wiederherstellen.
                 if (Tracks.Any())
                 {
                     // Erst alle Tracks deselektieren (sicherer Reset auf definierten Zustand)
@@ -368,7 +368,7 @@ namespace DorsaTia.ViewModels
             }
             finally
             {
-                // KAPITEL 21.1: Die fertig restaurierte Header-Sicht ist der Referenzzustand.
+                // Die fertig restaurierte Header-Sicht ist der Referenzzustand.
                 foreach (var trackHeader in Tracks.Where(t => t.IsHeaderOnly))
                     trackHeader.MarkHeaderBaseline();
                 foreach (var routeHeader in Routes.Where(r => r.IsHeaderOnly))
@@ -381,10 +381,9 @@ namespace DorsaTia.ViewModels
         }
 
         /// <summary>
-        /// KAPITEL 20.5: Legt fuer die gespeicherten Tracks die Huelle an.
+        /// Legt fuer die gespeicherten Tracks die Huelle an.
         /// Liefert die Dateien, die vollstaendig gelesen werden muessen:
         /// Lazy-Loading aus, nicht huellenfaehig oder fehlgeschlagene Huellenanlage.
-        /// CMIYC-268, Kapitel 15.2.
         /// </summary>
         private List<string> RestoreTrackShells(List<LastLoadedGpxFile> entries)
         {
@@ -420,7 +419,7 @@ namespace DorsaTia.ViewModels
         }
 
         /// <summary>
-        /// KAPITEL 20.5: Analog zu RestoreTrackShells, fuer Routen.
+        /// Analog zu RestoreTrackShells, fuer Routen.
         /// </summary>
         private List<string> RestoreRouteShells(List<LastLoadedGpxFile> entries)
         {
@@ -517,7 +516,7 @@ namespace DorsaTia.ViewModels
                 Settings.Default.WellKnownRouteLocation = StreetViewRoutePointPushpin.Location;
                 Settings.Default.WellKnownRouteLocationText = StreetViewRoutePointPushpin.Content as string;
 
-                // CMIYC-14: persist edits of Tracks/Routes to the local cache before
+                // Persist edits of Tracks/Routes to the local cache before
                 // LastLoadedManager.SaveLastLoadedTracksAndRoutes so the cache file paths
                 // are the ones that get saved.
                 PersistUnsavedTracks();
@@ -543,7 +542,7 @@ namespace DorsaTia.ViewModels
                 // POI visibility is only stored as on when there is at least one POI.
                 Settings.Default.IsPOIsVisible = IsPOIsVisible && POIs.Count > 0;
 
-                // KAPITEL 24: Datenbank-Sicht mit letzter Kategorie, Hoehe und Sichtbarkeit
+                // Datenbank-Sicht mit letzter Kategorie, Hoehe und Sichtbarkeit
                 Settings.Default.IsDatabaseViewActive = IsDatabaseViewActive;
                 Settings.Default.LastSelectedDatabaseCategory = (int)DatabaseViewModel.SelectedCategory;
                 // The database view height is only stored while that view is active, so a hidden
@@ -591,7 +590,7 @@ namespace DorsaTia.ViewModels
         }
 
         /// <summary>
-        /// CMIYC-14: Jeder Track wird in eine lokale Cache-Datei geschrieben. Liegt er bereits
+        /// Jeder Track wird in eine lokale Cache-Datei geschrieben. Liegt er bereits
         /// in einer Cache-Datei, wird diese in-place aktualisiert (gleicher GUID), sodass kein
         /// Datei-Leak entsteht. Nach einem Neustart stehen die Edits so wieder zur Verfuegung.
         /// </summary>
@@ -603,7 +602,7 @@ namespace DorsaTia.ViewModels
             {
                 foreach (var track in Tracks)
                 {
-                    // KAPITEL 21.1: Eine unveraenderte Header-Gruppe (Nur-Kopf) wird nicht geschrieben,
+                    // Eine unveraenderte Header-Gruppe (Nur-Kopf) wird nicht geschrieben,
                     // eine geaenderte erst nach dem Nachladen ihrer Punkte.
                     if (track.IsHeaderOnly)
                     {
@@ -650,7 +649,7 @@ namespace DorsaTia.ViewModels
             {
                 foreach (var route in Routes)
                 {
-                    // KAPITEL 21.1: analog PersistUnsavedTracks
+                    // Analog PersistUnsavedTracks
                     if (route.IsHeaderOnly)
                     {
                         if (!route.IsHeaderModified)
