@@ -373,9 +373,9 @@ namespace DorsaTia.ViewModels
                     Messenger.Default.Send(editPOIMessage);
                     if (editPOIMessage.DialogResult == true)
                     {
-                        var vm1 = new PoiViewModel(poi);
-                        POIs.Add(vm1);
-                        Map.TryAddPushPin(vm1.Pushpin);
+                        var poiViewModel = new PoiViewModel(poi);
+                        POIs.Add(poiViewModel);
+                        Map.TryAddPushPin(poiViewModel.Pushpin);
                     }
                 }
             }

@@ -215,10 +215,10 @@ namespace DorsaTia.ViewModels
                         MapRouteMap.Locations.Add(endPoint.RoutePoint.GetLocation());
 
                         // Index der Route in Children ermittelt
-                        int iindex = Map.Children.Add(MapRouteMap);
+                        int childIndex = Map.Children.Add(MapRouteMap);
 
                         // Opacity aus dem Settings-Slider (in Prozent)
-                        Map.Children[iindex].Opacity = (int)StrokeOpacity / 100d;
+                        Map.Children[childIndex].Opacity = (int)StrokeOpacity / 100d;
 
                         if(IsPushpinsEnabled)
                         {
