@@ -82,7 +82,7 @@ namespace DorsaTia.ViewModels
                     // of its points.
                     if (count > maxPointsFromSettings)
                     {
-                        additionalFactor = count / (double)maxPointsFromSettings;
+                        additionalFactor = count / maxPointsFromSettings;
                         if (additionalFactor < 1)
                         {
                             additionalFactor = 1;

@@ -55,7 +55,7 @@ namespace DorsaTia.ViewModels
             {
                 ProgressInfoManager.Current.Close(false, "ExecuteShareRouteCommand");
 
-                MessageBoxEx.Show((Window)Parent, Properties.Resources.Error_AnErrorOccured + " " + ex.Message, new object[]
+                MessageBoxEx.Show(Parent, Properties.Resources.Error_AnErrorOccured + " " + ex.Message, new object[]
                 {
                     Properties.Resources.Text_Error,
                     MessageBoxButton.OK,
@@ -229,7 +229,7 @@ namespace DorsaTia.ViewModels
                 // be edited for several tracks at once.
                 var hashTagsManageView = new Views.HashTagsManageView()
                 {
-                    Owner = (Window)GetMainWindow(),
+                    Owner = GetMainWindow(),
                     DataContext = new HashTagsManageViewModel(this, Tracks.Where(t => t.IsSelected == true).ToList())
                 };
 
@@ -269,7 +269,7 @@ namespace DorsaTia.ViewModels
             {
                 var hashTagsManageView = new Views.HashTagsManageView()
                 {
-                    Owner = (Window)GetMainWindow(),
+                    Owner = GetMainWindow(),
                     DataContext = new HashTagsManageViewModel(this, Routes.Where(t => t.IsSelected == true).ToList())
                 };
 
@@ -632,7 +632,7 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                MessageBoxEx.Show((Window)Parent, "Merging the routes failed: " + ex.Message, new object[]
+                MessageBoxEx.Show(Parent, "Merging the routes failed: " + ex.Message, new object[]
                 {
                     Properties.Resources.Text_Error,
                     MessageBoxButton.OK,
@@ -729,7 +729,7 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                MessageBoxEx.Show((Window)Parent, "Merging the routes failed: " + ex.Message, new object[]
+                MessageBoxEx.Show(Parent, "Merging the routes failed: " + ex.Message, new object[]
                 {
                     Properties.Resources.Text_Error,
                     MessageBoxButton.OK,

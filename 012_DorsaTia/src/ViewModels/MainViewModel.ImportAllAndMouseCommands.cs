@@ -81,7 +81,7 @@ namespace DorsaTia.ViewModels
                 }
 
                 ImportOptionsDialogViewModel importOptionsDialogViewModel = new ImportOptionsDialogViewModel();
-                ImportOptionsDialog importOptionsDialog = new ImportOptionsDialog { Owner = (Window)Parent, DataContext = importOptionsDialogViewModel };
+                ImportOptionsDialog importOptionsDialog = new ImportOptionsDialog { Owner = Parent, DataContext = importOptionsDialogViewModel };
                 // A dialog closed without a true result counts as cancel; the progress window has
                 // not been opened yet, so the Close in finally has nothing to undo.
                 if (!importOptionsDialog.ShowDialog().GetValueOrDefault())
@@ -92,7 +92,7 @@ namespace DorsaTia.ViewModels
                 // The maximum of 17 is fixed, while increments happen only for steps that run: the
                 // database POI, track, route and POI steps skip their increment when disabled or
                 // when no matching files exist, so the bar may end short of full.
-                ProgressInfoManager.Current.Open((Window)Parent, 0, 17, 0, Resources.Progress_ImportActive);
+                ProgressInfoManager.Current.Open(Parent, 0, 17, 0, Resources.Progress_ImportActive);
 
                 // -------------------------------------------------------------------------------------
 

@@ -197,7 +197,7 @@ namespace DorsaTia.ViewModels
             catch (Exception ex)
             {
                 MessageBoxEx.Show(
-                    (string)Resources.Text_ImportFailed + " " + ex.Message,
+                    Resources.Text_ImportFailed + " " + ex.Message,
                     Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Hand);
             }
         }
@@ -354,7 +354,7 @@ namespace DorsaTia.ViewModels
                 // does not leave it open.
                 ProgressInfoManager.Current.Close(false, "ExecuteInstantSharingExportCommand");
                 MessageBoxEx.Show(
-                    (string)Resources.Text_ExportFailed + " " + ex.Message,
+                    Resources.Text_ExportFailed + " " + ex.Message,
                     Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Hand);                
             }
             finally
@@ -532,7 +532,7 @@ namespace DorsaTia.ViewModels
                 ProgressInfoManager.Current.Close(false, "ExecuteInstantSharingImportCommand");
 
                 MessageBoxEx.Show(
-                    (string)Resources.Text_ImportFailed + " " + ex.Message, 
+                    Resources.Text_ImportFailed + " " + ex.Message, 
                     Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Hand);
             }
         }
@@ -627,7 +627,7 @@ namespace DorsaTia.ViewModels
             {
                 ProgressInfoManager.Current.Close(false, "ReadGpxFilesAsync");
 
-                MessageBoxEx.Show((string)Resources.Text_ImportFailed + " " + ex.Message, Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBoxEx.Show(Resources.Text_ImportFailed + " " + ex.Message, Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Hand);
             }
             finally
             {

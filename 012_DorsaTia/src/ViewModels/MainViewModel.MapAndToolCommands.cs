@@ -287,7 +287,7 @@ namespace DorsaTia.ViewModels
 						new Views.ChangeLanguageDialog
 						{
 								// Parent must be a Window, or this cast throws.
-								Owner = (Window)Parent
+								Owner = Parent
 						}.ShowDialog();
 				}
 
@@ -574,7 +574,7 @@ namespace DorsaTia.ViewModels
 						{
 								var view = new Views.WeatherView
 								{
-										Owner = (Window)Parent,
+										Owner = Parent,
 								};
 								var viewModel = new WeatherViewModel(this);
 								view.DataContext = viewModel;
@@ -603,7 +603,7 @@ namespace DorsaTia.ViewModels
 				{
 						try
 						{
-								Contracts.IInfoProvider route = (CurrentTrack != null) ? CurrentTrack as Contracts.IInfoProvider : CurrentRoute as Contracts.IInfoProvider;
+								Contracts.IInfoProvider route = (CurrentTrack != null) ? CurrentTrack : CurrentRoute;
 						}
 						catch (Exception ex)
 						{

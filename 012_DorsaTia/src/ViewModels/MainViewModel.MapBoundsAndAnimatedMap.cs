@@ -414,7 +414,7 @@ namespace DorsaTia.ViewModels
 				return;
 			}
 
-			var boundsPolyline = CreatePolyLine(Color.FromRgb(255, 255, 255), (string)null, (DoubleCollection)null);
+			var boundsPolyline = CreatePolyLine(Color.FromRgb(255, 255, 255), null, null);
 			foreach (var point in gpxPoints.Where(p => p.HasLocation()).ToList().TakeMax(256))
 			{
 				boundsPolyline.Locations.Add(point.GetLocation());

@@ -38,11 +38,11 @@ namespace DorsaTia.ViewModels
                     // tested, so the export decision uses current state.
                     if (message.OldTrack != null && message.OldTrack.TrackViewModels?.Any() == true)
                     {
-                        (message.OldTrack as CurrentTrackViewModel).TrackViewModels.ToList().ForEach(_ => _.UpdateIsCachedTrack());
+                        message.OldTrack.TrackViewModels.ToList().ForEach(_ => _.UpdateIsCachedTrack());
                     }
                     if (message.NewTrack != null && message.NewTrack.TrackViewModels?.Any() == true)
                     {
-                        (message.NewTrack as CurrentTrackViewModel).TrackViewModels.ToList().ForEach(_ => _.UpdateIsCachedTrack());
+                        message.NewTrack.TrackViewModels.ToList().ForEach(_ => _.UpdateIsCachedTrack());
                     }
 
                     // Track changed, has cachedTrack as one of the tracks and is dirty => export.
@@ -67,7 +67,7 @@ namespace DorsaTia.ViewModels
                     // as changes.
                     if (message.NewTrack != null && message.NewTrack.TrackViewModels?.Any() == true)
                     {
-                        (message.NewTrack as CurrentTrackViewModel).TrackViewModels.ToList().ForEach(_ => _.IsDirty = false);
+                        message.NewTrack.TrackViewModels.ToList().ForEach(_ => _.IsDirty = false);
                     }
 
                     LastLoadedManager.SaveLastLoadedTracksAndRoutes(this);
@@ -84,8 +84,8 @@ namespace DorsaTia.ViewModels
             try
             {
                 // Update cached/cache entry/route property.
-                (message.OldRoute as RouteViewModel)?.UpdateIsCachedRoute();
-                (message.NewRoute as RouteViewModel)?.UpdateIsCachedRoute();
+                message.OldRoute?.UpdateIsCachedRoute();
+                message.NewRoute?.UpdateIsCachedRoute();
 
                 // Write current route into cache, if it is dirty.
                 if (message.OldRoute != null && message.OldRoute.IsCachedRoute && message.OldRoute.IsDirty)

@@ -212,7 +212,7 @@ namespace DorsaTia.ViewModels
                     if (CurrentRoute.RoutePoints.Any(p => p.IsSelected))
                     {
                         var view = new LocationSearchView();
-                        view.Owner = (Window)Parent;
+                        view.Owner = Parent;
                         // Only the first selected route point is edited, even when several are
                         // selected.
                         var routePoint = CurrentRoute.RoutePoints.First(p => p.IsSelected);
@@ -240,7 +240,7 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                MessageBoxEx.Show((Window)Parent, $"Location search failed: {ex.Message}", Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBoxEx.Show(Parent, $"Location search failed: {ex.Message}", Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -249,7 +249,7 @@ namespace DorsaTia.ViewModels
             try
             {
                 var view = new LocationSearchView();
-                view.Owner = (Window)Parent;
+                view.Owner = Parent;
                 var routePoint = new EditGpxRoutePointViewModel(initialLocation);
                 // When a current route has points, the search starts at its last point instead of
                 // the clicked location, so that the new route continues from there.
@@ -275,7 +275,7 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                MessageBoxEx.Show((Window)Parent, $"Location search failed: {ex.Message}", Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBoxEx.Show(Parent, $"Location search failed: {ex.Message}", Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
             return null;

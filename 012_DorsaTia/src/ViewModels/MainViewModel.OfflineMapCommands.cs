@@ -580,7 +580,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
             };
             passesManageView = new PassesManageView
             {
-                Owner = (Window)GetMainWindow(),
+                Owner = GetMainWindow(),
                 DataContext = passesManageViewModel
             };
             // Clearing the field on close allows the view to be opened again.
@@ -678,7 +678,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
         {
             // A null or invalid location returns before any view state changes, so a bad click
             // leaves hotel map and street view untouched.
-            if (location == null || !location.IsValid((double?)null, (double?)null))
+            if (location == null || !location.IsValid(null, null))
             {
                 return;
             }
@@ -726,7 +726,7 @@ public partial class MainViewModel : ViewModelBase, IPopupCommandProvider, IPopu
                 PassDialogViewModel viewModel = new PassDialogViewModel(pass, countryName, CreateRouteFromClickedLocationCommand.CanExecute(null), AddViaPointAtClickedLocationCommand.CanExecute(null), CreateRouteToClickedLocationCommand.CanExecute(null), ShowStreetViewCommand.CanExecute(null));
                 PassDialog passDialog = new PassDialog
                 {
-                    Owner = (Window)GetMainWindow(),
+                    Owner = GetMainWindow(),
                     DataContext = viewModel
                 };
                 // The action is only run once the dialog has closed, which the user's choice is

@@ -140,7 +140,7 @@ namespace DorsaTia.ViewModels
                     if (Parent != null)
                     {
                         Map.ForceRefresh();
-                        Parent.SetScaleFactor((Window)Parent, UIZoomFactor);
+                        Parent.SetScaleFactor(Parent, UIZoomFactor);
 
                         Settings.Default.UIZoomFactor = UIZoomFactor;
                         Settings.Default.Save();

@@ -641,7 +641,7 @@ namespace DorsaTia.ViewModels
         private void ExecuteToggleAutoShapingCommand()
         {
             // The toggle cycles Auto, Manual, Disabled and back to Auto.
-            switch ((ShapingPointOptionEnum)ShapingPointOption)
+            switch (ShapingPointOption)
             {
                 case ShapingPointOptionEnum.Auto:
                     ShapingPointOption = ShapingPointOptionEnum.Manual;

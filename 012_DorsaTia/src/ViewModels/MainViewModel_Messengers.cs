@@ -115,7 +115,7 @@ namespace DorsaTia.ViewModels
                 {
                     // Silent mode suppresses only this warning; template copying and selection
                     // still happen.
-                    MessageBoxEx.Show((Window)this.Parent, Resources.Warning_GarageOrProfilesEmpty, Resources.Text_Caution, MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBoxEx.Show(this.Parent, Resources.Warning_GarageOrProfilesEmpty, Resources.Text_Caution, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
 
                 // if routingprofiles are empty, copy the templates
@@ -415,7 +415,7 @@ namespace DorsaTia.ViewModels
                                         }
                                         catch (Exception ex)
                                         {
-                                            Trace.WriteLine(string.Format("OnFileDownloaded failed: {0}", (object)ex), "Error");
+                                            Trace.WriteLine(string.Format("OnFileDownloaded failed: {0}", ex), "Error");
                                         }
                                         finally
                                         {
@@ -428,7 +428,7 @@ namespace DorsaTia.ViewModels
                                             }
                                             catch (Exception ex)
                                             {
-                                                Trace.WriteLine(string.Format("MainViewModel.OnFileDownloaded failed: {0}", (object)ex), "Error");
+                                                Trace.WriteLine(string.Format("MainViewModel.OnFileDownloaded failed: {0}", ex), "Error");
                                             }
                                         }
                                     });
@@ -452,7 +452,7 @@ namespace DorsaTia.ViewModels
                                         }
                                         catch (Exception ex)
                                         {
-                                            Trace.WriteLine(string.Format("MainViewModel.OnFileDownloaded - text/x-vcard: failed: {0}", (object)ex), "Error");
+                                            Trace.WriteLine(string.Format("MainViewModel.OnFileDownloaded - text/x-vcard: failed: {0}", ex), "Error");
                                         }
 
                                         if (File.Exists(message.Filename))
@@ -536,7 +536,7 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                Trace.WriteLine(string.Format("MainViewModel.OnFileDownloaded failed: {0}", (object)ex), "Error");
+                Trace.WriteLine(string.Format("MainViewModel.OnFileDownloaded failed: {0}", ex), "Error");
             }
         }
 
@@ -560,7 +560,7 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                Trace.WriteLine(string.Format("MainViewModel.OnRefreshTrackMetrics failed: {0}", (object)ex), "Error");
+                Trace.WriteLine(string.Format("MainViewModel.OnRefreshTrackMetrics failed: {0}", ex), "Error");
             }
         }
 
@@ -577,7 +577,7 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                Trace.WriteLine(string.Format("MainViewModel.OnRefreshRouteMetrics failed: {0}", (object)ex), "Error");
+                Trace.WriteLine(string.Format("MainViewModel.OnRefreshRouteMetrics failed: {0}", ex), "Error");
             }
         }
 
@@ -733,7 +733,7 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                Trace.WriteLine(string.Format("MainViewModel.OnAddPOIToPOIs failed: {0}", (object)ex), "Error");
+                Trace.WriteLine(string.Format("MainViewModel.OnAddPOIToPOIs failed: {0}", ex), "Error");
             }
         }
     }
