@@ -13,7 +13,7 @@ namespace DorsaTia.App.ViewModels;
 /// </summary>
 public partial class MainWindowViewModel : ViewModelBase
 {
-	// Taken over from MainWindowViewModel.13.cs (left out of the build as a repeat): the members
+	// Taken over from MainWindowViewModel.RepeatedCommands.cs (left out of the build as a repeat): the members
 	// only it held, and its change hooks, which fit the other fragments better than the copies they replace.
 	[ObservableProperty]
 	private Bitmap? _sharingImage;
