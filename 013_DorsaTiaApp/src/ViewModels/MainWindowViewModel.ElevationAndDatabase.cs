@@ -425,17 +425,17 @@ public partial class MainWindowViewModel : ViewModelBase
     public CacheExplorerViewModel? CacheExplorerVm { get; private set; }
     public PoiLiveViewModel? PoiLive { get; private set; }
 
-    /// <summary>Soll-Zustand der POI-Schicht geaendert (#34) — Schicht neu aufbauen.</summary>
+    /// <summary>Soll-Zustand der POI-Schicht geaendert — Schicht neu aufbauen.</summary>
     public event Action? PoiLayerRefreshRequested;
 
     public void RequestPoiLayerRefresh() => PoiLayerRefreshRequested?.Invoke();
 
-    /// <summary>Karte auf einen Punkt zentrieren (#22: Filter-Treffer im POI-Dialog).</summary>
+    /// <summary>Karte auf einen Punkt zentrieren (Filter-Treffer im POI-Dialog).</summary>
     public event Action<double, double, int?>? CenterMapRequested;
     public void CenterMapAt(double lat, double lon, int? zoomLevel = null)
         => CenterMapRequested?.Invoke(lat, lon, zoomLevel);
 
-    /// <summary>Sichtbarer Kartenausschnitt in WGS84 (#22: Dialog "suche im Kartenausschnitt"); Anbieter vom Hauptfenster.</summary>
+    /// <summary>Sichtbarer Kartenausschnitt in WGS84 (Dialog "suche im Kartenausschnitt"); Anbieter vom Hauptfenster.</summary>
     public Func<DorsaTia.Data.Repositories.GeoBounds?>? MapBoundsProvider { get; set; }
 
     public DorsaTia.App.Services.Database.GpxDatabaseService? GpxDatabase { get; private set; }
@@ -443,7 +443,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>POI-Dialog bearbeiten (im Hauptfenster verdrahtet); null wo nicht (Headless).</summary>
     public Func<DorsaTia.Data.Entities.POI, Task<bool>>? EditPoiHandler { get; set; }
 
-    /// <summary>Nach geändertem POI die markierten POIs neu einzeichnen (#4).</summary>
+    /// <summary>Nach geändertem POI die markierten POIs neu einzeichnen.</summary>
     public async Task<bool> RequestEditPoiAsync(DorsaTia.Data.Entities.POI poi)
     {
         // Without a handler, for example when running headless, the call reports no change and the
@@ -455,33 +455,33 @@ public partial class MainWindowViewModel : ViewModelBase
         return geaendert;
     }
 
-    /// <summary>POI-Import (P1.8): übergebene Dateien importieren (#27).
+    /// <summary>POI-Import: übergebene Dateien importieren.
     /// <c>null</c> öffnet vorher die Auswahl.</summary>
     public Func<IReadOnlyList<string>?, Task>? ImportPoisHandler { get; set; }
     public Task RequestImportPoisAsync(IReadOnlyList<string>? files = null)
         => ImportPoisHandler?.Invoke(files) ?? Task.CompletedTask;
 
-    /// <summary>POI-Export (P1.9): Dialog mit fester Vorauswahl der übergebenen POIs.</summary>
+    /// <summary>POI-Export: Dialog mit fester Vorauswahl der übergebenen POIs.</summary>
     public Func<IReadOnlyList<DorsaTia.Data.Entities.POI>, Task>? ExportPoisHandler { get; set; }
     public Task RequestExportPoisAsync(IReadOnlyList<DorsaTia.Data.Entities.POI> pois)
         => ExportPoisHandler?.Invoke(pois) ?? Task.CompletedTask;
 
-    /// <summary>Hash-Tag-Verwaltung (#28): Dialog zu einem Objekt bzw. mehreren (Sammelbearbeitung).</summary>
+    /// <summary>Hash-Tag-Verwaltung: Dialog zu einem Objekt bzw. mehreren (Sammelbearbeitung).</summary>
     public Func<DorsaTia.Data.GpxItemType, IReadOnlyList<int>, Task>? ManageHashTagsHandler { get; set; }
     public Task RequestManageHashTagsAsync(DorsaTia.Data.GpxItemType type, IReadOnlyList<int> ids)
         => ManageHashTagsHandler?.Invoke(type, ids) ?? Task.CompletedTask;
 
-    /// <summary>Karteneintrag in der Datenbank (#18 Aktion im Kartenmarker): Datenbank einreihen + Objekt darin markieren.</summary>
+    /// <summary>Karteneintrag in der Datenbank (Aktion im Kartenmarker): Datenbank einreihen + Objekt darin markieren.</summary>
     public Action<DorsaTia.Data.GpxItemType, IReadOnlyList<int>>? SelectInDatabaseHandler { get; set; }
 
-    /// <summary>Markierung in der Datenbankansicht — aus "Datenbank zeigen/markieren" und der Tag-Verwaltung (#28).</summary>
+    /// <summary>Markierung in der Datenbankansicht — aus "Datenbank zeigen/markieren" und der Tag-Verwaltung.</summary>
     public void RequestSelectInDatabase(DorsaTia.Data.GpxItemType type, IReadOnlyList<int> ids)
     {
         ShowDatabaseView();
         SelectInDatabaseHandler?.Invoke(type, ids);
     }
 
-    /// <summary>Karteneintrag-Aktion (#18): Datenbank einreihen + nach einem Hash-Tag filtern.</summary>
+    /// <summary>Karteneintrag-Aktion im Kartenmarker: Datenbank einreihen + nach einem Hash-Tag filtern.</summary>
     public Action<string>? FilterDatabaseByHashTagHandler { get; set; }
     public void RequestFilterDatabaseByHashTag(string hashTag)
     {
@@ -524,7 +524,7 @@ public partial class MainWindowViewModel : ViewModelBase
         TogglePoisOnMapCommand.NotifyCanExecuteChanged();
         OnPropertyChanged(nameof(PoisOnMapCount));
         OnPropertyChanged(nameof(HasPois));
-        RequestPoiLayerRefresh();   // #34 — POI-Schicht neu aufbauen
+        RequestPoiLayerRefresh();   // POI-Schicht neu aufbauen
         MeldeKontextmenueKommandos();
     }
 
@@ -614,7 +614,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public void ClearPoisOnMap() => PoisOnMap.Clear();
 
     /// <summary>
-    /// Datenbank-POIs auf der Karte mit ihren jetzigen Werten nachladen (#67 — nach "bestätigen"
+    /// Datenbank-POIs auf der Karte mit ihren jetzigen Werten nachladen (nach "bestätigen"
     /// in der POI-Ansicht soll die Karte den neuen Status zeigen, ohne die Karte zu verlassen).
     /// Die Ids werden gesammelt geladen und die Marker aktualisiert;
     /// von der Datenbank verschwundene POIs verlassen die Karte.
@@ -638,7 +638,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
         // Needed in any case, because RefreshFromEntity changes markers in place without a
         // collection event.
-        RequestPoiLayerRefresh();   // #34 — Schicht mit den neuen Icons neu aufbauen
+        RequestPoiLayerRefresh();   // Schicht mit den neuen Icons neu aufbauen
     }
     #endregion
 }
