@@ -1,7 +1,7 @@
 // ============================================================================
 // DorsaTia.App - OfflineQuickToggle.cs
 // Pure decision logic behind the map page's quick offline-region toggle
-// button (S137f #58). No Avalonia dependency, so it is unit-testable.
+// button. No Avalonia dependency, so it is unit-testable.
 // ============================================================================
 using static DorsaTia.App.Maps.OfflineCoverageBounds;
 
