@@ -31,7 +31,7 @@ public static class ValhallaTileCoverage
 		// grid.
 		int clampedRow = Math.Clamp(row, 0, 719);
 		col = Math.Clamp(col, 0, 1439);
-		return clampedRow * 1440 + col;
+		return clampedRow * Cols + col;
 	}
 
 	public static string Level2FileSuffix(int id)
