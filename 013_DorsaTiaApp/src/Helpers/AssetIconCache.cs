@@ -28,18 +28,18 @@ public static class AssetIconCache
 			Directory.CreateDirectory(CacheDir);
 			// Slashes flatten into underscores, so "Pins/red.png" becomes "asset_Pins_red.png" in
 			// one folder.
-			string text = "asset_" + assetRelativePath.Replace('/', '_').Replace('\\', '_');
-			string text2 = Path.Combine(CacheDir, text);
+			string fileName = "asset_" + assetRelativePath.Replace('/', '_').Replace('\\', '_');
+			string filePath = Path.Combine(CacheDir, fileName);
 			// A missing asset throws out of this method; nothing is cached then, so a later call
 			// tries again.
 			using (Stream source = AssetLoader.Open(new Uri("avares://DorsaTia.App/Assets/" + assetRelativePath)))
 			{
-				using Stream destination = File.Create(text2);
+				using Stream destination = File.Create(filePath);
 				source.CopyTo(destination);
 			}
-			string text3 = "file://" + text2.Replace('\\', '/');
-			_resolved[assetRelativePath] = text3;
-			return text3;
+			string fileUrl = "file://" + filePath.Replace('\\', '/');
+			_resolved[assetRelativePath] = fileUrl;
+			return fileUrl;
 		}
 	}
 }
