@@ -17,24 +17,24 @@ public static class AiPromptStore
 
 	public static string GetDirectory()
 	{
-		string text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Dorsatia", "AiPrompts");
+		string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Dorsatia", "AiPrompts");
 		// Each call creates the folder if needed, so callers can rely on it existing.
-		Directory.CreateDirectory(text);
-		return text;
+		Directory.CreateDirectory(directory);
+		return directory;
 	}
 
 	public static void EnsureDefaults()
 	{
 		string directory = GetDirectory();
 		string[] defaultPromptNames = DefaultPromptNames;
-		foreach (string text in defaultPromptNames)
+		foreach (string promptName in defaultPromptNames)
 		{
-			string text2 = Path.Combine(directory, text + ".txt");
+			string path = Path.Combine(directory, promptName + ".txt");
 			// Only missing defaults are copied, so edits the user made to a default prompt
 			// survive.
-			if (!File.Exists(text2))
+			if (!File.Exists(path))
 			{
-				CopyEmbeddedPrompt(text, text2);
+				CopyEmbeddedPrompt(promptName, path);
 			}
 		}
 	}
@@ -43,11 +43,11 @@ public static class AiPromptStore
 	{
 		string directory = GetDirectory();
 		string[] defaultPromptNames = DefaultPromptNames;
-		foreach (string text in defaultPromptNames)
+		foreach (string promptName in defaultPromptNames)
 		{
 			// Overwrites the default files, discarding edits to them; other user prompts are left
 			// alone.
-			CopyEmbeddedPrompt(text, Path.Combine(directory, text + ".txt"));
+			CopyEmbeddedPrompt(promptName, Path.Combine(directory, promptName + ".txt"));
 		}
 	}
 
@@ -58,8 +58,8 @@ public static class AiPromptStore
 			Uri uri = new Uri("avares://DorsaTia.App/Assets/AiPrompts/" + name + ".txt");
 			using Stream stream = AssetLoader.Open(uri);
 			using StreamReader streamReader = new StreamReader(stream);
-			string text = streamReader.ReadToEnd();
-			File.WriteAllText(targetPath, text);
+			string content = streamReader.ReadToEnd();
+			File.WriteAllText(targetPath, content);
 		}
 		catch (Exception ex)
 		{
@@ -84,12 +84,12 @@ public static class AiPromptStore
 		}
 		// The name isn't cleaned here as in Save, so a name holding invalid file characters may
 		// not find what Save wrote.
-		string text = Path.Combine(GetDirectory(), name + ".txt");
-		if (!File.Exists(text))
+		string path = Path.Combine(GetDirectory(), name + ".txt");
+		if (!File.Exists(path))
 		{
 			return null;
 		}
-		return File.ReadAllText(text);
+		return File.ReadAllText(path);
 	}
 
 	public static void Save(string name, string text)
@@ -101,7 +101,7 @@ public static class AiPromptStore
 		char[] invalidFileNameChars = Path.GetInvalidFileNameChars();
 		// Removes invalid file-name characters, so "a/b" is saved as "ab.txt".
 		string value = string.Concat(name.Split(invalidFileNameChars));
-		string text2 = Path.Combine(GetDirectory(), value + ".txt");
-		File.WriteAllText(text2, text ?? string.Empty);
+		string path = Path.Combine(GetDirectory(), value + ".txt");
+		File.WriteAllText(path, text ?? string.Empty);
 	}
 }
