@@ -132,42 +132,42 @@ public static class AnimationSymbols
 		{
 			return null;
 		}
-		string text = Path.GetFileName(name.Trim());
-		if (string.IsNullOrEmpty(text))
+		string dateiName = Path.GetFileName(name.Trim());
+		if (string.IsNullOrEmpty(dateiName))
 		{
 			return null;
 		}
 		// A bundled name always wins; a user file of the same name is never used.
-		if (!Mitgeliefert.Contains(text, StringComparer.OrdinalIgnoreCase))
+		if (!Mitgeliefert.Contains(dateiName, StringComparer.OrdinalIgnoreCase))
 		{
-			string text2 = Path.Combine(DorsaTia.Data.TdPaths.IconsFolder, text);
-			if (!File.Exists(text2))
+			string eigenerPfad = Path.Combine(DorsaTia.Data.TdPaths.IconsFolder, dateiName);
+			if (!File.Exists(eigenerPfad))
 			{
 				return null;
 			}
-			return text2;
+			return eigenerPfad;
 		}
-		string text3 = Path.Combine(ZwischenspeicherOrdner, text);
+		string zwischenspeicherPfad = Path.Combine(ZwischenspeicherOrdner, dateiName);
 		try
 		{
 			// An already extracted file is reused and never refreshed from the assets.
-			if (!File.Exists(text3))
+			if (!File.Exists(zwischenspeicherPfad))
 			{
 				// Escaping is needed because names such as "No Symbol.png" contain a space.
-				Uri uri = new Uri("avares://DorsaTia.App/Assets/Icons/" + Uri.EscapeDataString(text));
+				Uri uri = new Uri("avares://DorsaTia.App/Assets/Icons/" + Uri.EscapeDataString(dateiName));
 				if (!Avalonia.Platform.AssetLoader.Exists(uri, (Uri)null))
 				{
 					return null;
 				}
 				using Stream stream = Avalonia.Platform.AssetLoader.Open(uri, (Uri)null);
-				using FileStream destination = File.Create(text3);
+				using FileStream destination = File.Create(zwischenspeicherPfad);
 				stream.CopyTo(destination);
 			}
-			return text3;
+			return zwischenspeicherPfad;
 		}
 		catch (Exception ex)
 		{
-			Trace.WriteLine("AnimationSymbols.DateiPfad(" + text + ") failed: " + ex.Message);
+			Trace.WriteLine("AnimationSymbols.DateiPfad(" + dateiName + ") failed: " + ex.Message);
 			return null;
 		}
 	}
