@@ -13,14 +13,14 @@ public sealed class LocKeyConverter : IValueConverter
 	/// </summary>
 	public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 	{
-		string text = value?.ToString();
+		string valueText = value?.ToString();
 		// Null or empty values pass through untranslated.
-		if (string.IsNullOrEmpty(text))
+		if (string.IsNullOrEmpty(valueText))
 		{
 			return value;
 		}
-		string text2 = parameter?.ToString() ?? string.Empty;
-		string key = text2 + text;
+		string prefix = parameter?.ToString() ?? string.Empty;
+		string key = prefix + valueText;
 		return Loc.Instance[key];
 	}
 
