@@ -19,18 +19,18 @@ public static class ArchiveSeeder
 
 	public static string GetDefaultArchiveDirectory()
 	{
-		string text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Dorsatia", "Archive");
+		string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Dorsatia", "Archive");
 		// A failed create is only traced; the path is still returned and callers must cope with a
 		// missing folder.
 		try
 		{
-			Directory.CreateDirectory(text);
+			Directory.CreateDirectory(directory);
 		}
 		catch (Exception ex)
 		{
-			Trace.WriteLine("ArchiveSeeder: Anlegen von '" + text + "' fehlgeschlagen: " + ex.Message);
+			Trace.WriteLine("ArchiveSeeder: Anlegen von '" + directory + "' fehlgeschlagen: " + ex.Message);
 		}
-		return text;
+		return directory;
 	}
 
 	/// <summary>
@@ -60,7 +60,7 @@ public static class ArchiveSeeder
 			}
 			using ZipArchive zipArchive = new ZipArchive(stream, ZipArchiveMode.Read);
 			string fullPath = Path.GetFullPath(archiveRoot);
-			int num = 0;
+			int extractedCount = 0;
 			foreach (ZipArchiveEntry entry in zipArchive.Entries)
 			{
 				// Entries with an empty name are directories and are skipped.
@@ -68,19 +68,19 @@ public static class ArchiveSeeder
 				{
 					continue;
 				}
-				string fullPath2 = Path.GetFullPath(Path.Combine(fullPath, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
+				string entryPath = Path.GetFullPath(Path.Combine(fullPath, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
 				// Skips entries whose resolved path falls outside the archive root, and never
 				// overwrites existing files.
-				if (fullPath2.StartsWith(fullPath, StringComparison.OrdinalIgnoreCase) && !File.Exists(fullPath2))
+				if (entryPath.StartsWith(fullPath, StringComparison.OrdinalIgnoreCase) && !File.Exists(entryPath))
 				{
-					Directory.CreateDirectory(Path.GetDirectoryName(fullPath2));
-					entry.ExtractToFile(fullPath2, overwrite: false);
-					num++;
+					Directory.CreateDirectory(Path.GetDirectoryName(entryPath));
+					entry.ExtractToFile(entryPath, overwrite: false);
+					extractedCount++;
 				}
 			}
-			Trace.WriteLine($"ArchiveSeeder: {num} Beispieldatei(en) nach '{archiveRoot}' entpackt.");
+			Trace.WriteLine($"ArchiveSeeder: {extractedCount} Beispieldatei(en) nach '{archiveRoot}' entpackt.");
 			// False when every entry was skipped, even though nothing failed.
-			return num > 0;
+			return extractedCount > 0;
 		}
 		catch (Exception ex)
 		{
