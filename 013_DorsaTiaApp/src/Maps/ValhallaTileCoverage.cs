@@ -25,8 +25,8 @@ public static class ValhallaTileCoverage
 	{
 		// Grid of 0.25 degree tiles, 720 rows by 1440 columns. Example: lat 48.1, lon 11.6 gives
 		// row 552, column 766, id 552*1440+766 = 795646.
-		int row = (int)Math.Floor((lat + 90.0) / 0.25);
-		int col = (int)Math.Floor((lon + 180.0) / 0.25);
+		int row = (int)Math.Floor((lat + 90.0) / TileSizeDeg);
+		int col = (int)Math.Floor((lon + 180.0) / TileSizeDeg);
 		// Clamping keeps lat 90 and lon 180 inside the last row and column instead of one past the
 		// grid.
 		int clampedRow = Math.Clamp(row, 0, 719);
