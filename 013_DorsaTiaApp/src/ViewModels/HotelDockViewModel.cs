@@ -7,7 +7,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using DorsaTia.Core.Hotels;
 
 /// <summary>
-/// Zustand und Verhalten des eingebetteten Hotelportals (§ 1046.2080) strikt MVVM,
+/// Zustand und Verhalten des eingebetteten Hotelportals strikt MVVM,
 /// OS-frei: die Navigation und das Merken bindet die Oberfläche über Aktionen
 /// ein, der Takt eine Option (<see cref="HotelDockOptions"/>).
 /// </summary>
@@ -19,25 +19,25 @@ public sealed partial class HotelDockViewModel : ObservableObject
     /// <summary>Ob das Hotelportal eingebettet geführt wird, oder extern im Terminal.</summary>
     public const string SchluesselAktiv = "HotelDockActive";
 
-    /// <summary>Die Höhe des Hotelfensters (Option, Takt 8.0.2320; Schieber im Fenster seit 8.0.2377).</summary>
+    /// <summary>Die Höhe des Hotelfensters (Option; im Fenster per Schieber einstellbar).</summary>
     public const string SchluesselHoehe = "HotelDockHeight";
 
-    /// <summary>Die gewählte Unterkunft je Liste &amp; Land (§ 1046.3700 Aus Liste, Takt 2374).</summary>
+    /// <summary>Die gewählte Unterkunft je Liste &amp; Land (aus der Liste).</summary>
     [ObservableProperty]
     private HotelFavorit? _gewaehlterFavorit;
 
-    /// <summary>Die Adresse der Liste, die gerade im Hotelfenster steht (Takt 8.2.2587, § 1046.3873 Notiz/State).</summary>
+    /// <summary>Die Adresse der Liste, die gerade im Hotelfenster steht.</summary>
     [ObservableProperty]
     private string _aktuelleAdresse = "";
 
-    /// <summary>Der Fund der aktuellen Hotelseite, null sofern keine Unterkunft gefunden (§ 1046.2107 Hotelanzeige, Takt 8.2.2590).</summary>
+    /// <summary>Der Fund der aktuellen Hotelseite, null sofern keine Unterkunft gefunden.</summary>
     [ObservableProperty]
     private HotelFund? _fund;
 
     /// <summary>Ob die aktuelle Unterkunft einen Ort trägt, die Karte zeigt.</summary>
     public bool HatFund => this.Fund is { HatOrt: true };
 
-    /// <summary>Zeigt die hinterlegten Unterkünft (§ 1046.3700 Aus Liste).</summary>
+    /// <summary>Zeigt die hinterlegten Unterkünft (aus der Liste).</summary>
     public ObservableCollection<HotelFavorit> Favoriten { get; } = new();
 
     /// <summary>
@@ -48,12 +48,11 @@ public sealed partial class HotelDockViewModel : ObservableObject
 
     /// <summary>
     /// Merkt sich die aktuell geöffnete Adresse, die Adressleiste steht unten, beim
-    /// Öffnen des Fensters schlägt sie die zuletzt geöffnete Liste wieder auf
-    /// (Wunsch 031-2384).
+    /// Öffnen des Fensters schlägt sie die zuletzt geöffnete Liste wieder auf.
     /// </summary>
     public Action<string>? MerkeAdresse { get; set; } = null!;
 
-    /// <summary>Zeigt einen gefundenen Ort auf der Karte (§ 1046.2101 Buchen-auf).</summary>
+    /// <summary>Zeigt einen gefundenen Ort auf der Karte.</summary>
     public Action<double, double>? ZeigeAufKarte { get; set; } = null!;
 
     /// <summary>
@@ -67,8 +66,8 @@ public sealed partial class HotelDockViewModel : ObservableObject
             this.Favoriten.Add(f);
         }
 
-        // DomainSchicht::SchutzDerAdressliste: die zur Sprache passende Liste
-        // öffnen, nie die der anderen Sprache (Anlage 031, 8.2.2595).
+        // Die zur Sprache passende Liste öffnen,
+        // nie die der anderen Sprache.
         var adresse = HotelFavoriten.ZuOeffnendeAdresse(gemerkteAdresse, sprache);
         // Assigned to the backing fields, not the properties, so OnGewaehlterFavoritChanged does
         // not fire here: nothing is remembered or navigated while the view is still being built.
@@ -86,9 +85,9 @@ public sealed partial class HotelDockViewModel : ObservableObject
             return;
         }
 
-        // Verbindliche Reihenfolge (Anlage 031, Befund A): zuerst die Adresse der
-        // Liste merken, dann die Navigation (§ 12.3.3540 Zugriffsweg beim Schließen,
-        // 8.2.2587), den Fund verwerfen (der Folgewert liefert er nach dem Laden).
+        // Verbindliche Reihenfolge: zuerst die Adresse der
+        // Liste merken, dann die Navigation,
+        // den Fund verwerfen (der Folgewert liefert er nach dem Laden).
         this.AktuelleAdresse = value.Adresse;
         // The old find is dropped before navigating, so the map and display never show the
         // previous lodging while the new page loads; WerteSeiteAus sets the new one.
@@ -100,8 +99,8 @@ public sealed partial class HotelDockViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Der Fund ändert Wörter und Ort: Anzeige und Karte folgen ihm (§ 1046.2114,
-    /// § 1046.2133 Anzeigeprobe) – hier einmal, gleich ob die Seite die Zeichenfolge
+    /// Der Fund ändert Wörter und Ort: Anzeige und Karte folgen ihm
+    /// – hier einmal, gleich ob die Seite die Zeichenfolge
     /// oder den Takt liefert.
     /// </summary>
     partial void OnFundChanged(HotelFund? value)
@@ -120,8 +119,8 @@ public sealed partial class HotelDockViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Liest, nach dem Laden einer Hotelseite, die Unterkunft aus (§ 1046.2105-2129,
-    /// Takt 8.2.2590): außerhalb der Hotelseiten kein Fund.
+    /// Liest, nach dem Laden einer Hotelseite, die Unterkunft aus:
+    /// außerhalb der Hotelseiten kein Fund.
     /// </summary>
     public void WerteSeiteAus(string adresse, string quelltext)
         => this.Fund = HotelSeitenLeser.IstHotelseite(adresse) ? HotelSeitenLeser.Lies(quelltext) : null;
