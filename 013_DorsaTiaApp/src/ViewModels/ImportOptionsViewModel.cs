@@ -8,7 +8,7 @@ using DorsaTia.Core.Services;
 
 /// <summary>
 /// Die Einstellungen „Datei: Importoptionen“: welche Daten jeder Importweg holt,
-/// je Weg getrennt – Routenplaner, Datenbank, USB, Garmin (§ 069b.03.2400-2424).
+/// je Weg getrennt – Routenplaner, Datenbank, USB, Garmin.
 /// Jede Änderung speichert sofort: eine Auswahl, die nur der „OK“-Knopf übernähme,
 /// ginge bei „Abbrechen“ (auch Alt+F4, Esc) oder über das X des Fensters verloren.
 /// </summary>
@@ -98,7 +98,7 @@ public sealed partial class ImportOptionsViewModel : ObservableObject
 
     partial void OnExportEinstellungenChanged(bool value) => this.Merke();
 
-    /// <summary>Schließt den Dialog mit dem Ergebnis (§ 1046.2423).</summary>
+    /// <summary>Schließt den Dialog mit dem Ergebnis.</summary>
     public Action<bool>? Schliessen { get; set; }
 
     /// <summary>Die Auswahl, wie der Anwender sie eingestellt hat.</summary>
@@ -115,7 +115,7 @@ public sealed partial class ImportOptionsViewModel : ObservableObject
         this.RoutingOverlays,
         this.ExportEinstellungen);
 
-    /// <summary>Übernimmt die Auswahl sofort (§ 069b.03.2400-2424).</summary>
+    /// <summary>Übernimmt die Auswahl sofort.</summary>
     private void Merke() => this.Auswahl.SpeichereIn(this._settings);
 
     /// <summary>
@@ -138,11 +138,11 @@ public sealed partial class ImportOptionsViewModel : ObservableObject
         this.ExportEinstellungen = a.ExportEinstellungen;
     }
 
-    /// <summary>Alles anwählen (§ 1046.2412).</summary>
+    /// <summary>Alles anwählen.</summary>
     [RelayCommand]
     private void SelectAll() => this.Setze(ImportAuswahl.Alle);
 
-    /// <summary>Alles abwählen (§ 1046.2413).</summary>
+    /// <summary>Alles abwählen.</summary>
     [RelayCommand]
     private void DeselectAll() => this.Setze(ImportAuswahl.Keine);
 
