@@ -66,8 +66,8 @@ public static class ValhallaTileCoverage
 				Match match = Level2Entry.Match(text);
 				if (match.Success)
 				{
-					int item = int.Parse(match.Groups[1].Value) * 1000000 + int.Parse(match.Groups[2].Value) * 1000 + int.Parse(match.Groups[3].Value);
-					hashSet.Add(item);
+					int tileId = int.Parse(match.Groups[1].Value) * 1000000 + int.Parse(match.Groups[2].Value) * 1000 + int.Parse(match.Groups[3].Value);
+					hashSet.Add(tileId);
 				}
 			}
 		}
