@@ -199,8 +199,8 @@ public static class ExportFormatRegistry
 
     /// <summary>
     /// Samples evenly by index and always keeps the first and last point. Example: 11 points, max 5
-    /// gives step 2.5 and indices 0, 3 (2.5 rounded to even is 2? no: Math.Round(2.5)=2), 5, 8, 10,
-    /// i.e. 0, 2, 5, 8, 10. Lists that are already short enough come back as the same instance.
+    /// gives step 2.5 and indices 0, 2, 5, 8, 10 (Math.Round rounds 2.5 to even, 2, and 7.5 to 8).
+    /// Lists that are already short enough come back as the same instance.
     /// </summary>
     public static IReadOnlyList<GeoLocation> ReducePoints(IReadOnlyList<GeoLocation> points, int max)
     {
