@@ -16,7 +16,7 @@ public sealed record AllanexLottoOptions
     /// <summary>Default for <see cref="ConeHalfAngleDeg"/>.</summary>
     public const double DefaultConeHalfAngleDeg = 60.0;
 
-    // --- Stage 2: footprint + budget thresholds --------------------------
+    // --- Footprint + budget thresholds --------------------------
 
     /// <summary>
     /// How much of the straight-line gap the total chain is allowed to
@@ -39,7 +39,7 @@ public sealed record AllanexLottoOptions
     /// </summary>
     public double BoundsExpansionMinKm { get; init; } = 20.0;
 
-    // --- Stage 3: cone sweep --------------------------------------------
+    // --- Cone sweep --------------------------------------------
 
     /// <summary>
     /// Half-angle of the forward cone, in degrees. Each sweep
@@ -96,7 +96,7 @@ public sealed record AllanexLottoOptions
     /// </summary>
     public double MinSegmentLengthKm { get; init; } = 2.0;
 
-    // --- Stage 5: curvy tiers + scanner gate ---------------------------
+    // --- Curvy tiers + scanner gate ---------------------------
 
     /// <summary>
     /// Road-aware factor passed to <c>ApproximateRoutingService</c>.
