@@ -150,10 +150,10 @@ namespace DorsaTia.Core.Import
                 if (anzahl <= 0 || anzahl > HoechsteAbschnittsPunkte)
                     return new GdbRoute(name, Array.Empty<GdbStuetzpunkt>(), Math.Max(anzahl, 0));
 
-                var straeusse = new List<GdbStuetzpunkt>();
+                var stuetzpunkte = new List<GdbStuetzpunkt>();
                 var von = LiesRoutenPunkt(r);
                 if (von == null)
-                    return new GdbRoute(name, straeusse, anzahl);
+                    return new GdbRoute(name, stuetzpunkte, anzahl);
 
                 int zeiger = r.Stand;
                 for (int i = 1; i < anzahl; i++)
@@ -168,7 +168,7 @@ namespace DorsaTia.Core.Import
                         wp.Breite, wp.Laenge);
                     // Each path belongs to the point it starts from. The last point is added after
                     // the loop with an empty path.
-                    straeusse.Add(von with { WegZumNaechsten = weg });
+                    stuetzpunkte.Add(von with { WegZumNaechsten = weg });
                     von = new GdbStuetzpunkt(wp.Name, wp.Breite, wp.Laenge, wp.Klasse,
                         Array.Empty<GdbPunkt>());
                     // The next search starts behind the found name and its zero terminator. It
@@ -177,8 +177,8 @@ namespace DorsaTia.Core.Import
                     zeiger = kopf + Encoding.UTF8.GetByteCount(wp.Name) + 1;
                 }
                 // If the loop ends early, the route holds fewer points than anzahl states.
-                straeusse.Add(von);
-                return new GdbRoute(name, straeusse, anzahl);
+                stuetzpunkte.Add(von);
+                return new GdbRoute(name, stuetzpunkte, anzahl);
             }
             catch (ArgumentOutOfRangeException)
             {
