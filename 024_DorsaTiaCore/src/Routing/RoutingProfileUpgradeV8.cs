@@ -108,25 +108,25 @@ public static class RoutingProfileUpgradeV8
             }
 
             // Das am Ende angepinnte Profil: das vorhandene, sonst das aus der Werksliste.
-            RoutingProfile? seldevex = sortiert.FirstOrDefault(p =>
+            RoutingProfile? amEndeGepinnt = sortiert.FirstOrDefault(p =>
                 RoutingProfilePinning.PinOf(p) == RoutingProfilePin.Last);
             // The last-pinned profile is looked up only among the profiles not already placed as
             // factory profiles.
-            if (seldevex != null)
+            if (amEndeGepinnt != null)
             {
-                sortiert.Remove(seldevex);
+                sortiert.Remove(amEndeGepinnt);
             }
             else
             {
-                seldevex = bekannt.FirstOrDefault(w =>
+                amEndeGepinnt = bekannt.FirstOrDefault(w =>
                     RoutingProfilePinning.PinOf(w) == RoutingProfilePin.Last);
             }
 
             profile.Clear();
             profile.AddRange(neueListe);
             profile.AddRange(sortiert);
-            if (seldevex != null)
-                profile.Add(seldevex);
+            if (amEndeGepinnt != null)
+                profile.Add(amEndeGepinnt);
             // SortingIds are renumbered without gaps. For example, 3 factory profiles, 2 others
             // and the pinned one get 0 to 5.
             for (int i = 0; i < profile.Count; i++)
