@@ -53,13 +53,13 @@ public static class ExportRouteEngine
         {
             // Both the original and the refined route are renamed; refined is null when
             // Auto-Refine is off and is skipped here.
-            foreach (var truth in new[] { route, refined })
+            foreach (var exportRoute in new[] { route, refined })
             {
-                if (truth?.RoutePoints == null) continue;
+                if (exportRoute?.RoutePoints == null) continue;
                 // Names are captured before appending so the finally block can restore them; a
                 // null name comes back as an empty string.
-                appended.Add((truth, truth.RoutePoints.Select(p => p.Name).ToList()));
-                ExportPoiOptions.AppendPoiNames(truth, input.Pois);
+                appended.Add((exportRoute, exportRoute.RoutePoints.Select(p => p.Name).ToList()));
+                ExportPoiOptions.AppendPoiNames(exportRoute, input.Pois);
             }
         }
 
@@ -125,15 +125,15 @@ public static class ExportRouteEngine
         {
             if (appended != null)
             {
-                foreach (var truth in appended)  // Route + AutoRefine
+                foreach (var saved in appended)  // Route + AutoRefine
                 {
-                    var rroot = truth.Item1;
-                    var ornamental = truth.Item2;
+                    var exportRoute = saved.Item1;
+                    var originalNames = saved.Item2;
 
                     // Bounded by both counts in case the point list length changed during export;
                     // extra points keep their current names.
-                    for (int i = 0; i < ornamental.Count && i < rroot.RoutePoints.Count; i++)
-                        rroot.RoutePoints[i].Name = ornamental[i] ?? "";
+                    for (int i = 0; i < originalNames.Count && i < exportRoute.RoutePoints.Count; i++)
+                        exportRoute.RoutePoints[i].Name = originalNames[i] ?? "";
                 }
             }
         }
