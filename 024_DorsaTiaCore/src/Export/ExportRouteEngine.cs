@@ -35,9 +35,8 @@ public static class ExportRouteEngine
             int target = profile.AutoRefineTargetPoints;
             // Refinement runs before POI names are appended, so the appended names land on the
             // refined route's points as well.
-            GpxRoute? r = await RouteRefiner.RefineAsync(route!, target, resolver,
+            refined = await RouteRefiner.RefineAsync(route!, target, resolver,
                 profile.IsRefineIgnoreHighwaysEnabled, language, ct);
-            refined = r;
         }
 
         IReadOnlyList<GpxWayPoint> embeddedPois = ExportPoiOptions.PoisToEmbed(profile, input.Pois);
