@@ -92,21 +92,21 @@ public static class RegionalVorgaben
 			return null;
 
 		string locale = appleLocale.Trim();
-		int tastenpunkt = locale.IndexOf( '@' );
+		int atStelle = locale.IndexOf( '@' );
 		// The part before '@' is the culture name; underscores become hyphens, so
 		// "en_GB@rg=uszzzz" starts as "en-GB".
-		string kulturname = ( tastenpunkt >= 0 ? locale.Substring( 0, tastenpunkt ) : locale ).Replace( '_', '-' );
-		if( tastenpunkt >= 0 )
+		string kulturname = ( atStelle >= 0 ? locale.Substring( 0, atStelle ) : locale ).Replace( '_', '-' );
+		if( atStelle >= 0 )
 		{
 			// Die Region für Maße steht in der Apple-Locale hinter "rg="
-			int regionsmuster = locale.IndexOf( "rg=", tastenpunkt, StringComparison.OrdinalIgnoreCase );
+			int regionsmuster = locale.IndexOf( "rg=", atStelle, StringComparison.OrdinalIgnoreCase );
 			// Two characters must follow "rg=", otherwise the region of the culture name is kept.
 			if( regionsmuster >= 0 && locale.Length >= regionsmuster + "rg=".Length + 2 )
 			{
-				string monogramm = kulturname.Split( '-' )[ 0 ];
+				string sprache = kulturname.Split( '-' )[ 0 ];
 				string region = locale.Substring( regionsmuster + "rg=".Length, 2 ).ToUpperInvariant();
 				// Only the language survives, plus the rg region: "en-GB@rg=uszzzz" gives "en-US".
-				kulturname = monogramm + "-" + region;
+				kulturname = sprache + "-" + region;
 			}
 		}
 		return kulturname;
