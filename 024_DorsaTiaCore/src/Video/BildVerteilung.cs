@@ -89,7 +89,7 @@ public static class BildVerteilung
         if (stationenKm is null || stationenKm.Count == 0) return -1;
         // Example: a 50 km route shows a photo from 0.5 km before its station to 2.5 km after it;
         // a 5 km route uses 0.2 and 1.0.
-        double vorauf = Vorlauf(gesamtKm);
+        double vorlauf = Vorlauf(gesamtKm);
         double nach = Nachlauf(gesamtKm);
         int bild = -1;
         double besterAbstand = double.PositiveInfinity;
@@ -97,7 +97,7 @@ public static class BildVerteilung
         {
             double station = stationenKm[i];
             // The window is lopsided and includes both ends.
-            if (aktuellKm < station - vorauf || aktuellKm > station + nach) continue;
+            if (aktuellKm < station - vorlauf || aktuellKm > station + nach) continue;
             double d = System.Math.Abs(aktuellKm - station);
             // An unusable station is skipped without blocking a farther usable one. On a tie the
             // lower index wins.
