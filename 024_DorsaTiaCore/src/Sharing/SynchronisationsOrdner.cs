@@ -44,8 +44,7 @@ namespace DorsaTia.Core.Sharing
             if (string.IsNullOrWhiteSpace(eingestellterOrdner)) return null;
             // Only surrounding whitespace is removed. The path is neither checked for existence
             // nor normalised, so "  C:\Sync  " becomes "C:\Sync".
-            string roh = eingestellterOrdner.Trim();
-            return roh;
+            return eingestellterOrdner.Trim();
         }
 
         /// <summary>Ein Ordner ist eingestellt und der Knopf ist bedienbar.</summary>
