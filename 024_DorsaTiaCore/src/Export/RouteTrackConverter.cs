@@ -207,14 +207,12 @@ public static class RouteTrackConverter
 
     static double ToRadians(double angle)
     {
-        var radians = (Math.PI / 180) * angle;
-        return radians;
+        return (Math.PI / 180) * angle;
     }
 
     static double ToDegrees(double radians)
     {
-        var angle = (180 / Math.PI) * radians;
-        return angle;
+        return (180 / Math.PI) * radians;
     }
 
     static GpxTrackPoint ToGpxTrackPoint(GpxRoutePoint p)
