@@ -67,7 +67,7 @@ public static class RoadbookXlsx
         var id2 = workbookPart.GetIdOfPart(part2);
         // One more than the highest existing SheetId, so the POI sheet gets 2 after the route
         // sheet's 1.
-        var sheetId2 = (uint)(sheets.Elements<Sheet>().Any() ? sheets.Elements<Sheet>().Select(s => s.SheetId!.Value).Max() + 1 : 1);
+        var sheetId2 = sheets.Elements<Sheet>().Any() ? sheets.Elements<Sheet>().Select(s => s.SheetId!.Value).Max() + 1 : 1;
         var ws2 = part2.Worksheet;
         // Same ordering rule as on the route sheet: mergeCells directly after sheetData.
         ws2.InsertAfter(schreiber.MergedCellsPOIs, ws2.Elements<SheetData>().First());
