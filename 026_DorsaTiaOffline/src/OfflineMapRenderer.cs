@@ -699,7 +699,7 @@ public sealed class OfflineMapRenderer : IDisposable
     private static readonly Dictionary<string, byte[]> AncestorCache = new(StringComparer.Ordinal);
     private static readonly List<string> AncestorOrder = new();
 
-    private static readonly RenderedTileTaskCache AncestorTasks = new(capacity: 16);
+    private static readonly RenderedTileTaskCache AncestorTasks = new(capacity: MaxAncestorEntries);
 
     /// <summary>
     /// Ergebnis eines Archivs: ein Bild, nichts vorhanden (Rueckfall erlaubt) oder Abbruch (<see cref="Failed"/>, kein Rueckfall).
