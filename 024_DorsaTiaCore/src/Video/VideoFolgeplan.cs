@@ -158,7 +158,7 @@ public static class VideoFolgeplan
     /// </summary>
     public sealed class StreckenPfad
     {
-        private readonly List<(int Segment, int BisIndex, GeoLocation Punkt, double MercX, double MercY, CockpitWerte Cockpit)> _p = [];
+        private readonly List<(int Segment, int BisIndex, GeoLocation Punkt, double MercX, double MercY, CockpitWerte Cockpit)> _punkte = [];
 
         public StreckenPfad(VideoAblauf basis)
         {
@@ -166,35 +166,35 @@ public static class VideoFolgeplan
             {
                 var p = basis.Plan.Segmente[b.Segment][b.BisIndex];
                 var (mx, my) = Mercator(p.Latitude, p.Longitude);
-                _p.Add((b.Segment, b.BisIndex, p, mx, my, b.Cockpit));
+                _punkte.Add((b.Segment, b.BisIndex, p, mx, my, b.Cockpit));
             }
         }
 
-        public bool Leer => _p.Count == 0;
-        public double GesamtKm => _p.Count == 0 ? 0 : _p[^1].Cockpit.DistanzKm;
+        public bool Leer => _punkte.Count == 0;
+        public double GesamtKm => _punkte.Count == 0 ? 0 : _punkte[^1].Cockpit.DistanzKm;
 
         public (int Segment, int BisIndex, GeoLocation Punkt, double MercX, double MercY, CockpitWerte Cockpit) Bei(double km)
         {
             // Finds the last point whose distance is <= km; below the first point it stays at
             // index 0.
-            int lo = 0, hi = _p.Count - 1;
+            int lo = 0, hi = _punkte.Count - 1;
             while (lo < hi)
             {
                 // The upper midpoint (+1) is required with lo = mitte, otherwise the loop would
                 // never end when hi = lo + 1.
                 var mitte = (lo + hi + 1) / 2;
-                if (_p[mitte].Cockpit.DistanzKm <= km) lo = mitte; else hi = mitte - 1;
+                if (_punkte[mitte].Cockpit.DistanzKm <= km) lo = mitte; else hi = mitte - 1;
             }
-            var a = _p[lo];
+            var a = _punkte[lo];
             // Past the end, or across a segment gap, the point is not interpolated, so no line is
             // drawn through a gap.
-            if (lo == _p.Count - 1 || _p[lo + 1].Segment != a.Segment)
+            if (lo == _punkte.Count - 1 || _punkte[lo + 1].Segment != a.Segment)
             {
                 return a;
             }
 
             // Innerhalb eines sichtbaren Abschnittts wird auf seiner Polylinie weitergeloren.
-            var b = _p[lo + 1];
+            var b = _punkte[lo + 1];
             var teil = b.Cockpit.DistanzKm - a.Cockpit.DistanzKm;
             // Points with the same distance (teil 0) give a share of 0 instead of a division by
             // zero.
