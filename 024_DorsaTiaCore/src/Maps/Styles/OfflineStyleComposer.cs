@@ -151,7 +151,7 @@ public static class OfflineStyleComposer
         var casing   = tunnels.CasingVisible;
         // The floor of 0.05 keeps tunnel roads faintly visible even at zero opacity, which would
         // otherwise drop them from the map.
-        var tunError = Math.Max(0.05, tunnels.Opacity);
+        var tunnelOpacity = Math.Max(0.05, tunnels.Opacity);
 
         // Raender aller Strassenklassen, gestrichelt sobald der Tunnel-Rand sichtbar ist.
         foreach (var def2 in RoadClasses().Where(d => d.Kind == OfflineStyleKind.Road))
@@ -183,7 +183,7 @@ public static class OfflineStyleComposer
                 if (def2.Kind == OfflineStyleKind.Line & casing) spec.Dash = TunnelDash;
                 // Line classes multiply their own opacity with the tunnel opacity, for example 0.5
                 // times 0.4 gives 0.2. Road classes use the tunnel opacity alone.
-                var opacity = def2.Kind == OfflineStyleKind.Line ? tunError * element.Opacity : tunError;
+                var opacity = def2.Kind == OfflineStyleKind.Line ? tunnelOpacity * element.Opacity : tunnelOpacity;
                 layers.Add(LineLayer($"{def2.Id}-tunnel-{i++}", spec, spec.WidthStops,
                     element.Color, opacity, element.WidthPercent, round: spec.Dash == null));
             }
