@@ -80,7 +80,7 @@ public static class BaseCampUebersetzung
         }
 
         var routen = new List<GpxRoute>(bestand.Routen.Count);
-        int liegt_frei = 0;
+        int unvollstaendigeRouten = 0;
         foreach (var route in bestand.Routen)
         {
             // Routes with no points are dropped entirely and are not counted as incomplete.
@@ -93,12 +93,12 @@ public static class BaseCampUebersetzung
             // them.
             if (!route.Vollstaendig)
             {
-                liegt_frei++;
+                unvollstaendigeRouten++;
             }
 
             routen.Add(AlsRoute(route));
         }
 
-        return new BaseCampUmsetzung(pois, routen, liegt_frei);
+        return new BaseCampUmsetzung(pois, routen, unvollstaendigeRouten);
     }
 }
