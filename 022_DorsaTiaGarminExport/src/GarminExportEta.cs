@@ -230,13 +230,13 @@ namespace DorsaTia.GarminExport
                     // Mit gemeldetem Fortschritt: Hochrechnung und Planrest nach Fortschritt gewichtet.
                     if (lastPercent.HasValue && lastPercent.Value >= 2)
                     {
-                        double paired = lastPercent.Value / 100.0;
+                        double fraction = lastPercent.Value / 100.0;
                         // Extrapolates from the rate so far. Example: 50 % after 30 s means 30 s
                         // left; with a plan of 100 s the plan remainder is 70 s, and blending
                         // 0.5·30 + 0.5·70 gives 50 s.
-                        double alaMeasured = spent * (1 - paired) / paired;
-                        double alaVorgabe = Math.Max(0, basis - spent);
-                        stepRemaining = paired * alaMeasured + (1 - paired) * alaVorgabe;
+                        double measuredRemaining = spent * (1 - fraction) / fraction;
+                        double plannedRemaining = Math.Max(0, basis - spent);
+                        stepRemaining = fraction * measuredRemaining + (1 - fraction) * plannedRemaining;
                         stepPercent = lastPercent;
                     }
                     else
