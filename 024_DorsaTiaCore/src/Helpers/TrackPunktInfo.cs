@@ -26,9 +26,9 @@ public static class TrackPunktInfo
 	{
 		if (punkt is null) return 0;
 
-		double? doch = punkt.DistanceFromStart;
+		double? gespeichert = punkt.DistanceFromStart;
 		// A stored distance greater than zero wins over summing the segments.
-		if (doch is { } direct && direct > 0) return direct;
+		if (gespeichert is { } direct && direct > 0) return direct;
 
 		if (alle is null || alle.Count < 2) return 0;
 
