@@ -243,7 +243,7 @@ public static class AllanexKandidaten
     if (zwischen.Count > stopps + mittlere)
     {
       var stationaer = zwischen.Where(p => !p.IsAllanexRoutePoint.GetValueOrDefault()).ToList(); // vorhandene Routenpunkte
-      // Allanex points already present in routenpunkte were filtered out at line 213, so only the
+      // Allanex points already present in routenpunkte were filtered out above, so only the
       // newly passed points take part here.
       var zufall2 = RandomReduce(zwischen.Where(p => p.IsAllanexRoutePoint.GetValueOrDefault()).ToList(), stopps, zufall);
       stationaer.AddRange(zufall2);
