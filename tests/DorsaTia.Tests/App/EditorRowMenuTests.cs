@@ -17,7 +17,7 @@ using Xunit;
 namespace DorsaTia.Tests.App;
 
 /// <summary>
-/// Issue 17 (editors and list rows): the route and track editors beside the map, and the jobs of
+/// The editors and list rows: the route and track editors beside the map, and the jobs of
 /// the route and track rows' context menus, clicked in the main window of the real start.
 /// </summary>
 [Collection(DataFolderCollection.Name)]

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace DorsaTia.Tests.App;
 
-/// <summary>Issue 16: a click on the main window's map reaches the program's click handler (Map.Info).</summary>
+/// <summary>A click on the main window's map reaches the program's click handler (Map.Info).</summary>
 [Collection(DataFolderCollection.Name)]
 public sealed class MapClickTests
 {

@@ -18,7 +18,10 @@ using Xunit;
 
 namespace DorsaTia.Tests.App;
 
-/// <summary>Issue 7's jobs through the main view model the start builds (see <see cref="RealStart"/>).</summary>
+/// <summary>
+/// Opening, routing, route editing, location search, export and input errors through the main view model the start
+/// builds (see <see cref="RealStart"/>).
+/// </summary>
 [Collection(DataFolderCollection.Name)]
 public sealed class RoutingEditingExportTests
 {

@@ -26,7 +26,10 @@ using Xunit;
 
 namespace DorsaTia.Tests.App;
 
-/// <summary>Issue 18's jobs through the program's real start (see <see cref="RealStart"/>).</summary>
+/// <summary>
+/// Routing profiles, file import and recent files, route point undo, export profiles and the hotel dock through the
+/// program's real start (see <see cref="RealStart"/>).
+/// </summary>
 [Collection(DataFolderCollection.Name)]
 public sealed class RoutingImportUndoTests
 {

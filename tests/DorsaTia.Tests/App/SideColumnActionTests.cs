@@ -24,7 +24,7 @@ using Xunit;
 namespace DorsaTia.Tests.App;
 
 /// <summary>
-/// Issues 17 and 24 (side column, action grid, menus, surface bar, inspector, map chips, quit) through the main window the start
+/// The side column, action grid, menus, surface bar, inspector, map chips and quitting through the main window the start
 /// builds (see <see cref="RealStart"/>): each job is reached from its button or menu entry.
 /// </summary>
 [Collection(DataFolderCollection.Name)]

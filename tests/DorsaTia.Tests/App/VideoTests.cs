@@ -20,7 +20,7 @@ using Xunit;
 namespace DorsaTia.Tests.App;
 
 /// <summary>
-/// Issue 9's video job on the program's own start: a user with the offline world map installed
+/// The fly-along video on the program's own start: a user with the offline world map installed
 /// loads a track and renders its fly-along video with the ffmpeg the program finds.
 /// </summary>
 [Collection(DataFolderCollection.Name)]
