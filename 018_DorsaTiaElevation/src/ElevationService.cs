@@ -184,8 +184,7 @@ public class ElevationService
             var data = await response.Content.ReadFromJsonAsync<OpenElevationResponse>(ct);
             if (data?.Results is null) return null;
 
-            var mapped = data.Results.Select(r => (double?)r.Elevation).ToList();
-            return mapped;
+            return data.Results.Select(r => (double?)r.Elevation).ToList();
         }
         catch { return null; }
     }
