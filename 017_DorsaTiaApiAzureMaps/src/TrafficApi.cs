@@ -51,8 +51,7 @@ namespace DorsaTia.Api.AzureMaps
 					return null;
 				}
 
-				var incidents = Parse(responseText);
-				return incidents;
+				return Parse(responseText);
 			}
 			catch (OperationCanceledException)
 			{
