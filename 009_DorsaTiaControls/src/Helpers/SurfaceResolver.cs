@@ -411,8 +411,7 @@ namespace DorsaTia.Controls.Helpers
             {
                 try
                 {
-                    var cached = await Task.Run(() => File.ReadAllText(cachePath), cancellationToken);
-                    return cached;
+                    return await Task.Run(() => File.ReadAllText(cachePath), cancellationToken);
                 }
                 catch
                 {
