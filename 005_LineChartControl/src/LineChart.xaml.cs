@@ -564,7 +564,7 @@ namespace LineChartControl
                 // Each group holds about 1% of the points but at least 2. For example, 1000 points
                 // give groups of 10 and 100 averaged vertices, while 150 points give groups of 2
                 // and 75 vertices.
-                var rangeSize = Math.Max(2, (int)originalPoints.Count / 100);
+                var rangeSize = Math.Max(2, originalPoints.Count / 100);
                 var rangePoints = GetRanges(originalPoints, rangeSize);
 
                 List<Point> averagePoints = new List<Point>();
