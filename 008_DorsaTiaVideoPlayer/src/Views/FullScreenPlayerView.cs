@@ -299,7 +299,7 @@ public partial class FullScreenPlayerView : Window, IDisposable, IComponentConne
                 // Volume is expected on the 0..1 scale; OnVolumeChanged divides the slider value
                 // by 100 before sending it.
                 case VideoPlayerCommandEnum.Volume:
-                    this.videoPlayer.Volume = (double)message.Volume;
+                    this.videoPlayer.Volume = message.Volume;
                     break;
                 case VideoPlayerCommandEnum.Continue:
                     if (this.videoPlayer.Source != null)
