@@ -161,8 +161,8 @@ namespace DorsaTia.Valhalla
                 int speed = ValhallaPreferenceRules.MinorRoadsTopSpeed;
                 // top_speed is always stored as an int, so the pattern match here finds a value
                 // set by the curvy block; its 70 or 90 is above 60 and so is replaced.
-                if (o.TryGetValue("top_speed", out var currentSpeed) && currentSpeed is int current2 && current2 < speed)
-                    speed = current2;
+                if (o.TryGetValue("top_speed", out var currentSpeed) && currentSpeed is int existingSpeed && existingSpeed < speed)
+                    speed = existingSpeed;
                 o["top_speed"] = speed;
             }
             if (preferUnpaved)
