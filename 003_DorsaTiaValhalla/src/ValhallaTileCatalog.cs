@@ -347,11 +347,11 @@ public sealed class ValhallaTileCatalog
             if (resp.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
             {
                 var cr = resp.Content.Headers.ContentRange?.Length;
-                var knownSo = cr.HasValue ? cr : knownTotal;
-                if (knownSo.HasValue && resumeFrom == knownSo.Value)
+                var fullLength = cr.HasValue ? cr : knownTotal;
+                if (fullLength.HasValue && resumeFrom == fullLength.Value)
                 {
                     if (!FinishInstall(region, tmp, target, meta)) return false;
-                    progress?.Report((knownSo.Value, knownSo.Value));
+                    progress?.Report((fullLength.Value, fullLength.Value));
                     return true;
                 }
                 TryDelete(tmp); TryDelete(meta);
