@@ -127,7 +127,7 @@ namespace DorsaTia.Controls
             if (maxX <= 0 || maxY <= 0) return;
 
             DrawGrid(canvasWidth, canvasHeight);
-            DrawBarsEx(canvasWidth, canvasHeight);
+            DrawBars(canvasWidth, canvasHeight);
             DrawYLabels(maxY, canvasHeight);
         }
 
@@ -193,7 +193,7 @@ namespace DorsaTia.Controls
             }
         }
 
-        private void DrawBarsEx(double width, double height)
+        private void DrawBars(double width, double height)
         {
             if (ItemsSource == null || ItemsSource.Count == 0)
                 return;
