@@ -26,9 +26,9 @@ namespace DorsaTia.Contracts
         {
             get
             {
-                if (DateTime.TryParse(this.CreatedAt, out DateTime createtAdt))
+                if (DateTime.TryParse(this.CreatedAt, out DateTime createdAt))
                 {
-                    return createtAdt;
+                    return createdAt;
                 }
                 else
                 {
