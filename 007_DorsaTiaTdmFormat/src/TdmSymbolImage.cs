@@ -73,7 +73,7 @@ namespace DorsaTia.TdmFormat
             }
             // Declared size must lie in 1..64 on each side; the decoded header is compared against
             // it later.
-            if (Width <= 0 || Height <= 0 || Width > 64 || Height > 64)
+            if (Width <= 0 || Height <= 0 || Width > TdmConstants.SymbolMaxPixels || Height > TdmConstants.SymbolMaxPixels)
             {
                 return TdmSymbolProblem.InvalidSize;
             }
@@ -93,7 +93,7 @@ namespace DorsaTia.TdmFormat
             }
             // The bound is 16384 decoded bytes, checked from the encoded length before any
             // decoding is done.
-            if (count > (64 * 1024) / 4)
+            if (count > TdmConstants.SymbolMaxImageBytes)
             {
                 return TdmSymbolProblem.TooManyBytes;
             }
