@@ -500,7 +500,7 @@ public class ValhallaOfflineRoutingProvider : IRoutingProvider
             while (!recompute)
             {
                 var unavoidableCount = 0;
-                var stage2Segments = new SortedSet<int>();
+                var blamedSegments = new SortedSet<int>();
                 var viaTargets = new Dictionary<int, AllanexDoubleDrivingEvent>();
                 var net = new List<AllanexDoubleDrivingEvent>();
                 foreach (var ev in events)
@@ -520,7 +520,7 @@ public class ValhallaOfflineRoutingProvider : IRoutingProvider
                     if (!inBase)
                     {
                         var segIdx = NearestSegmentIndex(segments, ev.MidPoint, ThroughAssignMeters);
-                        if (segIdx >= 0) { stage2Segments.Add(segIdx); continue; }
+                        if (segIdx >= 0) { blamedSegments.Add(segIdx); continue; }
                     }
                     var viaIdx = NearestUserViaIndex(originalWaypoints, ev.MidPoint, ViaAssignMeters);
                     if (viaIdx >= 0)
@@ -557,7 +557,7 @@ public class ValhallaOfflineRoutingProvider : IRoutingProvider
                     net.Add(ev);
                 }
 
-                if (stage2Segments.Count == 0 && viaTargets.Count == 0 && net.Count == 0)
+                if (blamedSegments.Count == 0 && viaTargets.Count == 0 && net.Count == 0)
                 {
                     log(
                         $"ALLANEX: Doppelbefahrung final {finalMeters:F0} m (Basis {baseMeters:F0} m), " +
@@ -568,12 +568,12 @@ public class ValhallaOfflineRoutingProvider : IRoutingProvider
                 // Order of stages matters: segment removal first, then via loop repair, then
                 // precautionary removal; each stage that acts triggers a fresh route before the
                 // others are tried.
-                if (stage2Segments.Count > 0 && segmentRounds < MaxUturnRepairRounds)
+                if (blamedSegments.Count > 0 && segmentRounds < MaxUturnRepairRounds)
                 {
                     segmentRounds++;
                     // Removes from the highest index down so earlier indices in the sorted set
                     // stay valid while the list shrinks.
-                    foreach (var si in stage2Segments.Reverse()) segments.RemoveAt(si);
+                    foreach (var si in blamedSegments.Reverse()) segments.RemoveAt(si);
                     // With no segments and no helpers left the merged waypoints equal the user's,
                     // so recomputing would only reproduce the base route.
                     if (segments.Count == 0 && helpers.Count == 0)
@@ -582,7 +582,7 @@ public class ValhallaOfflineRoutingProvider : IRoutingProvider
                         return baseResult;
                     }
                     log(
-                        $"ALLANEX: Doppelbefahrungs-Wächter: Segment(e) {string.Join(", ", stage2Segments)} " +
+                        $"ALLANEX: Doppelbefahrungs-Wächter: Segment(e) {string.Join(", ", blamedSegments)} " +
                         $"paarweise entfernt → Neuberechnung Runde {segmentRounds}");
                     recompute = true;
                     continue;
