@@ -385,7 +385,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // Repeat of OnGoToCoordinatesClick: the built copy is in MainWindow.4.cs (the Mn_GoToCoordinates menu flies to the coordinates).
+    // Repeat of OnGoToCoordinatesClick: the built copy is in MainWindow.GoToCoordinatesAndLookups.cs (the Mn_GoToCoordinates menu flies to the coordinates).
 #if MAINWINDOW_REPEATS
     private async void OnGoToCoordinatesClick(object? sender, RoutedEventArgs e)
     {
