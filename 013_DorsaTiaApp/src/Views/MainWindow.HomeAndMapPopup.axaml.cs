@@ -140,7 +140,7 @@ public partial class MainWindow : Window
     {
         if (_lastRightClickLocation == null)
             return;
-        // #42: Höhe unter dem Klick, sofern bereits nachgeladen (_klickHoeheInMetern)
+        // Höhe unter dem Klick, sofern bereits nachgeladen (_klickHoeheInMetern)
         var zeile = KlickKoordinatenFuerAblage(_lastRightClickLocation, _klickHoeheInMetern);
         if (Clipboard != null)
         {
@@ -150,7 +150,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // #42: Kopierzeile „Breite, Länge" im Ablage-Format, optional mit gerundeter Höhe in Metern
+    // Kopierzeile „Breite, Länge" im Ablage-Format, optional mit gerundeter Höhe in Metern
     private static string KlickKoordinatenFuerAblage(GeoLocation ort, double? hoeheInMetern = null)
     {
         var inv = System.Globalization.CultureInfo.InvariantCulture;
@@ -163,7 +163,7 @@ public partial class MainWindow : Window
         return zeile;
     }
 
-    // #42: zuletzt nachgeladene Höhe unter dem Klickpunkt
+    // Zuletzt nachgeladene Höhe unter dem Klickpunkt
     private double? _klickHoeheInMetern;
 
     private void AktualisiereKlickKoordinaten()
@@ -305,7 +305,7 @@ public partial class MainWindow : Window
         MapPopupAiTravelTipsButton.IsVisible = MausAktionenSichtbarkeit.KiReisetipps(true, lage.Offline, lage.Video, lage.OrtGueltig, !ProFeatures.IsAiAllowed);
         MapPopupInsertPictureButton.IsVisible = MausAktionenSichtbarkeit.BildEinfuegen(true, lage.Offline, lage.Video, lage.EtwasGewaehlt);
 
-        // #55: „Videoaufnahme stoppen" nur während einer laufenden Aufnahme
+        // „Videoaufnahme stoppen" nur während einer laufenden Aufnahme
         MapPopupStopVideoButton.IsVisible = lage.Video;
 
         // Routenpunkt-Aktionen nur im Rechtsklick-Modus
@@ -420,7 +420,7 @@ public partial class MainWindow : Window
         var loc = Loc.Instance;
         string? pauseStr = pt.PauseInMinutes > 0 ? $"{pt.PauseInMinutes} {loc["Traffic_Minutes"]}" : null;
 
-        // #74: Distanz bevorzugt aus RoutePoint.DistanceFromStart;
+        // Distanz bevorzugt aus RoutePoint.DistanceFromStart;
         // Rückfall nur bei fehlendem/nicht positivem Wert
         double distKm = pt.DistanceFromStart ?? 0d;
         // A stored distance of zero or below counts as missing; the fallback then sums the
