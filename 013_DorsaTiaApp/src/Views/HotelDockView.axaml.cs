@@ -12,7 +12,7 @@ using DorsaTia.Core.Models;
 
 namespace DorsaTia.App.Views
 {
-    /// Das Hotel-Fenster (#1471). Ein echtes Browserfenster fuer Hotelseiten.
+    /// Das Hotel-Fenster: ein echtes Browserfenster fuer Hotelseiten.
     /// Liest die geladene Seite aus und reicht Adresse und Ortsdaten an das Kartenfenster weiter.
     public partial class HotelDockView : UserControl
     {
