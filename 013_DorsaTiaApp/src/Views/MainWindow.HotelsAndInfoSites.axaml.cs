@@ -558,7 +558,7 @@ namespace DorsaTia.App.Views
         }
 
         // ---------------------------------------------------------------
-        // 5) Special Windows: analysis, mouse actions
+        // Special windows: analysis, mouse actions
         // ---------------------------------------------------------------
 
         private void OnShowAnalysisClick(object? sender, RoutedEventArgs e)
@@ -583,7 +583,7 @@ namespace DorsaTia.App.Views
         }
 
         // ---------------------------------------------------------------
-        // 6) Device selector (TDP 7/SelectDevice.c SelectDevice)
+        // Device selector (TDP 7/SelectDevice.c SelectDevice)
         // ---------------------------------------------------------------
 
         private async void OnShowDeviceSelectorClick(object? sender, RoutedEventArgs e)
@@ -601,7 +601,7 @@ namespace DorsaTia.App.Views
         }
 
         // ---------------------------------------------------------------
-        // 19) Allanex-Routenerkennung (VchtMenu.c OnWakeUpAllanex / OnCreateAllanexRoute)
+        // Allanex-Routenerkennung (VchtMenu.c OnWakeUpAllanex / OnCreateAllanexRoute)
         // ---------------------------------------------------------------
 
         /// <summary>Allanex auf Anforderung aufwecken (VchtMenu.c OnWakeUpAllanex)</summary>
