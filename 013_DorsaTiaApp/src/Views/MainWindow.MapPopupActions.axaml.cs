@@ -24,13 +24,13 @@ public partial class MainWindow : Window
 {
     private void OnMapPopupResetPauseClick(object? sender, RoutedEventArgs e)
     {
-        if (_vm is not { } ok1 || ValidSelectedRoutePointIndex() is not { } ri14)
+        if (_vm is not { } vm || ValidSelectedRoutePointIndex() is not { } pointIndex)
         {
             HideMapClickPopup();
             return;
         }
 
-        _vm.ResetRoutePointPause(ri14);
+        _vm.ResetRoutePointPause(pointIndex);
         RefreshRoutePointPopupState();
     }
 
@@ -80,7 +80,7 @@ public partial class MainWindow : Window
 
     private void OnMapPopupRoutePointColorPick(object? sender, RoutedEventArgs e)
     {
-        if (_vm is not { } ok12 || ValidSelectedRoutePointIndex() is not { } ri12)
+        if (_vm is not { } vm || ValidSelectedRoutePointIndex() is not { } pointIndex)
         {
             HideMapClickPopup();
             return;
@@ -88,36 +88,36 @@ public partial class MainWindow : Window
 
         string? tag = (sender as MenuItem)?.Tag as string;
         // An empty or missing tag clears the custom color.
-        _vm.SetRoutePointCustomColor(ri12, string.IsNullOrEmpty(tag) ? null : tag);
+        _vm.SetRoutePointCustomColor(pointIndex, string.IsNullOrEmpty(tag) ? null : tag);
     }
 
     private void OnMapPopupSetShapingClick(object? sender, RoutedEventArgs e)
     {
-        if (_vm is not { } ok1 || ValidSelectedRoutePointIndex() is not { } ri13)
+        if (_vm is not { } vm || ValidSelectedRoutePointIndex() is not { } pointIndex)
         {
             HideMapClickPopup();
             return;
         }
 
-        _vm.ToggleViaShapingPointCommand.Execute(ri13);
+        _vm.ToggleViaShapingPointCommand.Execute(pointIndex);
         RefreshRoutePointPopupState();
     }
 
     private void OnMapPopupSetViaClick(object? sender, RoutedEventArgs e)
     {
-        if (_vm is not { } ok1 || ValidSelectedRoutePointIndex() is not { } ri18)
+        if (_vm is not { } vm || ValidSelectedRoutePointIndex() is not { } pointIndex)
         {
             HideMapClickPopup();
             return;
         }
 
-        _vm.ToggleViaShapingPointCommand.Execute(ri18);
+        _vm.ToggleViaShapingPointCommand.Execute(pointIndex);
         RefreshRoutePointPopupState();
     }
 
     private void OnMapPopupDeleteClick(object? sender, RoutedEventArgs e)
     {
-        if (_vm is not { } ok7 || ValidSelectedRoutePointIndex() is not { } ri23)
+        if (_vm is not { } vm || ValidSelectedRoutePointIndex() is not { } pointIndex)
         {
             HideMapClickPopup();
             return;
@@ -126,20 +126,20 @@ public partial class MainWindow : Window
         // The map selection is cleared before deleting, so no refresh during the delete can still
         // point at the removed index.
         _selectedRoutePointOnMap = null;
-        _vm.DeleteRoutePointCommand.Execute(ri23);
+        _vm.DeleteRoutePointCommand.Execute(pointIndex);
         HideMapClickPopup();
     }
 
     private void OnMapPopupMoveClick(object? sender, RoutedEventArgs e)
     {
-        if (_vm is not { } ok10 || _lastRightClickLocation is null
-            || ValidSelectedRoutePointIndex() is not { } ri20)
+        if (_vm is not { } vm || _lastRightClickLocation is null
+            || ValidSelectedRoutePointIndex() is not { } pointIndex)
         {
             HideMapClickPopup();
             return;
         }
 
-        _vm.MoveRoutePointTo(ri20, _lastRightClickLocation);
+        _vm.MoveRoutePointTo(pointIndex, _lastRightClickLocation);
         HideMapClickPopup();
     }
 
@@ -151,8 +151,8 @@ public partial class MainWindow : Window
 
     private async void OnMapPopupInsertClick(object? sender, RoutedEventArgs e)
     {
-        if (_vm is not { } ok5 || _lastRightClickLocation is null
-            || ValidSelectedRoutePointIndex() is not { } ri21)
+        if (_vm is not { } vm || _lastRightClickLocation is null
+            || ValidSelectedRoutePointIndex() is not { } pointIndex)
         {
             HideMapClickPopup();
             return;
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
         // The popup is hidden before awaiting, so it does not stay open while the point is
         // inserted and the route is recalculated.
         HideMapClickPopup();
-        await _vm.InsertPointAfterAsync(ri21, _lastRightClickLocation);
+        await _vm.InsertPointAfterAsync(pointIndex, _lastRightClickLocation);
     }
     private void ShowTrafficIncidentPopup(DorsaTia.Api.AzureMaps.Poi incident, double screenX, double screenY)
     {
@@ -302,7 +302,7 @@ public partial class MainWindow : Window
 
     private void OnMapPopupVerifyAddressClick(object? sender, RoutedEventArgs e)
     {
-        if (_vm is not { } ok3 || ValidSelectedRoutePointIndex() is not { } ri4)
+        if (_vm is not { } vm || ValidSelectedRoutePointIndex() is not { } pointIndex)
         {
             HideMapClickPopup();
             return;
@@ -311,14 +311,14 @@ public partial class MainWindow : Window
         var route = _vm.RouteEditor.Route;
         // The index is checked against the editor's route, which can hold a different number of
         // points than the selection source.
-        if (route is null || ri4 >= route.RoutePoints.Count)
+        if (route is null || pointIndex >= route.RoutePoints.Count)
         {
             HideMapClickPopup();
             return;
         }
 
         HideMapClickPopup();
-        OnRouteEditorLocationSearch(route.RoutePoints[ri4], null);
+        OnRouteEditorLocationSearch(route.RoutePoints[pointIndex], null);
     }
 
     private void OnMapPopupWikipediaClick(object? sender, RoutedEventArgs e) => OeffneReiseInfo(wikipedia: true);
