@@ -422,20 +422,20 @@ public partial class MainWindow : Window
 
         // Distanz bevorzugt aus RoutePoint.DistanceFromStart;
         // Rückfall nur bei fehlendem/nicht positivem Wert
-        double distKm = pt.DistanceFromStart ?? 0d;
+        double distMeters = pt.DistanceFromStart ?? 0d;
         // A stored distance of zero or below counts as missing; the fallback then sums the
         // straight segments between all full route points from index 0 up to fullIdx. At fullIdx 0
         // the loop does not run and the distance stays 0.
-        if (distKm <= 0d)
+        if (distMeters <= 0d)
         {
             for (int k = 1; k <= fullIdx; k++)
-                distKm += new GeoLocation(pts[k - 1].Latitude, pts[k - 1].Longitude).DistanceTo(new GeoLocation(pts[k].Latitude, pts[k].Longitude));
+                distMeters += new GeoLocation(pts[k - 1].Latitude, pts[k - 1].Longitude).DistanceTo(new GeoLocation(pts[k].Latitude, pts[k].Longitude));
         }
         // Both the stored distance and the summed GeoLocation.DistanceTo values are in metres, so
         // dividing by 1000 gives the kilometres Einheiten.Distanz expects; distStr stays null when
         // no distance could be found, so the info text then leaves it out.
-        double spd = distKm / 1000.0;
-        var distStr = distKm > 0 ? Einheiten.Distanz(spd, _vm.DistanceUnit == "mi", 0) : null;
+        double distKm = distMeters / 1000.0;
+        var distStr = distMeters > 0 ? Einheiten.Distanz(distKm, _vm.DistanceUnit == "mi", 0) : null;
 
         var currentPointType = Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetRequiredService<DorsaTia.Core.Services.ISettingsService>(App.Services).Get<string>("ShapingPointOptionKey", "AUTO");
         var pointTypeStr = RoutenPunktInfoText.PunktTyp(currentPointType, pt.PauseInMinutes > 0, pt.IsShapingPoint, pt.IsViaPoint,
