@@ -67,18 +67,18 @@ public partial class MainWindow : Window
 
         // Compute bbox in EPSG:3857
         var coords = new (double X, double Y)[preview.Points.Count];
-        // The names say Lon/Lat, but these hold projected EPSG:3857 metres (X and Y), not degrees.
-        double minLon = double.MaxValue, minLat = double.MaxValue, maxLon = double.MinValue, maxLat = double.MinValue;
+        // These hold projected EPSG:3857 metres (X and Y), not degrees.
+        double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
         for (int i = 0; i < preview.Points.Count; i++)
         {
             var p = preview.Points[i];
             // Project once and reuse coords for the line, the pins and the bounding box, so all
             // three stay consistent.
             coords[i] = SphericalMercator.FromLonLat(p.Longitude, p.Latitude);
-            if (coords[i].X < minLon) minLon = coords[i].X;
-            if (coords[i].Y < minLat) minLat = coords[i].Y;
-            if (coords[i].X > maxLon) maxLon = coords[i].X;
-            if (coords[i].Y > maxLat) maxLat = coords[i].Y;
+            if (coords[i].X < minX) minX = coords[i].X;
+            if (coords[i].Y < minY) minY = coords[i].Y;
+            if (coords[i].X > maxX) maxX = coords[i].X;
+            if (coords[i].Y > maxY) maxY = coords[i].Y;
         }
         msMercator = swTotal.ElapsedMilliseconds;
 
@@ -133,7 +133,7 @@ public partial class MainWindow : Window
 
         // The bounding box comes from projected coordinates, so it lines up with the layers drawn
         // in map units.
-        var bbox = new Mapsui.MRect(minLon, minLat, maxLon, maxLat);
+        var bbox = new Mapsui.MRect(minX, minY, maxX, maxY);
         FitMapToBox(bbox, 0);
         MapControl.Map.Refresh(Mapsui.ChangeType.Continuous);
         MapControl.InvalidateVisual();
