@@ -40,7 +40,7 @@ public partial class MainWindow : Window
         // The track and route rows are built by their row builders, which give every row its
         // context menu; the builders read the window from the template's root object.
         var zeilenDienste = new ZeilenDienste(this);
-        TrackListBox.ItemTemplate = new FuncDataTemplate<RouteItemViewModel>((_, _) => (Control)XamlClosure_47.Build_5(zeilenDienste), true);
+        TrackListBox.ItemTemplate = new FuncDataTemplate<RouteItemViewModel>((_, _) => (Control)TrackRowTemplate.Build(zeilenDienste), true);
         RouteListBox.ItemTemplate = new FuncDataTemplate<RouteItemViewModel>((_, _) => BuildRouteListItem(zeilenDienste), true);
 
         // Text changes can fire inside the DataGrid's own collection processing,

@@ -14,7 +14,7 @@ namespace DorsaTia.App.Views;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_47
+    private partial class TrackRowTemplate
     {
         /// <summary>
         /// Builds one track-list row from its item template: a DockPanel holding a
@@ -22,7 +22,7 @@ public partial class MainWindow : Window
         /// to MainWindow handlers. Each call returns a new panel, so every row gets its own menu
         /// and handlers.
         /// </summary>
-        public static object Build_5(IServiceProvider serviceProvider)
+        public static object Build(IServiceProvider serviceProvider)
         {
             // The template root is the MainWindow itself, so the Click and event handlers below
             // attach to that one window instance.
