@@ -170,8 +170,7 @@ public static class DatabaseDialogs
         // The count is read after the dialog closes; it stays whatever the view model set, zero if
         // nothing was applied.
         await window.ShowDialog(owner);
-        var updated = vm.UpdatedCount;
-        return updated;
+        return vm.UpdatedCount;
     }
 
     /// <summary>
