@@ -115,7 +115,7 @@ public partial class MainWindow : Window
                     var col = Avalonia.Media.Color.Parse(route.ColorHex);
                     // Alpha is always forced to 255; any transparency comes only from the style's
                     // Opacity.
-                    var mapsuiColor = new Mapsui.Styles.Color((byte)col.R, (byte)col.G, (byte)col.B, 255);
+                    var mapsuiColor = new Mapsui.Styles.Color(col.R, col.G, col.B, 255);
 
                     var feature = new GeometryFeature(
                         new LineString(route.Points
