@@ -147,25 +147,25 @@ public partial class MainWindow : Window
                 .Where(x => x.idx != _dragRoutePointIndex)
                 .Select(item =>
                 {
-                    var (md, mp) = (item.wp, item.idx);
-                    var (x, y) = SphericalMercator.FromLonLat(md.Longitude, md.Latitude);
+                    var (waypoint, index) = (item.wp, item.idx);
+                    var (x, y) = SphericalMercator.FromLonLat(waypoint.Longitude, waypoint.Latitude);
                     var feature = new GeometryFeature(new Point(x, y));
 
                     var (red, green, blue) = RoutenpunktFarbe.Anzeigefarbe(
                         eigeneFarbenAn,
-                        EigeneFarbeDesPunktes(selected!, mp),
+                        EigeneFarbeDesPunktes(selected!, index),
                         selected!.ColorHex,
-                        mp);
+                        index);
                     // When shaping points are turned off, every point is shown as a via pin.
                     // Indices past the end of isViaList also count as via, which keeps the lookup
                     // inside the list.
-                    var isVia = _vm?.IsShapingPointsEnabled == false || mp >= isViaList.Count || isViaList[mp];
+                    var isVia = _vm?.IsShapingPointsEnabled == false || index >= isViaList.Count || isViaList[index];
                     // Pin labels are 1-based, so index 0 is shown as "1".
-                    var number = (mp + 1).ToString();
+                    var number = (index + 1).ToString();
                     // A pin is only marked as selected when the active route point is the same
                     // object as the editor's route point at this index, not just an equal one.
-                    var isSelectedRoutePoint = _vm?.RouteEditor.ActiveRoutePoint != null && mp < _vm.CurrentItem.RealWaypointFullIndices.Count &&
-                        _vm.RouteEditor.Route?.RoutePoints.Count > mp && _vm.RouteEditor.ActiveRoutePoint == _vm.RouteEditor.Route.RoutePoints[mp];
+                    var isSelectedRoutePoint = _vm?.RouteEditor.ActiveRoutePoint != null && index < _vm.CurrentItem.RealWaypointFullIndices.Count &&
+                        _vm.RouteEditor.Route?.RoutePoints.Count > index && _vm.RouteEditor.ActiveRoutePoint == _vm.RouteEditor.Route.RoutePoints[index];
                     var pushpinSvg = isVia
                         ? (isSelectedRoutePoint ? PushpinRenderer.GetSelectedViaPoint(red, green, blue, number) : PushpinRenderer.GetViaPoint(red, green, blue, number))
                         : (isSelectedRoutePoint ? PushpinRenderer.GetSelectedShapingPoint(red, green, blue, number, _vm?.ShapingPointSize ?? PushpinRenderer.ShapingSize.Full) : PushpinRenderer.GetShapingPoint(red, green, blue, number, _vm?.ShapingPointSize ?? PushpinRenderer.ShapingSize.Full));
