@@ -21,7 +21,7 @@ namespace DorsaTia.Helpers
     {
         #region Export
 
-#if GPXHELPER_EXPORTTRACKASYNC_WIEDERHOLUNG // Repeat of ExportTrackAsync in GpxHelper.3.cs (Task<bool>, the form the callers need); stays out of the build.
+#if GPXHELPER_EXPORTTRACKASYNC_WIEDERHOLUNG // Repeat of ExportTrackAsync in GpxHelper.ExportJsonBimmerItn.cs (Task<bool>, the form the callers need); stays out of the build.
         public static async Task ExportTrackAsync(MainWindow parent, CurrentTrackViewModel trackViewModel)
         {
             try
