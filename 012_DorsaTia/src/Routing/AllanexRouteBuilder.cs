@@ -28,10 +28,10 @@ namespace DorsaTia.Routing
         /// <summary>Waechter → Umbau-Hook, Stufe 2 (vermeidbares Zwischenziel - Helferpunkt-Hook).</summary>
         public const int MaxViaRepairRounds = 2;
 
-        /// <summary>Zielobergrenze des Providers fuer Wegpunkte UND Via-Fragmente zusammen (Spec 5.6/5.7).</summary>
+        /// <summary>Zielobergrenze des Providers fuer Wegpunkte UND Via-Fragmente zusammen.</summary>
         public const int MaxTotalRequestLocations = 14;
 
-        /// <summary>Signatur-Zuordnung: ein Waechter-Ereignis zaehlt zum Segment, wenn sein Mittelpunkt hoechstens so weit von Ein- oder Ausstiegspunkt entfernt liegt (Spec 9).</summary>
+        /// <summary>Signatur-Zuordnung: ein Waechter-Ereignis zaehlt zum Segment, wenn sein Mittelpunkt hoechstens so weit von Ein- oder Ausstiegspunkt entfernt liegt.</summary>
         public const double ThroughAssignMeters = 1500.0;
 
         /// <summary>Signatur-Zuordnung: Ereignisse am Nutzer-Zwischenziel.</summary>
@@ -46,7 +46,7 @@ namespace DorsaTia.Routing
         /// <summary>Schleifenreparatur gilt nur, wenn die Ueberlappung der Alternative mit der Hinfahrt unter diesem Anteil der Original-Ueberlappung liegt.</summary>
         public const double ViaOverlapImprovementFactor = 0.3;
 
-        /// <summary>Abschnitt 9: weniger als 200 m Versatz gelten als derselbe Manoevermarker.</summary>
+        /// <summary>Weniger als 200 m Versatz gelten als derselbe Manoevermarker.</summary>
         private const double ManeuverDedupeMeters = 200.0;
 
         /// <summary>Quelle fuer den Startwert des Kurven-Lottos.</summary>
@@ -610,7 +610,7 @@ namespace DorsaTia.Routing
             // unavoidable in the caller.
             if (computeAlternatives == null) return null;
 
-            // Providerobergrenze (Spec 5.6): der Helferpunkt braucht einen weiteren Platz.
+            // Providerobergrenze: der Helferpunkt braucht einen weiteren Platz.
             if (plannedLocationCount + 1 > MaxTotalRequestLocations)
             {
                 log("ALLANEX: Zwischenziel " + viaNumber + ": Punkte-Obergrenze " + MaxTotalRequestLocations
