@@ -95,8 +95,7 @@ namespace DorsaTia.Routing
                 var response = await GetResponseAsync(new Uri("https://maps.googleapis.com/maps/api/elevation/json?locations=" + coordinateString + "&key=" + key));
                 // Only the first result is read. An empty result list throws here and ends up as
                 // 0.0 through the catch.
-                double elevation1 = response.results[0].elevation;
-                return elevation1;
+                return response.results[0].elevation;
             }
             catch (Exception ex)
             {
