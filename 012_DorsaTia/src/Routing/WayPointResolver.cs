@@ -457,8 +457,7 @@ namespace DorsaTia.Routing
                     Longitude = longitude
                 };
 
-                var locations1 = await TryFindLocationsAzureMapsAsync(mapLocation).ConfigureAwait(false);
-                return locations1;
+                return await TryFindLocationsAzureMapsAsync(mapLocation).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
