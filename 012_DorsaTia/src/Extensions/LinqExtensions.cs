@@ -186,14 +186,14 @@ namespace DorsaTia.Extensions
             {
                 if (current == null)
                 {
-                    return (T)default(T);
+                    return default(T);
                 }
 
                 return list.SkipWhile((x => !x.Equals(current))).Skip(1).FirstOrDefault();
             }
             catch
             {
-                return (T)default(T);
+                return default(T);
             }
         }
 
@@ -209,7 +209,7 @@ namespace DorsaTia.Extensions
             }
             catch
             {
-                return (T)default(T);
+                return default(T);
             }
         }
 
