@@ -232,7 +232,7 @@ namespace DorsaTia.Export
                 {
                     File.Delete(tempFileGPX);
                 }
-                string tempFileGPXCreated = await GpxHelper.ExportRouteCoreV6Async(route, tempFileGPX, settings) as string;
+                string tempFileGPXCreated = await GpxHelper.ExportRouteCoreV6Async(route, tempFileGPX, settings);
                 ProgressInfoManager.Current.IncrementProgress("CloudExportCore");
                 // The upload is skipped when the writer produced no file. The result then stays
                 // false.
