@@ -35,7 +35,7 @@ namespace DorsaTia.Notifications.Model
                 return false;
 
             // String comparisons are ordinal; nulls compare equal to each other.
-            return string.Equals(Title, (string)otherNotification.Title) &&
+            return string.Equals(Title, otherNotification.Title) &&
                    string.Equals(Message, otherNotification.Message) &&
                    string.Equals(Details, otherNotification.Details) &&
                    string.Equals(ImgURL, otherNotification.ImgURL);
