@@ -196,7 +196,7 @@ namespace DorsaTia.Helpers
             // out-of-range value.
             if(args.Percent >= 0 && args.Percent <= 100)
             {
-                ProgressInfoManager.Current.ReportProgress(Resources.Progress_VideoProcessingActive, (int)args.Percent, nameof(Conversion_OnProgress));
+                ProgressInfoManager.Current.ReportProgress(Resources.Progress_VideoProcessingActive, args.Percent, nameof(Conversion_OnProgress));
                 System.Diagnostics.Trace.WriteLine($"Video rendering active: Percent: {args.Percent} Duration: {args.Duration} Length: {args.TotalLength}");
             }
         }
