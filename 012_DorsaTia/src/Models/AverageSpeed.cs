@@ -123,7 +123,7 @@ namespace DorsaTia.Models
             if (averageDrivingSpeed <= 0 ||
                 averageDrivingSpeed > 100)
             {
-                averageDrivingSpeed = 50;
+                averageDrivingSpeed = Default;
             }
             // Zero distance returns 0 before any division.
             if (distance == 0)
@@ -153,7 +153,7 @@ namespace DorsaTia.Models
                 if (averageDrivingSpeed <= 0 ||
                     averageDrivingSpeed > 100)
                 {
-                    averageDrivingSpeed = 50;
+                    averageDrivingSpeed = Default;
                 }
 
                 return averageDrivingSpeed;
