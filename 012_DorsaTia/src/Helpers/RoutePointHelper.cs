@@ -13,8 +13,8 @@ namespace DorsaTia.Helpers
 	public class RoutePointHelper
 	{
 		/// <summary>
-		/// Margin passed to the header-bounds check so that clicks just outside a route's bounds
-		/// still count. FindMatchingTrack passes the same value as a literal.
+		/// Margin passed to the header-bounds check so that clicks just outside a route's or a
+		/// track's bounds still count.
 		/// </summary>
 		private const double MapClickTolerance = 0.02;
 
@@ -350,7 +350,7 @@ namespace DorsaTia.Helpers
 				// Only tracks whose bounds contain the click and which have points are searched.
 				foreach (TrackViewModel track in
 					from t in tracks
-					where t.IsWithinHeaderBounds(location.Latitude, location.Longitude, 0.02)
+					where t.IsWithinHeaderBounds(location.Latitude, location.Longitude, MapClickTolerance)
 					select t into t
 					where t.TrackPoints?.Any() ?? false
 					select t)
