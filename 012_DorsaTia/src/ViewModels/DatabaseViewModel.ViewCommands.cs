@@ -146,8 +146,7 @@ namespace DorsaTia.ViewModels
         private bool CanExecuteSwitchToSmartFoldersCommand()
         {
             // Switching to smart folders is disabled while the smart folders view is undocked.
-            var canExecute = !MainViewModel.SmartFoldersViewModel.IsUndocked;
-            return canExecute;
+            return !MainViewModel.SmartFoldersViewModel.IsUndocked;
         }
 
         public ICommand DeleteSelectedCommand => deleteSelectedCommand ?? (deleteSelectedCommand = new CommandHandler(() =>

@@ -84,8 +84,7 @@ namespace DorsaTia.Views
 
             // Action remains at its default value unless OK or Cancel set it, so closing the
             // window any other way returns that default rather than Undefined.
-            var applyToAll = new AddRouteToDatabaseAction(dialog.Action);
-            return applyToAll;
+            return new AddRouteToDatabaseAction(dialog.Action);
         }
 
         /// <summary>
