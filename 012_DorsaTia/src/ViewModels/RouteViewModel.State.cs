@@ -62,11 +62,9 @@ namespace DorsaTia.ViewModels
       this.color = color;
       this.name = $"{aiRoute.Start} - {aiRoute.End}";
       // AI output is HTML; the description shows it as plain text.
-      string description = string.Empty;
       // The AI result is converted to plain text and stored in the field, so no change
       // notification is raised and the route is not marked dirty.
-      description = HtmlHelper.GetPlainText(aiRoute.Result);
-      this.description = description;
+      this.description = HtmlHelper.GetPlainText(aiRoute.Result);
 
       var waypoints = aiRoute.GetWaypoints();
       int index = 0;
