@@ -19,8 +19,8 @@ using DorsaTia.Helpers;
 using DorsaTia.Managers;
 using Location = Microsoft.Maps.MapControl.WPF.Location;
 using Point = System.Windows.Point;
-using ATP = DorsaTia.Properties.Resources;
-using AP = DorsaTia.Properties.Settings;
+using Resources = DorsaTia.Properties.Resources;
+using Settings = DorsaTia.Properties.Settings;
 
 namespace DorsaTia.ViewModels
 {
@@ -581,7 +581,7 @@ namespace DorsaTia.ViewModels
 							if (point.CurrentCalculatedRoute.AverageSpeed.HasValue)
 								point.Speed = point.CurrentCalculatedRoute.AverageSpeed.Value;
 							else
-								point.Speed = AP.Default.AverageDrivingSpeed;
+								point.Speed = Settings.Default.AverageDrivingSpeed;
 
 							point.CurrentCalculatedRoute.Route.Start = point.Start;
 							point.CurrentCalculatedRoute.Route.End = point.End;
