@@ -13,7 +13,7 @@ using DorsaTia.Messages;
 using DorsaTia.Properties;
 using DorsaTia.ViewModels;
 using Clipboard = System.Windows.Clipboard;
-using Diagnostics = System.Diagnostics.Trace;
+using Trace = System.Diagnostics.Trace;
 
 namespace DorsaTia.Views;
 
