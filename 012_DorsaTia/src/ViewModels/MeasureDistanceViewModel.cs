@@ -216,7 +216,7 @@ namespace DorsaTia.ViewModels
                     // Distance is in kilometres. 0.621371 converts it to miles, and values below
                     // one mile are shown in feet, for example 1 km is about 0.62 mi, which is
                     // about 3281 ft.
-                    double? distanceInMiles = Distance * 0.621371;
+                    double? distanceInMiles = Distance * DorsaTia.Core.Helpers.TrackPunktInfo.KmInMeilen;
                     string units = (distanceInMiles < 1) ? "Feet" : "Miles";
                     if (distanceInMiles < 1)
                         distanceInMiles = distanceInMiles * 5280;

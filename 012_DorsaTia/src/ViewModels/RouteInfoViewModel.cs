@@ -80,7 +80,7 @@ namespace DorsaTia.ViewModels
 
               // For example 12.5 km times 0.621371 gives about 7.77 mi after rounding to two
               // places.
-              var factor = (Settings.Default.RoutingUnit == "mi") ? 0.621371 : 1; // Conversion of km to mi if needed
+              var factor = (Settings.Default.RoutingUnit == "mi") ? DorsaTia.Core.Helpers.TrackPunktInfo.KmInMeilen : 1; // Conversion of km to mi if needed
               distanceUpToClickedRoutePoint *= factor;
               ClickedRoutePointInfo = $"{Math.Round(distanceUpToClickedRoutePoint, 2)} {Settings.Default.RoutingUnit}";
               return;
