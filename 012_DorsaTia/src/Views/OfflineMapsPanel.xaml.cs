@@ -39,7 +39,7 @@ namespace DorsaTia.Views
       "ListMaxHeight",
       typeof(double),
       typeof(OfflineMapsPanel),
-      new PropertyMetadata(420d));
+      new PropertyMetadata(OfflineMapsSection.DefaultListMaxHeight));
 
     /// <summary>
     /// Backing store for the <see cref="ListMinHeight"/> property.
@@ -48,7 +48,7 @@ namespace DorsaTia.Views
       "ListMinHeight",
       typeof(double),
       typeof(OfflineMapsPanel),
-      new PropertyMetadata(120d));
+      new PropertyMetadata(OfflineMapsSection.DefaultListMinHeight));
 
     /// <summary>
     /// Gets or sets the maximum height for the listing regions.
