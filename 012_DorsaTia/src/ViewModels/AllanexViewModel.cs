@@ -461,7 +461,7 @@ namespace DorsaTia.ViewModels
 			{
 				var view = new AllanexOptionsView
 				{
-					Owner = (System.Windows.Window) MainViewModel.Parent,
+					Owner = MainViewModel.Parent,
 					DataContext = this
 				};
 				view.ShowDialog();
@@ -624,7 +624,7 @@ namespace DorsaTia.ViewModels
 					// nothing to run
 					var view = new AllanexOptionsView
 					{
-						Owner = (System.Windows.Window) MainViewModel.Parent,
+						Owner = MainViewModel.Parent,
 						DataContext = this
 					};
 					view.ShowDialog();
