@@ -471,7 +471,7 @@ namespace DorsaTia.ViewModels
                 var points = route.CalculatedPoints.Cast<GpxPoint>().ToList().RandomReduce(2000);
 
                 //  Add the last route point so we get the last elevation value for the last leg.
-                points.Add(((EditGpxRoutePointViewModel)route.RoutePoints.Last()).RoutePoint);
+                points.Add(route.RoutePoints.Last().RoutePoint);
 
                 //  Get the track coordinates - NOTE: It does not make sense to do this async!
                 //  The reason is that the list is likely to be accessed by the parent view model and probably
