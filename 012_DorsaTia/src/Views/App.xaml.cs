@@ -178,7 +178,7 @@ namespace DorsaTia.Views
             catch (WindowsFirewallHelperException exception)
             {
                 string text = $"{DorsaTia.Properties.Resources.Hint_WindowsFirewall} {exception.Message}";
-                MessageDialog.Show((MainWindow)null, text);
+                MessageDialog.Show(null, text);
                 Trace.WriteLine($"CheckWindowsFirewallSettings failed: {exception}", "Error");
             }
             catch(Exception exception)
