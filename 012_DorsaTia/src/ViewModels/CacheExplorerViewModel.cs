@@ -356,7 +356,7 @@ namespace DorsaTia.ViewModels
                 {
                     // The progress range runs from 0 to the file count, with one increment per
                     // file.
-                    ProgressInfoManager.Current.Open((Window)this.MainViewModel.Parent, 0, cacheItems.Count, 0, Resources.Progress_ReadingCacheItems);
+                    ProgressInfoManager.Current.Open(this.MainViewModel.Parent, 0, cacheItems.Count, 0, Resources.Progress_ReadingCacheItems);
 
                     List<FileInfo> cacheItemFileInfos = new List<FileInfo>();
                     foreach (string cacheItem in cacheItems)
@@ -409,7 +409,7 @@ namespace DorsaTia.ViewModels
         {
             try
             {
-                ProgressInfoManager.Current.Open((Window)MainViewModel.GetMainWindow(), 0, 2, 1, Resources.Progress_PreparingPreview, 500);
+                ProgressInfoManager.Current.Open(MainViewModel.GetMainWindow(), 0, 2, 1, Resources.Progress_PreparingPreview, 500);
 
                 // Contains keeps a sub-item selected under a different file from being looked up
                 // in this one.
@@ -538,7 +538,7 @@ namespace DorsaTia.ViewModels
 
                 if (File.Exists(cacheItem.FullName))
                 {
-                    ProgressInfoManager.Current.Open((Window)MainViewModel.GetMainWindow(), 0, 2, 0, Resources.Progress_ImportActive, 500);
+                    ProgressInfoManager.Current.Open(MainViewModel.GetMainWindow(), 0, 2, 0, Resources.Progress_ImportActive, 500);
 
                     if (cacheItem.IsRoutingOverlay)
                     {
@@ -604,7 +604,7 @@ namespace DorsaTia.ViewModels
 
                 // Uses the field cacheItems directly. If CacheItems has never been read, the field
                 // is still null and this throws; the catch only logs it.
-                ProgressInfoManager.Current.Open((Window)MainViewModel.Parent, 0, cacheItems.Count + 1, 0, Resources.Progress_ImportActive);
+                ProgressInfoManager.Current.Open(MainViewModel.Parent, 0, cacheItems.Count + 1, 0, Resources.Progress_ImportActive);
                 foreach (CacheItemViewModel cacheItem in this.CacheItems)
                 {
                     ProgressInfoManager.Current.IncrementProgress();
@@ -657,7 +657,7 @@ namespace DorsaTia.ViewModels
 
                 if (File.Exists(cacheItem.FullName))
                 {
-                    ProgressInfoManager.Current.Open((Window)MainViewModel.Parent, 0, 2, 1, Resources.Progress_ReadingCacheItems);
+                    ProgressInfoManager.Current.Open(MainViewModel.Parent, 0, 2, 1, Resources.Progress_ReadingCacheItems);
 
                     await ImportTracksIntoDBAsync(this.MainViewModel.DB, cacheItem);
                     await ImportRoutesIntoDBAsync(this.MainViewModel.DB, cacheItem);
@@ -829,7 +829,7 @@ namespace DorsaTia.ViewModels
             {
                 int maxProgress = this.CacheItems.Count * 10;
 
-                ProgressInfoManager.Current.Open((Window)MainViewModel.Parent, 0, maxProgress, 0, Resources.Progress_ReadingCacheItems);
+                ProgressInfoManager.Current.Open(MainViewModel.Parent, 0, maxProgress, 0, Resources.Progress_ReadingCacheItems);
                 this.CleanupPreviewElements();
 
                 this.MainViewModel.TransientWayPointList.Clear();
@@ -965,7 +965,7 @@ namespace DorsaTia.ViewModels
                 this.CleanupPreviewElements();
 
                 // Asks for confirmation before every .gpx file in the cache folder is deleted.
-                MessageBoxResult unlockResult = MessageBoxEx.Show((Window)this.MainViewModel.Parent, Resources.Hint_GpxCleanup, Resources.Text_Caution, MessageBoxButton.YesNo, MessageBoxImage.Warning);
+                MessageBoxResult unlockResult = MessageBoxEx.Show(this.MainViewModel.Parent, Resources.Hint_GpxCleanup, Resources.Text_Caution, MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 if (unlockResult == MessageBoxResult.Yes)
                 {
                     List<string> cacheItems = Directory.EnumerateFiles(PathHelper.GetGpxCache()).Where(f => f.ToLowerInvariant().EndsWith(".gpx")).ToList();
