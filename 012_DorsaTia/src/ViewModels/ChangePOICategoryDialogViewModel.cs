@@ -448,7 +448,7 @@ namespace DorsaTia.ViewModels
             {
                 // On a concurrency conflict the entity is reloaded from the database and the
                 // dialog stays open.
-                var entry = dbException.Entries.Single() as DbEntityEntry;
+                var entry = dbException.Entries.Single();
                 entry.Reload();
             }
             catch (Exception ex)
@@ -538,7 +538,7 @@ namespace DorsaTia.ViewModels
             }
             catch (DbUpdateConcurrencyException dbException)
             {
-                var entry = dbException.Entries.Single() as DbEntityEntry;
+                var entry = dbException.Entries.Single();
                 entry.Reload();
             }
             catch (Exception ex)
