@@ -265,7 +265,7 @@ namespace DorsaTia.ViewModels
                     selectedPOI = new PoiViewModel(SelectedPOIs.OfType<POI>().First());
                 }
 
-                var window = new POITypeEditView() { Owner = (Window)MainViewModel.Parent };
+                var window = new POITypeEditView() { Owner = MainViewModel.Parent };
                 var viewModel = new POITypeEditViewModel(MainViewModel.Current, selectedPOI);
                 window.DataContext = viewModel;
 
@@ -354,7 +354,7 @@ namespace DorsaTia.ViewModels
                     selectedPOI = new PoiViewModel(SelectedPOIs.OfType<POI>().First());
                 }
 
-                var window = new POICategoryEditView() { Owner = (Window)MainViewModel.Parent };
+                var window = new POICategoryEditView() { Owner = MainViewModel.Parent };
                 var viewModel = new POICategoryEditViewModel(MainViewModel.Current, selectedPOI);
                 window.DataContext = viewModel;
 
@@ -405,7 +405,7 @@ namespace DorsaTia.ViewModels
             {
                 List<POI> poisCollection = SelectedPOIs.OfType<POI>().ToList();
 
-                var window = new ChangePOITypeDialog() { Owner = (Window)MainViewModel.Parent };
+                var window = new ChangePOITypeDialog() { Owner = MainViewModel.Parent };
                 var viewModel = new ChangePOITypeDialogViewModel(MainViewModel.Current, poisCollection);
                 window.DataContext = viewModel;
 
@@ -444,7 +444,7 @@ namespace DorsaTia.ViewModels
             {
                 List<POI> poisCollection = SelectedPOIs.OfType<POI>().ToList();
 
-                var window = new ChangePOICategoryDialog() { Owner = (Window)MainViewModel.Parent };
+                var window = new ChangePOICategoryDialog() { Owner = MainViewModel.Parent };
                 var viewModel = new ChangePOICategoryDialogViewModel(MainViewModel.Current, poisCollection);
                 window.DataContext = viewModel;
 
@@ -481,7 +481,7 @@ namespace DorsaTia.ViewModels
             {
                 List<POI> poisCollection = SelectedPOIs.OfType<POI>().ToList();
 
-                var window = new ValidatePOIsDialog() { Owner = (Window)MainViewModel.Parent };
+                var window = new ValidatePOIsDialog() { Owner = MainViewModel.Parent };
                 var viewModel = new ValidatePOIsDialogViewModel(MainViewModel.Current, poisCollection);
                 window.DataContext = viewModel;
 
@@ -566,7 +566,7 @@ namespace DorsaTia.ViewModels
                 {
                     int index = 1;
                     int numberOfItems = files.Count();
-                    ProgressInfoManager.Current.Open((Window)MainViewModel.Parent
+                    ProgressInfoManager.Current.Open(MainViewModel.Parent
                                                     ,0
                                                     ,numberOfItems
                                                     ,0

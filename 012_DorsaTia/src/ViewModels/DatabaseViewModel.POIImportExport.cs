@@ -266,7 +266,7 @@ namespace DorsaTia.ViewModels
                         string path = Path.Combine(targetDirectory, DateTime.Now.ToString("yyyy.MM.dd") + "-Export-[" + acceptableFilename + "].POIType");
                         if (System.IO.File.Exists(path))
                             System.IO.File.Delete(path);
-                        System.IO.File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject((object)item));
+                        System.IO.File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(item));
                         if (!string.IsNullOrEmpty(item.ThumbnailName))
                         {
                             var oldImage = Path.Combine(CachedFileHelper.GetPOIIconPath(), item.ThumbnailName);
@@ -288,7 +288,7 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                Trace.WriteLine(string.Format("DatabaseViewModel.ExportPOITypes failed: {0}", (object)ex), "Error");
+                Trace.WriteLine(string.Format("DatabaseViewModel.ExportPOITypes failed: {0}", ex), "Error");
             }
             return num;
         }
@@ -310,7 +310,7 @@ namespace DorsaTia.ViewModels
                         string path = Path.Combine(targetDirectory, DateTime.Now.ToString("yyyy.MM.dd") + "-Export-[" + acceptableFilename + "].POICategory");
                         if (System.IO.File.Exists(path))
                             System.IO.File.Delete(path);
-                        System.IO.File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject((object)item));
+                        System.IO.File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(item));
                         if (!string.IsNullOrEmpty(item.ThumbnailName))
                         {
                             var oldImage = Path.Combine(CachedFileHelper.GetPOIIconPath(), item.ThumbnailName);
@@ -328,7 +328,7 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                Trace.WriteLine(string.Format("DatabaseViewModel.ExportPOICategories failed: {0}", (object)ex), "Error");
+                Trace.WriteLine(string.Format("DatabaseViewModel.ExportPOICategories failed: {0}", ex), "Error");
             }
             return num;
         }
@@ -410,7 +410,7 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                Trace.WriteLine(string.Format("DatabaseViewModel.ImportPOITypes failed: {0}", (object)ex), "Error");
+                Trace.WriteLine(string.Format("DatabaseViewModel.ImportPOITypes failed: {0}", ex), "Error");
             }
             return num;
         }
@@ -482,7 +482,7 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                Trace.WriteLine(string.Format("DatabaseViewModel.ImportPOICategories failed: {0}", (object)ex), "Error");
+                Trace.WriteLine(string.Format("DatabaseViewModel.ImportPOICategories failed: {0}", ex), "Error");
             }
             return num;
         }

@@ -468,7 +468,7 @@ namespace DorsaTia.ViewModels
 
                 var view = new POIEditView
                 {
-                    Owner = (Window)MainViewModel.Parent,
+                    Owner = MainViewModel.Parent,
                     DataContext = viewModel
                 };
 
