@@ -129,7 +129,7 @@ namespace DorsaTia.ViewModels
         {
             get
             {
-                return this.routePoint != null ? this.routePoint.IsRefinedRoutePoint.GetValueOrDefault() : (bool?)null;
+                return this.routePoint != null ? this.routePoint.IsRefinedRoutePoint.GetValueOrDefault() : null;
             }
             set
             {
