@@ -307,7 +307,7 @@ namespace DorsaTia.Views
 
         private void OnMouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            var point = e.GetPosition((IInputElement)this);
+            var point = e.GetPosition(this);
 
             // Only double-clicks in the 40-pixel top row toggle full screen, matching the first
             // row's height. Clicks below it are swallowed so the video area does not react.
