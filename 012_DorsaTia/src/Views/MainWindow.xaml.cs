@@ -1114,7 +1114,7 @@ namespace DorsaTia.Views
             Trace.WriteLine("MainWindow: ALT+3 ueber das Fensterkuerzel", "Info");
             // The view model command is checked for null and CanExecute, so the shortcut does
             // nothing while 3D cannot be toggled.
-            var toggleCommand = (DataContext as MainViewModel)?.ToggleMap3DCommand;
+            var toggleCommand = DataContext?.ToggleMap3DCommand;
             if (toggleCommand != null && toggleCommand.CanExecute(null))
             {
                 toggleCommand.Execute(null);
