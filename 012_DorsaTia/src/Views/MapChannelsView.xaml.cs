@@ -117,7 +117,7 @@ namespace DorsaTia.Views {
         
         public bool IsBrowserInitialized {
             get {
-                return ((System.Windows.FrameworkElement)(this.Browser)).IsInitialized;
+                return this.Browser.IsInitialized;
             }
         }
         
