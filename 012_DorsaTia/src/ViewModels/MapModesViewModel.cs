@@ -924,7 +924,7 @@ namespace DorsaTia.ViewModels
                 MapModesView mapModesView = new MapModesView
                 {
                     DataContext = this,
-                    Owner = (Window)MainViewModel.Parent
+                    Owner = MainViewModel.Parent
                 };
 
                 mapModesView.ShowDialog();
@@ -964,7 +964,7 @@ namespace DorsaTia.ViewModels
                 {
                     MapModeEditView mapModeEditView = new MapModeEditView
                     {
-                        Owner = (Window)MainViewModel.Parent,
+                        Owner = MainViewModel.Parent,
                         DataContext = new MapModeEditViewModel(SelectedMapMode)
                     };
 
@@ -1119,7 +1119,7 @@ namespace DorsaTia.ViewModels
 
                 MapModeEditView mapModeEditView = new MapModeEditView
                 {
-                    Owner = (Window)MainViewModel.Parent,
+                    Owner = MainViewModel.Parent,
                     DataContext = new MapModeEditViewModel(mode)
                 };
 
