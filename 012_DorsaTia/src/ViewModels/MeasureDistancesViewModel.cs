@@ -171,7 +171,7 @@ namespace DorsaTia.ViewModels
                     // The view is created once and reused on later shows.
                     MeasureDistancesView = new MeasureDistancesView
                     {
-                        Owner = (Window)MainViewModel.Parent,
+                        Owner = MainViewModel.Parent,
                         DataContext = this,
                     };
                 }
