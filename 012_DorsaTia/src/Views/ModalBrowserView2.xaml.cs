@@ -221,10 +221,10 @@ namespace DorsaTia.Views
 
                 // CurrentGoogleMapsLocation is set later through the dispatcher, so it is not yet
                 // updated when this handler returns.
-                _ = browser.Dispatcher.BeginInvoke((Action)(() =>
+                _ = browser.Dispatcher.BeginInvoke(() =>
                 {
                     browser.CurrentGoogleMapsLocation = currentGoogleMapsLocation;
-                }));
+                });
             }
             catch (Exception ex)
             {
@@ -558,14 +558,14 @@ namespace DorsaTia.Views
         {
             try
             {
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     this.CurrentLocation = new Microsoft.Maps.MapControl.WPF.Location
                     {
                         Latitude = message.Latitude,
                         Longitude = message.Longitude
                     };
-                }));
+                });
             }
             catch (Exception ex)
             {
@@ -583,10 +583,10 @@ namespace DorsaTia.Views
             {
                 if (this.InstanceName == InstanceNameStreetView)
                 {
-                    this.Dispatcher.Invoke((Action)(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         this.Url = message.StreetViewUrl;
-                    }));
+                    });
                 }
             }
             catch (Exception ex)
@@ -638,7 +638,7 @@ namespace DorsaTia.Views
                 this.CanCreateRouteFromGoogleMaps = UrlHelper.CanCreateRouteFromGoogleMaps(this.CurrentUrl);
 
                 /// Notifiy all clients
-                this.Browser.Dispatcher.Invoke((Action)(() =>
+                this.Browser.Dispatcher.Invoke(() =>
                 {
                     // The DataContext is set to the window itself in NavigateToCore; without that
                     // InstanceName is null and the end message matches no instance listening for
@@ -646,7 +646,7 @@ namespace DorsaTia.Views
                     var browser = this.Browser.DataContext as ModalBrowserView2;
                     var sourceChangedUrl = (sender as WebView2).Source?.AbsoluteUri;
                     Messenger.Default.Send(new BrowserFrameLoadEndMessage(browser?.InstanceName, sourceChangedUrl));
-                }));
+                });
 
                 CommandManager.InvalidateRequerySuggested();
             }
@@ -1107,12 +1107,12 @@ namespace DorsaTia.Views
             {
                 if (message.InstanceName == this.InstanceName)
                 {
-                    this.Dispatcher.Invoke((Action)(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         this.IsLoading = true;
                         Mouse.OverrideCursor = Cursors.Wait;
                         CommandManager.InvalidateRequerySuggested();
-                    }));
+                    });
                 }
             }
             catch (Exception ex)
@@ -1136,11 +1136,11 @@ namespace DorsaTia.Views
             {
                 if (message.InstanceName == this.InstanceName)
                 {
-                    this.Dispatcher.Invoke((Action)(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         this.IsLoading = false;
                         Mouse.OverrideCursor = Cursors.Arrow;
-                    }));
+                    });
                 }
             }
             catch (Exception ex)
