@@ -49,7 +49,7 @@ namespace DorsaTia.ViewModels
             try
             {
                 Mouse.OverrideCursor = Cursors.Wait;
-                ProgressInfoManager.Current.Open((Window)MainViewModel.GetMainWindow(), 0, 4, 1, Resources.Text_ConnectingCloudServices, null, nameof(Show));
+                ProgressInfoManager.Current.Open(MainViewModel.GetMainWindow(), 0, 4, 1, Resources.Text_ConnectingCloudServices, null, nameof(Show));
                 System.Threading.Thread.Sleep(200);
                 // The ping is limited to 30 seconds, so an unreachable service cannot keep the
                 // wait cursor up indefinitely.
@@ -62,13 +62,13 @@ namespace DorsaTia.ViewModels
                 {
                     OnlineManagementView view = new OnlineManagementView();
                     OnlineManagementViewModel viewModel = new OnlineManagementViewModel(MainViewModel.Current);
-                    view.Owner = (Window)MainViewModel.GetMainWindow();
+                    view.Owner = MainViewModel.GetMainWindow();
                     view.DataContext = viewModel;
                     view.Show();
                 }
                 else
                 {
-                    MessageBoxEx.Show((Window)MainViewModel.GetMainWindow(), Resources.Error_ServicesNotAvailable, Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBoxEx.Show(MainViewModel.GetMainWindow(), Resources.Error_ServicesNotAvailable, Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
             catch (Exception ex)
