@@ -223,9 +223,9 @@ namespace DorsaTia.Views
                 DataContext.View = this;
                 // A CloseAction already set by the view model is kept. Otherwise, closing from the
                 // view model takes the same path as the close command.
-                if ((DataContext as POILiveViewModel).CloseAction == null)
+                if (DataContext.CloseAction == null)
                 {
-                    (DataContext as POILiveViewModel).CloseAction = new Action(() => ExecuteCloseCommand());
+                    DataContext.CloseAction = new Action(() => ExecuteCloseCommand());
                 }
             }
 
