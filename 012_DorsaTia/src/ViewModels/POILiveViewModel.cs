@@ -466,7 +466,7 @@ namespace DorsaTia.ViewModels
 		{
 			// Captured before raising the change, because SelectedSorting reads the persisted
 			// setting.
-			var sorting = (POISortingCriteriaEnum) SelectedSorting;
+			var sorting = SelectedSorting;
 			this.OnPropertyChanged(nameof(SortingCriterias));
 			if (SortingCriterias.Count <= 2)
 			{
@@ -1019,7 +1019,7 @@ namespace DorsaTia.ViewModels
 				if (POILiveView is null)
 				{
 					POILiveView = new POILiveView();
-					POILiveView.Owner = MainViewModel.Parent as Window;
+					POILiveView.Owner = MainViewModel.Parent;
 					POILiveView.DataContext = this;
 				}
 				POILiveView.IsSideBar = Settings.Default.POILiveViewSideBar;
@@ -1492,7 +1492,7 @@ namespace DorsaTia.ViewModels
 					if (IsPOICategoryFilterActive && poisCollectionView.OfType<PoiViewModel>().Any())
 					{
 						var listedItems = this.poisCollectionView.OfType<PoiViewModel>().ToList();
-						ProgressInfoManager.Current.Open(this.MainViewModel.Parent as Window, 0, listedItems.Count, 0, Resources.Progress_DeletingPOIs, null, nameof(ExecuteDeleteListedPOIsCommand));
+						ProgressInfoManager.Current.Open(this.MainViewModel.Parent, 0, listedItems.Count, 0, Resources.Progress_DeletingPOIs, null, nameof(ExecuteDeleteListedPOIsCommand));
 						foreach (var poi in listedItems)
 						{
 							if (this.MainViewModel.Map.BoundingRectangeContainsLocation(poi.Location))
@@ -1507,7 +1507,7 @@ namespace DorsaTia.ViewModels
 					else
 					{
 						var listedItems = this.POIs.ToList();
-						ProgressInfoManager.Current.Open(this.MainViewModel.Parent as Window, 0, listedItems.Count, 0, Resources.Progress_DeletingPOIs, null, nameof(ExecuteDeleteListedPOIsCommand));
+						ProgressInfoManager.Current.Open(this.MainViewModel.Parent, 0, listedItems.Count, 0, Resources.Progress_DeletingPOIs, null, nameof(ExecuteDeleteListedPOIsCommand));
 						foreach (var poi in listedItems)
 						{
 							if (this.MainViewModel.Map.BoundingRectangeContainsLocation(poi.Location))
