@@ -1811,7 +1811,7 @@ namespace DorsaTia.ViewModels
                 {
                     // Points are cloned so the search list does not share instances with the
                     // track.
-                    points.Add((GpxPoint)point.Clone());
+                    points.Add(point.Clone());
                 }
 
                 delta += searchDistance;
@@ -1819,7 +1819,7 @@ namespace DorsaTia.ViewModels
 
             // The end of the track is always searched, even when it lies less than one search
             // distance after the last sampled point.
-            points.Add((GpxPoint)track.TrackPoints.Last().Clone());
+            points.Add(track.TrackPoints.Last().Clone());
 
             return points;
         }
@@ -1842,7 +1842,7 @@ namespace DorsaTia.ViewModels
                 GpxRoutePoint point = route.CalculatedPoints.FirstOrDefault(p => p.DistanceFromStart >= delta);
                 if (point != null)
                 {
-                    points.Add((GpxPoint)point.Clone());
+                    points.Add(point.Clone());
                 }
 
                 delta += searchDistance;
@@ -1850,7 +1850,7 @@ namespace DorsaTia.ViewModels
 
             // The end point is taken from the last editable route point, not from the calculated
             // points.
-            points.Add((GpxPoint)route.RoutePoints.Last().RoutePoint.Clone());
+            points.Add(route.RoutePoints.Last().RoutePoint.Clone());
 
             return points;
         }
@@ -1874,7 +1874,7 @@ namespace DorsaTia.ViewModels
                 try
                 {
                     //calculate search radius based on given parameter
-                    double trackPointsCountOfSearchRadius = Math.Ceiling((double)track.TrackPoints.Count() / (track.Distance / searchDistance));     //average track points count per search distance 
+                    double trackPointsCountOfSearchRadius = Math.Ceiling(track.TrackPoints.Count() / (track.Distance / searchDistance));     //average track points count per search distance 
                     // Every Nth point is sampled by index, not by distance, so unevenly recorded
                     // tracks give unevenly spaced search centres.
                     List<GpxTrackPoint> trackPoints = track.TrackPoints.GetNth((int)trackPointsCountOfSearchRadius).ToList();
