@@ -246,26 +246,26 @@ namespace DorsaTia.ViewModels
 
 			// A GUID carried in the waypoint is reused, so re-importing the same waypoint keeps
 			// its identity. Otherwise a new GUID is made.
-			this.GUID = !string.IsNullOrEmpty(((GpxPoint)wayPoint).PoiGuid) ? ((GpxPoint)wayPoint).PoiGuid : Guid.NewGuid().ToString();
-			this.Name = ((GpxPoint)wayPoint).Name;
+			this.GUID = !string.IsNullOrEmpty(wayPoint.PoiGuid) ? wayPoint.PoiGuid : Guid.NewGuid().ToString();
+			this.Name = wayPoint.Name;
 			// The URL name is appended only when a name exists. For example, "Inn" with URL name
 			// "Menu" becomes "Inn - Menu".
-			if (!string.IsNullOrEmpty(this.Name) && !string.IsNullOrEmpty(((GpxPoint)wayPoint).UrlName))
+			if (!string.IsNullOrEmpty(this.Name) && !string.IsNullOrEmpty(wayPoint.UrlName))
 			{
-				this.Name = ((GpxPoint)wayPoint).Name + " - " + ((GpxPoint)wayPoint).UrlName;
+				this.Name = wayPoint.Name + " - " + wayPoint.UrlName;
 			}
 
 			this.Address = wayPoint.Address?.StreetAddress;
 			// Newlines in the description are flattened to spaces for single-line display.
-			this.Description = ((GpxPoint)wayPoint).Description?.Replace("\n", " ");
-			this.Comment = ((GpxPoint)wayPoint).Comment;
-			this.Location = new Location(((GpxPoint)wayPoint).Latitude, ((GpxPoint)wayPoint).Longitude);
-			this.Elevation = ((GpxPoint)wayPoint).Elevation;
+			this.Description = wayPoint.Description?.Replace("\n", " ");
+			this.Comment = wayPoint.Comment;
+			this.Location = new Location(wayPoint.Latitude, wayPoint.Longitude);
+			this.Elevation = wayPoint.Elevation;
 			this.HashTags = wayPoint.HashTags;
 			this.Attachment = wayPoint.Attachment;
-			if (!string.IsNullOrEmpty(((GpxPoint)wayPoint).Type))
+			if (!string.IsNullOrEmpty(wayPoint.Type))
 			{
-				this.POIType = POITypeManager.Current.GetItemAddIfNotExists(((GpxPoint)wayPoint).Type, false);
+				this.POIType = POITypeManager.Current.GetItemAddIfNotExists(wayPoint.Type, false);
 			}
 
 			// The first GPX category wins over the symbol. The symbol is used as the category only
@@ -274,14 +274,14 @@ namespace DorsaTia.ViewModels
 			{
 				this.POICategory = POICategoryManager.Current.GetItemAddIfNotExists(wayPoint.Categories.FirstOrDefault(), false);
 			}
-			else if (!string.IsNullOrEmpty(((GpxPoint)wayPoint).Symbol))
+			else if (!string.IsNullOrEmpty(wayPoint.Symbol))
 			{
-				this.POICategory = POICategoryManager.Current.GetItemAddIfNotExists(((GpxPoint)wayPoint).Symbol, false);
+				this.POICategory = POICategoryManager.Current.GetItemAddIfNotExists(wayPoint.Symbol, false);
 			}
 			this.TdmrSymbolBase64 = wayPoint.TdmrSymbolBase64;
 
 			this.IsVisible = true;
-			var link = ((GpxPoint)wayPoint).Links?.FirstOrDefault();
+			var link = wayPoint.Links?.FirstOrDefault();
 			if (null != link)
 			{
 				this.WebSite = link.Href;
@@ -310,34 +310,34 @@ namespace DorsaTia.ViewModels
 				throw new ArgumentNullException(nameof(wayPoint));
 			}
 
-			this.GUID = !string.IsNullOrEmpty(((GpxPoint)wayPoint).PoiGuid) ? ((GpxPoint)wayPoint).PoiGuid : Guid.NewGuid().ToString();
-			this.Name = ((GpxPoint)wayPoint).Name;
-			if (!string.IsNullOrEmpty(this.Name) && !string.IsNullOrEmpty(((GpxPoint)wayPoint).UrlName))
+			this.GUID = !string.IsNullOrEmpty(wayPoint.PoiGuid) ? wayPoint.PoiGuid : Guid.NewGuid().ToString();
+			this.Name = wayPoint.Name;
+			if (!string.IsNullOrEmpty(this.Name) && !string.IsNullOrEmpty(wayPoint.UrlName))
 			{
-				this.Name = ((GpxPoint)wayPoint).Name + " - " + ((GpxPoint)wayPoint).UrlName;
+				this.Name = wayPoint.Name + " - " + wayPoint.UrlName;
 			}
 
 			this.Address = wayPoint.Address?.StreetAddress;
-			this.Description = ((GpxPoint)wayPoint).Description?.Replace("\n", " ");
-			this.Comment = ((GpxPoint)wayPoint).Comment;
-			this.Location = new Location(((GpxPoint)wayPoint).Latitude, ((GpxPoint)wayPoint).Longitude);
-			this.Elevation = ((GpxPoint)wayPoint).Elevation;
+			this.Description = wayPoint.Description?.Replace("\n", " ");
+			this.Comment = wayPoint.Comment;
+			this.Location = new Location(wayPoint.Latitude, wayPoint.Longitude);
+			this.Elevation = wayPoint.Elevation;
 			// Assigned to the field directly, so no change notification is raised for this initial
 			// value.
 			this.hashTags = wayPoint.HashTags;
 			this.Attachment = wayPoint.Attachment;
-			if (!string.IsNullOrEmpty(((GpxPoint)wayPoint).Type))
+			if (!string.IsNullOrEmpty(wayPoint.Type))
 			{
-				this.POIType = POITypeManager.Current.GetItemAddIfNotExists(((GpxPoint)wayPoint).Type, false);
+				this.POIType = POITypeManager.Current.GetItemAddIfNotExists(wayPoint.Type, false);
 			}
 
 			if (wayPoint.Categories?.Any() == true)
 			{
 				this.POICategory = POICategoryManager.Current.GetItemAddIfNotExists(wayPoint.Categories.FirstOrDefault(), false);
 			}
-			else if (!string.IsNullOrEmpty(((GpxPoint)wayPoint).Symbol))
+			else if (!string.IsNullOrEmpty(wayPoint.Symbol))
 			{
-				this.POICategory = POICategoryManager.Current.GetItemAddIfNotExists(((GpxPoint)wayPoint).Symbol, false);
+				this.POICategory = POICategoryManager.Current.GetItemAddIfNotExists(wayPoint.Symbol, false);
 			}
 
 			this.TdmrSymbolBase64 = wayPoint.TdmrSymbolBase64;
@@ -347,9 +347,9 @@ namespace DorsaTia.ViewModels
 			// after them. For example, type "Bus Stop" gives "#BusStop".
 			if (isCopyPOITypesToHashtagsEnabled || isCopyPOICategoriesToHashtagsEnabled)
 			{
-				if (isCopyPOITypesToHashtagsEnabled && null != wayPoint && !string.IsNullOrEmpty(((GpxPoint)wayPoint).Type))
+				if (isCopyPOITypesToHashtagsEnabled && null != wayPoint && !string.IsNullOrEmpty(wayPoint.Type))
 				{
-					string newHashtags = "#" + ((GpxPoint)wayPoint).Type.Replace(" ", "").Replace("#", "");
+					string newHashtags = "#" + wayPoint.Type.Replace(" ", "").Replace("#", "");
 					this.HashTags = $"{newHashtags}";
 				}
 
@@ -377,7 +377,7 @@ namespace DorsaTia.ViewModels
 				this.HashTags = wayPoint.HashTags;
 			}
 
-			var link = ((GpxPoint)wayPoint).Links?.FirstOrDefault();
+			var link = wayPoint.Links?.FirstOrDefault();
 			if (null != link)
 			{
 				this.WebSite = link.Href;
