@@ -440,7 +440,7 @@ namespace DorsaTia.ViewModels
                 // change the sequence being looped over. A POI counts as a gas station when its
                 // category is the same object the category manager returns for the gas-station
                 // name.
-                var gasStationPOIs = MainViewModel.POIs.Where(p => (object)p.POICategory == (object)POICategoryManager.Current.GetItemByName(Resources.Text_GasStation)).ToList();
+                var gasStationPOIs = MainViewModel.POIs.Where(p => p.POICategory == POICategoryManager.Current.GetItemByName(Resources.Text_GasStation)).ToList();
                 // With no gas-station POIs, nothing is removed.
                 if (gasStationPOIs.Any())
                 {
