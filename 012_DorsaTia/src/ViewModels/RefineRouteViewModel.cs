@@ -37,7 +37,7 @@ namespace DorsaTia.ViewModels
             var vm = new RefineRouteViewModel(mainViewModel);
             var view = new RefineRouteView()
             {
-                Owner = (Window)mainViewModel.Parent,
+                Owner = mainViewModel.Parent,
                 DataContext = vm
             };
 
