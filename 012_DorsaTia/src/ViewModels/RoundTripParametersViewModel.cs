@@ -280,7 +280,7 @@ namespace DorsaTia.ViewModels
             try
             {
                 var view = new LocationSearchView();
-                view.Owner = (System.Windows.Window)this.MainViewModel.Parent;
+                view.Owner = this.MainViewModel.Parent;
                 var viewModel = new LocationSearchViewModel(view.locationSearchMap, this.StartLocationName, this.StartLocation);
                 view.DataContext = viewModel;
 
