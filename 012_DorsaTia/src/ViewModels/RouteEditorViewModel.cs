@@ -1892,7 +1892,7 @@ namespace DorsaTia.ViewModels
                     // Auto-shaping: a point with no pause or a zero pause is a shaping point, and
                     // any other point is a via point.
                     current.IsShapingPoint = !current.PauseViewModel.DurationInMinutes.HasValue || current.PauseViewModel.DurationInMinutes.Value == 0;
-                    current.IsViaPoint = current.IsShapingPoint == null ? (bool?)null : !current.IsShapingPoint.Value;
+                    current.IsViaPoint = current.IsShapingPoint == null ? null : !current.IsShapingPoint.Value;
                 }
 
                 PublishChanges(false);
