@@ -484,7 +484,7 @@ namespace DorsaTia.ViewModels
 				// gives 2.5, rounded up to 3, keeping points 0, 3, 6 and so on (84
 				// points). Rounding up keeps at most the maximum, and the last
 				// point is kept only when the step lands on it.
-				int interval = (int)Math.Ceiling((double)RoutePoints.Count / ((double)Settings.Default.RoutingPointsMaximum));
+				int interval = (int)Math.Ceiling(RoutePoints.Count / ((double)Settings.Default.RoutingPointsMaximum));
 
 				List<EditGpxRoutePointViewModel> tmpPoints = new List<EditGpxRoutePointViewModel>();
 				// The points are copied first because RoutePoints is cleared and refilled from

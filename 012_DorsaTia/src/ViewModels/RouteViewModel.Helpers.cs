@@ -567,7 +567,7 @@ namespace DorsaTia.ViewModels
 							point.End = start.Value.AddHours(duration);
 							point.CurrentCalculatedRoute.Route.End = point.End;
 							point.CurrentCalculatedRoute.Route.Duration = point.Duration;
-							point.Speed = (double)point.RoutingProfile.RoutingAverageDrivingSpeed.Value;
+							point.Speed = point.RoutingProfile.RoutingAverageDrivingSpeed.Value;
 						}
 						else
 						{
