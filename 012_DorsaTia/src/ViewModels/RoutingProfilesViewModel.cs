@@ -188,7 +188,7 @@ public class RoutingProfilesViewModel : ViewModelBase, IPopupCommandProvider
             RoutingProfileEditView routingProfileEditView =
                 new RoutingProfileEditView
                 {
-                    Owner = (Window)MainViewModel.GetMainWindow()
+                    Owner = MainViewModel.GetMainWindow()
                 };
 
             RoutingProfileEditViewModel routingProfileEditViewModel = new RoutingProfileEditViewModel(new RoutingProfileViewModel());
@@ -734,7 +734,7 @@ public class RoutingProfilesViewModel : ViewModelBase, IPopupCommandProvider
                 RoutingProfileEditView routingProfileEditView =
                     new RoutingProfileEditView
                     {
-                        Owner = (Window)MainViewModel.GetMainWindow()
+                        Owner = MainViewModel.GetMainWindow()
                     };
 
                 RoutingProfileEditViewModel routingProfileEditViewModel = new RoutingProfileEditViewModel(routingProfileViewModel);
@@ -874,7 +874,7 @@ public class RoutingProfilesViewModel : ViewModelBase, IPopupCommandProvider
             GarageEditDialogView garageEditDialogView =
                 new GarageEditDialogView
                 {
-                    Owner = (Window)MainViewModel.GetMainWindow()
+                    Owner = MainViewModel.GetMainWindow()
                 };
 
             GarageEditDialogViewModel garageEditDialogViewModel = new GarageEditDialogViewModel(MainViewModel.Current);
