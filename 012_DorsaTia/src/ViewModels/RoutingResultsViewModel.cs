@@ -145,7 +145,7 @@ namespace DorsaTia.ViewModels
                     {
                         RoutingResultsView = new RoutingResultsView()
                         {
-                            Owner = (Window)MainViewModel.Parent,
+                            Owner = MainViewModel.Parent,
                             DataContext = this,
                             IsSideBar = Properties.Settings.Default.RoutingResultsViewSideBar,
                             IsPinned = Properties.Settings.Default.RoutingResultsViewIsPinned
