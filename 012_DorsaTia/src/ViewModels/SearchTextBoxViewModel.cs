@@ -118,7 +118,7 @@ namespace DorsaTia.ViewModels
                 {
                     searchResultDialogView = new SearchResultDialogView
                     {
-                        Owner = (Window)MainViewModel.Parent,
+                        Owner = MainViewModel.Parent,
                         DataContext = SearchResultDialogViewModel
                     };
                 }
@@ -385,7 +385,7 @@ namespace DorsaTia.ViewModels
         {
             try
             {
-                POIPowerSearchView v = new() { Owner = (Window)MainViewModel.Parent };
+                POIPowerSearchView v = new() { Owner = MainViewModel.Parent };
                 POIPowerSearchViewModel vm = new(MainViewModel);
                 v.DataContext = vm;
                 v.Show();
@@ -488,7 +488,7 @@ namespace DorsaTia.ViewModels
         {
             try
             {
-                ShopView sv = new() { Owner = (Window)MainViewModel.Parent };
+                ShopView sv = new() { Owner = MainViewModel.Parent };
                 ShopViewModel vm = new(MainViewModel, Settings.Default.ShopTitle, Settings.Default.ShopUrl);
                 sv.DataContext = vm;
                 sv.Show();
