@@ -721,7 +721,7 @@ namespace DorsaTia.ViewModels
                 var files = Directory.EnumerateFiles(LocalCacheFolder, "*.gpx");
                 int numberOfFiles = files.Count();
 
-                var result = MessageBox.Show((Window)MainViewModel.Parent, Resources.Hint_CacheCleanup, Resources.Text_Caution, MessageBoxButton.YesNo);
+                var result = MessageBox.Show(MainViewModel.Parent, Resources.Hint_CacheCleanup, Resources.Text_Caution, MessageBoxButton.YesNo);
                 if (result == MessageBoxResult.Yes)
                 {
                     foreach (var f in files)
@@ -925,7 +925,7 @@ namespace DorsaTia.ViewModels
             {
                 // bekannte Geräte von den MTP-Geräten unterscheiden
                 var dlgViewModel = new USBSelectDeviceViewModel(MainViewModel);
-                var dlg = new USBSelectDeviceView { Owner = (Window)MainViewModel.GetMainWindow(), DataContext = dlgViewModel };
+                var dlg = new USBSelectDeviceView { Owner = MainViewModel.GetMainWindow(), DataContext = dlgViewModel };
                 if (dlg.ShowDialog().GetValueOrDefault())
                 {
                     Mouse.OverrideCursor = Cursors.Wait;
@@ -1432,7 +1432,7 @@ namespace DorsaTia.ViewModels
 
                 EditGpxRoutePointViewModel viewModel = new EditGpxRoutePointViewModel(tmpGpxRoutePoint, 1, HomeLocation, Color.FromRgb(255, 0, 0));
                 LocationSearchView view = new LocationSearchView();
-                view.Owner = (Window)MainViewModel.Parent;
+                view.Owner = MainViewModel.Parent;
                 view.DataContext = new LocationSearchViewModel(view.locationSearchMap, viewModel, null, HomeLocation);
                 if (view.ShowDialog().GetValueOrDefault() && view.DataContext.SelectedLocation is not null)
                 {
@@ -1765,7 +1765,7 @@ namespace DorsaTia.ViewModels
 
                     // ask the user for the download
                     string message = Resources.Text_DownloadTheElevationDataFileNow;
-                    var result = MessageBox.Show((Window)MainViewModel.Parent, message, Resources.Text_DownloadMissingData, MessageBoxButton.OKCancel);
+                    var result = MessageBox.Show(MainViewModel.Parent, message, Resources.Text_DownloadMissingData, MessageBoxButton.OKCancel);
                     if (result == MessageBoxResult.OK)
                     {
                         // download the required heightdata from azure-Blockblob-Storage
@@ -1778,7 +1778,7 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                MessageBoxEx.Show((Window)MainViewModel.Parent, Resources.Error_FailedToDownloadElevationData + ": " + ex.Message, Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBoxEx.Show(MainViewModel.Parent, Resources.Error_FailedToDownloadElevationData + ": " + ex.Message, Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error);
                 Trace.WriteLine(string.Format("DownloadElevationData failed: {0}", ex), "Error");
             }
         }
@@ -2117,7 +2117,7 @@ namespace DorsaTia.ViewModels
                 MainViewModel.POIs.ToList().ForEach(t => t.HashTags = null);
 
                 // HashTag aus allen Pushpins
-                var tmpPins = ((Map)MainViewModel.Map).Children.OfType<Pushpin>().ToList();
+                var tmpPins = MainViewModel.Map.Children.OfType<Pushpin>().ToList();
                 if (tmpPins.Any())
                 {
                     foreach (var tmpPin in tmpPins)
@@ -2245,7 +2245,7 @@ namespace DorsaTia.ViewModels
 
                 // Auswahl der Bestandteile
                 var model = BackupOptionsDialogViewModel.ForBackup(TdbBackupWriter.Inspect());
-                var dialog = new BackupOptionsDialog { Owner = (Window)MainViewModel.Parent, DataContext = model };
+                var dialog = new BackupOptionsDialog { Owner = MainViewModel.Parent, DataContext = model };
                 if (dialog.ShowDialog() != true)
                 {
                     return;
@@ -2326,7 +2326,7 @@ namespace DorsaTia.ViewModels
                 }
 
                 var model = BackupOptionsDialogViewModel.ForRestore(manifest, dlg.FileName);
-                var dialog = new BackupOptionsDialog { Owner = (Window)MainViewModel.Parent, DataContext = model };
+                var dialog = new BackupOptionsDialog { Owner = MainViewModel.Parent, DataContext = model };
                 if (dialog.ShowDialog() != true)
                 {
                     return;
@@ -2377,7 +2377,7 @@ namespace DorsaTia.ViewModels
                     return;
                 }
 
-                databaseViewerView = new DatabaseViewerView { Owner = (Window)MainViewModel.Parent };
+                databaseViewerView = new DatabaseViewerView { Owner = MainViewModel.Parent };
                 databaseViewerView.DataContext = new DatabaseViewerViewModel { View = databaseViewerView };
                 databaseViewerView.Closed += (s, e) => databaseViewerView = null;
                 databaseViewerView.Show();
@@ -2876,7 +2876,7 @@ namespace DorsaTia.ViewModels
             try
             {
                 // Benutzer um Bestätigung bitten
-                if (MessageBoxEx.Show((Window)MainViewModel.Parent, Resources.Text_ResetWindowsPositions, Resources.Settings_Question, MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK)
+                if (MessageBoxEx.Show(MainViewModel.Parent, Resources.Text_ResetWindowsPositions, Resources.Settings_Question, MessageBoxButton.OKCancel, MessageBoxImage.Question) == MessageBoxResult.OK)
                 {
                     WindowPositionManager.Current.WindowPositions.Clear();
                 }
@@ -2921,7 +2921,7 @@ namespace DorsaTia.ViewModels
                     return;
                 }
 
-                var dlg = new RegionalOffersView { Owner = (Window)MainViewModel.GetMainWindow() };
+                var dlg = new RegionalOffersView { Owner = MainViewModel.GetMainWindow() };
                 var vm = new RegionalOffersViewModel(MainViewModel);
                 dlg.DataContext = vm;
                 dlg.ShowDialog();
@@ -3950,16 +3950,16 @@ namespace DorsaTia.ViewModels
                 {
                     routingOverlayColorList = new Dictionary<Color, string>
                     {
-                        { Color.FromRgb((byte)255, (byte)0, (byte)255), Resources.Text_ColorPink },
-                        { Color.FromRgb((byte)255, (byte)0, (byte)0), Resources.Text_ColorRed },
-                        { Color.FromRgb((byte)0, (byte)255, (byte)0), Resources.Text_ColorGreen },
-                        { Color.FromRgb((byte)0, (byte)0, (byte)255), Resources.Text_ColorBlue },
-                        { Color.FromRgb((byte)255, (byte)255, (byte)0), Resources.Text_ColorYellow },
-                        { Color.FromRgb((byte)255, (byte)165, (byte)0), Resources.Text_ColorOrange },
-                        { Color.FromRgb((byte)64, (byte)224, (byte)208), Resources.Text_ColorTurquoise },
+                        { Color.FromRgb(255, 0, 255), Resources.Text_ColorPink },
+                        { Color.FromRgb(255, 0, 0), Resources.Text_ColorRed },
+                        { Color.FromRgb(0, 255, 0), Resources.Text_ColorGreen },
+                        { Color.FromRgb(0, 0, 255), Resources.Text_ColorBlue },
+                        { Color.FromRgb(255, 255, 0), Resources.Text_ColorYellow },
+                        { Color.FromRgb(255, 165, 0), Resources.Text_ColorOrange },
+                        { Color.FromRgb(64, 224, 208), Resources.Text_ColorTurquoise },
 
-                        { Color.FromRgb((byte)0, (byte)0, (byte)0), Resources.Text_ColorBlack },
-                        { Color.FromRgb((byte)255, (byte)255, (byte)255), Resources.Text_ColorWhite }
+                        { Color.FromRgb(0, 0, 0), Resources.Text_ColorBlack },
+                        { Color.FromRgb(255, 255, 255), Resources.Text_ColorWhite }
                     };
                 }
                 return routingOverlayColorList;
