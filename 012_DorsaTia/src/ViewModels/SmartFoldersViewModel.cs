@@ -150,7 +150,7 @@ namespace DorsaTia.ViewModels
             // without a PoiViewModel data context, or not flagged, stay on the map. The GUIDs are
             // copied into a list first so removal does not modify Children while it is being
             // enumerated.
-            var pushpins = ((MapCore)MainViewModel.Map).Children.OfType<Pushpin>().Where(p => ((p.DataContext as PoiViewModel)?.IsPreviewItem).GetValueOrDefault()).ToList();
+            var pushpins = MainViewModel.Map.Children.OfType<Pushpin>().Where(p => ((p.DataContext as PoiViewModel)?.IsPreviewItem).GetValueOrDefault()).ToList();
             if ((pushpins != null) && pushpins.Any())
             {
                 foreach (var guid in pushpins.Select(p => (p.DataContext as PoiViewModel).GUID))
