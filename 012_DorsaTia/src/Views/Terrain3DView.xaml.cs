@@ -313,7 +313,7 @@ namespace DorsaTia.Views
         {
             if (Browser != null)
             {
-                ((WebView2)Browser).Dispose();
+                Browser.Dispose();
                 // After this, Browser is null, so later PropertyChanged navigations fail and are
                 // caught and traced.
                 Browser = null;
