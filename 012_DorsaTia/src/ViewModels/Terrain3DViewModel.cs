@@ -55,7 +55,7 @@ namespace DorsaTia.ViewModels
             {
                 var view = new Views.Terrain3DView()
                 {
-                    Owner = (Window)MainViewModel.GetMainWindow()
+                    Owner = MainViewModel.GetMainWindow()
                 };
 
                 var vm = new Terrain3DViewModel(MainViewModel.Current);
