@@ -89,7 +89,7 @@ namespace DorsaTia.ViewModels
                 {
                     // A new view is created each time the dialog is shown.
                     TrackOrRouteDescriptionDialogView view = new TrackOrRouteDescriptionDialogView();
-                    view.Owner = (Window)MainViewModel.Parent;
+                    view.Owner = MainViewModel.Parent;
                     view.DataContext = this;
                     if (MainViewModel.CurrentTrack != null)
                     {
