@@ -1244,7 +1244,7 @@ namespace DorsaTia.ViewModels
             AverageSpeed = headerInfo.AverageSpeed;
             CurvesTotal = headerInfo.CurvesTotal;
             Curviness = headerInfo.Curviness;
-            Difficulty = headerInfo.Difficulty.HasValue ? (DifficultyEnum)headerInfo.Difficulty.Value : (DifficultyEnum?)null;
+            Difficulty = headerInfo.Difficulty.HasValue ? (DifficultyEnum)headerInfo.Difficulty.Value : null;
             DifficultyDisplayText = headerInfo.DifficultyDisplayText;
             ElevationDeltaUp = headerInfo.ElevationDeltaUp;
             ElevationDeltaDown = headerInfo.ElevationDeltaDown;
@@ -1485,7 +1485,7 @@ namespace DorsaTia.ViewModels
             target.AverageSpeed = AverageSpeed;
             target.CurvesTotal = CurvesTotal;
             target.Curviness = Curviness;
-            target.Difficulty = Difficulty.HasValue ? (int)Difficulty.Value : (int?)null;
+            target.Difficulty = Difficulty.HasValue ? (int)Difficulty.Value : null;
             target.DifficultyDisplayText = DifficultyDisplayText;
             target.ElevationDeltaUp = ElevationDeltaUp;
             target.ElevationDeltaDown = ElevationDeltaDown;
