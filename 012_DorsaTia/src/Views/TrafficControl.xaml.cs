@@ -134,7 +134,7 @@ namespace DorsaTia.Views
         {
             if (Browser != null)
             {
-                ((WebView2)Browser).Dispose();
+                Browser.Dispose();
                 // After this, Browser is null, so the IsBrowserInitialized getter would throw.
                 Browser = null;
             }
