@@ -48,7 +48,7 @@ namespace DorsaTia.ViewModels
                 Device = DeviceManager.Current.Devices.FirstOrDefault(d => (d.Description == Settings.Default.SupportedDevice && d.Manufacturer == "Garmin") || d.FriendlyName == Settings.Default.SupportedDevice);
                 if (Device == null)
                 {
-                    MessageBoxEx.Show((Window)MainViewModel.Parent, Resources.Error_FailedToConnectToTheUSBDevice, new object[] { Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error });
+                    MessageBoxEx.Show(MainViewModel.Parent, Resources.Error_FailedToConnectToTheUSBDevice, new object[] { Resources.Text_Error, MessageBoxButton.OK, MessageBoxImage.Error });
                 }
             }
 
