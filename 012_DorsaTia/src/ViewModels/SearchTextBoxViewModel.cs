@@ -256,7 +256,7 @@ namespace DorsaTia.ViewModels
         {
             try
             {
-                var ucv = new ModalBrowserView2("WomoCampsiteView")
+                var browserWindow = new ModalBrowserView2("WomoCampsiteView")
                 {
                     Owner = MainViewModel.GetMainWindow(),
                     Title = Resources.Tooltip_FindACampsite
@@ -265,32 +265,32 @@ namespace DorsaTia.ViewModels
                 switch (UiCulture.CurrentCulture.ISOCode)
                 {
                     case "de-DE":
-                        ucv.Url = "https://camping.info/de";
+                        browserWindow.Url = "https://camping.info/de";
                         break;
 
                     case "it-IT":
-                        ucv.Url = "https://camping.info/it";
+                        browserWindow.Url = "https://camping.info/it";
                         break;
 
                     case "fr-FR":
-                        ucv.Url = "https://camping.info/fr";
+                        browserWindow.Url = "https://camping.info/fr";
                         break;
 
                     case "es-ES":
-                        ucv.Url = "https://camping.info/es";
+                        browserWindow.Url = "https://camping.info/es";
                         break;
 
                     default:
-                        ucv.Url = "https://camping.info/en";
+                        browserWindow.Url = "https://camping.info/en";
                         break;
                 }
 
-                ucv.IsCopyUrlAndExitEnabled = false;
-                ucv.IsCreatePOIEnabled = true;
+                browserWindow.IsCopyUrlAndExitEnabled = false;
+                browserWindow.IsCreatePOIEnabled = true;
                 // The window is its own data context, so its bindings resolve against its own Url
                 // and flag properties.
-                ucv.DataContext = ucv;
-                ucv.Show();
+                browserWindow.DataContext = browserWindow;
+                browserWindow.Show();
             }
             catch (Exception ex)
             {
@@ -306,7 +306,7 @@ namespace DorsaTia.ViewModels
         {
             try
             {
-                var ucv = new ModalBrowserView2("WomoParkingSearchView")
+                var browserWindow = new ModalBrowserView2("WomoParkingSearchView")
                 {
                     Owner = MainViewModel.GetMainWindow(),
                     Title = Resources.Tooltip_FindAPitchForYourMobileHome,
@@ -314,8 +314,8 @@ namespace DorsaTia.ViewModels
                     IsCopyUrlAndExitEnabled = false,
                     IsCreatePOIEnabled = true
                 };
-                ucv.DataContext = ucv;
-                ucv.Show();
+                browserWindow.DataContext = browserWindow;
+                browserWindow.Show();
             }
             catch (Exception ex)
             {
