@@ -1942,8 +1942,8 @@ namespace DorsaTia.Views
                                                 // The first number in each pair is taken as
                                                 // longitude and the second as latitude, matching the
                                                 // pair order shown in the sample entries above.
-                                                var lan = Double.Parse(latLon[1].Value, CultureInfo.InvariantCulture);
-                                                var routePoint = new GpxRoutePoint { Latitude = lan, Longitude = lon };
+                                                var lat = Double.Parse(latLon[1].Value, CultureInfo.InvariantCulture);
+                                                var routePoint = new GpxRoutePoint { Latitude = lat, Longitude = lon };
 
                                                 // A point closer than 0.010 to any existing route
                                                 // point (in the units GetDistanceFrom returns)
@@ -2021,8 +2021,8 @@ namespace DorsaTia.Views
                                             // First number is longitude, second latitude, as in
                                             // the Google Maps variant.
                                             var lon = Double.Parse(latLon[0].Value, CultureInfo.InvariantCulture);
-                                            var lan = Double.Parse(latLon[1].Value, CultureInfo.InvariantCulture);
-                                            var routePoint = new GpxRoutePoint { Latitude = lan, Longitude = lon };
+                                            var lat = Double.Parse(latLon[1].Value, CultureInfo.InvariantCulture);
+                                            var routePoint = new GpxRoutePoint { Latitude = lat, Longitude = lon };
 
                                             // Same duplicate test and insert-before-last rule as
                                             // the Google Maps import: points within 0.010 of an
