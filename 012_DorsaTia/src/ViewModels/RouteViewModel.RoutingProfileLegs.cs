@@ -103,25 +103,25 @@ namespace DorsaTia.ViewModels
                     //use the average driving speed of the selected routing profile to calculate the times
                     double averageSpeedKmH = MainViewModel.RoutingOptionsViewModel?.SelectedRoutingProfile?.RoutingAverageDrivingSpeed ?? 50;
 
-                    GpxRoutePoint first = CalculatedPoints.First();
+                    GpxRoutePoint previousPoint = CalculatedPoints.First();
 
                     //update the calculated points to reflect the new speed
                     foreach (GpxRoutePoint currentPoint in CalculatedPoints.SkipFirst().ToList())
                     {
-                        double distanceInKm = currentPoint.GetDistanceFrom(first);
+                        double distanceInKm = currentPoint.GetDistanceFrom(previousPoint);
                         double hours = distanceInKm / averageSpeedKmH;
-                        double prevAverageSpeed = distanceInKm / ((currentPoint.Time.Value - first.Time.Value).TotalHours);
+                        double prevAverageSpeed = distanceInKm / ((currentPoint.Time.Value - previousPoint.Time.Value).TotalHours);
 
                         // The time is set before the speed is worked out, so the speed below comes
                         // out as the chosen average speed for every segment.
-                        currentPoint.Time = first.Time.Value.AddHours(hours);
-                        double speed = (distanceInKm / ((currentPoint.Time.Value - first.Time.Value).TotalHours));
+                        currentPoint.Time = previousPoint.Time.Value.AddHours(hours);
+                        double speed = (distanceInKm / ((currentPoint.Time.Value - previousPoint.Time.Value).TotalHours));
                         currentPoint.Speed = speed;
                         
                         // Each point is timed from the one before it, not from the route start, so
                         // times add up along the route. For example, 2 km at 40 km/h puts a point
                         // 0.05 h (3 min) after the previous one.
-                        first = currentPoint;
+                        previousPoint = currentPoint;
                     }
 
                     //update the routepoints to support other roting purposes
