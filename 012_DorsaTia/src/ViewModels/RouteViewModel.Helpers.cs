@@ -60,13 +60,13 @@ namespace DorsaTia.ViewModels
 						// range holds only that point, which also yields 0.
 						var routePoints = RoutePoints.ToList().GetRange(0, index + 1);
 						double result = 0;
-						var first = routePoints.First();
+						var previousPoint = routePoints.First();
 						foreach (var point in routePoints.SkipFirst())
 						{
 							// Straight-line legs between consecutive waypoints are summed. For
 							// points A, B, C, D and routePoint D, this gives AB + BC + CD.
-							result += Math.Abs(point.GetDistanceFrom(first));
-							first = point;
+							result += Math.Abs(point.GetDistanceFrom(previousPoint));
+							previousPoint = point;
 						}
 						return result;
 					}
@@ -89,11 +89,11 @@ namespace DorsaTia.ViewModels
 					{
 						// The range covers calculated points up to and including index id.
 						var routePoints = CalculatedPoints.ToList().GetRange(0, (int)id + 1);
-						var first = routePoints.First();
+						var previousPoint = routePoints.First();
 						foreach (var point in routePoints.SkipFirst())
 						{
-							result += Math.Abs(point.GetDistanceFrom(first));
-							first = point;
+							result += Math.Abs(point.GetDistanceFrom(previousPoint));
+							previousPoint = point;
 						}
 					}
 					return result;
