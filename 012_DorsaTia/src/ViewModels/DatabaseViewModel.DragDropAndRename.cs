@@ -637,17 +637,17 @@ public partial class DatabaseViewModel : ViewModelBase, IWindowPersistance
     }
     #endregion
 
-    #region ManageHashTacalleLinCommand
+    #region ManageHashTagsRouteCommand
 
-    public ICommand ManageHashTacalleLinCommand
+    public ICommand ManageHashTagsRouteCommand
     {
         get
         {
-            return manageHashTacalleLinCommand ??= new CommandHandler(ExecuteManageHashTacalleLinCommand, () => true);
+            return manageHashTagsRouteCommand ??= new CommandHandler(ExecuteManageHashTagsRouteCommand, () => true);
         }
     }
 
-    private void ExecuteManageHashTacalleLinCommand()
+    private void ExecuteManageHashTagsRouteCommand()
     {
         try
         {
@@ -665,7 +665,7 @@ public partial class DatabaseViewModel : ViewModelBase, IWindowPersistance
         }
         catch (Exception exc)
         {
-            Trace.WriteLine($"DatabaseViewModel.ExecuteManageHashTacalleLinCommand failed: {exc}", "Error");
+            Trace.WriteLine($"DatabaseViewModel.ExecuteManageHashTagsRouteCommand failed: {exc}", "Error");
         }
     }
 

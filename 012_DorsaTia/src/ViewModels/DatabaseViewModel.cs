@@ -106,7 +106,7 @@ namespace DorsaTia.ViewModels
 		private ICommand renameTrackCommand;
 		private ICommand renameRouteCommand;
 		private ICommand renamePOICommand;
-		private ICommand manageHashTacalleLinCommand;
+		private ICommand manageHashTagsRouteCommand;
 		private ICommand manageHashTagsPOICommand;
 
 		public MainViewModel MainViewModel { get; }

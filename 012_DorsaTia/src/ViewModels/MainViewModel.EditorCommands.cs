@@ -249,13 +249,13 @@ namespace DorsaTia.ViewModels
             }
         }
 
-        public ICommand ManageHashTacalleLinCommand
+        public ICommand ManageHashTagsRouteCommand
         {
             get
             {
                 // Route hashtags need the expert profile, while track hashtags need only advanced.
-                return manageHashTacalleLinCommand ?? (manageHashTacalleLinCommand = new CommandHandler(
-                    () => ExecuteManageHashTacalleLinCommand(),
+                return manageHashTagsRouteCommand ?? (manageHashTagsRouteCommand = new CommandHandler(
+                    () => ExecuteManageHashTagsRouteCommand(),
                     () => UserProfileManager.Current.IsEnabled(UserProfileModeEnum.Expert) && !IsCurrentTrackValid && IsCurrentRouteValid
                         && !IsSharingActive && !IsAnimateTrackActive && !IsRenderVideoActive && !IsInfoSitesViewActive
                         && !AnalysisViewModel.IsAnalysisActive && !SettingsViewModel.IsSettingsViewActive
@@ -263,7 +263,7 @@ namespace DorsaTia.ViewModels
             }
         }
 
-        private void ExecuteManageHashTacalleLinCommand()
+        private void ExecuteManageHashTagsRouteCommand()
         {
             try
             {
@@ -281,7 +281,7 @@ namespace DorsaTia.ViewModels
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine($"MainViewModel.ExecuteManageHashTacalleLinCommand failed: {ex}", "Error");
+                System.Diagnostics.Trace.WriteLine($"MainViewModel.ExecuteManageHashTagsRouteCommand failed: {ex}", "Error");
             }
         }
 

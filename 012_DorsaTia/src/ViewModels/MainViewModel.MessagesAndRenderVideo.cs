@@ -167,9 +167,9 @@ namespace DorsaTia.ViewModels
                 {
                     this.ManageHashTagsTrackCommand.Execute(null);
                 }
-                else if (this.ManageHashTacalleLinCommand.CanExecute(null))
+                else if (this.ManageHashTagsRouteCommand.CanExecute(null))
                 {
-                    this.ManageHashTacalleLinCommand.Execute(null);
+                    this.ManageHashTagsRouteCommand.Execute(null);
                 }
             }
             catch (Exception ex)

@@ -480,7 +480,7 @@ namespace DorsaTia.ViewModels
         private ICommand editTrackCommand;
         private ICommand closeTrackEditorCommand;
         private ICommand manageHashTagsTrackCommand;
-        private ICommand manageHashTacalleLinCommand;
+        private ICommand manageHashTagsRouteCommand;
         private ICommand refreshHashTagsCommand;
         private ICommand selectAllTracksCommand;
         private ICommand unselectAllTracksCommand;

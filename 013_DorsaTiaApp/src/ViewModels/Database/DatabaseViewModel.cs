@@ -1312,7 +1312,7 @@ namespace DorsaTia.App.ViewModels.Database
 
         // Gleich wie ManageHashTagsTrack, für Routen
         [RelayCommand]
-        private async Task ManageHashTacalleLin()
+        private async Task ManageHashTagsRoute()
         {
             try
             {
@@ -1322,7 +1322,7 @@ namespace DorsaTia.App.ViewModels.Database
                 }
                 RefreshViewCore();
             }
-            catch (Exception ex) { await ShowErrorAsync(ex, nameof(ManageHashTacalleLin)); }
+            catch (Exception ex) { await ShowErrorAsync(ex, nameof(ManageHashTagsRoute)); }
         }
 
         // Gleich wie ManageHashTagsTrack, für POIs; zusätzlich werden die
