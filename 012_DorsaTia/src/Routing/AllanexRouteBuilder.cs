@@ -143,7 +143,7 @@ namespace DorsaTia.Routing
                 }
 
                 // Leere Kategorienmenge: nichts laden, nichts einplanen - das Ergebnis ist die
-                // unveraenderte superkurvige Basisroute, keine leere EinfueguncalleLin.
+                // unveraenderte superkurvige Basisroute, keine leere Einfuegung.
                 if (tiers.IsNone)
                 {
                     trace("ALLANEX: alle Kurven-Kategorien abgeschaltet - es bleibt bei der superkurvigen Basisroute");
