@@ -3,26 +3,29 @@ using System.Globalization;
 
 namespace DorsaTia.App.Localization;
 
-public class LocKeyConverter : IValueConverter
+public sealed class LocKeyConverter : IValueConverter
 {
-    public static readonly LocKeyConverter Instance = new();
+	public static readonly LocKeyConverter Instance = new LocKeyConverter();
 
-    /// <summary>
-    /// A non-empty string parameter wins and the value is ignored; otherwise the value passes
-    /// through unchanged.
-    /// </summary>
-    public object? Convert(object? value, global::System.Type targetType, object? parameter, CultureInfo culture)
-    {
-        if (parameter is string key && !string.IsNullOrEmpty(key))
-            return Loc.T(key);
-        return value;
-    }
+	/// <summary>
+	/// The parameter is a key prefix, so value "Car" with parameter "Vehicle_" looks up
+	/// "Vehicle_Car".
+	/// </summary>
+	public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+	{
+		string valueText = value?.ToString();
+		// Null or empty values pass through untranslated.
+		if (string.IsNullOrEmpty(valueText))
+		{
+			return value;
+		}
+		string prefix = parameter?.ToString() ?? string.Empty;
+		string key = prefix + valueText;
+		return Loc.Instance[key];
+	}
 
-    /// <summary>
-    /// One-way only in effect: returns the value as given.
-    /// </summary>
-    public object? ConvertBack(object? value, global::System.Type targetType, object? parameter, CultureInfo culture)
-    {
-        return value;
-    }
+	public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+	{
+		throw new NotSupportedException();
+	}
 }
