@@ -439,10 +439,10 @@ namespace DorsaTia.ViewModels
                 // Points without elevation, or with no distance from the previous point, are
                 // skipped. Their distance is not added, so the x axis only sums the legs of the
                 // plotted points.
-                foreach (var timePoint in analysisPoints.Where(p => p.Elevation.HasValue && p.CalculatedDistanceFromPrevious > 0))
+                foreach (var analysisPoint in analysisPoints.Where(p => p.Elevation.HasValue && p.CalculatedDistanceFromPrevious > 0))
                 {
-                    distanceFromStart += timePoint.CalculatedDistanceFromPrevious;
-                    ElevationProfileViewModel.Points.Add(new Point(distanceFromStart, timePoint.Elevation.Value));
+                    distanceFromStart += analysisPoint.CalculatedDistanceFromPrevious;
+                    ElevationProfileViewModel.Points.Add(new Point(distanceFromStart, analysisPoint.Elevation.Value));
                 }
 
                 ElevationProfileViewModel.RefreshView();
