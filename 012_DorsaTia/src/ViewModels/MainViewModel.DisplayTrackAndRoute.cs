@@ -314,18 +314,18 @@ namespace DorsaTia.ViewModels
                 // any line.
                 if (currentRoute.RoutePoints.Count == 1 && currentRoute.RoutePoints.First().IsPushPinVisible)
                 {
-                    var selectedPoint = currentRoute.RoutePoints.First();
+                    var singlePoint = currentRoute.RoutePoints.First();
 
-                    if (selectedPoint.IsSelected)
+                    if (singlePoint.IsSelected)
                     {
-                        selectedPoint.Pushpin.Template = (ControlTemplate)Parent.FindResource(SelectedPushpinTemplate);
+                        singlePoint.Pushpin.Template = (ControlTemplate)Parent.FindResource(SelectedPushpinTemplate);
                     }
                     else
                     {
-                        selectedPoint.Pushpin.Template = (ControlTemplate)Parent.FindResource(StandardPushpinTemplate);
+                        singlePoint.Pushpin.Template = (ControlTemplate)Parent.FindResource(StandardPushpinTemplate);
                     }
 
-                    Map.TryAddPushPin(selectedPoint.Pushpin);
+                    Map.TryAddPushPin(singlePoint.Pushpin);
 
                     if (setMapCenter && currentRoute.RoutePoints.First().HasLocation)
                     {

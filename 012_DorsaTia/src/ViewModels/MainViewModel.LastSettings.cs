@@ -193,11 +193,11 @@ namespace DorsaTia.ViewModels
 
             // try default install location
             var progsDir = Environment.ExpandEnvironmentVariables("%ProgramFiles(x86)%");
-            var myDir = Path.Combine(progsDir, "GPSBabel");
-            if (Directory.Exists(myDir) && File.Exists(Path.Combine(myDir, "gpsbabel.exe")))
+            var gpsBabelDir = Path.Combine(progsDir, "GPSBabel");
+            if (Directory.Exists(gpsBabelDir) && File.Exists(Path.Combine(gpsBabelDir, "gpsbabel.exe")))
             {
                 // found
-                return myDir;
+                return gpsBabelDir;
             }
 
             // nothing found

@@ -498,11 +498,11 @@ namespace DorsaTia.ViewModels
                             // matches, it falls back to the waypoint name.
                             if (routePoint.HasCalculatedRoute)
                             {
-                                var routePoint2 = GpxPointHelper.TryGetFirstMatchingRoutePoint(CurrentLocation, routePoint.CurrentCalculatedRoute.RoutePoints.ToList(), 0.1);
-                                if (routePoint2 != null)
+                                var calculatedRoutePoint = GpxPointHelper.TryGetFirstMatchingRoutePoint(CurrentLocation, routePoint.CurrentCalculatedRoute.RoutePoints.ToList(), 0.1);
+                                if (calculatedRoutePoint != null)
                                 {
-                                    double? totalDistance = GpxPointHelper.GetTotalDistance(CurrentRoute.CalculatedPoints.ToList(), routePoint2);
-                                    this.StreetViewRoutePointPushpin.Content = $"Calculated\n{(totalDistance.IsValid() ? $"{totalDistance.Value:0.##} Km\n" : "" )}{(routePoint2.Elevation.IsValid() ? $"{routePoint2.Elevation:0.##} m\n" : "")}{routePoint2.Time?.ToString("HH:mm")}";
+                                    double? totalDistance = GpxPointHelper.GetTotalDistance(CurrentRoute.CalculatedPoints.ToList(), calculatedRoutePoint);
+                                    this.StreetViewRoutePointPushpin.Content = $"Calculated\n{(totalDistance.IsValid() ? $"{totalDistance.Value:0.##} Km\n" : "" )}{(calculatedRoutePoint.Elevation.IsValid() ? $"{calculatedRoutePoint.Elevation:0.##} m\n" : "")}{calculatedRoutePoint.Time?.ToString("HH:mm")}";
                                 }
                                 else
                                 {
