@@ -197,7 +197,7 @@ namespace DorsaTia.ViewModels
         {
             try
             {
-                var capturePhotoDlg = new OpenFileDialog
+                var selectIconDialog = new OpenFileDialog
                 {
                     Title = Resources.Title_SelectCategoryIcon,
                     Filter = Resources.Text_FilterBitmapPngBmpAllFiles,
@@ -207,19 +207,19 @@ namespace DorsaTia.ViewModels
                     ShowReadOnly = true,
                     Multiselect = false       
                 };
-                if (CommonDialogHelper.ShowDialog(capturePhotoDlg) == true)
+                if (CommonDialogHelper.ShowDialog(selectIconDialog) == true)
                 {
-                    if(System.IO.File.Exists(capturePhotoDlg.FileName))
+                    if(System.IO.File.Exists(selectIconDialog.FileName))
                     {
                         var iconFolder = PathHelper.GetPoiIconsFolder();
 
                         // Only the file name is kept; an icon of the same name already in the icon
                         // folder is kept and the new file is not copied.
-                        var destinationFile = System.IO.Path.Combine(iconFolder, System.IO.Path.GetFileName(capturePhotoDlg.FileName));
+                        var destinationFile = System.IO.Path.Combine(iconFolder, System.IO.Path.GetFileName(selectIconDialog.FileName));
 
                         if (!System.IO.File.Exists(destinationFile))
                         {
-                            System.IO.File.Copy(capturePhotoDlg.FileName, destinationFile);
+                            System.IO.File.Copy(selectIconDialog.FileName, destinationFile);
 
                             POIIconManager.Current.Refresh();
                         }
@@ -227,7 +227,7 @@ namespace DorsaTia.ViewModels
 
                     // Set even if the copy was skipped, so the category points at whichever file
                     // of that name is in the icon folder.
-                    item.ThumbnailName = System.IO.Path.GetFileName(capturePhotoDlg.FileName);
+                    item.ThumbnailName = System.IO.Path.GetFileName(selectIconDialog.FileName);
 
                     item.RefreshIcon();
                 }
