@@ -112,10 +112,10 @@ namespace DorsaTia.ViewModels
             {
                 if (IsAddPOIsToMapEnabled)
                 {
-                    var itemCopy = MainViewModel.DB.POIs.FirstOrDefault(p => p.GUID == message.GUID);
-                    if (itemCopy != null)
+                    var databasePoi = MainViewModel.DB.POIs.FirstOrDefault(p => p.GUID == message.GUID);
+                    if (databasePoi != null)
                     {
-                        MainViewModel.Map.TryAddPOI(new PoiViewModel(itemCopy));
+                        MainViewModel.Map.TryAddPOI(new PoiViewModel(databasePoi));
                     }
                 }
             }
