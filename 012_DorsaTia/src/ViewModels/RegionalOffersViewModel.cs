@@ -285,10 +285,10 @@ namespace DorsaTia.ViewModels
                     // ad clicks.
                     if (offer != null && !offer.IsCustom)
                     {
-                        var channel = LicenseManager.Current.GetLicenseKey();
+                        var licenseKey = LicenseManager.Current.GetLicenseKey();
                         // Only a SHA-1 hash of the license key is passed, never the key itself; a
                         // null key passes null.
-                        AdManager.Current.ProcessAdClick(offer.Url, channel?.GetSHA1());
+                        AdManager.Current.ProcessAdClick(offer.Url, licenseKey?.GetSHA1());
                     }
                 }
                 catch
