@@ -272,8 +272,8 @@ namespace DorsaTia.ViewModels
 
         public static void SelectRoutes(List<RouteViewModel> routes, bool isSelected = true)
         {
-            foreach (var range in routes)
-                range.IsSelected = isSelected;
+            foreach (var route in routes)
+                route.IsSelected = isSelected;
         }
 
         public static void UpdateIdentifiers(List<RouteViewModel> routes)
