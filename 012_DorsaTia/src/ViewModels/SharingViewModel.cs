@@ -644,8 +644,8 @@ namespace DorsaTia.ViewModels
 
 				var pois = this.Parent.POIs.Where(p => p.Location.GetLocationRect().Intersects(this.Parent.Map.BoundingRectangle)).ToList();
 				this.ReadReferencedPOIs(pois);
-				var docx = await XlsXHelper.CreateXlsXFromRouteViewModel(this.Parent.CurrentRoute, this.MapImage, pois);
-				Trace.WriteLine($"SharingViewModel.CreateXlsXFromRouteViewModel success: Filename: {docx}", "Info");
+				var xlsx = await XlsXHelper.CreateXlsXFromRouteViewModel(this.Parent.CurrentRoute, this.MapImage, pois);
+				Trace.WriteLine($"SharingViewModel.CreateXlsXFromRouteViewModel success: Filename: {xlsx}", "Info");
 			}
 			catch (Exception ex)
 			{
