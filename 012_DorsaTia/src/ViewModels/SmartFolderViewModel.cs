@@ -135,10 +135,10 @@ namespace DorsaTia.ViewModels
             {
                 // The GUIDs are taken from the list built above, so removing a pin does not change
                 // the sequence being enumerated.
-                var guiis = mapPushpins.Select(p => (p.DataContext as PoiViewModel).GUID);
-                foreach (var guii in guiis)
+                var previewGuids = mapPushpins.Select(p => (p.DataContext as PoiViewModel).GUID);
+                foreach (var guid in previewGuids)
                 {
-                    MainViewModel.Map.TryRemovePOIByGUID(guii);
+                    MainViewModel.Map.TryRemovePOIByGUID(guid);
                 }
             }
         }
