@@ -224,10 +224,10 @@ namespace DorsaTia.Extensions
         {
             try
             {
-                var native = device.GetRootDirectory().EnumerateFiles(filename, System.IO.SearchOption.AllDirectories).ToList();
-                if (native != null && native.Count > 0)
+                var foundFiles = device.GetRootDirectory().EnumerateFiles(filename, System.IO.SearchOption.AllDirectories).ToList();
+                if (foundFiles != null && foundFiles.Count > 0)
                 {
-                    return native.First().FullName;
+                    return foundFiles.First().FullName;
                 }
             }
             catch (Exception ex)
