@@ -223,7 +223,7 @@ namespace DorsaTia.Helpers
           ProgressInfoManager.Current.ReportProgress($"{Resources.Progress_CreateDOCX}...", nameof(CreateDocXFromCurrentTrackViewModelAsync));
 
           // Show start/end information
-          var paragraphs = AddParagraph(true, body);
+          var paragraph = AddParagraph(true, body);
           var startPoint = track.TrackPoints.First();
           var startLocationName = await wayPointResolver.TryFindLocationNameAsync(startPoint.Latitude, startPoint.Longitude);
           // The resolved names are written back into the track's first and last points, so they
@@ -232,28 +232,28 @@ namespace DorsaTia.Helpers
           var endPoint = track.TrackPoints.Last();
           var endLocationName = await wayPointResolver.TryFindLocationNameAsync(endPoint.Latitude, endPoint.Longitude);
           endPoint.Name = !string.IsNullOrEmpty(endLocationName) ? endLocationName : $"{Resources.Text_End}: {endPoint.GetLocation().ToFormattedString()}";
-          AddRun(Resources.Text_Start, ColorGray, SizeSmall, false, true, paragraphs);
-          AddRun(startPoint.Name, ColorBlue, SizeStandard, true, true, paragraphs);
+          AddRun(Resources.Text_Start, ColorGray, SizeSmall, false, true, paragraph);
+          AddRun(startPoint.Name, ColorBlue, SizeStandard, true, true, paragraph);
           if (startPoint.Time != null)
-            AddRun($"{startPoint.Time.Value.ToString("HH:mm")}", ColorRed, SizeStandard, true, true, paragraphs);
-          AddRun(Resources.Text_End, ColorGray, SizeSmall, false, true, paragraphs);
-          AddRun(endPoint.Name, ColorBlue, SizeStandard, true, true, paragraphs);
+            AddRun($"{startPoint.Time.Value.ToString("HH:mm")}", ColorRed, SizeStandard, true, true, paragraph);
+          AddRun(Resources.Text_End, ColorGray, SizeSmall, false, true, paragraph);
+          AddRun(endPoint.Name, ColorBlue, SizeStandard, true, true, paragraph);
           if (endPoint.Time != null)
-            AddRun($"{endPoint.Time.Value.ToString("HH:mm")}", ColorRed, SizeStandard, true, true, paragraphs);
+            AddRun($"{endPoint.Time.Value.ToString("HH:mm")}", ColorRed, SizeStandard, true, true, paragraph);
 
           // Track Metrics
           if (track.HasTrackMetrics)
           {
-            AddRun(string.Empty, ColorBlue, SizeLarge, true, true, paragraphs);
-            AddRun(Resources.Text_Metrics, ColorBlue, SizeLarge, true, true, paragraphs);
-            AddRun($"{Resources.Text_Difficulty}: {track.DifficultyDisplayText}", ColorBlack, SizeStandard, true, true, paragraphs);
-            AddRun($"{Resources.Text_Trackpoints}: {track.TrackPoints.Count}", ColorBlack, SizeStandard, true, true, paragraphs);
-            AddRun($"{Resources.Text_AverageSpeed}: {track.AverageSpeed.ToString("0")} km/h", ColorBlack, SizeStandard, false, true, paragraphs);
-            AddRun($"{Resources.Text_MaximumSpeed}: {track.MaximumSpeed.ToString("0")} km/h", ColorBlack, SizeStandard, false, true, paragraphs);
+            AddRun(string.Empty, ColorBlue, SizeLarge, true, true, paragraph);
+            AddRun(Resources.Text_Metrics, ColorBlue, SizeLarge, true, true, paragraph);
+            AddRun($"{Resources.Text_Difficulty}: {track.DifficultyDisplayText}", ColorBlack, SizeStandard, true, true, paragraph);
+            AddRun($"{Resources.Text_Trackpoints}: {track.TrackPoints.Count}", ColorBlack, SizeStandard, true, true, paragraph);
+            AddRun($"{Resources.Text_AverageSpeed}: {track.AverageSpeed.ToString("0")} km/h", ColorBlack, SizeStandard, false, true, paragraph);
+            AddRun($"{Resources.Text_MaximumSpeed}: {track.MaximumSpeed.ToString("0")} km/h", ColorBlack, SizeStandard, false, true, paragraph);
             if (track.MaxElevation != null)
-              AddRun($"{Resources.Text_MaximumElevation}: {track.MaxElevation.Value.ToString("0")} m", ColorBlack, SizeStandard, false, true, paragraphs);
+              AddRun($"{Resources.Text_MaximumElevation}: {track.MaxElevation.Value.ToString("0")} m", ColorBlack, SizeStandard, false, true, paragraph);
             if (track.CurvesTotal != null)
-              AddRun($"{Resources.Text_Curves}: {track.CurvesTotal.Value.ToString("0")}", ColorBlack, SizeStandard, false, true, paragraphs);
+              AddRun($"{Resources.Text_Curves}: {track.CurvesTotal.Value.ToString("0")}", ColorBlack, SizeStandard, false, true, paragraph);
           }
           // This progress display is closed before the POI section opens its own.
           ProgressInfoManager.Current.Close(false, nameof(CreateDocXFromCurrentTrackViewModelAsync));
