@@ -723,17 +723,17 @@ public partial class GpxHelper
             Description = "EOS"
         };
 
-        foreach (var poin in list)
+        foreach (var point in list)
         {
             var localRoutePoint = new GpxRoutePoint
             {
-                Longitude = poin.Longitude,
-                Latitude = poin.Latitude
+                Longitude = point.Longitude,
+                Latitude = point.Latitude
             };
 
             // A point at exactly 0,0 is treated as a segment break and written as the shared EOS
             // point instead, so overlays loaded from files keep their separators when saved again.
-            if (poin.Latitude == 0 && poin.Longitude == 0)
+            if (point.Latitude == 0 && point.Longitude == 0)
             {
                 r.RoutePoints.Add(seperatorRoutePoint);
             }
