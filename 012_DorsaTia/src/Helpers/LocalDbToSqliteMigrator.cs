@@ -60,16 +60,16 @@ namespace DorsaTia.Helpers
             var result = new MigrationResult();
             // Builds into a side file and moves it into place only after the row counts agree, so
             // a failed run leaves the live database untouched.
-            var build = SqliteDatabaseHelper.DatabaseFilePath + ".uebernahme";
+            var uebernahmeDatei = SqliteDatabaseHelper.DatabaseFilePath + ".uebernahme";
 
             try
             {
                 // Clears leftovers from an earlier aborted run before the schema is created.
-                DeleteSqliteDatabaseFiles(build);
-                SqliteDatabaseHelper.EnsureSchemaCreated(build);
+                DeleteSqliteDatabaseFiles(uebernahmeDatei);
+                SqliteDatabaseHelper.EnsureSchemaCreated(uebernahmeDatei);
 
                 using (var source = OpenSourceConnection(mdfPath))
-                using (var target = SqliteDatabaseHelper.CreateOpenConnection(build))
+                using (var target = SqliteDatabaseHelper.CreateOpenConnection(uebernahmeDatei))
                 using (var transaction = target.BeginTransaction())
                 {
                     foreach (var table in Tables)
@@ -94,7 +94,7 @@ namespace DorsaTia.Helpers
                                 "LocalDbToSqliteMigrator: Verifikation fehlgeschlagen - " + result.FailureReason,
                                 "Error");
                             transaction.Rollback();
-                            DeleteSqliteDatabaseFiles(build);
+                            DeleteSqliteDatabaseFiles(uebernahmeDatei);
                             return result;
                         }
                     }
@@ -107,7 +107,7 @@ namespace DorsaTia.Helpers
                 SQLiteConnection.ClearAllPools();
                 // File.Move throws if the target already exists; the catch then reports failure
                 // and deletes the side file.
-                File.Move(build, SqliteDatabaseHelper.DatabaseFilePath);
+                File.Move(uebernahmeDatei, SqliteDatabaseHelper.DatabaseFilePath);
                 result.Success = true;
                 System.Diagnostics.Trace.WriteLine(
                     "LocalDbToSqliteMigrator: Uebernahme erfolgreich.\n" + result.BuildSummary(), "Info");
@@ -121,7 +121,7 @@ namespace DorsaTia.Helpers
 
                 System.Diagnostics.Trace.WriteLine(
                     string.Format("LocalDbToSqliteMigrator.Migrate failed: {0}", ex), "Error");
-                DeleteSqliteDatabaseFiles(build);
+                DeleteSqliteDatabaseFiles(uebernahmeDatei);
             }
 
             return result;
