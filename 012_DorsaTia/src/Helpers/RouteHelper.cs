@@ -133,9 +133,9 @@ namespace DorsaTia.Helpers
                     }
                 }
 
-                foreach (var add in originalRoutePoints.Where(p => p.HasCalculatedRoute))
+                foreach (var originalPoint in originalRoutePoints.Where(p => p.HasCalculatedRoute))
                 {
-                    add.DistanceFromStart = add.CurrentCalculatedRoute.RoutePoints.First(p => p.DistanceFromStart.HasValue).DistanceFromStart;
+                    originalPoint.DistanceFromStart = originalPoint.CurrentCalculatedRoute.RoutePoints.First(p => p.DistanceFromStart.HasValue).DistanceFromStart;
                 }
 
                 var endPoint = originalRoutePoints.Last();
@@ -173,12 +173,12 @@ namespace DorsaTia.Helpers
 
                 int j = 0;
 
-                foreach (var segment_ in segments)
+                foreach (var targetDistance in segments)
                 {
                     // Each new point is a clone of the first calculated point at or past the
                     // target distance, so it lies on the track and editing it leaves the source
                     // point unchanged.
-                    var next = calculatedPoints.First(p => p.DistanceFromStart >= segment_)
+                    var next = calculatedPoints.First(p => p.DistanceFromStart >= targetDistance)
                         .Clone();
                     var rp = new EditGpxRoutePointViewModel(next, j++, "", Color.FromRgb(0, 0, 0));
                     rp.IsRefinedRoutePoint = true;
