@@ -819,20 +819,20 @@ namespace DorsaTia.Helpers
 				GpxRoute gpxRoute = new GpxRoute();
 				if (track.TrackPoints.Count > maxRoutePointNumber)
 				{
-					List<GpxRoutePoint> tmp = new List<GpxRoutePoint>();
+					List<GpxRoutePoint> trackRoutePoints = new List<GpxRoutePoint>();
 					// Startpunkt hinzufügen
-					tmp.Add(track.TrackPoints.First().ToGpxRoutePoint());
+					trackRoutePoints.Add(track.TrackPoints.First().ToGpxRoutePoint());
 
 					// Punkte ohne Abstand zum Vorgänger werden ausgelassen
 					foreach (var trackpoint in track.TrackPoints.SkipFirst().Where(p => p.DistanceFromPrevious > 0))
 					{
-						tmp.Add(trackpoint.ToGpxRoutePoint());
+						trackRoutePoints.Add(trackpoint.ToGpxRoutePoint());
 					}
 
 					// Ceiling keeps the step at least 1 and spreads the taken points over the
 					// whole track.
-					int skipNr = (int)Math.Ceiling((double)tmp.Count / (double)maxRoutePointNumber);
-					foreach (GpxRoutePoint gpxPoint in tmp.GetNth(skipNr))
+					int skipNr = (int)Math.Ceiling((double)trackRoutePoints.Count / (double)maxRoutePointNumber);
+					foreach (GpxRoutePoint gpxPoint in trackRoutePoints.GetNth(skipNr))
 					{
 						gpxRoute.RoutePoints.Add(gpxPoint);
 						// Platz für den Endpunkt lassen
@@ -843,8 +843,8 @@ namespace DorsaTia.Helpers
 					}
 
 					// Endpunkt einfügen, falls noch nicht vorhanden.
-					if (!gpxRoute.RoutePoints.Contains(tmp.Last()))
-						gpxRoute.RoutePoints.Add(tmp.Last());
+					if (!gpxRoute.RoutePoints.Contains(trackRoutePoints.Last()))
+						gpxRoute.RoutePoints.Add(trackRoutePoints.Last());
 
 					// Alle Source Tags auf null
 					gpxRoute.RoutePoints.ToList().ForEach(p => p.Source = null);
@@ -861,27 +861,27 @@ namespace DorsaTia.Helpers
 					{
 						var nextRoutePoint = route.RoutePoints.GetNext(routePoint);
 						// Tempoints aus Datasource holen
-						var tempRange = tmp.First(p => p == routePoint.RoutePoint);
-						var tempNextRange = tmp.First(p => p == nextRoutePoint.RoutePoint);
+						var legStartPoint = trackRoutePoints.First(p => p == routePoint.RoutePoint);
+						var legEndPoint = trackRoutePoints.First(p => p == nextRoutePoint.RoutePoint);
 						// Tempoints aus Datasource Index rausfinden.
-						var index = tmp.IndexOf(tempRange);
-						var nextIndex = tmp.IndexOf(tempNextRange);
+						var index = trackRoutePoints.IndexOf(legStartPoint);
+						var nextIndex = trackRoutePoints.IndexOf(legEndPoint);
 
 						// The leg holds the points from this route point up to, but not including,
 						// the next one.
-						var points = tmp.GetRange(index, nextIndex - index);
+						var points = trackRoutePoints.GetRange(index, nextIndex - index);
 						// Dauer zwischen diesem und dem nächsten Routenpunkt
 						double? duration = null;
-						if (tempNextRange.Time.HasValue)
+						if (legEndPoint.Time.HasValue)
 						{
-							if (tempRange.Time.HasValue)
+							if (legStartPoint.Time.HasValue)
 							{
-								duration = TimeCalculationsHelper.GetDuration(tempNextRange.Time.Value, tempRange.Time.Value).TotalSeconds;
+								duration = TimeCalculationsHelper.GetDuration(legEndPoint.Time.Value, legStartPoint.Time.Value).TotalSeconds;
 							}
 						}
 
 						// DateTime berechnen
-						DateTime? startTime = (tempRange.Time.HasValue ? tempRange.Time.Value : DateTime.Now);
+						DateTime? startTime = (legStartPoint.Time.HasValue ? legStartPoint.Time.Value : DateTime.Now);
 						GpxRouteEx calculatedRoute = new GpxRouteEx(Settings.Default.RoutingUnit, startTime, GpxTimeType.Departure, duration, duration);
 						foreach (GpxRoutePoint tmpPoint in points)
 						{
@@ -1264,8 +1264,8 @@ namespace DorsaTia.Helpers
 					var min = numberOfPointsInGroup;
 					var max = (numberOfPointsInGroup * 2);
 
-					var randomNumer = random.Next(min, max);
-					var batchPoint = batch.ElementAt(randomNumer);
+					var randomIndex = random.Next(min, max);
+					var batchPoint = batch.ElementAt(randomIndex);
 					calculatedPoints.Add(batchPoint);
 				}
 			}
