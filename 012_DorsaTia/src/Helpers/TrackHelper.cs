@@ -194,7 +194,7 @@ namespace DorsaTia.Helpers
 
                 previousPoint.DistanceFromStart = 0;
 
-                var total2 = KurvenHelper.SetzeRichtungen(track.TrackPoints);
+                var locationChanges = KurvenHelper.SetzeRichtungen(track.TrackPoints);
 
                 foreach (var currentPoint in track.TrackPoints.Skip(1))
                 {
@@ -263,9 +263,9 @@ namespace DorsaTia.Helpers
 
                 TotalDistance = total;
 
-                // Curviness scales the curve count by 100 / total2. Example: 30 curves with total2
+                // Curviness scales the curve count by 100 / locationChanges. Example: 30 curves with locationChanges
                 // = 150 give 20.
-                double unitsInKm = 100d / total2;
+                double unitsInKm = 100d / locationChanges;
 
                 Curviness = unitsInKm * CurvesTotal;
 
@@ -494,7 +494,7 @@ namespace DorsaTia.Helpers
         {
             var max = points.Count;
             owner.Dispatcher.Invoke(new Action(() => ProgressInfoManager.Current.SetMaximum(max, 0, "FindDeadEnds")));
-            var deadspaces = new List<GpxTrackPoint>();
+            var deadEnds = new List<GpxTrackPoint>();
 
             double dl = 0;
             double dv = 0;
@@ -525,14 +525,14 @@ namespace DorsaTia.Helpers
                     if (dl < dv && dl < dvl)
                     {
                         // Probable: dead end
-                        deadspaces.Add(v);
+                        deadEnds.Add(v);
                     }
                 }
 
                 l = v;
             }
 
-            return deadspaces;
+            return deadEnds;
         }
 
         private void CalculateBearings(List<GpxTrackPoint> points)
