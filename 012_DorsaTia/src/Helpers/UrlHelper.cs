@@ -441,13 +441,13 @@ namespace DorsaTia.Helpers
                 List<GpxRoutePoint> points = new List<GpxRoutePoint>();
                 var u = new Uri(url);
 
-                var points2 = KurvigerHelper.GetRoutePointsFromUrl(url);
-                if (points2.IsNullOrEmpty())
+                var kurvigerPoints = KurvigerHelper.GetRoutePointsFromUrl(url);
+                if (kurvigerPoints.IsNullOrEmpty())
                 {
                     return null;
                 }
 
-                foreach (var point in points2)
+                foreach (var point in kurvigerPoints)
                 {
                     // Uses a tag for which no progress window is opened in this method.
                     Managers.ProgressInfoManager.Current.IncrementProgress(nameof(GetRoutePointsFromKurigerDirectionUrl));
@@ -537,10 +537,10 @@ namespace DorsaTia.Helpers
                 }
                 else
                 {
-                    var m2 = TryGetLocationFromGoogleMapsUrl(url);
-                    if (m2 != null)
+                    var googleMapsLocation = TryGetLocationFromGoogleMapsUrl(url);
+                    if (googleMapsLocation != null)
                     {
-                        return m2.Location;
+                        return googleMapsLocation.Location;
                     }
                     return null;
                 }
