@@ -173,13 +173,13 @@ namespace DorsaTia.Managers
 
                 if (currentRouteHashTags.Any())
                 {
-                    foreach (var cht in currentRouteHashTags)
+                    foreach (var routeHashTags in currentRouteHashTags)
                     {
-                        var rTags = cht.ParseHashTags();
+                        var routeTags = routeHashTags.ParseHashTags();
 
-                        if (rTags != null && rTags.Any())
+                        if (routeTags != null && routeTags.Any())
                         {
-                            foreach (var tag in rTags)
+                            foreach (var tag in routeTags)
                             {
                                 if (tag.IsValidHashTag())
                                 {
