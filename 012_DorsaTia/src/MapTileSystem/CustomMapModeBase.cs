@@ -133,15 +133,15 @@ namespace DorsaTia.MapTileSystem
                         break;
                     case BaseMapModeEnum.Dark:
                         map.Mode = new MercatorMode();
-                        var road = new MapLayerDark();
-                        map.Children.Add(road);
-                        road.Opacity = 1.0;
+                        var dark = new MapLayerDark();
+                        map.Children.Add(dark);
+                        dark.Opacity = 1.0;
                         break;
                     case BaseMapModeEnum.WaterColor:
                         map.Mode = new MercatorMode();
-                        var background = new MapLayerWaterColor();
-                        map.Children.Add(background);
-                        background.Opacity = 1.0;
+                        var waterColor = new MapLayerWaterColor();
+                        map.Children.Add(waterColor);
+                        waterColor.Opacity = 1.0;
                         break;
                     // An unknown base mode still gets Mercator but no base layer.
                     default:
