@@ -101,7 +101,7 @@ namespace DorsaTia.App.ViewModels.Database
 		{
             // Only the file name survives the reload, because every NamedIconViewModel in Icons is
             // rebuilt from disk; if the file is gone, SelectedIcon ends up null.
-            var selectedIcons = this.SelectedIcon?.OriginalName;
+            var selectedIconName = this.SelectedIcon?.OriginalName;
 
             Icons.Clear();
 
@@ -121,7 +121,7 @@ namespace DorsaTia.App.ViewModels.Database
 
             // The match ignores case, so the selection is kept even when the listing returns the
             // file name in a different casing.
-            SelectedIcon = (selectedIcons == null) ? null : Icons.FirstOrDefault(i => string.Equals(i.OriginalName, selectedIcons, StringComparison.OrdinalIgnoreCase));
+            SelectedIcon = (selectedIconName == null) ? null : Icons.FirstOrDefault(i => string.Equals(i.OriginalName, selectedIconName, StringComparison.OrdinalIgnoreCase));
             // Raised again after the loop and the selection, so the view sees the finished list
             // even when nothing was added, e.g. an empty folder.
             OnPropertyChanged(nameof(FilteredIcons));
