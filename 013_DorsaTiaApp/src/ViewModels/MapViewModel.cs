@@ -354,13 +354,13 @@ public partial class MapViewModel : ViewModelBase
 	{
 		if (IsOfflineModeActive)
 			return false;
-		var offlineViaStil = AvailableModes.FirstOrDefault(m => OfflineModusWechsel.IstOffline(m.Mode));
-		if (offlineViaStil is null)
+		var offlineDeskriptor = AvailableModes.FirstOrDefault(m => OfflineModusWechsel.IstOffline(m.Mode));
+		if (offlineDeskriptor is null)
 			return false; // keine Offline-Karte verfuegbar
 		// The online mode must be remembered before the switch, because selecting the offline map
 		// changes SelectedMode.
 		LetzterOnlineModus = OfflineModusWechsel.WasGemerktWird(SelectedMode.Mode, LetzterOnlineModus);
-		if (!TrySelectMode(offlineViaStil))
+		if (!TrySelectMode(offlineDeskriptor))
 			return false;
 		// The active flag is set only after the selection succeeded.
 		IsOfflineModeActive = true;
