@@ -299,14 +299,14 @@ public partial class RouteItemViewModel : ViewModelBase
             var vm = App.Services?.GetService(typeof(MainWindowViewModel)) as MainWindowViewModel;
             var show = vm?.IsShapingPointsEnabled ?? false;
             var autoShape = vm?.IsAutoShapingEnabled ?? false;
-            var shaping = SourceRoute.RoutePoints
+            var userPoints = SourceRoute.RoutePoints
                 .Where(p => !string.Equals(p.Source, "calc", StringComparison.OrdinalIgnoreCase)).ToList();
             int sum = 0;
             // The last user point is excluded, so a pause at the destination does not add to the
             // trip time.
-            for (int i = 0; i < shaping.Count - 1; i++)
+            for (int i = 0; i < userPoints.Count - 1; i++)
                 sum += DorsaTia.App.ViewModels.RouteEditor.RouteViewModel
-                    .EffektivePauseBeimLaden(shaping[i], show, autoShape) ?? 0;
+                    .EffektivePauseBeimLaden(userPoints[i], show, autoShape) ?? 0;
             return TimeSpan.FromMinutes(sum);
         }
     }
