@@ -70,10 +70,10 @@ public static class StartPageShortcuts
             // Gestures longer than one character ("F1", "F5") are used as they are. Single
             // characters get the localized Ctrl prefix, e.g. "P" becomes "{ctrl} + P". A null
             // gesture stays null.
-            var portGesture = gesture == null ? null : gesture.Length > 1 ? gesture : $"{ctrl} + {gesture}";
+            var fullGesture = gesture == null ? null : gesture.Length > 1 ? gesture : $"{ctrl} + {gesture}";
             // A row without a gesture is never available.
-            var isAvailable = portGesture != null && available.Contains(portGesture);
-            rows.Add(new StartPageShortcutRow(key, Localization.Loc.Instance[label], portGesture, isAvailable));
+            var isAvailable = fullGesture != null && available.Contains(fullGesture);
+            rows.Add(new StartPageShortcutRow(key, Localization.Loc.Instance[label], fullGesture, isAvailable));
         }
         return rows;
     }
