@@ -230,12 +230,12 @@ public sealed partial class VideoOptionsViewModel
 
         try
         {
-            var anwendung = SucheFabrik();
+            var suche = SucheFabrik();
             var fortschritt = new Progress<int>(n => StreetViewFortschritt = n);
-            var treffer = await anwendung.SucheAsync(punkte, fortschritt, _svAbbruch.Token);
+            var treffer = await suche.SucheAsync(punkte, fortschritt, _svAbbruch.Token);
             // Read only after the search returns, so a cancelled or failed search passes 0 paid
             // requests to the lock.
-            bezahlt = anwendung.BildAbrufe;
+            bezahlt = suche.BildAbrufe;
             foreach (var b in treffer)
                 if (RechtsHinzufuegen(new VideoPoi(new VideoRechtsEintrag
                         {
