@@ -586,12 +586,12 @@ public partial class RouteEditorViewModel : ViewModelBase
         // Punktliste neu aufbauen.
         var neueListe = new List<GpxRoutePoint>(src.RoutePoints.Count + 1);
         var wiederholt = false;
-        foreach (int block in effektiv)
+        foreach (int stelle in effektiv)
         {
-            Wegpunktblock b = bloecke[neu[block]];
+            Wegpunktblock b = bloecke[neu[stelle]];
             // This is compared against the last position of the new order, not of effektiv, so if
             // the last block yields, no closing copy is made.
-            bool letzterBlock = block == neu.Count - 1;
+            bool letzterBlock = stelle == neu.Count - 1;
             wiederholt = wasClosed && letzterBlock;
             if (wiederholt)
             {
