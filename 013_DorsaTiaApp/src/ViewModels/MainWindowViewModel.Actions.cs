@@ -521,8 +521,8 @@ public partial class MainWindowViewModel
 			// The lookup gets at most 5 seconds. A timeout or any other error just leaves the name
 			// unchanged.
 			using var frist = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-			var org = await _geocoding.ReverseAsync(ziel.Latitude, ziel.Longitude, frist.Token);
-			return org?.DisplayName;
+			var treffer = await _geocoding.ReverseAsync(ziel.Latitude, ziel.Longitude, frist.Token);
+			return treffer?.DisplayName;
 		}
 		catch (Exception ex)
 		{

@@ -172,19 +172,19 @@ public partial class MainWindowViewModel : ViewModelBase
             route.RoutePoints.Add(rp);
         }
         var zielArt = _settings.Get<string>("RoundTripTargetKey", "Route") ?? "Route";
-        // The names look swapped. perRoute builds the track and is set for "Track" and
-        // "RouteAndTrack". perTrack builds the route and is set for every value except "Track". So
-        // "Route" and unknown values give only a route, and "RouteAndTrack" gives both.
-        var perRoute = string.Equals(zielArt, "Track", StringComparison.OrdinalIgnoreCase)
+        // mitTrack builds the track and is set for "Track" and "RouteAndTrack". mitRoute builds
+        // the route and is set for every value except "Track". So "Route" and unknown values give
+        // only a route, and "RouteAndTrack" gives both.
+        var mitTrack = string.Equals(zielArt, "Track", StringComparison.OrdinalIgnoreCase)
                        || string.Equals(zielArt, "RouteAndTrack", StringComparison.OrdinalIgnoreCase);
-        var perTrack = !string.Equals(zielArt, "Track", StringComparison.OrdinalIgnoreCase);
-        if (perTrack)
+        var mitRoute = !string.Equals(zielArt, "Track", StringComparison.OrdinalIgnoreCase);
+        if (mitRoute)
         {
             var rtItem = new RouteItemViewModel(route) { ColorHex = NextRouteColor() };
             RoutesList.Items.Add(rtItem);
             RoutesList.SelectedItem = rtItem;
         }
-        if (perRoute)
+        if (mitTrack)
         {
             // Track mit allen Rundtour-Punkten
             var track = new GpxTrack { Name = route.Name };
@@ -196,7 +196,7 @@ public partial class MainWindowViewModel : ViewModelBase
             TrackList.Items.Add(trkItem);
             // The track is selected only when no route was added, so a route added in the same
             // call keeps the selection.
-            if (!perTrack) TrackList.SelectedItem = trkItem;
+            if (!mitRoute) TrackList.SelectedItem = trkItem;
         }
         StatusText = string.Format(Loc.Instance["Mvm_RoundTripImported"], route.Name);
     }

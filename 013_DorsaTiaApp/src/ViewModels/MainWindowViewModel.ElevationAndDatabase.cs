@@ -238,7 +238,7 @@ public partial class MainWindowViewModel : ViewModelBase
         if (DorsaTia.Core.Services.AzureMapsRoadNameResolver.IsOfflineModeActive) return;
         if (!_settings.Get<bool>("AutoCalculateElevation", true)) return;
 
-        var tasks = new List<IReadOnlyList<GpxPoint>>();
+        var pointListsToFill = new List<IReadOnlyList<GpxPoint>>();
         // Several items can share one track or route object. The set is keyed by reference so each
         // source is filled only once.
         var sources = new HashSet<object>();   // gleiche Track/Route nur einmal
@@ -249,17 +249,17 @@ public partial class MainWindowViewModel : ViewModelBase
             if (source is null || !sources.Add(source)) continue;
             var pts = GetSourcePoints(item);
             if (pts != null && pts.Count > 0 && NeedsElevation(pts))
-                tasks.Add(pts);
+                pointListsToFill.Add(pts);
         }
 
-        if (tasks.Count == 0) return;
+        if (pointListsToFill.Count == 0) return;
 
         try
         {
             var token = ProgressInfoManager.Current.Open(
                 DorsaTia.App.Localization.Loc.Instance["Elev_Calculating"], 0, 100, 0,
                 instanceName: nameof(AutoLoadElevationAsync));
-            foreach (var pts in tasks)
+            foreach (var pts in pointListsToFill)
             {
                 // Cancellation is checked between sources only. A running fill for one source is
                 // not interrupted.
@@ -498,9 +498,9 @@ public partial class MainWindowViewModel : ViewModelBase
         // may read Database.
         Database = db;
         // POI-Typen für Suchquellen sicherstellen.
-        var emittierte = DorsaTia.App.Services.Pois.PoiQuellenTypen.Sicherstellen(db);
-        if (emittierte.Count > 0)
-            DorsaTia.App.Services.DebugLog.Write("POI-Typen fuer Suchquellen angelegt: " + string.Join(", ", emittierte));
+        var angelegte = DorsaTia.App.Services.Pois.PoiQuellenTypen.Sicherstellen(db);
+        if (angelegte.Count > 0)
+            DorsaTia.App.Services.DebugLog.Write("POI-Typen fuer Suchquellen angelegt: " + string.Join(", ", angelegte));
         GpxDatabase = new DorsaTia.App.Services.Database.GpxDatabaseService(db);
         DatabaseVm = new DatabaseViewModel(this);
         SmartFoldersVm = new SmartFoldersViewModel(this);

@@ -388,11 +388,11 @@ namespace DorsaTia.App.ViewModels
             {
                 try
                 {
-                    var routing2 = App.Services?.GetService(typeof(ValhallaTileCatalog)) as ValhallaTileCatalog;
-                    var display2 = App.Services?.GetService(typeof(DisplayMapCatalog)) as DisplayMapCatalog;
+                    var routing = App.Services?.GetService(typeof(ValhallaTileCatalog)) as ValhallaTileCatalog;
+                    var display = App.Services?.GetService(typeof(DisplayMapCatalog)) as DisplayMapCatalog;
                     // A cancelled or failed download leaves the region not fully installed. In
                     // that case the user is told, and nothing is activated or recalculated.
-                    if (!Maps.OfflineRouteCoverage.IsFullyInstalled(regionId, routing2, display2))
+                    if (!Maps.OfflineRouteCoverage.IsFullyInstalled(regionId, routing, display))
                     {
                         StatusText = Loc.Instance["Routing_OfflineAutoRecalcCanceled"];
                         return;

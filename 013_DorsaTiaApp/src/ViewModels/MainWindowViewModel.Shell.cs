@@ -580,12 +580,12 @@ public double ActionButtonGridHeight
     {
         // Values below 40 are raised to 40 before the comparison, so setting 10 twice is a no-op
         // the second time and never stores anything below 40.
-        var rounded = Math.Max(40, value);
-        if (Math.Abs(_actionButtonGridHeight - rounded) < 0.01) return;
-        _actionButtonGridHeight = rounded;
+        var newHeight = Math.Max(40, value);
+        if (Math.Abs(_actionButtonGridHeight - newHeight) < 0.01) return;
+        _actionButtonGridHeight = newHeight;
         // The setting stores whole pixels only; 120.4 is saved as 120, while the in-memory height
         // keeps the fraction until restart.
-        _settings.Set(ActionButtonGridHeightKey, (int)Math.Round(rounded));
+        _settings.Set(ActionButtonGridHeightKey, (int)Math.Round(newHeight));
         _settings.Save();
         // The change notification uses the settings key string as the property name, so bindings
         // only refresh if that key matches this property's name.

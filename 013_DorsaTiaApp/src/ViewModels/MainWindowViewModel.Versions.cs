@@ -32,8 +32,8 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         // Both return markers are taken and cleared first. Only the event that directly follows a
         // single removal can use them, and any other list event drops them.
-        var wiederherstellung = _zuletztEntfernt;
-        var unberuehrt = _beimEntfernenEntstanden;
+        var zuletztEntfernt = _zuletztEntfernt;
+        var beimEntfernenEntstanden = _beimEntfernenEntstanden;
         _zuletztEntfernt = null;
         _beimEntfernenEntstanden = null;
 
@@ -76,10 +76,10 @@ public partial class MainWindowViewModel : ViewModelBase
                     // The same instance coming back, for example a move done as remove plus
                     // insert, does not get an "Add" version. The versions from its removal are
                     // marked "Reverse" instead.
-                    if (wiederherstellung != null && ReferenceEquals(neu, wiederherstellung))
+                    if (zuletztEntfernt != null && ReferenceEquals(neu, zuletztEntfernt))
                         // Rückkehr des gerade entfernten Items: die beim Entfernen entstandenen
                         // Fassungen werden umgewidmet statt eine neue Fassung anzulegen.
-                        foreach (var vorhanden in unberuehrt ?? [])
+                        foreach (var vorhanden in beimEntfernenEntstanden ?? [])
                             vorhanden.Action = "Reverse";
                     else
                         v.Record(neu, "Add");
