@@ -53,9 +53,9 @@ public static class PoiIcons
                 // startup goes on.
                 if (!AssetLoader.Exists(uri, null))
                     continue;
-                using var aus = AssetLoader.Open(uri, null);
-                using var ein = File.Create(ziel);
-                aus.CopyTo(ein);
+                using var quellstrom = AssetLoader.Open(uri, null);
+                using var zielstrom = File.Create(ziel);
+                quellstrom.CopyTo(zielstrom);
             } catch (Exception ex) {
                 System.Diagnostics.Trace.WriteLine($"PoiIcons.EnsureBundledIcon({fileName}) failed: {ex.Message}");
             }
