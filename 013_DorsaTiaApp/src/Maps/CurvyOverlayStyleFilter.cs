@@ -120,8 +120,8 @@ public static class CurvyOverlayStyleFilter
         {
             return Array.Empty<int>();
         }
-        var negotiation = ValueAsString(parts[0]);
-        if (negotiation != "==" && negotiation != "in")
+        var filterOperator = ValueAsString(parts[0]);
+        if (filterOperator != "==" && filterOperator != "in")
         {
             return Array.Empty<int>();
         }
@@ -130,7 +130,7 @@ public static class CurvyOverlayStyleFilter
             return Array.Empty<int>();
         }
         // "==" names exactly one value; a multi-value filter must use "in".
-        if (negotiation == "==" && parts.Count != 3)
+        if (filterOperator == "==" && parts.Count != 3)
         {
             return Array.Empty<int>();
         }
