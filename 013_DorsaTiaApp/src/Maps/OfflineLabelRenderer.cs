@@ -99,12 +99,12 @@ namespace DorsaTia.App.Maps
             }
 
             // The small epsilon keeps a zoom like 2.9999999 from rounding down to 2.
-            var zoneTarget = (Int32)Math.Floor(theoreticZoom + 0.000001);
+            var tileZoom = (Int32)Math.Floor(theoreticZoom + 0.000001);
 
             // Tile y is clamped to 0..1 because the world does not repeat vertically; x is left
             // open.
             var placed = OfflineLabelLayout.Layout(s.GetTiles(minTx, Math.Max(0, minTy),
-                                                              maxTx, Math.Min(1, maxTy), Math.Max(0, zoneTarget),
+                                                              maxTx, Math.Min(1, maxTy), Math.Max(0, tileZoom),
                                                               out _),
                                                    theoreticZoom, v, bufW, bufH, this,
                                                    overlay.LastPlacedKeys);
