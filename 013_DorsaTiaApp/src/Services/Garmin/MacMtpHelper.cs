@@ -24,10 +24,10 @@ internal static class MacMtpHelper
    {
       get
       {
-         var over = HelperPathForTests;
+         var overridePath = HelperPathForTests;
          // A set override or environment value that points to a missing file yields null and does
          // not fall back to the bundled helper.
-         if(over != null) return File.Exists(over) ? over : null;
+         if(overridePath != null) return File.Exists(overridePath) ? overridePath : null;
          var env = Environment.GetEnvironmentVariable(HelperEnvironmentVariable);
          if(!string.IsNullOrWhiteSpace(env)) return File.Exists(env) ? env : null;
          var bundled = Path.Combine(AppContext.BaseDirectory, HelperFileName);
