@@ -89,7 +89,7 @@ public sealed class OfflineCoverageLayerManager
             var highlight = OfflineCoverageStatus.IsActionable(status) || downloading;
             // Installed and downloading regions get a solid 2.5 px frame; all others get a dashed
             // 2 px frame.
-            var render = installedFrame || downloading;
+            var solidFrame = installedFrame || downloading;
             var frame = ParseHex(OfflineCoverageStatus.FrameColorHex(status));
             var label = OfflineCoverageStatus.BuildLabel(
                 byId.TryGetValue(id, out var region) ? OfflineRegionName.Resolve(region.Names, region.Name, lang) : OfflineRegionName.ForLocalId(id),
@@ -107,7 +107,7 @@ public sealed class OfflineCoverageLayerManager
             outline["regionId"] = id;
             outline.Styles.Add(new VectorStyle
             {
-                Line = new Pen(frame, render ? 2.5 : 2) { PenStyle = render ? PenStyle.Solid : PenStyle.Dash },
+                Line = new Pen(frame, solidFrame ? 2.5 : 2) { PenStyle = solidFrame ? PenStyle.Solid : PenStyle.Dash },
                 Fill = null,
                 Outline = null
             });
