@@ -122,17 +122,17 @@ public sealed class CsvPoiParser
     {
         // If every line contains the delimiter, no lines are joined.
         if (!lines.Any(r => !r.Contains(Delimiter))) return lines.ToList();
-        var lresult = new List<string>();
+        var records = new List<string>();
         string? row = null;
-        bool isOdd = false;
+        bool hasRow = false;
         foreach (string line in lines)
         {
             if (line.Contains(Delimiter))
             {
                 // Each line containing the delimiter starts a new row, and lines without it are
                 // glued into the current row. A row is emitted when the next delimited line starts.
-                if (isOdd) lresult.Add(row!);
-                row = line; isOdd = true;
+                if (hasRow) records.Add(row!);
+                row = line; hasRow = true;
             }
             else
             {
@@ -140,8 +140,8 @@ public sealed class CsvPoiParser
             }
         }
         // The last row is still kept.
-        if (isOdd && !string.IsNullOrEmpty(row)) lresult.Add(row);
-        return lresult.Count > 0 ? lresult : lines.ToList();
+        if (hasRow && !string.IsNullOrEmpty(row)) records.Add(row);
+        return records.Count > 0 ? records : lines.ToList();
     }
 
     public static List<string>? ParseRecord(string record, char delimiter)
@@ -162,7 +162,7 @@ public sealed class CsvPoiParser
             }
         }
 
-        var objs = new List<string>();
+        var fields = new List<string>();
         bool insideString = false;
         var elem = new StringBuilder();
         int len = record.Length;
@@ -180,11 +180,11 @@ public sealed class CsvPoiParser
             if ((!insideString && c == delimiter) || iter == len)
             {
                 string element = elem.ToString().Trim();
-                objs.Add(element);
+                fields.Add(element);
                 elem.Clear();
             }
         }
-        return objs;
+        return fields;
     }
 
     /// <summary>
