@@ -116,10 +116,10 @@ public sealed class GooglePoiSearch
             if (!doc.RootElement.TryGetProperty("status", out var statusEl) || statusEl.GetString() is "OK" or "ZERO_RESULTS" or null)
                 return null;
             // status != OK/ZERO_RESULTS: error_message (verstaendlich, z.B. Abrechnung/Gueltigkeit) uebernehmen
-            var mitErklaerung = doc.RootElement.TryGetProperty("error_message", out var msgEl) ? msgEl.GetString() : null;
+            var errorMessage = doc.RootElement.TryGetProperty("error_message", out var msgEl) ? msgEl.GetString() : null;
             // With an error_message the text reads "STATUS: message", otherwise it is the bare
             // status.
-            return string.IsNullOrWhiteSpace(mitErklaerung) ? statusEl.GetString() : statusEl.GetString() + ": " + mitErklaerung;
+            return string.IsNullOrWhiteSpace(errorMessage) ? statusEl.GetString() : statusEl.GetString() + ": " + errorMessage;
         }
         catch (JsonException) { return null; }
     }
