@@ -352,8 +352,8 @@ public static class TdmHandoffService
     [SupportedOSPlatform("windows")]
     private static bool LiesInstallationAusRegistrierung()
     {
-        using var benutzertern = Registry.CurrentUser.OpenSubKey(
+        using var paketSchluessel = Registry.CurrentUser.OpenSubKey(
             "Software\\Classes\\Local Settings\\Software\\Microsoft\\Windows\\CurrentVersion\\AppModel\\SystemAppData\\" + Paketfamilie);
-        return benutzertern != null;
+        return paketSchluessel != null;
     }
 }
