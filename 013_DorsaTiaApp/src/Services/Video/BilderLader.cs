@@ -73,11 +73,11 @@ public static class BilderLader
             // The codec rounds to a size it can decode directly, which may still be larger than
             // maxKante; the resize step further down catches that.
             var ziel = codec.GetScaledDimensions(faktor);
-            var impulsInfo = new SKImageInfo(ziel.Width, ziel.Height, SKColorType.Rgba8888, SKAlphaType.Premul);
-            SKBitmap eingang = new SKBitmap(impulsInfo);
+            var zielInfo = new SKImageInfo(ziel.Width, ziel.Height, SKColorType.Rgba8888, SKAlphaType.Premul);
+            SKBitmap eingang = new SKBitmap(zielInfo);
             // Decoding straight into the target raster lets JPEG use its cheap built-in
             // downscaling, so the full-size image is never held in memory.
-            var dekodiert = codec.GetPixels(impulsInfo, eingang.GetPixels());
+            var dekodiert = codec.GetPixels(zielInfo, eingang.GetPixels());
             // Bei anderen Ergebnissen als Erfolg oder unvollständiger Eingabe komplett neu dekodieren.
             if (dekodiert is not (SKCodecResult.Success or SKCodecResult.IncompleteInput))
             {
