@@ -132,11 +132,11 @@ public partial class LocationSearchWindow : Window
             // Fallback resolution if the navigator has no table: 156543.033928 / 2^16 ≈ 2.389
             // metres per pixel.
             double res = ResolutionForZoom(16);
-            var res16 = map.Navigator.Resolutions;
+            var resolutions = map.Navigator.Resolutions;
             // Prefer the navigator's own level 16 so the zoom lands exactly on a tile level; the
             // Count check avoids an out-of-range index on a short table.
-            if (res16 is not null && res16.Count > 16)
-                res = res16[16];
+            if (resolutions is not null && resolutions.Count > 16)
+                res = resolutions[16];
             map.Navigator.CenterOnAndZoomTo(new MPoint(sx, sy), res);
         }
         catch (Exception ex)
@@ -186,7 +186,7 @@ public partial class LocationSearchWindow : Window
         try
         {
             var (sx, sy) = SphericalMercator.FromLonLat(lon, lat);
-            var pia = new PointFeature(new MPoint(sx, sy));
+            var pin = new PointFeature(new MPoint(sx, sy));
             int pinR = 200, pinG = 0, pinB = 0;
             string pinNumber = string.Empty;
             // Without a route point the pin falls back to red (200,0,0) with no number.
@@ -196,7 +196,7 @@ public partial class LocationSearchWindow : Window
                 // Invariant culture keeps the pin label free of locale digit formatting.
                 pinNumber = rp.Number.ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
-            pia.Styles.Add(new ImageStyle
+            pin.Styles.Add(new ImageStyle
             {
                 Image = Helpers.PushpinRenderer.GetViaPoint(pinR, pinG, pinB, pinNumber),
                 SymbolScale = 1.0,
@@ -204,7 +204,7 @@ public partial class LocationSearchWindow : Window
             });
             // Assigning a new array and calling DataHasChanged is what makes the layer redraw;
             // changing features in place would not be picked up.
-            _pinLayer.Features = new[] { pia };
+            _pinLayer.Features = new[] { pin };
             _pinLayer.DataHasChanged();
         }
         catch (Exception ex) { LogCrash("SetPushpin", ex); }
