@@ -149,9 +149,9 @@ namespace DorsaTia.App.Views
 
                     try
                     {
-                        var vmIndep = new OfflineMapsWindow(vm);
-                        vmIndep.MitKarteVerbinden(vm, _map);
-                        await vmIndep.ShowDialog(this);
+                        var offlineWindow = new OfflineMapsWindow(vm);
+                        offlineWindow.MitKarteVerbinden(vm, _map);
+                        await offlineWindow.ShowDialog(this);
                     }
                     catch (Exception ex)
                     {
