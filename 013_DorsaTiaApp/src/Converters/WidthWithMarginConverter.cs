@@ -16,9 +16,9 @@ public sealed class WidthWithMarginConverter : IValueConverter
         // become 0.
         if (value is Double d && !Double.IsNaN(d) && !Double.IsInfinity(d) && d > 0.0)
         {
-            var isOffset = Double.Parse(parameter as String ?? "0", CultureInfo.InvariantCulture);
+            var offset = Double.Parse(parameter as String ?? "0", CultureInfo.InvariantCulture);
             // Example: 500 with parameter "24" gives 476; the result never drops below 0.
-            return Math.Max(0.0, d - isOffset);
+            return Math.Max(0.0, d - offset);
         }
 
         return value is Double v ? v : 0.0;
