@@ -64,15 +64,15 @@ public static class MapFitCalculator
 
         // For example, a 400×300 px map with a 100 px overlay leaves 344×144 px. A 3440×1440 m box
         // then gives 10 m/px, a margin of 280 m, and 1280 m on the south side.
-        var horizontaleRandhoehe = EdgePadPixels * maszstab;
+        var rand = EdgePadPixels * maszstab;
         // This margin is subtracted only from minY, so the extra room for the overlay goes on the
         // south side.
-        var verfuegbareRandhoehe = (Math.Max(overlayHeightPx, 0.0) + EdgePadPixels) * maszstab;
+        var suedrand = (Math.Max(overlayHeightPx, 0.0) + EdgePadPixels) * maszstab;
 
         return (
-            minX - horizontaleRandhoehe,
-            minY - verfuegbareRandhoehe,
-            maxX + horizontaleRandhoehe,
-            maxY + horizontaleRandhoehe);
+            minX - rand,
+            minY - suedrand,
+            maxX + rand,
+            maxY + rand);
     }
 }
