@@ -157,17 +157,17 @@ public sealed class AlongRouteFinder
     // Zu jeder Streckenposition k·searchDistanceKm (k = 0, 1, …, centerCount-1) der erste
     // Streckenpunkt mit kumulierter Länge ≥ dieser Position; jedes Zentrum wird mit seiner kumulierten
     // Streckendistanz gespeichert.
-    var progressStepMeters = searchDistanceKm;
-    var progressMeters = 0.0;
+    var progressStepKm = searchDistanceKm;
+    var progressKm = 0.0;
     for (var k = 0; k < centerCount; k++)
     {
       // For k < centerCount the position is below the total length, so a point is normally found.
       // With a zero-length line, centerCount is 1 and position 0 yields index 0.
-      var index = FirstIndexAtOrBeyond(cumulative, progressMeters);
+      var index = FirstIndexAtOrBeyond(cumulative, progressKm);
       if (index >= 0)
         list.Add(new SearchCenter(line[index], cumulative[index]));
 
-      progressMeters += progressStepMeters;
+      progressKm += progressStepKm;
     }
 
     // Der Endpunkt der Strecke wird immer abgefragt.
