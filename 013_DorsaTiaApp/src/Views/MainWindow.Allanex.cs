@@ -73,8 +73,8 @@ public partial class MainWindow
             return;
         }
         // Rerun: die aktive Route neu berechnen.
-        var routed = _vm.RoutesList.SelectedItem;
-        if (routed?.SourceRoute is not null)
+        var aktive = _vm.RoutesList.SelectedItem;
+        if (aktive?.SourceRoute is not null)
         {
             // The rerun path checks KannAllanexRoute here; AllanexRechnenAsync then runs the
             // lock check again and may show the notice.
@@ -82,7 +82,7 @@ public partial class MainWindow
             {
                 return;
             }
-            await AllanexRechnenAsync(routed);
+            await AllanexRechnenAsync(aktive);
             return;
         }
         AllanexOptionenOeffnen();

@@ -129,8 +129,8 @@ public partial class MainWindow : Window {
             var geo = App.Services?.GetService<IGeocodingService>();
             // Without a geocoding service the new POI is still created, using the generic name and
             // no address.
-            var lokal = geo == null ? null : await geo.ReverseAsync(ort.Latitude, ort.Longitude);
-            var ortsname = lokal?.DisplayName;
+            var aufgeloest = geo == null ? null : await geo.ReverseAsync(ort.Latitude, ort.Longitude);
+            var ortsname = aufgeloest?.DisplayName;
             var beschreibung = ortsname?.Split(',').FirstOrDefault()?.Trim();
             // If the display name has no comma, the first part equals the whole name; the generic
             // POI text is used instead so the name does not duplicate the address.
@@ -171,13 +171,13 @@ public partial class MainWindow : Window {
                 await MessageBox.ShowAsync(this, L("Io_DirectoryEmpty"), L("Mn_ImportAll"), MessageBoxIcon.Information);
                 return;
             }
-            var dialog = new ImportOptionsViewModel(Einstellungen);
-            var bestaetigt = await new ImportOptionsDialog(dialog).ShowDialog<bool>(this);
+            var optionen = new ImportOptionsViewModel(Einstellungen);
+            var bestaetigt = await new ImportOptionsDialog(optionen).ShowDialog<bool>(this);
             // Settings are saved before checking the result, so options changed in the dialog
             // persist even when the import is cancelled.
             Einstellungen.Save();
             if (!bestaetigt) return;
-            var auswahl = dialog.Auswahl;
+            var auswahl = optionen.Auswahl;
             var db = _vm.Database;
 
             var fortschritt = ProgressInfoManager.Current;
@@ -285,17 +285,17 @@ public partial class MainWindow : Window {
     private async Task BewertePassAsync(Pass pass) {
         if (_vm == null) return;
         var viewModel = _vm.MakePassDialogViewModel();
-        var dd = new PassDialogWindow(viewModel);
+        var dialog = new PassDialogWindow(viewModel);
         try {
-            var aus = await dd.ShowDialog<PassDialogAction>(this);   // Modal
+            var aktion = await dialog.ShowDialog<PassDialogAction>(this);   // Modal
             // The dialog reopens for as long as the user picks a modify action. Any other result,
             // including closing the window, leaves the loop.
-            while (aus is PassDialogAction.ModifyReroute or PassDialogAction.ModifyDisplayOption) {
+            while (aktion is PassDialogAction.ModifyReroute or PassDialogAction.ModifyDisplayOption) {
                 // A display-option change waits 100 ms before the dialog is shown again; a reroute
                 // reopens it at once.
-                await Task.Delay(aus == PassDialogAction.ModifyReroute ? 0 : 100);
-                dd = new PassDialogWindow(viewModel);
-                aus = await dd.ShowDialog<PassDialogAction>(this);   // Modal
+                await Task.Delay(aktion == PassDialogAction.ModifyReroute ? 0 : 100);
+                dialog = new PassDialogWindow(viewModel);
+                aktion = await dialog.ShowDialog<PassDialogAction>(this);   // Modal
             }
         } catch (Exception ex) {
             Debug.WriteLine(ex.GetType().Name + ": " + ex.Message);

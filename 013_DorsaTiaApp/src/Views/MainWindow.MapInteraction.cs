@@ -494,8 +494,8 @@ namespace DorsaTia.App.Views
         private void EntferneTrackInfoPin()
         {
             Map map = MapControl.Map;
-            var stecken = map.Layers.Where(l => l.Name == TrackInfoPinEbene).ToList();
-            foreach (var l in stecken)
+            var pinEbenen = map.Layers.Where(l => l.Name == TrackInfoPinEbene).ToList();
+            foreach (var l in pinEbenen)
             {
                 map.Layers.Remove(l);
             }

@@ -98,7 +98,7 @@ public partial class MainWindow : Window
     {
         var meilen = Einheiten.Meilen;
         // One unit label is shared by every entry, so it is looked up once outside the loops.
-        var fuss = Loc.Instance[meilen ? "Rt_Text_Miles" : "Text_Kilometres"];
+        var einheit = Loc.Instance[meilen ? "Rt_Text_Miles" : "Text_Kilometres"];
         foreach (var menu in new[] { RangeMarkerMenu, RangeMarkerMenuRouting })
         {
             foreach (var eintrag in menu?.Items.OfType<MenuItem>() ?? Enumerable.Empty<MenuItem>())
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
                 // Entries whose Tag is not an integer (separators, other items) are left alone;
                 // the Tag holds the distance in kilometres and only the shown value is converted.
                 if (int.TryParse(eintrag.Tag?.ToString(), out var km))
-                    eintrag.Header = $"{Einheiten.DistanzWert(km, meilen):0} {fuss}";
+                    eintrag.Header = $"{Einheiten.DistanzWert(km, meilen):0} {einheit}";
             }
         }
         // Maßstab in der neuen Einheit zeichnen und die Karte neu darstellen.
@@ -198,10 +198,10 @@ public partial class MainWindow : Window
 
             var active = display.ActiveRegionId;
             var selId = OfflineQuickToggle.ResolveSelection(ueberlapptIds, active, map.SelectedQuickOfflineRegion?.Id);
-            var offline2 = OfflineMapsForCoverage();
+            var offlineMaps = OfflineMapsForCoverage();
 
             var neueItems = ueberlapptIds
-                .Select(id => new OfflineQuickRegion(id, offline2?.FindById(id)?.Name ?? OfflineRegionName.ForLocalId(id)))
+                .Select(id => new OfflineQuickRegion(id, offlineMaps?.FindById(id)?.Name ?? OfflineRegionName.ForLocalId(id)))
                 .OrderBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase)
                 .ToList();
             // The list is rebuilt only when the sorted ids differ, so an unchanged view does not

@@ -272,14 +272,14 @@ public partial class MainWindow : Window
         // The cockpit is rendered separately at its unscaled size and then drawn into its
         // on-screen rectangle with high-quality filtering, so it stays sharp instead of being
         // resampled twice.
-        using var kerze = InSkia(sicht, (int)sicht.Width, (int)sicht.Height);
-        if (kerze is not null)
+        using var cockpitBild = InSkia(sicht, (int)sicht.Width, (int)sicht.Height);
+        if (cockpitBild is not null)
         {
           using var z = new SkiaSharp.SKCanvas(bild);
-          using var zaelr = new SkiaSharp.SKPaint
+          using var pinsel = new SkiaSharp.SKPaint
             { FilterQuality = SkiaSharp.SKFilterQuality.High, IsAntialias = true };
-          z.DrawBitmap(kerze, SkiaSharp.SKRect.Create(
-              (float)ecke2.X, (float)ecke2.Y, (float)cockpit.Bounds.Width, (float)cockpit.Bounds.Height), zaelr);
+          z.DrawBitmap(cockpitBild, SkiaSharp.SKRect.Create(
+              (float)ecke2.X, (float)ecke2.Y, (float)cockpit.Bounds.Width, (float)cockpit.Bounds.Height), pinsel);
         }
       }
       return bild;
@@ -323,21 +323,21 @@ public partial class MainWindow : Window
       return null;
     using (voll)
     {
-      var okular = Ausschnitt(voll, x, y, w, h);
+      var versetzt = Ausschnitt(voll, x, y, w, h);
       // Ist der versetzte Ausschnitt leer, liegt der Inhalt am Ursprung.
-      if ((x > 0 || y > 0) && IstLeer(okular))
+      if ((x > 0 || y > 0) && IstLeer(versetzt))
       {
         // Some controls draw their content at the bitmap origin instead of at their offset. In
         // that case the origin crop is used, and whichever crop is not returned gets disposed.
-        var gedrungen = Ausschnitt(voll, 0, 0, w, h);
-        if (!IstLeer(gedrungen))
+        var amUrsprung = Ausschnitt(voll, 0, 0, w, h);
+        if (!IstLeer(amUrsprung))
         {
-          okular.Dispose();
-          return gedrungen;
+          versetzt.Dispose();
+          return amUrsprung;
         }
-        gedrungen.Dispose();
+        amUrsprung.Dispose();
       }
-      return okular;
+      return versetzt;
     }
   }
 
@@ -378,10 +378,10 @@ public partial class MainWindow : Window
     ziel.Render(quelle);
     // The Skia colour type follows the render target's format, so the raw byte copy keeps the
     // channel order.
-    var seite = ziel.Format == Avalonia.Platform.PixelFormat.Rgba8888
+    var farbtyp = ziel.Format == Avalonia.Platform.PixelFormat.Rgba8888
         ? SkiaSharp.SKColorType.Rgba8888 : SkiaSharp.SKColorType.Bgra8888;
     var bild = new SkiaSharp.SKBitmap(new SkiaSharp.SKImageInfo(
-        breite, hoehe, seite, SkiaSharp.SKAlphaType.Premul));
+        breite, hoehe, farbtyp, SkiaSharp.SKAlphaType.Premul));
     ziel.CopyPixels(new Avalonia.PixelRect(0, 0, breite, hoehe),
         bild.GetPixels(), bild.ByteCount, bild.RowBytes);
     return bild;

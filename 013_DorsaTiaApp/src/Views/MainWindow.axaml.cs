@@ -176,10 +176,10 @@ public partial class MainWindow : Window
         if (offline && pmtilesSource != null)
         {
             // Beschriftung der Offlinekarte als eigene Ebene über den Tile-Layern.
-            var labels = App.Services.GetRequiredService<DisplayMapCatalog>();
+            var labelCatalog = App.Services.GetRequiredService<DisplayMapCatalog>();
             // The overlay receives the label style of the source created in this same rebuild,
             // which keeps labels and tiles in step.
-            OfflineLabelOverlay.InsertAboveTileLayers(map, new OfflineLabelOverlay(map, labels, pmtilesSource.LabelStyleJson));
+            OfflineLabelOverlay.InsertAboveTileLayers(map, new OfflineLabelOverlay(map, labelCatalog, pmtilesSource.LabelStyleJson));
         }
 
         AttributionDaempfen(map);

@@ -91,7 +91,7 @@ public partial class MainWindow : Window
             {
                 await Task.Run(() =>
                 {
-                    var erledigt = Directory.CreateDirectory(Path.Combine(ordner, "Database")).FullName;
+                    var datenbankOrdner = Directory.CreateDirectory(Path.Combine(ordner, "Database")).FullName;
                     var tracksOrdner = Directory.CreateDirectory(Path.Combine(ordner, "Tracks")).FullName;
                     var routenOrdner = Directory.CreateDirectory(Path.Combine(ordner, "Routes")).FullName;
                     var poisOrdner = Directory.CreateDirectory(Path.Combine(ordner, "POIs")).FullName;
@@ -99,7 +99,7 @@ public partial class MainWindow : Window
                     // Without a database, this stage is skipped but still counted, so the progress
                     // still reaches its maximum.
                     if (db != null)
-                        new DatabaseExportImportService(db, null).ExportAll(erledigt, new TextFortschritt(fortschritt));
+                        new DatabaseExportImportService(db, null).ExportAll(datenbankOrdner, new TextFortschritt(fortschritt));
                     fortschritt.Increment(GesamtaustauschFortschritt);
 
                     // Tracks, Routen, POIs
