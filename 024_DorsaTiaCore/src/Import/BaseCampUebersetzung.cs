@@ -51,12 +51,12 @@ public static class BaseCampUebersetzung
             };
 
             // Each point carries the path leading to the next point as its own inner points.
-            foreach (var vom in stuetz.WegZumNaechsten)
+            foreach (var zwischenpunkt in stuetz.WegZumNaechsten)
             {
                 punkt.RoutePoints.Add(new GpxPoint
                 {
-                    Latitude = vom.Breite,
-                    Longitude = vom.Laenge
+                    Latitude = zwischenpunkt.Breite,
+                    Longitude = zwischenpunkt.Laenge
                 });
             }
 
