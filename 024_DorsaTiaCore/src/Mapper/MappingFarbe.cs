@@ -19,19 +19,19 @@ public readonly record struct MappingFarbe(byte A, byte R, byte G, byte B)
     {
         // A leading '#' is optional; any number of leading '#' characters is stripped.
         ArgumentNullException.ThrowIfNull(hex);
-        var kn = hex.TrimStart('#');
+        var ziffern = hex.TrimStart('#');
 
         // Six digits get full opacity 255; eight digits are read as alpha first, then RGB.
-        return kn.Length switch
+        return ziffern.Length switch
         {
             6 => new MappingFarbe(255,
-                                  Convert.ToByte(kn.Substring(0, 2), 16),
-                                  Convert.ToByte(kn.Substring(2, 2), 16),
-                                  Convert.ToByte(kn.Substring(4, 2), 16)),
-            8 => new MappingFarbe(Convert.ToByte(kn.Substring(0, 2), 16),
-                                  Convert.ToByte(kn.Substring(2, 2), 16),
-                                  Convert.ToByte(kn.Substring(4, 2), 16),
-                                  Convert.ToByte(kn.Substring(6, 2), 16)),
+                                  Convert.ToByte(ziffern.Substring(0, 2), 16),
+                                  Convert.ToByte(ziffern.Substring(2, 2), 16),
+                                  Convert.ToByte(ziffern.Substring(4, 2), 16)),
+            8 => new MappingFarbe(Convert.ToByte(ziffern.Substring(0, 2), 16),
+                                  Convert.ToByte(ziffern.Substring(2, 2), 16),
+                                  Convert.ToByte(ziffern.Substring(4, 2), 16),
+                                  Convert.ToByte(ziffern.Substring(6, 2), 16)),
             _ => throw new FormatException($"Farbangabe '{hex}' ist weder #RRGGBB noch #AARRGGBB.")
         };
     }
