@@ -159,7 +159,7 @@ public static class RoutingProfileCatalog
             {
                 // Same "highways" id and label as Google and GraphHopper, listed first for
                 // motorised modes.
-                var obsolete = new AvoidDef("highways", "Rp_Avoid_Motorways", "RoutingAvoid-Highways.png");
+                var highways = new AvoidDef("highways", "Rp_Avoid_Motorways", "RoutingAvoid-Highways.png");
                 var toll = new AvoidDef("tolls", "Rp_Avoid_Tolls", "RoutingAvoid-Tolls.png");
                 // Ferry is the only option offered for every Valhalla mode group.
                 var ferry = new AvoidDef("ferry", "Rp_Avoid_Ferries", "RoutingAvoid-Ferry.png");
@@ -168,7 +168,7 @@ public static class RoutingProfileCatalog
                 var unpaved = new AvoidDef("unpavedRoads", "Rp_Avoid_UnpavedRoads", "RoutingAvoid-UnpavedRoad.png");
                 // The fourth argument is an extra hint key, the only entry here that carries one;
                 // it is offered for bicycle modes and the default group alike.
-                var allanex = new AvoidDef("preferUnpaved", "Rp_Prefer_UnpavedRoads", "RoutingPrefer-UnpavedRoad.png",
+                var preferUnpaved = new AvoidDef("preferUnpaved", "Rp_Prefer_UnpavedRoads", "RoutingPrefer-UnpavedRoad.png",
                     "Rp_Prefer_UnpavedRoads_AllanexHint");
                 // Minor-road preference is offered only in the default group.
                 var minor = new AvoidDef("preferMinorRoads", "Rp_Prefer_MinorRoads", "RoutingPrefer-MinorRoads.png");
@@ -176,9 +176,9 @@ public static class RoutingProfileCatalog
                 // other mode, including Motorcycle and Car, falls through to the full list of six.
                 return mode switch
                 {
-                    TravelModeEnum.Bicycle or TravelModeEnum.MountainBike or TravelModeEnum.RacingBike => new[] { ferry, unpaved, allanex },
+                    TravelModeEnum.Bicycle or TravelModeEnum.MountainBike or TravelModeEnum.RacingBike => new[] { ferry, unpaved, preferUnpaved },
                     TravelModeEnum.Walking or TravelModeEnum.Hiking or TravelModeEnum.Pedestrian => new[] { ferry },
-                    _ => new[] { obsolete, toll, ferry, unpaved, allanex, minor }
+                    _ => new[] { highways, toll, ferry, unpaved, preferUnpaved, minor }
                 };
             }
             // AsTheCrowFlies and any unlisted provider have nothing to avoid; callers get an empty
