@@ -55,9 +55,9 @@ public static class KiDokumentAblauf
 
         // The returned text, plus the units request and the plain-text request, becomes the whole
         // prompt.
-        var kaltlaufparameter = KiDokumentPrompt.Baue(route, kiPois, optionen, vorlagen, shapingEingeschaltet);
+        var prompt = KiDokumentPrompt.Baue(route, kiPois, optionen, vorlagen, shapingEingeschaltet);
         return await anfrage(
-            kaltlaufparameter + KiDokumentPrompt.EinheitenBitte + " Please format the response as plain text.",
+            prompt + KiDokumentPrompt.EinheitenBitte + " Please format the response as plain text.",
             optionen.MaxTokens,
             optionen.Temperatur);
     }
