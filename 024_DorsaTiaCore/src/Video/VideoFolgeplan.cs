@@ -209,7 +209,7 @@ public static class VideoFolgeplan
                 : a.Cockpit.Zeit;
             // Speed is not interpolated; the value of the following point applies to the whole
             // stretch.
-            var laufender = b.Cockpit.TempoKmh;
+            var tempo = b.Cockpit.TempoKmh;
             var hoehe = a.Cockpit.HoeheM is { } ah2 && b.Cockpit.HoeheM is { } bh2
                 ? (int?)Math.Round(Lerp(ah2, bh2, anteil))
                 : a.Cockpit.HoeheM;
@@ -217,7 +217,7 @@ public static class VideoFolgeplan
             var fahrzeit = a.Cockpit.Fahrzeit is { } af && b.Cockpit.Fahrzeit is { } bf
                 ? af + TimeSpan.FromTicks((long)((bf - af).Ticks * anteil))
                 : a.Cockpit.Fahrzeit;
-            var cockpit = new CockpitWerte(kmPos, zeit, laufender, hoehe, kurs, fahrzeit);
+            var cockpit = new CockpitWerte(kmPos, zeit, tempo, hoehe, kurs, fahrzeit);
             return (a.Segment, a.BisIndex, punkt, Lerp(a.MercX, b.MercX, anteil), Lerp(a.MercY, b.MercY, anteil), cockpit);
         }
 
