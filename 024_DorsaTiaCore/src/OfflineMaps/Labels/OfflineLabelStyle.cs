@@ -50,11 +50,11 @@ public static class OfflineLabelStyle
     public static int LabelClass(string id, string sourceLayer, string? textField)
     {
         var layer = (id ?? "").ToLowerInvariant();
-        var layerByName = (sourceLayer ?? "").ToLowerInvariant();
+        var sourceLayerName = (sourceLayer ?? "").ToLowerInvariant();
         var field = (textField ?? "").ToLowerInvariant();
 
         // Orte: place-source-layer, alle place*-Layernamen, neighborhood.
-        if (layerByName is "places" or "place" or "populated_place" or "country_region"
+        if (sourceLayerName is "places" or "place" or "populated_place" or "country_region"
             or "neighborhood" or "neighbourhood")
         {
             // The checks run in order and the first match wins. On source layer "country_region",
@@ -65,13 +65,13 @@ public static class OfflineLabelStyle
             // A neighbourhood source layer gives class 3 whatever the id says, unless the id
             // already matched country or region.
             if (layer.Contains("hood") || layer.Contains("neighbo") || layer.Contains("suburb")
-                || layerByName is "neighborhood" or "neighbourhood")
+                || sourceLayerName is "neighborhood" or "neighbourhood")
                 return 3;                                         // neighborhood nah über dem Ort
             return 2;
         }
 
         // Straßen und Straßennamen: benannte 6, Ref-Schilder 5.
-        if (layerByName is "roads" or "road" or "road_labels" or "transportation_name")
+        if (sourceLayerName is "roads" or "road" or "road_labels" or "transportation_name")
         {
             // Road names are 6 and ref shields are 5. A layer counts as a shield if its text field
             // uses {ref} or its id contains "ref" or "shield".
@@ -409,9 +409,9 @@ public static class OfflineLabelStyle
             foreach (var item in stopsArr.OfType<JsonArray>())
             {
                 var z = item.Count > 0 ? Num(item[0]) : null;
-                var vNode = item.Count > 1 ? Num(item[1]) : null;
-                if (z is not null && vNode is not null)
-                    list.Add(new[] { z.Value, vNode.Value });
+                var v = item.Count > 1 ? Num(item[1]) : null;
+                if (z is not null && v is not null)
+                    list.Add(new[] { z.Value, v.Value });
             }
             if (list.Count > 0)
             {
@@ -492,8 +492,8 @@ public static class OfflineLabelStyle
                 var s = double.Parse(args[1].TrimEnd('%'), CultureInfo.InvariantCulture) / 100.0;
                 var l = double.Parse(args[2].TrimEnd('%'), CultureInfo.InvariantCulture) / 100.0;
                 var a = args.Length > 3 ? Clamp01(double.Parse(args[3], CultureInfo.InvariantCulture)) : 1.0;
-                HslToRgb(h, s, l, out var r, out var g, out var bch);
-                return new LabelColor((byte)Math.Round(a * 255), r, g, bch);
+                HslToRgb(h, s, l, out var r, out var g, out var b);
+                return new LabelColor((byte)Math.Round(a * 255), r, g, b);
             }
         }
         catch (FormatException)
