@@ -66,10 +66,10 @@ namespace DorsaTia.Valhalla
                 if (!result.Contains(pair.First) || !result.Contains(pair.Second)) continue;
                 // lastSet only counts when it belongs to this pair; a key from another pair falls
                 // back to Cautious.
-                var cautious = !string.IsNullOrEmpty(lastSet) && pair.Contains(lastSet!)
+                var winner = !string.IsNullOrEmpty(lastSet) && pair.Contains(lastSet!)
                     ? lastSet!
                     : pair.Cautious;
-                result.Remove(pair.Partner(cautious));
+                result.Remove(pair.Partner(winner));
             }
             return result;
         }
