@@ -97,8 +97,8 @@ public class ValhallaOfflineRoutingProvider : IRoutingProvider
         // the request.
         if (erstEntscheidung == IntegratedRoutingFallback.Entscheidung.Here)
         {
-            var referenzTiles = await TryFallbackAsync(waypoints, options, cancellationToken);
-            if (referenzTiles != null) return referenzTiles;
+            var fallbackRoute = await TryFallbackAsync(waypoints, options, cancellationToken);
+            if (fallbackRoute != null) return fallbackRoute;
         }
 
         // Reached only when the fallback was not chosen or returned nothing, so an unavailable
