@@ -13,9 +13,9 @@ namespace LineChartControl.Extensions
         /// </summary>
         public static IEnumerable<T> SymmetricExcept<T>(this IEnumerable<T> seq1, IEnumerable<T> seq2)
         {
-            var hashFw = new HashSet<T>(seq1);
-            hashFw.SymmetricExceptWith(seq2);
-            return hashFw.Select(x => x);
+            var hashSet = new HashSet<T>(seq1);
+            hashSet.SymmetricExceptWith(seq2);
+            return hashSet.Select(x => x);
         }
 
         /// <summary>
@@ -235,7 +235,7 @@ namespace LineChartControl.Extensions
         //https://stackoverflow.com/questions/30973903/how-to-split-an-ienumerable-t-in-equal-batches-of-size-k
         public static IEnumerable<IEnumerable<T>> BatchWithTail<T>(this IEnumerable<T> items, int noOfItemsPerBatch)
         {
-            var previousBatchsize = 0;
+            var itemsInFullBatches = 0;
             var iTotalCount = items.Count();
             // The division is done in integers before the cast, so this rounds down, and the
             // remainder is added as a separate tail batch below.
@@ -244,15 +244,15 @@ namespace LineChartControl.Extensions
 
             for (int index = 0; index < noOfBatches; index++)
             {
-                previousBatchsize += noOfItemsPerBatch;
+                itemsInFullBatches += noOfItemsPerBatch;
                 var itemsInBatch = items.Skip(index * noOfItemsPerBatch).Take(noOfItemsPerBatch).ToArray();
                 list.Add(itemsInBatch);
             }
 
-            if (previousBatchsize < iTotalCount)
+            if (itemsInFullBatches < iTotalCount)
             {
-                var lastBatchsize = iTotalCount - previousBatchsize;
-                var itemsInLastBatch = items.Skip(previousBatchsize).Take(lastBatchsize).ToArray();
+                var lastBatchsize = iTotalCount - itemsInFullBatches;
+                var itemsInLastBatch = items.Skip(itemsInFullBatches).Take(lastBatchsize).ToArray();
                 list.Add(itemsInLastBatch);
             }
             return list;
