@@ -246,7 +246,7 @@ namespace DorsaTia.Controls
 
                 // 2. Temporären Text erzeugen, um Größe zu messen
                 string text = $"{item.Key}{UnitsX}"; // z.B. "30km"
-                var tempText = new TextBlock
+                var barLabel = new TextBlock
                 {
                     Text = text,
                     FontSize = 12,
@@ -254,11 +254,11 @@ namespace DorsaTia.Controls
                 };
                 // The label is added first and measured afterwards, because its width is needed to
                 // centre it over the bar.
-                canvas.Children.Add(tempText);
+                canvas.Children.Add(barLabel);
 
                 // Layout messen
-                tempText.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-                var textWidth = tempText.DesiredSize.Width;
+                barLabel.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+                var textWidth = barLabel.DesiredSize.Width;
 
                 double textX = barXPos + (barXWidth - textWidth) / 2;
                 // Labels go inside bars taller than 20 px in white text, and 16 px above shorter
@@ -267,12 +267,12 @@ namespace DorsaTia.Controls
                     ? top + 2
                     : top - 16;
 
-                tempText.Foreground = barHeight > 20
+                barLabel.Foreground = barHeight > 20
                     ? Brushes.White
                     : Brushes.Black;
 
-                Canvas.SetLeft(tempText, textX);
-                Canvas.SetTop(tempText, textY);
+                Canvas.SetLeft(barLabel, textX);
+                Canvas.SetTop(barLabel, textY);
             }
         }
 
@@ -449,11 +449,11 @@ namespace DorsaTia.Controls
 
             System.Windows.Media.Imaging.BitmapSource bitmap = null;
 
-            var xform = element.TransformToVisual(target).TransformBounds(new System.Windows.Rect(element.RenderSize));
+            var bounds = element.TransformToVisual(target).TransformBounds(new System.Windows.Rect(element.RenderSize));
 
             // Get Element location relative to parent for cropping later
-            int height = (int)xform.BottomRight.Y;
-            int width = (int)xform.BottomRight.X;
+            int height = (int)bounds.BottomRight.Y;
+            int width = (int)bounds.BottomRight.X;
             int pixelTopOffset = height - (int)element.ActualHeight;
             int pixelLeftOffset = width - (int)element.ActualWidth;
 
