@@ -128,11 +128,11 @@ public static class GlyphFallback
             }
             // Space and no-break space join whichever run is open, so "abc 中" splits only at the
             // CJK character and the space stays with "abc".
-            var isSplitInter = cp == 0x20 || cp == 0xA0;
+            var isSpace = cp == 0x20 || cp == 0xA0;
             // The first codepoint always sets the face, even a space, so a leading space takes the
             // face it maps to.
             if (!currentInit) { currentFace = face; currentInit = true; }
-            else if (!isSplitInter && !ReferenceEquals(face, currentFace))
+            else if (!isSpace && !ReferenceEquals(face, currentFace))
             {
                 // Different typeface objects of the same family stay in one run.
                 if (face?.FamilyName != currentFace?.FamilyName)
