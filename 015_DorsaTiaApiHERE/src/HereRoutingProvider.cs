@@ -314,10 +314,10 @@ public class HereRoutingProvider : IRoutingProvider
 
     private static long DecodeSigned(string encoded, ref int index)
     {
-        long undigit = DecodeUnsigned(encoded, ref index);
+        long zigzag = DecodeUnsigned(encoded, ref index);
         // Zigzag decoding: the low bit holds the sign and the rest holds the magnitude. For
         // example, 3 decodes to -2 and 4 decodes to 2.
-        return (undigit & 1) == 0 ? undigit >> 1 : ~(undigit >> 1);
+        return (zigzag & 1) == 0 ? zigzag >> 1 : ~(zigzag >> 1);
     }
 
     private static long DecodeUnsigned(string encoded, ref int index)
