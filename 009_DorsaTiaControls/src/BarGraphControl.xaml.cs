@@ -244,7 +244,7 @@ namespace DorsaTia.Controls
                 canvas.Children.Add(bar);
 
 
-                // 2. Temporären Text erzeugen, um Größe zu messen
+                // 2. Wertbeschriftung erzeugen und ihre Größe messen
                 string text = $"{item.Key}{UnitsX}"; // z.B. "30km"
                 var barLabel = new TextBlock
                 {
