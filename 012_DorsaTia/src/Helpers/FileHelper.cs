@@ -11,7 +11,7 @@ namespace DorsaTia.Helpers
     {
         /// <summary>
         /// Extension of the dropped mail items that go through DroppedFilesMessage; its only
-        /// handler (MainViewModel.29, "Dropped .Msg Files") takes Outlook .msg files.
+        /// handler (MainViewModel.MessagesAndRenderVideo, "Dropped .Msg Files") takes Outlook .msg files.
         /// </summary>
         public static string GetCloudRouteExtension()
         {
