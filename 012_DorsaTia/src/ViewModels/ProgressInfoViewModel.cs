@@ -184,11 +184,11 @@ namespace DorsaTia.ViewModels
         }
 
         /// <summary>
-        /// This reads the first instance whatever name is passed, so it reports the outermost job.
+        /// Reads the value of the job with that name; an unknown name gives 0.
         /// </summary>
         public int GetProgressValue(string instanceName)
         {
-            var Instance = InstanceStack.FirstOrDefault();
+            var Instance = InstanceStack.FirstOrDefault(i => i.InstanceName == instanceName);
             if (Instance != null)
             {
                 return Instance.Value;
