@@ -896,7 +896,7 @@ namespace DorsaTia.ViewModels
             get
             {
                 if (setStartingPointCommand == null)
-                    setStartingPointCommand = new CommandHandler(() => ExecuteSetStartingPointCommand().Wait(),
+                    setStartingPointCommand = new CommandHandler(async () => await ExecuteSetStartingPointCommand(),
                         () => Route != null && !Route.RoutePoints.IsNullOrEmpty() && Route.RoutePoints.Count > 3 && Route.HasSelectedRoutePoint && Route.IsRoundTrip());
 
                 return setStartingPointCommand;
