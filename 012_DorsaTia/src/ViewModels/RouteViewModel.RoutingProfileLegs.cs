@@ -95,7 +95,7 @@ namespace DorsaTia.ViewModels
 
                 //Do the calculation ourselves, because there is no other option for retrieving the start and end times of calculated routes in current HERE API implementation.
                 
-                if (TimeType != GpxTimeType.Departure)
+                if (TimeType != GpxTimeType.Arrival)
                 {
                     DateTime start = Start.Value;
                     DateTime end = End.Value;
