@@ -34,8 +34,8 @@ namespace DorsaTia.Views {
 
         private void OnLoaded(object sender, RoutedEventArgs e) {
             this.FitToScreen();
-			// This is dereferenced before the null check, so a missing DataContext throws here.
-			DataContext.View = this;
+			// Without a DataContext there is no view model to attach the window to.
+			DataContext?.View = this;
 			if (DataContext != null) {
 				if (DataContext.CommitAction == null) {
 					// DialogResult can only be set on a window opened with ShowDialog; setting it
