@@ -879,7 +879,7 @@ namespace DorsaTia.Helpers
             tRow.Append(cell);
             cell = CreateCell(poi.DistanceToPrecedingRoutePoint, 2);
             tRow.Append(cell);
-            cell = CreateCell(poi.DistanceToTrackOrRouteStart, 2);
+            cell = CreateCell(poi.DistanceToRoute, 2);
             tRow.Append(cell);
             cell = CreateCell(poi.Name);
             tRow.Append(cell);
