@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Microsoft.Web.WebView2.Core;
 
 namespace DorsaTia.Helpers
@@ -7,23 +8,23 @@ namespace DorsaTia.Helpers
     /// </summary>
     public static class WebView2Helper
     { 
-        private static CoreWebView2Environment environment;
+        private static Task<CoreWebView2Environment> environment;
 
-        public static CoreWebView2Environment Environment
+        public static Task<CoreWebView2Environment> Environment
         {
             get
             {
                 if (environment == null)
                 {
-                    CreateEnvironment();
+                    environment = CreateEnvironment();
                 }
                 return environment;
             }
         }
 
-        private static async void CreateEnvironment()
+        private static async Task<CoreWebView2Environment> CreateEnvironment()
         {
-            environment = await CoreWebView2Environment.CreateAsync(null, PathHelper.GetWebView2UserDataFolder(), Options);
+            return await CoreWebView2Environment.CreateAsync(null, PathHelper.GetWebView2UserDataFolder(), Options);
         }
 
         /// <summary>

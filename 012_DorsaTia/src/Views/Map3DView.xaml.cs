@@ -30,7 +30,7 @@ namespace DorsaTia.Views
                 {
                     // Uses the shared environment so every WebView2 in the program works with the
                     // same profile settings.
-                    await this.Map3DBrowser.EnsureCoreWebView2Async(Helpers.WebView2Helper.Environment);
+                    await this.Map3DBrowser.EnsureCoreWebView2Async(await Helpers.WebView2Helper.Environment);
                 }
             }
             catch (System.Exception exe)

@@ -147,7 +147,7 @@ namespace DorsaTia.Views {
             if (this.DataContext != null) {
                 ToggleFullScreenCommand.InputGestures.Add(new System.Windows.Input.KeyGesture(System.Windows.Input.Key.F11));
                 try {
-                    await this.Browser.EnsureCoreWebView2Async(DorsaTia.Helpers.WebView2Helper.Environment);
+                    await this.Browser.EnsureCoreWebView2Async(await DorsaTia.Helpers.WebView2Helper.Environment);
                 }
                 catch (System.Exception) {
                 }

@@ -670,7 +670,7 @@ namespace DorsaTia.Views
                 try
                 {
                     // Initialization errors are swallowed so message registration still happens.
-                    await this.Browser.EnsureCoreWebView2Async(WebView2Helper.Environment);
+                    await this.Browser.EnsureCoreWebView2Async(await WebView2Helper.Environment);
                 }
                 catch (Exception)
                 {

@@ -56,7 +56,7 @@ namespace DorsaTia.Views
                     {
                         if (Browser.Source is null)
                         {
-                            await Browser.EnsureCoreWebView2Async(WebView2Helper.Environment);
+                            await Browser.EnsureCoreWebView2Async(await WebView2Helper.Environment);
                         }
                     }
                     catch (Exception)

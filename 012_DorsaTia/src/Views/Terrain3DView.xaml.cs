@@ -227,7 +227,7 @@ namespace DorsaTia.Views
                 {
                     // The core must exist before CoreWebView2 is touched; if this fails, the
                     // handler is not attached, but the view model wiring below still runs.
-                    await Browser.EnsureCoreWebView2Async(WebView2Helper.Environment);
+                    await Browser.EnsureCoreWebView2Async(await WebView2Helper.Environment);
 
                     Browser.CoreWebView2.ContainsFullScreenElementChanged += CoreWebView2_ContainsFullScreenElementChanged;
                 }

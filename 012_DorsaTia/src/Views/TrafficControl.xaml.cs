@@ -93,7 +93,7 @@ namespace DorsaTia.Views
             {
                 try
                 {
-                    await Browser.EnsureCoreWebView2Async(WebView2Helper.Environment);
+                    await Browser.EnsureCoreWebView2Async(await WebView2Helper.Environment);
                 }
                 catch (Exception ex)
                 {

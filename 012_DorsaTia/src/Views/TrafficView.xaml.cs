@@ -256,7 +256,7 @@ namespace DorsaTia.Views
                 {
                     // Initialization failures are swallowed here; the later steps still run even
                     // if the browser core never came up.
-                    await this.Browser.EnsureCoreWebView2Async(Helpers.WebView2Helper.Environment);
+                    await this.Browser.EnsureCoreWebView2Async(await Helpers.WebView2Helper.Environment);
                 }
                 catch (Exception)
                 {

@@ -233,7 +233,7 @@ namespace DorsaTia.Views
 					// The core is created before subscribing to view-model changes, so a
 					// WeatherURL change handled afterwards finds the browser ready. A creation
 					// failure is ignored and setup still continues.
-					await Browser.EnsureCoreWebView2Async(WebView2Helper.Environment);
+					await Browser.EnsureCoreWebView2Async(await WebView2Helper.Environment);
 				}
 				catch (Exception)
 				{
