@@ -79,7 +79,7 @@ public static class ValhallaTileCoverage
 		return hashSet;
 	}
 
-	public static bool CoversAll(string tarPath, IEnumerable<(double lat, double lon)> points)
+	public static bool CoversAll(string tarPath, IEnumerable<(double lon, double lat)> points)
 	{
 		try
 		{

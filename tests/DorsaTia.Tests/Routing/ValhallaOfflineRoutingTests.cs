@@ -1,4 +1,6 @@
+using System.Formats.Tar;
 using DorsaTia.Api.Valhalla;
+using DorsaTia.App.Maps;
 using DorsaTia.Core.Models;
 using DorsaTia.Core.Routing;
 using Xunit;
@@ -31,4 +33,18 @@ public class ValhallaOfflineRoutingTests
         Assert.True(free.UeberschreitetWegpunktGrenze(51));
         Assert.False(pro.UeberschreitetWegpunktGrenze(51));
     }
+
+    [Fact]
+    public void TileCoverageFindsThePointsTileWhenCalledAsTheRoutingDoes()
+    {
+        // Tile of lat 48.1, lon 11.6; callers hand over each point as (longitude, latitude).
+        var tar = Path.Combine(Path.GetTempPath(), $"coverage-{Guid.NewGuid():N}.tar");
+        using (var writer = new TarWriter(File.Create(tar)))
+            writer.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, "2/000/795/646.gph"));
+
+        Assert.True(ValhallaTileCoverage.CoversAll(tar, [(11.6, 48.1)]));
+        Assert.False(ValhallaTileCoverage.CoversAll(tar, [(11.6, 48.1), (2.35, 48.85)]));
+        File.Delete(tar);
+    }
+
 }
