@@ -64,7 +64,7 @@ public static class AllanexRegeln
          {
            DisplayName = "ALLANEX",
            RoutingType = (int)RoutingTypeEnum.Valhalla,
-           RoutingTravelMode = (int)TravelModeEnum.Bicycle,
+           RoutingTravelMode = (int)TravelModeEnum.Motorcycle,
            RoutingOptimizations = (int)RoutingOptimizationEnum.Allanex,
            RoutingPreferenceEnum = (int)RoutingPreferenceEnum.Time_01,
            RoutingDistanceUnit = Einheiten.DistanzEinheit,

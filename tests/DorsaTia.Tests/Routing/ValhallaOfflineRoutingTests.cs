@@ -1,6 +1,7 @@
 using System.Formats.Tar;
 using DorsaTia.Api.Valhalla;
 using DorsaTia.App.Maps;
+using DorsaTia.Core.Allanex;
 using DorsaTia.Core.Models;
 using DorsaTia.Core.Routing;
 using Xunit;
@@ -47,4 +48,9 @@ public class ValhallaOfflineRoutingTests
         File.Delete(tar);
     }
 
+    [Fact]
+    public void AllanexFallbackProfileRoutesAMotorcycle()
+    {
+        Assert.Equal((int)TravelModeEnum.Motorcycle, AllanexRegeln.RoutingProfil(null).RoutingTravelMode);
+    }
 }
