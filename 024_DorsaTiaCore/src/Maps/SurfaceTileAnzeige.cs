@@ -41,16 +41,16 @@ public sealed class SurfaceTileAnzeige
     /// <summary>Toggle „Anzeigen“: sichtbare Kacheln zeigen oder abbrechen.</summary>
     public async Task ShowTilesAsync()
     {
+        // Calling this while a run is active acts as a toggle. It only cancels, and the
+        // running call then reaches its finally block.
+        if (IsRunning)
+        {
+            Cancel();
+            return;
+        }
+
         try
         {
-            // Calling this while a run is active acts as a toggle. It only cancels, and the
-            // running call then reaches its finally block.
-            if (IsRunning)
-            {
-                Cancel();
-                return;
-            }
-
             // A fresh token source is made before any await, so a later Cancel targets this run.
             InitCancellation();
             _karte.NurKachelnEntfernen();

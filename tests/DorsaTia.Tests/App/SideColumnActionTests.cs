@@ -16,6 +16,7 @@ using DorsaTia.App.Services;
 using DorsaTia.App.Support;
 using DorsaTia.App.ViewModels;
 using DorsaTia.App.Views;
+using DorsaTia.Core.Maps;
 using DorsaTia.Core.Services;
 using DorsaTia.Tests.Data;
 using Microsoft.Extensions.DependencyInjection;
@@ -230,5 +231,38 @@ public sealed class SideColumnActionTests
         var settings = new JsonSettingsService(Path.Combine(new DorsaTia.App.Platform.DesktopPlatformService().GetAppDataFolder(), "settings.json"));
         settings.Load();
         Assert.NotNull(settings.Get<double?>("WindowWidth"));
+    }
+
+    [Fact]
+    public async Task SurfaceTilesToggledTwiceDuringADrawKeepTheRunGoing()
+    {
+        var karte = new DrawingSurfaceMap();
+        var anzeige = new SurfaceTileAnzeige(karte, new OneSurfaceTile());
+        var run = anzeige.ShowTilesAsync();
+
+        // The second click cancels the run that is still drawing; that run stays the running one.
+        await anzeige.ShowTilesAsync();
+        Assert.True(anzeige.IsRunning);
+
+        karte.Draw.SetResult();
+        await run;
+        Assert.False(anzeige.IsRunning);
+    }
+
+    private sealed class DrawingSurfaceMap : ISurfaceTileKarte
+    {
+        public readonly TaskCompletionSource Draw = new();
+        public (double minLat, double minLon, double maxLat, double maxLon)? SichtbarerAusschnitt() => (48.1, 8.1, 48.2, 8.2);
+        public Task EbenenSicherstellenAsync() => Task.CompletedTask;
+        public void NurKachelnEntfernen() { }
+        public Task BlockZeichnenAsync(IReadOnlyList<SurfaceTile> kacheln, System.Threading.CancellationToken abbruch) => Draw.Task;
+        public Task AllesEntfernenAsync() => Task.CompletedTask;
+    }
+
+    private sealed class OneSurfaceTile : ISurfaceTileAblage
+    {
+        public IReadOnlyCollection<string> VorhandeneDateien() => ["tile.json"];
+        public string PfadZu(string kachelSchluessel) => "tile.json";
+        public SurfaceBBox? HuelleLesen(string pfad) => new SurfaceBBox(48.1, 8.1, 48.2, 8.2);
     }
 }
