@@ -10,6 +10,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DorsaTia.App.Localization;
 using DorsaTia.App.ViewModels;
+using DorsaTia.App.ViewModels.RouteEditor;
 using DorsaTia.App.Views;
 using DorsaTia.Tests.Data;
 using Xunit;
@@ -106,6 +107,25 @@ public sealed class EditorRowMenuTests
         nameBox.Text = "Kesselberg";
 
         Assert.Equal("Kesselberg", route.SourceRoute.RoutePoints.First(p => p.Name is not null && p.Name != "Start").Name);
+    }
+
+    [AvaloniaFact]
+    public async Task ShapingOnForOnePointMakesItAShapingPoint()
+    {
+        using var start = await StartWithSampleAsync();
+        start.Vm.RoutesList.SelectedItem = start.Vm.RoutesList.Items.Single();
+        Click(Entry(start.Main.FindControl<Menu>("Hauptmenue")!, "Mn_EditTrackOrRoute"));
+        Layout(start);
+        var editor = Assert.IsType<RouteEditorViewModel>(start.Main.FindControl<Border>("EditorPanel")!
+            .GetVisualDescendants().OfType<RouteEditorView>().Single().DataContext);
+        var via = editor.Route!.RoutePoints[1];
+
+        editor.SetShapingPointOnCommand.Execute(via.GUID);
+
+        Assert.True(via.IsShapingPoint);
+        Assert.True(via.RoutePoint.IsShapingPoint);
+        editor.SetShapingPointOffCommand.Execute(via.GUID);
+        Assert.True(via.RoutePoint.IsViaPoint);
     }
 
     [AvaloniaFact]

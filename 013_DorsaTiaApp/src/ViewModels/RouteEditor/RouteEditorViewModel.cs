@@ -830,7 +830,7 @@ public partial class RouteEditorViewModel : ViewModelBase
         EditGpxRoutePointViewModel point = Find(guid);
         // The first and last points must stay via points, as in EnsureStartStopIsViaPoint.
         if (point is null || point.IsFirst || point.IsLast) return;
-        point.SetViaPoint(true);
+        point.SetViaPoint(false);
     }
 
     [RelayCommand(CanExecute = nameof(CanSetShapingPoint))]
@@ -838,7 +838,7 @@ public partial class RouteEditorViewModel : ViewModelBase
     {
         EditGpxRoutePointViewModel point = Find(guid);
         if (point is null || point.IsFirst || point.IsLast) return;
-        point.SetViaPoint(false);
+        point.SetViaPoint(true);
     }
 
     /// <summary>
