@@ -2616,7 +2616,7 @@ namespace DorsaTia.ViewModels
                 {
                     if(current.IsFirst == false && current.IsLast == false)
                     {
-                        current.SetViaPoint(true);
+                        current.SetViaPoint(false);
                     }
                 }
             }
@@ -2650,7 +2650,7 @@ namespace DorsaTia.ViewModels
                 {
                     if (current.IsFirst == false && current.IsLast == false)
                     {
-                        current.SetViaPoint(false);
+                        current.SetViaPoint(true);
                     }
                 }
             }
