@@ -82,11 +82,10 @@ namespace DorsaTia.Managers
                 HashTags.Clear();
             }
 
-            // Refresh runs before IsOpen is set, so on the first open it does nothing because it
-            // checks IsOpen. Only a repeated Open fills the cache here.
-            Refresh();
-
+            // IsOpen is set before the refresh, which checks it, so every open fills the cache.
             IsOpen = true;
+
+            Refresh();
         }
 
         /// <summary>
