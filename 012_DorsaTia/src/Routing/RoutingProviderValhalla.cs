@@ -506,7 +506,7 @@ namespace DorsaTia.Routing
         /// </summary>
         /// <param name="points">points to be routed</param>
         /// <param name="routingProfile">selected routing profile</param>
-        /// <param name="time">time, if departureAt is selected</param>
+        /// <param name="time">departure or arrival time, as timeType says</param>
         /// <param name="timeType">departure / arrival time</param>
         /// <param name="isRetry">internal recursion flag (unused)</param>
         public override async Task<List<GpxRouteEx>> CalculateRouteLegsSpecificProviderAsync(List<GpxRoutePoint> points, RoutingProfileViewModel routingProfile, DateTime? time, GpxTimeType timeType, bool isRetry = false)
@@ -576,13 +576,13 @@ namespace DorsaTia.Routing
             }
 
             // set time informations
-            gpxRoute.Start = time;
+            // An arrival time is where the route ends, so the start lies one duration before it.
+            gpxRoute.Start = timeType == GpxTimeType.Arrival ? time - valhallaResult.Duration : time;
             gpxRoute.Duration = valhallaResult.Duration;
             gpxRoute.DurationWithTraffic = valhallaResult.Duration;
-            // End is only known when a start time is given. An arrival-time request therefore gets
-            // no computed End here.
-            gpxRoute.End = time.HasValue && gpxRoute.Duration.HasValue
-                ? time.Value + gpxRoute.Duration.Value
+            // End follows from the start, so for an arrival-time request it is the arrival time.
+            gpxRoute.End = gpxRoute.Start.HasValue && gpxRoute.Duration.HasValue
+                ? gpxRoute.Start.Value + gpxRoute.Duration.Value
                 : (DateTime?)null;
 
             SetPointTimes(gpxRoute, valhallaResult);
