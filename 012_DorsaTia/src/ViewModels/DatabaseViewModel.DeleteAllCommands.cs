@@ -325,16 +325,17 @@ namespace DorsaTia.ViewModels
                 if (duplicates != null && duplicates.Any())
                 {
                     // The duplicates are materialized into a list, so removing entities from
-                    // DB.POIs inside the loop does not re-run the query being iterated.
-                    var dups = duplicates.ToList();
+                    // DB.POIs inside the loop does not re-run the query being iterated. The copies
+                    // of each place stay together in the list, oldest (lowest Id) first.
+                    var dups = duplicates.ToList().OrderBy(p => p.Id).GroupBy(p => new { p.Name, p.Latitude, p.Longitude }).SelectMany(z => z).ToList();
 
                     foreach (var dup in dups)
                     {
-                        // This takes the element that GetNext returns for dup from the same list.
-                        // When it returns null, nothing is deleted for that entry.
-                        var item = dups.GetNext(dup);
+                        // This takes the copy before dup, so every copy of a place but the newest
+                        // is deleted. Nothing is deleted when there is none or it is another place.
+                        var item = dups.GetPrevious(dup);
 
-                        if (item != null)
+                        if (item != null && item.Name == dup.Name && item.Latitude == dup.Latitude && item.Longitude == dup.Longitude)
                         {
                             // The images are removed before the row, while Attachment and GUID are
                             // still available.
@@ -378,13 +379,15 @@ namespace DorsaTia.ViewModels
 
                 if (duplicates != null && duplicates.Any())
                 {
-                    var dups = duplicates.ToList();
+                    var dups = duplicates.ToList().OrderBy(p => p.Id).GroupBy(p => new { p.Name, p.Latitude, p.Longitude }).SelectMany(z => z).ToList();
 
                     foreach (var dup in dups)
                     {
+                        // This takes the copy after dup, so every copy of a place but the oldest
+                        // is deleted.
                         var item = dups.GetNext(dup);
 
-                        if (item != null)
+                        if (item != null && item.Name == dup.Name && item.Latitude == dup.Latitude && item.Longitude == dup.Longitude)
                         {
                             DatabaseFileHelper.DeletePoiImages(item.Attachment, item.GUID);
                             DB.POIs.Remove(item);
