@@ -92,9 +92,8 @@ namespace DorsaTia.ViewModels
 
         /// <summary>
         /// Cascades dependent state before the base notification, so listeners of a property see
-        /// its dependents already updated. The format, AR count and individual number branches call
-        /// Provider without a null check; a null Provider throws out of the setter that raised the
-        /// change.
+        /// its dependents already updated. The format, AR count and individual number branches
+        /// revalidate through Validate, so a null Provider leaves IsValid unchanged.
         /// </summary>
         public override void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
@@ -141,12 +140,12 @@ namespace DorsaTia.ViewModels
                 // SetProperty presumably raises nothing when IsAREnabled keeps its value, so this
                 // forces listeners to refresh either way.
                 OnPropertyChanged(nameof(IsAREnabled));
-                IsValid = Provider.ValidateSettings(this);
+                Validate();
             }
 
             if (propertyName == nameof(IsAREnabled))
             {
-                IsValid = Provider.ValidateSettings(this);
+                Validate();
             }
 
             // A maximum of exactly 0 unlocks the individual number; a negative value keeps that
@@ -156,13 +155,13 @@ namespace DorsaTia.ViewModels
             {
                 IsARIndividualNumberEnabled = ARMaxNumber == 0;
                 IsARIndividualNumberMissing = ARMaxNumber <= 0;
-                IsValid = Provider.ValidateSettings(this);
+                Validate();
             }
 
             if (propertyName == nameof(ARIndividualNumber))
             {
                 IsARIndividualNumberMissing = ARIndividualNumber <= 0;
-                IsValid = Provider.ValidateSettings(this);
+                Validate();
             }
 
             base.OnPropertyChanged(propertyName);
