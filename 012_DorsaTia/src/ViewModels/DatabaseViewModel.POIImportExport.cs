@@ -118,9 +118,9 @@ namespace DorsaTia.ViewModels
             get
             {
                 // The command is created once, on first access. Its can-execute check runs again
-                // on each query.
+                // on each query; only selected POIs are exported, so it needs a selection.
                 if (this.exportPOIsCommand == null)
-                    this.exportPOIsCommand = new CommandHandler(async () => await ExecuteExportPOIsCommand(), () => this.POIs.OfType<POI>().Any() || this.SelectedPOIs.OfType<POI>().Any());
+                    this.exportPOIsCommand = new CommandHandler(async () => await ExecuteExportPOIsCommand(), () => this.SelectedPOIs.OfType<POI>().Any());
 
                 return this.exportPOIsCommand;
             }
@@ -135,8 +135,7 @@ namespace DorsaTia.ViewModels
                 InitialDirectory = PathHelper.GetDirectoryOrDefault(Settings.Default.LastExportFolder),
             };
 
-            // Only the selection is exported. If only unselected POIs exist, the command is
-            // enabled but the dialog does nothing after a folder is picked.
+            // Only the selection is exported.
             if (CommonDialogHelper.ShowDialog(dlg) == CommonFileDialogResult.Ok)
             {
                 if (this.SelectedPOIs.OfType<POI>().Any())
