@@ -207,6 +207,21 @@ public sealed class DatabasePoiTests
         Assert.Equal(new[] { "Berghaus Stilfserjoch", "Stilfser Joch" }, db.Pois.Select(p => p.Poi.Name).OrderBy(n => n));
     }
 
+    [AvaloniaFact]
+    public void ExportSelectedPoisWaitsForASelection()
+    {
+        using var s = new AppDataSandbox();
+        s.Db!.Pois.Insert(new POI { Name = "Stilfser Joch", Latitude = 46.5286, Longitude = 10.4531 });
+        DatabaseViewModel db = s.Main.DatabaseVm!;
+        db.SelectedCategory = DatabaseCategory.POIs;
+        db.StartSearchCommand.Execute(null);
+
+        // Listed but none selected: nothing to export.
+        Assert.False(db.ExportPoisCommand.CanExecute(null));
+        db.SetSelection(DatabaseCategory.POIs, db.Pois);
+        Assert.True(db.ExportPoisCommand.CanExecute(null));
+    }
+
     [Fact]
     public void CsvPointColumnSplitsAtTheDelimiterAndWholeNumberPointsAreRead()
     {

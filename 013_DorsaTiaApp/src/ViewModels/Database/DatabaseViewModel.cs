@@ -1210,10 +1210,9 @@ namespace DorsaTia.App.ViewModels.Database
         }
 
         /// <summary>
-        /// Enabled while POIs are listed, but only the marked ones are exported, so with none
-        /// marked the call returns without doing anything.
+        /// Only the marked POIs are exported, so the command is enabled while some are marked.
         /// </summary>
-        private bool CanExportPois => HasPois || HasSelectedPois;
+        private bool CanExportPois => HasSelectedPois;
 
         [RelayCommand(CanExecute = nameof(CanExportPois))]
         private async Task ExportPois()
