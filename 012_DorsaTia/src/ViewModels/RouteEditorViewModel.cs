@@ -896,7 +896,7 @@ namespace DorsaTia.ViewModels
             get
             {
                 if (setStartingPointCommand == null)
-                    setStartingPointCommand = new CommandHandler(() => ExecuteSetStartingPointCommand().Wait(),
+                    setStartingPointCommand = new CommandHandler(async () => await ExecuteSetStartingPointCommand(),
                         () => Route != null && !Route.RoutePoints.IsNullOrEmpty() && Route.RoutePoints.Count > 3 && Route.HasSelectedRoutePoint && Route.IsRoundTrip());
 
                 return setStartingPointCommand;
@@ -2616,7 +2616,7 @@ namespace DorsaTia.ViewModels
                 {
                     if(current.IsFirst == false && current.IsLast == false)
                     {
-                        current.SetViaPoint(true);
+                        current.SetViaPoint(false);
                     }
                 }
             }
@@ -2650,7 +2650,7 @@ namespace DorsaTia.ViewModels
                 {
                     if (current.IsFirst == false && current.IsLast == false)
                     {
-                        current.SetViaPoint(false);
+                        current.SetViaPoint(true);
                     }
                 }
             }
