@@ -22,9 +22,9 @@ namespace DorsaTia.Helpers
             }
         }
 
-        private static async Task<CoreWebView2Environment> CreateEnvironment()
+        private static Task<CoreWebView2Environment> CreateEnvironment()
         {
-            return await CoreWebView2Environment.CreateAsync(null, PathHelper.GetWebView2UserDataFolder(), Options);
+            return CoreWebView2Environment.CreateAsync(null, PathHelper.GetWebView2UserDataFolder(), Options);
         }
 
         /// <summary>
