@@ -423,10 +423,10 @@ namespace DorsaTia.Routing
                         }
                         if (vehicle.Axles.HasValue)
                         {
-                            // The axle weight is computed from the raw Weight value, before the
-                            // tonnes-to-kilograms step above. A weight of 7.5 over 3 axles sends
-                            // 2.5.
-                            var axleWeight = vehicle.Weight.HasValue && vehicle.Axles.Value > 0 ? vehicle.Weight.Value / vehicle.Axles.Value : decimal.Zero;
+                            // The axle weight divides the weight in kilograms, with values under
+                            // 1000 read as tonnes as above. A weight of 7.5 over 3 axles sends
+                            // 2500.
+                            var axleWeight = vehicle.Weight.HasValue && vehicle.Axles.Value > 0 ? (vehicle.Weight.Value < 1000 ? vehicle.Weight.Value * 1000 : vehicle.Weight.Value) / vehicle.Axles.Value : decimal.Zero;
                             if (axleWeight > decimal.Zero)
                             {
                                 commercialVehicle += "&vehicleAxleWeight=" + axleWeight.ToString("0.##", CultureInfo.InvariantCulture);
