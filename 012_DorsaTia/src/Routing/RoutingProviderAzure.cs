@@ -139,8 +139,7 @@ namespace DorsaTia.Routing
 
         /// <summary>
         /// Sends one routing request and turns every returned route into a GpxRouteEx with evenly
-        /// spaced point times. Routing errors and authorization errors are rethrown; any other
-        /// failure gives an empty list.
+        /// spaced point times. Every failure is logged and rethrown.
         /// </summary>
         private async Task<List<GpxRouteEx>> CalculateRouteLegsCore(List<GpxRoutePoint> points, RoutingProfileViewModel routingProfile, DateTime? time, GpxTimeType timeType, bool isRetry = false)
         {
@@ -233,7 +232,7 @@ namespace DorsaTia.Routing
             catch (Exception ex)
             {
                 Trace.WriteLine($"RouteProviderAzure.CalculateRouteLegsCore failed: {ex}", "Error");
-
+                throw;
             }
 
             return gpxRoutes;
