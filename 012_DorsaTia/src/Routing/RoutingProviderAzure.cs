@@ -123,17 +123,15 @@ namespace DorsaTia.Routing
             }
             catch (Exception ex)
             {
-                // Any other failure is logged and swallowed, and whatever routes were gathered so
-                // far are returned after the progress window closes.
+                // Any other failure is logged and rethrown after the progress window closes, so
+                // routes that cover only the batches before it are not returned.
                 Trace.WriteLine($"RouteProviderAzure.CalculateRouteLegsSpecificProviderAsync failed: {ex}", "Error");
-
+                throw;
             }
             finally
             {
                 ProgressInfoManager.Current.Close(instanceName: nameof(CalculateRouteLegsSpecificProviderAsync));
             }
-
-            return alternativeRoutes;
         }
 
 
