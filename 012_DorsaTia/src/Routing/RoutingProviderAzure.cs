@@ -567,9 +567,10 @@ namespace DorsaTia.Routing
             }
             catch (Exception ex)
             {
-                // Other failures are logged and swallowed, so any waypoints already filled keep
+                // Other failures are logged and rethrown; any waypoints already filled keep
                 // their partial results.
                 Trace.WriteLine($"RouteResolverAzure.CalculateComplexRouteAsyncAzure failed: {ex}", "Error");
+                throw;
             }
         }
 
