@@ -145,6 +145,7 @@ namespace DorsaTia.Routing
             catch (Exception ex)
             {
                 Trace.WriteLine(string.Format("RouteResolverGraphHopper.CalculateRouteLegsSpecificProviderAsync failed: {0}", ex), "Error");
+                throw;
             }
 
             return alternativeRoutes;
@@ -226,6 +227,7 @@ namespace DorsaTia.Routing
             catch (Exception ex)
             {
                 Trace.WriteLine(string.Format("RouteResolverGraphHopper.CalculateRouteLegsCore failed: {0}", ex), "Error");
+                throw;
             }
 
             return gpxRoutes;
