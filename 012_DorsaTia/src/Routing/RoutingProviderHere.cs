@@ -98,11 +98,11 @@ namespace DorsaTia.Routing
             }
             catch (Exception ex)
             {
-                // Any other failure is only traced, and the routes gathered before it are
-                // returned.
+                // Any other failure is traced and rethrown, so routes that cover only the
+                // batches before it are not returned.
                 Trace.WriteLine($"RouteResolverGraphHopper.CalculateRouteLegsSpecificProviderAsync failed: {ex}", "Error");
+                throw;
             }
-            return alternativeRoutes;
         }
 
         private async Task<List<GpxRouteEx>> CalculateRouteLegsCore(List<GpxRoutePoint> points, RoutingProfileViewModel routingProfile, DateTime? time, GpxTimeType timeType, bool isRetry = false)
