@@ -410,6 +410,7 @@ namespace DorsaTia.Routing
             catch (Exception ex)
             {
                 Trace.WriteLine($"RouteResolverHere.CalculateComplexRouteAsync failed: {ex}", "Error");
+                throw;
             }
             return gpxRoutes;
         }
