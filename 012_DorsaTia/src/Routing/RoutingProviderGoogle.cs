@@ -121,9 +121,10 @@ namespace DorsaTia.Routing
             }
             catch (Exception ex)
             {
-                // Any other failure is logged and swallowed, and the caller receives null.
-                // Authorization and routing errors are rethrown so they can be shown to the user.
+                // Any other failure is logged and rethrown as well, so the caller does not take
+                // it for a leg with no routes.
                 Trace.WriteLine($"RouteResolverGoogle.CalculateRouteLegsAsync failed: {ex}", "Error");
+                throw;
             }
             finally
             {
@@ -131,8 +132,6 @@ namespace DorsaTia.Routing
                 // exceptions.
                 ProgressInfoManager.Current.Close(instanceName: "CalculateRouteLegsSpecificProviderAsync");
             }
-
-            return null;
         }
 
         private async Task<List<GpxRouteEx>> CalculateRouteLegsCore(List<GpxRoutePoint> points, RoutingProfileViewModel routingProfile, DateTime? time, GpxTimeType timeType, bool isRetry = false)
