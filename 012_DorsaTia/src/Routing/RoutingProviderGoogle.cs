@@ -329,8 +329,7 @@ namespace DorsaTia.Routing
                 else
                 {
                     // If the post returned null, reading error here throws a
-                    // NullReferenceException. The general catch below then swallows it and returns
-                    // the empty list.
+                    // NullReferenceException. The general catch below then logs and rethrows it.
                     if (responseCalculateRoutes.error != null)
                     {
                         throw new RoutingErrorException(responseCalculateRoutes.error.message);
@@ -356,12 +355,11 @@ namespace DorsaTia.Routing
             }
             catch (Exception ex)
             {
-                // Failures other than authorization and routing errors are logged and yield
-                // whatever routes were collected so far, which is usually an empty list.
+                // Failures other than authorization and routing errors are logged and rethrown
+                // too, so no empty or partial list is returned.
                 Trace.WriteLine($"RouteResolverGoogle.CalculateRouteLegsAsync failed: {ex}", "Error");
+                throw;
             }
-
-            return gpxRoutes;
         }
 
         private async Task<CalculateRouteResponse> PostCalculateRoutesRequestAsync(Uri uri, CalculateRouteRequest request, string fieldMask)
