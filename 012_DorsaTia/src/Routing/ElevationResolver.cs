@@ -129,10 +129,6 @@ namespace DorsaTia.Routing
                     return;
                 }
 
-                // Every height is cleared before sampling. Points that are not sampled therefore
-                // end up null instead of keeping a stale value.
-                trackViewModel.TrackPoints.ToList().ForEach(p => p.Elevation = null);
-
                 StringBuilder coordinateStringBuilder = new StringBuilder();
                 int step = 1;
                 if (trackViewModel.TrackPoints.Count() > 100)
@@ -176,6 +172,15 @@ namespace DorsaTia.Routing
                 var key = ApiKeyManager.Current.GetApiKeyByType(ApiKeyType.GoogleMaps);
                 var response = await GetResponseAsync(new Uri("https://maps.googleapis.com/maps/api/elevation/json?locations=" + coordinateString + "&key=" + key));
 
+                // A failed request has thrown by now, and a reply without results (for example a
+                // denied key) returns here, so either way the heights stay as they were.
+                if (response.results.Count == 0)
+                    return;
+
+                // Every height is cleared before the sampled ones are written. Points that are not
+                // sampled therefore end up null instead of keeping a stale value.
+                trackViewModel.TrackPoints.ToList().ForEach(p => p.Elevation = null);
+
                 // This assumes the results come back in request order, one per location. More
                 // results than sampled points would throw out of range and be caught below.
                 for (int i = 0; i < response.results.Count; i++)
@@ -206,9 +211,6 @@ namespace DorsaTia.Routing
                     return;
                 }
 
-                // Clearing first means only the sampled points get a height, and every other point
-                // stays null.
-                routeViewModel.CalculatedPoints.ToList().ForEach(p => p.Elevation = null);
                 StringBuilder coordinateStringBuilder = new StringBuilder();
 
                 int maxPoints = 100;
@@ -251,6 +253,15 @@ namespace DorsaTia.Routing
                 var key = ApiKeyManager.Current.GetApiKeyByType(ApiKeyType.GoogleMaps);
                 var response = await GetResponseAsync(new Uri("https://maps.googleapis.com/maps/api/elevation/json?locations=" + coordinateString + "&key=" + key));
 
+                // A failed request has thrown by now, and a reply without results (for example a
+                // denied key) returns here, so either way the heights stay as they were.
+                if (response.results.Count == 0)
+                    return;
+
+                // Clearing first means only the sampled points get a height, and every other point
+                // stays null.
+                routeViewModel.CalculatedPoints.ToList().ForEach(p => p.Elevation = null);
+
                 for (int i = 0; i < response.results.Count; i++)
                 {
                     calculatedPoints[i].Elevation = response.results[i].elevation;
@@ -277,11 +288,6 @@ namespace DorsaTia.Routing
                 {
                     Elevation.ElevationService.Instance.FillElevations(route.RoutePoints);
                     return;
-                }
-
-                foreach (var p in route.RoutePoints)
-                {
-                    p.Elevation = null;
                 }
 
                 int maxPoints = 100;
@@ -317,6 +323,16 @@ namespace DorsaTia.Routing
 
                 var key = ApiKeyManager.Current.GetApiKeyByType(ApiKeyType.GoogleMaps);
                 var response = await GetResponseAsync(new Uri($"https://maps.googleapis.com/maps/api/elevation/json?locations={coordinateStringBuilder}&key={key}"));
+
+                // A failed request has thrown by now, and a reply without results (for example a
+                // denied key) returns here, so either way the heights stay as they were.
+                if (response.results.Count == 0)
+                    return;
+
+                foreach (var p in route.RoutePoints)
+                {
+                    p.Elevation = null;
+                }
 
                 for (int i = 0; i < response.results.Count; i++)
                 {
