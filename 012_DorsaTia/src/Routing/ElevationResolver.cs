@@ -144,17 +144,17 @@ namespace DorsaTia.Routing
                     calculatedPoints.Add(p);
                 }
 
-                // The last point is always appended, even when the sampling already yielded it. In
-                // that case it appears twice in the request.
-                calculatedPoints.Add(trackViewModel.TrackPoints.Last());
+                // The last point is appended only when the sampling has not already yielded it.
+                if (calculatedPoints.Contains(trackViewModel.TrackPoints.Last()) == false)
+                {
+                    calculatedPoints.Add(trackViewModel.TrackPoints.Last());
+                }
 
                 foreach (GpxPoint p in calculatedPoints)
                 {
                     string latitudeString = p.Latitude.ToString("0,0.00000", CultureInfo.InvariantCulture);
                     string longitudeString = p.Longitude.ToString("0,0.00000", CultureInfo.InvariantCulture);
-                    // The %7C separator is placed between coordinates only. IsLast may compare by
-                    // value, so a duplicated last point can make this test true at its first
-                    // occurrence as well.
+                    // The %7C separator is placed between coordinates only.
                     if (calculatedPoints.IsLast(p) == false)
                     {
                         coordinateStringBuilder.Append(latitudeString + "%2C" + longitudeString + "%7C");
