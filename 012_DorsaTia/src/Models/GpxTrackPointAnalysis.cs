@@ -397,14 +397,14 @@ namespace DorsaTia.Models
             var average = speeds.Average();
             var max = speeds.Max();
             // If the maximum is below three times the average it is taken as plausible. Otherwise
-            // the average of all speeds is returned.
+            // the highest speed that is not an outlier is returned.
             if (max < average * 3)
             {
                 return max;
             }
 
             var topSpeeds = speeds.OrderByDescending(s => s).ToList();
-            return topSpeeds.Average();
+            return CalculateValidMaxValue(topSpeeds);
         }
 
         /// <summary>
