@@ -14,7 +14,7 @@ namespace DorsaTia.MapTileSystem
             // shared settings object.
             if (string.IsNullOrEmpty(settings.UriFormat))
             {
-                settings.UriFormat = "https://tile.openweathermap.org/map/precipitation_new/{z}/{x}/{y}.png?appid=YOUR_OPENWEATHERMAP_API_KEY";
+                settings.UriFormat = "https://tile.openweathermap.org/map/precipitation_new/{z}/{x}/{y}.png?appid=";
             }
 
             TileSource = new WeatherTileSource(settings);
