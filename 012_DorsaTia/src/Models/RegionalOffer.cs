@@ -141,11 +141,11 @@ namespace DorsaTia.Models
         /// </summary>
         public void UpdateBounds(Location northWest, Location southEast)
         {
+            // Set before the corner setters, so the change notifications they raise for Bounds,
+            // Height and Width already find the new rectangle.
+            this.bounds = new LocationRect(northWest, southEast);
             this.NorthWest = northWest;
             this.SouthEast = southEast;
-            // Set after the corner setters, so the change notifications they raise for Bounds are
-            // sent while the old rectangle is still cached.
-            this.bounds = new LocationRect(northWest, southEast);
         }
 
         #endregion
