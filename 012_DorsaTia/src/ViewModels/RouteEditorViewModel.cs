@@ -1733,11 +1733,11 @@ namespace DorsaTia.ViewModels
                         // 5 points leaves Count 4.
                         if (index == 0)
                         {
-                            await RoutingHelper.UpdateSubsequentRouteAsync(MainViewModel, Route, Route.RoutePoints.FirstOrDefault());
+                            await RoutingHelper.UpdatePrecedingRouteAsync(MainViewModel, Route, Route.RoutePoints.FirstOrDefault());
                         }
                         else if (index == Route.RoutePoints.Count)
                         {
-                            await RoutingHelper.UpdatePrecedingRouteAsync(MainViewModel, Route, Route.RoutePoints.LastOrDefault());
+                            await RoutingHelper.UpdateSubsequentRouteAsync(MainViewModel, Route, Route.RoutePoints.LastOrDefault());
                         }
                     }
                 }
