@@ -2210,7 +2210,7 @@ namespace DorsaTia.ViewModels
             IsShowAllPushpinsActive = MainViewModel.IsPushpinsEnabled;
             Settings.Default.IsShowAllPushpinsActive = IsShowAllPushpinsActive;
             // The selected point keeps its pin, and the others follow the toggle.
-            Route.RoutePoints.Where(p => !p.IsSelected).ToList().ForEach(p => p.IsPushPinVisible = IsShowAllPushpinsActive);
+            Route?.RoutePoints.Where(p => !p.IsSelected).ToList().ForEach(p => p.IsPushPinVisible = IsShowAllPushpinsActive);
             PublishChanges();
         }
 
