@@ -427,12 +427,11 @@ namespace DorsaTia.ViewModels
                             {
                                 pointBeforePoi.ClearCalculatedRoutes(); // clear it, because will be recalculated
                             }
-
-                            // The route is recalculated only when there is a previous point.
-                            // Moving the first point clears its own leg without queuing a
-                            // calculation.
-                            RoutingManager.Current.CalculateRouteQueued(CurrentRoute, missingLegsOnly: true);
                         }
+
+                        // The cleared legs are recalculated, also the own leg of a moved first
+                        // point.
+                        RoutingManager.Current.CalculateRouteQueued(CurrentRoute, missingLegsOnly: true);
 
                         DisplayRouteOnMap(CurrentRoute, false);
                     }
