@@ -609,11 +609,20 @@ namespace DorsaTia.ViewModels
                 return;
             }
 
-            // Start and End have no case here once a point is set, so they leave it where it is.
-            // Next at the last point and Prev at the first point also stay put instead of
-            // wrapping.
+            // Start and End jump to the route ends. Next at the last point and Prev at the first
+            // point stay put instead of wrapping.
             switch (navigateTrackEnum)
             {
+                case NavigateTrackOrRouteEnum.Start:
+                    {
+                        CurrentRoutePoint = CurrentRoute.RoutePoints.First();
+                        break;
+                    }
+                case NavigateTrackOrRouteEnum.End:
+                    {
+                        CurrentRoutePoint = CurrentRoute.RoutePoints.Last();
+                        break;
+                    }
                 case NavigateTrackOrRouteEnum.Next:
                     {
                         if (CurrentRoute.RoutePoints.IsLast(CurrentRoutePoint))
