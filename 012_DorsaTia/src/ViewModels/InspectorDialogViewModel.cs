@@ -1075,7 +1075,6 @@ public class InspectorDialogViewModel : ViewModelBase, IWindowPersistance
         if (MainViewModel.IsStreetViewActive || MainViewModel.IsExternalStreetViewActive)
         {
             // Navigate to the current street view point 
-            Messenger.Default.Send(new SelectTrackOrRouteMessage(SelectTrackOrRouteMessage.DirectionEnum.Next, Track, Route));
             Messenger.Default.Send(new ElevationProfileCurrentIndexChangedMessage(CurrentIndex));
         }
     }
