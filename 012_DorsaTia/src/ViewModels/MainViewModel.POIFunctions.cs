@@ -61,7 +61,7 @@ namespace DorsaTia.ViewModels
 
                     if (File.Exists(gpxFilename))
                     {
-                        // The file is copied to the cache path and overwritten each time; the
+                        // The file is copied to a cache path of its own for this call; the
                         // selected route's GpxSourceFilePath is set to this copy, not to the
                         // database file.
                         File.Copy(gpxFilename, gpxSourceFilePath, true);
@@ -98,7 +98,12 @@ namespace DorsaTia.ViewModels
 
                 if (click != null)
                 {
-                    click.GpxSourceFilePath = gpxSourceFilePath;
+                    // The path moves to the cache copy only when this call wrote one; a route
+                    // that was open already keeps the file it is loaded from.
+                    if (File.Exists(gpxSourceFilePath))
+                    {
+                        click.GpxSourceFilePath = gpxSourceFilePath;
+                    }
 
                     // Hash tags come from the database record, because the GPX file read does not
                     // carry them.
