@@ -664,34 +664,39 @@ namespace DorsaTia.ViewModels
         }
 
         /// <summary>
-        /// The cache is keyed on the bare directory name, not the combined path, so a name found
-        /// under one parent is returned for any other parent as well.
+        /// Looks the directory up directly under the parent, else searches for its name from the
+        /// root. The cache is keyed on the combined path, so a result for one parent, or for a
+        /// root-level lookup, does not answer for another.
         /// </summary>
         public string TryFindDirectory(TreeViewItemViewModel parent, string directory)
         {
             try
             {
-                if (this.BlackList.Any(d => d == directory))
+                // Path.Combine inserts a backslash between the parent path and the name when
+                // needed.
+                string dirWithBackslash = Path.Combine(parent.FullNameWithBackSlash, directory);
+                if (this.BlackList.Any(d => d == dirWithBackslash))
                 {
                     return null;
                 }
-                else if (this.WhiteList.Any(d => d.Key == directory))
+                else if (this.WhiteList.Any(d => d.Key == dirWithBackslash))
                 {
-                    return this.WhiteList.First(d => d.Key == directory).Value;
+                    return this.WhiteList.First(d => d.Key == dirWithBackslash).Value;
                 }
                 else
                 {
-                    // Path.Combine inserts a backslash between the parent path and the name when
-                    // needed.
-                    string dirWithBackslash = Path.Combine(parent.FullNameWithBackSlash, directory);
-                    var result = DorsaTia.Extensions.MediaDeviceExtensions.TryFindDirectory(this.Device, dirWithBackslash, 3);
+                    // The device search matches bare names, so it is given the name and only
+                    // runs when the directory is not directly under the parent.
+                    var result = this.DirectoryExists(dirWithBackslash)
+                        ? dirWithBackslash
+                        : DorsaTia.Extensions.MediaDeviceExtensions.TryFindDirectory(this.Device, directory, 3);
                     if (result == null)
                     {
-                        this.BlackList.Add(directory);
+                        this.BlackList.Add(dirWithBackslash);
                     }
                     else
                     {
-                        this.WhiteList.Add(directory, result);
+                        this.WhiteList.Add(dirWithBackslash, result);
                     }
 
                     return result;
