@@ -74,13 +74,14 @@ namespace DorsaTia.ViewModels
                 foreach (var record in preParsedRecords)
                 {
                     // A line is joined to the one after it when the next line holds fewer than two
-                    // decimal numbers. The next line is still parsed again as a record of its own.
-                    // For example, if the next line is "Museum", it has no decimal numbers and is
-                    // appended to the current line.
+                    // numbers, with or without a fraction, so a row with whole-number coordinates
+                    // is not taken for a continuation. The next line is still parsed again as a
+                    // record of its own. For example, if the next line is "Museum", it has no
+                    // numbers and is appended to the current line.
                     var nextRecord = preParsedRecords.GetNext(record);
 
                     var recordToUse = record;
-                    if (nextRecord != null && RegexDouble.Matches(nextRecord).Count < 2)
+                    if (nextRecord != null && RegexNumber.Matches(nextRecord).Count < 2)
                     {
                         recordToUse = recordToUse + nextRecord;
                     }
@@ -546,5 +547,11 @@ namespace DorsaTia.ViewModels
         /// string.
         /// </summary>
         private static System.Text.RegularExpressions.Regex RegexDouble { get; } = new System.Text.RegularExpressions.Regex(@"-?\d+(?:\.\d+)");
+
+        /// <summary>
+        /// This matches a number with or without a fraction, such as "-12.5" or "47", anywhere
+        /// within the string.
+        /// </summary>
+        private static System.Text.RegularExpressions.Regex RegexNumber { get; } = new System.Text.RegularExpressions.Regex(@"-?\d+(?:\.\d+)?");
     }
 }
