@@ -3,7 +3,8 @@ using System;
 namespace DorsaTia.Core.Models
 {
     /// <summary>
-    /// Maps track auto-split options to display key names and to their minimum distances.
+    /// Maps track auto-split options to display key names (the MinDistance options to their text
+    /// with the distance) and to their minimum distances.
     /// </summary>
     public class TrackAutoSplitOptionHelper
     {
@@ -23,23 +24,23 @@ namespace DorsaTia.Core.Models
                 case TrackAutoSplitOptionEnum.POIs:
                     return nameof(Resources.DorsaTiaResources.TrackAutoSplit_POIs);
                 case TrackAutoSplitOptionEnum.MinDistance25:
-                    // Formatting runs on the key name, not the resource text, so the number is
-                    // added only if the key name contains a placeholder.
-                    return string.Format(nameof(Resources.DorsaTiaResources.TrackAutoSplit_MinDistance), 25);
+                    // A key name has no placeholder, so the distance options give their text: the
+                    // translation filled with the number, or "25 km" while it is untranslated.
+                    return CoreLocalization.TrOr(nameof(Resources.DorsaTiaResources.TrackAutoSplit_MinDistance), "{0} km", 25);
                 case TrackAutoSplitOptionEnum.MinDistance50:
-                    return string.Format(nameof(Resources.DorsaTiaResources.TrackAutoSplit_MinDistance), 50);
+                    return CoreLocalization.TrOr(nameof(Resources.DorsaTiaResources.TrackAutoSplit_MinDistance), "{0} km", 50);
                 case TrackAutoSplitOptionEnum.MinDistance75:
-                    return string.Format(nameof(Resources.DorsaTiaResources.TrackAutoSplit_MinDistance), 75);
+                    return CoreLocalization.TrOr(nameof(Resources.DorsaTiaResources.TrackAutoSplit_MinDistance), "{0} km", 75);
                 case TrackAutoSplitOptionEnum.MinDistance100:
-                    return string.Format(nameof(Resources.DorsaTiaResources.TrackAutoSplit_MinDistance), 100);
+                    return CoreLocalization.TrOr(nameof(Resources.DorsaTiaResources.TrackAutoSplit_MinDistance), "{0} km", 100);
                 case TrackAutoSplitOptionEnum.MinDistance125:
-                    return string.Format(nameof(Resources.DorsaTiaResources.TrackAutoSplit_MinDistance), 125);
+                    return CoreLocalization.TrOr(nameof(Resources.DorsaTiaResources.TrackAutoSplit_MinDistance), "{0} km", 125);
                 case TrackAutoSplitOptionEnum.MinDistance150:
-                    return string.Format(nameof(Resources.DorsaTiaResources.TrackAutoSplit_MinDistance), 150);
+                    return CoreLocalization.TrOr(nameof(Resources.DorsaTiaResources.TrackAutoSplit_MinDistance), "{0} km", 150);
                 case TrackAutoSplitOptionEnum.MinDistance175:
-                    return string.Format(nameof(Resources.DorsaTiaResources.TrackAutoSplit_MinDistance), 175);
+                    return CoreLocalization.TrOr(nameof(Resources.DorsaTiaResources.TrackAutoSplit_MinDistance), "{0} km", 175);
                 case TrackAutoSplitOptionEnum.MinDistance200:
-                    return string.Format(nameof(Resources.DorsaTiaResources.TrackAutoSplit_MinDistance), 200);
+                    return CoreLocalization.TrOr(nameof(Resources.DorsaTiaResources.TrackAutoSplit_MinDistance), "{0} km", 200);
                     
                 default:
                     throw new NotSupportedException("TrackAutoSplitOptionEnum");

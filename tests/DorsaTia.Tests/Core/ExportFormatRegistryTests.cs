@@ -106,4 +106,14 @@ public class ExportFormatRegistryTests
 
         Assert.Equal(route.RoutePoints.Select(p => p.Latitude), track!.Segments.SelectMany(s => s.TrackPoints).Select(p => p.Latitude));
     }
+
+    [Fact]
+    public void TrackAutoSplitDistanceOptionsEachShowTheirDistance()
+    {
+        var options = Enum.GetValues<TrackAutoSplitOptionEnum>().Where(o => o >= TrackAutoSplitOptionEnum.MinDistance25).ToList();
+        var texts = options.Select(TrackAutoSplitOptionHelper.GetDisplayText).ToList();
+
+        Assert.Equal(8, texts.Distinct().Count());
+        Assert.All(options, o => Assert.Contains(TrackAutoSplitOptionHelper.GetMinDistance(o).ToString(), TrackAutoSplitOptionHelper.GetDisplayText(o)));
+    }
 }
