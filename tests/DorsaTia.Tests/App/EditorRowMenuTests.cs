@@ -129,6 +129,28 @@ public sealed class EditorRowMenuTests
     }
 
     [AvaloniaFact]
+    public async Task MovingTheLastPointForwardDropsTheStoredVariantsOfTheFirstSegment()
+    {
+        using var start = await StartWithSampleAsync();
+        start.Vm.Routing.SelectedProvider = start.Vm.Routing.Providers.Single(p => p.Name == "CrowFlies");
+        start.Vm.RoutesList.SelectedItem = start.Vm.RoutesList.Items.Single();
+        Click(Entry(start.Main.FindControl<Menu>("Hauptmenue")!, "Mn_EditTrackOrRoute"));
+        Layout(start);
+        var editor = Assert.IsType<RouteEditorViewModel>(start.Main.FindControl<Border>("EditorPanel")!
+            .GetVisualDescendants().OfType<RouteEditorView>().Single().DataContext);
+        // Recalculating Start -> Via stores the old and the new leg as variants of row 0.
+        await editor.CalculateSegmentCommand.ExecuteAsync(editor.Route!.RoutePoints[0].GUID);
+        var stale = editor.Route!.RoutePoints[0].CalculatedRoutes.ToList();
+        Assert.NotEmpty(stale);
+
+        // Ziel moves before Via, so row 0 now leads to Ziel and its Start -> Via variants are gone.
+        await editor.ToWayPointPredecessorCommand.ExecuteAsync(editor.Route.RoutePoints[2].GUID);
+
+        Assert.Equal("Ziel", editor.Route!.RoutePoints[1].RoutePoint.Name);
+        Assert.DoesNotContain(editor.Route.RoutePoints[0].CalculatedRoutes, stale.Contains);
+    }
+
+    [AvaloniaFact]
     public async Task TrackRowMenuOpensTheTrackEditorBesideTheMap()
     {
         using var start = await StartWithSampleAsync();

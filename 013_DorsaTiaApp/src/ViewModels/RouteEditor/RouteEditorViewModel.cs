@@ -854,7 +854,7 @@ public partial class RouteEditorViewModel : ViewModelBase
         var from = Route.RoutePoints.IndexOf(point);
         if (from <= 0) return;
         // Gespeicherte Varianten der betroffenen Segmente entfallen.
-        DropVariantsAround(from - 1, from, from + 1);
+        DropVariantsAround(from - 2, from - 1, from);
         await MainViewModel.MoveRoutePointOrderAsync(from, -1);
         ReloadFromSource();
     }
