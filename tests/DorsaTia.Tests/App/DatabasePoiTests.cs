@@ -237,6 +237,13 @@ public sealed class DatabasePoiTests
         Assert.Equal(new[] { "Stilfser Joch", "Gaviapass" }, records.Select(r => r[3]));
     }
 
+    [Fact]
+    public void CsvRowBeforeAWholeNumberRowKeepsItsLastField()
+    {
+        var records = new CsvPoiParser().ParseRecords(new[] { "46.5286,10.4531,Stilfser Joch", "46,10,Gaviapass" });
+        Assert.Equal(new[] { "46.5286", "10.4531", "Stilfser Joch" }, records[0]);
+    }
+
     [AvaloniaFact]
     public async Task EmptyOrColumnlessCsvGivesTheImportMessages()
     {

@@ -20,6 +20,10 @@ public sealed class CsvPoiParser
     /// </summary>
     private static readonly Regex RegexDouble = new(@"-?\d+(?:\.\d+)", RegexOptions.Compiled);
     /// <summary>
+    /// Matches a number with or without a fractional part, e.g. "-12.5" or "12".
+    /// </summary>
+    private static readonly Regex RegexNumber = new(@"-?\d+(?:\.\d+)?", RegexOptions.Compiled);
+    /// <summary>
     /// Recognises a leading, optionally quoted POINT (...) field whose closing quote is required.
     /// </summary>
     private static readonly Regex RegexPoint = new("^\\\"*POINT\\ \\([-0-9. ]*\\)\\\"", RegexOptions.Compiled);
@@ -108,10 +112,10 @@ public sealed class CsvPoiParser
         {
             string line = parsed[i];
             string? next = (i + 1) < parsed.Count ? parsed[i + 1] : null;
-            // A following line with fewer than two decimal numbers is treated as a continuation
-            // and appended. It is still visited on its own, where ParseRecord discards it for
-            // lacking coordinates.
-            if (next != null && RegexDouble.Matches(next).Count < 2) line += next;
+            // A following line with fewer than two numbers, with or without a fraction, is treated
+            // as a continuation and appended, so a row with whole-number coordinates is not. It is
+            // still visited on its own, where ParseRecord discards it for lacking coordinates.
+            if (next != null && RegexNumber.Matches(next).Count < 2) line += next;
             var record = ParseRecord(line, Delimiter);
             if (record != null && record.Count > 0) result.Add(record);
         }
