@@ -123,24 +123,21 @@ namespace DorsaTia.Routing
             }
             catch (Exception ex)
             {
-                // Any other failure is logged and swallowed, and whatever routes were gathered so
-                // far are returned after the progress window closes.
+                // Any other failure is logged and rethrown after the progress window closes, so
+                // routes that cover only the batches before it are not returned.
                 Trace.WriteLine($"RouteProviderAzure.CalculateRouteLegsSpecificProviderAsync failed: {ex}", "Error");
-
+                throw;
             }
             finally
             {
                 ProgressInfoManager.Current.Close(instanceName: nameof(CalculateRouteLegsSpecificProviderAsync));
             }
-
-            return alternativeRoutes;
         }
 
 
         /// <summary>
         /// Sends one routing request and turns every returned route into a GpxRouteEx with evenly
-        /// spaced point times. Routing errors and authorization errors are rethrown; any other
-        /// failure gives an empty list.
+        /// spaced point times. Every failure is logged and rethrown.
         /// </summary>
         private async Task<List<GpxRouteEx>> CalculateRouteLegsCore(List<GpxRoutePoint> points, RoutingProfileViewModel routingProfile, DateTime? time, GpxTimeType timeType, bool isRetry = false)
         {
@@ -233,7 +230,7 @@ namespace DorsaTia.Routing
             catch (Exception ex)
             {
                 Trace.WriteLine($"RouteProviderAzure.CalculateRouteLegsCore failed: {ex}", "Error");
-
+                throw;
             }
 
             return gpxRoutes;
@@ -423,10 +420,10 @@ namespace DorsaTia.Routing
                         }
                         if (vehicle.Axles.HasValue)
                         {
-                            // The axle weight is computed from the raw Weight value, before the
-                            // tonnes-to-kilograms step above. A weight of 7.5 over 3 axles sends
-                            // 2.5.
-                            var axleWeight = vehicle.Weight.HasValue && vehicle.Axles.Value > 0 ? vehicle.Weight.Value / vehicle.Axles.Value : decimal.Zero;
+                            // The axle weight divides the weight in kilograms, with values under
+                            // 1000 read as tonnes as above. A weight of 7.5 over 3 axles sends
+                            // 2500.
+                            var axleWeight = vehicle.Weight.HasValue && vehicle.Axles.Value > 0 ? (vehicle.Weight.Value < 1000 ? vehicle.Weight.Value * 1000 : vehicle.Weight.Value) / vehicle.Axles.Value : decimal.Zero;
                             if (axleWeight > decimal.Zero)
                             {
                                 commercialVehicle += "&vehicleAxleWeight=" + axleWeight.ToString("0.##", CultureInfo.InvariantCulture);
@@ -570,9 +567,10 @@ namespace DorsaTia.Routing
             }
             catch (Exception ex)
             {
-                // Other failures are logged and swallowed, so any waypoints already filled keep
+                // Other failures are logged and rethrown; any waypoints already filled keep
                 // their partial results.
                 Trace.WriteLine($"RouteResolverAzure.CalculateComplexRouteAsyncAzure failed: {ex}", "Error");
+                throw;
             }
         }
 

@@ -121,9 +121,10 @@ namespace DorsaTia.Routing
             }
             catch (Exception ex)
             {
-                // Any other failure is logged and swallowed, and the caller receives null.
-                // Authorization and routing errors are rethrown so they can be shown to the user.
+                // Any other failure is logged and rethrown as well, so the caller does not take
+                // it for a leg with no routes.
                 Trace.WriteLine($"RouteResolverGoogle.CalculateRouteLegsAsync failed: {ex}", "Error");
+                throw;
             }
             finally
             {
@@ -131,8 +132,6 @@ namespace DorsaTia.Routing
                 // exceptions.
                 ProgressInfoManager.Current.Close(instanceName: "CalculateRouteLegsSpecificProviderAsync");
             }
-
-            return null;
         }
 
         private async Task<List<GpxRouteEx>> CalculateRouteLegsCore(List<GpxRoutePoint> points, RoutingProfileViewModel routingProfile, DateTime? time, GpxTimeType timeType, bool isRetry = false)
@@ -330,8 +329,7 @@ namespace DorsaTia.Routing
                 else
                 {
                     // If the post returned null, reading error here throws a
-                    // NullReferenceException. The general catch below then swallows it and returns
-                    // the empty list.
+                    // NullReferenceException. The general catch below then logs and rethrows it.
                     if (responseCalculateRoutes.error != null)
                     {
                         throw new RoutingErrorException(responseCalculateRoutes.error.message);
@@ -357,12 +355,11 @@ namespace DorsaTia.Routing
             }
             catch (Exception ex)
             {
-                // Failures other than authorization and routing errors are logged and yield
-                // whatever routes were collected so far, which is usually an empty list.
+                // Failures other than authorization and routing errors are logged and rethrown
+                // too, so no empty or partial list is returned.
                 Trace.WriteLine($"RouteResolverGoogle.CalculateRouteLegsAsync failed: {ex}", "Error");
+                throw;
             }
-
-            return gpxRoutes;
         }
 
         private async Task<CalculateRouteResponse> PostCalculateRoutesRequestAsync(Uri uri, CalculateRouteRequest request, string fieldMask)
